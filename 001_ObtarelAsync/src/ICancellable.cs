@@ -1,0 +1,7 @@
+namespace Obtarel.Async
+{
+    public interface ICancellable
+    {
+        void Cancel();
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Obtarel.Flash
+{
+    public interface IFlashData
+    {
+        System.Version Version { get; }
+        IList<FlashRegion> Regions { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.IO;
+
+namespace Obtarel.Flash.Parsers
+{
+    // On implementation:
+    // ctor (StreamReader)
+    public interface IFlashFileParser
+    {
+        IFlashData Parse();
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Obtarel.Conversion {
+
+    /// <summary>
+    /// Converts between an enum and its int code without boxing, by rebinding one int-to-int method
+    /// under the enum's delegate types.
+    /// </summary>
+    public class FastEnumConverter<TEnum> {
+
+        private static int Identity(int x) { return x; }
+
+        /// <summary>
+        /// CreateDelegate accepts Identity's method only when TEnum is signature-compatible with
+        /// int. Otherwise the failure surfaces while this type's static fields initialize.
+        /// </summary>
+        private static System.Func<int, TEnum> CreateIntToEnumDelegate() {
+            var f = new Func<int, int>(Identity);
+            return System.Delegate.CreateDelegate(typeof(Func<int, TEnum>), f.Method) as Func<int, TEnum>;
+        }
+
+        private static System.Func<TEnum, int> CreateEnumToIntDelegate() {
+            var f = new Func<int, int>(Identity);
+            return System.Delegate.CreateDelegate(typeof(Func<TEnum, int>), f.Method) as Func<TEnum, int>;
+        }
+
+        /// <summary>
+        /// Created once per closed TEnum and reused on every call.
+        /// </summary>
+        public static readonly Func<int, TEnum> IntToEnum = CreateIntToEnumDelegate();
+
+        public static readonly Func<TEnum, int> EnumToInt = CreateEnumToIntDelegate();
+    }
+}

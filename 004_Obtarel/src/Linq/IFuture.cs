@@ -1,0 +1,10 @@
+/*
+ * Holds a single result, exposed through Value.
+ */
+namespace Obtarel.Linq
+{
+  public interface IFuture<T>
+  {
+    T Value { get; }
+  }
+}

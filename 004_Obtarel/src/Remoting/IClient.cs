@@ -1,0 +1,10 @@
+/*
+ * Receiving end that accepts pushed data of type T.
+ */
+namespace Obtarel.Remoting
+{
+  public interface IClient<T>
+  {
+    void PushReceivedData(T data);
+  }
+}

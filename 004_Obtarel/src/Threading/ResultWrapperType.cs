@@ -1,0 +1,16 @@
+/*
+ * Outcome kinds for a wrapped result; Undefined is the zero default.
+ */
+namespace Obtarel.Threading
+{
+  public enum ResultWrapperType
+  {
+    Undefined,
+    Success,
+    Error,
+    Exception,
+    Timeout,
+    Canceled,
+    Disposed
+  }
+}

@@ -1,0 +1,10 @@
+namespace Obtarel.Timers
+{
+    public interface IElapsedTimer : IElapsedTimerView
+    {
+        /// <summary>
+        /// Restarts the elapsed count for the timer.
+        /// </summary>
+        void Reset();
+    }
+}

@@ -1,0 +1,10 @@
+/*
+ * Read-only view of elapsed time, in seconds.
+ */
+namespace Obtarel.Timers
+{
+  public interface IElapsedTimerView
+  {
+    double SecondsElapsed { get; }
+  }
+}

@@ -1,0 +1,9 @@
+using Obtarel.Connections.Commands;
+
+namespace Obtarel.Pmu.Concentrator.FlashUpload.Messages
+{
+    public interface IFlashUploadResponse
+    {
+        FlashResponseType Type { get; }
+    }
+}

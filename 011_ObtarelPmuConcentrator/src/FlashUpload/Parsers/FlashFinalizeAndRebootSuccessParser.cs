@@ -1,0 +1,34 @@
+using Obtarel.Collections;
+using Obtarel.Parsing;
+using Obtarel.Pmu.Concentrator.FlashUpload.Messages;
+
+namespace Obtarel.Pmu.Concentrator.FlashUpload.Parsers
+{
+    /// <summary>
+    /// Matches the success reply to "FWPROG". Nothing follows the cookie.
+    /// </summary>
+    class FlashFinalizeAndRebootSuccessParser : AsciiCookieParserBase<IFlashUploadResponse>
+    {
+        public FlashFinalizeAndRebootSuccessParser(ParserOptions opts)
+            : base(opts.Endian)
+        { }
+
+        public override int Length
+        {
+            get { return Cookie.Length; }
+        }
+
+        public override string Cookie
+        {
+            get { return "FWPROGOK"; }
+        }
+
+        public override IParserResult<IFlashUploadResponse> ParseActualData(IIndexable<byte> source)
+        {
+            return new ParserResult<IFlashUploadResponse>(
+                ParserResultType.Success,
+                new FlashSimpleResponse(FlashResponseType.FinalizeSuccess),
+                Length);
+        }
+    }
+}

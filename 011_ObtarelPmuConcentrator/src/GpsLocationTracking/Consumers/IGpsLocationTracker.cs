@@ -1,0 +1,9 @@
+using Obtarel.Threading;
+
+namespace Obtarel.Pmu.Concentrator.GpsLocationTracking.Consumers
+{
+    public interface IGpsLocationTracker : IStoppable
+    {
+        void RequestGpsInfo();
+    }
+}

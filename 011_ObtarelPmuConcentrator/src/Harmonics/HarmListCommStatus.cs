@@ -1,0 +1,10 @@
+namespace Obtarel.Pmu.Concentrator.Harmonics
+{
+    internal enum HarmListCommStatus
+    {
+        None = 0,
+        Queued,
+        Requested,
+        Received,
+    }
+}

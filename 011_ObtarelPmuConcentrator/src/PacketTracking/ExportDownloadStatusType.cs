@@ -1,0 +1,10 @@
+namespace Obtarel.Pmu.Concentrator.PacketTracking
+{
+    public enum ExportDownloadStatusType
+    {
+        Examined = 0,
+        InProgress,
+        Finished,
+        Canceled
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obtarel.Pmu.Concentrator.PacketTracking
+{
+    internal interface IDetailedPacketTrackerState
+    {
+        ExportDownloadStatus CurrentRequest { get; set; }
+    }
+}

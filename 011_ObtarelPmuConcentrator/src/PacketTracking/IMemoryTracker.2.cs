@@ -1,0 +1,7 @@
+namespace Obtarel.Pmu.Concentrator.PacketTracking
+{
+    public interface IMemoryTracker
+    {
+        void Reset();
+    }
+}

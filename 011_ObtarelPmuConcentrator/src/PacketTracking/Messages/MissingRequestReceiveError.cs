@@ -1,0 +1,6 @@
+namespace Obtarel.Pmu.Concentrator.PacketTracking.Messages
+{
+  internal class MissingRequestReceiveError
+  {
+  }
+}

@@ -1,0 +1,15 @@
+namespace Obtarel.Pmu.Entities
+{
+    /// <summary>
+    /// Component of a phasor an analysis reports. Undefined is 0.
+    /// </summary>
+    public enum AnalysisProperty
+    {
+        Undefined = 0,
+        Angle = 1,
+        Magnitude = 2,
+        Frequency = 3,
+        Real = 4,
+        Imaginary = 5
+    }
+}

@@ -1,0 +1,15 @@
+namespace Obtarel.Pmu.Entities
+{
+    /// <summary>
+    /// Which vector an analysis uses: a phase, the total, or a symmetrical component.
+    /// </summary>
+    public enum AnalysisVectorType
+    {
+        Undefined = 0,
+        Phase = 1,
+        PosSym = 2,
+        NegSym = 3,
+        Total = 4,
+        ZeroSym = 5
+    }
+}

@@ -1,0 +1,11 @@
+namespace Obtarel.Pmu.Entities
+{
+    /// <summary>
+    /// Stored as a byte. FourWire is the default value 0.
+    /// </summary>
+    public enum ConnectionType : byte
+    {
+        FourWire = 0,
+        ThreeWire = 1
+    }
+}

@@ -1,0 +1,11 @@
+namespace Obtarel.Pmu.Entities
+{
+    /// <summary>
+    /// Stored as a byte. Full range (100%) is the default value 0.
+    /// </summary>
+    public enum CurrentRange : byte
+    {
+        Range_100_perc = 0,
+        Range_10_perc = 1
+    }
+}

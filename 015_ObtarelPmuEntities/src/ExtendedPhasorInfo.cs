@@ -1,0 +1,103 @@
+using System;
+using System.Runtime.CompilerServices;
+using Obtarel.Extensions;
+
+namespace Obtarel.Pmu.Entities
+{
+	public partial struct ExtendedPhasorInfo
+	{
+		/// <summary>
+		/// Bit 62 marks that the low 16 bits carry a per-frame latency as a half-precision float;
+		/// bits 61, 60 and 59 hold the invalid flags.
+		/// </summary>
+		public const long LatencyEncodedFlag = 4611686018427387904L;
+
+		public const long InvalidDataFlag = 2305843009213693952L;
+
+		public const long GpsInvalidFlag = 1152921504606846976L;
+
+		public const long FreqInvalidFlag = 576460752303423488L;
+
+		public bool PerFrameLatency { get; }
+
+		public bool IsDataInvalid { get; }
+
+		public bool IsGpsInvalid { get; set; }
+
+		public bool IsFreqInvalid { get; set; }
+
+		public float FrameLatency { get; }
+
+		public long ConvertToFlags()
+		{
+			return ToExtendedFlags(this);
+		}
+
+		public static long ToExtendedFlags(ExtendedPhasorInfo info)
+		{
+			long num = 0L;
+			if (info.PerFrameLatency)
+			{
+				num = num.SetBits(4611686018427387904L);
+			}
+			if (info.IsDataInvalid)
+			{
+				num = num.SetBits(2305843009213693952L);
+			}
+			if (info.IsGpsInvalid)
+			{
+				num = num.SetBits(1152921504606846976L);
+			}
+			if (info.IsFreqInvalid)
+			{
+				num = num.SetBits(576460752303423488L);
+			}
+			// The half's 16 bits are ORed into the low word even when PerFrameLatency is false;
+			// FromExtendedFlags reads them back only when bit 62 is set.
+			num |= new Half(info.FrameLatency).GetBits();
+			return num;
+		}
+
+		public static ExtendedPhasorInfo FromExtendedFlags(long flags)
+		{
+			bool isDataInvalid = IsDataInvalidFlagSet(flags);
+			bool gpsInvalid = flags.AreBitsSet(1152921504606846976L);
+			float? perFrameLatency = default(float?);
+			if (flags.AreBitsSet(4611686018427387904L))
+			{
+				// Only the low 16 bits are read as a half, so latency keeps half precision, about
+				// three significant digits.
+				perFrameLatency = (float)Half.ToHalf((ushort)(flags & 0xFFFF));
+			}
+			bool freqInvalid = flags.AreBitsSet(576460752303423488L);
+			return new ExtendedPhasorInfo(isDataInvalid, gpsInvalid, perFrameLatency, freqInvalid);
+		}
+
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		public static bool IsDataInvalidFlagSet(long flags)
+		{
+			return flags.AreBitsSet(2305843009213693952L);
+		}
+
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		public static bool IsGpsInvalidFlagSet(long flags)
+		{
+			return flags.AreBitsSet(1152921504606846976L);
+		}
+
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		public static bool IsFreqInvalidFlagSet(long flags)
+		{
+			return flags.AreBitsSet(576460752303423488L);
+		}
+
+		/// <summary>
+		/// Returns a copy with data marked invalid and every other field kept; the struct itself is
+		/// left unchanged.
+		/// </summary>
+		public ExtendedPhasorInfo SetInvalid()
+		{
+			return new ExtendedPhasorInfo(true, IsGpsInvalid, FrameLatency, IsFreqInvalid);
+		}
+	}
+}

@@ -1,0 +1,26 @@
+using System;
+
+namespace Obtarel.Pmu.Entities
+{
+    /// <summary>
+    /// A flags enum where 0 means disconnected and higher bits mark invalid or corrected times.
+    /// </summary>
+    [Flags]
+    public enum GpsStatus
+    {
+        Disconnected = 0,
+        CableOkButNoPulse = 0x1,
+        InternalPulse = 0x2,
+        ValidExternalPulse = 0x4,
+        /// <summary>
+        /// 0x7 sets bits 0, 1 and 2, so HasFlag(ReliableTimeSync) needs all three bits.
+        /// </summary>
+        ReliableTimeSync = 0x7, //bits 0, 1, 2
+        ReliableTimeSyncWithMultiPps = 0xF, //bits 0-3
+        MultiplePpsDetected = 0x8,
+        InvalidFutureTime = 0x10,
+        InvalidPastTime = 0x20,
+        InvalidDummyFrame = 0x40,
+        TimeCorrected = 0x80
+    }
+}

@@ -1,0 +1,183 @@
+using System;
+using log4net;
+using Obtarel.Utils;
+
+namespace Obtarel.Pmu.Entities
+{
+    /// <summary>
+    /// Bit 0x0002 is unassigned. Device family bits sit in 0x0001 and 0x0008, and C37 subtype bits
+    /// in 0x0010–0x0100.
+    /// </summary>
+    [Flags]
+    public enum PmuProperties
+    {
+        None = 0,
+
+        ObtarelPMU_Portable_or_RackV1 = 0x0001,
+        Transmits_over_C37118 = 0x0004,
+        ObtarelRackPMU_R2 = 0x0008,
+        C37_OBTAREL_PMU = 0x0010,
+        C37_ABB_RES_521 = 0x0020,
+        C37_SEL_421 = 0x0040,
+        C37_FLEXITRAN_PMU = 0x0080,
+        C37_FLEXITRAN_PDC = 0x0100,
+
+        TransmitsOverObtarelLink = 0x200,
+
+        /// <summary>
+        /// Composite value 0x0201: device family bit plus link transport bit.
+        /// </summary>
+        ObtarelPMUWithObtarelLink = ObtarelPMU_Portable_or_RackV1 | TransmitsOverObtarelLink,
+
+        /// <summary>
+        /// Mask for extracting the information regarding the flag for the C37 device subtype
+        /// </summary>
+        C37DeviceTypeMask = C37_OBTAREL_PMU | C37_ABB_RES_521 | C37_SEL_421 | C37_FLEXITRAN_PMU | C37_FLEXITRAN_PDC,
+        /// <summary>
+        /// 0x0001|0x0008 = 0x0009. AND with this to isolate the device subtype.
+        /// </summary>
+        OBTARELPmuSubtypeMask = ObtarelPMU_Portable_or_RackV1 | ObtarelRackPMU_R2
+    }
+
+    /// <summary>
+    /// Not flags. Values 7–10 are terminal or error states, not protocol modes.
+    /// </summary>
+    public enum PmuMode
+    {
+        Disconnected = 0,
+        Connecting = 1,
+        ModemATCommands = 2,
+        ObtarelPacket = 3,
+        ObtarelPacket_R2 = 4,
+        C37118 = 5,
+        FlashUpload = 6,
+        DuplicatePmuConnected = 7,
+        PmuIdChangedDuringSession = 8,
+        InvalidPmuIdDetected = 9,
+        UserDisconnected = 10,
+    }
+
+    [Flags]
+    public enum ModemFunctions
+    {
+        None = 0,
+        ObtarelLink = 1,
+        ObtarelPmuRP = 2,
+    }
+
+    /// <summary>
+    /// Not flags, so one option is chosen at a time.
+    /// </summary>
+    public enum ModeCacheBlockOptions
+    {
+        None = 0,
+        ProtobufDict = 1,
+    }
+
+    /// <summary>
+    /// Both bits may be set at once, e.g. 3 means both an unreliable timestamp and a gap.
+    /// </summary>
+    [Flags]
+    public enum ProcessingFlags
+    {
+        None = 0,
+        TimestampUnreliable = 1,
+        TimeGapInFramesDetected = 2,
+    }
+
+    /// <summary>
+    /// Packed 32-bit status. Bits are grouped by nibble: receive timing, duplicates, frame errors,
+    /// clamp/first packet, system events, origin, and more system events.
+    /// </summary>
+    [Flags]
+    public enum PacketStatus
+    {
+        None = 0,
+
+        ReceivedOnTime = 0x0001,
+        ReceivedLater = 0x0002,
+        TooOld = 0x0008,
+        /// <summary>
+        /// 0x000F covers ReceivedOnTime|ReceivedLater|TooOld = 0x000B, plus the unused bit 0x0004.
+        /// </summary>
+        MapStatusFlags = 0x000F,
+
+        DuplicateWithLowerResolution = 0x0010,
+        DuplicateWithHigherResolution = 0x0020,
+        /// <summary>
+        /// 0x0030 is both duplicate bits together (0x10|0x20), not a separate state. Testing with
+        /// HasFlag needs both bits set.
+        /// </summary>
+        ReceivedMoreThanOnce = 0x0030,
+
+        FrameMessageCounterInvalid = 0x0100,
+        FrameCrcError = 0x0200,
+        FrameMessageCounterOld = 0x0400,
+        FramePmuIdMismatch = 0x0800,
+        FrameDataFlashError = 0x1000,
+        FrameSdCardError = 0x2000,
+        /// <summary>
+        /// 0x100|0x200|0x400|0x800|0x1000|0x2000 = 0x3F00, the six frame-error reasons.
+        /// </summary>
+        FrameInvalidReasonMask = 0x3F00,
+        /// <summary>
+        /// 0x3F00|0x0008 also counts TooOld as invalid. It differs from the reason mask only by
+        /// that bit.
+        /// </summary>
+        FrameInvalidMask = 0x3F08,
+
+        ClampCompensationApplied = 0x4000,
+        DeviceConnectedFirstPacket = 0x8000,
+
+        SysFrameDevicePoweredOn = 0x10000,
+        SysFrameDevicePoweredOffManually = 0x20000,
+        SysFrameDevicePoweredOffLowBattery = 0x40000,
+        SysFrameDevicePoweredOffFirmwareUpd = 0x80000,
+        /// <summary>
+        /// 0x000F0000 (power on/off events) | 0x7E000000 (frequency through calibration events).
+        /// The 0x00F00000 origin bits and MustDiscardCompletely are left out.
+        /// </summary>
+        SysFramesMask = 0x7E0F0000,
+
+        FrameReceivedFromSdCard = 0x100000,
+        FrameReceivedFromFlash = 0x200000,
+        FrameReceivedFromLocalFile = 0x400000,
+        FrameReceivedFromC37118Source = 0x800000,
+        MustDiscardCompletely = 0x1000000,
+
+        SysFrameFrequencyChanged = 0x2000000,
+        SysFrameFlashDump = 0x4000000,
+        SysFrameManualSystemReinit = 0x8000000,
+        SysFrameManualFlashReinit = 0x10000000,
+        SysFrameSystemSettingsError = 0x20000000,
+        /// <summary>
+        /// 0x40000000 is the highest bit that is positive in this int-based enum. A next bit at
+        /// 0x80000000 would not fit as a positive int value.
+        /// </summary>
+        SysFramePmuCalibrationError = 0x40000000,
+    }
+
+    /// <summary>
+    /// Not flags. SystemEventReason pairs with this to say why an event happened.
+    /// </summary>
+    public enum SystemEventType
+    {
+        None = 0,
+        AppStarted = 1,
+        AppStopped = 2,
+        DeviceConnected = 3,
+        DeviceDisconnected = 4,
+        DeviceFirwmareChanged = 5,
+        DeviceSerial = 6,
+    }
+
+    public enum SystemEventReason
+    {
+        None = 0,
+        UserClose = 1,
+        AppVersionChanged = 2,
+        WatchdogTimeout = 3,
+        SocketDisconnected = 4,
+        AtCommandsDetected = 5,
+    }
+}

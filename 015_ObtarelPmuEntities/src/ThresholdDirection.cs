@@ -1,0 +1,12 @@
+namespace Obtarel.Pmu.Entities
+{
+	/// <summary>
+	/// Both is 0, so a default-initialized value means both directions.
+	/// </summary>
+	public enum ThresholdDirection
+	{
+		Both = 0,
+		Dip = 1,
+		Swell = 2
+	}
+}

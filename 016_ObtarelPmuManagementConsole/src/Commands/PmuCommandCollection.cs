@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using Obtarel.Core.Extensions;
+
+namespace Obtarel.Pmu.ManagementConsole.Commands
+{
+    /// <summary>
+    /// Visualized as submenu.
+    /// </summary>
+    internal class PmuCommandCollection : PmuCommand
+    {
+        #region Constructor
+
+        public PmuCommandCollection(string name, IEnumerable<IPmuCommand> childItems) : base(name, true, (Action<GuiContext>)null)
+        {
+            childItems.ThrowIfNull(nameof(childItems));
+            Children = childItems;
+        }
+
+        #endregion //Constructor
+
+        #region Members
+
+        public IEnumerable<IPmuCommand> Children { get; }
+
+        #endregion //Members
+    }
+}

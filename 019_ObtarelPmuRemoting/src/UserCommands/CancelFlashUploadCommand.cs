@@ -1,0 +1,14 @@
+using ProtoBuf;
+using Obtarel.Core;
+using Obtarel.Pmu.C37_118;
+using Obtarel.Pmu.C37_118.Configurations;
+using Obtarel.Pmu.Entities.CfgMessages;
+
+namespace Obtarel.Pmu.Remoting.UserCommands
+{
+    [ProtoContract]
+    [ProtoInterProc( 2 )]
+    public class CancelFlashUploadCommand : IFlashUserCommand, ICallbackUserCommand
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using ProtoBuf;
+
+namespace Obtarel.Pmu.Remoting.UserCommands
+{
+    [ProtoContract]
+    [ProtoInterProc( 9 )]
+    public class EventTriggerTableChangedUserCommand : IUserCommand
+    {
+    }
+}

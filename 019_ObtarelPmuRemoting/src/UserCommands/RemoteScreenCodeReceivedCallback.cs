@@ -1,0 +1,11 @@
+using ProtoBuf;
+using Obtarel.Pmu.Entities.Measurements;
+
+namespace Obtarel.Pmu.Remoting.UserCommands
+{
+    [ProtoContract]
+    [ProtoInterProc( 13 )]
+    public class RemoteScreenCodeReceivedCallback : IRemoteScreenCallback
+    {
+    }
+}

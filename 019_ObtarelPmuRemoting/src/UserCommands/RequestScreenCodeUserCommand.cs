@@ -1,0 +1,12 @@
+using ProtoBuf;
+using Obtarel.Pmu.C37_118.Functions.PlayMeas;
+using Obtarel.Pmu.Entities.Measurements;
+
+namespace Obtarel.Pmu.Remoting.UserCommands
+{
+    [ProtoContract]
+    [ProtoInterProc( 19 )]
+    public class RequestScreenCodeUserCommand : IRemoteDeviceUserCommand
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using ProtoBuf;
+
+namespace Obtarel.Pmu.Remoting.UserCommands
+{
+    [ProtoContract]
+    [ProtoInterProc( 21 )]
+    public class ResetSdCardUserCommand : IUserCommand
+    {
+    }
+}

@@ -1,0 +1,24 @@
+using ProtoBuf;
+using Obtarel.Core;
+using Obtarel.Pmu.C37_118.Functions.PlayMeas;
+using Obtarel.Pmu.Entities.Measurements;
+
+namespace Obtarel.Pmu.Remoting.UserCommands
+{
+    [ProtoContract]
+    [ProtoInterProc( 23 )]
+    public class SendKeyCodeUserCommand : IRemoteDeviceUserCommand
+    {
+        [ProtoMember( 1 )]
+        public string KeyName { get; set; }
+
+        public SendKeyCodeUserCommand()
+        {
+        }
+
+        public SendKeyCodeUserCommand( string key )
+        {
+            KeyName = key;
+        }
+    }
+}

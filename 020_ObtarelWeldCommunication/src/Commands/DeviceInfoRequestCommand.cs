@@ -1,0 +1,12 @@
+using Obtarel.Connections.Commands;
+
+namespace Obtarel.Weld.Communication.Commands
+{
+    public class DeviceInfoRequestCommand : AsciiCommandWrapper
+    {
+        protected override string GetActualMessage()
+        {
+            return Config.DeviceInfoCookie;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Obtarel.Weld.Communication.Commands
+{
+
+    public class RecordListRequestCommand : RecordRequestCommand 
+    {
+        public RecordListRequestCommand() : base(0,0){}
+    }
+}

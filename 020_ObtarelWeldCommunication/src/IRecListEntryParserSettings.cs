@@ -1,0 +1,8 @@
+namespace Obtarel.Weld.Communication
+{
+    interface IRecListEntryParserSettings
+    {
+        bool Data_DataBlockCrcIsNotCalculatedCorrectly { get; }
+        bool Data_DataBlockContainsAdditionalPowerFields { get; }
+    }
+}

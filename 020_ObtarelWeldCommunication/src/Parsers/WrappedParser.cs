@@ -1,0 +1,12 @@
+using Obtarel.Parsing;
+
+namespace Obtarel.Weld.Communication.Parsers
+{
+    internal static class WrappedParser
+    {
+        public static IParser<T> CreateFor<T>(IParser<T> innerParser)
+        {
+            return new WrappedMessageParser<T>(innerParser);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Obtarel.Weld.Communication.Procedures
+{
+    public enum WTProcedureResult
+    {
+        Undefined,
+        Success,
+        CouldNotClearTable,
+        CouldNotWriteTable
+    }
+}

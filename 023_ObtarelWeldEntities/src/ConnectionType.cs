@@ -1,0 +1,8 @@
+namespace Obtarel.Weld.Entities {
+    public enum ConnectionType {
+        Unknown = 0,
+        Normal,
+        Pulse,
+        Differential
+    }
+}

@@ -1,0 +1,8 @@
+namespace Obtarel.Weld.Entities {
+    public enum DataBlockType {
+        Undefined = 0,
+        SingleIP,
+        ArcTotals,
+        PassTotals
+    }
+}

@@ -1,0 +1,7 @@
+using Obtarel.Collections;
+
+namespace Obtarel.Weld.Entities {
+    public interface IConvertibleToTableRow {
+        IIndexable<string> AsTableRow { get; set; }
+    }
+}

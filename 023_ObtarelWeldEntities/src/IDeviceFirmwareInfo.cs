@@ -1,0 +1,6 @@
+namespace Obtarel.Weld.Entities {
+    public interface IDeviceFirmwareInfo {
+        // ReSharper disable once InconsistentNaming
+        ushort FWBuildRaw { get; }
+    }
+}

@@ -1,0 +1,5 @@
+namespace Obtarel.Weld.Entities {
+    public interface IIpRecord : IObtarelWeldRecord {
+        IBlock[] Blocks { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Obtarel.Weld.Entities {
+    [Flags]
+    public enum RecordFlags {
+        None = 0,
+        Unfinished = 1 << 0,
+        Recovered = 1 << 1,
+    }
+}

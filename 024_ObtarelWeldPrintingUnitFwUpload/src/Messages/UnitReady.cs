@@ -1,0 +1,7 @@
+namespace Obtarel.Weld.PrintingUnit.FwUpload.Messages
+{
+	public class UnitReady
+	{
+
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Obtarel.Weld.PrintingUnit.FwUpload
+{
+	public class SuccessEventArgs : EventArgs
+	{
+		public SuccessEventArgs()
+		{
+		}
+	}
+}
