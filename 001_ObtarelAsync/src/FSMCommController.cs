@@ -30,7 +30,7 @@ namespace Obtarel.Async
         {
             _port = port;            
             _cmdDispatcher = new CommandDispatcher(port);
-            _compositeParser = new CompositeParserConsumer(workInBackgroundThread: false);
+            _compositeParser = new CompositeParserConsumer(asyncConsumers: false);
 
             AttachHandlers();
             AttachHandlers(port);

@@ -162,9 +162,9 @@ namespace Obtarel.Flash
         /// Regions with a smaller gap between them are merged into a single region.
         /// </summary>
         /// <param name="this"></param>
-        /// <param name="tolerance"></param>
+        /// <param name="driftToleranceInBytes"></param>
         /// <returns></returns>
-        public static IFlashData MergeAdjacentRegions(this IFlashData @this, int tolerance)
+        public static IFlashData MergeAdjacentRegions(this IFlashData @this, int driftToleranceInBytes)
         {
             // single region data should not be merged, multiple regions present will be merged (if necessary)
             if (@this.Regions.Count < 2)
@@ -186,7 +186,7 @@ namespace Obtarel.Flash
             for (var i = 1; i < sortedRegions.Count; i++)
             {
                 // add the new bunch if gap is greater than tolerance
-                if (sortedRegions[i].StartAddress > sortedRegions[i - 1].EndAddress + 1 + tolerance)
+                if (sortedRegions[i].StartAddress > sortedRegions[i - 1].EndAddress + 1 + driftToleranceInBytes)
                 {
                     bunch = new IntersectedRegions<IFlashRegion>();
                     intersectedRegions.Add(bunch);

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Obtarel.Pooling;
-using Obtarel.Util;
 
 namespace Obtarel.Collections {
     /// <summary>

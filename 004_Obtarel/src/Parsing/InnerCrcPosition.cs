@@ -18,6 +18,11 @@ namespace Obtarel.Parsing
     /// <summary>
     /// A crc tester comparing data after the inner cookie.
     /// </summary>
-    AfterInnerCookie
+    AfterInnerCookie,
+
+    /// <summary>
+    /// A crc tester comparing the whole packet, placed after it.
+    /// </summary>
+    AfterAllPacket
   }
 }

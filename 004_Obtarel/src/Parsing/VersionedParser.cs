@@ -52,7 +52,7 @@ namespace Obtarel.Parsing
             // Sorts by the negated version, which gives descending order; the first match in
             // GetNewParser is therefore the highest minimum version that is not greater than the
             // current version.
-            l.InsertionSort(p => -p.First);// order from highest to lowest
+            l.InsertionSort(p => -p.Item1);// order from highest to lowest
 
             _parsers = l.AsIndexable();
             EnsureAllVersionsSupported();
@@ -78,9 +78,9 @@ namespace Obtarel.Parsing
             // list of parsers is ordered from highest version to lowest
             for (int i = 0; i < _parsers.Length; i++)
             {
-                if (_parsers[i].First <= _previousVersion)
+                if (_parsers[i].Item1 <= _previousVersion)
                 {
-                    _currentParser = _parsers[i].Second;
+                    _currentParser = _parsers[i].Item2;
                     return;
                 }
             }
@@ -95,7 +95,7 @@ namespace Obtarel.Parsing
         {
             // After the descending sort the last entry has the smallest minimum version; it must
             // be 0, or else versions below it would have no parser.
-            if (_parsers.Last().First != 0)
+            if (_parsers.Last().Item1 != 0)
             {
                 throw new ArgumentException(
                     "at least one parser should have a min fw version '0' to support all versions");

@@ -7,7 +7,6 @@
 using System;
 using System.Threading;
 using log4net;
-using Open.Threading;
 
 namespace Obtarel.Threading
 {

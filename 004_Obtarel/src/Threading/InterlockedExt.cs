@@ -99,7 +99,7 @@ namespace Obtarel.Threading
         /// afterwards: with 5 stored, newValue 3 or 5 returns 5 untouched, while newValue 8 stores
         /// and returns 8.
         /// </summary>
-        public static long ExchangeIfGreaterThan(ref long location, long newValue)
+        public static long ExchangeIfGreaterThan(this ref long location, long newValue)
         {
             var spinWait = new SpinWait();
             while (true)
@@ -141,7 +141,7 @@ namespace Obtarel.Threading
         /// Mirror of ExchangeIfGreaterThan that keeps a minimum: with 5 stored, newValue 7 returns
         /// 5, while newValue 2 stores and returns 2.
         /// </summary>
-        public static long ExchangeIfLowerThan(ref long location, long newValue)
+        public static long ExchangeIfLowerThan(this ref long location, long newValue)
         {
             var spinWait = new SpinWait();
             while (true)

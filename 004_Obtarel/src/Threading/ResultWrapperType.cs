@@ -11,6 +11,10 @@ namespace Obtarel.Threading
     Exception,
     Timeout,
     Canceled,
-    Disposed
+    Disposed,
+    GenericParserError = Error,
+    SUCCESS = Success,
+    Value = Success,
+    ConsumerCanceled = Canceled
   }
 }

@@ -17,6 +17,20 @@ namespace Obtarel.Timers
     /// <summary>
     /// <see cref="ConcurrencyMode"/> is skip and we don't want to warn about it.
     /// </summary>
-    NoWarningForSkippedEvents = 8
+    NoWarningForSkippedEvents = 8,
+
+    // Names used by callers of other versions, as aliases of the mode they mean.
+    Serialized = Queue,
+    Serial = Queue,
+    SingleThreaded = Queue,
+    Synchronized = Queue,
+    Balanced = Queue,
+    SkipIfBusy = Skip,
+    SkipIfRunning = Skip,
+    SkipOverlapping = Skip,
+    SingleExecution = Skip,
+    Exclusive = Skip,
+    Multithreaded = Fire,
+    Asynchronous = Fire
   }
 }

@@ -6,5 +6,7 @@ namespace Obtarel.Timers
         /// Restarts the elapsed count for the timer.
         /// </summary>
         void Reset();
+
+        bool WasResetAtLeastOnce { get; }
     }
 }

@@ -10,7 +10,7 @@ namespace Obtarel.Timers
   /// </summary>
   public class WatchdogTimer : IDisposable
   {
-    private readonly Timer _checkTimer;
+    private readonly System.Threading.Timer _checkTimer;
     private readonly int _watchdogTimeMs;
     private volatile bool _disposed;
 
@@ -32,7 +32,7 @@ namespace Obtarel.Timers
     private WatchdogTimer(int watchdogTimeInMs)
     {
       _watchdogTimeMs = watchdogTimeInMs;
-      _checkTimer = new Timer(CheckTimer_Elapsed, null, -1, -1);
+      _checkTimer = new System.Threading.Timer(CheckTimer_Elapsed, null, -1, -1);
       
       Log.Info("Watchdog timer: created with ", watchdogTimeInMs, " ms timeout");
     }

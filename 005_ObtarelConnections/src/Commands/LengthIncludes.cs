@@ -27,6 +27,10 @@ namespace Obtarel.Connections.Commands
         /// <summary>
         /// Cookie, length and CRC are counted.
         /// </summary>
-        All = 7
+        All = 7,
+        /// <summary>
+        /// Name used by callers of another version: the supplied length counts the whole message.
+        /// </summary>
+        LengthSupplied = All
     }
 }

@@ -58,7 +58,7 @@ namespace Obtarel.Connections.PortProviders
             }
         }
 
-        public static IPortProvider GetPortProvider(PortType port, string portName, string baudRate)
+        public static IPortProvider GetPortProvider(PortType port, string portName, string baudRate = null)
         {
             var key = Tuple.Create(port, portName);
             // The lock is passed so the list for a key is created once even when two callers ask

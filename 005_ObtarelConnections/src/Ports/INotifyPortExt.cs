@@ -18,5 +18,13 @@ namespace Obtarel.Connections.Ports
                     return 6000;
             }
         }
+
+        /// <summary>
+        /// Unwraps notifiers back to the polled port; see <see cref="PortNotifier.GetActualPort"/>.
+        /// </summary>
+        public static IPort GetActualPort(this INotifyPort port)
+        {
+            return PortNotifier.GetActualPort(port);
+        }
     }
 }

@@ -44,6 +44,22 @@ namespace Obtarel.Connections.Ports
         /// <summary>
         /// Simple mock data (use for tests only!)
         /// </summary>
-        Mock
+        Mock,
+
+        // Names used by callers of other versions: aliases where a member above means the same,
+        // otherwise types that no provider here serves.
+        Autodetect = Unknown,
+        FTDI = Ftdi,
+        TCP = TcpClient,
+        Tcp = TcpClient,
+        IPv4TCP = TcpClient,
+        IPv4UDP = UdpClient,
+        PacketToUdpUnicast = UdpClient,
+        PacketToUdpBroadcast = UdpBroadcast,
+        IPv4Both = Mock + 1,
+        Ethernet,
+        COM9,
+        COM10,
+        ICL_1Ch
     }
 }

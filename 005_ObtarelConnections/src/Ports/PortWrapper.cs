@@ -1,7 +1,6 @@
 using System;
 using log4net;
 using Obtarel.Connections.Ports;
-using Obtarel.Connections.Ports.Base;
 using Obtarel.Parsing;
 using Obtarel.Threading;
 

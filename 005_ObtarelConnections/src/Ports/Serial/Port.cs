@@ -24,6 +24,7 @@ namespace Obtarel.Connections.Ports.Serial
 		SerialPort _serial;
 		readonly object _lock = new object();
 		volatile bool _disposed;
+		static readonly bool RunsOnMono = Type.GetType("Mono.Runtime") != null;
 
 
 
@@ -60,11 +61,16 @@ namespace Obtarel.Connections.Ports.Serial
 				if (_serial == null)
 				{
 					_serial = new SerialPort();
-					_serial.ReceivedBytesThreshold = 1;
+					// Mono raises no DataReceived and throws NotImplementedException for the
+					// threshold and DiscardNull, so they keep their defaults there.
+					if (!RunsOnMono)
+					{
+						_serial.ReceivedBytesThreshold = 1;
+						_serial.DiscardNull = false;
+					}
 					// ReadData asks only for the bytes already in BytesToRead, so a read never has
 					// to wait.
 					_serial.ReadTimeout = 0;
-					_serial.DiscardNull = false;
 					_serial.ReadBufferSize = 8192;
 					_serial.WriteBufferSize = 4096;
 
@@ -73,7 +79,7 @@ namespace Obtarel.Connections.Ports.Serial
 					_serial.Parity = _config.Parity;
 					_serial.StopBits = _config.StopBits;
 
-					if (_config.ForceLazyPortNotifier)
+					if (_config.ForceLazyPortNotifier && !RunsOnMono)
 						_serial.ReceivedBytesThreshold = 1024;
 
 					// Runs only once, together with creating the SerialPort, so handlers are never

@@ -49,15 +49,11 @@ namespace Obtarel.Connections.Ports.TcpServer
         private SocketAsyncEventArgs CreateNewArgs()
         {
             var seg = _buffers.Pop();
-            // Each args holds exactly one segment at index 0 of BufferList; ThrowAway relies on
-            // that layout.
-            return new SocketAsyncEventArgs()
-            {
-                BufferList = new List<ArraySegment<byte>>
-				{
-					seg
-				}
-            };
+            // Each args holds exactly one segment as its buffer (Mono cannot receive into a
+            // BufferList); ThrowAway relies on that layout.
+            var args = new SocketAsyncEventArgs();
+            args.SetBuffer(seg.Array, seg.Offset, seg.Count);
+            return args;
         }
 
         /// <summary> Push an item back into the pool </summary>
@@ -79,8 +75,8 @@ namespace Obtarel.Connections.Ports.TcpServer
         {
             // Detach the segment before returning it, so a discarded args no longer refers to a
             // buffer another user may now hold.
-            var seg = item.BufferList[0];
-            item.BufferList = null;
+            var seg = new ArraySegment<byte>(item.Buffer, item.Offset, item.Count);
+            item.SetBuffer(null, 0, 0);
             _buffers.Push(seg);
         }
 

@@ -242,9 +242,10 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
             }
             catch (SocketException se)
             {
-                // The cancelled-call message is the expected result of closing the socket. Any
-                // other socket error is logged and rethrown on the worker thread.
-                if (!se.Message.Contains("WSACancelBlockingCall"))
+                // The cancelled call (Interrupted; Mono words it differently) is the expected
+                // result of closing the socket. Any other socket error is logged and rethrown on
+                // the worker thread.
+                if (!se.Message.Contains("WSACancelBlockingCall") && se.SocketErrorCode != SocketError.Interrupted)
                 {
                     Log.Error(se);
                     throw;
@@ -370,12 +371,13 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
         #region Static Helpers
 
         /// <summary>
-        /// Only interfaces whose operational status is Up are listed.
+        /// Only interfaces whose operational status is Up are listed, and the loopback interface,
+        /// which Mono on Linux reports as Unknown.
         /// </summary>
         public static IIndexable<NetworkInterface> GetActiveNetworkInterfaces()
         {
             return NetworkInterface.GetAllNetworkInterfaces()
-                .Where(i => i.OperationalStatus == OperationalStatus.Up)
+                .Where(i => i.OperationalStatus == OperationalStatus.Up || i.NetworkInterfaceType == NetworkInterfaceType.Loopback)
                 .ToArray()
                 .AsIndexable();
         }

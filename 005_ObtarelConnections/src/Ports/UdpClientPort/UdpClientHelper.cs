@@ -34,16 +34,17 @@ namespace Obtarel.Connections.Ports.UdpClientPort
          ioc |= (uint)IOC_IN | (uint)IOC_VENDOR | 12;
 
          // A single false byte disables the reset reporting; it must run before Bind so the bound
-         // socket never surfaces those resets.
-         udp.Client.IOControl
-         (
-            (int)ioc,
-            new[]
-            {
-                Convert.ToByte(false)
-            },
-            null
-         );
+         // socket never surfaces those resets. The control code exists on Windows only.
+         if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            udp.Client.IOControl
+            (
+               (int)ioc,
+               new[]
+               {
+                   Convert.ToByte(false)
+               },
+               null
+            );
 
          // Set after ExclusiveAddressUse is false so several sockets can share one port.
          udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -76,15 +77,16 @@ namespace Obtarel.Connections.Ports.UdpClientPort
          ioc &= ~((uint)IOC_VENDOR | (uint)IOC_IN);
          ioc |= (uint)IOC_IN | (uint)IOC_VENDOR | 12;
 
-         udp.Client.IOControl
-         (
-            (int)ioc,
-            new[]
-            {
-                Convert.ToByte(false)
-            },
-            null
-         );
+         if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            udp.Client.IOControl
+            (
+               (int)ioc,
+               new[]
+               {
+                   Convert.ToByte(false)
+               },
+               null
+            );
          udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
          return udp;

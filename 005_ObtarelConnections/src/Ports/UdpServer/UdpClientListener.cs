@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using Log4NetExt = Obtarel.Connections.Ports.Base.Log4NetExt;
+using Log4NetExt = Obtarel.Log4NetExt;
 using log4net;
 using Obtarel.Connections.Ports.UdpBroadcast;
 using Obtarel.Extensions;

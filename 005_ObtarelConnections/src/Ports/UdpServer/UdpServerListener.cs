@@ -515,7 +515,7 @@ namespace Obtarel.Connections.Ports.UdpServer
                     }
 
                     //OK, receive data
-                    var buffer = e.BufferList[0];
+                    var buffer = new ArraySegment<byte>(e.Buffer, e.Offset, e.Count);
                     var remoteEndpoint = (IPEndPoint)e.RemoteEndPoint;
                     UdpEndpoint endPoint = new UdpEndpoint(remoteEndpoint.Address, remoteEndpoint.Port, _networkAdapterIp, _parent.PortNumber);
 

@@ -1,0 +1,17 @@
+/*
+ * DebugStopwatch constructors that report to a log4net logger at debug level.
+ */
+using log4net;
+
+namespace Obtarel.Diagnostics
+{
+  public partial class DebugStopwatch
+  {
+    public DebugStopwatch(string desc) : this(Log, desc) { }
+
+    /// <summary>
+    /// Reports nothing when the logger's debug level is off.
+    /// </summary>
+    public DebugStopwatch(ILog log, string desc) : this(log.IsDebugEnabled ? log.Debug : (System.Action<string>)null, desc) { }
+  }
+}

@@ -1,0 +1,9 @@
+/*
+ * Worker that carries produced items to a consumer.
+ */
+namespace Obtarel.Threading
+{
+  public interface IWorkDispatcher : IWorker
+  {
+  }
+}

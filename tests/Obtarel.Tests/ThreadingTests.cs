@@ -1,0 +1,77 @@
+using System.Threading;
+using Obtarel.Threading;
+using Obtarel.Timers;
+using Xunit;
+using Timer = Obtarel.Timers.Timer;
+
+namespace Obtarel.Tests
+{
+  public class ThreadingTests
+  {
+    /// <summary>
+    /// Blocks the first Elapsed handler for about twelve intervals, then counts the handler runs
+    /// shortly after the release, and the largest number of handlers running at once.
+    /// </summary>
+    private static (int runs, int maxInside) RunBlockedTimer(ConcurrencyMode mode)
+    {
+      var gate = new ManualResetEventSlim(false);
+      int runs = 0, inside = 0, maxInside = 0;
+      using (var timer = new Timer("test", 50, mode | ConcurrencyMode.NoWarningForSkippedEvents))
+      {
+        timer.Elapsed += (s, e) =>
+        {
+          var now = Interlocked.Increment(ref inside);
+          if (now > maxInside) maxInside = now;
+          if (Interlocked.Increment(ref runs) == 1) gate.Wait();
+          Interlocked.Decrement(ref inside);
+        };
+        timer.Start();
+        Thread.Sleep(600);
+        gate.Set();
+        Thread.Sleep(25);
+        var result = (Volatile.Read(ref runs), maxInside);
+        timer.Stop();
+        return result;
+      }
+    }
+
+    [Fact]
+    public void Timer_QueueRunsEveryTickOneAtATime_SkipDropsTicksWhileBusy()
+    {
+      var queued = RunBlockedTimer(ConcurrencyMode.Queue);
+      Assert.Equal(1, queued.maxInside);
+      Assert.True(queued.runs >= 6, "queued runs: " + queued.runs);
+
+      var skipped = RunBlockedTimer(ConcurrencyMode.SkipIfBusy);
+      Assert.Equal(1, skipped.maxInside);
+      Assert.True(skipped.runs <= 3, "skipped runs: " + skipped.runs);
+    }
+
+    [Fact]
+    public void TimedLock_TimesOutWhileAnotherThreadHoldsIt_AndIsReentrant()
+    {
+      var timedLock = new TimedLock("test");
+      var held = new ManualResetEventSlim(false);
+      var release = new ManualResetEventSlim(false);
+      var holder = new Thread(() =>
+      {
+        using (timedLock.Acquire())
+        {
+          held.Set();
+          release.Wait();
+        }
+      });
+      holder.Start();
+      held.Wait();
+
+      Assert.Throws<LockTimeoutException>(() => timedLock.Acquire(100));
+
+      release.Set();
+      holder.Join();
+      using (timedLock.Acquire(100))
+      using (timedLock.Acquire(100))
+      {
+      }
+    }
+  }
+}
