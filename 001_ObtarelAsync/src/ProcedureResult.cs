@@ -134,6 +134,22 @@ namespace Obtarel.Async
         ConnectionTerminated,
         DeviceParserError,
         CouldNotGetDeviceInfo,
-        GenericParserError
+        GenericParserError,
+        Error,
+        PortOpeningTimeout,
+        Ok = Success,
+        OK = Success,
+        CompleteResult = Success,
+        Cancelled = Canceled,
+        ExceptionOccurred = Exception,
+        GeneralError = Exception,
+        GotResultButError = DeviceParserError,
+        FAILURE = CouldNotOpenPort,
+        PortOpeningError = CouldNotOpenPort,
+        Unsupported = Error,
+        ObtarelWeldICUError = DeviceParserError,
+        ConnectionBroken = ConnectionTerminated,
+        ResponseTimeout = Timeout,
+        NoFlashHeader = GenericParserError
     }
 }

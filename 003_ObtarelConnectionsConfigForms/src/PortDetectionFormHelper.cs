@@ -14,6 +14,7 @@ namespace Obtarel.Connections.ConfigForms
     using System.Linq;
     using Ports;
     using Extensions;
+    using Obtarel.Reflection;
     using log4net;
 
     /// <summary>
@@ -70,6 +71,14 @@ namespace Obtarel.Connections.ConfigForms
             _portQueryTimer.Interval = 1000;
             _portQueryTimer.Tick += _portQueryTimer_Tick;
             _portQueryTimer.Start();
+        }
+
+        /// <summary>
+        /// Offers the FTDI, serial and TCP client types.
+        /// </summary>
+        public PortDetectionFormHelper(IConnectionSelector view)
+            : this(view, new[] { PortType.Ftdi, PortType.Serial, PortType.TCP })
+        {
         }
         #endregion
         #region Event handlers

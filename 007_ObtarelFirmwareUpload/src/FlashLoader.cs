@@ -13,9 +13,10 @@ using System.Threading;
 
 using log4net;
 
+using Obtarel.Connections;
 using Obtarel.Connections.Ports;
 using Obtarel.Connections.Ports.Ftdi;
-using Obtarel.Connections.SimplePortWrapper;
+using static Obtarel.Connections.SimplePortWrapper;
 using Obtarel.Flash;
 using Obtarel.Flash.Parsers;
 using Obtarel.Flash.Wizard.Controls;

@@ -9,7 +9,6 @@ using System;
 using System.Diagnostics;
 using Obtarel.CommandLine;
 using Obtarel.Extensions;
-using Obtarel.Flash.FileLoaders;
 using log4net;
 using log4net.Config;
 using System.IO;

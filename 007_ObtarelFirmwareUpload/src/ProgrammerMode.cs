@@ -9,7 +9,8 @@ namespace Obtarel.FirmwareUpload
     public enum ProgrammerMode
     {
         Undefined,
-        Quiet = 0x0001 
+        Quiet = 0x0001,
+        ModeGo = 0x0002
 
     }
 }

@@ -22,7 +22,7 @@ using Obtarel.Connections.Ports;
 using Obtarel.Flash.Wizard.Controls;
 using Obtarel.Connections.Ports.Ftdi;
 using Obtarel.Connections.Ports.Serial;
-using Obtarel.Connections.SimplePortWrapper;
+using static Obtarel.Connections.SimplePortWrapper;
 using Obtarel.Core;
 using Obtarel.WinForms.Controls;
 using Obtarel.WinForms.Forms;

@@ -11,7 +11,6 @@ using Obtarel.Flash.Wizard;
 using System.Windows.Forms;
 using Obtarel.Core;
 using System.IO;
-using Obtarel.Core.Flash;
 using Obtarel.Connections;
 
 namespace Obtarel.FirmwareUpload

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using Obtarel.WinForms.Extensions;
-using Obtarel.WinForms.Extensions.ExceptionHandler;
 using Log4NetExt = Obtarel.Log4NetExt;
 
 namespace Obtarel.Flash.Wizard

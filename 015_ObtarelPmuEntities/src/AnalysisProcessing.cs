@@ -25,6 +25,20 @@ namespace Obtarel.Pmu.Entities
         PronyFreq = 16,
         PronyEnergy = 17,
         PronyDamping = 18,
-        DcBlock = 19
+        DcBlock = 19,
+
+        // Names used by the other parts.
+        None = Actual,
+        NoProcessing = Actual,
+        Passthrough = Actual,
+        Plain = Actual,
+        Lpf = LowPass,
+        LowPassFiltered = LowPass,
+        Hpf = ActualMinusLowPass,
+        HighPassFiltered = ActualMinusLowPass,
+        Derivate = RateOfChange,
+        DerivativeHarmonics = RateOfChange,
+        DerivativeNoisy = 20,
+        DerivativeHarmonicsNoisy = 21,
     }
 }

@@ -10,6 +10,13 @@ namespace Obtarel.Pmu.Entities
         Magnitude = 2,
         Frequency = 3,
         Real = 4,
-        Imaginary = 5
+        Imaginary = 5,
+
+        // Names used by the other parts.
+        None = Undefined,
+        Phase = Angle,
+        Abs = Magnitude,
+        Freq = Frequency,
+        Imag = Imaginary,
     }
 }

@@ -7,6 +7,13 @@ namespace Obtarel.Pmu.Entities
     {
         Undefined = 0,
         Failed,
-        Success
+        Success,
+
+        // Names used by the other parts.
+        NA = Undefined,
+        Error = Failed,
+        Invalid = Failed,
+        Valid = Success,
+        MinMax = 3,
     }   
 }

@@ -10,6 +10,11 @@ namespace Obtarel.Pmu.Entities
         PosSym = 2,
         NegSym = 3,
         Total = 4,
-        ZeroSym = 5
+        ZeroSym = 5,
+
+        // Names used by the other parts.
+        PositiveSymmetry = PosSym,
+        NegativeSymmetry = NegSym,
+        ZeroSymmetry = ZeroSym,
     }
 }

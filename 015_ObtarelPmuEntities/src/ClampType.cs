@@ -9,6 +9,13 @@ namespace Obtarel.Pmu.Entities
         Unsupported = 1,
         A1037 = 2,
         XH_SCT_T10 = 3,
-        Unitech_10A = 4
+        Unitech_10A = 4,
+
+        // Names used by the other parts.
+        NoClamp = None,
+        Class03 = 5,
+        OldClass01 = 6,
+        UserType1 = 7,
+        Circuit47V = 8,
     }
 }

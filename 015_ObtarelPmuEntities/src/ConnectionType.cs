@@ -6,6 +6,7 @@ namespace Obtarel.Pmu.Entities
     public enum ConnectionType : byte
     {
         FourWire = 0,
-        ThreeWire = 1
+        ThreeWire = 1,
+        Wye = FourWire, LineToLineYConnection = ThreeWire
     }
 }

@@ -6,6 +6,13 @@ namespace Obtarel.Pmu.Entities
     public enum CurrentRange : byte
     {
         Range_100_perc = 0,
-        Range_10_perc = 1
+        Range_10_perc = 1,
+
+        // Names used by the other parts.
+        Full = Range_100_perc,
+        TenPercent = Range_10_perc,
+        High = Range_100_perc,
+        Low = Range_10_perc,
+        Range1 = Range_100_perc, Range0 = Range_10_perc,
     }
 }

@@ -8,7 +8,6 @@ using log4net;
 using ProtoBuf;
 using Obtarel.Caching;
 using Obtarel.Extensions;
-using Obtarel.Logging.Log4Net;
 
 namespace Obtarel.Pmu.Entities
 {

@@ -9,6 +9,12 @@ namespace Obtarel.Pmu.Entities
         Differential = 1,
         Quadrilateral = 2,
         Overcurrent = 3,
-        UiPhi = 4
+        UiPhi = 4,
+
+        // Names used by the other parts.
+        Diff = Differential,
+        CurrentDiff = Differential,
+        CurrentLevel = Overcurrent,
+        VoltageCurrentAngle = UiPhi,
     }
 }

@@ -9,6 +9,15 @@ namespace Obtarel.Pmu.Entities
         SinglePhase, //!< 1 - A/B/C Phase earth fault
         TwoPhase, //!< 2 - A-B/B-C/C-A Phase fault
         TwoPhaseEarth, //!< 3 - A-B-E/B-C-E/C-A-E Phase earth fault
-        ThreePhase //!< 4 - A-B-C Phase fault
+        ThreePhase, //!< 4 - A-B-C Phase fault
+
+        // Names used by the other parts.
+        None = NoFault,
+        PhaseToEarth = SinglePhase,
+        SinglePhaseGround = SinglePhase,
+        PhaseToPhase = TwoPhase,
+        PhaseToPhaseEarth = TwoPhaseEarth,
+        TwoPhaseGround = TwoPhaseEarth,
+        LineLineGround = TwoPhaseEarth,
     }
 }

@@ -10,6 +10,18 @@ namespace Obtarel.Pmu.Entities
         LS = 2,
         RecProny = 3,
         RecLS = 4,
-        FFT = 5
+        FFT = 5,
+
+        // Names used by the other parts.
+        MatrixPencil = MPencil,
+        RecursiveProny = RecProny,
+        RecursiveLS = RecLS,
+        Fourier = FFT,
+        K_Prony = 6,
+        Music = 7,
+        Nlm = 8,
+        OpenTsdbWinAvg = 9,
+        Rapid = 10,
+        VectFitting = 11,
     }
 }

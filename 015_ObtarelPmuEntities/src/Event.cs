@@ -6,7 +6,6 @@
  * source and rule.
  */
 using System;
-using Obtarel.Services.Code.Web;
 
 namespace Obtarel.Pmu.Entities
 {

@@ -59,11 +59,11 @@ namespace Obtarel.Pmu.Entities
             return _versionString;
         }
 
-        public FwVersion(ushort major, ushort bootloader, ushort mainfwver, bool unofficial, string branch = "trunk")
+        public FwVersion(ushort major, ushort bootloader, ushort mainfwver, bool isUnofficial, string branch = "trunk")
         {
 
             // for backwards compatibility - check if unofficial bit is left in firmware version
-            if (mainfwver.AreBitsSet(0x8000)) unofficial = true;
+            if (mainfwver.AreBitsSet(0x8000)) isUnofficial = true;
             // Example: mainfwver 0x8064 becomes ProgramFw 100 with IsUnofficial true, so ProgramFw
             // fits in 15 bits and never collides with the flag bit in ToInt64.
             mainfwver = mainfwver.ClearBits(0x8000);
@@ -71,7 +71,7 @@ namespace Obtarel.Pmu.Entities
             _major = major;
             _bootloader = bootloader;
             _mainfw = mainfwver;
-            _unofficial = unofficial;
+            _unofficial = isUnofficial;
             _branch = branch;
         }
 

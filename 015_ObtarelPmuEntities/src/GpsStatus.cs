@@ -21,6 +21,12 @@ namespace Obtarel.Pmu.Entities
         InvalidFutureTime = 0x10,
         InvalidPastTime = 0x20,
         InvalidDummyFrame = 0x40,
-        TimeCorrected = 0x80
+        TimeCorrected = 0x80,
+
+        // Names used by the other parts.
+        Locked = ReliableTimeSync,
+        Good = ReliableTimeSync,
+        TimestampCorrected = TimeCorrected,
+        NotSynchronized_GarminFix = TimeCorrected,
     }
 }

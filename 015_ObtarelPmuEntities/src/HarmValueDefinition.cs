@@ -9,6 +9,8 @@ using System;
 using System.Runtime.Serialization;
 using System.Text;
 using Obtarel.Collections;
+using Obtarel.Core.Entities;
+using StringBuilderPooledObject = Obtarel.Collections.PooledObject<System.Text.StringBuilder>;
 
 namespace Obtarel.Pmu.Entities {
 	[DataContract]

@@ -1,5 +1,4 @@
 using Obtarel.Collections;
-using Obtarel.Rest;
 
 namespace Obtarel.Pmu.Entities
 {

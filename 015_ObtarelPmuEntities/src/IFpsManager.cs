@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Obtarel.Rest;
 
 namespace Obtarel.Pmu.Entities
 {

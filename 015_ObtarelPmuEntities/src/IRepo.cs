@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Obtarel.Collections;
-using Obtarel.Collections.Vector;
 
 namespace Obtarel.Pmu.Entities
 {

@@ -1,6 +1,5 @@
 using System;
 using log4net;
-using Obtarel.Utils;
 
 namespace Obtarel.Pmu.Entities
 {
@@ -36,7 +35,13 @@ namespace Obtarel.Pmu.Entities
         /// <summary>
         /// 0x0001|0x0008 = 0x0009. AND with this to isolate the device subtype.
         /// </summary>
-        OBTARELPmuSubtypeMask = ObtarelPMU_Portable_or_RackV1 | ObtarelRackPMU_R2
+        OBTARELPmuSubtypeMask = ObtarelPMU_Portable_or_RackV1 | ObtarelRackPMU_R2,
+
+        // Names used by the other parts.
+        C37_PMU_R1 = ObtarelPMU_Portable_or_RackV1,
+        PmuIv = ObtarelRackPMU_R2,
+        PMU = ObtarelRackPMU_R2,
+        ObtarelLink = TransmitsOverObtarelLink,
     }
 
     /// <summary>
@@ -83,6 +88,12 @@ namespace Obtarel.Pmu.Entities
         None = 0,
         TimestampUnreliable = 1,
         TimeGapInFramesDetected = 2,
+
+        // Names used by the other parts.
+        TimeMismatch = TimestampUnreliable,
+        GpsError = TimeMismatch,
+        IgnoredDataPoint = 8,
+        OutOfOrder = 16,
     }
 
     /// <summary>
@@ -98,7 +109,7 @@ namespace Obtarel.Pmu.Entities
         ReceivedLater = 0x0002,
         TooOld = 0x0008,
         /// <summary>
-        /// 0x000F covers ReceivedOnTime|ReceivedLater|TooOld = 0x000B, plus the unused bit 0x0004.
+        /// 0x000F covers ReceivedOnTime, ReceivedLater, InitialDownload and TooOld.
         /// </summary>
         MapStatusFlags = 0x000F,
 
@@ -155,6 +166,19 @@ namespace Obtarel.Pmu.Entities
         /// 0x80000000 would not fit as a positive int value.
         /// </summary>
         SysFramePmuCalibrationError = 0x40000000,
+
+        // Names used by the other parts.
+        ResolutionIncreased = DuplicateWithHigherResolution,
+        Repeated = DuplicateWithLowerResolution,
+        InitialDownload = 0x0004,
+        Invalid = 0x0040,
+        Incomplete = 0x0080,
+        SchmittWaveError = FrameMessageCounterInvalid,
+        CurrentOutOfRange = FrameCrcError,
+        NegativeTimeDrift = FrameMessageCounterOld,
+        IncompatibleFrequency = FramePmuIdMismatch,
+        PositiveTimeDrift = FrameDataFlashError,
+        TemperaturePdcThresholdExceeded = FrameSdCardError,
     }
 
     /// <summary>

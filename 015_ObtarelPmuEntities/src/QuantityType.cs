@@ -35,6 +35,23 @@ namespace Obtarel.Pmu.Entities
         Timestamp = 21,
 
         LoopImpedancePhaseToEarth = 22,
-        LoopImpedancePhaseToPhase = 23
+        LoopImpedancePhaseToPhase = 23,
+
+        // Names used by the other parts.
+        U = Voltage,
+        V = Voltage,
+        Phasor = Voltage,
+        I = Current,
+        Frequency = MeasuredFrequency,
+        Freq = MeasuredFrequency,
+        DfDt = MeasuredRocof,
+        Rocof = MeasuredRocof,
+        RateOfChangeOfFrequency = MeasuredRocof,
+        Active = ActivePower,
+        Reactive = ReactivePower,
+        FrameDelay = FrameLatency,
+        GpsStatusValid = GpsSyncValid,
+        Power = ActivePower,
+        FrameCommDelayRt = FrameLatency,
     }
 }

@@ -9,6 +9,7 @@ namespace Obtarel.Pmu.Entities
 		Low = 1,
 		Normal = 2,
 		High = 3,
-		Highest = 4
+		Highest = 4,
+		UserRequest = High
 	}
 }

@@ -7,6 +7,9 @@ namespace Obtarel.Pmu.Entities
 	{
 		Both = 0,
 		Dip = 1,
-		Swell = 2
+		Swell = 2,
+
+		// Names used by the other parts: Negative checks value - expected, as Swell does.
+		Negative = Swell
 	}
 }

@@ -22,6 +22,17 @@ namespace Obtarel.Pmu.Entities
 		/// Block-level errors start at 256, above the six frame-error bits.
 		/// </summary>
 		CrcError					= 256,
-		InvalidBlockNumber			= 512
+		InvalidBlockNumber			= 512,
+
+		// Names used by the other parts.
+		Ok							= None,
+		IllegalBlockNumber			= InvalidBlockNumber,
+		NoDataReadError				= 1024,
+		BlockMissingInSet			= 2048,
+		DataRequestOutsideRange		= 4096,
+		IllegalBlockNumber2			= 8192,
+		SdInitializationFailed		= 16384,
+		Unknown38					= 32768,
+		Unknown12					= 65536
 	}
 }

@@ -142,12 +142,13 @@ namespace Obtarel.Pmu.Remoting
                     IpAddress = _ipaddress,
                     IpPort = _portNumber,
                 });
-                port.Open();
                 using (_swapLock.Acquire(Profile))
                 {
                     _currentPort = port;
                     _portProxy.ParentPort = port;
                     Attach(_currentPort);
+                    // Opened once the proxy listens, so what the server sends first is not left unread
+                    port.Open();
 
                     if (!_currentPort.IsOpen)
                     {

@@ -4,10 +4,9 @@ using System.Threading.Tasks;
 using Obtarel;
 using Obtarel.Async;
 using Obtarel.Checksums;
+using Obtarel.Collections;
 using Obtarel.Connections.PortProviders;
 using Obtarel.Extensions;
-using Obtarel.Logging;
-using Obtarel.Web;
 using Obtarel.Weld;
 using Obtarel.Weld.Communication.Procedures;
 using Obtarel.Weld.Entities;
@@ -23,7 +22,7 @@ namespace Obtarel.Weld.Communication
 		public FlashDownloader(IPortProvider portProvider, string outputFile)
 		{
 			this._outputFile = outputFile;
-			this._procedure = new RecordBlocksDownloadProcedure(portProvider, maxRecordLimit: 65535, forceDownloadInBlocks: false);
+			this._procedure = new RecordBlocksDownloadProcedure(portProvider, recordNumber: 65535, downloadInBlocks: false);
 		}
 
 		public async Task<ProcedureResult<string>> GetResultAsync(Action<IStateInfo> listener)
@@ -44,7 +43,7 @@ namespace Obtarel.Weld.Communication
 			var fileCrc = new CrcCCITT();
 			for (var i = 0; i < dataItems.Length; i++)
 			{
-				var block = dataItems[i].Data;
+				var block = dataItems[i].Data.ToArray();
 				fileCrc.Update(block, 0, block.Length);
 			}
 

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.CompilerServices;
+using Obtarel.Weld.Configurator.Forms;
 
 namespace Obtarel.Weld.Configurator.Launcher
 {

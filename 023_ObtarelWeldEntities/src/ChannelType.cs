@@ -3,6 +3,10 @@ namespace Obtarel.Weld.Entities {
         Disabled = 0,
         AverageRectified,
         Average,
-        AC
+        AC,
+        Void = Disabled,
+        U = AverageRectified,
+        I = Average,
+        P = AC
     }
 }

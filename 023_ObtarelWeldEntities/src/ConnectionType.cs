@@ -3,6 +3,10 @@ namespace Obtarel.Weld.Entities {
         Unknown = 0,
         Normal,
         Pulse,
-        Differential
+        Differential,
+        None = Unknown,
+        A = Normal,
+        B = Pulse,
+        D = Differential
     }
 }

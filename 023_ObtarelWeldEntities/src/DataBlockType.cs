@@ -3,6 +3,9 @@ namespace Obtarel.Weld.Entities {
         Undefined = 0,
         SingleIP,
         ArcTotals,
-        PassTotals
+        PassTotals,
+        ErrorBlock = SingleIP,
+        Dumb = ArcTotals,
+        SurveyBlock = PassTotals
     }
 }

@@ -6,5 +6,9 @@ namespace Obtarel.Weld.Entities {
         None = 0,
         Unfinished = 1 << 0,
         Recovered = 1 << 1,
+        Running = Unfinished,
+        Undecided = Recovered,
+        Incomplete = Unfinished,
+        IsUnfinished = Unfinished,
     }
 }

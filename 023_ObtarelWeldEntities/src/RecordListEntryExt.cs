@@ -1,6 +1,5 @@
 using System;
 using Obtarel;
-using Obtarel.XBPFramework.Timestamps;
 
 namespace Obtarel.Weld.Entities
 {

@@ -1,6 +1,5 @@
 using System.Linq;
 using Obtarel.Collections;
-using Obtarel.XBPFramework.Timestamps;
 using ProtoBuf;
 
 namespace Obtarel.Weld.Entities

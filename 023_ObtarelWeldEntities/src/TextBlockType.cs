@@ -5,6 +5,12 @@ namespace Obtarel.Weld.Entities {
         IpText,
         ArcText,
         FinalReport,
-        InvalidRecord
+        InvalidRecord,
+        WeldingBlock = Header,
+        GrindingBlock = IpText,
+        TrimmingBlock = ArcText,
+        MoldingBlock = FinalReport,
+        TestBlock = InvalidRecord,
+        Stx = Header
     }
 }

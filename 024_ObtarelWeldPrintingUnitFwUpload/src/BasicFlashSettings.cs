@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Obtarel.Flash;
 using Obtarel.Flash.Parsers;
 using Obtarel.Collections;
 

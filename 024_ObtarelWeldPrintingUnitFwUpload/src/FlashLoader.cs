@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Obtarel.Checksums;
+using Obtarel.Collections;
+using Obtarel.Connections.Commands;
 using Obtarel.Flash;
 using Obtarel.Flash.Parsers;
 using Obtarel.Flash.Wizard.Controls;
 using Obtarel.Weld.PrintingUnit.FwUpload.Commands;
 using Obtarel.Weld.PrintingUnit.FwUpload.Messages;
 using Obtarel.Weld.PrintingUnit.FwUpload.Parsers;
+using Obtarel.Weld.Entities;
 
 namespace Obtarel.Weld.PrintingUnit.FwUpload
 {
@@ -166,7 +169,7 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload
 					mainParserConsumer.ConsumeItem(i.Data.ToArray()); 
 				}));
 
-				EventHandler<Connections.DataEventArgs> eh = (s, e) => wrapperRemover.ConsumeItem(e.Buffer);
+				EventHandler<DataEventArgs> eh = (s, e) => wrapperRemover.ConsumeItem(e.Buffer);
 
 				_commPort.NewDataReceived += eh;
 

@@ -11,7 +11,7 @@ using Obtarel.Weld.Communication;
 using Obtarel.Weld.Entities;
 using Obtarel.Weld.PrintingUnit.FwUpload.Procedures;
 using Obtarel.WinForms.Forms;
-using Obtarel.WinForms.Wizard;
+using Localization = Obtarel.Weld.Communication.Localization;
 
 namespace Obtarel.Weld.PrintingUnit.FwUpload
 {

@@ -5,7 +5,7 @@ using System.IO;
 using System.Windows.Forms;
 using log4net;
 using Obtarel.Connections.Ports;
-using Obtarel.Connections.SimplePortWrapper;
+using static Obtarel.Connections.SimplePortWrapper;
 using Obtarel.Core;
 using Obtarel.WinForms.Forms;
 

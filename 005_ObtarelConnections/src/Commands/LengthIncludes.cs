@@ -29,8 +29,8 @@ namespace Obtarel.Connections.Commands
         /// </summary>
         All = 7,
         /// <summary>
-        /// Name used by callers of another version: the supplied length counts the whole message.
+        /// Name used by callers of another version: the supplied length counts the data and the CRC.
         /// </summary>
-        LengthSupplied = All
+        LengthSupplied = Crc
     }
 }

@@ -5,6 +5,7 @@
  * reported.
  */
 using System.ComponentModel;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Obtarel.WinForms.Components;
@@ -28,7 +29,7 @@ public class ReflectionStateMenuItemManager : StateMenuItemManager
 	private void EnableOrDisableItems()
 	{
 		bool flag = (bool)PropertyAccessorCache.GetValue(base.OptionsInstance, _propertyEnabledName);
-		ToolStripItem[] toolStripItems = base.ToolStripItems;
+		ToolStripItem[] toolStripItems = base.ToolStripItems.ToArray();
 		for (int i = 0; i < toolStripItems.Length; i++)
 		{
 			toolStripItems[i].Enabled = flag;

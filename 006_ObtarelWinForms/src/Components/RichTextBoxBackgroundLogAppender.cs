@@ -8,6 +8,7 @@
  */
 using System;
 using System.Windows.Forms;
+using JetBrains.Annotations;
 using log4net.Core;
 using Obtarel.Core;
 using Obtarel.Log4Net;

@@ -7,6 +7,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Obtarel.Core;
+using JetBrains.Annotations;
 using log4net.Core;
 using log4net.Layout;
 

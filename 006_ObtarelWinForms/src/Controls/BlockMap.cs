@@ -14,6 +14,7 @@ using System.Windows.Forms;
 using log4net;
 using Obtarel.Collections;
 using Obtarel.Timers;
+using Timer = System.Windows.Forms.Timer;
 
 namespace Obtarel.WinForms.Controls
 {
@@ -27,7 +28,7 @@ namespace Obtarel.WinForms.Controls
 		/// </summary>
 		private volatile bool _dirty;
 		private volatile bool _rangeDirty;
-		private readonly ElapsedTimer _lastUpdateTimer = ElapsedTimer.Create(started: false);
+		private readonly ElapsedTimer _lastUpdateTimer = ElapsedTimer.Create(false);
 		private readonly Timer _repaintTimer = new Timer();
 		private static readonly Size _blockRect = new Size(10,10);
 

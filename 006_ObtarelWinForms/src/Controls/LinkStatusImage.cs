@@ -149,7 +149,13 @@ namespace Obtarel.WinForms.Controls
             Disconnected = 0,
             Connected = 1,
             TransferringLeft = 2,
-            TransferringRight = 4
+            TransferringRight = 4,
+
+            // Names used by callers of another version; the PC is on the left, the device on the right.
+            Inactive = Disconnected,
+            Active = Connected,
+            ReceiveData = TransferringLeft,
+            SendData = TransferringRight
         }
     }
 }

@@ -5,7 +5,6 @@
  * equal.
  */
 using ProtoBuf;
-using Obtarel.Core.Blocks;
 using System;
 using System.Data;
 using log4net;

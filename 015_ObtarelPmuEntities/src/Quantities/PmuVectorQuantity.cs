@@ -1,4 +1,3 @@
-using Obtarel.Pmu.Entities.QuantityFactories;
 
 namespace Obtarel.Pmu.Entities.Quantities
 {

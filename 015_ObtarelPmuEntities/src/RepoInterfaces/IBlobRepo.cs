@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using log4net;
 using Obtarel.Pmu.Entities.Blocks;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Utils;
 using Obtarel.Collections;
 
 namespace Obtarel.Pmu.Entities.RepoInterfaces

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using log4net;
 using Obtarel.Collections;
-using Obtarel.Collections.Vector;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Threading;
-using Obtarel.Utils;
 
 namespace Obtarel.Pmu.Entities.RepoInterfaces
 {

@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
 using log4net;
-using Obtarel.Collections.Vector;
 using Obtarel.Collections;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Blobs;
-using Obtarel.Utils;
 using Obtarel.Threading;
 
 namespace Obtarel.Pmu.Entities.RepoInterfaces

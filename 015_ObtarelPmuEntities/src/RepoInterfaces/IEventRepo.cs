@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using log4net;
-using Obtarel.Collections.Vector;
 using Obtarel.Collections;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Utils;
 using Obtarel.Threading;
 
 namespace Obtarel.Pmu.Entities.RepoInterfaces

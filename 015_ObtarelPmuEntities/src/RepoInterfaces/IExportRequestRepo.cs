@@ -3,9 +3,7 @@ using log4net;
 using Microsoft.Win32;
 using Obtarel.Threading;
 using Obtarel.Collections;
-using Obtarel.Collections.Vector;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Utils;
 
 namespace Obtarel.Pmu.Entities.RepoInterfaces
 {

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using log4net;
 using Microsoft.Win32;
-using Obtarel.Collections.Vector;
 using Obtarel.Collections;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Utils;
-using Obtarel.Blobs;
 
 namespace Obtarel.Pmu.Entities.RepoInterfaces
 {

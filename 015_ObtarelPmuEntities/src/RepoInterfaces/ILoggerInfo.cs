@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using log4net;
 using Obtarel.Collections;
-using Obtarel.Log;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Threading;
 

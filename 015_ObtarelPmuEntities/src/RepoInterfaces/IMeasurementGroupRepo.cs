@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using log4net;
-using Obtarel.Collections.Vector;
 using Obtarel.Collections;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Utils;
 using Obtarel.Threading;
 
 namespace Obtarel.Pmu.Entities.RepoInterfaces

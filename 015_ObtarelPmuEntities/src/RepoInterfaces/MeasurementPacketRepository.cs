@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using log4net;
 using Microsoft.Win32;
 using Obtarel.Collections;
-using Obtarel.Collections.Vector;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Utils;
-using Obtarel.Blobs;
 
 namespace Obtarel.Pmu.Entities.RepoInterfaces
 {

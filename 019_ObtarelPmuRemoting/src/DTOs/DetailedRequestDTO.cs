@@ -2,12 +2,10 @@
  * Asks for detailed packets from one device. Only the device id and the last counter are sent, and
  * the receiver rebuilds a short request range that ends at that counter.
  */
-using ALVITIA.Ipc.Messages;
 using ProtoBuf;
 using Obtarel.Collections;
 using Obtarel.Pmu.Entities;
 using System;
-using ALVITIA;
 using Obtarel.Extensions;
 
 namespace Obtarel.Pmu.Remoting.DTOs

@@ -10,7 +10,6 @@ using ProtoBuf;
 using Obtarel.Pmu.Entities;
 using System;
 using System.Collections.Generic;
-using ALVITIA;
 
 namespace Obtarel.Pmu.Remoting.DTOs
 {

@@ -1,8 +1,6 @@
 /*
  * Names a command and stamps the time it was sent. Only the UTC tick count travels on the wire.
  */
-using ALVITIA;
-using ALVITIA.Ipc.Messages;
 using ProtoBuf;
 using System;
 

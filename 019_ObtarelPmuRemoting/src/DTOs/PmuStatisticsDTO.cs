@@ -2,8 +2,6 @@
  * Holds connection statistics for one device: times of the last connect, disconnect, received
  * items and sent request, plus counts of disconnects and of new, old and lost packets.
  */
-using ALVITIA.Diagnostics;
-using ALVITIA.Ipc.Messages;
 using ProtoBuf;
 
 namespace Obtarel.Pmu.Remoting.DTOs

@@ -6,7 +6,6 @@ using ProtoBuf;
 using Obtarel.Extensions;
 using System;
 using System.Linq;
-using ALVITIA;
 
 namespace Obtarel.Pmu.Remoting.DTOs
 {

@@ -9,7 +9,6 @@ using Obtarel.Diagnostics;
 using Obtarel.Collections;
 using Obtarel.MathExt.Filters;
 using Obtarel.Parsing;
-using Obtarel.Pmu.Parsers;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Remoting.Parsers;

@@ -33,7 +33,7 @@ namespace Obtarel.Pmu.Remoting.Parsers
             const int lenOffset = 5;
             const int dataOffset = 10;
 
-            CrcResult headerCrcState = CrcTester.CheckCrc(this.Endian, source, 8, 0, 8);
+            CrcResult headerCrcState = Obtarel.Parsing.CrcTester.CheckCrc(this.Endian, source, 8, 0, 8);
             if (headerCrcState.Type != ParserResultType.Ok)
             {
                 Log.Warn("HEADER CRC FAILED while parsing: ", source.Take(dataOffset).ToHexString());
@@ -42,7 +42,7 @@ namespace Obtarel.Pmu.Remoting.Parsers
 
             // headerType is identical for both and was checked to match "_cookie" data, so skip 'case DISPATCHER_DATA_BUFFER (0x02) :' etc...
             byte wrapperCharacteristic = source[4];
-            int wrapperContentLength = (int)this.Endian.ToUInt24(source, lenOffset);
+            int wrapperContentLength = (int)(uint)this.Endian.ToUInt24(source, lenOffset);
 
             int wholeLength = dataOffset + wrapperContentLength + 2;
             if (source.Length < wholeLength)
@@ -50,7 +50,7 @@ namespace Obtarel.Pmu.Remoting.Parsers
                 return ParserResult<IIndexable<byte>>.NotEnoughData;
             }
 
-            CrcResult fullCrcState = CrcTester.CheckCrc(this.Endian, source, wholeLength - 2, 0, wholeLength - 2);
+            CrcResult fullCrcState = Obtarel.Parsing.CrcTester.CheckCrc(this.Endian, source, wholeLength - 2, 0, wholeLength - 2);
             if (fullCrcState.Type != ParserResultType.Ok)
             {
                 Log.Warn("FINAL CRC FAILED while parsing: ", source.Take(dataOffset).ToHexString(), " (data) ", fullCrcState.ReceivedCrc.ToString("X4"));

@@ -6,6 +6,10 @@ namespace Obtarel.Pmu.Remoting.UserCommands
 		Read = 0x01,
 		ReadMeasConfig = 0x02,
 		Write = 0x10,
-		Reset = 0x1000
+		Reset = 0x1000,
+
+		// Names used by the console (016) and the concentrator (011).
+		StatusReq = QueryReadStatus, ReadReq = Read, WriteReq = Write, DoFinOfTransaction = Reset,
+		TestReceiveCurrentMeasConfig = ReadMeasConfig, SendMeasConfig = Write
 	}
 }

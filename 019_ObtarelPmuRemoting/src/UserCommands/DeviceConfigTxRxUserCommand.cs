@@ -2,8 +2,6 @@ using System;
 using ProtoBuf;
 using Obtarel.Core;
 using Obtarel.Pmu.C37_118;
-using Obtarel.Pmu.C37_118.Configurations;
-using Obtarel.Pmu.Entities.CfgMessages;
 using Obtarel.Pmu.Remoting.DTOs;
 
 namespace Obtarel.Pmu.Remoting.UserCommands

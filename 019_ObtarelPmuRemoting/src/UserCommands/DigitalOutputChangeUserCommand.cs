@@ -1,6 +1,5 @@
 using ProtoBuf;
 using Obtarel.Pmu.C37_118;
-using Obtarel.Pmu.C37_118.CmdMessages;
 
 namespace Obtarel.Pmu.Remoting.UserCommands
 {

@@ -2,9 +2,7 @@ using System;
 using ProtoBuf;
 using Obtarel.Collections;
 using Obtarel.Pmu.C37_118;
-using Obtarel.Pmu.C37_118.CmdMessages;
 using Obtarel.Pmu.Entities;
-using Obtarel.Pmu.Entities.Measurements;
 
 namespace Obtarel.Pmu.Remoting.UserCommands
 {

@@ -1,8 +1,6 @@
 using ProtoBuf;
 using Obtarel.Core;
 using Obtarel.Pmu.C37_118;
-using Obtarel.Pmu.C37_118.Configurations;
-using Obtarel.Pmu.Entities.CfgMessages;
 
 namespace Obtarel.Pmu.Remoting.UserCommands
 {

@@ -1,5 +1,4 @@
 using ProtoBuf;
-using Obtarel.Pmu.Entities.Measurements;
 
 namespace Obtarel.Pmu.Remoting.UserCommands
 {

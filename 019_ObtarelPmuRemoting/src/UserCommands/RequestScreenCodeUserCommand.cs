@@ -1,6 +1,4 @@
 using ProtoBuf;
-using Obtarel.Pmu.C37_118.Functions.PlayMeas;
-using Obtarel.Pmu.Entities.Measurements;
 
 namespace Obtarel.Pmu.Remoting.UserCommands
 {

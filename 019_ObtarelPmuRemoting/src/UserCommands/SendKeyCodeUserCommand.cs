@@ -1,7 +1,5 @@
 using ProtoBuf;
 using Obtarel.Core;
-using Obtarel.Pmu.C37_118.Functions.PlayMeas;
-using Obtarel.Pmu.Entities.Measurements;
 
 namespace Obtarel.Pmu.Remoting.UserCommands
 {

@@ -1,9 +1,7 @@
 using System;
 using ProtoBuf;
 using Obtarel.Pmu.C37_118;
-using Obtarel.Pmu.C37_118.CmdMessages;
 using Obtarel.Pmu.Entities;
-using Obtarel.Pmu.Entities.Measurements;
 
 namespace Obtarel.Pmu.Remoting.UserCommands
 {

@@ -2,7 +2,6 @@ using System;
 
 using Obtarel.Collections;
 using Obtarel.Conversion;
-using Obtarel.Weld.Communication.Entities;
 
 namespace Obtarel.Weld.Communication.Messages
 {

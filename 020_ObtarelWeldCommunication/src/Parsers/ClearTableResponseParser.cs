@@ -33,7 +33,7 @@ namespace Obtarel.Weld.Communication.Parsers
             ClearTableResponse result = new ClearTableResponse();
 
             // check if command string is 'E'
-            if (source[2] == (byte)'E')
+            if (source[4] == (byte)'E')
             {
                 result.ErrorCode = source.ToHexByte(5);
                 result.Type = GetErrorTypeFromCode(result.ErrorCode);

@@ -1,6 +1,5 @@
 using Obtarel.Collections;
 using Obtarel.Conversion;
-using Obtarel.Measurements.Weld;
 using Obtarel.Parsing;
 using Obtarel.Weld.Communication.Messages;
 using Obtarel.Weld.Entities;

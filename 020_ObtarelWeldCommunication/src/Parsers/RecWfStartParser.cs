@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using Obtarel.Collections;
 using Obtarel.Conversion;
-using Obtarel.Measurements.Weld;
 using Obtarel.Parsing;
 using Obtarel.Weld.Entities;
 

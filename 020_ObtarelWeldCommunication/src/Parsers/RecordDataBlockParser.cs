@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Obtarel.Collections;
 using Obtarel.Conversion;
-using Obtarel.Measurements.Weld;
 using Obtarel.Parsing;
 using Obtarel.Weld.Communication.Messages;
 using Obtarel.Weld.Entities;

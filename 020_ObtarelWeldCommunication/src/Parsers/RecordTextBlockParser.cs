@@ -4,10 +4,8 @@ using Obtarel.Collections;
 using Obtarel.Conversion;
 using Obtarel.Extensions;
 using Obtarel.Parsing;
-using Obtarel.Parsing.Extensions;
 using Obtarel.Weld.Communication.Messages;
 using Obtarel.Weld.Entities;
-using Obtarel.Weld.Communication.Entities;
 using System.Text;
 using System.Collections.Generic;
 

@@ -72,7 +72,7 @@ namespace Obtarel.Weld.Communication.Parsers
 			{
                 // Get raw data bytes and convert them to short values
                 waveformByteSource = source.Offset(totalIndex);
-			    var rawByteSeriesData = waveformByteSource.ToArray(indexEnd: lengthPerChannelInBytes);
+			    var rawByteSeriesData = waveformByteSource.ToArray(0, lengthPerChannelInBytes);
 			    short[] rawShortSeriesData = new short[lengthPerChannelInDatapoints];
 			    Buffer.BlockCopy(rawByteSeriesData, 0, rawShortSeriesData, 0, lengthPerChannelInBytes);
 

@@ -53,7 +53,8 @@ namespace Obtarel.Weld.Communication.Parsers
 					ParserResultType.CrcBad,
 					null,
 					crcResult.ToString(),
-					Length);
+					Length,
+					null);
 			}
 
 			var result = source

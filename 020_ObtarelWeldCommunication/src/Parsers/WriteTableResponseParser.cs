@@ -4,9 +4,7 @@ using Obtarel.Collections;
 using Obtarel.Conversion;
 using Obtarel.Extensions;
 using Obtarel.Parsing;
-using Obtarel.Parsing.Extensions;
 using Obtarel.Weld.Communication.Messages;
-using Obtarel.Weld.Communication.Entities;
 
 namespace Obtarel.Weld.Communication.Parsers
 {

@@ -5,6 +5,7 @@ using Obtarel.Async;
 using Obtarel.Collections;
 using Obtarel.Connections.Ports;
 using Obtarel.Connections.PortProviders;
+using Obtarel.Parsing;
 using Obtarel.Weld.Communication.Messages;
 using Obtarel.Weld.Communication.Parsers;
 using Obtarel.Weld.Entities;

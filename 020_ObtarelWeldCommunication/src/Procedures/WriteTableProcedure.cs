@@ -6,6 +6,7 @@ using Obtarel.Async;
 using Obtarel.Collections;
 using Obtarel.Connections.Ports;
 using Obtarel.Connections.PortProviders;
+using Obtarel.Parsing;
 using Obtarel.Weld.Communication.Messages;
 using Obtarel.Weld.Entities;
 using log4net;

@@ -2,7 +2,6 @@ using Obtarel.Weld.Communication.Commands;
 using Obtarel.Weld.Communication.Messages;
 using Obtarel.Async;
 using Obtarel.Extensions;
-using Obtarel.Logging;
 using Obtarel.Threading;
 
 namespace Obtarel.Weld.Communication.StateMachines

@@ -1,5 +1,6 @@
+using Obtarel.Async;
 using Obtarel.Checksums;
-using Obtarel.Utilities;
+using Obtarel.Threading;
 using Obtarel.Weld.Communication.Commands;
 using Obtarel.Weld.Communication.Messages;
 using System;

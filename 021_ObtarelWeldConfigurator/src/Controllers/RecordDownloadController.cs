@@ -16,7 +16,6 @@ using Obtarel.Async;
 using Obtarel.Checksums;
 using Obtarel.Collections;
 using Obtarel.Connections.PortProviders;
-using Obtarel.Core.Extensions;
 using Obtarel.Extensions;
 using Obtarel.Weld.Communication.Messages;
 using Obtarel.Weld.Communication.Procedures;

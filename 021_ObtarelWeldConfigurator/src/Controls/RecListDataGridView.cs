@@ -129,7 +129,7 @@ namespace Obtarel.Weld.Configurator.Controls
             newColumns.Add(TextColumn(Properties.Resources.RecEntryFwBuild,     "FwBuildNumber"));
 
             var nativeFlagsColumn = TextColumn(Properties.Resources.RecEntryNativeFlags, "RecordFlags");
-            nativeFlagsColumn.Width = 0;
+            nativeFlagsColumn.Width = nativeFlagsColumn.MinimumWidth; // the narrowest allowed; Mono throws below it
             nativeFlagsColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
             nativeFlagsColumn.Resizable = DataGridViewTriState.False;
             newColumns.Add(nativeFlagsColumn);

@@ -147,7 +147,7 @@ namespace Obtarel.Weld.Configurator.Controls
             zedGraph.IsEnableVZoom = true;
             zedGraph.IsAntiAlias = true;
             zedGraph.IsShowPointValues = true;
-            zedGraph.PointValueEvent += ZedGraph_PointValueEvent;
+            zedGraph.PointValueEvent += (s, p, c, i) => ZedGraph_PointValueEvent(s, p, c, i).Item2;
         }
 
         private Tuple<string, string> ZedGraph_PointValueEvent(ZedGraphControl sender, GraphPane pane, CurveItem curve, int iPt)

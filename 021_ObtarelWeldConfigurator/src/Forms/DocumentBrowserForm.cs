@@ -160,6 +160,7 @@ namespace Obtarel.Weld.Configurator.Forms {
 			// dockPanel
 			// 
 			this.dockPanel.ActiveAutoHideContent = null;
+			this.dockPanel.Theme = BaseDocument.CreateTheme();
 			this.dockPanel.Dock = System.Windows.Forms.DockStyle.Fill;
 			this.dockPanel.DocumentStyle = WeifenLuo.WinFormsUI.Docking.DocumentStyle.DockingWindow;
 			this.dockPanel.Font = new System.Drawing.Font("Trebuchet MS", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point,

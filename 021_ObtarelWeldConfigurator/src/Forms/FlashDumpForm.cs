@@ -10,7 +10,6 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using Obtarel.WinForms.Forms;
-using Obtarel.Weld.RemoteCommand;
 
 namespace Obtarel.Weld.Configurator.Forms
 {

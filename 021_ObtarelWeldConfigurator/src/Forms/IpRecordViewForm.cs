@@ -9,7 +9,6 @@ using Obtarel.Weld.Communication.Procedures;
 using Obtarel.Weld.Configurator.Controls;
 using Obtarel.Weld.Configurator.Properties;
 using Obtarel.Weld.Entities;
-using Obtarel.Weld.Entities.Helpers;
 
 namespace Obtarel.Weld.Configurator.Forms
 {

@@ -9,8 +9,6 @@ using Obtarel.Connections.ConfigForms;
 using Obtarel.Connections.PortProviders;
 using Obtarel.Connections.Ports;
 using Obtarel.Connections.Ports.Ftdi;
-using Obtarel.Core.Extensions;
-using Obtarel.Core.Interfaces;
 using Obtarel.Diagnostics;
 using Obtarel.Log4Net;
 using Obtarel.WinForms.Controls;

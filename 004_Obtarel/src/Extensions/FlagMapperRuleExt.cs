@@ -1,12 +1,13 @@
 /*
- * Extension forms of FlagsMapper.MapSingleExact: a code to its enum value and back.
+ * Further call forms of FlagsMapper: MapSingleExact as an extension of the code or of the enum
+ * value, and a rule built next to the flags it will map, e.g. flags.ToEnum(flags.To(0x0001, X)).
  */
 using System;
 using System.Collections.Generic;
 
 namespace Obtarel.Extensions
 {
-    public static partial class FlagMapperSingleExt
+    public static class FlagMapperRuleExt
     {
         public static T MapSingleExact<T>(this int flags, IEnumerable<FMap<T>> pairs) where T : struct, IConvertible
         {
@@ -16,6 +17,12 @@ namespace Obtarel.Extensions
         public static int MapSingleExact<T>(this T value, IEnumerable<FMap<T>> pairs) where T : struct, IConvertible
         {
             return FlagsMapper.MapSingleExact(value, pairs);
+        }
+
+        [CLSCompliant(false)]
+        public static FMap<T> To<T>(this ushort flags, int from, T enumValue) where T : struct, IConvertible
+        {
+            return new FMap<T>(from, enumValue);
         }
     }
 }

@@ -1,0 +1,8 @@
+using System;
+
+namespace Obtarel.FirmwareUpload
+{
+    public class SuccessEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,96 @@
+using System.Linq;
+using Obtarel.Pmu.Entities;
+using Obtarel.Pmu.Entities.Comparers;
+using Xunit;
+
+namespace Obtarel.Pmu.Entities.Tests
+{
+    public class EntityEqualityTests
+    {
+        private const long Ticks = 637000000000000000L;
+
+        private static PhasorMeasurement Frame(int offset, float u1Real) =>
+            new PhasorMeasurement(Ticks, offset,
+                new[] { new VectorValue(QuantityType.Voltage, 1, u1Real, 1f), new VectorValue(QuantityType.Current, 2, 3f, 4f) },
+                new[] { new ScalarValue(QuantityType.MeasuredFrequency, 0, 50.01) },
+                new[] { new DigitalChannel64x(0x5) }, 7, 0);
+
+        private static MeasurementPacket Packet(GpsStatus gps = GpsStatus.ReliableTimeSync, float u1Real = 230f) =>
+            new MeasurementPacket(12, new Timestamp(1000L, 42, Ticks, 0x1234, gps), PacketStatus.ReceivedOnTime,
+                new[] { Frame(0, u1Real), Frame(200000, 231f) });
+
+        [Fact]
+        public void PacketHoldsItsFramesAndTheFirstFrameInItsOwnColumns()
+        {
+            var packet = Packet();
+
+            Assert.Equal(2, packet.MeasurementCount);
+            Assert.Equal(2, packet.Resolution);
+            Assert.Same(packet, packet.Measurements[1].ParentPacket);
+            Assert.Equal(Ticks + 200000, packet.Measurements[1].ReportedTicks);
+            Assert.Equal(230f, packet.U1real);
+            Assert.Equal(4f, packet.I2imag);
+            Assert.Equal(50.01f, packet.Freq);
+            Assert.Equal(5L, packet.Digitals0);
+            Assert.Equal(42, FrameInfo.FromMeasPacket(packet).MessageCounter);
+        }
+
+        [Fact]
+        public void PacketComparerTellsPacketsApartByOneField()
+        {
+            var comparer = MeasurementPacketEqualityComparer.Instance;
+
+            Assert.True(comparer.Equals(Packet(), Packet()));
+            Assert.Equal(comparer.GetHashCode(Packet()), comparer.GetHashCode(Packet()));
+            Assert.False(comparer.Equals(Packet(), Packet(gps: GpsStatus.InternalPulse)));
+            Assert.False(comparer.Equals(Packet(), Packet(u1Real: 229f)));
+            Assert.False(comparer.Equals(Packet(), null));
+        }
+
+        [Fact]
+        public void TimestampComparerMatchesEqualFieldsButNotOneChangedField()
+        {
+            var comparer = TimestampEqualityComparer.Instance;
+            var a = new Timestamp(1000L, 42, Ticks, 0, GpsStatus.ReliableTimeSync);
+
+            Assert.True(comparer.Equals(a, new Timestamp(1000L, 42, Ticks, 0, GpsStatus.ReliableTimeSync)));
+            Assert.False(comparer.Equals(a, new Timestamp(1000L, 43, Ticks, 0, GpsStatus.ReliableTimeSync)));
+        }
+
+        private class StoredSetup : MeasurementSetup
+        {
+            public StoredSetup(int id, long date) : base(3, new System.DateTime(date))
+            {
+                Id = id;
+                NominalVoltage = new FixedDecimal3(230d);
+            }
+        }
+
+        [Fact]
+        public void SetupComparerIgnoresTheDateOnlyWhenAskedTo()
+        {
+            var comparer = MeasurementSetupEqualityComparer.Instance;
+            var older = new StoredSetup(1, 1000);
+            var newer = new StoredSetup(2, 2000);
+
+            Assert.True(comparer.EqualsExceptDate(older, newer));
+            Assert.False(comparer.Equals(older, newer));
+            newer.DeviceRewiring = new byte[] { 1, 2 };
+            Assert.False(comparer.EqualsExceptDate(older, newer));
+            Assert.True(MeasurementSetup.IsRewiringEqual(null, new byte[0]));
+        }
+
+        [Fact]
+        public void StatusFlagsReadUnderEveryName()
+        {
+            Assert.True(PacketStatus.ReceivedOnTime.IsRealTime());
+            Assert.False(PacketStatus.ReceivedLater.IsRealTime());
+            Assert.Equal(PacketStatus.ReceivedMoreThanOnce, PacketStatus.ResolutionIncreased | PacketStatus.Repeated);
+            Assert.True(Packet().IsLive());
+            Assert.False(new MeasurementPacket(1, new Timestamp(1, Ticks, 0, GpsStatus.Good), PacketStatus.TooOld, Enumerable.Empty<PhasorMeasurement>()).IsLive());
+            Assert.Equal(GpsStatus.ReliableTimeSync, GpsStatus.Locked);
+            Assert.Equal(AnalysisResultType.Invalid, AnalysisResultType.Error);
+            Assert.Equal(ProcessingFlags.GpsError, ProcessingFlags.TimeMismatch);
+        }
+    }
+}

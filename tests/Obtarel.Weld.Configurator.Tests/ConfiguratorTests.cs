@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Aga.Controls.Tree;
+using Obtarel.Weld.Configurator;
+using Obtarel.Weld.Configurator.Forms;
+using Obtarel.Weld.Configurator.Model;
+using Obtarel.Weld.Entities;
+using Xunit;
+
+namespace Obtarel.Weld.Configurator.Tests
+{
+    public class ConfiguratorTests
+    {
+        private static IpRecord IpRecord(ushort number, int torch, string welder)
+        {
+            return new IpRecord
+            {
+                Header = new RecordListEntry { RecordNumberNative = number, RecordType = RecordType.Data, TorchNumber = torch },
+                Blocks = new IBlock[] { new TextBlock { Type = TextBlockType.Stx, BlockText = "WELDER NAME: " + welder + "\nPASS: 1" } }
+            };
+        }
+
+        private static ObtarelWeldDocument SampleDocument()
+        {
+            var waveform = new WaveformRecord
+            {
+                Header = new RecordListEntry { RecordNumberNative = 9, RecordType = RecordType.Waveforms, TorchNumber = 1 },
+                Series = new ISeries[] { new SinglePrecisionSeries(new ChannelInfo { Channel = new Channel { Quantity = QuantityType.Current } }, new float?[] { 1.5f, 2f, 3f }) }
+            };
+            return new ObtarelWeldDocument(new IObtarelWeldRecord[] { IpRecord(6, 2, "Ann"), waveform });
+        }
+
+        [Fact]
+        public void DocumentRoundTripsThroughItsFileAndStaysMarkedUnsavedUntilSaved()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".owd");
+            using (var parent = new ParentForm(new string[0], () => { }))
+            using (var browser = new DocumentBrowserForm(SampleDocument(), null))
+            {
+                Assert.StartsWith("* ", browser.TabText);
+                browser.FileName = path;
+                Assert.Equal("* " + path, browser.TabText);
+                Assert.True(parent.SaveDocument(browser, false));
+                Assert.Equal(path, browser.TabText);
+                Assert.Equal(path, Settings.Current.RecentFiles[0]);
+            }
+
+            using (var loading = new FileLoadingMessageForm(path))
+            {
+                Assert.Equal(DialogResult.OK, loading.ShowDialog());
+                var records = loading.LoadedDocument.Records;
+                var ip = Assert.IsType<IpRecord>(records[0]);
+                Assert.Equal(2, ip.Header.TorchNumber);
+                Assert.Equal("WELDER NAME: Ann\nPASS: 1", ((TextBlock)ip.Blocks[0]).BlockText);
+                var waveform = Assert.IsType<WaveformRecord>(records[1]);
+                Assert.Equal(new double?[] { 1.5, 2, 3 }, waveform.Series[0].Samples.ToArray());
+            }
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void ExplorerNodesShowRecordDataAndSortBothWays()
+        {
+            var model = new TreeModel();
+            model.Nodes.Add(new RecordNode(IpRecord(6, 2, "Ann")));
+            model.Nodes.Add(new RecordNode(IpRecord(7, 1, "Bob")));
+            model.Nodes.Add(new RecordNode(IpRecord(8, 3, "")));
+            var node = (RecordNode)model.Nodes[0];
+            Assert.Equal("R007", node.Text);
+            Assert.Equal("T2", node.Torch);
+            Assert.Equal("Ann", node.Welder);
+            Assert.Equal("N/A", ((RecordNode)model.Nodes[2]).Welder);
+
+            var sorted = new SortedTreeModel(model) { Comparer = new RecordNode.Comparer("Torch", SortOrder.Ascending) };
+            var ascending = sorted.GetChildren(null).Cast<RecordNode>().Select(n => n.Torch).ToArray();
+            sorted.Comparer = new RecordNode.Comparer("Torch", SortOrder.Descending);
+            var descending = sorted.GetChildren(null).Cast<RecordNode>().Select(n => n.Torch).ToArray();
+            Assert.Equal(new[] { "T1", "T2", "T3" }, descending.OrderBy(t => t).ToArray());
+            Assert.True(descending.SequenceEqual(new[] { "T1", "T2", "T3" }) || descending.SequenceEqual(new[] { "T3", "T2", "T1" }));
+            Assert.Equal(Enumerable.Reverse(descending), ascending);
+        }
+
+        [Fact]
+        public void PeriodicCleanupDeletesOnlyBinaryFilesOlderThanTwoWeeks()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            var oldBin = Path.Combine(folder, "old.bin");
+            var newBin = Path.Combine(folder, "new.bin");
+            var oldText = Path.Combine(folder, "old.txt");
+            foreach (var file in new[] { oldBin, newBin, oldText })
+            {
+                File.WriteAllText(file, "x");
+            }
+            File.SetLastWriteTime(oldBin, DateTime.Now.AddDays(-15));
+            File.SetLastWriteTime(oldText, DateTime.Now.AddDays(-15));
+            File.SetLastWriteTime(newBin, DateTime.Now.AddDays(-13));
+
+            using (var form = new PeriodicMaintenanceMessageForm(folder))
+            {
+                Assert.Equal(DialogResult.OK, form.ShowDialog());
+            }
+
+            Assert.False(File.Exists(oldBin));
+            Assert.True(File.Exists(newBin));
+            Assert.True(File.Exists(oldText));
+            Directory.Delete(folder, true);
+        }
+    }
+}
