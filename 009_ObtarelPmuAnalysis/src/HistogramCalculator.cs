@@ -5,7 +5,6 @@ using Obtarel.Collections;
 using Obtarel.Extensions;
 using Obtarel.MathExt;
 using Obtarel.Pmu.Entities;
-using Range = Obtarel.Collections.Range;
 
 namespace Obtarel.Pmu.Analysis {
 	public class HistogramCalculator {

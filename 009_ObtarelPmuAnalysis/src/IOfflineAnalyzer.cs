@@ -20,5 +20,12 @@ namespace Obtarel.Pmu.Analysis
         Unknown = 0,
         Info = 1,
         Error = 2,
+        IssueFound = 3,
+        IssueResolved = 4,
+        Unhandled = 5,
+        ModeEventDetected = 6,
+        ModeEventFinished = 7,
+        Notice = Info,
+        Critical = Error,
     }
 }

@@ -1,4 +1,3 @@
-using Obtarel.Pmu.Concentrator.DataAccess;
 using Obtarel.Pmu.Entities;
 
 namespace Obtarel.Pmu.Concentrator

@@ -2,7 +2,6 @@ using Obtarel.Connections.Ports;
 using Obtarel.Pmu.C37_118;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Remoting;
-using Obtarel.Pmu.Remoting.Stream;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

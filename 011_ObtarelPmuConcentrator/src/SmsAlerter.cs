@@ -15,6 +15,7 @@ using System.Threading;
 using Obtarel.Collections;
 using Obtarel.Core;
 using Obtarel.Extensions;
+using Obtarel.Utilities.RateLimiting;
 using log4net;
 using RestSharp;
 using Obtarel.Timers;

@@ -9,7 +9,6 @@ using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Threading;
 using Obtarel.Timers;
-using Obtarel.Core.ExceptionSpace;
 using Obtarel.Pmu.Analysis;
 using Obtarel.Pmu.Entities.Comparers;
 using Obtarel.Core;

@@ -3,9 +3,7 @@ using System.IO.Ports;
 using Obtarel.Connections;
 using Obtarel.Connections.Ports;
 using Obtarel.Core;
-using Obtarel.Core.Json;
 using log4net;
-using Obtarel.Pmu.Extensions;
 
 namespace Obtarel.Pmu.ConfigTool
 {

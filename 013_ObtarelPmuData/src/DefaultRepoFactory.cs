@@ -7,7 +7,6 @@ using Obtarel.Pmu.Data.Configuration;
 using Obtarel.Pmu.Data.Repositories;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Threading.ThreadManager;
 
 namespace Obtarel.Pmu.Data
 {

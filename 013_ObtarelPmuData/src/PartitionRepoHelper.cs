@@ -1,6 +1,7 @@
 using System.Data;
 using log4net;
 using Obtarel.Collections;
+using Obtarel.Extensions;
 using Obtarel.Data.NHibernate;
 using Obtarel.Pmu.Data.Partitioning;
 using System;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
-using Obtarel.Core.Extensions;
 using Obtarel.Extensions;
 using Obtarel.Parsing;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Obtarel.Core;
-using Obtarel.Core.Extensions;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Data;
 

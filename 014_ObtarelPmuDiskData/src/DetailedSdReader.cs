@@ -9,8 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Obtarel.Collections;
-using Obtarel.Core.IO;
-using Obtarel.Core.Timing.WellKnownTimestamps;
 using Obtarel.Parsing;
 using Obtarel.Pmu.DiskData.Messages;
 using Obtarel.Pmu.Entities;

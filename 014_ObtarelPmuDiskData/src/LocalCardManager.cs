@@ -32,7 +32,7 @@ namespace Obtarel.Pmu.DiskData
         /// </summary>
         private LocalCardManager()
         {
-            SettingsHelper<Settings>.Load(forceReload: true);
+            SettingsHelper<Settings>.Load();
         }
         public IPmuLocalCardManager GetLocalCardSingletonForPmu(int pmuId)
         {

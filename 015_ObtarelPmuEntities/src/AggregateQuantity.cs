@@ -114,7 +114,7 @@ namespace Obtarel.Pmu.Entities
         /// Inverse of ToValueDefinition. refpmu is kept only when valdef has a parent; otherwise
         /// RefPmu stays zero.
         /// </summary>
-        public static AggregateQuantity FromValueDefinition([NotNull] ValueDefinition valdef, int refpmu)
+        public static AggregateQuantity FromValueDefinition([NotNull] ValueDefinition valdef, int refpmu = 0)
         {
             var ag = new AggregateQuantity
             {

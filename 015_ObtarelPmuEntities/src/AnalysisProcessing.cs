@@ -40,5 +40,16 @@ namespace Obtarel.Pmu.Entities
         DerivativeHarmonics = RateOfChange,
         DerivativeNoisy = 20,
         DerivativeHarmonicsNoisy = 21,
+        Magnitude = PronyAmplitude,
+        Phase = PronyPhase,
+        PhasorZeta = PronyZeta,
+        Frequency = PronyFreq,
+        Energy = PronyEnergy,
+        PhasorSigma = PronyDamping,
+        PronyFilteredSignal = DcBlock,
+        ModeAmplitude = PronyAmplitude,
+        ModePhase = PronyPhase,
+        ModeFrequency = PronyFreq,
+        ModeSigma = PronyDamping,
     }
 }

@@ -16,5 +16,13 @@ namespace Obtarel.Pmu.Entities
         PositiveSymmetry = PosSym,
         NegativeSymmetry = NegSym,
         ZeroSymmetry = ZeroSym,
+        Positive = PosSym,
+        Negative = NegSym,
+        Zero = ZeroSym,
+        Pos1 = PosSym,
+        Neg2 = NegSym,
+        Zero0 = ZeroSym,
+        Primary = Phase,
+        Single = Phase,
     }
 }

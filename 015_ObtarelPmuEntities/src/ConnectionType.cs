@@ -7,6 +7,7 @@ namespace Obtarel.Pmu.Entities
     {
         FourWire = 0,
         ThreeWire = 1,
-        Wye = FourWire, LineToLineYConnection = ThreeWire
+        Wye = FourWire, LineToLineYConnection = ThreeWire,
+        Delta = ThreeWire, LL = ThreeWire
     }
 }

@@ -53,5 +53,7 @@ namespace Obtarel.Pmu.Entities
         GpsStatusValid = GpsSyncValid,
         Power = ActivePower,
         FrameCommDelayRt = FrameLatency,
+        None = Undefined,
+        ImpedanceValue = Impedance,
     }
 }

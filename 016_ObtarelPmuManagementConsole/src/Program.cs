@@ -3,7 +3,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.ExceptionServices;
 using System.Security;
-using Obtarel.Core.WinForms;
 using Obtarel.Native;
 using log4net;
 using log4net.Config;

@@ -24,7 +24,9 @@ namespace Obtarel.Pmu.Parsing
         public static readonly TimeSpan ELIA_DATE_DIFF =
             new DateTime(2020, 4, 16, 0, 0, 0, DateTimeKind.Utc) -
             new DateTime(2000, 8, 31, 0, 0, 0, DateTimeKind.Utc);
-        
+
+        public static readonly TimeSpan EVBELOR_DATE_DIFF = ELIA_DATE_DIFF;
+
 
         public IParserHeaderOptions Options
         {

@@ -13,16 +13,18 @@ namespace Obtarel.Conversion {
 
         /// <summary>
         /// CreateDelegate accepts Identity's method only when TEnum is signature-compatible with
-        /// int. Otherwise the failure surfaces while this type's static fields initialize.
+        /// int; Mono refuses the rebinding even then, so a boxing conversion stands in.
         /// </summary>
         private static System.Func<int, TEnum> CreateIntToEnumDelegate() {
             var f = new Func<int, int>(Identity);
-            return System.Delegate.CreateDelegate(typeof(Func<int, TEnum>), f.Method) as Func<int, TEnum>;
+            try { return System.Delegate.CreateDelegate(typeof(Func<int, TEnum>), f.Method) as Func<int, TEnum>; }
+            catch (ArgumentException) { return x => (TEnum)Enum.ToObject(typeof(TEnum), x); }
         }
 
         private static System.Func<TEnum, int> CreateEnumToIntDelegate() {
             var f = new Func<int, int>(Identity);
-            return System.Delegate.CreateDelegate(typeof(Func<TEnum, int>), f.Method) as Func<TEnum, int>;
+            try { return System.Delegate.CreateDelegate(typeof(Func<TEnum, int>), f.Method) as Func<TEnum, int>; }
+            catch (ArgumentException) { return e => Convert.ToInt32(e); }
         }
 
         /// <summary>

@@ -30,8 +30,6 @@ namespace Obtarel.Extensions
       return last;
     }
 
-    public static T[] ShallowCopy<T>(this T[] array) => (T[])array.Clone();
-
     /// <summary>
     /// Sorts count items from start in place by the selected key.
     /// </summary>

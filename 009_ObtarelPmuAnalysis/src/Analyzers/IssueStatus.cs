@@ -10,5 +10,10 @@ namespace Obtarel.Pmu.Analysis.Analyzers
         EventStarted = 1,
         EventActive = 2,
         EventFinished = 3,
+        Started = EventStarted,
+        Finished = EventFinished,
+        BecameTooBig = EventStarted,
+        BecameTooSmall = EventStarted,
+        ResolvedIssue = EventFinished,
     }
 }

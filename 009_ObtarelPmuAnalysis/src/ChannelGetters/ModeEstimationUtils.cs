@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using log4net;
-using Obtarel.Code.Math;
 using Obtarel.Collections;
+using Obtarel.Core.Entities;
 using Obtarel.Extensions;
 using Obtarel.MathExt.Filters;
 using Obtarel.Pmu.Analysis.ChannelGetters;
 using Obtarel.Pmu.Analysis.Prony;
-using Obtarel.Pmu.Analysis.ValueGetters;
 using Obtarel.Pmu.Entities;
 using DoubleExt = Obtarel.Extensions.DoubleExt;
 

@@ -8,7 +8,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 		/// <summary>
 		/// Throws for any property other than angle, magnitude, real or imaginary part.
 		/// </summary>
-		public static double GetValue(Obtarel.MathExt.Vector vect, AnalysisProperty prop)
+		public static double GetValue(this Obtarel.MathExt.Vector vect, AnalysisProperty prop)
 		{
 			switch (prop)
 			{

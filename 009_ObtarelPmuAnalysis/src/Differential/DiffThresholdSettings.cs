@@ -1,5 +1,4 @@
 using Obtarel.Pmu.Entities;
-using Obtarel.Extensions.PowerExt;
 
 namespace Obtarel.Pmu.Analysis.Differential
 {

@@ -1,7 +1,5 @@
 using log4net;
 using Obtarel.Collections;
-using Obtarel.Collections.Extensions;
-using Obtarel.Collections.Generic;
 using Obtarel.Extensions;
 using Obtarel.MathExt;
 using Obtarel.Pmu.Analysis.Differential;

@@ -5,7 +5,6 @@ using Obtarel.Pmu.Entities;
 using Obtarel.Collections;
 using Obtarel.Extensions;
 using log4net;
-using Obtarel.Pmu.Entities.Prony;
 
 namespace Obtarel.Pmu.Analysis.Prony
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using log4net;
 using Obtarel.Collections;
 using Obtarel.Diagnostics;
-using Obtarel.Pmu.Analysis.Generators;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Obtarel.Pmu.Analysis.MeasInterfaces;
 
 namespace Obtarel.Pmu.Analysis.Trends
 {

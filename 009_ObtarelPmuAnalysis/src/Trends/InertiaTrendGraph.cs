@@ -1,9 +1,7 @@
 using log4net;
 using Obtarel.Collections;
-using Obtarel.ComponentModel;
 using Obtarel.Extensions;
 using Obtarel.Linq;
-using Obtarel.Pmu.Analysis.CustomCalculations;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using System;

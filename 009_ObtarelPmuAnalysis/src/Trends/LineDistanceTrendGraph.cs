@@ -5,14 +5,10 @@ using System.Linq;
 using System.Diagnostics.Contracts;
 using System.Numerics;
 using log4net;
-using Obtarel.Analytics;
 using Obtarel.Collections;
 using Obtarel.Extensions;
 using Obtarel.MathExt;
 using Obtarel.Pmu.Entities;
-using Obtarel.Pmu.Entities.Contracts;
-using Obtarel.Pmu.Entities.Helpers;
-using Obtarel.Pmu.Entities.Repositories;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 
 namespace Obtarel.Pmu.Analysis.Trends

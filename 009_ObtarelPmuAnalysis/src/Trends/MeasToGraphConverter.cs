@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Obtarel.Diagnostics;
 using Obtarel.Extensions;
-using Obtarel.Math;
 using Obtarel.Pmu.Analysis.Analyzers;
 using Obtarel.Pmu.Analysis.Preprocessing;
 using Obtarel.Pmu.Entities;
@@ -250,7 +249,7 @@ namespace Obtarel.Pmu.Analysis.Trends
 			UnitPrefixInfo unitPrefix,
 			IEnumerable<T> measurements,
 			Func<T, double> valueGetter,
-			double channelOffset,
+			double channelOffset = 0,
 			string unit = null,
 			string customPmuName = null,
 			string customChannelName = null) where T : ITimestamped

@@ -116,7 +116,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                 AlwaysProcessInvalidGps = reqParams.gps == 1,
             };
             IEnumerable<AggregateChannel> results = gen.GetAggregatesForSpecificChannels(reqParams.timeRange, opts);
-            return new CachedResults(results, 0);
+            return new CachedResults(results.ToList(), 0);
         }
 
 

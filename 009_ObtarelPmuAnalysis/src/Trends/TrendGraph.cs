@@ -9,6 +9,7 @@ using log4net;
 using Obtarel.Collections;
 using Obtarel.Diagnostics;
 using Obtarel.Extensions;
+using Obtarel.MathExt;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 
@@ -276,7 +277,7 @@ namespace Obtarel.Pmu.Analysis.Trends
 
                     var bins = HistogramCalculator.GenerateBins(yrange, intervalCount);
 
-                    histograms.Add(Tuple.Create(graph, graph.Channels.Where(c => c.Aggr.Type != "min" && c.Aggr.Type != "max").Select(c => Tuple.Create(HistogramCalculator.StartProcessing(bins, histOptions), c)).ToList()));
+                    histograms.Add(Tuple.Create((IGraph)graph, graph.Channels.Where(c => c.Aggr.Type != "min" && c.Aggr.Type != "max").Select(c => Tuple.Create(HistogramCalculator.StartProcessing(bins, histOptions), c)).ToList()));
                     foreach (var element in histograms)
                     {
                         Log.Info("Graph: ", element.First.ToString(), " - ", element.Second.Count, " histograms:");
@@ -447,7 +448,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                                 formatter = GetFloatingPointFormatter(unitPrefix, vals);
                             }
                             var yRange = GetMinMaxRange(null, vals);
-                            var chan = _repoFactory.GetChannel(converter.GetChannel, def, unitPrefix, vals, v => v.Value);
+                            var chan = MeasToGraphConverter.GetChannel(_repoFactory, converter.GetChannel, def, unitPrefix, vals, v => v.Value);
                             chan.Aggr.Type = AggrAbbrevs[0];
                             chan.Aggr.IntervalTicks = reqParams.aggregateWindowSize;
                             chan.YAxis.Decimals = formatter.Decimals;
@@ -578,7 +579,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                                 var def = convertedItem.Item1;
                                 var aggrType = convertedItem.Item2;
                                 var vals = convertedItem.Item3;
-                                var chan = _repoFactory.GetChannel(converter.GetChannel, def, unitPrefix, vals, v => v.Value, customPmuName: customPmuNameProvider != null ? customPmuNameProvider(def) : null, customChannelName: customChannelNameProvider != null ? customChannelNameProvider(def) : null);
+                                var chan = MeasToGraphConverter.GetChannel(_repoFactory, converter.GetChannel, def, unitPrefix, vals, v => v.Value, customPmuName: customPmuNameProvider != null ? customPmuNameProvider(def) : null, customChannelName: customChannelNameProvider != null ? customChannelNameProvider(def) : null);
                                 chan.Id += "." + typeNum + "." + aggrType;
                                 chan.Aggr.Type = aggrType;
                                 chan.Aggr.Name = GetAggrName(aggrType);
@@ -988,7 +989,7 @@ namespace Obtarel.Pmu.Analysis.Trends
             Func<ValueDefinition, string> customPmuNameProvider = null,
             Func<ValueDefinition, string> customChannelNameProvider = null)
         {
-            var graphFunc = new MeasToGraphConverter().GetChannel<TimestampedValue>;
+            Func<string, IEnumerable<TimestampedValue>, Func<TimestampedValue, double>, Channel> graphFunc = new MeasToGraphConverter().GetChannel<TimestampedValue>;
             var graphs = new List<Graph>();
             using (_profilerFn("Transforming"))
             {
@@ -1017,7 +1018,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                         string pmuCustomName = customPmuNameProvider != null ? customPmuNameProvider(measurement.ValueDefinition) : null;
                         string channelCustomName = customChannelNameProvider != null ? customChannelNameProvider(measurement.ValueDefinition) : null;
 
-                        var chan = _repoFactory.GetChannel(graphFunc, measurement.ValueDefinition, unitPrefix, measurement.Values, v => v.Value, customPmuName: pmuCustomName, customChannelName: channelCustomName);
+                        var chan = MeasToGraphConverter.GetChannel(_repoFactory, graphFunc, measurement.ValueDefinition, unitPrefix, measurement.Values, v => v.Value, customPmuName: pmuCustomName, customChannelName: channelCustomName);
                         if (measurement.ValueDefinition.Processing.IsProny())
                         {
                             var medianFreq = measurement.ValueDefinition.CustomProps.GetOrDefault("mode_medianfreq", double.NaN);

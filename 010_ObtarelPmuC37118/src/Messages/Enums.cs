@@ -32,7 +32,11 @@ namespace Obtarel.Pmu.C37_118.Messages
         /// Less or equal to 10000 µs.
         /// </summary>
         ClockWithin10ms = 6,
-        ClockOver10msOrUnknown = 7
+        ClockOver10msOrUnknown = 7,
+
+        // Names that callers use
+        LeapSecondInfoOk = NotSupported,
+        NoLeapSecondInfoFromTimeSource = ClockOver10msOrUnknown,
     };
 
     /// <summary>
@@ -48,7 +52,18 @@ namespace Obtarel.Pmu.C37_118.Messages
         PmuSyncLoss = 1 << 3,
         PmuError = 1 << 4,
         TestModeOrDataInvalid = 1 << 5,
-        DataModifiedPostProcessing = 1 << 6
+        DataModifiedPostProcessing = 1 << 6,
+
+        // Names that callers use
+        DataNormal = None,
+        PmuConfigChanged = ConfigurationChangedLastMinuteOrOfflineMoreThanAMinute,
+        TriggerReasonDigitalAlarm = PmuTriggerDetected,
+        DataSortingType = SortDataByArrivalInsteadOfTimestamp,
+        SortedByArrivalFlag = SortDataByArrivalInsteadOfTimestamp,
+        PmuSyncErrorStatus = PmuSyncLoss,
+        PmuSynchronizationError = PmuSyncLoss,
+        PmuServiceError = PmuError,
+        InvalidNotPhasorData = TestModeOrDataInvalid,
     };
 
     /// <summary>
@@ -68,7 +83,13 @@ namespace Obtarel.Pmu.C37_118.Messages
         /// <summary>
         /// Time sync unlocked for over 1000 s.
         /// </summary>
-        TimeSyncUnlockedOver1000s = 3
+        TimeSyncUnlockedOver1000s = 3,
+
+        // Names that callers use
+        Locked = TimeSyncFullLocked,
+        BadAccuracy_LessThan1ms = TimeSyncUnlockedOver10s,
+        BadAccuracy_LessThan10ms = TimeSyncUnlockedOver100s,
+        PmuInError = TimeSyncUnlockedOver1000s,
     };
 
     /// <summary>
@@ -84,7 +105,19 @@ namespace Obtarel.Pmu.C37_118.Messages
         TriggerDFHigh = 5,
         TriggerReserved = 6,
         TriggerDigitalInput = 7,
-        TriggerSpareReasonsFlag = 8
+        TriggerSpareReasonsFlag = 8,
+
+        // Names that callers use
+        NotInTrigger = None,
+        Manual = None,
+        MagnitudeLowTriggerFlag = TriggerMagnitudeLow,
+        MagnitudeHighTriggerFlag = TriggerMagnitudeHigh,
+        PhaseAngleTriggerFlag = TriggerPhaseAngleDiff,
+        FrequencyTriggerFlag = TriggerFreqHighLow,
+        RateOfChangeFrequencyTriggerFlag = TriggerDFHigh,
+        PmuRocofTrigger = TriggerDFHigh,
+        Pmu12Reserved = TriggerReserved,
+        PmuCalculationTrigger = TriggerSpareReasonsFlag,
     };
 
     public enum CommandType
@@ -97,7 +130,20 @@ namespace Obtarel.Pmu.C37_118.Messages
         SendConfigurationFrameType1 = 5,
         SendConfigurationFrameType2 = 6,
         SendConfigurationFrameType3 = 7,
-        CommandContainsExtendedFrame = 8
+        CommandContainsExtendedFrame = 8,
+
+        // Names that callers use
+        Nop = None,
+        DisableRealTimeData = DisableDataFrameTransmission,
+        EnableRealTimeData = EnableDataFrameTransmission,
+        StartData = EnableDataFrameTransmission,
+        SendConfigFrame1 = SendConfigurationFrameType1,
+        SendConfigFrame2 = SendConfigurationFrameType2,
+        SendCfgFrame1 = SendConfigurationFrameType1,
+        SendCfgFrame2 = SendConfigurationFrameType2,
+        SendCfgFrame3 = SendConfigurationFrameType3,
+        ExtendedPacket = CommandContainsExtendedFrame,
+        SendExtendedCommand = CommandContainsExtendedFrame,
     };
 
     public enum ConfigurationFrameType
@@ -134,7 +180,10 @@ namespace Obtarel.Pmu.C37_118.Messages
     {
         Undefined = 0,
         Int16 = 1,
-        Float32 = 2
+        Float32 = 2,
+
+        // Names that callers use
+        Float = Float32,
     }
 
     /// <summary>
@@ -153,7 +202,11 @@ namespace Obtarel.Pmu.C37_118.Messages
     public enum ProtocolVersion
     {
         V1_2005 = 1,
-        V2_2011 = 2
+        V2_2011 = 2,
+
+        // Names that callers use
+        Std = V1_2005,
+        IeeeC37_118 = V2_2011,
     }
 
     public enum PhasorQuantityType
@@ -167,6 +220,9 @@ namespace Obtarel.Pmu.C37_118.Messages
     {
         Undefined = 0,
         Class_M = 1,
-        Class_P = 2
+        Class_P = 2,
+
+        // Names that callers use
+        Protection = Class_P,
     }
 }

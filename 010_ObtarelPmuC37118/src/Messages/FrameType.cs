@@ -64,7 +64,14 @@ namespace Obtarel.Pmu.C37_118.Messages
         CfgFrame1_SupportedData = 0x2,
         CfgFrame2_TransmittedData = 0x3,
         CommandFrame = 0x4,
-        CfgFrame3_TransmittedDataDetailed = 0x5
+        CfgFrame3_TransmittedDataDetailed = 0x5,
+
+        // Names that callers use
+        Command = CommandFrame,
+        ConfigurationFrame1 = CfgFrame1_SupportedData,
+        ConfigurationFrame2 = CfgFrame2_TransmittedData,
+        ConfigurationFrame2Extended = CfgFrame3_TransmittedDataDetailed,
+        ConfigurationFrame3 = CfgFrame3_TransmittedDataDetailed,
     }
 
     /// <summary>

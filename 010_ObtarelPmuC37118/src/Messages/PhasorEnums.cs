@@ -14,7 +14,17 @@ namespace Obtarel.Pmu.C37_118.Messages
         PhaseNeutral = 4,
         NegativeSequence = 5,
         PositiveSequence = 6,
-        ZeroSequence = 7
+        ZeroSequence = 7,
+
+        // Names that callers use
+        Phase1 = PhaseA,
+        Phase2 = PhaseB,
+        Phase3 = PhaseC,
+        PositiveNeutral = PhaseNeutral,
+        Residual = PhaseNeutral,
+        Positive = PositiveSequence,
+        Negative = NegativeSequence,
+        Zero = ZeroSequence,
     }
 
     /// <summary>

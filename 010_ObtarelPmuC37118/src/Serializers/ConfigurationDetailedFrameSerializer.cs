@@ -236,6 +236,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 
         private ParserResultLite<ConfigurationFrameCell> ParseServiceClass(IIndexable<byte> input, ConfigurationFrameCell cfgCell)
         {
+            cfgCell.ServiceClass = input[0] == (byte)'P' ? ServiceClass.Class_P : ServiceClass.Class_M;
             return ParserResultLite.Success(cfgCell, 1);
         }
 

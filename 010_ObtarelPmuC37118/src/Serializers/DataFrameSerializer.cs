@@ -476,7 +476,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
                     {
                         var scaling = cfgCell.PhasorChannels[i].ScalingFactor;
 
-                        var abs = data.ToInt16(offset);
+                        var abs = data.ToUInt16(offset);
                         offset += 2;
 
                         var angle = data.ToInt16(offset);

@@ -15,6 +15,8 @@ using Obtarel.MathExt;
 using System.Threading;
 using Obtarel.Timers;
 
+using Timer = System.Threading.Timer;
+
 namespace Obtarel.Pmu.Concentrator.C37_118
 {
 	public class C37118ToAlvedexFrameConverter : IConverter<DataFrame, List<IRawPacket>>
@@ -27,7 +29,7 @@ namespace Obtarel.Pmu.Concentrator.C37_118
 		private volatile bool _stopping;
 
 		private readonly Timer _flushTimer;
-		private readonly ElapsedTimer _timeSinceLastFrame = ElapsedTimer.Create(autoStart: false);
+		private readonly ElapsedTimer _timeSinceLastFrame = ElapsedTimer.Create(false);
 
 		private readonly Settings.PmuConnection _pmuConnection;
 

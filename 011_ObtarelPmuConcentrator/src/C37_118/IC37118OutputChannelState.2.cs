@@ -1,5 +1,5 @@
+using static Obtarel.Pmu.Concentrator.Settings;
 using Obtarel.Pmu.Concentrator.C37_118;
-using Obtarel.Pmu.Concentrator.Settings;
 
 namespace Obtarel.Pmu.Concentrator.C37_118
 {

@@ -8,7 +8,6 @@ using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Remoting.CSockets;
 using Obtarel.Extensions;
 using Obtarel.Conversion;
-using Obtarel.Fenvizo;
 
 namespace Obtarel.Pmu.Concentrator.CSockets
 {

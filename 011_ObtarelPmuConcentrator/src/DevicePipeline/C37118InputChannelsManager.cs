@@ -13,7 +13,6 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
     using Obtarel.Core;
     using Obtarel.Extensions;
     using Obtarel.Parsing;
-    using Obtarel.Pmu.C37_118.Consumers;
     using Obtarel.Pmu.C37_118.Messages;
     using Obtarel.Pmu.C37_118.Serializers;
     using Obtarel.Pmu.Concentrator.C37_118.Commands;

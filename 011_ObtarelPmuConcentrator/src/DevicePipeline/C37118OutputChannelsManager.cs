@@ -17,15 +17,12 @@ using Obtarel.Pmu.Concentrator.FpsManagement;
 using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Concentrator.PmuState.Messages;
 using Obtarel.Pmu.Concentrator.UserRequests;
-using Obtarel.Pmu.Data.Processing;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Messages;
 using Obtarel.Threading;
 using Obtarel.Timers;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Pmu.Remoting.UserCommands;
-using Obtarel.Pmu.Remoting.Messaging;
-using Obtarel.Time;
 using Timestamp = Obtarel.Pmu.C37_118.Messages.Timestamp;
 
 namespace Obtarel.Pmu.Concentrator.DevicePipeline

@@ -5,7 +5,6 @@ using Obtarel.Pmu.C37_118.Messages;
 using Obtarel.Pmu.Concentrator.C37_118.Consumers;
 using Obtarel.Pmu.Entities;
 using Obtarel.Threading;
-using Message = Obtarel.Pmu.Concentrator.Messages.Message;
 
 namespace Obtarel.Pmu.Concentrator.DevicePipeline
 {

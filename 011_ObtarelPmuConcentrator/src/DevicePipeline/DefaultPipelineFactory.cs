@@ -50,7 +50,6 @@ using Obtarel.Pmu.Concentrator.Remote;
 using Obtarel.Pmu.Concentrator.Remote.Consumers;
 using Obtarel.Pmu.Concentrator.Remote.Messages;
 using Obtarel.Pmu.Concentrator.Remote.Parsers;
-using Obtarel.Pmu.Concentrator.RemoteConfig.Consumers;
 using Obtarel.Pmu.Concentrator.RemoteConfig.Messages;
 using Obtarel.Pmu.Concentrator.RemoteConfig.Parsers;
 using Obtarel.Pmu.Concentrator.SdCard.Consumers;

@@ -1,6 +1,5 @@
 using Obtarel.Pmu.Concentrator.BurstRequests;
 using Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck;
-using Obtarel.Pmu.Concentrator.DevicePipeline.Consumers;
 using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Concentrator.PmuState.Consumers;
 using Obtarel.Pmu.Concentrator.PmuState.Messages;

@@ -8,7 +8,6 @@ using log4net;
 using Obtarel.Connections.Ports;
 using Obtarel.Extensions;
 using Obtarel.Log4Net;
-using Obtarel.Pmu.Concentrator.Data;
 using Obtarel.Pmu.Concentrator.PmuState.Consumers;
 using Obtarel.Pmu.Concentrator.Watchdog;
 using Obtarel.Pmu.Entities;
@@ -32,18 +31,13 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
 
 	#endregion
 
-	/// <summary>
-	/// Pipeline event handler method with extra argument
-	/// </summary>
-	public delegate void PipelineEventHandler<TEventArgs>(IPipeline sender, TEventArgs e);
-
 	#region PmuPipeline
 
 	/// <summary>
 	/// Owns one device connection's workers and producers; each is stopped exactly once, either by
 	/// Stop or, if added after stopping began, by AddStoppableWorkers itself.
 	/// </summary>
-	public class Pipeline : IPipelineInternal
+	public class Pipeline : IPipelineInternal, IConsumer<IPdcRequest>
 	{
 		#region init
 

@@ -1,3 +1,4 @@
+using static Obtarel.Pmu.Concentrator.Settings;
 namespace Obtarel.Pmu.Concentrator.DevicePipeline
 {
     using System;
@@ -5,7 +6,6 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
     using Obtarel.Connections;
     using Obtarel.Connections.Commands;
     using Obtarel.Connections.PortProviders;
-    using Obtarel.Connections.PortProviders.UdpServerPortProvider;
     using Obtarel.Connections.Ports;
     using Obtarel.Parsing;
     using Obtarel.Pmu.C37_118;
@@ -13,7 +13,6 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
     using Obtarel.Pmu.C37_118.Serializers;
     using Obtarel.Pmu.Concentrator.C37_118.Parsers;
     using Obtarel.Pmu.Concentrator.PmuState;
-    using Obtarel.Pmu.Concentrator.Settings;
     using Obtarel.Pmu.Entities;
     using Obtarel.Threading;
     using Obtarel.Timers;

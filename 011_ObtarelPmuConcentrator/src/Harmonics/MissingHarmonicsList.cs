@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using Obtarel.Collections;
 using Obtarel.Pmu.Entities;
-using Obtarel.Pmu.Concentrator.PmuState.State;
-using Obtarel.Pmu.Plugin.ProtocolPlugin;
-using Obtarel.Pmu.Protocols;
 
 namespace Obtarel.Pmu.Concentrator.Harmonics
 {

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using Obtarel.Collections;
-using Obtarel.Collections.ObjectPool;
 using Obtarel.Core;
-using Obtarel.Core.Serialization;
 using Obtarel.Pmu.Messages;
 using Obtarel.Pmu.Entities;
 

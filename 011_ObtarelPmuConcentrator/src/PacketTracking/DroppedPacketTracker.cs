@@ -1,16 +1,13 @@
+using static Obtarel.Pmu.Concentrator.Settings;
 using System;
 using Obtarel.Collections;
 using Obtarel.Core;
 using Obtarel.Diagnostics;
 using Obtarel.Extensions;
-using Obtarel.Pmu.Collecting;
-using Obtarel.Pmu.Collecting.PacketTracker;
 using Obtarel.Pmu.Concentrator.FpsManagement;
-using Obtarel.Pmu.Concentrator.Settings;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Messages;
 using Obtarel.Threading;
-using Obtarel.Utils;
 using log4net;
 
 namespace Obtarel.Pmu.Concentrator.PacketTracking

@@ -1,12 +1,9 @@
 using Obtarel.Collections;
-using Obtarel.Core.Time;
 using Obtarel.Extensions;
 using Obtarel.Pmu.DiskData;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Diagnostics;
-using Obtarel.Pmu.PacketTracking;
-using Obtarel.Pmu.StateCheck;
 using Obtarel.Threading;
 using System;
 using System.Collections.Concurrent;

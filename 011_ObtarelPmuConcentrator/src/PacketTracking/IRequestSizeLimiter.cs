@@ -1,4 +1,3 @@
-using Obtarel.Clock;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Parsing;
 

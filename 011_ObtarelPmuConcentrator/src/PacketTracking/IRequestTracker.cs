@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Obtarel.Collections;
-using Obtarel.Collections.TimeSeries;
 using Obtarel.Pmu.Messages;
 
 namespace Obtarel.Pmu.Concentrator.PacketTracking

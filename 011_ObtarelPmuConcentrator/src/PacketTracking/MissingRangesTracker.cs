@@ -27,7 +27,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking {
     private long? _numberOfMissingPackets;
     private int _accessCount;
 
-    private ElapsedTimer _timeOfLastLogWarn = ElapsedTimer.Create(start: true);
+    private ElapsedTimer _timeOfLastLogWarn = ElapsedTimer.Create(true);
 
 
     private MissingRangesTracker(int pmuId, RequestPriority priority, ISdMemoryStatusInternal memoryStatus,

@@ -4,7 +4,6 @@ using Obtarel.Connections;
 using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Concentrator.Watchdog;
 using Obtarel.Pmu.Entities;
-using Obtarel.Pmu.Entities.Threading;
 using Obtarel.Threading;
 
 namespace Obtarel.Pmu.Concentrator.PacketTracking

@@ -2,9 +2,9 @@ using System;
 using System.Globalization;
 using System.Text;
 using Obtarel.Extensions;
+using Obtarel.Utilities.RateLimiting;
 using Obtarel.MathExt.Filters;
 using Obtarel.Pmu.C37_118.Messages;
-using Obtarel.Pmu.C37_118.Parsing;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Messages;
 using Obtarel.Threading;
@@ -17,7 +17,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
   {
     private readonly RateLimiter _limiterPerMinute;
     private readonly RateLimiter _limiterPerDay;
-    private readonly ElapsedTimer _timeOfCorrectFrame = ElapsedTimer.Create (started:true);
+    private readonly ElapsedTimer _timeOfCorrectFrame = ElapsedTimer.Create(true);
     private readonly PmuLog Log;
     private readonly int _pmuId;
     private readonly bool _fixInvalidTimestamps;

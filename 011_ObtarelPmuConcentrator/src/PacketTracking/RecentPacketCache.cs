@@ -7,7 +7,6 @@ using Obtarel.Extensions;
 using log4net;
 using System;
 using Obtarel.Pmu.Concentrator.BurstRequests;
-using Obtarel.Pmu.Concentrator.Processing;
 using Obtarel.Threading;
 
 namespace Obtarel.Pmu.Concentrator.PacketTracking

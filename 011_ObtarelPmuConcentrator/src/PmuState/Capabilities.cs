@@ -62,8 +62,8 @@ namespace Obtarel.Pmu.Concentrator.PmuState
             {
                 var supportedBefore = _functions.SupportedFunctions;
                 _functions = new DeviceFunctionsInfo(
-                    _functions.SupportedFunctions & over.FunctionsToAllow, 
-                    _functions.ActiveFunctions & over.FunctionsToAllow);
+                    _functions.ActiveFunctions & over.FunctionsToAllow,
+                    _functions.SupportedFunctions & over.FunctionsToAllow);
                 new PmuLog(pmuId, Log).Warn("Supported functions were overriden from [{0}] to [{1}]".FormatInvariant(supportedBefore, _functions.SupportedFunctions));
             }
         }

@@ -1,7 +1,5 @@
 using System;
 using System.Drawing;
-using Obtarel.Imaging;
-using Obtarel.Pmu.Alvedex;
 
 namespace Obtarel.Pmu.Concentrator.Remote
 {

@@ -12,8 +12,8 @@ namespace Obtarel.Pmu.Concentrator.Remote
     /// <summary>
     /// Not started until the first request, so elapsed time reads as never requested.
     /// </summary>
-    private readonly ElapsedTimer _screenRequested = ElapsedTimer.Create(startNow: false);
-    private readonly ElapsedTimer _screenCodeRequested = ElapsedTimer.Create(startNow: false);
+    private readonly ElapsedTimer _screenRequested = ElapsedTimer.Create(false);
+    private readonly ElapsedTimer _screenCodeRequested = ElapsedTimer.Create(false);
 
     public ScreenState()
     {

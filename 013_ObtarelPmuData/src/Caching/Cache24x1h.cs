@@ -3,11 +3,9 @@ using System.Runtime.Remoting.Messaging;
 using Dapper;
 using log4net;
 using ProtoBuf;
-using Obtarel.Dapper;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using AggregateFunction = Obtarel.Pmu.Entities.AggregateFunction;
 
 namespace Obtarel.Pmu.Data.Caching
 {

@@ -18,7 +18,6 @@ using Obtarel.Core;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.PowerMath;
 using Obtarel.Utilities;
 
 namespace Obtarel.Pmu.Data.Caching

@@ -8,7 +8,6 @@ using NHibernate.Tool.hbm2ddl;
 using NHibernate.Type;
 using NHibernate.UserTypes;
 using Obtarel.Core;
-using Obtarel.Pmu.Configuration;
 using Obtarel.Pmu.Entities;
 
 using Obtarel.Pmu.Data.Caching;

@@ -14,7 +14,7 @@ using Obtarel.Core;
 using Obtarel.Pmu.Data.Partitioning;
 using CounterPartitionKey = Obtarel.Pmu.Data.Partitioning.CounterPartitionKey;
 using NHibernate.Impl;
-using Settings = Obtarel.Pmu.Data.Configuration.Settings;
+using Settings = Obtarel.Pmu.Data.Settings;
 
 namespace Obtarel.Pmu.Data.Configuration
 {

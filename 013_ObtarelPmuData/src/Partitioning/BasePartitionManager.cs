@@ -9,9 +9,7 @@ using Obtarel.Core;
 using Obtarel.Data;
 using Obtarel.Data.NHibernate;
 using Obtarel.Diagnostics;
-using Obtarel.Exceptions;
 using Obtarel.Extensions;
-using Obtarel.Lingo.DynamicLinq.Dynamic;
 using Obtarel.Pmu.Entities;
 using Obtarel.Threading;
 using log4net;
@@ -248,8 +246,8 @@ namespace Obtarel.Pmu.Data.Partitioning
                         // First is the data file path and Second the log file path.
                         var paths = Actions.GetDbNames(key);
 
-                        var dblogpath = paths.Second;
-                        var dbdatapath = paths.First;
+                        var dblogpath = paths.Item2;
+                        var dbdatapath = paths.Item1;
 
 
 

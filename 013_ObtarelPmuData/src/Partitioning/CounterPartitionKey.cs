@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using Obtarel.Core.Extensions;
 namespace Obtarel.Pmu.Data.Partitioning
 {
     public class CounterPartitionKey : IEquatable<CounterPartitionKey>, IPartitionKey

@@ -1,7 +1,5 @@
 using System;
-using Obtarel.Exceptions;
 using Obtarel.Extensions;
-using Obtarel.Lingo.DynamicLinq.Dynamic;
 using Obtarel.Pmu.Entities;
 
 namespace Obtarel.Pmu.Data.Partitioning

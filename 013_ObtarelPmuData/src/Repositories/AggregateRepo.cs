@@ -13,6 +13,7 @@ using log4net;
 using Obtarel.Collections;
 using Obtarel.Data.NHibernate;
 using Obtarel.Linq;
+using LinqKit;
 using Obtarel.Pmu.Data.Partitioning;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
@@ -214,8 +215,8 @@ namespace Obtarel.Pmu.Data.Repositories
 
             foreach (var hvd in hvds)
             {
-                var quantity = hvd.Key.First;
-                int phaseNo = hvd.Key.Second;
+                var quantity = hvd.Key.Item1;
+                int phaseNo = hvd.Key.Item2;
                 // For harmonic quantities the clause also limits HarmNo to the listed harmonic
                 // numbers. For example, a harmonic quantity Q on phase 1 with harmonics 3 and 5
                 // gives Quantity = Q, PhaseNo = 1 and HarmNo in {3, 5}. A non-harmonic quantity

@@ -3,7 +3,6 @@ namespace Obtarel.Pmu.Data.Repositories
     using System.Collections.Generic;
     using System.Linq;
     using Obtarel.Pmu.Entities;
-    using Obtarel.Pmu.Entities.Measurements;
     using Obtarel.Pmu.Entities.RepoInterfaces;
 
     /// <summary>

@@ -4,6 +4,7 @@
  * under a lock and discarded by every write. Writes persist while holding that same lock, so a
  * reload triggered meanwhile waits for the write and sees its result.
  */
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -124,7 +125,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 throw new System.ArgumentException("id must be a Tuple<string,string> if querying CachedDbMetaRepo");
 
             var kvp = (Tuple<string, string>)id;
-            return Get(kvp.First, kvp.Second);
+            return Get(kvp.Item1, kvp.Item2);
         }
 
         public IReadOnlyList<DbMeta> GetAll() => GetOrLoad().AllItems;

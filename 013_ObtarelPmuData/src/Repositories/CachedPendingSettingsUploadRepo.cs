@@ -51,6 +51,16 @@ namespace Obtarel.Pmu.Data.Repositories
                 (p => p.Count());
         }
 
+        public ResultPage<PendingPmuSettingUpload> GetPage(int start, int count)
+        {
+            return _repoHelper.GetWithinSession(r => r.GetPage(start, count));
+        }
+
+        public ResultPage<PendingPmuSettingUpload> GetPageSorted(int start, int count, string sortProperty, bool descending = false)
+        {
+            return _repoHelper.GetWithinSession(r => r.GetPageSorted(start, count, sortProperty, descending));
+        }
+
         public PendingPmuSettingUpload Find(object id)
         {
             // Only an int id is accepted because lookups go through the per-device cache keyed by

@@ -1,4 +1,3 @@
-using Obtarel.Core.Extensions;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.Comparers;
 using Obtarel.Pmu.Entities.RepoInterfaces;
@@ -8,7 +7,6 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obtarel.Pmu.Extensions;
 
 namespace Obtarel.Pmu.Data.Repositories
 {

@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Pmu.Entities;
 
-using Obtarel.Logging;
 
 namespace Obtarel.Pmu.Data.Repositories
 {

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Pmu.Data.QueryExpressions;
-using Obtarel.Pmu.Entities.Query;
 
 namespace Obtarel.Pmu.Data.Repositories
 {

@@ -12,7 +12,6 @@ using System.Linq.Expressions;
 using System.Text;
 using NHibernate.Linq;
 using Obtarel.Diagnostics;
-using Obtarel.Expressions;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Entities;
 

@@ -9,7 +9,6 @@ using Obtarel.Data.NHibernate;
 using Obtarel.Diagnostics;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Data.Partitioning;
-using Obtarel.Pmu.Data.Services;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using log4net;

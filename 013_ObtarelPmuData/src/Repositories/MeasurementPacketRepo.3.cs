@@ -7,13 +7,11 @@ using Obtarel.Data;
 using Obtarel.Data.NHibernate;
 using Obtarel.Diagnostics;
 using Obtarel.Extensions;
-using Obtarel.Pmu.Data.NHibernate;
 using Obtarel.Pmu.Data.Partitioning;
 using Obtarel.Pmu.Entities;
-using Obtarel.Stats;
 using log4net;
 using static Obtarel.Extensions.EnumExt;
-using static Obtarel.Extensions.ObjectExt;
+using static Obtarel.ObjectExt;
 using static Obtarel.Extensions.IEnumerableExt;
 using static Obtarel.Pmu.Entities.PacketStatusExt;
 using static Obtarel.Pmu.Entities.PacketStatus;
@@ -55,7 +53,7 @@ namespace Obtarel.Pmu.Data.Repositories
                     var currPartitionKey = g.Key;
 
                     // get the NH session for the current partition
-                    var currSession = TryGet("_partitionHelper.GetSession", 3, () => new SessionPackets<MeasurementPacket>(_measPartitionHelper.GetExistingSession(currPartitionKey)));
+                    var currSession = TryGet("_partitionHelper.GetSession", 3, () => new SessionPackets<MeasurementPacket>(_measPartitionHelper.GetCachedSession(currPartitionKey)));
 
                     using (var nhSession = currSession.Session)
                     {
@@ -241,6 +239,47 @@ namespace Obtarel.Pmu.Data.Repositories
                     }
                 } // foreach grouped query
             }
+        }
+
+        /// <summary>
+        /// Saves a batch per device: the packets through SaveOrUpdateMeasPacketEntities, and their
+        /// frame records too where shouldSaveFrameInfo allows it (always when it is null). A
+        /// device whose save throws is logged and the others still run; the result and
+        /// BatchUpdateFinished report the batch, its time and the smoothed speed.
+        /// </summary>
+        public ILoggerInfo<MeasurementPacket> SaveOrUpdateIfSmallerResolutionExists(IList<MeasurementPacket> batch, Func<int, bool> shouldSaveFrameInfo = null)
+        {
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            var stats = new SaveStats();
+            Exception error = null;
+            foreach (var packets in batch.GroupBy(p => p.DeviceId))
+            {
+                var pmuLog = new PmuLog(packets.Key, Log);
+                try
+                {
+                    SaveOrUpdateMeasPacketEntities(packets.Key, pmuLog, packets, stats);
+                    if (shouldSaveFrameInfo == null || shouldSaveFrameInfo(packets.Key))
+                        SaveOrUpdateFrameInfoEntities(packets.Key, pmuLog, packets);
+                }
+                catch (Exception ex)
+                {
+                    pmuLog.Error("Unable to save batch" + Environment.NewLine, ex);
+                    error = ex;
+                }
+            }
+
+            var elapsedMs = Math.Max(stopwatch.Elapsed.TotalMilliseconds, 0.001);
+            var info = new LoggerInfo<MeasurementPacket>
+            {
+                Description = $"Saved {batch.Count} packets ({stats.packetInsertCount} inserted, {stats.packetSkipCount} skipped) in {elapsedMs:0} ms",
+                SavedItems = batch,
+                Success = error == null,
+                Exception = error,
+                TimeElapsedMs = elapsedMs,
+                AveragePer250ms = _speedFilter.Process(batch.Count * 250.0 / elapsedMs, elapsedMs / 1000.0)
+            };
+            BatchUpdateFinished(info);
+            return info;
         }
 
         /// <summary>

@@ -16,8 +16,6 @@ using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Data.NHibernate;
 using Obtarel.Pmu.Data;
 using Obtarel.Threading;
-using Obtarel.Core.Exceptions;
-using Obtarel.Core.ExtensionMethods;
 
 namespace Obtarel.Pmu.Data.Repositories
 {

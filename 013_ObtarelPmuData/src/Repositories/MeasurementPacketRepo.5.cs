@@ -10,15 +10,10 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Util;
 using Obtarel.Core;
-using Obtarel.Core.Extensions;
-using Obtarel.Core.Types;
 using Obtarel.Data.NHibernate;
-using Obtarel.Pmu.Data.Indexes;
 using Obtarel.Pmu.Data.Partitioning;
-using Obtarel.Pmu.Data.PmuEntity;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Pmu.Entities.Time;
 
 namespace Obtarel.Pmu.Data.Repositories
 {
@@ -247,6 +242,70 @@ namespace Obtarel.Pmu.Data.Repositories
 				var imag = reader.GetFloat(_baseIndex + 1);
 				return new VectorValue(_quantity, _phaseNumber, real, imag);
 			}
+		}
+
+		/// <summary>
+		/// Reads only the channels asked for, per device and partition, through the vector and
+		/// scalar channel maps: column 0 is the frame time, column 1 its extended flags. Frames
+		/// with invalid GPS are left out unless IncludeInvalidGps is set. Without fullFps one
+		/// frame is kept per 1/targetFps seconds (one a second with no target). Sorted by time,
+		/// then device.
+		/// </summary>
+		public IEnumerable<SimplePmuMeasurement> GetSortedMeasurementsForValueDefinitionsOnly(IEnumerable<int> pmuIds, Obtarel.Collections.Range<long> timeRange, List<SimpleValueDefinition> channels, bool fullFps, FrameExportOptions options, Int32? targetFps = null)
+		{
+			var defs = channels.Select(c => new { c.Quantity, c.PhaseNumber }).Distinct().ToList();
+			var vectorMaps = defs.Where(d => d.Quantity == QuantityType.U || d.Quantity == QuantityType.I).Select(d => new VectorChannelMap(d.Quantity, d.PhaseNumber)).ToList();
+			var scalarMaps = defs.Where(d => d.Quantity != QuantityType.U && d.Quantity != QuantityType.I).Select(d => new ScalarChannelMap(d.Quantity, d.PhaseNumber)).ToList();
+
+			var sb = new StringBuilder("SELECT pm.ReportedTicks, pm.ExtendedFlags0,");
+			var index = 2;
+			foreach (var map in vectorMaps)
+				index = map.GetColumnNames(sb, "pm", index);
+			foreach (var map in scalarMaps)
+				index = map.GetColumnNames(sb, "pm", "mp", index);
+			sb.Length--;
+			sb.Append(" FROM PhasorMeasurement pm JOIN MeasurementPacket mp ON pm.ParentPacket_id = mp.ReportedTicks" +
+			          " WHERE pm.ReportedTicks >= @start AND pm.ReportedTicks <= @stop ORDER BY pm.ReportedTicks");
+
+			var ticksPerKept = fullFps ? 1 : TimeSpan.TicksPerSecond / Math.Max(1, targetFps ?? 1);
+			var result = new List<SimplePmuMeasurement>();
+			foreach (var pmuId in pmuIds)
+			{
+				var lastKept = long.MinValue;
+				foreach (var session in _measPartitionHelper.GetSessionsForRange(pmuId, timeRange, true))
+				using (var cmd = session.NhSession.Connection.CreateCommand())
+				{
+					cmd.CommandText = sb.ToString();
+					AddParameter(cmd, "start", timeRange.Start);
+					AddParameter(cmd, "stop", timeRange.End);
+					using (var reader = cmd.ExecuteReader())
+					{
+						while (reader.Read())
+						{
+							var ticks = reader.GetInt64(0);
+							if (!options.HasFlag(FrameExportOptions.IncludeInvalidGps) && ExtendedPhasorInfo.IsGpsInvalidFlagSet(reader.GetInt64(1)))
+								continue;
+							if (ticks / ticksPerKept == lastKept)
+								continue;
+							lastKept = ticks / ticksPerKept;
+
+							var measurement = new SimplePmuMeasurement { PmuId = pmuId, Timestamp = ticks };
+							measurement.SetValues(vectorMaps.Select(m => m.GetValue(reader)).ToList(), scalarMaps.Select(m => m.GetValue(reader)).ToList(),
+								new List<DigitalChannel64x>(), new List<ComputedValue>());
+							result.Add(measurement);
+						}
+					}
+				}
+			}
+			return result.OrderBy(m => m.Timestamp).ThenBy(m => m.PmuId).ToList();
+		}
+
+		private static void AddParameter(IDbCommand cmd, string name, object value)
+		{
+			var parameter = cmd.CreateParameter();
+			parameter.ParameterName = name;
+			parameter.Value = value;
+			cmd.Parameters.Add(parameter);
 		}
 
 		/// <summary>

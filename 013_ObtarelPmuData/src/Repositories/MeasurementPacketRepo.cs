@@ -8,8 +8,6 @@ using System.Data;
 using System.Linq;
 using Obtarel.Collections;
 using Obtarel.Pmu.Data.Partitioning;
-using Obtarel.Pmu.Data.Repositories.Helpers;
-using Obtarel.Pmu.Data.Partitioning.Helpers;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 

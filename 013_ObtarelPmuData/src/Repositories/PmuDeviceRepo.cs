@@ -6,7 +6,6 @@ namespace Obtarel.Pmu.Data.Repositories
 
     using log4net;
 
-    using Obtarel.Core.Data.Nhibernate.Repositories;
     using Obtarel.Data.NHibernate;
     using Obtarel.Pmu.Entities;
     using Obtarel.Pmu.Entities.RepoInterfaces;

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
-using Obtarel.Pmu.Data.QueryExpressions;
-using Obtarel.Pmu.Entities.Query;
 using Obtarel.Collections;
 using Obtarel.Extensions;
 

@@ -12,7 +12,7 @@ namespace Obtarel.Pmu.Entities.RepoInterfaces
     /// </summary>
     public interface IMeasurementPacketBaseRepo : IPmuPartitionedRepo<MeasurementPacket>
     {
-        IEnumerable<SimplePhasor> GetPhasors(IEnumerable<int> pmuIds, Range<long> timeRange, int resolution, FrameExportOptions options);
+        IEnumerable<SimplePhasor> GetPhasors(IEnumerable<int> pmuIds, Range<long> timeRange, int resolution, FrameExportOptions options = default);
         IEnumerable<SimplePhasor> GetPhasorsForAllDevices(long reportedTicks, FrameExportOptions options);
         IEnumerable<SimplePhasorStatus> GetPhasorStatuses(int pmuId, Range<long> timeRange, FrameExportOptions frameExportOptions);
 

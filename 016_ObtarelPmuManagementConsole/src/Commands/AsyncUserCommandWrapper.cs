@@ -3,7 +3,6 @@ using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.Pmu.Remoting.UserCommands;
 using log4net;
 using System;
-using Obtarel.Core.Extensions;
 using Obtarel.Pmu.Remoting.Dispatch;
 
 namespace Obtarel.Pmu.ManagementConsole.Commands

@@ -29,8 +29,8 @@ namespace Obtarel.Pmu.ManagementConsole.Commands
             _name = name;
         }
 
-        public PmuCommand(string name, bool enabled, Action command, bool confirmation = false)
-            : this(name, enabled, _ => command(), confirmation)
+        public PmuCommand(string name, bool enabled, Action action, bool confirmation = false)
+            : this(name, enabled, _ => action(), confirmation)
         {
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Obtarel.Core.Extensions;
 
 namespace Obtarel.Pmu.ManagementConsole.Commands
 {
@@ -11,7 +10,7 @@ namespace Obtarel.Pmu.ManagementConsole.Commands
     {
         #region Constructor
 
-        public PmuCommandCollection(string name, IEnumerable<IPmuCommand> childItems) : base(name, true, (Action<GuiContext>)null)
+        public PmuCommandCollection(string name, bool enabled, IEnumerable<IPmuCommand> childItems) : base(name, enabled, (Action<GuiContext>)null)
         {
             childItems.ThrowIfNull(nameof(childItems));
             Children = childItems;

@@ -10,14 +10,13 @@ using Obtarel.Extensions;
 using Obtarel.Parsing;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.ManagementConsole.Forms;
-using Obtarel.Pmu.ManagementConsole.Settings;
+using static Obtarel.Pmu.ManagementConsole.Settings;
 using Obtarel.Pmu.Remoting;
 using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.Pmu.Remoting.Dispatch;
 using Obtarel.Pmu.Remoting.UserCommands;
 using Obtarel.Threading;
-using Obtarel.Threading.ThreadManager;
-using Obtarel.Pmu.Remoting.Console;
+using static Obtarel.Threading.ThreadManager;
 using System.IO;
 using System.Windows.Forms;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using log4net;
-using Obtarel.Core.Extensions;
 
 namespace Obtarel.Pmu.ManagementConsole.Commands
 {

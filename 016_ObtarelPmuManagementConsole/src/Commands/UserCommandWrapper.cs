@@ -2,7 +2,6 @@ using System;
 using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.Pmu.Remoting.UserCommands;
 using log4net;
-using Obtarel.Core.Extensions;
 using Obtarel.Pmu.Remoting.Dispatch;
 
 namespace Obtarel.Pmu.ManagementConsole.Commands

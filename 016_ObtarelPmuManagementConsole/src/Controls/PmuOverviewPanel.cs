@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.ManagementConsole.Commands;
-using Obtarel.Pmu.ManagementConsole.Interfaces;
 using Obtarel.Pmu.Remoting;
 using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.Timers;
@@ -13,8 +12,6 @@ using Obtarel.WinForms.Controls;
 using System.Text;
 using System.Drawing;
 using Obtarel;
-using Obtarel.Utils;
-using Obtarel.Validation;
 
 namespace Obtarel.Pmu.ManagementConsole.Controls
 {
@@ -60,7 +57,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
         private StatusData _activePmuStatus;
 
         readonly DateTime _timeStartedLogging = TimeProvider.UtcNow.ToLocalTime();
-        private readonly ElapsedTimer _lastBusyTime = ElapsedTimer.Create(stopped: false);
+        private readonly ElapsedTimer _lastBusyTime = ElapsedTimer.Create(true);
         private long _updateCounter = 0;
 
         MeasPacketInfoDTO _lastPacket;

@@ -4,20 +4,16 @@ using System.Net;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using Obtarel.Core.Win32;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.Pmu.Remoting;
 using Obtarel.Extensions;
-using Obtarel.Logging;
 using Obtarel.MathExt;
 using Obtarel.WinForms.Controls;
 using Obtarel.WinForms.Forms;
-using Obtarel.WinForms.VdControl;
 using System.Net.NetworkInformation;
 using System.Globalization;
 using System.Collections.Generic;
-using Obtarel.Pmu.Messages.StdDataFrame;
 using Obtarel.Collections;
 
 namespace Obtarel.Pmu.ManagementConsole.Controls

@@ -38,6 +38,7 @@ namespace Obtarel.Weld.Configurator.Forms
 
 			_simpleViewTransferControl.StartButtonClicked += TransferForm_StartButtonClicked;
 			recListDataGrid.CurrentCellDirtyStateChanged += RecListDataGrid_CurrentCellDirtyStateChanged;
+			recListDataGrid.CellValueChanged += RecListDataGrid_CurrentCellDirtyStateChanged; // Mono sets a check box without a dirty state
 
 			FinishDownload();
 
@@ -347,7 +348,7 @@ namespace Obtarel.Weld.Configurator.Forms
 			}
 			if (InvokeRequired)
 			{
-				Invoke(new Action<IObtarelWeldRecord[]>(Success), records);
+				Invoke(new Action<IObtarelWeldRecord[]>(Success), new object[] { records });
 				return;
 			}
 			DownloadedRecords = records;

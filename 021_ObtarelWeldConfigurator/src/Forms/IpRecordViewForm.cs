@@ -74,6 +74,7 @@ namespace Obtarel.Weld.Configurator.Forms
 			var tab = TabPages.Cast<TabPage>().FirstOrDefault(t => t.Controls.Contains(editorView));
 			if (tab != null)
 			{
+				MainTabContainer.SelectedIndex = 0; // Mono keeps a removed selected tab's index
 				TabPages.Remove(tab);
 			}
 		}

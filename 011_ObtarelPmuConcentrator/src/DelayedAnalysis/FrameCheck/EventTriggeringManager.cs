@@ -13,7 +13,6 @@ using Obtarel.Pmu.Concentrator.CSockets.Parsers;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Threading;
-using Obtarel.Pmu.Concentrator.Remoting;
 
 namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
 {

@@ -26,11 +26,11 @@ namespace Obtarel.Pmu.Concentrator.Diagnostics.Consumers
         /// <summary>
         /// Restarted by each profiler dump received, so it measures the time since the last one.
         /// </summary>
-        private readonly ElapsedTimer _pingTimer = ElapsedTimer.Create(autoStart: true);
+        private readonly ElapsedTimer _pingTimer = ElapsedTimer.Create(true);
         /// <summary>
         /// Not started here, so it shows zero until the first Reset.
         /// </summary>
-        private readonly ElapsedTimer _timeSinceLastReq = ElapsedTimer.Create(autoStart: false);
+        private readonly ElapsedTimer _timeSinceLastReq = ElapsedTimer.Create(false);
 
         public DiagnosticDumper(IPmuContext ctx, ICommandDispatcher dispatcher)
         {

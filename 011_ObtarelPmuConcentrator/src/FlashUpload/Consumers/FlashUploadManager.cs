@@ -43,18 +43,18 @@ namespace Obtarel.Pmu.Concentrator.FlashUpload.Consumers
       /// Started when the manager is created and never reset here, so DeviceNotInUploadMode ignores
       /// everything for the first 10 seconds of this object's life.
       /// </summary>
-      private volatile ElapsedTimer _timeConnected = ElapsedTimer.Create(createStarted: true);
-      private readonly ElapsedTimer _timeStarted = ElapsedTimer.Create(createStarted: false);
-      private readonly ElapsedTimer _timeLastSent = ElapsedTimer.Create(createStarted: false);
+      private volatile ElapsedTimer _timeConnected = ElapsedTimer.Create(true);
+      private readonly ElapsedTimer _timeStarted = ElapsedTimer.Create(false);
+      private readonly ElapsedTimer _timeLastSent = ElapsedTimer.Create(false);
       /// <summary>
       /// Created started, so the 7 second "recently sent" check can pass for the very first page.
       /// </summary>
-      private readonly ElapsedTimer _timeLastPageSent = ElapsedTimer.Create(createStarted: true);
+      private readonly ElapsedTimer _timeLastPageSent = ElapsedTimer.Create(true);
       /// <summary>
       /// Created stopped, so the first R2 WaitingEraseRequest passes the 20 second check only if a
       /// stopped timer reports at least 20 seconds elapsed.
       /// </summary>
-      private readonly ElapsedTimer _timeLastEraseReqSent = ElapsedTimer.Create(createStarted: false);
+      private readonly ElapsedTimer _timeLastEraseReqSent = ElapsedTimer.Create(false);
       /// <summary>
       /// Re-sends the start request every 40 seconds while in Waiting mode. ChangeUploadMode stops
       /// it in every other mode.

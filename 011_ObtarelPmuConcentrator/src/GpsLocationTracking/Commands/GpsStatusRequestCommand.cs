@@ -3,7 +3,6 @@
  * GPSINF parsers.
  */
 using Obtarel.Connections.Commands;
-using Obtarel.Connections.Validators;
 using Obtarel.Conversion;
 using Obtarel.Extensions;
 

@@ -2,7 +2,6 @@ namespace Obtarel.Pmu.Concentrator.Harmonics.Commands {
 	using global::Obtarel.Extensions;
 	using global::Obtarel.Pmu.Entities;
 	using global::Obtarel.Connections.Commands;
-	using global::Obtarel.Pmu.Messages.UnitMessages;
 
 	/// <summary>
 	/// Extended protocol request for one harmonic list by its counter.

@@ -3,7 +3,6 @@ using Obtarel.Pmu.Concentrator.Harmonics.Messages;
 using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Pmu.Messages;
-using Obtarel.Pmu.Protocols;
 using Obtarel.Parsing;
 using Obtarel.Pmu.Parsing;
 using Obtarel.Pmu.Entities;

@@ -1,5 +1,4 @@
 using Obtarel.Pmu.Parsing.ObtarelPacketStructs;
-using Obtarel.Pmu.Protocols;
 using Obtarel.Connections.Commands;
 
 namespace Obtarel.Pmu.Concentrator.LocalTriggering.Commands

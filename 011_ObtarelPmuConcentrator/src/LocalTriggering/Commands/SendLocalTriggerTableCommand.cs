@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Concentrator.LocalTriggering.Parsers;
-using Obtarel.Pmu.Protocols;
 using Obtarel.Connections.Commands;
 using Obtarel.Extensions;
 

@@ -2,7 +2,6 @@ using System;
 using Obtarel.Collections;
 using Obtarel.Conversion;
 using Obtarel.Pmu.Entities;
-using Obtarel.Pmu.Protocols;
 using Obtarel.Parsing;
 
 namespace Obtarel.Pmu.Concentrator.LocalTriggering.Parsers

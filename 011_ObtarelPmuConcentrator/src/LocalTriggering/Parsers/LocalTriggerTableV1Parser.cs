@@ -5,7 +5,6 @@ using Obtarel.Conversion;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Parsing;
 using Obtarel.Pmu.Parsing.ObtarelPacketStructs;
-using Obtarel.Pmu.Protocols;
 using Obtarel.Parsing;
 
 namespace Obtarel.Pmu.Concentrator.LocalTriggering.Parsers

@@ -11,7 +11,6 @@ using Obtarel.Pmu.Concentrator.Logs.Messages;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Concentrator.PmuState.Messages;
-using Obtarel.Pmu.Concentrator.Server.Queries;
 using Obtarel.Threading;
 
 namespace Obtarel.Pmu.Concentrator.Logs.Consumers

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using log4net;
 using Obtarel.Collections;
 using Obtarel.Connections.Commands;
-using Obtarel.Connections.Commands.Robust;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Entities;
 

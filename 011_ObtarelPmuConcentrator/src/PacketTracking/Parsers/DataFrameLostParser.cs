@@ -3,7 +3,6 @@ using log4net;
 using Obtarel.Collections;
 using Obtarel.Conversion;
 using Obtarel.Parsing;
-using Obtarel.Parsing.Streams;
 using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Messages;

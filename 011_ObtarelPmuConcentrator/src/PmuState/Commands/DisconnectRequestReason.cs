@@ -1,17 +1,12 @@
 using Obtarel.Connections;
 using Obtarel.Connections.Commands;
 using Obtarel.Pmu.Concentrator.FlashUpload;
-using Obtarel.Pmu.Concentrator.RemoteConfig.Emitters;
 using Obtarel.Pmu.C37_118.Messages;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Messages;
-using Obtarel.Pmu.R2.Messages.C37118;
 using Obtarel.Pmu.Remoting.UserCommands;
-using Obtarel.Pmu.Super.Messages.Commands;
-using Obtarel.Pmu.Alvedex;
 using Obtarel.Timers;
 using Obtarel.Pmu.Concentrator.BurstRequests;
-using Obtarel.Pmu.Concentrator.Remote.Emitters;
 
 namespace Obtarel.Pmu.Concentrator.PmuState.Commands
 {

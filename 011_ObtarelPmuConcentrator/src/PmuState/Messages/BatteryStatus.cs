@@ -1,9 +1,7 @@
 using System;
 using Obtarel.Pmu.Entities;
 using Obtarel.Core;
-using Obtarel.Core.Flash;
 using Obtarel.MathExt.Filters;
-using Obtarel.Media.Strings;
 using Obtarel.Diagnostics;
 
 

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Obtarel.Collections.ObjectPool;
 using Obtarel.Pmu.Entities;
 using Obtarel.Core;
 using Obtarel.Pmu.Concentrator.PmuState.Commands;
 using Obtarel.Pmu.Concentrator.Watchdog;
 using Obtarel.Pmu.Messages;
-using Obtarel.Pmu.ObtarelLink.ActionResults;
 using Obtarel.Collections;
 using System.Threading;
 

@@ -1,11 +1,9 @@
 using System;
-using Obtarel.Collections.ObjectPool;
 using Obtarel.Pmu.Entities;
 using Obtarel.Core;
 using Obtarel.Pmu.Concentrator.PmuState.Commands;
 using Obtarel.Pmu.Concentrator.Watchdog;
 using Obtarel.Pmu.Messages;
-using Obtarel.Pmu.ObtarelLink.ActionResults;
 using System.Threading;
 using System.Collections.Concurrent;
 using Obtarel.Connections.Commands;

@@ -1,9 +1,6 @@
-using Obtarel.Collections.ObjectPool;
 using Obtarel.Core;
 using Obtarel.Pmu.Concentrator.Watchdog;
 using Obtarel.Pmu.Entities;
-using Obtarel.Pmu.ObtarelLink.ActionResults;
-using Obtarel.Media.Strings;
 
 namespace Obtarel.Pmu.Concentrator.PmuState.Messages
 {

@@ -1,4 +1,3 @@
-using Obtarel.Collections.TimeSeries;
 using Obtarel.Diagnostics;
 using Obtarel.Pmu.Entities;
 using Obtarel.MathExt.Filters;

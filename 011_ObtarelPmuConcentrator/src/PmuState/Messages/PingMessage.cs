@@ -3,7 +3,6 @@ using Obtarel.Core;
 using Obtarel.Pmu.Concentrator.PmuState.Commands;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Messages;
-using Obtarel.Pmu.ObtarelLink.ActionResults;
 
 namespace Obtarel.Pmu.Concentrator.PmuState.Messages
 {

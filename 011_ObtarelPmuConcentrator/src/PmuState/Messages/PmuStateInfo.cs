@@ -1,10 +1,7 @@
 using System;
 using Obtarel.Collections;
-using Obtarel.Collections.ObjectPool;
-using Obtarel.Core.Flash;
 using Obtarel.Pmu.Concentrator.Watchdog;
 using Obtarel.Pmu.Entities;
-using Obtarel.Pmu.ObtarelLink.ActionResults;
 
 namespace Obtarel.Pmu.Concentrator.PmuState.Messages
 {

@@ -1,7 +1,6 @@
 using System;
 using log4net;
 using Obtarel.Parsing;
-using Obtarel.Pmu.Concentrator.Commands.Sources;
 using Obtarel.Pmu.Concentrator.PmuState.Messages;
 using Obtarel.Pmu.Entities;
 

@@ -3,7 +3,6 @@ using log4net;
 using Obtarel.Conversion;
 using Obtarel.Collections;
 using Obtarel.Parsing;
-using Obtarel.Pmu.Concentrator.Commands.Sources;
 using Obtarel.Pmu.Concentrator.PmuState.Messages;
 using Obtarel.Pmu.Entities;
 using Obtarel.Extensions;

@@ -2,7 +2,6 @@ using Obtarel.Collections;
 using Obtarel.Conversion;
 using Obtarel.Parsing;
 using Obtarel.Extensions;
-using Obtarel.Pmu.Concentrator.Commands.Sources;
 using Obtarel.Pmu.Concentrator.PmuState.Messages;
 
 namespace Obtarel.Pmu.Concentrator.PmuState.Parsers

@@ -1,9 +1,6 @@
 using System;
 using Obtarel.Collections;
 using Obtarel.Parsing;
-using Obtarel.Pmu.Concentrator.Commands;
-using Obtarel.Pmu.Concentrator.Commands.Algorithms;
-using Obtarel.Pmu.Concentrator.Commands.Sources;
 using Obtarel.Pmu.Concentrator.PmuState.Messages;
 
 namespace Obtarel.Pmu.Concentrator.PmuState.Parsers

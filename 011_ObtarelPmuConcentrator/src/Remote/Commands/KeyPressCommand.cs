@@ -2,7 +2,6 @@ using Obtarel.Extensions;
 using Obtarel.Pmu.Concentrator.Remote.Messages;
 using Obtarel.Connections.Commands;
 using Obtarel.Connections.Ports;
-using Obtarel.Connections.Tcp;
 
 namespace Obtarel.Pmu.Concentrator.Remote.Commands
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Obtarel.Connections.Commands;
-using Obtarel.Connections.Tcp;
 using Obtarel.Connections.Ports;
 
 namespace Obtarel.Pmu.Concentrator.Remote.Commands

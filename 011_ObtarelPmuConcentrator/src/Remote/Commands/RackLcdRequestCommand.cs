@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Obtarel.Connections.Commands;
 using Obtarel.Connections.Ports;
-using Obtarel.Connections.Tcp;
 
 namespace Obtarel.Pmu.Concentrator.Remote.Commands
 {

@@ -1,6 +1,5 @@
 using Obtarel.Connections.Commands;
 using Obtarel.Connections.Ports;
-using Obtarel.Connections.Tcp;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Concentrator.Remote.Messages;
 

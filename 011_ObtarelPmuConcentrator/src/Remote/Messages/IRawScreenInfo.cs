@@ -1,4 +1,3 @@
-using Obtarel.Pmu.Alvedex;
 using System;
 
 namespace Obtarel.Pmu.Concentrator.Remote.Messages

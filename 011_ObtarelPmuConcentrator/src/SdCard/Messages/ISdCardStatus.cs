@@ -1,4 +1,3 @@
-using Obtarel.NumericExt;
 using Obtarel.Pmu.Entities;
 
 namespace Obtarel.Pmu.Concentrator.SdCard.Messages

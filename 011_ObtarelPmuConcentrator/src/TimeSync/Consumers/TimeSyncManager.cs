@@ -22,7 +22,7 @@ namespace Obtarel.Pmu.Concentrator.TimeSync.Consumers
     private readonly ICommandDispatcher _cmdDisp;
     private byte _reqCounter;
     private List<RoundtripSyncInfo> _responses;
-    private readonly ElapsedTimer _timeSinceSyncReq = ElapsedTimer.Create(startNow: true);
+    private readonly ElapsedTimer _timeSinceSyncReq = ElapsedTimer.Create(true);
 
     public TimeSyncManager(IPmuContext pmuctx, ICommandDispatcher cmdDispatcher)
     {

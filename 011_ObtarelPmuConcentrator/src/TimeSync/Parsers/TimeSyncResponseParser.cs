@@ -1,5 +1,4 @@
 using Obtarel.Collections;
-using Obtarel.Connections.Ascii.Parsers;
 using Obtarel.Extensions;
 using Obtarel.Parsing;
 using Obtarel.Pmu.Concentrator.TimeSync.Messages;

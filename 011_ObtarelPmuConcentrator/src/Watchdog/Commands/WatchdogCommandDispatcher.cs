@@ -89,7 +89,7 @@ namespace Obtarel.Pmu.Concentrator.Watchdog.Commands
 		private readonly object _portLock = new object();
 		private readonly AutoResetEvent _itemProducedEvent = new AutoResetEvent(false);
 		private ElapsedTimer _timeLastSent = ElapsedTimer.Create();
-		private ElapsedTimer _disconnectRequestSentTime = ElapsedTimer.Create(stop:false);
+		private ElapsedTimer _disconnectRequestSentTime = ElapsedTimer.Create(true);
 
 		#region Sending
 
@@ -328,7 +328,7 @@ namespace Obtarel.Pmu.Concentrator.Watchdog.Commands
 					// the sending of the disconnect request... that way the outside world can wait until sent
 					_disconnecting = true;
 					_disconnectRequestQueued = true;
-					_disconnectRequestSentTime = ElapsedTimer.Create(stop:false);							
+					_disconnectRequestSentTime = ElapsedTimer.Create(true);							
 					var reason = ((DisconnectRequestCommand) command).Reason;
 					Log.Warn("Disconnect notification queued for sending (reason: ", reason.ToString(), ")");
 				}

@@ -1,4 +1,3 @@
-using Obtarel.Pmu.R2.Messages.Waveform;
 using Obtarel.Pmu.Remoting.UserCommands;
 using System.Collections.Generic;
 

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Obtarel.Collections;
-using Obtarel.Pmu.DataAccess.Archiver;
 
 namespace Obtarel.Pmu.Concentrator.Waveforms.Messages
 {
