@@ -16,9 +16,9 @@ namespace Obtarel.Extensions
     public static string[] SplitIntoLines(this string value) => value.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
 
     /// <summary>
-    /// The first length characters, or the whole text when it is shorter.
+    /// The first length characters, or the whole text when it is shorter (the name other callers use for LimitLength).
     /// </summary>
-    public static string Left(this string value, int length) => value.Length <= length ? value : value.Substring(0, length);
+    public static string Left(this string value, int length) => value.LimitLength(length);
 
     /// <summary>
     /// Letters without their accents: "Příliš" gives "Prilis".
