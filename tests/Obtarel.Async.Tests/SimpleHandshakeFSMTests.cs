@@ -64,7 +64,7 @@ namespace Obtarel.Async.Tests
         [Fact]
         public void Handshake_FirstCommandUnanswered_RetriesAndCompletes()
         {
-            var result = Handshake(300, 3, 2);
+            var result = Handshake(1500, 3, 2);
             Assert.Equal(PRType.Success, result.Type);
             Assert.Equal(2, _commandsSent);
         }

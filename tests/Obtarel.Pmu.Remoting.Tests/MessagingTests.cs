@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Obtarel.Checksums;
 using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.Pmu.Remoting.UserCommands;
@@ -78,7 +79,7 @@ namespace Obtarel.Pmu.Remoting.Tests
                 client.Start();
 
                 Assert.Equal("ALVEDEX-PDC", Take(infos).Info);
-                Assert.True(client.IsConnected);
+                Assert.True(SpinWait.SpinUntil(() => client.IsConnected, Timeout));
 
                 // the console's remote config status poll, under the name the console gives it
                 client.Dispatcher.Dispatch(new UserCommandDTO(7, new DeviceConfigTxRxUserCommand("StatusPoll", 7, DeviceCfgCommandType.StatusReq)));

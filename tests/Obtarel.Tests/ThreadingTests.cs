@@ -9,12 +9,14 @@ namespace Obtarel.Tests
   public class ThreadingTests
   {
     /// <summary>
-    /// Blocks the first Elapsed handler for about twelve intervals, then counts the handler runs
-    /// shortly after the release, and the largest number of handlers running at once.
+    /// Blocks the first Elapsed handler until the pool has run a work item queued after it (so
+    /// every tick raised so far has been handled or dropped) and a few more intervals have passed,
+    /// then counts the handler runs shortly after the release, and the most handlers at once.
     /// </summary>
     private static (int runs, int maxInside) RunBlockedTimer(ConcurrencyMode mode)
     {
       var gate = new ManualResetEventSlim(false);
+      var entered = new ManualResetEventSlim(false);
       int runs = 0, inside = 0, maxInside = 0;
       using (var timer = new Timer("test", 50, mode | ConcurrencyMode.NoWarningForSkippedEvents))
       {
@@ -22,11 +24,20 @@ namespace Obtarel.Tests
         {
           var now = Interlocked.Increment(ref inside);
           if (now > maxInside) maxInside = now;
-          if (Interlocked.Increment(ref runs) == 1) gate.Wait();
+          if (Interlocked.Increment(ref runs) == 1)
+          {
+            entered.Set();
+            gate.Wait();
+          }
           Interlocked.Decrement(ref inside);
         };
         timer.Start();
-        Thread.Sleep(600);
+        Assert.True(entered.Wait(10000));
+        Thread.Sleep(300);
+        var poolFree = new ManualResetEventSlim(false);
+        ThreadPool.QueueUserWorkItem(_ => poolFree.Set());
+        Assert.True(poolFree.Wait(10000));
+        Thread.Sleep(300);
         gate.Set();
         Thread.Sleep(25);
         var result = (Volatile.Read(ref runs), maxInside);
