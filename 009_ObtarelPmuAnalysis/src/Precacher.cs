@@ -227,7 +227,7 @@ namespace Obtarel.Pmu.Analysis
             _log.Debug($"Building cache for interval {partialRange.Start.ToDateTimeUtc():yyyy-MM-dd HH:mm:ss} to {partialRange.End.ToDateTimeUtc():yyyy-MM-dd HH:mm:ss}, Interval = {interval}, Include invalid gps = {options.IncludeInvalidGps} ...");
             // Copied because the steps below overwrite devices, reference and definitions, while
             // the caller reuses its settings for the next slice and interval.
-            options = options.DeepCopy();
+            options = options.Clone();
             if (quantities != null && quantities.Length > 0)
             {
                 // check if we need to build diff cache
@@ -467,7 +467,7 @@ namespace Obtarel.Pmu.Analysis
         /// </summary>
         private IEnumerable<ValueDefinition> GetDefs(IEnumerable<string> qtys)
         {
-            return qtys.SelectMany(t => ValueDefNameHelper.GetDefinitionsFromChannelName(t, true));
+            return qtys.SelectMany(t => ValueDefNameHelper.GetDefinitionsFromChannelName(t, true, false));
         }
 
         /// <summary>

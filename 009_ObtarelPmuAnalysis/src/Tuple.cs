@@ -2,10 +2,11 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 
-namespace Obtarel.Pmu.Analysis
+namespace Obtarel.Pmu
 {
     /// <summary>
-    /// Immutable pair of values.
+    /// Immutable pair of values. It stands in namespace Obtarel.Pmu, so the analysis and the
+    /// concentrator find it before System.Tuple; Item1 and Item2 keep System.Tuple's names.
     /// </summary>
     public struct Tuple<T1, T2> : IEquatable<Tuple<T1, T2>>
     {
@@ -23,6 +24,10 @@ namespace Obtarel.Pmu.Analysis
             [DebuggerStepThrough]
             get { return _second; }
         }
+
+        public T1 Item1 => _first;
+
+        public T2 Item2 => _second;
 
         [DebuggerStepThrough]
         public Tuple(T1 first, T2 second)

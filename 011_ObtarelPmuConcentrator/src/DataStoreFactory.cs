@@ -218,7 +218,7 @@ namespace Obtarel.Pmu.Concentrator
                         RawFrame rawFrame = new RawFrame
                         {
                             GridFrequency = (int)parent.GridFreq,
-                            NativeFlags = lastPacket.NativeFlags ?? 0,
+                            NativeFlags = lastPacket.NativeFlags,
                             PmuId = (ushort)id,
                             TicksOffset = 0
                         };
@@ -257,7 +257,7 @@ namespace Obtarel.Pmu.Concentrator
                 store = new MissingHarmonicsList(
                     dto.Ranges
                         .Where(r => r.StartCounter != 0)
-                        .Select(r => new StatusRange<HarmListCommStatus>(new Range<uint>(r.StartCounter, r.EndCounter), (HarmListCommStatus)r.Status))
+                        .Select(r => (IStatusRange<HarmListCommStatus>)new StatusRange<HarmListCommStatus>(new Range<uint>(r.StartCounter, r.EndCounter), (HarmListCommStatus)r.Status))
                         .ToList()
                         );
             }
@@ -285,7 +285,7 @@ namespace Obtarel.Pmu.Concentrator
             if (dto != null)
             {
                 store = new MissingHarmonicsLegacyList(
-                    dto.Ranges.Select(r => new StatusRange<HarmListCommStatus>(new Range<uint>(r.StartCounter, r.EndCounter), (HarmListCommStatus)r.Status)).ToList()
+                    dto.Ranges.Select(r => (IStatusRange<HarmListCommStatus>)new StatusRange<HarmListCommStatus>(new Range<uint>(r.StartCounter, r.EndCounter), (HarmListCommStatus)r.Status)).ToList()
                     );
             }
             else
@@ -699,7 +699,7 @@ namespace Obtarel.Pmu.Concentrator
             {
                 return new SdMemoryStatus()
                 {
-                    SdMemoryInfo = new SdMemoryInfo(hasRealResults: false, nonEmptyMapExists: false, hasError: false, startTimestamp: 0, endTimestamp: 0, totalCounterRange: 0, sdMemoryTimeSpan: null)
+                    SdMemoryInfo = new SdMemoryInfo()
                 };
             }
             // The start is clamped to the lowest valid counter and the end is never below the
@@ -710,8 +710,8 @@ namespace Obtarel.Pmu.Concentrator
             var end = Math.Max(total.End, start);
             var returnMe = new SdMemoryStatus()
             {
-                SdMemoryInfo = new SdMemoryInfo(hasRealResults: false, nonEmptyMapExists: true, hasError: false,
-                    startTimestamp: start, endTimestamp: SettingsHelper<Settings>.Current.CommMonitor.LowestValidMessageCounter, totalCounterRange: end, sdMemoryTimeSpan: null)
+                SdMemoryInfo = new SdMemoryInfo(receivedSd: false, receivedFlash: false, sdReady: false,
+                    oldestFlash: start, oldestSd: start, current: end, capacity: null)
             };
             return returnMe;
         }

@@ -86,7 +86,7 @@ namespace Obtarel.Pmu.Data {
         /// Looks up the key and never creates a partition unless createIfNeeded is set. Returns
         /// null when the predicate rejects the partition.
         /// </summary>
-        public PartitionInfo<PmuTimePartitionKey> GetPartition(int pmuId, long ticks, bool createIfNeeded,
+        public PartitionInfo<PmuTimePartitionKey> GetPartition(int pmuId, long ticks, bool createIfNeeded = false,
                                                                bool stateless = false) {
             var key = PartitionManager.KeyManager.GetKey(pmuId, ticks, createIfNeeded, stateless);
             var partition = PartitionManager.GetPartition(key);

@@ -13,6 +13,7 @@ namespace Obtarel.Pmu.DiskData
         /// Parsed successfully
         /// </summary>
         ParsedSuccessfully = 0x00000000,
+        None = ParsedSuccessfully,
         /// <summary>
         /// CRC error, data corrupted
         /// </summary>

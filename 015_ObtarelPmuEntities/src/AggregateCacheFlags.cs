@@ -12,6 +12,15 @@ namespace Obtarel.Pmu.Entities
         Processed = 1,
         IncompleteBlock = 2,
         InvalidBlock = 4,
-        Compressed = 8
+        Compressed = 8,
+
+        // Names used by the other parts.
+        HasData = Processed,
+        IsInvalid = InvalidBlock,
+        IsNaN = None,
+        FrameExistedAndHadData = Processed,
+        IncompleteFrame = IncompleteBlock,
+        InvalidFrame = InvalidBlock,
+        DataCompressed = Compressed,
     }
 }

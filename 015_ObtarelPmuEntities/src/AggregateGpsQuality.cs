@@ -7,6 +7,13 @@ namespace Obtarel.Pmu.Entities
     {
         GpsValid = 0,
         ContainsInvalidGps = 1,
-        ChildGpsExcluded = 2
+        ChildGpsExcluded = 2,
+
+        // Names used by the other parts.
+        Valid = GpsValid,
+        InvalidOnlySample = ContainsInvalidGps,
+        AllInvalid = ChildGpsExcluded,
+        InvalidGps = ContainsInvalidGps,
+        ExcludedForImportance = ChildGpsExcluded,
     }
 }

@@ -18,5 +18,12 @@ namespace Obtarel.Pmu.Entities
         Abs = Magnitude,
         Freq = Frequency,
         Imag = Imaginary,
+        Analog = Magnitude,
+        Phasor = 6,
+        Fundamental = 7,
+        Oscillation = 8,
+        // Names the concentrator (011) uses.
+        Source = 9,
+        Status = 10,
     }
 }

@@ -3,7 +3,7 @@ namespace Obtarel.Pmu.Entities
     /// <summary>
     /// Groups of quantities and processings that the analysis treats alike.
     /// </summary>
-    public static class AnalysisQuantityExt
+    public static partial class AnalysisQuantityExt
     {
         public static bool IsQuantityHarmonic(this QuantityType q) => q == QuantityType.VoltageHarmonic || q == QuantityType.CurrentHarmonic;
 

@@ -24,5 +24,23 @@ namespace Obtarel.Pmu.Entities
         Zero0 = ZeroSym,
         Primary = Phase,
         Single = Phase,
+        Pn = Phase,
+        L1 = Phase,
+        Phasor = Phase,
+        Pp = PosSym,
+        SymPositive = PosSym,
+        None = Undefined,
+        Nothing = Undefined,
+        NotSpecified = Undefined,
+        Rms = 6,
+        Raw = 7,
+        Rofi = 8,
+        AvgPmuUangle = 9,
+        // Names the concentrator (011) uses.
+        Voltage_P_N = 10,
+        Voltage_P_P = 11,
+        Current_0 = 12,
+        Harmonic = 13,
+        Constant = 14,
     }
 }

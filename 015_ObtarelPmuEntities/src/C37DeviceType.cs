@@ -10,6 +10,9 @@ namespace Obtarel.Pmu.Entities
         ABB_RES_521 = 1,
         SEL_421,
         FLEXITRAN_PMU,
-        FLEXITRAN_PDC
+        FLEXITRAN_PDC,
+        // Names the concentrator (011) uses: a plain PMU, or a relay (IED).
+        PMU = OBTAREL_PMU_R1,
+        IED = 5,
     }
 }

@@ -8,6 +8,11 @@ namespace Obtarel.Pmu.Entities
         PresentButNotCharging = 0,
         TrickleCharging = 1,
         RapidCharging = 2,
-        NotPresent = 3
+        NotPresent = 3,
+        NoBattery = NotPresent,
+        RapidCharge = RapidCharging,
+        TrickleCharge = TrickleCharging,
+        // Name the concentrator (011) uses: no status known.
+        Invalid = -1,
     }
 }

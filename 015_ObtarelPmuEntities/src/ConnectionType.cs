@@ -8,6 +8,9 @@ namespace Obtarel.Pmu.Entities
         FourWire = 0,
         ThreeWire = 1,
         Wye = FourWire, LineToLineYConnection = ThreeWire,
-        Delta = ThreeWire, LL = ThreeWire
+        Delta = ThreeWire, LL = ThreeWire,
+        // Names the concentrator (011) uses.
+        WYE = FourWire,
+        DELTA = ThreeWire,
     }
 }

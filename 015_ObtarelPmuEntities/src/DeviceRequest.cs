@@ -5,7 +5,7 @@ namespace Obtarel.Pmu.Entities
     /// <summary>
     /// The part of an export request that one device serves.
     /// </summary>
-    public class DeviceRequest
+    public partial class DeviceRequest
     {
         public virtual long Id { get; protected set; }
         public virtual ExportRequest ParentRequest { get; set; }

@@ -17,6 +17,25 @@ namespace Obtarel.Pmu.Entities
         VoltageNegSymOffsetFromNominal = 16,
         VoltageNegSymOffsetFromLP = 32,
         EventInFirstWindow = 128,
+        // Names the concentrator (011) uses; the ten trigger types of the device's table come
+        // first, in the table's wire order.
+        VoltageMean = VoltageOffsetFromNominal,
+        CurrentMean = 256,
+        FrequencyInstant = FrequencyOffsetFromNominal,
+        ActivePowerMean = 512,
+        ReactivePowerMean = 1024,
+        ApparentPowerMean = 2048,
+        HarmPhaseATHD = 4096,
+        InstantRateOfChangeOfFrequency = 8192,
+        PositiveSequenceVoltageMean = 16384,
+        NegativeSequenceVoltageMean = VoltageNegSymOffsetFromNominal,
+        FreqThreshold = FrequencyOffsetFromNominal,
+        VmagThreshold = VoltageOffsetFromNominal,
+        DfLowTreshold = InstantRateOfChangeOfFrequency,
+        Dynamic = InstantRateOfChangeOfFrequency,
+        Timer = 32768,
+        ExternalTrigger = 65536,
+        Unknown = 64,
     }
 
     /// <summary>
@@ -45,6 +64,17 @@ namespace Obtarel.Pmu.Entities
         LineAngleDiff2 = 31,
         LineAngleDiff3 = 32,
         LineAngleDiff4 = 33,
+        // Names the concentrator (011) uses.
+        None = NotNative,
+        VoltagePhAngle = 40,
+        CurrentAbs = 41,
+        CurrentPhAngle = 42,
+        FrequencyAbs = 43,
+        RocofAbs = 44,
+        FlickerAbs = 45,
+        FlickerPt = 46,
+        PtAbs = 47,
+        PtPhAngle = 48,
     }
 
     /// <summary>
@@ -59,6 +89,12 @@ namespace Obtarel.Pmu.Entities
         LinkOfflineTooLong = 2,
         GpsInvalid = 4,
         EventTriggered = 8,
+        GSM = 16,
+        NONE = None,
+        // Names the concentrator (011) uses.
+        Offline = LinkOfflineTooLong,
+        FramesPerSecond = 32,
+        ExportOnly = 64,
     }
 
     /// <summary>
@@ -73,6 +109,8 @@ namespace Obtarel.Pmu.Entities
         OfflineAnalysis = 4,
         DetectedMultipleTimes = 8,
         FastC37118Detection = 16,
+        // Name the concentrator (011) uses: an event joined with one found before.
+        Merged = 32,
     }
 
     /// <summary>
@@ -83,5 +121,10 @@ namespace Obtarel.Pmu.Entities
         Unchanged = 0,
         Open = 1,
         Closed = 2,
+        // Names the concentrator (011) uses.
+        Undefined = Unchanged,
+        Off = Open,
+        On = Closed,
+        Opened = Open,
     }
 }

@@ -7,7 +7,7 @@ namespace Obtarel.Pmu.Entities
     /// A user's request to export a time range of several devices, with one DeviceRequest per
     /// device.
     /// </summary>
-    public class ExportRequest
+    public partial class ExportRequest
     {
         public virtual long Id { get; protected set; }
         public virtual string Name { get; set; }

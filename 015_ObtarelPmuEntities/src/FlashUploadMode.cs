@@ -11,6 +11,12 @@ namespace Obtarel.Pmu.Entities
         SendingPages = 3,
         FinalCrcCheck = 4,
         Finalizing = 5,
-        Finished = 6
+        Finished = 6,
+        // Names the concentrator (011) uses.
+        Stopped = Idle,
+        Waiting = InitialStartRequest,
+        EraseInProgress = R2RequestingFlashErase,
+        RequestingCrcCheck = FinalCrcCheck,
+        WaitingFinalizeConfirmation = Finalizing,
     }
 }

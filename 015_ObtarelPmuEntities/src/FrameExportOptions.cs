@@ -11,6 +11,16 @@ namespace Obtarel.Pmu.Entities
         None = 0,
         IncludeInvalidGps = 0x01,
         ApplyCompensation = 0x02,
-        AllowSetupCaching = 0x04
+        AllowSetupCaching = 0x04,
+
+        // Names used by the other parts.
+        AllowInvalidGps = IncludeInvalidGps,
+        AmplitudeCompensationsAndFrequencyMultipliers = ApplyCompensation,
+        DeltaPhiCompOnly = ApplyCompensation,
+        IncludeNonGpsPackets = IncludeInvalidGps,
+        // Names the concentrator (011) uses: which times a read frame carries.
+        WithPmuTime = 0x08,
+        WithGpsTime = 0x10,
+        WithGpsPmuTime = WithPmuTime | WithGpsTime,
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Obtarel.Pmu.Entities
 {
     /// <summary>
@@ -12,6 +14,11 @@ namespace Obtarel.Pmu.Entities
         /// Whole seconds of the reported time minus the counter, as FrameRange computes it.
         /// </summary>
         public virtual long GetTimeToCounterOffset() => FrameRange.GetTimeToCounterOffset(ReportedTicks, (uint)MessageCounter);
+
+        /// <summary>
+        /// The counter this frame's offset gives to another time, one counter a second.
+        /// </summary>
+        public virtual uint TimeToCounter(long ticks) => (uint)(ticks / TimeSpan.TicksPerSecond - GetTimeToCounterOffset());
 
         public override string ToString() => $"[Counter:{MessageCounter}, Ticks:{ReportedTicks}]";
     }

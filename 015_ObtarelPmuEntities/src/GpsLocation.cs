@@ -3,7 +3,7 @@ namespace Obtarel.Pmu.Entities
     /// <summary>
     /// A named place in degrees of latitude and longitude. Id 0 means not yet stored.
     /// </summary>
-    public class GpsLocation
+    public partial class GpsLocation
     {
         protected GpsLocation()
         {

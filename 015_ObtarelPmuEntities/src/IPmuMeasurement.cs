@@ -14,6 +14,7 @@ namespace Obtarel.Pmu.Entities
     {
         new int PmuId { get; set; }
         new long Timestamp { get; set; }
+        long ReportedTicks { get; }
     }
 
     /// <summary>

@@ -10,6 +10,7 @@ namespace Obtarel.Pmu.Entities
         public int PmuId { get; set; }
         public FixedDecimal3 NominalVoltage { get; set; }
         public byte ConfigCounter { get; set; }
+        public ConnectionType ConnectionType { get; set; }
         public List<LocalTrigger> Triggers { get; } = new List<LocalTrigger>();
 
         public override string ToString() => $"Trigger setup of Pmu {PmuId}: UNom {NominalVoltage}, config {ConfigCounter}, {Triggers.Count} triggers";

@@ -40,7 +40,7 @@ namespace Obtarel.Pmu.Entities
     /// phases 0-3, then current phases 0-3), the source phase it is read from, or
     /// DisconnectedPhase; a null Rewiring reads every phase from itself.
     /// </summary>
-    public class MeasurementGroup : IHasPmuId
+    public partial class MeasurementGroup : IHasPmuId
     {
         public const byte DisconnectedPhase = 0xFF;
 

@@ -49,6 +49,8 @@ namespace Obtarel.Pmu.Entities
 
         public virtual int MeasurementCount => Measurements.Count;
 
+        public virtual IList<PhasorMeasurement> Phasors => Measurements;
+
         public virtual DateTime ReportedTimeUtc => new DateTime(ReportedTicks, DateTimeKind.Utc);
 
         /// <summary>

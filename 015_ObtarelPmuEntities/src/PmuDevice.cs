@@ -5,7 +5,7 @@ namespace Obtarel.Pmu.Entities
     /// <summary>
     /// A device known to the concentrator, found by its network id.
     /// </summary>
-    public class PmuDevice
+    public partial class PmuDevice
     {
         protected PmuDevice()
         {

@@ -209,6 +209,8 @@ namespace Obtarel.Pmu.Entities
             Log.Info(AddPmuInfo(messages));
         }
 
+        public bool Enabled => Log.IsInfoEnabled;
+
         public bool IsDebugEnabled
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]

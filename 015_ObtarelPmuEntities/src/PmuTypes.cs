@@ -42,6 +42,34 @@ namespace Obtarel.Pmu.Entities
         PmuIv = ObtarelRackPMU_R2,
         PMU = ObtarelRackPMU_R2,
         ObtarelLink = TransmitsOverObtarelLink,
+        Pmu = ObtarelPMU_Portable_or_RackV1,
+        Modem = ObtarelPMU_Portable_or_RackV1,
+        StarLINK = TransmitsOverObtarelLink,
+        NonTcpMediumHardwarePresent = TransmitsOverObtarelLink,
+        TcpMediumHardwarePresent = ObtarelRackPMU_R2,
+        Rack = ObtarelRackPMU_R2,
+        PmuM = 0x2000,
+        Acs37 = 0x10000,
+        Profiled9062012 = 0x20000,
+        C37_HasPhaseSideNeutralVoltage = 0x40000,
+        // Names the concentrator (011) uses.
+        ObtarelPmu = ObtarelPMU_Portable_or_RackV1,
+        ObtarelR2 = ObtarelRackPMU_R2,
+        IdentificationNewFamily = ObtarelRackPMU_R2,
+        ObtarelPmuR2 = ObtarelPMU_Portable_or_RackV1 | ObtarelRackPMU_R2,
+        IsPmuR2 = ObtarelPmuR2,
+        ObtarelLinkPmu = TransmitsOverObtarelLink,
+        IsObtarelLink = TransmitsOverObtarelLink,
+        ProtocolC37118 = Transmits_over_C37118,
+        NoType = None,
+        Miomir = 0x80000,
+        HasGpsModel = 0x100000,
+        HasLTE = 0x200000,
+        HasWiFi = 0x400000,
+        HasMetsens = 0x800000,
+        IsTelemetry = 0x1000000,
+        IsPowerTech = 0x2000000,
+        MoControlModem = 0x4000000,
     }
 
     /// <summary>
@@ -60,6 +88,32 @@ namespace Obtarel.Pmu.Entities
         PmuIdChangedDuringSession = 8,
         InvalidPmuIdDetected = 9,
         UserDisconnected = 10,
+        UploadFlash = FlashUpload,
+        StopOrUpload = FlashUpload,
+        C37 = C37118,
+        Offline = Disconnected,
+        NoDevice = ModemATCommands,
+        TCP = ObtarelPacket_R2,
+        Wlan = ObtarelPacket_R2,
+        // Names the concentrator (011) uses.
+        Running = C37118,
+        Online_Sterpmu = ObtarelPacket,
+        Online_Sterpmu_R2 = ObtarelPacket_R2,
+        NormalMode = ObtarelPacket,
+        FlashUploading = FlashUpload,
+        Offline_Disconnected = Disconnected,
+        Offline_UserDisconnected = UserDisconnected,
+        DisconnectedManual = UserDisconnected,
+        Offline_PmuIdChanged = PmuIdChangedDuringSession,
+        Offline_InvalidPmuId = InvalidPmuIdDetected,
+        Offline_WaitingForRemoval = DuplicatePmuConnected,
+        INVALID = -1,
+        Invalid = INVALID,
+        NotSet = INVALID,
+        ConnectedToObtarelLink = 11,
+        ConfigurationMode = 12,
+        SetupMode = ConfigurationMode,
+        Test = 13,
     }
 
     [Flags]
@@ -68,6 +122,13 @@ namespace Obtarel.Pmu.Entities
         None = 0,
         ObtarelLink = 1,
         ObtarelPmuRP = 2,
+        IsOutdoorModem = ObtarelLink,
+        IsIndoorModem = ObtarelPmuRP,
+        XMCDevice = ObtarelPmuRP,
+        // Names the concentrator (011) uses.
+        ModemR1 = ObtarelLink,
+        ModemR2 = ObtarelPmuRP,
+        INVALID = 1 << 31,
     }
 
     /// <summary>
@@ -97,11 +158,12 @@ namespace Obtarel.Pmu.Entities
     }
 
     /// <summary>
-    /// Packed 32-bit status. Bits are grouped by nibble: receive timing, duplicates, frame errors,
-    /// clamp/first packet, system events, origin, and more system events.
+    /// Packed 64-bit status. Bits are grouped by nibble: receive timing, duplicates, frame errors,
+    /// clamp/first packet, system events, origin, and more system events; bits 32 and up hold the
+    /// device status that the data frame parsers read.
     /// </summary>
     [Flags]
-    public enum PacketStatus
+    public enum PacketStatus : long
     {
         None = 0,
 
@@ -161,11 +223,20 @@ namespace Obtarel.Pmu.Entities
         SysFrameManualSystemReinit = 0x8000000,
         SysFrameManualFlashReinit = 0x10000000,
         SysFrameSystemSettingsError = 0x20000000,
-        /// <summary>
-        /// 0x40000000 is the highest bit that is positive in this int-based enum. A next bit at
-        /// 0x80000000 would not fit as a positive int value.
-        /// </summary>
         SysFramePmuCalibrationError = 0x40000000,
+
+        InfrastructureError = 1L << 32,
+        IsLocal = 1L << 33,
+        PowerSupplyWarning = 1L << 34,
+        ConfigChangeFlag = 1L << 35,
+        HardwareError = 1L << 36,
+        WaveformModified = 1L << 37,
+        HighSpeedPlayback = 1L << 38,
+        MemoryRegisterUsesHighBank = 1L << 39,
+        IsFrozen = 1L << 40,
+        IsReset = 1L << 41,
+        WaveformSoftwareTrigger = 1L << 42,
+        WaveformHardwareTrigger = 1L << 43,
 
         // Names used by the other parts.
         ResolutionIncreased = DuplicateWithHigherResolution,
@@ -179,6 +250,55 @@ namespace Obtarel.Pmu.Entities
         IncompatibleFrequency = FramePmuIdMismatch,
         PositiveTimeDrift = FrameDataFlashError,
         TemperaturePdcThresholdExceeded = FrameSdCardError,
+        INVALID_DATA = Invalid,
+        DataOnSd = FrameReceivedFromSdCard,
+        DataOnDisk = FrameReceivedFromLocalFile,
+        Valid = ReceivedOnTime,
+        Requested = ReceivedLater,
+        ReceivingErrorsMask = FrameInvalidReasonMask,
+        SystemFrameMask = SysFramesMask,
+        DevicePowerOn = SysFrameDevicePoweredOn,
+        DevicePowerOffByUser = SysFrameDevicePoweredOffManually,
+        DevicePowerOffByLowBattery = SysFrameDevicePoweredOffLowBattery,
+        DevicePowerOffByUpdate = SysFrameDevicePoweredOffFirmwareUpd,
+        InternalMemory = FrameReceivedFromFlash,
+        MicroSdCard = FrameReceivedFromSdCard,
+        InternalMultipleReceiving = ReceivedMoreThanOnce,
+        SdMultipleReceiving = ReceivedMoreThanOnce,
+        ProccessedSuccessfully = None,
+        // Names the concentrator (011) uses.
+        StatusCoreMask = MapStatusFlags,
+        NewItem = ReceivedOnTime,
+        NewPacket = ReceivedOnTime,
+        EvfSynced = ReceivedOnTime,
+        StaValue = ReceivedOnTime,
+        Old = ReceivedLater,
+        Inverted = ReceivedLater,
+        MissingItemNowReceived = ReceivedLater,
+        Prehistoric = TooOld,
+        ErrorTooOldPacket = TooOld,
+        ErrorFlag = TooOld,
+        Unavailable = TooOld,
+        Missing = None,
+        Received = ReceivedOnTime | ReceivedLater,
+        Discarded = MustDiscardCompletely,
+        InvalidData = Invalid,
+        LostMeasurements = Incomplete,
+        MessageCounterReset = DeviceConnectedFirstPacket,
+        SourceSDCard = FrameReceivedFromSdCard,
+        ReceivedFromSpecificSd = FrameReceivedFromSdCard,
+        SourceStorage = FrameReceivedFromFlash,
+        OverrideFlag = DuplicateWithHigherResolution,
+        DuplicateFlag = DuplicateWithLowerResolution,
+        HasCfgChangedFlag = ConfigChangeFlag,
+        PmuHwError = HardwareError,
+        PmuErrorFlag = HardwareError,
+        NoWriteAccess = FrameDataFlashError,
+        PmuSwError = 1L << 44,
+        NoMeasurements = 1L << 45,
+        SwAdcSynch = 1L << 46,
+        HasCfgChangedPendingFlag = 1L << 47,
+        UnsynchronizedFlag = 1L << 48,
     }
 
     /// <summary>

@@ -10,6 +10,13 @@ namespace Obtarel.Pmu.Entities
 		Normal = 2,
 		High = 3,
 		Highest = 4,
-		UserRequest = High
+		UserRequest = High,
+		// Names the concentrator (011) uses.
+		LowestPriority = Lowest,
+		LowPriority = Low,
+		HighestPriority = Highest,
+		Live = Normal,
+		AutomaticDataRequest = Low,
+		ManualDataRequest = UserRequest,
 	}
 }

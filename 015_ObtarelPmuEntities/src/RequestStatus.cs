@@ -33,6 +33,25 @@ namespace Obtarel.Pmu.Entities
 		CreatingArchive = 0x20,
 		ArchiveReady = 0x40,
 		Error = 0x80,
-		Retired = 0x100
+		Retired = 0x100,
+		None = Requested,
+		New = Requested,
+		Finished = AllDownloadFinished,
+		DecodingFinished = AllDownloadFinished,
+		ArchiveCreationFinished = ArchiveReady,
+		Failed = Error,
+		Released = Canceled | ArchiveReady | Error,
+		// Names the concentrator (011) uses.
+		Ok = Requested,
+		ExportCompletedInDatabase = Examined,
+		ExportCompletedOnDevice = RemoteDataDownloaded,
+		ExportCompletedFromStorage = SdDataTransfered,
+		DeviceComplete = RemoteDataDownloaded,
+		DiskFileComplete = SdDataTransfered,
+		AllBits = RemoteDataDownloaded | SdDataTransfered,
+		ExportCompletedFully = AllDownloadFinished,
+		ExportFinished = AllDownloadFinished,
+		ExportCanceled = Canceled,
+		AnyStop = Canceled | Error,
 	}
 }

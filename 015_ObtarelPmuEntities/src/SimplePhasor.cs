@@ -8,7 +8,7 @@ namespace Obtarel.Pmu.Entities
     /// it gives the eight phasors (neutral first), the frequency and one digital word; its time is
     /// valid unless the GPS-invalid bit of ExtendedFlags0 is set.
     /// </summary>
-    public class SimplePhasor : ISimplePhasor, IPmuMeasurement
+    public partial class SimplePhasor : ISimplePhasor, IMutablePmuMeasurement
     {
         public int PmuId { get; set; }
         public long ReportedTicks { get; set; }
@@ -110,6 +110,7 @@ namespace Obtarel.Pmu.Entities
     {
         public int PmuId { get; set; }
         public long ReportedTicks { get; set; }
+        public System.DateTime ReportedTimeUtc => new System.DateTime(ReportedTicks, System.DateTimeKind.Utc);
         public long MessageCounter { get; set; }
         public GpsStatus GpsStatus { get; set; }
         public PacketStatus Status { get; set; }

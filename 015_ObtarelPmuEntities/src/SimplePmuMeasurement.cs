@@ -15,6 +15,7 @@ namespace Obtarel.Pmu.Entities
 
         public int PmuId { get; set; }
         public long Timestamp { get; set; }
+        public long ReportedTicks => Timestamp;
         public bool IsTimestampValid { get; set; } = true;
 
         public IEnumerable<VectorValue> Vectors => _vectors;

@@ -6,6 +6,13 @@ namespace Obtarel.Pmu.Entities
 	public enum SpeedPolicy
 	{
 		Full,
-		Relaxed
+		Relaxed,
+		// Names the concentrator (011) uses: only IfBackloggedUseFps1 lets a range go slower.
+		Normal = Full,
+		ExactOrFaster = Full,
+		GreaterOrEqual = Full,
+		FailOnUnavailable = Full,
+		IgnoreCurrentSpeedPolicy = Full,
+		IfBackloggedUseFps1 = Relaxed,
 	}
 }

@@ -12,6 +12,10 @@ namespace Obtarel.Pmu.Entities
 		CardNotInserted		= 0,
 		CardInitializing	= 1,
 		InvalidCard			= 2,
-		Ready				= 4
+		Ready				= 4,
+		// Names the concentrator (011) uses.
+		AvailableAndValid = Ready,
+		StorageOk = Ready,
+		Invalid = InvalidCard,
 	}
 }

@@ -10,6 +10,8 @@ namespace Obtarel.Pmu.Entities
 		Swell = 2,
 
 		// Names used by the other parts: Negative checks value - expected, as Swell does.
-		Negative = Swell
+		Negative = Swell,
+		// Name the concentrator (011) uses.
+		HigherThan = Swell,
 	}
 }

@@ -7,7 +7,7 @@ namespace Obtarel.Pmu.Entities
     /// quality word, the GPS status and the UTC ticks at which the packet was received here. Each
     /// instance gets its own Id, so only the same instance matches by Id.
     /// </summary>
-    public class Timestamp
+    public partial class Timestamp
     {
         public Timestamp(long messageCounter, long reportedTicks, long qualityInfo, GpsStatus gpsStatus)
             : this(TimeProvider.UtcNow.Ticks, messageCounter, reportedTicks, qualityInfo, gpsStatus)

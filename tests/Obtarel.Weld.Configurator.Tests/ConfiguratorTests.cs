@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using Obtarel.Weld.Configurator;
+using Obtarel.Weld.Configurator.Controls;
 using Obtarel.Weld.Configurator.Forms;
 using Obtarel.Weld.Configurator.Model;
 using Obtarel.Weld.Entities;
+using Obtarel.WinForms.Components;
 using Xunit;
 
 namespace Obtarel.Weld.Configurator.Tests
@@ -107,6 +110,30 @@ namespace Obtarel.Weld.Configurator.Tests
             Assert.True(File.Exists(newBin));
             Assert.True(File.Exists(oldText));
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void TableEditorNewRowAddsOneItemThatTakesTheTypedValue()
+        {
+            var items = new SortableBindingList<NamedCodedEntity>(new List<NamedCodedEntity> { new NamedCodedEntity { Code = "P-10", Name = "Bridge" } });
+            using (var form = new Form())
+            {
+                var editor = new EditorTable("Projects") { Dock = DockStyle.Fill };
+                editor.SetDataColumns(NamedCodedEntity.ColumnNames);
+                editor.SetBindingSource(new BindingSource { DataSource = items, AllowNew = true });
+                form.Controls.Add(editor);
+                form.Show();
+                var grid = (DataGridView)editor.Controls[0];
+
+                grid.CurrentCell = grid.Rows[grid.NewRowIndex].Cells[1];
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = "Harbour";
+                grid.EndEdit();
+                form.Controls.Add(new TextBox());
+                form.Controls[1].Focus();
+
+                Assert.Equal(new[] { "Bridge", "Harbour" }, items.Select(i => i.Name).ToArray());
+            }
         }
     }
 }

@@ -1,7 +1,7 @@
 /*
- * Immutable closed interval [Start, End]. The Move methods and Project return new ranges, and
+ * Closed interval [Start, End]. The Move methods and Project return new ranges, and
  * IntersectWith returns null when the ranges do not overlap. Two ranges are equal when their
- * bounds are equal.
+ * bounds are equal. The setters and the parameterless constructor let settings files hold ranges.
  */
 using System;
 using System.Collections.Generic;
@@ -19,9 +19,13 @@ namespace Obtarel.Collections
       End = end;
     }
 
-    public T Start { get; }
+    private Range()
+    {
+    }
 
-    public T End { get; }
+    public T Start { get; set; }
+
+    public T End { get; set; }
 
     public bool Contains(T value) => Order.Compare(Start, value) <= 0 && Order.Compare(value, End) <= 0;
 

@@ -33,5 +33,14 @@ namespace Obtarel.Conversion {
         public static readonly Func<int, TEnum> IntToEnum = CreateIntToEnumDelegate();
 
         public static readonly Func<TEnum, int> EnumToInt = CreateEnumToIntDelegate();
+
+        /// <summary>
+        /// An enum backed by long keeps its bits above 31 only when it passes through long.
+        /// </summary>
+        public static readonly bool IsLong = typeof(TEnum).IsEnum && Enum.GetUnderlyingType(typeof(TEnum)) == typeof(long);
+
+        public static readonly Func<TEnum, long> EnumToLong = e => Convert.ToInt64(e);
+
+        public static readonly Func<long, TEnum> LongToEnum = x => (TEnum)Enum.ToObject(typeof(TEnum), x);
     }
 }

@@ -13,5 +13,7 @@ namespace Obtarel.Diagnostics
     /// Reports nothing when the logger's debug level is off.
     /// </summary>
     public DebugStopwatch(ILog log, string desc) : this(log.IsDebugEnabled ? log.Debug : (System.Action<string>)null, desc) { }
+
+    public DebugStopwatch(ILog log, System.Action<double> elapsedMsAction, string desc) : this(log.IsDebugEnabled ? log.Debug : (System.Action<string>)null, elapsedMsAction, desc) { }
   }
 }

@@ -58,6 +58,8 @@ namespace Obtarel.Extensions
         public static bool IsFlagSet<T>(this T type, T value) where T : struct, IConvertible
         {
             // A zero value always reports as set, because any x & 0 equals 0.
+            if (FastEnumConverter<T>.IsLong)
+                return (FastEnumConverter<T>.EnumToLong(type) & FastEnumConverter<T>.EnumToLong(value)) == FastEnumConverter<T>.EnumToLong(value);
             var check = FastEnumConverter<T>.EnumToInt(value);
 
             //x & y = y when x contains y
@@ -71,6 +73,8 @@ namespace Obtarel.Extensions
         [CLSCompliant(false)]
         public static bool IsAnyFlagSet<T>(this T type, T value) where T : struct, IConvertible
         {
+            if (FastEnumConverter<T>.IsLong)
+                return (FastEnumConverter<T>.EnumToLong(type) & FastEnumConverter<T>.EnumToLong(value)) != 0;
             return (FastEnumConverter<T>.EnumToInt(type) & FastEnumConverter<T>.EnumToInt(value)) != 0;
         }
 
@@ -81,6 +85,8 @@ namespace Obtarel.Extensions
         [CLSCompliant(false)]
         public static T Mask<T>(this T type, T mask) where T : struct, IConvertible
         {
+            if (FastEnumConverter<T>.IsLong)
+                return FastEnumConverter<T>.LongToEnum(FastEnumConverter<T>.EnumToLong(type) & FastEnumConverter<T>.EnumToLong(mask));
             var result = FastEnumConverter<T>.EnumToInt(type) & FastEnumConverter<T>.EnumToInt(mask);
             return FastEnumConverter<T>.IntToEnum(result);
         }
@@ -90,6 +96,8 @@ namespace Obtarel.Extensions
         public static T SetFlag<T>(this T type, T value) where T : struct, IConvertible
         {
             //x | y, keeps all bits of x and y.
+            if (FastEnumConverter<T>.IsLong)
+                return FastEnumConverter<T>.LongToEnum(FastEnumConverter<T>.EnumToLong(type) | FastEnumConverter<T>.EnumToLong(value));
             var result = FastEnumConverter<T>.EnumToInt(type) | FastEnumConverter<T>.EnumToInt(value);
             return FastEnumConverter<T>.IntToEnum(result);
         }
@@ -103,6 +111,8 @@ namespace Obtarel.Extensions
         public static T ClearFlag<T>(this T type, T value) where T : struct, IConvertible
         {
             //x & ~y
+            if (FastEnumConverter<T>.IsLong)
+                return FastEnumConverter<T>.LongToEnum(FastEnumConverter<T>.EnumToLong(type) & ~FastEnumConverter<T>.EnumToLong(value));
             var result = FastEnumConverter<T>.EnumToInt(type) & ~FastEnumConverter<T>.EnumToInt(value);
             return FastEnumConverter<T>.IntToEnum(result);
         }

@@ -22,6 +22,11 @@ namespace Obtarel.Log4Net
       _log = log;
     }
 
+    /// <summary>
+    /// The eight hex digits that mark every line of this log.
+    /// </summary>
+    public string Id => _prefix.Substring(1, 8);
+
     public static GuidLog Create(string name) => new GuidLog(name);
 
     public static GuidLog Create(Type type) => new GuidLog(LogManager.GetLogger(type));

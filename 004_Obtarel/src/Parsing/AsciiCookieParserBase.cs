@@ -24,6 +24,11 @@ namespace Obtarel.Parsing
 
         public abstract string Cookie { get; }
 
+        /// <summary>
+        /// The result for a message that has not fully arrived yet.
+        /// </summary>
+        protected static IParserResult<Tresult> NotEnoughData => ParserResult<Tresult>.NotEnoughData;
+
         #endregion
 
         public AsciiCookieParserBase(Endian endian)

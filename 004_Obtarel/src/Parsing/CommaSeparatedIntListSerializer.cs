@@ -37,6 +37,8 @@ namespace Obtarel.Parsing
       return string.Join(",", parts);
     }
 
+    public string Serialize(IEnumerable<int> values, string separator) => Serialize(values).Replace(",", separator);
+
     /// <summary>
     /// Accepts "first-last" runs whatever the setting; an empty or null text gives no numbers.
     /// </summary>

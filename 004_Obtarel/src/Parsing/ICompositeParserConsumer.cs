@@ -9,7 +9,7 @@ using Obtarel.Threading;
 
 namespace Obtarel.Parsing
 {
-  public interface ICompositeParserConsumer : IConsumer<IIndexable<byte>>
+  public interface ICompositeParserConsumer : IConsumer<IIndexable<byte>>, IParserStatusNotifier
   {
     void ConsumeItem(byte[] item);
 

@@ -156,7 +156,7 @@ namespace Obtarel.Pmu.Analysis.Trends
         {
             return v =>
             {
-                var chName = v.GetChannelNameFromDefinition();
+                var chName = ValueDefNameHelper.GetChannelNameFromDefinition(v);
                 // The symbolic label is used when the channel name is in the mapping. Otherwise
                 // the label falls back to the definition's symbol phase.
                 return _chNamesMapping.GetOrDefault(chName) ?? v.GetSymbolPhase();

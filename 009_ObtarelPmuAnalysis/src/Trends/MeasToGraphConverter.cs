@@ -289,7 +289,7 @@ namespace Obtarel.Pmu.Analysis.Trends
 			c.Id = valueDefinition.GetValueDefinitionInfo();
 			c.Name = nameAndPhase;
 			c.YAxis.Unit = unitPrefix.Symbol + unit;
-			c.YAxis.ChName = valueDefinition.GetChannelNameFromDefinition();
+			c.YAxis.ChName = ValueDefNameHelper.GetChannelNameFromDefinition(valueDefinition);
 			c.YAxis.PmuId = pmuId;
 			c.YAxis.PmuName = name;
 			c.YAxis.Symbol = customChannelName;

@@ -71,10 +71,10 @@ namespace Obtarel.Pmu.Analysis.Trends
 
             public TrendPronySettings PronyOptions { get; set; } = new TrendPronySettings();
 
-            private readonly List<ValueDefinition> _defs = new List<ValueDefinition>();
+            private List<ValueDefinition> _defs = new List<ValueDefinition>();
             public List<ValueDefinition> RequestedDefinitions => _defs;
 
-            private readonly List<ValueDefinition> _definitionsToInvert = new List<ValueDefinition>();
+            private List<ValueDefinition> _definitionsToInvert = new List<ValueDefinition>();
             public List<ValueDefinition> DefinitionsToInvert => _definitionsToInvert;
 
 
@@ -115,6 +115,18 @@ namespace Obtarel.Pmu.Analysis.Trends
             public int[] HideCurrentForPmus { get; set; }
 
             public Range<long> timeRange;
+
+            /// <summary>
+            /// A copy with its own definition lists, so a caller may change the copy's definitions;
+            /// arrays and power lines are shared.
+            /// </summary>
+            public RequestParams DeepCopy()
+            {
+                var copy = (RequestParams)MemberwiseClone();
+                copy._defs = _defs.Select(d => d.Clone()).ToList();
+                copy._definitionsToInvert = _definitionsToInvert.ToList();
+                return copy;
+            }
         }
 
         public class ComparerByQuantityPhase : IEqualityComparer<ValueDefinition>

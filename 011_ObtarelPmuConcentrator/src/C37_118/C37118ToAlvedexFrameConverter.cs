@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Obtarel.Collections;
 using Obtarel.Diagnostics;
 using Obtarel.Extensions;
 using Obtarel.Pmu.C37_118.Messages;
@@ -302,7 +303,7 @@ namespace Obtarel.Pmu.Concentrator.C37_118
 						ticks = ((long)dbg << 32) + temp;
 					}
 
-					var realTimeTimestamp = new Obtarel.Pmu.Entities.Timestamp(timeReceived, uTime, time.Ticks, ticks, gpsStatus);
+					var realTimeTimestamp = new Obtarel.Pmu.Entities.Timestamp(timeReceived.Ticks, uTime, time.Ticks, ticks, gpsStatus);
 					_timestampManager.FixInvalidRealTimeTimestamp(rawSourceId, ref realTimeTimestamp);
 
 					var packetStatus = PacketStatus.EvfSynced;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using Obtarel.Core;
 using Obtarel.Pmu.Entities;
+using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Pmu.Remoting.CSockets;
 using Obtarel.Extensions;
 using Obtarel.Conversion;
@@ -171,7 +172,7 @@ namespace Obtarel.Pmu.Concentrator.CSockets
                 // When the device has no measurement setup, 230 is used as the nominal voltage.
                 link.NominalVoltage = measurement_setup == null ? 230 : (float)measurement_setup.ReferenceVoltage;
                 link.MinPercentVoltageForAngleTriggering = 20; // %
-                link.DeviceType = config.DeviceType;
+                link.DeviceType = (PBDevType)config.DeviceType;
                 link.InvertedCurrent = config.InvertCurrents;
                 var cmdPort = GetUnusedLocalPort(config.AlvedexPmuId, super_master_used_ports);
                 var dataPort = cmdPort;

@@ -24,6 +24,7 @@ using Obtarel.Timers;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Pmu.Remoting.UserCommands;
 using Timestamp = Obtarel.Pmu.C37_118.Messages.Timestamp;
+using CoordinateFormat = Obtarel.Pmu.C37_118.Messages.CoordinateFormat;
 
 namespace Obtarel.Pmu.Concentrator.DevicePipeline
 {
@@ -317,8 +318,8 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
          var coordinates = new GeoCoordinates();
          if(!gpsLocation.IsInvalid())
          {
-            coordinates.Latitude = new decimal(gpsLocation.Latitude.Value);
-            coordinates.Longitude = new decimal(gpsLocation.Longitude.Value);
+            coordinates.Latitude = new decimal(gpsLocation.Latitude);
+            coordinates.Longitude = new decimal(gpsLocation.Longitude);
          }
          return coordinates;
       }
@@ -842,8 +843,8 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
                         Log.Debug("[Pmu", pmuInfo.PmuContext.PmuId, "] Data cell status: ", cell.GeneralStatus.ToString());
                      }
 
-                     freq = wFrame.Scalars.FirstOrDefault(s => s.Quantity == QuantityType.f)?.Value ?? double.NaN;
-                     dfreq = wFrame.Scalars.FirstOrDefault(s => (s.Quantity == QuantityType.rocof))?.Value ?? double.NaN;
+                     freq = wFrame.Scalars.Where(s => s.Quantity == QuantityType.f).Select(s => (double?)s.Value).FirstOrDefault() ?? double.NaN;
+                     dfreq = wFrame.Scalars.Where(s => s.Quantity == QuantityType.rocof).Select(s => (double?)s.Value).FirstOrDefault() ?? double.NaN;
 
                      foreach(var voltage in wFrame.Vectors)
                      {

@@ -175,7 +175,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
 			C37118State c37118State = pmuContextInternal.GetOrCreateInstance<C37118State>();
 			C37118InputChannelsManager cim = new C37118InputChannelsManager(pmuContextInternal.GetOrCreateInstance<IPmuContextInternal>(), _settings.C37118, c,
 				CreateSerializationOptions(c), c37118State);
-			byte previousDatarate = _repoFactory.GetSelfManagedRepo<ICachedPmuDeviceRepo>().GetOrCreatePmuDeviceByNetworkId(c.PmuId).Fps;
+			byte previousDatarate = (byte)_repoFactory.GetSelfManagedRepo<ICachedPmuDeviceRepo>().GetOrCreatePmuDeviceByNetworkId(c.PmuId).Fps;
 			cim.AddConsumer(DelegateConsumer.From<ConfigurationFrame>(item =>
 			{
 				// A data rate of 0 is stored as 1, so the persisted Fps is never zero.
@@ -187,13 +187,13 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
 				{
 					var repo = _repoFactory.GetSelfManagedRepo<ICachedPmuDeviceRepo>();
 					PmuDevice d = repo.GetOrCreatePmuDeviceByNetworkId(c.PmuId);
-					previousDatarate = d.Fps;
+					previousDatarate = (byte)d.Fps;
 					if (previousDatarate != dataRate)
 					{
 						repo.UpdatePmuProperties((int)item.SourceId, p => p.Fps = dataRate);
 						// The cache is refreshed from the device record rather than set to
 						// dataRate directly.
-						previousDatarate = d.Fps;
+						previousDatarate = (byte)d.Fps;
 					}
 				}
 			}));

@@ -55,6 +55,7 @@ using Obtarel.Pmu.Concentrator.RemoteConfig.Parsers;
 using Obtarel.Pmu.Concentrator.SdCard.Consumers;
 using Obtarel.Pmu.Concentrator.SdCard.Messages;
 using Obtarel.Pmu.Concentrator.SdCard.Parsers;
+using Obtarel.Pmu.Concentrator.Streaming.Query;
 using Obtarel.Pmu.Concentrator.TimeSync.Consumers;
 using Obtarel.Pmu.Concentrator.TimeSync.Messages;
 using Obtarel.Pmu.Concentrator.TimeSync.Parsers;
@@ -114,7 +115,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
         /// into one set. The pipeline sees a single ICompositeParserConsumer, while the provisional
         /// parser and the final parser each get every chunk.
         /// </summary>
-        private class MultipleCompositeParserConsumer : ICompositeParserConsumer
+        private class MultipleCompositeParserConsumer : ICompositeParserConsumer, IConsumer<byte[]>
         {
             private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(MultipleCompositeParserConsumer));
 
@@ -1050,7 +1051,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
             // Both parsers receive every chunk in this order, provisional first, then final. The
             // provisional parser can therefore trigger finalisation while handling a chunk that
             // the final parser then reads with its new parsers in place.
-            ICompositeParserConsumer mainParser = new MultipleCompositeParserConsumer(tempParser, finalParserWrapper);
+            MultipleCompositeParserConsumer mainParser = new MultipleCompositeParserConsumer(tempParser, finalParserWrapper);
 
             Pipeline pipeline = new Pipeline(_pmuDataStore, port, mainParser,
                 commandDispatcher,

@@ -16,7 +16,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
     /// </summary>
     public class PmuPortProvider : IPortProvider, IDisposable
     {
-        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(CompositePortProvider));
+        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(PmuPortProvider));
 
         public event EventHandler Disposed;
         public event Action<IPortProvider, INotifyPort> NewPortAvailable;
@@ -25,7 +25,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
         private volatile bool _disposed;
         private volatile bool _running;
 
-        private readonly TimedLock _disposeLock = new TimedLock(typeof(CompositePortProvider));
+        private readonly TimedLock _disposeLock = new TimedLock(typeof(PmuPortProvider));
 
         /// <summary>
         /// Keyed by settings, so equal settings map to one provider and a duplicate in the list

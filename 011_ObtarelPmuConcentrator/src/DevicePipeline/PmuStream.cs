@@ -16,6 +16,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
     using Obtarel.Pmu.Entities;
     using Obtarel.Threading;
     using Obtarel.Timers;
+    using UdpClientPort = Obtarel.Connections.PortProviders.UdpServerPortProvider.UdpClientPort;
 
     /// <summary>
     /// One side of a device link. PdcClient parses every frame type, validates the first UDP packet

@@ -290,7 +290,7 @@ namespace Obtarel.Pmu.Concentrator.FlashUpload
 			}
 		}
 
-		public static FlashMemoryLocation GetFlashLocationFromChar (char flashTypeChar)
+		public static FlashMemoryLocation GetFlashLocationFromChar (this char flashTypeChar)
 		{
 			switch (flashTypeChar) {
 				case 'I':

@@ -65,7 +65,7 @@ namespace Obtarel.Pmu.Concentrator.FpsManagement
 
 			if (persistedFps != 0)
 			{
-				return persistedFps;
+				return (byte)persistedFps;
 			}
 
 			using (var session = _repoFactory.OpenSession())

@@ -18,6 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using Newtonsoft.Json.Linq;
+using Obtarel.Extensions;
 using Obtarel.Pmu.Entities;
 
 namespace Obtarel.Pmu.Concentrator.GpsLocationTracking
@@ -36,7 +37,7 @@ namespace Obtarel.Pmu.Concentrator.GpsLocationTracking
 
             // The key uses the exact double values, so two readings that differ in the last digit
             // are cached and queried separately.
-            var locationKey = Tuple.Create(location.Latitude.Value, location.Longitude.Value);
+            var locationKey = Tuple.Create(location.Latitude, location.Longitude);
             
             GeocoderResult resultFromCache;
             // Only found addresses are served from the cache; a cached UnknownAddress or error
@@ -97,7 +98,7 @@ namespace Obtarel.Pmu.Concentrator.GpsLocationTracking
 
             public static void UpdateAsync(GpsLocation location, Action<string> addressCallback)
             {
-                var locationKey = Tuple.Create(location.Latitude.Value, location.Longitude.Value);
+                var locationKey = Tuple.Create(location.Latitude, location.Longitude);
 
                 lock (_syncLock)
                 {

@@ -112,7 +112,7 @@ namespace Obtarel.Pmu.Concentrator.LocalSDCards
 				
 				// Chunk size is half the logger threshold. For example, a threshold of 1000 gives
 				// chunks of 500 packets, each saved in its own session.
-				var maxNumOfPacketsPerInsert = (Settings.Current.Logger.MinNumberOfPacketsToEnqueueBeforeFlushing / 2);
+				var maxNumOfPacketsPerInsert = (Obtarel.Pmu.Data.Settings.Current.Logger.MinNumberOfPacketsToEnqueueBeforeFlushing / 2);
 				var localManager = _cardManager.GetLocalCardSingletonForPmu(status.Parent.ExportInfo.PmuId);
 				if (localManager != null)
 				{

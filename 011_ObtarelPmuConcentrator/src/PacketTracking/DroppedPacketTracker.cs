@@ -41,7 +41,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
         _previousEndCounter = -1;
 
       Log = new PmuLog (pmuId, "PacketTracker");
-      var overrides = SettingsHelper<Settings.Settings>.Current.Misc.GetFuncOverridesForPmu (_pmuId);
+      var overrides = SettingsHelper<Settings>.Current.Misc.GetFuncOverridesForPmu (_pmuId);
       if (overrides != null && overrides.DoNotCollectMissingPackets)
       {
         missingRangesSource.Map.Clear();

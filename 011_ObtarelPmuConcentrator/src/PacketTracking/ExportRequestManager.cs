@@ -233,12 +233,12 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
                                     devReq.ParentRequest.EndTicks);
 
                                 var expInfo = new ExportInfo(
-                                    parentRequestId: devReq.ParentRequest.Id,
-                                    deviceRequestId: devReq.Id,
+                                    expId: devReq.ParentRequest.Id,
+                                    devId: devReq.Id,
                                     pmuId: devReq.NetworkID,
                                     fps: devReq.ParentRequest.Fps,
-                                    timeRange: devRange,
-                                    timeRequested: devReq.ParentRequest.TimeRequested.Value,
+                                    range: devRange,
+                                    timeRequested: devReq.ParentRequest.TimeRequested,
                                     status: devReq.Status,
                                     priority: devReq.ParentRequest.ShouldCreateArchive ? RequestPriority.AutomaticDataRequest : RequestPriority.ManualDataRequest,
                                     exportFlags: devReq.ParentRequest.AdminColumns);

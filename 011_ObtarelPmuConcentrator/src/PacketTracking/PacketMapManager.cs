@@ -55,7 +55,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking {
       var previousRequestInfos =
         _packetInfoMap.PacketMap.GetRangesImage().Select(r => r.GetPartial(requestedRange)).Where(r => r != null).ToList();
       _packetInfoMap.PacketMap.ChangeStatus(requestedRange,
-        new PacketInfo(PacketStatus.None, Fps.Stopped, timeToCounterOffset: 0, activeRequest: requestedSpeed));
+        new PacketInfo(PacketStatus.None, Fps.Stopped, 0, requestedSpeed));
       foreach (var r in previousRequestInfos) {
         _packetInfoMap.PacketMap.ChangeStatus(r.Range, r.Status.SetActiveRequest(requestedSpeed));
       }

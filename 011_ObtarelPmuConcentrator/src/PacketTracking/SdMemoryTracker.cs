@@ -112,7 +112,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
                 var sdCardReady = sdStatus.StorageStatus == StorageStatus.AvailableAndValid;
 
                 var info = _sdMemoryStatus.SdMemoryInfo;
-                info = info.ChangeFlags(receivedSdStatus: receivedSdStatus, receivedFlashStatus: info.ReceivedFlashStatus, sdCardReady: sdCardReady);
+                info = info.ChangeFlags(receivedSdStatus, info.ReceivedFlashStatus, sdCardReady);
                 if (sdCardReady)
                 {
                     // Flash oldest is kept as it is; only the card's oldest frame and capacity are
@@ -161,7 +161,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
                         }
                     }
                     else
-                        info = info.ChangeFlags(receivedSdStatus: true, receivedFlashStatus: true, sdCardReady: false);
+                        info = info.ChangeFlags(true, true, false);
                 }
 
                 //Continue periodic logic
@@ -227,9 +227,9 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
             {
                 // Returns to the startup state, with all flags cleared and every frame at the
                 // lowest allowed counter, so the status requests start over.
-                _sdMemoryStatus.SdMemoryInfo = new SdMemoryInfo(currentFrame: LowestAllowedPacket, receivedSdStatus: false, receivedFlashStatus: false,
-                                                                sdCardReady: false, oldestFlashFrame: LowestAllowedPacket,
-                                                                oldestSdCardFrame: LowestAllowedPacket, sdCardMaxCap: null);
+                _sdMemoryStatus.SdMemoryInfo = new SdMemoryInfo(receivedSd: false, receivedFlash: false, sdReady: false,
+                                                                oldestFlash: LowestAllowedPacket, oldestSd: LowestAllowedPacket,
+                                                                current: LowestAllowedPacket, capacity: null);
             }
         }
 

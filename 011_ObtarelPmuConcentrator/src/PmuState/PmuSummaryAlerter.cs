@@ -15,6 +15,7 @@ using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Threading;
 using Obtarel.Timers;
+using Obtarel.Utilities.RateLimiting;
 
 namespace Obtarel.Pmu.Concentrator.PmuState
 {

@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using MySqlConnector;
 using Obtarel.Pmu.Entities;
 using System.Linq;
 
 namespace Obtarel.Pmu.Data.BulkInsert
 {
     /// <summary>
-    /// Streams a list of measurements to SqlBulkCopy as a forward-only data reader, one row per
+    /// Streams a list of measurements to MySqlBulkCopy as a forward-only data reader, one row per
     /// list item, in list order.
     /// </summary>
     internal class PhasorMeasurementBulkSource : DataReaderBase
@@ -46,19 +46,17 @@ namespace Obtarel.Pmu.Data.BulkInsert
         /// Built once per type from the static column list, so every instance shares the same
         /// mappings.
         /// </summary>
-        private static readonly SqlBulkCopyColumnMapping[] _columnMappings = InitMappings();
+        private static readonly MySqlBulkCopyColumnMapping[] _columnMappings = InitMappings();
 
-        private static SqlBulkCopyColumnMapping[] InitMappings()
+        private static MySqlBulkCopyColumnMapping[] InitMappings()
         {
-            // Source and destination ordinals both equal the position in _columns, so that order
-            // must match both PrepareRow and the table's column order.
+            // The source ordinal is the position in _columns, so that order must match PrepareRow;
+            // the destination is the column of the same name.
             return Columns.Select((c, idx) =>
-                new SqlBulkCopyColumnMapping
+                new MySqlBulkCopyColumnMapping
                 {
-                    SourceColumn = c,
                     DestinationColumn = c,
-                    SourceOrdinal = idx,
-                    DestinationOrdinal = idx
+                    SourceOrdinal = idx
                 }).ToArray();
         }
 
@@ -199,7 +197,7 @@ namespace Obtarel.Pmu.Data.BulkInsert
             return true;
         }
 
-        public IEnumerable<SqlBulkCopyColumnMapping> GetColumnMappings()
+        public IEnumerable<MySqlBulkCopyColumnMapping> GetColumnMappings()
         {
             return _columnMappings;
         }

@@ -543,7 +543,7 @@ namespace Obtarel.Pmu.Data.Configuration
             // The session is opened on a connection this class created itself, so closing the
             // session alone does not close that connection. Callers use
             // DisposeSessionWithDbConnection to release both.
-            return MeasPartitionSessionFactory.OpenSession(connection, SelfTransientInterceptor.Instance);
+            return MeasPartitionSessionFactory.OpenSession((System.Data.Common.DbConnection)connection, SelfTransientInterceptor.Instance);
         }
 
         public IStatelessSession OpenStatelessSessionForMeasPartition(PmuTimePartitionKey key)
@@ -551,7 +551,7 @@ namespace Obtarel.Pmu.Data.Configuration
             IDbConnection connection = MeasPartitionManager.TryCreateConnection(key);
             if (connection == null)
                 return null;
-            return MeasPartitionSessionFactory.OpenStatelessSession(connection);
+            return MeasPartitionSessionFactory.OpenStatelessSession((System.Data.Common.DbConnection)connection);
         }
 
         public ISession OpenSessionForAggrPartition(PmuTimePartitionKey key)
@@ -559,7 +559,7 @@ namespace Obtarel.Pmu.Data.Configuration
             IDbConnection connection = AggrPartitionManager.TryCreateConnection(key);
             if (connection == null)
                 return null;
-            return AggrPartitionSessionFactory.OpenSession(connection, SelfTransientInterceptor.Instance);
+            return AggrPartitionSessionFactory.OpenSession((System.Data.Common.DbConnection)connection, SelfTransientInterceptor.Instance);
         }
 
         public IStatelessSession OpenStatelessSessionForAggrPartition(PmuTimePartitionKey key)
@@ -567,7 +567,7 @@ namespace Obtarel.Pmu.Data.Configuration
             IDbConnection connection = AggrPartitionManager.TryCreateConnection(key);
             if (connection == null)
                 return null;
-            return AggrPartitionSessionFactory.OpenStatelessSession(connection);
+            return AggrPartitionSessionFactory.OpenStatelessSession((System.Data.Common.DbConnection)connection);
         }
 
         public ISession OpenSessionForCounterPartition(CounterPartitionKey key)
@@ -575,7 +575,7 @@ namespace Obtarel.Pmu.Data.Configuration
             IDbConnection connection = CounterPartitionManager.TryCreateConnection(key);
             if (connection == null)
                 return null;
-            return CounterPartitionSessionFactory.OpenSession(connection, SelfTransientInterceptor.Instance);
+            return CounterPartitionSessionFactory.OpenSession((System.Data.Common.DbConnection)connection, SelfTransientInterceptor.Instance);
         }
 
         public IStatelessSession OpenStatelessSessionForCounterPartition(CounterPartitionKey key)
@@ -583,7 +583,7 @@ namespace Obtarel.Pmu.Data.Configuration
             IDbConnection connection = CounterPartitionManager.TryCreateConnection(key);
             if (connection == null)
                 return null;
-            return CounterPartitionSessionFactory.OpenStatelessSession(connection);
+            return CounterPartitionSessionFactory.OpenStatelessSession((System.Data.Common.DbConnection)connection);
         }
 
         public ISession OpenSessionForMiscDataPartition(PmuTimePartitionKey key)
@@ -591,7 +591,7 @@ namespace Obtarel.Pmu.Data.Configuration
             IDbConnection connection = MiscDataPartitionManager.TryCreateConnection(key);
             if (connection == null)
                 return null;
-            return MiscDataPartitionSessionFactory.OpenSession(connection, SelfTransientInterceptor.Instance);
+            return MiscDataPartitionSessionFactory.OpenSession((System.Data.Common.DbConnection)connection, SelfTransientInterceptor.Instance);
         }
 
         public IStatelessSession OpenStatelessSessionForMiscDataPartition(PmuTimePartitionKey key)
@@ -599,7 +599,7 @@ namespace Obtarel.Pmu.Data.Configuration
             IDbConnection connection = MiscDataPartitionManager.TryCreateConnection(key);
             if (connection == null)
                 return null;
-            return MiscDataPartitionSessionFactory.OpenStatelessSession(connection);
+            return MiscDataPartitionSessionFactory.OpenStatelessSession((System.Data.Common.DbConnection)connection);
         }
 
         /// <summary>

@@ -87,7 +87,7 @@ namespace Obtarel.Pmu.Data.Partitioning
         /// Matches names with or without surrounding brackets. Returns 0 when the database exists
         /// and 1 when it does not.
         /// </summary>
-        private readonly string CheckIfDatabaseExistsSql = @"IF (EXISTS (SELECT name FROM master.sys.databases WHERE ('[' + name + ']' = @dbname OR name = @dbname))) SELECT 0 ELSE SELECT 1";
+        private readonly string CheckIfDatabaseExistsSql = @"SELECT IF(EXISTS (SELECT schema_name FROM information_schema.schemata WHERE (CONCAT('[', schema_name, ']') = @dbname OR schema_name = @dbname)), 0, 1)";
 
         /// <summary>
         /// Read once from the file named by CreateDbSqlFilename beside the executing assembly, then
@@ -108,7 +108,7 @@ namespace Obtarel.Pmu.Data.Partitioning
                             // directory path.
                             UriBuilder vat_tne_madassembly_path = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
 
-                            using (var fs = new FileStream(Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(vat_tne_madassembly_path.Path)).EnsureEnd('\\'), CreateDbSqlFilename), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                            using (var fs = new FileStream(Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(vat_tne_madassembly_path.Path)), CreateDbSqlFilename), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 using (var sr = new StreamReader(fs))
                                 {
@@ -447,37 +447,26 @@ namespace Obtarel.Pmu.Data.Partitioning
         /// remaining sessions on the database except its own, then drops it. Each GO marks the end
         /// of a batch for SplitBatchSqlCommand.
         /// </summary>
-        protected readonly string DropDatabaseSql = @"USE master
+        protected readonly string DropDatabaseSql = @"USE information_schema
 GO
 
-ALTER DATABASE [{dbname}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE
+BEGIN NOT ATOMIC
+FOR p IN (SELECT ID FROM information_schema.PROCESSLIST WHERE DB = '{dbname}' AND ID <> CONNECTION_ID()) DO KILL p.ID; END FOR;
+END
 GO
 
-DECLARE @SQL varchar(max)
-
-SELECT @SQL = COALESCE(@SQL,'') + 'Kill ' + Convert(varchar, SPId) + ';'
-FROM MASTER..SysProcesses
-WHERE DBId = DB_ID(N'{dbname}') AND SPId > 50 AND SPId <> @@SPId
-
-EXEC(@SQL)
-GO
-
-DROP DATABASE [{dbname}]
+DROP DATABASE `{dbname}`
 GO";
 
-        protected readonly string DropDatabaseSql_FastTry = @"USE master
+        protected readonly string DropDatabaseSql_FastTry = @"USE information_schema
 GO
 
-DECLARE @SQL varchar(max)
-
-SELECT @SQL = COALESCE(@SQL,'') + 'Kill ' + Convert(varchar, SPId) + ';'
-FROM MASTER..SysProcesses
-WHERE DBId = DB_ID(N'{dbname}') AND SPId > 50 AND SPId <> @@SPId
-
-EXEC(@SQL)
+BEGIN NOT ATOMIC
+FOR p IN (SELECT ID FROM information_schema.PROCESSLIST WHERE DB = '{dbname}' AND ID <> CONNECTION_ID()) DO KILL p.ID; END FOR;
+END
 GO
 
-DROP DATABASE [{dbname}]
+DROP DATABASE `{dbname}`
 GO";
 
         protected List<T> LoadAllPartitionsFromDb()

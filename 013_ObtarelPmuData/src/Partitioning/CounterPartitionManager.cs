@@ -124,8 +124,8 @@ namespace Obtarel.Pmu.Data.Partitioning
             {
                 // Only online databases (state 0) in multi-user mode (user_access 0) are listed,
                 // matched by either prefix with or without a leading bracket.
-                const string sql = "SELECT name FROM master.sys.databases " +
-                                   "WHERE (state = 0 and user_access = 0) and (name LIKE N'[{prefix}%' OR name LIKE N'{prefix}%' OR name LIKE N'[{alternative}%' OR name LIKE N'{alternative}%')";
+                const string sql = "SELECT schema_name FROM information_schema.schemata " +
+                                   "WHERE (schema_name LIKE N'[{prefix}%' OR schema_name LIKE N'{prefix}%' OR schema_name LIKE N'[{alternative}%' OR schema_name LIKE N'{alternative}%')";
                 return sql.Replace("{prefix}", CounterPartitionKey.DatabaseNamePrefix)
                     .Replace("{alternative}", CounterPartitionKey.DatabaseNameVirtualPrefix);
             }

@@ -121,8 +121,8 @@ namespace Obtarel.Pmu.Data.Partitioning
             {
                 // Only online databases in multi-user mode, named with either prefix of this
                 // family, as in CounterPartitionManager.
-                const string sql = "SELECT name FROM master.sys.databases " +
-                                   "WHERE (state = 0 and user_access = 0) and (name LIKE N'[{prefix}%' OR name LIKE N'{prefix}%' OR name LIKE N'[{alternative}%' OR name LIKE N'{alternative}%')";
+                const string sql = "SELECT schema_name FROM information_schema.schemata " +
+                                   "WHERE (schema_name LIKE N'[{prefix}%' OR schema_name LIKE N'{prefix}%' OR schema_name LIKE N'[{alternative}%' OR schema_name LIKE N'{alternative}%')";
                 return sql.Replace("{prefix}", _keyManager.DataBasePrefix)
                     .Replace("{alternative}", _keyManager.DataBaseAlternativePrefix);
             }

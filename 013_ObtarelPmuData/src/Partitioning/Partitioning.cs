@@ -25,7 +25,10 @@ namespace Obtarel.Pmu.Data.Partitioning
     public enum PartitionType
     {
         SqlServerLegacy,
-        SqlServerColumn
+        SqlServerColumn,
+
+        // Names used by the other parts.
+        Time = SqlServerLegacy
     }
 
     /// <summary>

@@ -177,7 +177,7 @@ namespace Obtarel.Pmu.Data.Repositories
       // Campaign numbers run per customer: the highest existing Number plus one, or 1 when the
       // customer has none yet. Example: numbers 1, 2 and 5 give 6. Two concurrent creates for one
       // customer can read the same maximum.
-      var campaignNumber = Session.Query<Campaign>().Where(c => c.ParentCustomer == customer).Max(c => c.Number) ?? 0;
+      var campaignNumber = Session.Query<Campaign>().Where(c => c.ParentCustomer == customer).Max(c => (int?)c.Number) ?? 0;
       campaignNumber++;
 
       var campaign = new Campaign { Name = name, CreatedBy = createdBy, Started = createdOn.Ticks,

@@ -2,7 +2,7 @@ namespace Obtarel.Pmu.Data.Repositories
 {
     using System;
     using System.Collections.Generic;
-    using System.Data.SqlClient;
+    using MySqlConnector;
     using System.Linq;
 
     using log4net;
@@ -63,7 +63,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 throw new ArgumentException("sorting can only be done on Id or FirstTimeStarted columns", "property");
             }
 
-            var sconn = this.Session.NhSession.Connection as SqlConnection;
+            var sconn = this.Session.NhSession.Connection as MySqlConnection;
 
             int totalCount;
             using (var cmd = sconn.CreateCommand())
@@ -72,7 +72,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 // Events are joined so a group is counted once when several of its events belong
                 // to the chosen devices.
                 cmd.CommandText = @"SELECT COUNT(DISTINCT eg.Id)
-                    FROM [EventGroup] eg
+                    FROM `EventGroup` eg
 		              INNER JOIN Event e ON e.EventGroup_id = eg.Id
 		              WHERE e.PmuId in (@pmu_list) @hidden_filter @gpsevt_filter @min_time_filter".RemoveDuplicateWhiteSpace();
 
@@ -83,7 +83,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 this.FilterByTimeIfNeeded(cmd, allowedRange);
                 AddParametersWithValues(cmd, "@pmu_list", devices);
 
-                totalCount = (int)cmd.ExecuteScalar();
+                totalCount = Convert.ToInt32(cmd.ExecuteScalar());
             }
 
             int startRow = start;
@@ -92,12 +92,12 @@ namespace Obtarel.Pmu.Data.Repositories
             int endRow = start + count;
             var groupIds = new List<long>();
 
-            using (SqlCommand cmd = sconn.CreateCommand())
+            using (MySqlCommand cmd = sconn.CreateCommand())
             {
                 cmd.CommandTimeout = 1200;
                 cmd.CommandText = @"SELECT Id
                     FROM ( SELECT DISTINCT eg.Id, DENSE_RANK() OVER ( ORDER BY eg.@sort_property @descending ) AS RowNum
-		                   FROM [EventGroup] eg
+		                   FROM `EventGroup` eg
 		                     INNER JOIN Event e ON e.EventGroup_id = eg.Id
     	                     WHERE e.PmuId in (@pmu_list) @hidden_filter @gpsevt_filter @min_time_filter
                          ) AS RowConstrainedResult
@@ -114,7 +114,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 cmd.Parameters.AddWithValue("@startRow", startRow);
                 cmd.Parameters.AddWithValue("@endRow", endRow);
 
-                using (SqlDataReader rdr = cmd.ExecuteReader())
+                using (MySqlDataReader rdr = cmd.ExecuteReader())
                 {
                     while (rdr.Read())
                     {
@@ -135,7 +135,7 @@ namespace Obtarel.Pmu.Data.Repositories
         /// Bounds at or before 2000-01-01 and at or after 2500-01-01 are treated as open and add no
         /// condition; the tick values are added as literal text.
         /// </summary>
-        private void FilterByTimeIfNeeded(SqlCommand cmd, Range<DateTime> allowedRange)
+        private void FilterByTimeIfNeeded(MySqlCommand cmd, Range<DateTime> allowedRange)
         {
             string minTimeFilter = "";
             if (allowedRange != null)
@@ -153,14 +153,14 @@ namespace Obtarel.Pmu.Data.Repositories
             cmd.CommandText = cmd.CommandText.Replace("@min_time_filter", minTimeFilter);
         }
 
-        private void FilterHiddenIfNeeded(SqlCommand cmd, EventGroupingOpts opts)
+        private void FilterHiddenIfNeeded(MySqlCommand cmd, EventGroupingOpts opts)
         {
             // Hidden groups are left out unless the options ask to include them, including when
             // there are no options.
             cmd.CommandText = cmd.CommandText.Replace("@hidden_filter", (opts?.IncludeHidden ?? false) ? "" : " AND eg.Hide = 0");
         }
 
-        private void FilterGpsEvtsIfNeeded(SqlCommand cmd, EventGroupingOpts opts)
+        private void FilterGpsEvtsIfNeeded(MySqlCommand cmd, EventGroupingOpts opts)
         {
             if (opts != null)
             {
@@ -188,7 +188,7 @@ namespace Obtarel.Pmu.Data.Repositories
             cmd.CommandText = cmd.CommandText.Replace("@gpsevt_filter", "");
         }
 
-        private static void AddParametersWithValues<T>(SqlCommand cmd, string parameterName, IList<T> values)
+        private static void AddParametersWithValues<T>(MySqlCommand cmd, string parameterName, IList<T> values)
         {
             var names = new List<string>();
             for (var i = 0; i < values.Count; i++)

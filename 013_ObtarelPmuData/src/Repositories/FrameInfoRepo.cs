@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using MySqlConnector;
 using System.Diagnostics;
 using System.Linq;
 using Dapper;
@@ -41,7 +41,7 @@ namespace Obtarel.Pmu.Data.Repositories
 			{
 				Log4NetExt.Info(Log, "Getting recent frames for pmu ", pmuId.ToString());
 				IRepositorySession session = _sessionWrapper.GetCachedSessionForPartition(
-					new CounterPartitionKey(pmuId, forUpdates: false, useLoadPartitionForCache: true), _partitionManager);
+					new CounterPartitionKey(pmuId, createIfNeeded: false, stateless: true), _partitionManager);
 				if (session == null)
 				{
 					Log.Info("Partition does not exist");
@@ -95,7 +95,7 @@ namespace Obtarel.Pmu.Data.Repositories
 					startTime = FloorTicksToNearestSecond(startTime);
 					endTime = FloorTicksToNearestSecond(endTime);
 					var session = _sessionWrapper.GetCachedSessionForPartition(
-						new CounterPartitionKey(pmuId, forUpdates: false, useLoadPartitionForCache: true), _partitionManager);
+						new CounterPartitionKey(pmuId, createIfNeeded: false, stateless: true), _partitionManager);
 					if (session == null)
 					{
 						Log.Info("Partition does not exist");
@@ -360,7 +360,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
 				var cnt = 0;
 				// ReSharper disable once PossibleNullReferenceException
-				using (var c = (session.NhSession.Connection as SqlConnection).CreateCommand())
+				using (var c = (session.NhSession.Connection as MySqlConnection).CreateCommand())
 				{
 					c.CommandTimeout = 1200;
 					c.CommandText = @"SELECT MessageCounter
@@ -413,7 +413,7 @@ namespace Obtarel.Pmu.Data.Repositories
 				var missingRanges = new MutableRangeList();
 				var cnt = 0;
 				// ReSharper disable once PossibleNullReferenceException
-				using (var c = (session.NhSession.Connection as SqlConnection).CreateCommand())
+				using (var c = (session.NhSession.Connection as MySqlConnection).CreateCommand())
 				{
 					c.CommandTimeout = 1200;
 					c.CommandText = @"SELECT MessageCounter, Resolution
@@ -498,7 +498,7 @@ namespace Obtarel.Pmu.Data.Repositories
 		public void Save(FrameInfo item)
 		{
 			var session = _sessionWrapper.GetCachedSessionForPartition(
-				new CounterPartitionKey(item.PmuId, forUpdates: true),
+				new CounterPartitionKey(item.PmuId, createIfNeeded: true),
 				_partitionManager);
 			if (session == null)
 			{
@@ -510,7 +510,7 @@ namespace Obtarel.Pmu.Data.Repositories
 		public void SaveOrUpdate(FrameInfo item)
 		{
 			var session = _sessionWrapper.GetCachedSessionForPartition(
-				new CounterPartitionKey(item.PmuId, forUpdates: true),
+				new CounterPartitionKey(item.PmuId, createIfNeeded: true),
 				_partitionManager);
 			if (session == null)
 			{
@@ -531,7 +531,7 @@ namespace Obtarel.Pmu.Data.Repositories
 		public void SaveMultiple(int pmuId, IEnumerable<FrameInfo> items)
 		{
 			var session = _sessionWrapper.GetCachedSessionForPartition(
-				new CounterPartitionKey(pmuId, forUpdates: true),
+				new CounterPartitionKey(pmuId, createIfNeeded: true),
 				_partitionManager);
 			if (session == null)
 			{
@@ -545,7 +545,7 @@ namespace Obtarel.Pmu.Data.Repositories
 			// With no partition available for updates, saving is attempted instead; Save then does
 			// nothing if the session is still null.
 			var session = _sessionWrapper.GetCachedSessionForPartition(
-				new CounterPartitionKey(pmuId, forUpdates: true), _partitionManager);
+				new CounterPartitionKey(pmuId, createIfNeeded: true), _partitionManager);
 			if (session == null)
 			{
 				SaveMultiple(pmuId, items);
@@ -557,7 +557,7 @@ namespace Obtarel.Pmu.Data.Repositories
 		public void Update(FrameInfo item)
 		{
 			var session = _sessionWrapper.GetCachedSessionForPartition(
-				new CounterPartitionKey(item.PmuId, forUpdates: true), _partitionManager);
+				new CounterPartitionKey(item.PmuId, createIfNeeded: true), _partitionManager);
 			if (session == null)
 			{
 				Save(item);
@@ -662,7 +662,7 @@ namespace Obtarel.Pmu.Data.Repositories
 		public IEnumerable<FrameInfo> FindAll(int pmuId)
 		{
 			var session = _sessionWrapper.GetCachedSessionForPartition(
-				new CounterPartitionKey(pmuId, forUpdates: false, useLoadPartitionForCache: true), _partitionManager);
+				new CounterPartitionKey(pmuId, createIfNeeded: false, stateless: true), _partitionManager);
 			if (session == null)
 			{
 				Log.Info("Partition does not exist");
@@ -670,10 +670,10 @@ namespace Obtarel.Pmu.Data.Repositories
 			}
 
 			// ReSharper disable once PossibleNullReferenceException
-			using (var cmd = (session.NhSession.Connection as SqlConnection).CreateCommand())
+			using (var cmd = (session.NhSession.Connection as MySqlConnection).CreateCommand())
 			{
 				cmd.CommandTimeout = 1200;
-				cmd.CommandText = @"SELECT [MessageCounter], [ReportedTicks], [GpsStatus], [Status], [Resolution]
+				cmd.CommandText = @"SELECT `MessageCounter`, `ReportedTicks`, `GpsStatus`, `Status`, `Resolution`
                     FROM FrameInfo
                     ORDER BY MessageCounter".RemoveDuplicateWhiteSpace();
 				cmd.CommandType = CommandType.Text;
@@ -687,7 +687,7 @@ namespace Obtarel.Pmu.Data.Repositories
 							MessageCounter = reader.GetInt32(0),
 							ReportedTicks = reader.GetInt64(1),
 							GpsStatus = (GpsStatus)reader.GetInt32(2),
-							Status = (PacketStatus)reader.GetInt32(3),
+							Status = (PacketStatus)reader.GetInt64(3),
 							Resolution = reader.GetByte(4)
 						};
 					}

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using MySqlConnector;
 using System.Linq;
 using System.Linq.Expressions;
 using Obtarel.Collections;
@@ -178,14 +178,14 @@ namespace Obtarel.Pmu.Data.Repositories
                 Log.Info("Partition does not exist");
                 yield break;
             }
-            var conn = session.NhSession.Connection as SqlConnection;
+            var conn = session.NhSession.Connection as MySqlConnection;
             using (var cmd = conn.CreateCommand())
             {
                 // Timeout is in seconds, so 1200 means 20 minutes, for scans over large
                 // partitions.
                 cmd.CommandTimeout = 1200;
                 cmd.CommandText =
-                    @"SELECT [Counter]
+                    @"SELECT `Counter`
                     FROM HarmCounterInfo
                     ORDER BY Counter".RemoveDuplicateWhiteSpace();
                 cmd.CommandType = CommandType.Text;
@@ -416,7 +416,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 uint lastCounter = (uint)startCounter;
                 List<MutableTuple> result = new List<MutableTuple>();
                 int processedCtr = 0;
-                var conn = session.NhSession.Connection as SqlConnection;
+                var conn = session.NhSession.Connection as MySqlConnection;
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandTimeout = 1200;

@@ -39,8 +39,8 @@ namespace Obtarel.Pmu.Data.Repositories
 
         private IRepositorySession GetOrCreateSessionForPacket(MeasBlock item)
         {
-            // save: true selects the partition that writes for this device and timestamp go to.
-            var key = _repoHelper.GetPartition(item.PmuId, item.Timestamp, save: true);
+            // createIfNeeded: true selects the partition that writes for this device and timestamp go to.
+            var key = _repoHelper.GetPartition(item.PmuId, item.Timestamp, createIfNeeded: true);
             var session = _repoHelper.GetCachedSession(key);
             return session;
         }
@@ -106,7 +106,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 .Select(key => _repoHelper.GetCachedSession(key)))
             {
                 {
-                    var res = result.NhSession.Connection.QueryFirstOrDefault<MeasBlock>("SELECT TOP(1) * FROM MeasBlock");
+                    var res = result.NhSession.Connection.QueryFirstOrDefault<MeasBlock>("SELECT * FROM MeasBlock LIMIT 1");
                     if (res!=null)
                     return res;
                     
@@ -121,7 +121,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 .Select(key => _repoHelper.GetCachedSession(key)))
             {
                 {
-                    var res = result.NhSession.Connection.QueryFirstOrDefault<MeasBlock>("SELECT TOP(1) * FROM MeasBlock");
+                    var res = result.NhSession.Connection.QueryFirstOrDefault<MeasBlock>("SELECT * FROM MeasBlock LIMIT 1");
                     if (res != null)
                         return res;
                     
@@ -148,7 +148,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 .Select(key => _repoHelper.GetCachedSession(key)))
             {
                 {
-                    var res = result.NhSession.Connection.QueryFirstOrDefault<MeasBlock>("SELECT TOP(1) * FROM MeasBlock ORDER BY Timestamp DESC");
+                    var res = result.NhSession.Connection.QueryFirstOrDefault<MeasBlock>("SELECT * FROM MeasBlock ORDER BY Timestamp DESC LIMIT 1");
                     if (res != null)
                         return res;
 
@@ -163,7 +163,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 .Select(key => _repoHelper.GetCachedSession(key)))
             {
                 {
-                    var res = result.NhSession.Connection.QueryFirstOrDefault<MeasBlock>("SELECT TOP(1) * FROM MeasBlock ORDER BY Timestamp DESC");
+                    var res = result.NhSession.Connection.QueryFirstOrDefault<MeasBlock>("SELECT * FROM MeasBlock ORDER BY Timestamp DESC LIMIT 1");
                     if (res != null)
                         return res;
                 }
@@ -189,8 +189,8 @@ namespace Obtarel.Pmu.Data.Repositories
         public void SaveMultiple(IEnumerable<MeasBlock> items)
         {
             // Items are grouped by partition key, so each partition's session gets one batch.
-            // save: true routes them the same way single saves are routed.
-            foreach (var grp in items.GroupBy(mp => _repoHelper.PartitionManager.KeyManager.GetKey(mp.PmuId, mp.Timestamp, save: true)))
+            // createIfNeeded: true routes them the same way single saves are routed.
+            foreach (var grp in items.GroupBy(mp => _repoHelper.PartitionManager.KeyManager.GetKey(mp.PmuId, mp.Timestamp, createIfNeeded: true)))
             {
                 // The key is resolved to its partition through the manager, then mapped to the
                 // helper's cached session for that partition.
@@ -202,7 +202,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public void SaveMultiple(int pmuId, IEnumerable<MeasBlock> items)
         {
-            foreach (var grp in items.GroupBy(mp => _repoHelper.PartitionManager.KeyManager.GetKey(mp.PmuId, mp.Timestamp, save: true)))
+            foreach (var grp in items.GroupBy(mp => _repoHelper.PartitionManager.KeyManager.GetKey(mp.PmuId, mp.Timestamp, createIfNeeded: true)))
             {
                 var partition = _repoHelper.PartitionManager.GetPartition(grp.Key);
                 var session = _repoHelper.GetCachedSession(partition);
@@ -219,7 +219,7 @@ namespace Obtarel.Pmu.Data.Repositories
         {
             // Updates use the same save-side key as inserts, so an item is sent to the partition
             // its PmuId and Timestamp were stored under.
-            foreach (var grp in items.GroupBy(mp => _repoHelper.PartitionManager.KeyManager.GetKey(mp.PmuId, mp.Timestamp, save:true)))
+            foreach (var grp in items.GroupBy(mp => _repoHelper.PartitionManager.KeyManager.GetKey(mp.PmuId, mp.Timestamp, createIfNeeded: true)))
             {
                 var partition = _repoHelper.PartitionManager.GetPartition(grp.Key);
                 var session = _repoHelper.GetCachedSession(partition);
@@ -229,7 +229,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public void UpdateMultiple(int pmuId, IEnumerable<MeasBlock> items)
         {
-            foreach(var grp in items.GroupBy(mp=>_repoHelper.PartitionManager.KeyManager.GetKey(mp.PmuId, mp.Timestamp, save: true)))
+            foreach(var grp in items.GroupBy(mp=>_repoHelper.PartitionManager.KeyManager.GetKey(mp.PmuId, mp.Timestamp, createIfNeeded: true)))
             {
                 var partition = _repoHelper.PartitionManager.GetPartition(grp.Key);
                 var session = _repoHelper.GetCachedSession(partition);

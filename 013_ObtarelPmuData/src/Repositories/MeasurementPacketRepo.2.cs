@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obtarel.Extensions;
-using System.Data.SqlClient;
+using MySqlConnector;
 using System.Data;
 using Obtarel.Data;
 using NHibernate;
@@ -11,6 +11,7 @@ using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Pmu.Data.Partitioning;
 using Obtarel.Collections;
 using Obtarel.Data.NHibernate;
+using Obtarel.Pmu.Data.Compensation;
 
 namespace Obtarel.Pmu.Data.Repositories
 {
@@ -194,6 +195,43 @@ namespace Obtarel.Pmu.Data.Repositories
             vectors.AddRange(targetPmu.Vectors.Where(q => q.Quantity == QuantityType.Current));
             targetPmu.SetValues(vectors, otherPmu.Scalars, targetPmu.Digitals, null);
         }
+
+        /// <summary>
+        /// Device 35 takes its voltages from 33 or 34, so both are read along with it.
+        /// </summary>
+        private static IEnumerable<int> HopsHardkodirano_AddPmu33and34IfNeeded(IEnumerable<int> pmuIds)
+        {
+            return pmuIds.Contains(35) ? pmuIds.Union(new[] { 33, 34 }).ToList() : pmuIds;
+        }
+
+        /// <summary>
+        /// Applies each device's clamp compensation when the options ask for it, then the
+        /// site-specific copy of voltages to device 35.
+        /// </summary>
+        private IEnumerable<SimplePhasor> ProcessPhasors(IEnumerable<int> pmuIds, Range<long> timeRange, FrameExportOptions options, IEnumerable<SimplePhasor> phasors)
+        {
+            if (options.IsFlagSet(FrameExportOptions.ApplyCompensation))
+                phasors = Compensate(phasors);
+            return MagicConstants.Hardkodirano("HOPS") ? CopyPmu33or34to35(phasors) : phasors;
+        }
+
+        /// <summary>
+        /// Each phasor gets the compensation of the setup and group in force at its time; one
+        /// compensator is built per setup and group pair.
+        /// </summary>
+        private IEnumerable<SimplePhasor> Compensate(IEnumerable<SimplePhasor> phasors)
+        {
+            var setups = SessionWrapper.Parent.GetSelfManagedRepo<ICachedMeasurementSetupRepo>();
+            var groups = SessionWrapper.Parent.GetSelfManagedRepo<ICachedMeasurementGroupRepo>();
+            var compensators = new Dictionary<Tuple<MeasurementSetup, MeasurementGroup>, ICompensator>();
+            foreach (var phasor in phasors)
+            {
+                var key = Tuple.Create(setups.GetMeasurementSetupForTimestamp(phasor.PmuId, phasor.ReportedTicks),
+                    groups.GetMeasurementGroupForTimestamp(phasor.PmuId, phasor.ReportedTicks));
+                compensators.GetOrCreate(key, () => CompensationFactory.GetCompensationForClamps(key.Item1, key.Item2)).ApplyToPhasor(phasor);
+                yield return phasor;
+            }
+        }
         #endregion GetPhasors
 
         #region GetInvalidGpsTimestamps
@@ -232,7 +270,7 @@ namespace Obtarel.Pmu.Data.Repositories
             {
                 // The command runs on the session's own open connection, so it is never opened or
                 // closed here.
-                var conn = ((SqlConnection)session.NhSession.Connection);
+                var conn = ((MySqlConnection)session.NhSession.Connection);
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = cmdText;
@@ -251,7 +289,7 @@ namespace Obtarel.Pmu.Data.Repositories
                                 ReportedTicks = reader.GetInt64(0),
                                 MessageCounter = reader.GetInt64(1),
                                 GpsStatus = (GpsStatus)reader.GetInt32(2),
-                                Status = (PacketStatus)reader.GetInt32(3)
+                                Status = (PacketStatus)reader.GetInt64(3)
                             };
                         }
                     }
@@ -315,7 +353,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 var sessions = _measPartitionHelper.GetSessionsForRange(pmuId, timeRange, true);
                 foreach (var session in sessions)
                 {
-                    var conn = ((SqlConnection)session.NhSession.Connection);
+                    var conn = ((MySqlConnection)session.NhSession.Connection);
                     using (var cmd = conn.CreateCommand())
                     {
                         cmd.CommandText = cmdText;
@@ -334,7 +372,7 @@ namespace Obtarel.Pmu.Data.Repositories
                                     QualityInfo = reader.GetInt64(2),
                                     TimeReceived = reader.GetInt64(3),
                                     GpsStatus = (GpsStatus)reader.GetInt32(4),
-                                    Status = (PacketStatus)reader.GetInt32(5),
+                                    Status = (PacketStatus)reader.GetInt64(5),
 
                                     U1imag = reader.GetFloat(6),
                                     U2imag = reader.GetFloat(7),
@@ -401,13 +439,13 @@ namespace Obtarel.Pmu.Data.Repositories
                 long rejectMask = 1L << 61;
                 if (validGpsOnly)
                     rejectMask |= 1L << 60;
-                cmdText += $" AND (pm.ExtendedFlags0 & cast({rejectMask} AS bigint)) = 0";
+                cmdText += $" AND (pm.ExtendedFlags0 & cast({rejectMask} AS signed)) = 0";
                 cmdText += " ORDER BY ReportedTicks";
 
                 var sessions = _measPartitionHelper.GetSessionsForRange(pmuId, timeRange, true);
                 foreach (var session in sessions)
                 {
-                    var conn = ((SqlConnection)session.NhSession.Connection);
+                    var conn = ((MySqlConnection)session.NhSession.Connection);
                     using (var cmd = conn.CreateCommand())
                     {
                         cmd.CommandText = cmdText;
@@ -426,7 +464,7 @@ namespace Obtarel.Pmu.Data.Repositories
                                     QualityInfo = reader.GetInt64(2),
                                     TimeReceived = reader.GetInt64(3),
                                     GpsStatus = (GpsStatus)reader.GetInt32(4),
-                                    Status = (PacketStatus)reader.GetInt32(5),
+                                    Status = (PacketStatus)reader.GetInt64(5),
 
                                     U1imag = reader.GetFloat(6),
                                     U2imag = reader.GetFloat(7),

@@ -33,10 +33,9 @@ namespace Obtarel.Pmu.Data.Repositories
                 // Measurements are treated as equal when their CounterId matches.
                 var comparer = ProjectionEqualityComparer<PhasorMeasurement>.Create(m => m.CounterId);
 
-                // We group by (start / maxSec) * maxSec because packets from different partitions should be handled separately, 
-                // but these partitions can overlap max 1 second, so we'll modify the partition key (start ticks).
+                // Packets from different partitions are handled separately.
                 var query = packets.Where(p => p.MeasurementCount > 0)
-                    .GroupBy(p => new PartitionInfo<PmuTimePartitionKey>(new PmuTimePartitionKey(pmuId, ((p.ReportedTicks / PmuTimePartitionKey.MTicksPerSec) * PmuTimePartitionKey.MTicksPerSec), PmuTimePartitionKey.MTicksPerSec, 2)))
+                    .GroupBy(p => _measPartitionHelper.GetPartition(pmuId, p.ReportedTicks, true))
                     .ToList();
 
                 foreach (var g in query)
@@ -242,6 +241,16 @@ namespace Obtarel.Pmu.Data.Repositories
         }
 
         /// <summary>
+        /// A packet that is not real-time is marked unsaved, so a new session inserts it again.
+        /// </summary>
+        private static MeasurementPacket SetNewStatusIfNotRealtime(MeasurementPacket packet)
+        {
+            if (!packet.Status.IsRealTime())
+                packet.IsSaved = false;
+            return packet;
+        }
+
+        /// <summary>
         /// Saves a batch per device: the packets through SaveOrUpdateMeasPacketEntities, and their
         /// frame records too where shouldSaveFrameInfo allows it (always when it is null). A
         /// device whose save throws is logged and the others still run; the result and
@@ -309,7 +318,7 @@ namespace Obtarel.Pmu.Data.Repositories
         {
             using (Profile.Step("SaveOrUpdateFrameInfoEntities"))
             {
-                var counterSessionKey = new CounterPartitionKey(pmuId, hasTwoMins: true, saveMissingFrames: false);
+                var counterSessionKey = new CounterPartitionKey(pmuId, createIfNeeded: true, stateless: false);
 
                 // get the NH session for the current partition
                 var session = TryGet("GetNhSessionForCounterPartition", 3,

@@ -310,7 +310,7 @@ namespace Obtarel.Pmu.Data.Repositories
         public override void SaveMultiple(IEnumerable<MeasurementPacket> items)
         {
             // first group all packets by their partition key (i.e. a combination of pmu id and datetag)
-            foreach (var packetsPerPartition in items.GroupBy(mp => _measPartitionHelper.PartitionManager.KeyManager.GetKey(mp.DeviceId, mp.ReportedTimeUtc.Ticks, writeMode: true)))
+            foreach (var packetsPerPartition in items.GroupBy(mp => _measPartitionHelper.PartitionManager.KeyManager.GetKey(mp.DeviceId, mp.ReportedTimeUtc.Ticks, createIfNeeded: true)))
             {
                 var partition = _measPartitionHelper.PartitionManager.GetPartition(packetsPerPartition.Key);
                 var session = _measPartitionHelper.GetCachedSession(partition);
@@ -339,7 +339,7 @@ namespace Obtarel.Pmu.Data.Repositories
         public override void UpdateMultiple(IEnumerable<MeasurementPacket> items)
         {
             // first group all packets by their partition key (i.e. a combination of pmu id and datetag)
-            foreach (var packetsPerPartition in items.GroupBy(mp => _measPartitionHelper.PartitionManager.KeyManager.GetKey(mp.DeviceId, mp.ReportedTimeUtc.Ticks, writeMode: true)))
+            foreach (var packetsPerPartition in items.GroupBy(mp => _measPartitionHelper.PartitionManager.KeyManager.GetKey(mp.DeviceId, mp.ReportedTimeUtc.Ticks, createIfNeeded: true)))
             {
                 var partition = _measPartitionHelper.PartitionManager.GetPartition(packetsPerPartition.Key);
                 var session = _measPartitionHelper.GetCachedSession(partition);

@@ -51,7 +51,7 @@ namespace Obtarel.Pmu.Data.Repositories
         /// </summary>
         private IRepositorySession GetOrCreateSessionForItem(int pmuId, long baseTimestamp)
         {
-            var partition = _partitionHelper.GetPartition(pmuId, baseTimestamp, createNew: true);
+            var partition = _partitionHelper.GetPartition(pmuId, baseTimestamp, createIfNeeded: true);
 
             return _partitionHelper.GetCachedSession(partition);
         }
@@ -242,7 +242,7 @@ namespace Obtarel.Pmu.Data.Repositories
         public void SaveMultiple(IEnumerable<ModeCacheBlock> items)
         {
             // Group items by partitions and save in each partition
-            IGrouping<PmuTimePartitionKey, ModeCacheBlock>[] itemGroups = items.GroupBy(i => _partitionHelper.GetKey(i.PmuId, i.BaseTimestamp, createNew: true)).ToArray();
+            IGrouping<PmuTimePartitionKey, ModeCacheBlock>[] itemGroups = items.GroupBy(i => _partitionHelper.GetKey(i.PmuId, i.BaseTimestamp, createIfNeeded: true)).ToArray();
 
             foreach(IGrouping<PmuTimePartitionKey, ModeCacheBlock> itemGroup in itemGroups)
             {
@@ -270,7 +270,7 @@ namespace Obtarel.Pmu.Data.Repositories
         {
             // Group items by partitions and save in each partition
             IGrouping<PmuTimePartitionKey, ModeCacheBlock>[] itemGroups = items.GroupBy(i =>
-                _partitionHelper.GetKey(i.PmuId, i.BaseTimestamp, createNew: true)).ToArray();
+                _partitionHelper.GetKey(i.PmuId, i.BaseTimestamp, createIfNeeded: true)).ToArray();
 
             foreach(IGrouping<PmuTimePartitionKey, ModeCacheBlock> itemGroup in itemGroups)
             {

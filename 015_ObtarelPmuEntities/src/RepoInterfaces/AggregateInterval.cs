@@ -8,6 +8,9 @@ namespace Obtarel.Pmu.Entities.RepoInterfaces
 	{
 		Second,
 		Minute,
-		Hour
+		Hour,
+		Sec01 = Second,
+		Min01 = Minute,
+		Hour01 = Hour,
 	}
 }

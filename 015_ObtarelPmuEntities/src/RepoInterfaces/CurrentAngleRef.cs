@@ -6,6 +6,16 @@ namespace Obtarel.Pmu.Entities.RepoInterfaces
     public enum CurrentAngleRef
     {
         LocalPmuVoltage,
-        ReferencePmuVoltage
+        ReferencePmuVoltage,
+
+        // Names used by the other parts.
+        Absolute = 2,
+        Local = LocalPmuVoltage,
+        LocalMagnitude = LocalPmuVoltage,
+        PhaseIrelativeToPrimaryUangle = LocalPmuVoltage,
+        InvalidAngle = Absolute,
+        Relative = ReferencePmuVoltage,
+        RelativeToReferencePmu = ReferencePmuVoltage,
+        RemoteOrLocalAngle = ReferencePmuVoltage,
     }
 }

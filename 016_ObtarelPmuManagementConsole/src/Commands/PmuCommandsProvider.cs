@@ -393,7 +393,7 @@ namespace Obtarel.Pmu.ManagementConsole.Commands
                 // PMUs is GSM/TCP will support it
                 options.SupportsEthernetMedium = state.CurrentMode == PmuMode.TCP;
 
-                var form = new RemoteConfigForm(id, ctx, dispatcher, () => _deviceState[deviceId]);
+                var form = new RemoteConfigForm(id, ctx, dispatcher, () => _deviceState[deviceId], options);
                 form.FormClosed += (sender, arg) => _remoteForms.TryRemove(deviceId);
                 return form;
             }).Show();

@@ -408,7 +408,6 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
             this.zedGraph.BackColor = System.Drawing.Color.Transparent;
-            this.zedGraph.BackgroundRendering = false;
             this.zedGraph.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
             this.zedGraph.Location = new System.Drawing.Point(7, 430);
             this.zedGraph.Margin = new System.Windows.Forms.Padding(3, 145, 3, 145);

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using log4net;
-using Obtarel.MathExt;
+using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.WinForms.Components;
 using Obtarel.WinForms.Controls;
@@ -20,8 +20,8 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(RemoteConfigTabs));
         // The rotation operator a = 1 at 120 degrees of the symmetrical components.
-        private static readonly Vector _a = Vector.CreateUnitVector(2 * Math.PI / 3);
-        private static readonly Vector _aa = _a * _a;
+        private static readonly VectorValue _a = VectorValue.CreateUnitVector(QuantityType.Voltage, 0, 2 * Math.PI / 3);
+        private static readonly VectorValue _aa = _a * _a;
         private readonly Color[] _colorsByPhase = { Color.Gray, Color.Brown, Color.Black, Color.DarkGray, Color.Blue };
         private readonly Color[] _chartColors = { Color.Brown, Color.Black, Color.Gray, Color.Blue, Color.Red, Color.Green, Color.Orange, Color.Purple };
         private static readonly FontSpec _fontSpec = new FontSpec("Arial", 9, Color.Black, false, false, false) { Border = { IsVisible = false } };
@@ -43,6 +43,33 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
             _rewireCombos = new[] { cmbRewireU1src, cmbRewireU2src, cmbRewireU3src, cmbRewireU4src, cmbRewireI1src, cmbRewireI2src, cmbRewireI3src, cmbRewireI4src };
             _invertCombos = new[] { cmbInvertU1, cmbInvertU2, cmbInvertU3, cmbInvertU4, cmbInvertI1, cmbInvertI2, cmbInvertI3, cmbInvertI4 };
             _linkCfgPanels = new[] { linkAcfg, linkBcfg, linkCcfg, linkDcfg };
+            foreach (var combo in this.DescendantsOfType<ComboBox>())
+            {
+                combo.DisplayMember = nameof(NameValuePair.Name);
+                combo.ValueMember = nameof(NameValuePair.Value);
+            }
+            ComboConfig(cbUwiring, _deviceConfig.GetUwiring());
+            ComboConfig(cbUrange, _deviceConfig.GetU4WRanges());
+            ComboConfig(cbIRange, _deviceConfig.GetIRanges());
+            ComboConfig(cbFreqGrid, _deviceConfig.GetFreqGrid());
+            ComboConfig(cbFreqSyncChannel, _deviceConfig.GetFreqSyncChan());
+            ComboConfig(cbFreqCalcAlgorithm, _deviceConfig.GetFreqCalc());
+            ComboConfig(cbVTunits, _deviceConfig.GetVTunits());
+            ComboConfig(cbCTunits, _deviceConfig.GetCTunits());
+            ComboConfig(cbCTsecondary, _deviceConfig.GetCTsecondary());
+            ComboConfig(cbDHCP, _deviceConfig.GetIpConfigTypes());
+            ComboConfig(cbEthMedium, _deviceConfig.GetEthMediumTypes());
+            ComboConfig(cbWamLinkType, _deviceConfig.GetWamLinkTypes());
+            ComboConfig(cbMobileTechType, _deviceConfig.GetMobileLinkTypes());
+            for (var i = 0; i < _rewireCombos.Length; i++)
+                ComboConfig(_rewireCombos[i], _deviceConfig.GetRewiringSource(i < 4 ? QuantityType.Voltage : QuantityType.Current));
+            foreach (var combo in _invertCombos)
+                ComboConfig(combo, _deviceConfig.GetInvertChannels());
+            foreach (var combo in new[] { cbDig1, cbDig2, cbDig3, cbDig4 })
+                ComboConfig(combo, _deviceConfig.GetDigitalConfig("PMU status signal"));
+            // The range names differ between 3-wire (line-to-line) and 4-wire wiring.
+            cbUwiring.SelectedIndexChanged += (s, e) => ComboConfig(cbUrange,
+                Equals(cbUwiring.SelectedValue, WiringConfig.ThreeWire) ? _deviceConfig.GetU3WRanges() : _deviceConfig.GetU4WRanges(), true);
             foreach (var combo in _rewireCombos.Concat(_invertCombos))
                 combo.SelectedIndexChanged += OnRewiringChanged;
             foreach (var button in oldKeyboardPanel.Controls.OfType<Button>())

@@ -157,7 +157,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
                 pane.XAxis.Scale.Max = Math.Round(r, 0);
 
             }
-            zedGraph.ForceRefresh();
+            zedGraph.Refresh();
         }
 
         private void SetAvg(System.Windows.Forms.Label label, WfPeekChannel chan)
@@ -230,13 +230,12 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
             zedGraph.IsEnableVZoom = false;
             zedGraph.IsAntiAlias = true;
             zedGraph.IsShowPointValues = false;
-            zedGraph.BackgroundRendering = true;
             zedGraph.PointValueEvent += ZedGraph_PointValueEvent;
         }
 
-        System.Tuple<string, string> ZedGraph_PointValueEvent(ZedGraphControl sender, GraphPane pane, CurveItem curve, int iPt)
+        string ZedGraph_PointValueEvent(ZedGraphControl sender, GraphPane pane, CurveItem curve, int iPt)
         {
-            return System.Tuple.Create("---", "---");
+            return "---";
         }
 
         private void RackButtons_MouseDown(object sender, MouseEventArgs e)

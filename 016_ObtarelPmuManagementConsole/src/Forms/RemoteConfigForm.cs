@@ -62,7 +62,7 @@ namespace Obtarel.Pmu.ManagementConsole.Forms
             InitializeComponent();
         }
 
-        public RemoteConfigForm(int pmuId, GuiContext ctx, MessageDispatcher dispatcher, Func<StatusData> statusGetterFn) : this()
+        public RemoteConfigForm(int pmuId, GuiContext ctx, MessageDispatcher dispatcher, Func<StatusData> statusGetterFn, RemoteConfigOptions options) : this()
         {
             _pmuId = pmuId;
             _ctx = ctx;
@@ -80,7 +80,7 @@ namespace Obtarel.Pmu.ManagementConsole.Forms
             // moment the form is built.
             var status = _statusData();
 
-            remoteCfg.EnableEthernetMedium = IsEthernetMediumSupported(status);
+            remoteCfg.EnableEthernetMedium = options.SupportsEthernetMedium || IsEthernetMediumSupported(status);
             remoteCfg.EnableRewiring = IsRewiringSupported(status);
             remoteCfg.EnablePreferredMobileTech = IsPreferredMobileTechSupported(status);
             remoteCfg.EnableDigitals = IsDigitalCfgSupported(status);

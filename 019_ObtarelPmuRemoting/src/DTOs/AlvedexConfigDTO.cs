@@ -6,7 +6,8 @@ namespace Obtarel.Pmu.Remoting.DTOs
 	public enum AlvedexLinkType
 	{
 		Gprs = 0,
-		Ethernet = 1
+		Ethernet = 1,
+		Ppp = Gprs,
 	}
 
 	public enum UnitsConfig
@@ -14,13 +15,15 @@ namespace Obtarel.Pmu.Remoting.DTOs
 		Mili = 0,
 		None = 1,
 		Kilo = 2,
-		Mega = 3
+		Mega = 3,
+		kPrimary = Kilo,
 	}
 
 	public enum WiringConfig
 	{
 		ThreeWire = 0,
-		FourWire = 1
+		FourWire = 1,
+		Delta_ln = ThreeWire,
 	}
 
 	public enum FreqCalcAlgo
@@ -45,7 +48,9 @@ namespace Obtarel.Pmu.Remoting.DTOs
 	{
 		Range1000 = 0,
 		Range300 = 1,
-		Range150 = 2
+		Range150 = 2,
+		BNC_200V = Range300,
+		Univ_RJ45 = Range150,
 	}
 
 	public enum IRange
@@ -71,7 +76,8 @@ namespace Obtarel.Pmu.Remoting.DTOs
 		Disabled = 0,
 		TcpCfgTcpData = 1,
 		TcpCfgUdpData = 2,
-		UdpCfgUdpData = 3
+		UdpCfgUdpData = 3,
+		None = Disabled,
 	}
 
 	public enum MobileAccessTech
@@ -84,7 +90,8 @@ namespace Obtarel.Pmu.Remoting.DTOs
 		UTRAN_w_hsupa = 0x05,
 		UTRAN_w_hsdpa_and_hsupa = 0x06,
 		EUTRAN_4G = 0x07,
-		Auto = 0xFF
+		Auto = 0xFF,
+		Undefined = Auto,
 	}
 
 	public enum DigitalOutputAlarmConfig

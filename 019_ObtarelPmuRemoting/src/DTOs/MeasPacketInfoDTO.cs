@@ -76,8 +76,11 @@ namespace Obtarel.Pmu.Remoting.DTOs
         [ProtoMember(6)]
         // ReSharper disable once InconsistentNaming
         public byte Resolution { get; set; }
-        [ProtoMember(7)]
         public PacketStatus Status { get; set; }
+
+        // Carried as its 64-bit value: protobuf-net writes an enum as a 32-bit number.
+        [ProtoMember(7)]
+        private long StatusValue { get => (long)Status; set => Status = (PacketStatus)value; }
 
         [ProtoMember(10)]
         public float UNreal { get; set; }

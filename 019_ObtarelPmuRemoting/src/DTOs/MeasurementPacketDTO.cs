@@ -19,8 +19,11 @@ namespace Obtarel.Pmu.Remoting.DTOs
         [ProtoMember(3)]
         public GpsStatus GpsStatus { get; set; }
 
-        [ProtoMember(4)]
         public PacketStatus PacketStatus { get; set; }
+
+        // Carried as its 64-bit value: protobuf-net writes an enum as a 32-bit number.
+        [ProtoMember(4)]
+        private long PacketStatusValue { get => (long)PacketStatus; set => PacketStatus = (PacketStatus)value; }
 
         [ProtoMember(5)]
         public int? Flags { get; set; }

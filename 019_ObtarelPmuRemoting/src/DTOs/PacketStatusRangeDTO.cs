@@ -19,8 +19,11 @@ namespace Obtarel.Pmu.Remoting.DTOs
         [ProtoMember( 2 )]
         public uint EndCounter { get; set; }
 
-        [ProtoMember( 3 )]
         public PacketStatus Status { get; set; }
+
+        // Carried as its 64-bit value: protobuf-net writes an enum as a 32-bit number.
+        [ProtoMember( 3 )]
+        private long StatusValue { get => (long)Status; set => Status = (PacketStatus)value; }
 
         [ProtoMember( 4 )]
         public byte Fps { get; set; }

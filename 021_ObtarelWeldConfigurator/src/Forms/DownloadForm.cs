@@ -39,6 +39,7 @@ namespace Obtarel.Weld.Configurator.Forms
 			_simpleViewTransferControl.StartButtonClicked += TransferForm_StartButtonClicked;
 			recListDataGrid.CurrentCellDirtyStateChanged += RecListDataGrid_CurrentCellDirtyStateChanged;
 			recListDataGrid.CellValueChanged += RecListDataGrid_CurrentCellDirtyStateChanged; // Mono sets a check box without a dirty state
+			recListDataGrid.CellContentClick += (s, e) => recListDataGrid.EndEdit(); // and commits it only when the cell is left
 
 			FinishDownload();
 

@@ -64,7 +64,7 @@ namespace Obtarel.Weld.Configurator.Forms
 			ConfigureBackgroundLogWatcher();
 			_mainTabContainer.Visible = false;
 			Cursor = Cursors.WaitCursor;
-			Task.Factory.StartNew(LoadTablesAsync);
+			BeginInvoke(new Action(LoadTablesAsync)); // Mono may raise Load before the form knows its thread, so a task's InvokeRequired can miss
 		}
 
 		private void LoadFileIfStartedWithArguments()

@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 
 namespace Obtarel.Utilities.RateLimiting
 {
-  public class RateLimiter
+  public partial class RateLimiter
   {
     private static readonly ConcurrentDictionary<string, RateLimiter> _byKey = new ConcurrentDictionary<string, RateLimiter>();
 

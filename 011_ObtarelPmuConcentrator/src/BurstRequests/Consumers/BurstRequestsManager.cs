@@ -2,6 +2,7 @@ using System.Linq;
 using Obtarel.Collections;
 using Obtarel.Extensions;
 using Obtarel.Pmu.Concentrator.BurstRequests.UserCommands;
+using Obtarel.Pmu.Remoting.UserCommands;
 using Obtarel.Pmu.Concentrator.PacketTracking;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Messages;

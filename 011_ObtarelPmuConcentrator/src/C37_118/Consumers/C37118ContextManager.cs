@@ -104,7 +104,7 @@ namespace Obtarel.Pmu.Concentrator.C37_118.Consumers
                 {
                     // A missing station name falls back to "Cell#" plus the SourceId, e.g.
                     // "Cell#7".
-                    var location = new GpsLocation(name ?? $"Cell#{cfg.SourceId}", coord.Latitude.Value, coord.Longitude.Value);
+                    var location = new GpsLocation(name ?? $"Cell#{cfg.SourceId}", (double)coord.Latitude.Value, (double)coord.Longitude.Value);
                     ctx.GpsLocation = location;
                 }
                 ctx.SetDeviceIsC37118_generic();

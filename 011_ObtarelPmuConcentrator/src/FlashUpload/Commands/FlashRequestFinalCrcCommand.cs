@@ -6,13 +6,22 @@ using Obtarel.Pmu.Concentrator.Watchdog;
 namespace Obtarel.Pmu.Concentrator.FlashUpload.Commands
 {
     /// <summary>
-    /// Sends the two expected checksums so the device can compare them against what it has
+    /// Sends the expected checksums, internal and external or the one of a single-region device, so
+    /// the device can compare them against what it has
     /// programmed. Each value is written as four uppercase hex digits.
     /// </summary>
     class FlashRequestFinalCrcCommand : AsciiCommand
     {
         private readonly ushort _crcInt;
-        private readonly ushort _crcExt;
+        private readonly ushort? _crcExt;
+
+        /// <summary>
+        /// A device with one flash region sends one checksum.
+        /// </summary>
+        public FlashRequestFinalCrcCommand(ushort crc)
+        {
+            _crcInt = crc;
+        }
 
         public FlashRequestFinalCrcCommand(ushort crcInt, ushort crcExt)
         {
@@ -22,7 +31,7 @@ namespace Obtarel.Pmu.Concentrator.FlashUpload.Commands
 
         protected override string GetCommandTextImpl()
         {
-            return "FWCRC?{0:X4}{1:X4}".FormatWith(_crcInt, _crcExt);
+            return _crcExt.HasValue ? "FWCRC?{0:X4}{1:X4}".FormatWith(_crcInt, _crcExt.Value) : "FWCRC?{0:X4}".FormatWith(_crcInt);
         }
 
         public override IEnumerable<IPortCommandOption> Options

@@ -11,7 +11,7 @@ namespace Obtarel.Pmu.Concentrator.Harmonics.Consumers {
 	/// legacy or extended. Implements proxy pattern to select the correct
 	/// protocol only after a device link is established.
 	/// </summary>
-	internal class HarmonicListCompositeDownloader : IHarmonicListDownloader {
+	internal class HarmonicListCompositeDownloader : IHarmonicListDownloader, IConsumer<DeviceFunctionsInfo> {
 
 		readonly IPmuContext _ctx;
 		readonly ICommandDispatcher _dispatcher;

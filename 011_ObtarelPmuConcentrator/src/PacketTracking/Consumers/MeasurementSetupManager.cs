@@ -157,7 +157,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking.Consumers
 
             // Falls back from the cached value to the existing setup, then to 1000 with the
             // default unit.
-            var nextUNom = _nominalVoltage ?? existingSetup?.NominalVoltage ?? new FixedDecimal3(1000);
+            var nextUNom = _nominalVoltage ?? existingSetup?.NominalVoltage ?? new FixedDecimal3(1000M);
             var nextConnType = _connectionType ?? existingSetup?.ConnectionType ?? default;
 
             // Only a config that has not been compared before is checked. `_lastProcessedCfg` is a

@@ -20,7 +20,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking.Consumers
 	/// <summary>
 	/// Monitors incoming packets from PMUs and detects dropped packets. In case packets are missing, it sends requests to the PMU and monitors if packets are still missing. 
 	/// </summary>
-	internal class PacketMonitor : Worker, IPacketMonitor
+	internal class PacketMonitor : Worker, IPacketMonitor, IConsumer<IRawPacket>, IConsumer<MissingRequestReceiveError>
 	{
 		private readonly PmuLog Log;
 		private readonly IRepoFactory _repoFactory;

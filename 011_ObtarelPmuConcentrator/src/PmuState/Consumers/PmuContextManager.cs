@@ -481,7 +481,7 @@ namespace Obtarel.Pmu.Concentrator.PmuState.Consumers
             // otherwise an existing R2 flag is kept.
             if (_context.ReceivedFunctions)
             {
-                if ((_context.Functions.ActiveFunctions & ModemFunctions.ObtarelLink) != 0)
+                if ((_context.Functions.ActiveFunctions & DeviceFunctions.OutdoorModem) != 0)
                 {
                     _context.Properties = PmuProperties.ObtarelLink;
                 }

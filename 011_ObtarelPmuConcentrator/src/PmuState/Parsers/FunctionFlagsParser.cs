@@ -1,5 +1,6 @@
 using System;
 using log4net;
+using Obtarel.Collections;
 using Obtarel.Parsing;
 using Obtarel.Pmu.Concentrator.PmuState.Messages;
 using Obtarel.Pmu.Entities;

@@ -98,7 +98,7 @@ namespace Obtarel.Pmu.Concentrator.PmuState.Parsers
 
 			bool isDevelop = fwBuildHex.AreBitsSet(0x8000);
 			fwBuildHex = fwBuildHex.ClearBits(0x8000);
-			FwVersion fw = new FwVersion(fwVersion: 2, cBuildNum: 0, nPmuProgramVersion: fwBuildHex, isDevelop, pmuFwVersion: "---");
+			FwVersion fw = new FwVersion(2, 0, fwBuildHex, isDevelop, "---");
 
 			PmuProperties devType = _targetType;
 			// With no target type given, builds below 646 count as GPS devices.

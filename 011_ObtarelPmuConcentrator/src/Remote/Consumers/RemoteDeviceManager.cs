@@ -21,7 +21,8 @@ namespace Obtarel.Pmu.Concentrator.Remote.Consumers
     /// number or the image changes. Nothing is sent unless the context reports legacy remote GUI
     /// support.
     /// </summary>
-    internal class RemoteDeviceManager : IRemoteDeviceManager
+    internal class RemoteDeviceManager : IRemoteDeviceManager, IConsumer<IRawPacket>, IConsumer<IRawScreenInfo>,
+        IConsumer<IRemoteDeviceUserCommand>, IProducer<IRemoteScreenCallback>
     {
         private readonly PmuLog Log;
 
