@@ -46,6 +46,11 @@ namespace Obtarel.Pmu.Concentrator
             private int _timeBeforeAutoCreatingNewMeasurementGroupInSec;
             public int WatchdogTimeout { get; set; }
 
+            /// <summary>
+            /// The TCP port the devices connect to (PmuConnSettings of the service's start).
+            /// </summary>
+            public int DevicePort { get; set; }
+
             public int NumberOfPacketsToLoadFromDbOnStartupPerPmu { get; set; }
             public int NumberOfHarmCountersToLoadFromDbOnStartupPerPmu { get; set; }
             public int NumberOfMissingRangesToCheckOnStartup { get; set; }
@@ -88,6 +93,7 @@ namespace Obtarel.Pmu.Concentrator
             public CommMonitorSettings()
             {
                 WatchdogTimeout = 180;
+                DevicePort = 49031;
 
                 NumberOfPacketsToLoadFromDbOnStartupPerPmu = 16 *1024;
                 NumberOfHarmCountersToLoadFromDbOnStartupPerPmu = 4000;

@@ -32,9 +32,9 @@ namespace Obtarel.Pmu.ConfigTool
     public class ConfigToolForm : Form
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(ConfigToolForm));
-        private static readonly string[] Cookies = { "SCRN", "LCD:", "CFG" };
+        private static readonly string[] Cookies = { "SCRN", "CFG" };
         private readonly IParser<object> _parser = new CompositeParser<object>(new IParser<object>[]
-            { new ScreenDataParser(), new RackLcdMessageParser(), new DeviceConfigErrorParser(), new DeviceConfigSerializer() });
+            { new ScreenDataParser(), new DeviceConfigErrorParser(), new DeviceConfigSerializer() });
         private readonly RawToBitmapScreenConverter _screenConverter = new RawToBitmapScreenConverter();
         private readonly List<byte> _received = new List<byte>();
         private readonly HashSet<int> _answeredCodes = new HashSet<int>();
@@ -94,6 +94,8 @@ namespace Obtarel.Pmu.ConfigTool
                 port.PortClosed += (s, e) => _port = null;
                 _port = port;
                 BeginInvoke(new Action<string>(ShowAnswer), "Connected to " + port);
+                // What the device sent before the handler was attached (its greeting) waits in the port.
+                BeginInvoke(new Action<byte[]>(Receive), port.ReadData());
             };
             _provider.Start();
         }
@@ -179,9 +181,6 @@ namespace Obtarel.Pmu.ConfigTool
                     _lastScreen = screen;
                     _tabs.DisplayOldScreenData(screen.Data);
                     break;
-                case RackLcdMessage lcd:
-                    _tabs.DisplayRackLcdData(lcd.Lines.ToArray());
-                    break;
                 case DeviceConfigError error:
                     ShowAnswer("The device refused configuration code " + error.Code + ", error flags 0x" + error.ErrorFlags.ToString("X8"));
                     break;
@@ -228,7 +227,7 @@ namespace Obtarel.Pmu.ConfigTool
             if (_lastScreen == null)
                 return;
             var screen = _screenConverter.Transform(_lastScreen).Bitmap;
-            var caption = Text + "  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var caption = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + Settings.Connection;
             using (var capture = new Bitmap(screen.Width, screen.Height + (Settings.DrawCaptionTextBelowScreenCapture ? 20 : 0)))
             using (var dialog = new SaveFileDialog { Filter = "PNG image|*.png", FileName = $"screen-{DateTime.Now:yyyyMMdd-HHmmss}.png" })
             {

@@ -109,7 +109,7 @@ namespace Obtarel.Core
 
                     // Watches only the settings file's name inside its folder.
                     _fileSystemWatcher = new System.IO.FileSystemWatcher(dir, fileName);
-                    _fileSystemWatcher.NotifyFilter = System.IO.NotifyFilters.LastAccess | System.IO.NotifyFilters.LastWrite | System.IO.NotifyFilters.FileName;
+                    _fileSystemWatcher.NotifyFilter = System.IO.NotifyFilters.LastWrite | System.IO.NotifyFilters.FileName;
                     _fileSystemWatcher.Changed += FileSystemWatcher_Changed;
                     // Created is handled as well as Changed, so replacing the file with a new one
                     // also triggers a reload.

@@ -122,7 +122,7 @@ namespace Obtarel.Extensions
         if (!dictionary.TryGetValue(key, out var value))
         {
           value = create(key);
-          dictionary.Add(key, value);
+          dictionary[key] = value;
         }
         return value;
       }

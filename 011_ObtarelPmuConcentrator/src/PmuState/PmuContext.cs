@@ -17,7 +17,7 @@ namespace Obtarel.Pmu.Concentrator.PmuState
         private int _pmuId;
         private string _name;
         private int _gridFrequency;
-        private IFwVersion _fwVersion;
+        private IFwVersion _fwVersion = Obtarel.Pmu.Entities.FwVersion.Empty;
         private IObtarelLinkInfo _obtarelLink;
         private DeviceFunctionsInfo _functions;
         private PmuProperties _properties;
@@ -25,7 +25,7 @@ namespace Obtarel.Pmu.Concentrator.PmuState
         private GpsLocation _gpsLocation;
         private long _alternativeId;
         private PmuMode _currentMode;
-        private PmuMode _targetMode;
+        private PmuMode _targetMode = PmuMode.Online_Sterpmu;
 
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -35,7 +35,9 @@ namespace Obtarel.Pmu.Remoting.DTOs
 	public enum CTSecondaryMode
 	{
 		Secondary1A = 0,
-		Secondary5A = 1
+		Secondary5A = 1,
+		C1A = Secondary1A,
+		C5A = Secondary5A
 	}
 
 	public enum FreqSyncChan
@@ -56,7 +58,9 @@ namespace Obtarel.Pmu.Remoting.DTOs
 	public enum IRange
 	{
 		Range10Perc = 0,
-		Range100Perc = 1
+		Range100Perc = 1,
+		_3A = Range10Perc,
+		_5A = Range100Perc
 	}
 
 	public enum DhcpType
@@ -97,6 +101,8 @@ namespace Obtarel.Pmu.Remoting.DTOs
 	public enum DigitalOutputAlarmConfig
 	{
 		AlvedexControlled = 0,
-		PMUStatusSignal = 1
+		PMUStatusSignal = 1,
+		Normal = AlvedexControlled,
+		DigitalClosedOnAlarm = PMUStatusSignal
 	}
 }
