@@ -8,6 +8,8 @@ using Obtarel.Pmu.Concentrator.Watchdog;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Remoting;
 using Obtarel.Pmu.Remoting.DTOs;
+using Obtarel.Threading;
+using Obtarel.Timers;
 
 namespace Obtarel.Pmu.Concentrator.DevicePipeline
 {
@@ -23,6 +25,8 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
         private readonly IPipelineFactory[] _pipelineFactories;
         private readonly List<Pipeline> _pipelines = new List<Pipeline>();
         private readonly object _lock = new object();
+        private MessageServer _messageServer;
+        private Timer _statusTimer;
 
         public Pdc(IRepoFactory repoFactory, IDataStoreFactory dataStoreFactory, EventTriggeringManager eventTriggering,
             params IPipelineFactory[] pipelineFactories)
@@ -79,10 +83,44 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
                 factory.NewPipelineCreated += Factory_NewPipelineCreated;
                 factory.Start();
             }
+
+            // The console's link: its user commands go to their PMU, the answers and the live status go back
+            _messageServer = new MessageServer("PDC", 49032);
+            _messageServer.Dispatcher.AddConsumer(DelegateConsumer.From<UserCommandDTO>(dto =>
+            {
+                var response = AcceptUserCommand(dto);
+                if (response != null)
+                    _messageServer.Dispatcher.Dispatch(response);
+            }));
+            UserCommandReady += (sender, msg) => _messageServer.Dispatcher.Dispatch(msg);
+            _statusTimer = new Timer("PdcRealTimeState", TimeSpan.FromSeconds(5), ConcurrencyMode.SkipOverlapping);
+            _statusTimer.Elapsed += (sender, e) => _messageServer.Dispatcher.Dispatch(GetRealTimeState());
+            _statusTimer.Start();
+        }
+
+        /// <summary>
+        /// The state of each identified PMU's newest pipeline, as the console draws it.
+        /// </summary>
+        public RealTimeState GetRealTimeState()
+        {
+            return new RealTimeState(GetPipelineList().Where(p => p.IsValid()).Select(p => p.PmuId).Distinct()
+                .Select(id => GetPipeline(id).GetDataStore().PmuContext)
+                .Select(ctx => new StatusData
+                {
+                    DeviceId = ctx.PmuId,
+                    DeviceName = ctx.Name,
+                    GridFreq = ctx.GridFrequency,
+                    SerialNumber = ctx.SerialNumber,
+                    CurrentMode = ctx.CurrentMode,
+                    TargetMode = ctx.TargetMode,
+                    PmuProperties = ctx.Properties,
+                }));
         }
 
         public void Stop()
         {
+            _statusTimer.Dispose();
+            _messageServer.Dispose();
             foreach (var factory in _pipelineFactories)
             {
                 factory.NewPipelineCreated -= Factory_NewPipelineCreated;
