@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Obtarel.Connections;
 using Obtarel.Connections.Ports;
+using Obtarel.Pmu.Analysis.Distance;
 using Obtarel.Pmu.Concentrator.DelayedAnalysis;
 using Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck;
 using Obtarel.Pmu.Concentrator.DevicePipeline;
@@ -34,6 +35,7 @@ namespace Obtarel.Pmu.Concentrator
         private readonly List<IDisposable> _backgroundJobs = new List<IDisposable>();
 
         public Pdc Pdc { get; private set; }
+        public C37118PipelineFactory C37118 { get; private set; }
 
         public void Start()
         {
@@ -56,7 +58,8 @@ namespace Obtarel.Pmu.Concentrator
             };
             var devices = new DefaultPipelineFactory(_repoFactory, LocalCardManager.Instance, exports, _stores, _persister, links, settings);
             var eventTriggering = new EventTriggeringManager(_repoFactory, new RulesAnalyzer(), TriggerSource.OnlineAnalysis);
-            Pdc = new Pdc(_repoFactory, _stores, eventTriggering, devices);
+            C37118 = new C37118PipelineFactory(_repoFactory, _stores, _persister, settings);
+            Pdc = new Pdc(_repoFactory, _stores, eventTriggering, devices, C37118);
             Pdc.Start();
 
             var exportSync = new Timer(nameof(exports.ExternalRequestSyncCacheWithDb), TimeSpan.FromSeconds(10), ConcurrencyMode.SingleThreaded);
@@ -67,6 +70,14 @@ namespace Obtarel.Pmu.Concentrator
             _backgroundJobs.Add(new PmuSummaryAlerter(Pdc));
             _backgroundJobs.Add(new TriggeredEventNotifier(_repoFactory));
             _backgroundJobs.Add(new FileImportRequestHandler(_repoFactory, LocalCardManager.Instance, exports));
+            var analysisDelay = TimeSpan.FromMinutes(settings.Misc.MinutesToDelayPairComparison);
+            var analysis = new DelayedAnalysisScheduler(_repoFactory, new OfflineAnalyzerInfo(eventTriggering, analysisDelay), new OfflineAnalyzerInfo(new FrameStatusComparer(_stores), analysisDelay),
+                new OfflineAnalyzerInfo(new OnlineDistanceEventDetector(_repoFactory), analysisDelay));
+            var analysisTimer = new Timer(nameof(DelayedAnalysisScheduler), TimeSpan.FromSeconds(1), ConcurrencyMode.SingleThreaded);
+            analysisTimer.Elapsed += (sender, e) => analysis.Run();
+            analysisTimer.Start();
+            _backgroundJobs.Add(analysisTimer);
+            _backgroundJobs.Add(analysis);
         }
 
         public void Stop()

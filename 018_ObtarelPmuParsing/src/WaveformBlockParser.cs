@@ -14,6 +14,7 @@ namespace Obtarel.Pmu.Parsing
     /// offset in ns (8) and one signed 16-bit value (4) for each of the 8 channels (voltage
     /// phases 1, 2, 3, N, then current), and the CRC. A value is raw * 10^exponent, scaled by the
     /// correction factor of the PMU's measurement group; only the flagged channels become samples.
+    /// The native data keeps all eight channels, named as the phases 1, 2, 3 and N.
     /// </summary>
     [System.CLSCompliant(false)]
     public class WaveformBlockParser : AsciiCookieParserBase<RawWaveformBlock>
@@ -56,6 +57,11 @@ namespace Obtarel.Pmu.Parsing
                 IExp = (short)source.ToHexUInt16(38),
             };
             block.NativeWfData = wf;
+            for (int c = 0; c < Channels; c++)
+            {
+                wf.ChannelIds.Add((byte)c);
+                wf.ChannelDefs.Add(new ChannelInfo(c < 4 ? QuantityType.Voltage : QuantityType.Current, (byte)((c % 4 + 1) % 4), AnalysisProperty.Undefined));
+            }
 
             var group = _getMeasurementGroup(_pmuId, UnixTimeTag.UnixTimeToDateTimeUTC(block.UnixTimestamp).Ticks);
             for (int s = 0; s < SamplesPerBlock; s++)

@@ -32,30 +32,15 @@ namespace Obtarel.Pmu.ManagementConsole.Tests
             return port;
         }
 
-        private static bool WaitFor(Func<bool> condition)
+        internal static bool WaitFor(Func<bool> condition, int seconds = 10)
         {
-            var end = DateTime.UtcNow.AddSeconds(10);
+            var end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end) {
                 Application.DoEvents();
                 if (condition()) return true;
                 Thread.Sleep(50);
             }
             return false;
-        }
-
-        [Fact]
-        public void MainWindowConnectsToTheConcentratorFromTheSettings()
-        {
-            var port = FreePort();
-            Settings.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"));
-            Settings.Current.PdcMessagingPort = port;
-            using (var server = new MessageServer("test", port))
-            using (var form = new MainForm())
-            {
-                form.Show();
-                var status = form.Controls.OfType<StatusStrip>().Single().Items[0];
-                Assert.True(WaitFor(() => status.Text.StartsWith("Connected")), status.Text);
-            }
         }
 
         private static RealTimeState State(int id, PmuProperties properties, DeviceFunctions functions = DeviceFunctions.None)
@@ -87,32 +72,6 @@ namespace Obtarel.Pmu.ManagementConsole.Tests
                 server.Dispatcher.Dispatch(new BlockMapResponseDTO(5, Range.Create<uint>(0, 100), new IStatusRange<PacketInfo>[] { range }.AsIndexable()));
                 var map = pmuTabs.TabPages[0].Controls[0].Controls[0].Controls.OfType<BlockMap<PacketInfo>>().Single();
                 Assert.True(WaitFor(() => map.MapView != null && map.MapView.TotalMapRange.End == 100));
-            }
-        }
-
-        [Fact]
-        public void ContextMenuCommandReachesTheConcentrator()
-        {
-            var port = FreePort();
-            using (var server = new MessageServer("test", port))
-            using (var client = new MessageClient("127.0.0.1", port))
-            {
-                var commands = new BlockingCollection<UserCommandDTO>();
-                server.Dispatcher.AddConsumer(DelegateConsumer.From<UserCommandDTO>(commands.Add));
-                var provider = new PmuCommandsProvider(client, () => null, () => null, () => null, () => null, () => null, () => null, () => false);
-                client.Dispatcher.AddConsumer<RealTimeState>(provider);
-                client.Start();
-                Assert.True(WaitFor(() =>
-                {
-                    server.Dispatcher.Dispatch(State(7, PmuProperties.ObtarelRackPMU_R2));
-                    return provider.GetCommands(7).Single(c => c.Name == "Send HELLO? message").Enabled;
-                }));
-
-                provider.GetCommands(7).Single(c => c.Name == "Send HELLO? message").Execute(new GuiContext());
-
-                Assert.True(commands.TryTake(out var received, 10000));
-                Assert.Equal(7, received.PmuId);
-                Assert.IsType<RequestHelloUserCommand>(received.Command);
             }
         }
 

@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Threading;
+using Obtarel.Pmu.Remoting.DTOs;
 
 namespace Obtarel.Pmu.Concentrator.C37_118
 {
@@ -36,6 +38,35 @@ namespace Obtarel.Pmu.Concentrator.C37_118
         {
             _sourceId = sourceId;
 
+        }
+
+        /// <summary>
+        /// The state of each C37.118 output channel that has started, as the console draws it.
+        /// </summary>
+        public static C37118OutputStatusesDTO CreateStatuses(IDataStoreFactory dataStoreFactory)
+        {
+            var statuses = new C37118OutputStatusesDTO();
+            statuses.Channels.AddRange(dataStoreFactory.GetAllStores().Select(s => s.C37118OutputStatus).Where(s => s?.ConnectionSettings != null)
+                .Select(s => new C37118OutputChannelsStatusDTO
+                {
+                    SourceId = s.SourceId,
+                    Connected = s.Connected,
+                    LastTimeConnected = s.TimeLastConnected,
+                    LastTimeDisconnected = s.TimeLastDisconnected,
+                    Devices = s.ConnectionSettings.Pmus.Select(p => (int)p.TargetId).ToArray(),
+                    DataStream = CreateStatus(s.DataStreamInfo),
+                    CfgStream = CreateStatus(s.CfgStreamInfo),
+                }));
+            return statuses;
+        }
+
+        private static C37117StreamInfoDTO CreateStatus(C37117StreamInfo stream)
+        {
+            return new C37117StreamInfoDTO
+            {
+                Tx = stream.Tx, Rx = stream.Rx, LastTxTime = stream.TxTime, LastRxTime = stream.RxTime,
+                LocalPort = stream.LocalPort, RemotePort = stream.RemotePort,
+            };
         }
     }
 

@@ -577,9 +577,9 @@ namespace Obtarel.Pmu.Concentrator.CSockets
 
         PBCommPortType GetPdcLinkType(C37linkConfig cfg, C37PortType cfgType)
         {
-            // The supervisor side of every stream is always a ring buffer. Both arguments are
-            // ignored.
-            return PBCommPortType.RingBuffer;
+            // The concentrator dials the relay's supervisor side of each stream over the stream's
+            // own transport.
+            return cfgType == C37PortType.Udp ? PBCommPortType.UdpClient : PBCommPortType.TcpClient;
         }
     }
 }

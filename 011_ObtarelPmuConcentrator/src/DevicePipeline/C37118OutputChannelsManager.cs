@@ -391,7 +391,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
                var cfgWithCorrectType = toSend.ToType(new VersionedFrameType(FrameType.ConfigurationFrame3, ProtocolVersion.IeeeC37_118));
                using(_queueLock.Acquire(Log, "SendConfigurationFrameType3"))
                {
-                  this.Send(source, _cfgFrameSerializer.Serialize(cfgWithCorrectType, toSend));
+                  this.Send(source, _cfgDetailedFrameSerializer.Serialize(cfgWithCorrectType, toSend));
                   _configState.OutputConfig = toSend;
                }
                streamInfo.Tx = cfgWithCorrectType.ToString();
@@ -525,7 +525,8 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
          // Unfortunate decision to delegate port creation to a separate factory...
          // Since there is input checking that is required there.
          string portString = settings.IpPort.ToString();
-         if(settings.PortType == PortType.TcpServer || settings.PortType == PortType.UdpServer)
+         // The factory's TCP server takes a plain port number; its UDP server an address and port.
+         if(settings.PortType == PortType.UdpServer)
          {
             portString = settings.IpAddressString + ":" + portString;
             // bad, also mirrors the format used in the factory only i dont want to depend on that format...

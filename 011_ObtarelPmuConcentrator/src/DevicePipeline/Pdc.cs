@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using log4net;
+using Obtarel.Log4Net;
+using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck;
 using Obtarel.Pmu.Concentrator.PmuState.Consumers;
 using Obtarel.Pmu.Concentrator.Watchdog;
@@ -27,6 +29,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
         private readonly object _lock = new object();
         private MessageServer _messageServer;
         private Timer _statusTimer;
+        private Timer _lightStatusTimer;
 
         public Pdc(IRepoFactory repoFactory, IDataStoreFactory dataStoreFactory, EventTriggeringManager eventTriggering,
             params IPipelineFactory[] pipelineFactories)
@@ -92,34 +95,128 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
                 if (response != null)
                     _messageServer.Dispatcher.Dispatch(response);
             }));
+            _messageServer.Dispatcher.AddConsumer(DelegateConsumer.From<BlockMapRequestDTO>(request =>
+            {
+                var map = GetBlockMap(request.DeviceId);
+                if (map != null)
+                    _messageServer.Dispatcher.Dispatch(map);
+            }));
+            _messageServer.Dispatcher.AddConsumer(DelegateConsumer.From<SendTestSmsDTO>(sms => SmsAlerter.Instance.SendSms(new[] { sms.Phone }, sms.Message)));
+            _messageServer.Dispatcher.AddConsumer(DelegateConsumer.From<MailLogFlushDTO>(flush =>
+            {
+                Log.Warn("Mail log flush requested: " + flush.Reason);
+                DelayedSendSmtpAppender.ForceFlush(flush.Reason);
+            }));
             UserCommandReady += (sender, msg) => _messageServer.Dispatcher.Dispatch(msg);
+            _lightStatusTimer = new Timer("PdcRealTimeStateLight", TimeSpan.FromSeconds(1), ConcurrencyMode.SkipOverlapping);
+            _lightStatusTimer.Elapsed += (sender, e) => _messageServer.Dispatcher.Dispatch(GetRealTimeStateLight());
+            _lightStatusTimer.Start();
             _statusTimer = new Timer("PdcRealTimeState", TimeSpan.FromSeconds(5), ConcurrencyMode.SkipOverlapping);
             _statusTimer.Elapsed += (sender, e) => _messageServer.Dispatcher.Dispatch(GetRealTimeState());
+            _statusTimer.Elapsed += (sender, e) => _messageServer.Dispatcher.Dispatch(C37_118.C37118OutputChannelState.CreateStatuses(DataStoreFactory));
             _statusTimer.Start();
         }
 
         /// <summary>
-        /// The state of each identified PMU's newest pipeline, as the console draws it.
+        /// The state of each PMU the service knows, online or not, as the console draws it.
         /// </summary>
         public RealTimeState GetRealTimeState()
         {
-            return new RealTimeState(GetPipelineList().Where(p => p.IsValid()).Select(p => p.PmuId).Distinct()
-                .Select(id => GetPipeline(id).GetDataStore().PmuContext)
-                .Select(ctx => new StatusData
+            return new RealTimeState(DataStoreFactory.GetAllStores().Where(store => store.PmuId > 0).Select(CreateStatusData));
+        }
+
+        /// <summary>
+        /// What changes each second for the PMUs online now: mode, last packet and request state.
+        /// </summary>
+        public RealTimeStateLight GetRealTimeStateLight()
+        {
+            return new RealTimeStateLight(DataStoreFactory.GetAllStores().Where(store => store.PmuId > 0 && store.PmuContext.IsOnline())
+                .Select(store => new StateDataLight
                 {
-                    DeviceId = ctx.PmuId,
-                    DeviceName = ctx.Name,
-                    GridFreq = ctx.GridFrequency,
-                    SerialNumber = ctx.SerialNumber,
-                    CurrentMode = ctx.CurrentMode,
-                    TargetMode = ctx.TargetMode,
-                    PmuProperties = ctx.Properties,
+                    DeviceId = store.PmuId,
+                    CurrentMode = store.PmuContext.CurrentMode,
+                    Packet = store.CommStatus.LastPacket == null ? null : MeasPacketInfoDTO.From(store.CommStatus.LastPacket),
+                    TimeOfLastNewPacket = store.Statistics.TimeLastNewItemReceived.Ticks,
+                    TimeOfLastOldPacket = store.Statistics.TimeLastOldItemReceived.Ticks,
+                    IsFrameRequestActive = store.CommStatus.IsFrameRequestActive,
                 }));
+        }
+
+        /// <summary>
+        /// The packet map of a PMU the service knows, or null.
+        /// </summary>
+        public BlockMapResponseDTO GetBlockMap(int pmuId)
+        {
+            var store = DataStoreFactory.GetAllStores().FirstOrDefault(s => s.PmuId == pmuId);
+            if (store == null)
+                return null;
+            var map = store.PacketMap.PacketMapView;
+            return new BlockMapResponseDTO(pmuId, map.TotalMapRange, map.GetRangesImage());
+        }
+
+        private static StatusData CreateStatusData(IDataStore store)
+        {
+            var ctx = store.PmuContext;
+            var stats = store.Statistics;
+            var location = store.GpsState.Location ?? ctx.GpsLocation;
+            var sd = store.SdCardStatus;
+            var battery = store.BatteryStatus;
+            var comm = store.CommStatus;
+            return new StatusData
+            {
+                DeviceId = store.PmuId,
+                DeviceName = ctx.Name,
+                FwVersion = ctx.FwVersion == null ? 0 : Entities.FwVersion.ToInt64(ctx.FwVersion),
+                GridFreq = ctx.GridFrequency,
+                SerialNumber = ctx.SerialNumber,
+                Latitude = location.IsInvalid() ? (double?)null : location.Latitude,
+                Longitude = location.IsInvalid() ? (double?)null : location.Longitude,
+                Address = location?.Address,
+                CurrentMode = ctx.CurrentMode,
+                TargetMode = ctx.TargetMode,
+                UploadMode = ctx.UploadState?.Mode ?? default(FlashUploadMode),
+                UploadProgress = (byte)(100 * (ctx.UploadState?.Progress ?? 0)),
+                SdStatus = new SdCardInfoDTO
+                {
+                    StorageStatus = sd.StorageStatus,
+                    MemoryUsed = (uint)(sd.MemoryUsed ?? 0),
+                    TotalMemory = (uint)(sd.CardCapacity ?? 0),
+                    SdHardwareExists = sd.SdHardwareExists,
+                    OldestReportedCardFrame = (uint)sd.OldestReportedCardFrame,
+                },
+                DroppedFramesLast30min = store.NetworkState.TotalDropCount,
+                ConnectionQuality = store.NetworkState.ConnectionQualityPercent,
+                BatteryStatus = new BatteryStatusDTO
+                {
+                    PercentFull = (int)battery.PercentRemaining,
+                    ChargerStatus = battery.ChargerStatus,
+                    TimeRemaining = battery.TimeRemaining,
+                    Voltage = (float)battery.BatteryVoltage,
+                },
+                TimeLastConnected = stats.TimeLastConnected.Ticks,
+                TimeLastDisconnected = stats.TimeLastDisconnected.Ticks,
+                TimeOfLastNewPacket = stats.TimeLastNewItemReceived.Ticks,
+                TimeOfLastOldPacket = stats.TimeLastOldItemReceived.Ticks,
+                TimeOfLastLostPacket = stats.TimeLastTooOldItemReceived.Ticks,
+                TimeOfLastBusyError = store.BusyErrorStatus.LastTimeBusyReceived.Ticks,
+                IsFrameRequestActive = comm.IsFrameRequestActive,
+                LastSentCommand = comm.LastSentCommand == null ? null
+                    : new PmuCommandDTO { CommandName = comm.LastSentCommand.Command.ToString(), TimeSentUTC = comm.LastSentCommand.TimeSentUTC },
+                LastPacket = comm.LastPacket == null ? null : MeasPacketInfoDTO.From(comm.LastPacket),
+                LastOldPacket = comm.LastOldPacket == null ? null : MeasPacketInfoDTO.From(comm.LastOldPacket),
+                NumberOfPendingWfReqs = stats.NumberOfPendingWaveformRequests,
+                NumberOfPendingExportReqs = stats.NumberOfPendingExportRequests,
+                PmuProperties = ctx.Properties,
+                DeviceFunctions = ctx.Functions?.ActiveFunctions ?? DeviceFunctions.None,
+                ModemFunctions = ctx.ObtarelLink?.Functions ?? default(ModemFunctions),
+                ModemFwVersion = ctx.ObtarelLink?.FwVersion == null ? 0 : Entities.FwVersion.ToInt64(ctx.ObtarelLink.FwVersion),
+            };
         }
 
         public void Stop()
         {
             _statusTimer.Dispose();
+            _lightStatusTimer.Dispose();
             _messageServer.Dispose();
             foreach (var factory in _pipelineFactories)
             {

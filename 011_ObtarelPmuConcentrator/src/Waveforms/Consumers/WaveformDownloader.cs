@@ -19,8 +19,9 @@ namespace Obtarel.Pmu.Concentrator.Waveforms.Consumers
     /// Downloads the waveforms a device recorded. Each request is kept as a WaveformRequest row and
     /// as the blocks still missing per message counter (the state the console shows). With live
     /// packets flowing, the first missing block range is asked for, and asked for again when no
-    /// block came within the resend time. A block that arrives is stored with its samples and
-    /// marked received; an error block ends the request at the last valid block, or ends it.
+    /// block came within the resend time; the next range once the last block asked for came. A
+    /// block that arrives is stored with its samples and marked received; an error block ends the
+    /// request at the last valid block, or ends it.
     /// </summary>
     internal class WaveformDownloader : IWaveformDownloader, IConsumer<RawWaveformBlock>, IConsumer<IRawPacket>,
         IConsumer<WaveformRangeRequestUserCommand>, IWorker
@@ -34,6 +35,7 @@ namespace Obtarel.Pmu.Concentrator.Waveforms.Consumers
         private readonly ElapsedTimer _sinceLastRequest = ElapsedTimer.Create(false);
         private readonly object _lock = new object();
         private bool _requestActive;
+        private uint _requestedUpTo;
 
         public event ExceptionHandler Exception = delegate { };
 
@@ -149,8 +151,12 @@ namespace Obtarel.Pmu.Concentrator.Waveforms.Consumers
                 Exception(this, ex);
             }
 
+            // the next range is asked for once the device has sent the last block asked for
             lock (_lock)
             {
+                _sinceLastRequest.Reset();
+                if (!item.BlockDownloadFailed && item.BlockNumber < _requestedUpTo)
+                    return;
                 _requestActive = false;
                 RequestNextBlocks();
             }
@@ -176,8 +182,9 @@ namespace Obtarel.Pmu.Concentrator.Waveforms.Consumers
             }
 
             var info = next.Status;
+            _requestedUpTo = Math.Min(next.Range.End, ushort.MaxValue);
             _commandDispatcher.SendRequest(new WaveformBlockRequestCommand(info.MessageCounter, (ushort)next.Range.Start,
-                (ushort)Math.Min(next.Range.End, ushort.MaxValue), info.ChannelFlags));
+                (ushort)_requestedUpTo, info.ChannelFlags));
             _requestActive = true;
             _sinceLastRequest.Reset();
         }

@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Obtarel.Flash;
+using Obtarel.Flash.Parsers;
+using Obtarel.Pmu.Concentrator.DevicePipeline;
+using Obtarel.Pmu.Concentrator.PmuState;
+using Obtarel.Pmu.Entities;
+using Obtarel.Pmu.Remoting;
+using Obtarel.Pmu.Remoting.DTOs;
+using Obtarel.Pmu.Remoting.UserCommands;
+using Obtarel.Threading;
+using Xunit;
+
+namespace Obtarel.Pmu.Concentrator.Tests
+{
+    /// <summary>
+    /// Console commands that the stand-in PMU answers through the service: they go in through a
+    /// MessageClient as the console sends them.
+    /// </summary>
+    [Collection("Service")]
+    public class DeviceCommandTests
+    {
+        private readonly ServiceFixture _fixture;
+
+        public DeviceCommandTests(ServiceFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void FirmwareUploadLeavesTheHexFilesBytesOnThePmu()
+        {
+            const int pmuId = 100;
+            var hex = Path.Combine(_fixture.Folder, "firmware.hex");
+            var received = Path.Combine(_fixture.Folder, "received.hex");
+            var image = Enumerable.Range(0, 4096).Select(i => (byte) (i * 7 + i / 256)).ToArray();
+            WriteHex(hex, 0xC04000, image);
+            var written = false;
+            var device = _fixture.StartDevice(pmuId, "out=" + received, line => written |= line.Contains("Firmware written"));
+            var client = new MessageClient("127.0.0.1", 49032);
+            try
+            {
+                client.Start();
+                Assert.True(ServiceFixture.WaitFor(() => client.IsConnected && IsOnline(pmuId)), "no link or the PMU is not online");
+
+                client.Dispatcher.Dispatch(new UserCommandDTO(pmuId,
+                    new StartFlashUploadCommand(FlashUploadDeviceType.Pmu, new FwVersion(2, 0, 49, false, "trunk"), hex)));
+
+                Assert.True(ServiceFixture.WaitFor(() => written), "the PMU did not finish the upload");
+                Func<string, IFlashRegion> read = file =>
+                {
+                    using (var reader = new StreamReader(file))
+                        return new IntelHexFileParser(reader).Parse().GetSingleRegion();
+                };
+                var expected = read(hex);
+                var actual = read(received);
+                Assert.Equal(expected.StartAddress, actual.StartAddress);
+                Assert.Equal(expected.Data, actual.Data);
+            }
+            finally
+            {
+                client.Dispose();
+                device.Kill();
+            }
+        }
+
+        [Fact]
+        public void ConfigurationIsReadAndWrittenBack()
+        {
+            const int pmuId = 101;
+            var device = _fixture.StartDevice(pmuId, "fw=1400");
+            var answers = new System.Collections.Concurrent.ConcurrentQueue<DeviceConfigTxRxUserCommand>();
+            var client = new MessageClient("127.0.0.1", 49032);
+            client.Dispatcher.AddConsumer(DelegateConsumer.From<UserCommandDTO>(a =>
+            {
+                if (a.PmuId == pmuId && a.Command is DeviceConfigTxRxUserCommand answer)
+                    answers.Enqueue(answer);
+            }));
+            Func<DeviceCfgCommandType, DeviceConfig, DeviceConfigTxRxUserCommand> run = (type, config) =>
+            {
+                client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new DeviceConfigTxRxUserCommand("test", pmuId, type) { Config = config }));
+                DeviceConfigTxRxUserCommand done = null;
+                Assert.True(ServiceFixture.WaitFor(() =>
+                {
+                    client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new DeviceConfigTxRxUserCommand("test", pmuId, DeviceCfgCommandType.QueryReadStatus)));
+                    Thread.Sleep(300);
+                    done = answers.LastOrDefault(x => x.Type == DeviceCfgCommandType.QueryReadStatus && (x.Status == "Done" || x.IsError));
+                    return done != null;
+                }), "no answer to " + type);
+                Assert.False(done.IsError, done.Status);
+                while (answers.TryDequeue(out _)) { }
+                return done;
+            };
+            try
+            {
+                client.Start();
+                Assert.True(ServiceFixture.WaitFor(() => client.IsConnected && IsOnline(pmuId)
+                    && _fixture.Service.Pdc.GetPipeline(pmuId).GetDataStore().PmuContext.Capabilities.SupportsRemoteConfig), "no link or no remote configuration");
+
+                var read = run(DeviceCfgCommandType.Read, null);
+                Assert.Equal(230m, read.Config.Meas.UNominal);
+
+                read.Config.Meas.UNominal = 240m;
+                run(DeviceCfgCommandType.Write, read.Config);
+                Assert.Equal(240m, run(DeviceCfgCommandType.Read, null).Config.Meas.UNominal);
+            }
+            finally
+            {
+                client.Dispose();
+                device.Kill();
+            }
+        }
+
+        private bool IsOnline(int pmuId)
+        {
+            var pipeline = _fixture.Service.Pdc.GetPipeline(pmuId);
+            return pipeline != null && pipeline.IsValid() && pipeline.GetDataStore().PmuContext.IsFunctionalityKnown();
+        }
+
+        private static void WriteHex(string file, uint address, byte[] data)
+        {
+            using (var writer = new StreamWriter(file))
+            {
+                Action<ushort, byte, byte[]> record = (offset, type, bytes) =>
+                {
+                    var line = new[] { (byte) bytes.Length, (byte) (offset >> 8), (byte) offset, type }.Concat(bytes).ToArray();
+                    writer.WriteLine(":" + string.Concat(line.Select(b => b.ToString("X2"))) + ((byte) -line.Sum(b => b)).ToString("X2"));
+                };
+                record(0, 4, new[] { (byte) (address >> 24), (byte) (address >> 16) });
+                for (var i = 0; i < data.Length; i += 16)
+                    record((ushort) (address + i), 0, data.Skip(i).Take(16).ToArray());
+                record(0, 1, new byte[0]);
+            }
+        }
+    }
+}

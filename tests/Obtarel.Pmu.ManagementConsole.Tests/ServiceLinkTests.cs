@@ -1,0 +1,89 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Obtarel.Pmu.Concentrator.Tests;
+using Obtarel.Pmu.ManagementConsole.Commands;
+using Obtarel.Pmu.Remoting;
+using Obtarel.Pmu.Remoting.DTOs;
+using Obtarel.Pmu.Remoting.UserCommands;
+using Obtarel.Threading;
+using Xunit;
+
+namespace Obtarel.Pmu.ManagementConsole.Tests
+{
+    /// <summary>
+    /// The console against the concentrator service (its Pdc on the console port 49032) with a stand-in PMU.
+    /// </summary>
+    [Collection("Service")]
+    public class ServiceLinkTests
+    {
+        private readonly ServiceFixture _fixture;
+
+        public ServiceLinkTests(ServiceFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void MainWindowShowsTheServicesPmu()
+        {
+            var device = _fixture.StartDevice(122);
+            Settings.Load(Path.Combine(_fixture.Folder, "console.xml"));
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    var status = form.Controls.OfType<StatusStrip>().Single().Items[0];
+                    var pmuTabs = form.Controls.OfType<TabControl>().Single().TabPages.Cast<TabPage>()
+                        .Single(t => t.Text == "Details").Controls[0] as TabControl;
+                    Assert.True(ConsoleLinkTests.WaitFor(() => status.Text.StartsWith("Connected")
+                        && pmuTabs.TabPages.Cast<TabPage>().Any(t => Equals(t.Tag, 122)), 120), status.Text);
+                }
+            }
+            finally
+            {
+                device.Kill();
+            }
+        }
+
+        [Fact]
+        public void HelloFromTheContextMenuReachesThePmuAndItsAnswerComesBack()
+        {
+            var hellosAnswered = 0;
+            var device = _fixture.StartDevice(121, output: line =>
+            {
+                if (line.Contains("HELLO? answered"))
+                    Interlocked.Increment(ref hellosAnswered);
+            });
+            var answers = new ConcurrentQueue<UserCommandDTO>();
+            using (var client = new MessageClient("127.0.0.1", 49032))
+            {
+                var provider = new PmuCommandsProvider(client, () => null, () => null, () => null, () => null, () => null, () => null, () => false);
+                client.Dispatcher.AddConsumer<RealTimeState>(provider).AddConsumer(DelegateConsumer.From<UserCommandDTO>(answers.Enqueue));
+                client.Start();
+                IPmuCommand Hello() => provider.GetCommands(121).Single(c => c.Name == "Send HELLO? message");
+                try
+                {
+                    Assert.True(ServiceFixture.WaitFor(() => Hello().Enabled), "the PMU is not online in the console");
+                    var before = hellosAnswered;
+
+                    // the service drops a HELLO? within 2 s of the last one, so it is sent again until one passes
+                    Assert.True(ServiceFixture.WaitFor(() =>
+                    {
+                        Hello().Execute(new GuiContext());
+                        Thread.Sleep(2500);
+                        return hellosAnswered > before;
+                    }), "the PMU got no HELLO?");
+                    Assert.True(ServiceFixture.WaitFor(() => answers.Any(a => a.PmuId == 121 && a.Command is RequestHelloUserCommand)), "no answer");
+                }
+                finally
+                {
+                    device.Kill();
+                }
+            }
+        }
+    }
+}
