@@ -297,6 +297,7 @@ namespace Obtarel.Pmu.Concentrator.PmuState.Consumers
         public void ConsumeItem(DisconnectUserCommand item)
         {
             ChangeCurrentMode(PmuMode.Offline_UserDisconnected, "User disconnected through GUI");
+            _cmdDispatcher.SendRequest(new DisconnectRequestCommand(DisconnectRequestReason.UserDisconnected));
         }
 
         public void ConsumeItem(RequestHelloUserCommand item)
