@@ -14,7 +14,6 @@ namespace Obtarel.Pmu.Entities
         InvalidBlock = 4,
         Compressed = 8,
 
-        // Names used by the other parts.
         HasData = Processed,
         IsInvalid = InvalidBlock,
         IsNaN = None,

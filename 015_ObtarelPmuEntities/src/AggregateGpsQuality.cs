@@ -9,7 +9,6 @@ namespace Obtarel.Pmu.Entities
         ContainsInvalidGps = 1,
         ChildGpsExcluded = 2,
 
-        // Names used by the other parts.
         Valid = GpsValid,
         InvalidOnlySample = ContainsInvalidGps,
         AllInvalid = ChildGpsExcluded,

@@ -27,7 +27,6 @@ namespace Obtarel.Pmu.Entities
         PronyDamping = 18,
         DcBlock = 19,
 
-        // Names used by the other parts.
         None = Actual,
         NoProcessing = Actual,
         Passthrough = Actual,

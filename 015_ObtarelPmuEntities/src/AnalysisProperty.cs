@@ -12,7 +12,6 @@ namespace Obtarel.Pmu.Entities
         Real = 4,
         Imaginary = 5,
 
-        // Names used by the other parts.
         None = Undefined,
         Phase = Angle,
         Abs = Magnitude,
@@ -22,7 +21,6 @@ namespace Obtarel.Pmu.Entities
         Phasor = 6,
         Fundamental = 7,
         Oscillation = 8,
-        // Names the concentrator (011) uses.
         Source = 9,
         Status = 10,
     }

@@ -9,7 +9,6 @@ namespace Obtarel.Pmu.Entities
         Failed,
         Success,
 
-        // Names used by the other parts.
         NA = Undefined,
         Error = Failed,
         Invalid = Failed,

@@ -12,7 +12,6 @@ namespace Obtarel.Pmu.Entities
         Total = 4,
         ZeroSym = 5,
 
-        // Names used by the other parts.
         PositiveSymmetry = PosSym,
         NegativeSymmetry = NegSym,
         ZeroSymmetry = ZeroSym,
@@ -36,7 +35,6 @@ namespace Obtarel.Pmu.Entities
         Raw = 7,
         Rofi = 8,
         AvgPmuUangle = 9,
-        // Names the concentrator (011) uses.
         Voltage_P_N = 10,
         Voltage_P_P = 11,
         Current_0 = 12,

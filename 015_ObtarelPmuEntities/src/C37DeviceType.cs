@@ -11,7 +11,7 @@ namespace Obtarel.Pmu.Entities
         SEL_421,
         FLEXITRAN_PMU,
         FLEXITRAN_PDC,
-        // Names the concentrator (011) uses: a plain PMU, or a relay (IED).
+        // A plain PMU, or a relay (IED).
         PMU = OBTAREL_PMU_R1,
         IED = 5,
     }

@@ -12,7 +12,7 @@ namespace Obtarel.Pmu.Entities
         NoBattery = NotPresent,
         RapidCharge = RapidCharging,
         TrickleCharge = TrickleCharging,
-        // Name the concentrator (011) uses: no status known.
+        // No status known.
         Invalid = -1,
     }
 }

@@ -11,7 +11,6 @@ namespace Obtarel.Pmu.Entities
         XH_SCT_T10 = 3,
         Unitech_10A = 4,
 
-        // Names used by the other parts.
         NoClamp = None,
         Class03 = 5,
         OldClass01 = 6,

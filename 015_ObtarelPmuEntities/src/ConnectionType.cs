@@ -9,7 +9,6 @@ namespace Obtarel.Pmu.Entities
         ThreeWire = 1,
         Wye = FourWire, LineToLineYConnection = ThreeWire,
         Delta = ThreeWire, LL = ThreeWire,
-        // Names the concentrator (011) uses.
         WYE = FourWire,
         DELTA = ThreeWire,
     }

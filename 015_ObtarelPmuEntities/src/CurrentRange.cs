@@ -8,7 +8,6 @@ namespace Obtarel.Pmu.Entities
         Range_100_perc = 0,
         Range_10_perc = 1,
 
-        // Names used by the other parts.
         Full = Range_100_perc,
         TenPercent = Range_10_perc,
         High = Range_100_perc,

@@ -44,7 +44,6 @@ namespace Obtarel.Pmu.Entities
         F13_IsSmartPmuR1a = ObtarelPmuR1F,
         F14_IsSPmuR1Device = ObtarelPmuRX,
         F16_SupportsMobileNetworkTypeChoicePreference = SupportsMobileV2Func,
-        // Names the concentrator (011) uses.
         Aggregate10minHarmonics = HarmonicListDownload,
         AggregateOnlyMajorHarmonics = HarmonicListExtendedDownload,
         ExtendedHarmonicAggregates = HarmonicListExtendedDownload,

@@ -11,7 +11,6 @@ namespace Obtarel.Pmu.Entities
         Overcurrent = 3,
         UiPhi = 4,
 
-        // Names used by the other parts.
         Diff = Differential,
         CurrentDiff = Differential,
         CurrentLevel = Overcurrent,

@@ -11,7 +11,6 @@ namespace Obtarel.Pmu.Entities
         TwoPhaseEarth, //!< 3 - A-B-E/B-C-E/C-A-E Phase earth fault
         ThreePhase, //!< 4 - A-B-C Phase fault
 
-        // Names used by the other parts.
         None = NoFault,
         PhaseToEarth = SinglePhase,
         SinglePhaseGround = SinglePhase,

@@ -17,8 +17,7 @@ namespace Obtarel.Pmu.Entities
         VoltageNegSymOffsetFromNominal = 16,
         VoltageNegSymOffsetFromLP = 32,
         EventInFirstWindow = 128,
-        // Names the concentrator (011) uses; the ten trigger types of the device's table come
-        // first, in the table's wire order.
+        // The ten trigger types of the device's table come first, in the table's wire order.
         VoltageMean = VoltageOffsetFromNominal,
         CurrentMean = 256,
         FrequencyInstant = FrequencyOffsetFromNominal,
@@ -64,7 +63,6 @@ namespace Obtarel.Pmu.Entities
         LineAngleDiff2 = 31,
         LineAngleDiff3 = 32,
         LineAngleDiff4 = 33,
-        // Names the concentrator (011) uses.
         None = NotNative,
         VoltagePhAngle = 40,
         CurrentAbs = 41,
@@ -91,7 +89,6 @@ namespace Obtarel.Pmu.Entities
         EventTriggered = 8,
         GSM = 16,
         NONE = None,
-        // Names the concentrator (011) uses.
         Offline = LinkOfflineTooLong,
         FramesPerSecond = 32,
         ExportOnly = 64,
@@ -109,7 +106,7 @@ namespace Obtarel.Pmu.Entities
         OfflineAnalysis = 4,
         DetectedMultipleTimes = 8,
         FastC37118Detection = 16,
-        // Name the concentrator (011) uses: an event joined with one found before.
+        // An event joined with one found before.
         Merged = 32,
     }
 
@@ -121,7 +118,6 @@ namespace Obtarel.Pmu.Entities
         Unchanged = 0,
         Open = 1,
         Closed = 2,
-        // Names the concentrator (011) uses.
         Undefined = Unchanged,
         Off = Open,
         On = Closed,

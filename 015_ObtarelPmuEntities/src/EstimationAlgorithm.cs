@@ -12,7 +12,6 @@ namespace Obtarel.Pmu.Entities
         RecLS = 4,
         FFT = 5,
 
-        // Names used by the other parts.
         MatrixPencil = MPencil,
         RecursiveProny = RecProny,
         RecursiveLS = RecLS,

@@ -30,7 +30,7 @@ namespace Obtarel.Pmu.Entities
         /// </summary>
         RawRocof = 16384, //default flag is denoise rocof : if you want raw rocof, use this flag
         BatteryVoltage = 32768,
-        // Name the concentrator (011) uses: look for missing frames in all buffered data.
+        // Look for missing frames in all buffered data.
         SourceAllBufferedData = 65536,
     }
 }

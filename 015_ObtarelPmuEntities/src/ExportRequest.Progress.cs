@@ -3,7 +3,7 @@ using System;
 namespace Obtarel.Pmu.Entities
 {
     /// <summary>
-    /// Download progress of one device's part of an export, written by the concentrator (011).
+    /// Download progress of one device's part of an export.
     /// </summary>
     public partial class DeviceRequest
     {

@@ -14,7 +14,6 @@ namespace Obtarel.Pmu.Entities
         PmuModem = XMC,
         PmuR2 = PMU_R2,
         ObtarelLink = OBTARELLink,
-        // Names the concentrator (011) uses.
         Pmu = PMU_v1,
         PmuWithInternalComm = PMU_v1,
         CmdI = PMU_v1,

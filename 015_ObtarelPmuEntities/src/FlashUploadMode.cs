@@ -12,7 +12,6 @@ namespace Obtarel.Pmu.Entities
         FinalCrcCheck = 4,
         Finalizing = 5,
         Finished = 6,
-        // Names the concentrator (011) uses.
         Stopped = Idle,
         Waiting = InitialStartRequest,
         EraseInProgress = R2RequestingFlashErase,

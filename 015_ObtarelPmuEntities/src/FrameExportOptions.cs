@@ -13,12 +13,11 @@ namespace Obtarel.Pmu.Entities
         ApplyCompensation = 0x02,
         AllowSetupCaching = 0x04,
 
-        // Names used by the other parts.
         AllowInvalidGps = IncludeInvalidGps,
         AmplitudeCompensationsAndFrequencyMultipliers = ApplyCompensation,
         DeltaPhiCompOnly = ApplyCompensation,
         IncludeNonGpsPackets = IncludeInvalidGps,
-        // Names the concentrator (011) uses: which times a read frame carries.
+        // Which times a read frame carries.
         WithPmuTime = 0x08,
         WithGpsTime = 0x10,
         WithGpsPmuTime = WithPmuTime | WithGpsTime,

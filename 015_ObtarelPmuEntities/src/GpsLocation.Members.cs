@@ -4,8 +4,8 @@ using System.Globalization;
 namespace Obtarel.Pmu.Entities
 {
     /// <summary>
-    /// Members the concentrator (011) uses: the street address found for a location, the invalid
-    /// location (0, 0 or not a number) that a device without a fix reports, and comparisons.
+    /// The street address found for a location, the invalid location (0, 0 or not a number) that a
+    /// device without a fix reports, and comparisons.
     /// </summary>
     public partial class GpsLocation
     {

@@ -23,7 +23,6 @@ namespace Obtarel.Pmu.Entities
         InvalidDummyFrame = 0x40,
         TimeCorrected = 0x80,
 
-        // Names used by the other parts.
         Locked = ReliableTimeSync,
         Good = ReliableTimeSync,
         TimestampCorrected = TimeCorrected,
@@ -38,7 +37,6 @@ namespace Obtarel.Pmu.Entities
         ForcedGps = ReliableTimeSyncWithMultiPps,
         Gps3d = ReliableTimeSync,
         Gps3dDifferential = ReliableTimeSyncWithMultiPps,
-        // Names the concentrator (011) uses.
         Reliable = ReliableTimeSync,
         LockedReliable = ReliableTimeSync,
         Normal = ReliableTimeSync,

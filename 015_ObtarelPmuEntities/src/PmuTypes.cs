@@ -37,7 +37,6 @@ namespace Obtarel.Pmu.Entities
         /// </summary>
         OBTARELPmuSubtypeMask = ObtarelPMU_Portable_or_RackV1 | ObtarelRackPMU_R2,
 
-        // Names used by the other parts.
         C37_PMU_R1 = ObtarelPMU_Portable_or_RackV1,
         PmuIv = ObtarelRackPMU_R2,
         PMU = ObtarelRackPMU_R2,
@@ -52,7 +51,6 @@ namespace Obtarel.Pmu.Entities
         Acs37 = 0x10000,
         Profiled9062012 = 0x20000,
         C37_HasPhaseSideNeutralVoltage = 0x40000,
-        // Names the concentrator (011) uses.
         ObtarelPmu = ObtarelPMU_Portable_or_RackV1,
         ObtarelR2 = ObtarelRackPMU_R2,
         IdentificationNewFamily = ObtarelRackPMU_R2,
@@ -95,7 +93,6 @@ namespace Obtarel.Pmu.Entities
         NoDevice = ModemATCommands,
         TCP = ObtarelPacket_R2,
         Wlan = ObtarelPacket_R2,
-        // Names the concentrator (011) uses.
         Running = C37118,
         Online_Sterpmu = ObtarelPacket,
         Online_Sterpmu_R2 = ObtarelPacket_R2,
@@ -125,7 +122,6 @@ namespace Obtarel.Pmu.Entities
         IsOutdoorModem = ObtarelLink,
         IsIndoorModem = ObtarelPmuRP,
         XMCDevice = ObtarelPmuRP,
-        // Names the concentrator (011) uses.
         ModemR1 = ObtarelLink,
         ModemR2 = ObtarelPmuRP,
         INVALID = 1 << 31,
@@ -150,7 +146,6 @@ namespace Obtarel.Pmu.Entities
         TimestampUnreliable = 1,
         TimeGapInFramesDetected = 2,
 
-        // Names used by the other parts.
         TimeMismatch = TimestampUnreliable,
         GpsError = TimeMismatch,
         IgnoredDataPoint = 8,
@@ -238,7 +233,6 @@ namespace Obtarel.Pmu.Entities
         WaveformSoftwareTrigger = 1L << 42,
         WaveformHardwareTrigger = 1L << 43,
 
-        // Names used by the other parts.
         ResolutionIncreased = DuplicateWithHigherResolution,
         Repeated = DuplicateWithLowerResolution,
         InitialDownload = 0x0004,
@@ -266,7 +260,6 @@ namespace Obtarel.Pmu.Entities
         InternalMultipleReceiving = ReceivedMoreThanOnce,
         SdMultipleReceiving = ReceivedMoreThanOnce,
         ProccessedSuccessfully = None,
-        // Names the concentrator (011) uses.
         StatusCoreMask = MapStatusFlags,
         NewItem = ReceivedOnTime,
         NewPacket = ReceivedOnTime,

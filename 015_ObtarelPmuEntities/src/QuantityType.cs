@@ -37,7 +37,6 @@ namespace Obtarel.Pmu.Entities
         LoopImpedancePhaseToEarth = 22,
         LoopImpedancePhaseToPhase = 23,
 
-        // Names used by the other parts.
         U = Voltage,
         V = Voltage,
         Phasor = Voltage,
@@ -89,7 +88,6 @@ namespace Obtarel.Pmu.Entities
         FreqGradientQual = 43,
         FreqFlags = 44,
         FreqQualDeprecatedForSearch = 45,
-        // Names the concentrator (011) uses.
         HarmonicVoltage = VoltageHarmonic,
         HarmonicCurrent = CurrentHarmonic,
         THDVoltage = VoltageTHD,

@@ -11,7 +11,6 @@ namespace Obtarel.Pmu.Entities
 		High = 3,
 		Highest = 4,
 		UserRequest = High,
-		// Names the concentrator (011) uses.
 		LowestPriority = Lowest,
 		LowPriority = Low,
 		HighestPriority = Highest,

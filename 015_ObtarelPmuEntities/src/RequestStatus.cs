@@ -41,7 +41,6 @@ namespace Obtarel.Pmu.Entities
 		ArchiveCreationFinished = ArchiveReady,
 		Failed = Error,
 		Released = Canceled | ArchiveReady | Error,
-		// Names the concentrator (011) uses.
 		Ok = Requested,
 		ExportCompletedInDatabase = Examined,
 		ExportCompletedOnDevice = RemoteDataDownloaded,

@@ -7,7 +7,7 @@ namespace Obtarel.Pmu.Entities
 	{
 		Full,
 		Relaxed,
-		// Names the concentrator (011) uses: only IfBackloggedUseFps1 lets a range go slower.
+		// Only IfBackloggedUseFps1 lets a range go slower.
 		Normal = Full,
 		ExactOrFaster = Full,
 		GreaterOrEqual = Full,

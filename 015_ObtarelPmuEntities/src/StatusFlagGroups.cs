@@ -1,7 +1,7 @@
 namespace Obtarel.Pmu.Entities
 {
     /// <summary>
-    /// Packet status flags by the names the concentrator (011) tests them with.
+    /// Packet status flags by the names they are tested with.
     /// </summary>
     public static class MessageStatus
     {

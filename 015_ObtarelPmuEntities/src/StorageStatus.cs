@@ -13,7 +13,6 @@ namespace Obtarel.Pmu.Entities
 		CardInitializing	= 1,
 		InvalidCard			= 2,
 		Ready				= 4,
-		// Names the concentrator (011) uses.
 		AvailableAndValid = Ready,
 		StorageOk = Ready,
 		Invalid = InvalidCard,

@@ -9,9 +9,8 @@ namespace Obtarel.Pmu.Entities
 		Dip = 1,
 		Swell = 2,
 
-		// Names used by the other parts: Negative checks value - expected, as Swell does.
+		// Negative checks value - expected, as Swell does.
 		Negative = Swell,
-		// Name the concentrator (011) uses.
 		HigherThan = Swell,
 	}
 }

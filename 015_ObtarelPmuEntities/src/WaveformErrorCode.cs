@@ -24,7 +24,6 @@ namespace Obtarel.Pmu.Entities
 		CrcError					= 256,
 		InvalidBlockNumber			= 512,
 
-		// Names used by the other parts.
 		Ok							= None,
 		IllegalBlockNumber			= InvalidBlockNumber,
 		NoDataReadError				= 1024,

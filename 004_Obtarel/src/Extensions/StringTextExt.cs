@@ -16,7 +16,7 @@ namespace Obtarel.Extensions
     public static string[] SplitIntoLines(this string value) => value.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
 
     /// <summary>
-    /// The first length characters, or the whole text when it is shorter (the name other callers use for LimitLength).
+    /// The first length characters, or the whole text when it is shorter, as LimitLength gives.
     /// </summary>
     public static string Left(this string value, int length) => value.LimitLength(length);
 

@@ -22,7 +22,6 @@ namespace Obtarel.Parsing
     FailedUserValidation,
     NotAParserResult,
 
-    // names that callers of other versions use for the members above
     Ok = Success,
     OK = Success,
     Completed = Success,

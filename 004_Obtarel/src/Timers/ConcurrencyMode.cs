@@ -19,7 +19,6 @@ namespace Obtarel.Timers
     /// </summary>
     NoWarningForSkippedEvents = 8,
 
-    // Names used by callers of other versions, as aliases of the mode they mean.
     Serialized = Queue,
     Serial = Queue,
     SingleThreaded = Queue,

@@ -33,7 +33,7 @@ namespace Obtarel.TypeConverters
   public static partial class ResourceManagerExt
   {
     /// <summary>
-    /// Members that share one value (names of other versions) are all looked up, so the text does
+    /// Members that share one value (aliases) are all looked up, so the text does
     /// not depend on which of them the value's ToString gives.
     /// </summary>
     public static string LocalizeEnumValue(this ResourceManager resourceManager, Enum value, CultureInfo culture = null)

@@ -29,7 +29,7 @@ namespace Obtarel.Connections.Commands
         /// </summary>
         All = 7,
         /// <summary>
-        /// Name used by callers of another version: the supplied length counts the data and the CRC.
+        /// The supplied length counts the data and the CRC.
         /// </summary>
         LengthSupplied = Crc
     }

@@ -84,8 +84,8 @@ namespace Obtarel.Connections.Ports
             IgnoreOpenCommand = 2,
             IgnoreCloseCommand = 4,
 
-            // Names used by callers of another version. Received and sent data already pass
-            // through in order; a proxy that reconnects keeps its listeners when a parent closes.
+            // Received and sent data already pass through in order; a proxy that reconnects keeps
+            // its listeners when a parent closes.
             RxFifoOutput = None,
             TxFifoInput = None,
             AutomaticReConnect = IgnorePortClosedEvents,

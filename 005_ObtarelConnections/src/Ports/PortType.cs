@@ -46,8 +46,7 @@ namespace Obtarel.Connections.Ports
         /// </summary>
         Mock,
 
-        // Names used by callers of other versions: aliases where a member above means the same,
-        // otherwise types that no provider here serves.
+        // Aliases where a member above means the same, otherwise types that no provider here serves.
         Autodetect = Unknown,
         FTDI = Ftdi,
         TCP = TcpClient,

@@ -151,7 +151,7 @@ namespace Obtarel.WinForms.Controls
             TransferringLeft = 2,
             TransferringRight = 4,
 
-            // Names used by callers of another version; the PC is on the left, the device on the right.
+            // The PC is on the left, the device on the right.
             Inactive = Disconnected,
             Active = Connected,
             ReceiveData = TransferringLeft,

@@ -443,9 +443,8 @@ namespace Obtarel.Pmu.Data.Partitioning
         }
 
         /// <summary>
-        /// Switches to master, forces single-user mode to roll back open transactions, kills the
-        /// remaining sessions on the database except its own, then drops it. Each GO marks the end
-        /// of a batch for SplitBatchSqlCommand.
+        /// Switches to information_schema, kills the other sessions on the database, then drops it.
+        /// Each GO marks the end of a batch for SplitBatchSqlCommand.
         /// </summary>
         protected readonly string DropDatabaseSql = @"USE information_schema
 GO

@@ -122,8 +122,7 @@ namespace Obtarel.Pmu.Data.Partitioning
         {
             get
             {
-                // Only online databases (state 0) in multi-user mode (user_access 0) are listed,
-                // matched by either prefix with or without a leading bracket.
+                // Lists the databases named with either prefix, with or without a leading bracket.
                 const string sql = "SELECT schema_name FROM information_schema.schemata " +
                                    "WHERE (schema_name LIKE N'[{prefix}%' OR schema_name LIKE N'{prefix}%' OR schema_name LIKE N'[{alternative}%' OR schema_name LIKE N'{alternative}%')";
                 return sql.Replace("{prefix}", CounterPartitionKey.DatabaseNamePrefix)

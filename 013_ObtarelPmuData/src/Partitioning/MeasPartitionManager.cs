@@ -119,8 +119,8 @@ namespace Obtarel.Pmu.Data.Partitioning
         {
             get
             {
-                // Only online databases in multi-user mode, named with either prefix of this
-                // family, as in CounterPartitionManager.
+                // Lists the databases named with either prefix of this family, as in
+                // CounterPartitionManager.
                 const string sql = "SELECT schema_name FROM information_schema.schemata " +
                                    "WHERE (schema_name LIKE N'[{prefix}%' OR schema_name LIKE N'{prefix}%' OR schema_name LIKE N'[{alternative}%' OR schema_name LIKE N'{alternative}%')";
                 return sql.Replace("{prefix}", _keyManager.DataBasePrefix)

@@ -27,7 +27,6 @@ namespace Obtarel.Pmu.Data.Partitioning
         SqlServerLegacy,
         SqlServerColumn,
 
-        // Names used by the other parts.
         Time = SqlServerLegacy
     }
 

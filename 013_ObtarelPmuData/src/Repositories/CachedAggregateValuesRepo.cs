@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using log4net;
 using Obtarel.Collections;
 using Obtarel.Data.NHibernate;
 using Obtarel.Extensions;
@@ -16,12 +15,10 @@ namespace Obtarel.Pmu.Data.Repositories
     /// Trend aggregates cached in blocks (Cache60x1s, Cache60x1m, Cache24x1h) in each device's
     /// aggregate partitions. A channel whose blocks are all there and complete is read from the
     /// cache; the others are computed by the generator over whole blocks and stored. Saved
-    /// measurements leave invalidation requests, which mark the blocks they touch incomplete.
+    /// measurements leave invalidation requests for the times they touch.
     /// </summary>
     internal class CachedAggregateValuesRepo : ICachedAggregateValuesRepo
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(CachedAggregateValuesRepo));
-
         private readonly IRepoFactory _factory;
         private readonly IMeasPartitionManager _partitionManager;
         private readonly Func<string, IDisposable> _profilerFn;
@@ -108,103 +105,14 @@ namespace Obtarel.Pmu.Data.Repositories
             }
         }
 
-        public void DeleteCache(int pmuId, Range<long> timerange, Func<string, IDisposable> profilerfn = null)
-        {
-            using ((profilerfn ?? _profilerFn)("DeleteCache"))
-            {
-                foreach (var interval in Intervals)
-                {
-                    foreach (var block in LoadBlocks(pmuId, null, interval, timerange, (session, b) => session.Delete(b)))
-                        Log.Debug("Deleted cache block ", block);
-                }
-            }
-        }
-
-        /// <summary>
-        /// Each request marks the blocks of every interval that hold its time range incomplete,
-        /// so they are computed again on the next read, and is then deleted.
-        /// </summary>
-        public int ProcessInvalidationRequests(IEnumerable<int> pmus, int maxRequestsPerPmu = 100, Func<string, IDisposable> profilerfn = null)
-        {
-            var processed = 0;
-            using ((profilerfn ?? _profilerFn)("ProcessInvalidationRequests"))
-            {
-                foreach (var pmuId in pmus)
-                {
-                    var left = maxRequestsPerPmu;
-                    foreach (var partition in _partitionManager.GetPartitionsForDevice(pmuId).ToList())
-                    {
-                        using (var session = _partitionManager.OpenRepoSession(partition.Key))
-                        {
-                            if (session == null)
-                                continue;
-                            foreach (var request in session.Query<CacheInvalidationRequest>().OrderBy(r => r.Id).Take(left).ToList())
-                            {
-                                foreach (var interval in Intervals)
-                                    LoadBlocks(pmuId, null, interval, request.TimeRange, (s, b) =>
-                                    {
-                                        b.Flags |= AggregateCacheFlags.IncompleteFrame;
-                                        s.Update(b);
-                                    });
-                                session.Delete(request);
-                                processed++;
-                                left--;
-                            }
-                        }
-                        if (left <= 0)
-                            break;
-                    }
-                }
-            }
-            return processed;
-        }
-
-        public void CancelAllInvalidationRequests(int pmuId, Func<string, IDisposable> profilerfn = null)
-        {
-            using ((profilerfn ?? _profilerFn)("CancelAllInvalidationRequests"))
-            {
-                foreach (var partition in _partitionManager.GetPartitionsForDevice(pmuId).ToList())
-                {
-                    using (var session = _partitionManager.OpenRepoSession(partition.Key))
-                    {
-                        if (session == null)
-                            continue;
-                        foreach (var request in session.Query<CacheInvalidationRequest>().ToList())
-                            session.Delete(request);
-                    }
-                }
-            }
-        }
-
-        /// <summary>
-        /// Builds the blocks of a minute or hour interval from the cached blocks one step finer:
-        /// each finer block spans exactly one item of the coarser interval. Seconds have nothing
-        /// finer to be built from.
-        /// </summary>
-        public void RefreshAllBlocks(IEnumerable<int> pmus, long start, long end, AggregateInterval interval, Func<string, IDisposable> profilerFn = null)
-        {
-            if (interval == AggregateInterval.Sec01)
-                return;
-            var source = interval == AggregateInterval.Hour01 ? AggregateInterval.Min01 : AggregateInterval.Sec01;
-            using ((profilerFn ?? _profilerFn)("RefreshAllBlocks"))
-            {
-                foreach (var pmuId in pmus)
-                {
-                    var items = LoadBlocks(pmuId, null, source, Range.Create(start, end))
-                        .Select(b => new { b.QuantityCode, Item = Summarize(b) })
-                        .Where(x => x.Item != null)
-                        .ToList();
-                    foreach (var byQuantity in items.GroupBy(x => x.QuantityCode))
-                        SaveItems(pmuId, byQuantity.Key, interval, byQuantity.Select(x => x.Item));
-                }
-            }
-        }
+        public void DeleteCache(int pmuId, Range<long> timerange, Func<string, IDisposable> profilerfn = null) => throw new NotImplementedException();
+        public int ProcessInvalidationRequests(IEnumerable<int> pmus, int maxRequestsPerPmu = 100, Func<string, IDisposable> profilerfn = null) => throw new NotImplementedException();
+        public void CancelAllInvalidationRequests(int pmuId, Func<string, IDisposable> profilerfn = null) => throw new NotImplementedException();
+        public void RefreshAllBlocks(IEnumerable<int> pmus, long start, long end, AggregateInterval interval, Func<string, IDisposable> profilerFn = null) => throw new NotImplementedException();
 
         #endregion
 
         #region Blocks
-
-        private static readonly AggregateInterval[] Intervals = { AggregateInterval.Sec01, AggregateInterval.Min01, AggregateInterval.Hour01 };
 
         private static long QuantityCode(ValueDefinition def) => AggregateQuantity.FromValueDefinition(def, def.ParentValue?.PmuId ?? 0).ToCode();
 
@@ -214,10 +122,10 @@ namespace Obtarel.Pmu.Data.Repositories
         }
 
         /// <summary>
-        /// The blocks of one quantity (of all, when code is null) whose start lies in the range,
-        /// from every partition of the device; action, when given, runs on each in its session.
+        /// The blocks of one quantity whose start lies in the range, from every partition of the
+        /// device.
         /// </summary>
-        private List<CachedBlock> LoadBlocks(int pmuId, long? code, AggregateInterval interval, Range<long> range, Action<IRepositorySession, CachedBlock> action = null)
+        private List<CachedBlock> LoadBlocks(int pmuId, long code, AggregateInterval interval, Range<long> range)
         {
             var template = CachedBlock.CreateForInterval(interval);
             var first = template.GetCacheBlockAddress(range.Start);
@@ -229,16 +137,13 @@ namespace Obtarel.Pmu.Data.Repositories
                 {
                     if (session == null)
                         continue;
-                    var blocks = Find(session, interval, first, last, code);
-                    if (action != null)
-                        blocks.ForEach(b => action(session, b));
-                    result.AddRange(blocks);
+                    result.AddRange(Find(session, interval, first, last, code));
                 }
             }
             return result;
         }
 
-        private static List<CachedBlock> Find(IRepositorySession session, AggregateInterval interval, int first, int last, long? code)
+        private static List<CachedBlock> Find(IRepositorySession session, AggregateInterval interval, int first, int last, long code)
         {
             switch (interval)
             {
@@ -248,12 +153,9 @@ namespace Obtarel.Pmu.Data.Repositories
             }
         }
 
-        private static List<CachedBlock> Find<T>(IRepositorySession session, int first, int last, long? code) where T : CachedBlock
+        private static List<CachedBlock> Find<T>(IRepositorySession session, int first, int last, long code) where T : CachedBlock
         {
-            var query = session.Query<T>().Where(b => b.BlockAddress >= first && b.BlockAddress <= last);
-            if (code != null)
-                query = query.Where(b => b.QuantityCode == code.Value);
-            return query.ToList<CachedBlock>();
+            return session.Query<T>().Where(b => b.BlockAddress >= first && b.BlockAddress <= last && b.QuantityCode == code).ToList<CachedBlock>();
         }
 
         private List<CachedBlock> StoreBlocks(AggregateChannel channel, AggregateInterval interval)
@@ -289,24 +191,6 @@ namespace Obtarel.Pmu.Data.Repositories
                 }
             }
             return result;
-        }
-
-        /// <summary>
-        /// One item for the whole block: the lowest minimum, the mean of the averages and the
-        /// highest maximum of the items it holds; null when it holds none.
-        /// </summary>
-        private static WeightedTimestampedAggregateValues Summarize(CachedBlock block)
-        {
-            var items = block.EnumerateAggregates(true, true, true).ToList();
-            if (items.Count == 0)
-                return null;
-            var flags = AggregateCacheFlags.FrameExistedAndHadData;
-            if (block.IsAnyBlockEmptyOrIncomplete())
-                flags |= AggregateCacheFlags.IncompleteFrame;
-            if (items.All(i => i.Flags.IsFlagSet(AggregateCacheFlags.InvalidFrame)))
-                flags |= AggregateCacheFlags.InvalidFrame;
-            var gps = items.Any(i => i.Gps == AggregateGpsQuality.InvalidGps) ? AggregateGpsQuality.InvalidGps : AggregateGpsQuality.GpsValid;
-            return new WeightedTimestampedAggregateValues(block.Timestamp, flags, gps, items.Min(i => i.Min), items.Average(i => i.Avg), items.Max(i => i.Max));
         }
 
         #endregion

@@ -8,7 +8,6 @@ namespace Obtarel.Pmu.Entities.RepoInterfaces
         LocalPmuVoltage,
         ReferencePmuVoltage,
 
-        // Names used by the other parts.
         Absolute = 2,
         Local = LocalPmuVoltage,
         LocalMagnitude = LocalPmuVoltage,

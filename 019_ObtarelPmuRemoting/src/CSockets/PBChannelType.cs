@@ -11,7 +11,6 @@ namespace Obtarel.Pmu.Remoting.CSockets
 		[ProtoEnum( Name = "SCALAR", Value = 1 )]
 		SCALAR = 1,
 
-		// Names used by the concentrator (011).
 		Phasor = PHASOR,
 	}
 }

@@ -20,7 +20,6 @@ namespace Obtarel.Pmu.Remoting.CSockets
 		[ProtoEnum( Name = "UDP_CLIENT", Value = 4 )]
 		UDPCLIENT = 4,
 
-		// Names used by the concentrator (011).
 		TcpServer = TCPSERVER, TcpClient = TCPCLIENT, UdpServer = UDPSERVER, UdpClient = UDPCLIENT, RingBuffer = 5, Tcp = 6, Udp = 7,
 	}
 }

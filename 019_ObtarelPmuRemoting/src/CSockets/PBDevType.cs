@@ -20,7 +20,6 @@ namespace Obtarel.Pmu.Remoting.CSockets
 		[ProtoEnum( Name = "FLEXI_PDC", Value = 4 )]
 		FLEXIPDC = 4,
 
-		// Names used by the concentrator (011).
 		LogicalPmu = 5,
 	}
 }

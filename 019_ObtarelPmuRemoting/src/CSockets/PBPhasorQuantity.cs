@@ -11,7 +11,6 @@ namespace Obtarel.Pmu.Remoting.CSockets
 		[ProtoEnum( Name = "ANGLE", Value = 1 )]
 		ANGLE = 1,
 
-		// Names used by the concentrator (011).
 		ABS = MAGNITUDE, PHASE = ANGLE,
 	}
 }

@@ -11,7 +11,6 @@ namespace Obtarel.Pmu.Remoting.CSockets
 		[ProtoEnum( Name = "DATA_ONLY", Value = 1 )]
 		DATAONLY = 1,
 
-		// Names used by the concentrator (011).
 		Cmd = CONFIG, ConfigurationCommunicationPipe = CONFIG, Data = DATAONLY, DataCommunicationPipe = DATAONLY,
 	}
 }

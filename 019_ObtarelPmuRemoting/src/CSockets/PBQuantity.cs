@@ -26,7 +26,6 @@ namespace Obtarel.Pmu.Remoting.CSockets
 		[ProtoEnum( Name = "FREQUENCY", Value = 6 )]
 		FREQUENCY = 6,
 
-		// Names used by the concentrator (011).
 		Voltage = VOLTAGE, Current = CURRENT, Frequency = FREQUENCY, ROCoF = 7, PhAngle = 8,
 	}
 }

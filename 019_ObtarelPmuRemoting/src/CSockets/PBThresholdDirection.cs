@@ -11,7 +11,6 @@ namespace Obtarel.Pmu.Remoting.CSockets
 		[ProtoEnum( Name = "DOWN", Value = 1 )]
 		DOWN = 1,
 
-		// Names used by the concentrator (011).
 		Rise = UP, Fall = DOWN,
 	}
 }

@@ -29,7 +29,6 @@ namespace Obtarel.Pmu.Remoting.CSockets
 		[ProtoEnum( Name = "ZEROSYM", Value = 7 )]
 		ZEROSYM = 7,
 
-		// Names used by the concentrator (011).
 		Total = TOTAL, Positive = POSSYM,
 	}
 }

@@ -8,7 +8,6 @@ namespace Obtarel.Pmu.Remoting.UserCommands
 		Write = 0x10,
 		Reset = 0x1000,
 
-		// Names used by the console (016) and the concentrator (011).
 		StatusReq = QueryReadStatus, ReadReq = Read, WriteReq = Write, DoFinOfTransaction = Reset,
 		TestReceiveCurrentMeasConfig = ReadMeasConfig, SendMeasConfig = Write
 	}

@@ -7,7 +7,7 @@ namespace Obtarel.Pmu.Concentrator.Waveforms.Commands
     /// Asks the device for blocks of one recorded waveform, laid out like the harmonics request:
     /// "WAVINF", the waveform's message counter, the first and last block and the channel flags in
     /// hex, then the CRC. The device answers each block with a waveform block, or with "WN" and
-    /// an error code. A block comes as "WB" (018 WaveformBlockParser).
+    /// an error code. A block comes as "WB".
     /// </summary>
     internal class WaveformBlockRequestCommand : AsciiCommand
     {
