@@ -2,6 +2,8 @@ using log4net.Config;
 using Mono.Unix;
 using Mono.Unix.Native;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Obtarel.Pmu.Concentrator.Tests")]
+
 namespace Obtarel.Pmu.Concentrator
 {
     /// <summary>

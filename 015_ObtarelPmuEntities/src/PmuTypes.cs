@@ -282,7 +282,7 @@ namespace Obtarel.Pmu.Entities
         Missing = None,
         Received = ReceivedOnTime | ReceivedLater,
         Discarded = MustDiscardCompletely,
-        InvalidData = Invalid,
+        InvalidData = MustDiscardCompletely,
         LostMeasurements = Incomplete,
         MessageCounterReset = DeviceConnectedFirstPacket,
         SourceSDCard = FrameReceivedFromSdCard,

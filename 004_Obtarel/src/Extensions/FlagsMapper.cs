@@ -28,9 +28,7 @@ namespace Obtarel.Extensions
                     result |= FastEnumConverter<T>.EnumToInt(p.To);
             }
 
-            // Unboxing a boxed int to T only succeeds when T's underlying type is int; other enums
-            // throw InvalidCastException.
-            return (T) (object) result;
+            return FastEnumConverter<T>.IntToEnum(result);
         }
 
         public static T Map<T>(int flags, params FMap<T>[] pairs) where T : struct, IConvertible
@@ -47,7 +45,7 @@ namespace Obtarel.Extensions
                     result |= FastEnumConverter<T>.EnumToInt(p.To);
             }
 
-            return (T) (object) result;
+            return FastEnumConverter<T>.IntToEnum(result);
         }
 
         /// <summary>
