@@ -2,10 +2,12 @@
  * Stand-in for the FTDI D2XX driver (FTD2XX.dll / libftd2xx.so), which can't be had here.
  * It lists one USB device, "Obtarel Weld PQ USB", and carries the bytes of that device to and
  * from a TCP port on 127.0.0.1 (FTD2XX_TCP_PORT, 4250 if unset), where stubs/WeldDevice answers.
+ * A link the device side has closed gives FT_IO_ERROR, as an unplugged device does.
  * Only the FT_* calls that 005 Ports/Ftdi/Port.cs makes are here. Build:
  *   gcc -shared -fPIC -o libftd2xx.so ftd2xx.c
  */
 #include <arpa/inet.h>
+#include <errno.h>
 #include <netinet/in.h>
 #include <netinet/tcp.h>
 #include <stdint.h>
@@ -65,7 +67,12 @@ int FT_Close(Device *dev)
 int FT_GetStatus(Device *dev, uint32_t *rx, uint32_t *tx, uint32_t *events)
 {
     int available = 0;
+    char next;
     if (!dev || ioctl(dev->fd, FIONREAD, &available) != 0) return FT_IO_ERROR;
+    if (available == 0) {
+        ssize_t n = recv(dev->fd, &next, 1, MSG_PEEK | MSG_DONTWAIT);
+        if (n == 0 || (n < 0 && errno != EAGAIN && errno != EWOULDBLOCK)) return FT_IO_ERROR;
+    }
     *rx = (uint32_t)available;
     *tx = 0;
     *events = 0;

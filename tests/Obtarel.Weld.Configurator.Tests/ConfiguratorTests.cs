@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
+using Obtarel.Connections.PortProviders;
+using Obtarel.Connections.Ports;
+using Obtarel.Weld.Communication.Procedures;
 using Obtarel.Weld.Configurator;
 using Obtarel.Weld.Configurator.Controls;
 using Obtarel.Weld.Configurator.Forms;
@@ -110,6 +113,29 @@ namespace Obtarel.Weld.Configurator.Tests
             Assert.True(File.Exists(newBin));
             Assert.True(File.Exists(oldText));
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void PrintoutSentFromTheEditorReachesThePrinterLineByLine()
+        {
+            var device = new WeldDevice.Device(0);
+            device.Start();
+            Environment.SetEnvironmentVariable("FTD2XX_TCP_PORT", device.Port.ToString());
+            var longLine = "WELD REPORT OF THE NORTH BRIDGE, SECTION 12";
+            var editor = new PrintoutEditorView(1, "");
+            editor.Controls.OfType<TextBox>().Single().Text = "NOTE: this line\nSIGNED 2\n" + longLine;
+
+            var port = PortProviderFactory.GetPortProvider(PortType.Ftdi, Obtarel.Connections.Ports.Ftdi.Port.GetDeviceNames()[0], "921600");
+            using (var procedure = new PrintoutTransferProcedure(port, editor.PrinterId, editor.ModifiedText))
+            {
+                // Off the test thread, where the editor has installed the Windows Forms context that the awaits would wait for.
+                var task = System.Threading.Tasks.Task.Run(() => procedure.GetResultAsync(state => { }));
+                Assert.True(task.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Equal(Obtarel.Async.PRType.Success, task.Result.Type);
+            }
+
+            var printed = device.Printouts.Values.Single().Replace("\r", "").TrimEnd('\n').Split('\n');
+            Assert.Equal(new[] { "NOTE: this line", "SIGNED 2", longLine.Substring(0, 40), longLine.Substring(40) }, printed);
         }
 
         [Fact]

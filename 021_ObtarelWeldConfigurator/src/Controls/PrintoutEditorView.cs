@@ -35,7 +35,8 @@ namespace Obtarel.Weld.Configurator.Controls
 
 		public string ModifiedText
 		{
-			get { return _text.Text.Replace(Environment.NewLine, "\n"); }
+			// PrintoutSender splits the text into lines at "\r\n".
+			get { return _text.Text.Replace("\r\n", "\n").Replace("\n", "\r\n"); }
 		}
 
 		public event Action<PrintoutEditorView> SendRequested;

@@ -889,8 +889,16 @@ namespace Obtarel.Weld.Configurator.Forms
 		private void openFolderContainingTablesToolStripMenuItem_Click(object sender, EventArgs e)
 		{
 
-			var folder = FixedStorage.Instance.Folder;
-			System.Diagnostics.Process.Start("explorer.exe", folder);
+			var folder = FixedStorage.Instance.Folder.Replace('\\', Path.DirectorySeparatorChar);
+			var opener = Environment.OSVersion.Platform == PlatformID.Win32NT ? "explorer.exe" : "xdg-open";
+			try
+			{
+				System.Diagnostics.Process.Start(opener, folder);
+			}
+			catch (Win32Exception ex)
+			{
+				MessageBox.Show(this, "Unable to open the folder " + folder + " with " + opener + ": " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
 		}
 
 		protected override void Dispose(bool disposing)

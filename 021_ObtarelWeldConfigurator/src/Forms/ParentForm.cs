@@ -51,7 +51,7 @@ namespace Obtarel.Weld.Configurator.Forms
 			var deviceMenu = new ToolStripMenuItem("&Device");
 			deviceMenu.DropDownItems.AddRange(new ToolStripItem[] {
 				new ToolStripMenuItem("&Download records...", null, (s, e) => DownloadRecords()),
-				new ToolStripMenuItem("&Tables...", null, (s, e) => { using (var f = new EditTablesForm(_args)) f.ShowDialog(this); }),
+				new ToolStripMenuItem("&Tables...", null, (s, e) => { using (var f = new EditTablesForm()) f.ShowDialog(this); }),
 				new ToolStripMenuItem("&Flash dump...", null, (s, e) => DumpFlash()) });
 			var helpMenu = new ToolStripMenuItem("&Help");
 			helpMenu.DropDownItems.Add(new ToolStripMenuItem("&About", null, (s, e) => { using (var f = new AboutForm(false)) f.ShowDialog(this); }));
@@ -69,15 +69,13 @@ namespace Obtarel.Weld.Configurator.Forms
 
 		public DocumentBrowserForm ActiveChildForm
 		{
-			get { return _dockPanel.ActiveDocument as DocumentBrowserForm; }
+			// Under Mono ActiveDocument stays on the first document shown; the pane's content follows the visible tab.
+			get { return _dockPanel.ActiveDocumentPane?.ActiveContent as DocumentBrowserForm; }
 		}
-
-		public event EventHandler ActiveChildFormChanged;
 
 		protected virtual void OnActiveChildFormChanged()
 		{
 			_saveMenuItem.Enabled = _saveAsMenuItem.Enabled = ActiveChildForm != null;
-			ActiveChildFormChanged?.Invoke(this, EventArgs.Empty);
 		}
 
 		protected override void OnShown(EventArgs e)
