@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Obtarel.Parsing;
+using Obtarel.WinForms.Forms;
 
 namespace Obtarel.Pmu.ManagementConsole.Forms
 {
@@ -34,7 +35,16 @@ namespace Obtarel.Pmu.ManagementConsole.Forms
             _pmus.ReadOnly = !allowMultiplePmus;
             var send = new Button { Text = "Send", Dock = DockStyle.Bottom };
             send.Click += (s, e) => {
-                var pmus = CommaSeparatedIntListSerializer.WithDashes.Deserialize(_pmus.Text).ToList();
+                List<int> pmus;
+                try
+                {
+                    pmus = CommaSeparatedIntListSerializer.WithDashes.Deserialize(_pmus.Text).ToList();
+                }
+                catch (Exception ex)
+                {
+                    ErrorMessageForm.Show(this, "Invalid parameter", "Invalid PMU list \"" + _pmus.Text + "\": " + ex.Message, ex.ToString());
+                    return;
+                }
                 CustomCommandRequested?.Invoke(new CustomCommandData { Pmus = pmus, Data = Encoding.ASCII.GetBytes(_message.Text) });
             };
             Controls.Add(_message);
