@@ -64,10 +64,13 @@ namespace Obtarel.Pmu.Concentrator.Waveforms.Consumers
                 foreach (var item in items)
                 {
                     var blocks = Range.Create((uint)item.FromBlock, (uint)item.ToBlock);
-                    repo.GetOrCreateRequest(_context.PmuId, item.MessageCounter, item.Timestamp, blocks, item.RequestedChannels);
+                    var request = repo.GetOrCreateRequest(_context.PmuId, item.MessageCounter, item.Timestamp, blocks, item.RequestedChannels);
                     var missing = new RangeMap<WaveformRequestInfo>();
-                    missing.ChangeStatus(blocks, new WaveformRequestInfo(item.MessageCounter, item.RequestedChannels));
-                    _state.MissingBlocksByCounter[item.MessageCounter] = missing;
+                    // only the blocks not yet stored are asked for
+                    foreach (var range in request.EnumerateMissingBlockRanges(blocks))
+                        missing.ChangeStatus(range, new WaveformRequestInfo(item.MessageCounter, item.RequestedChannels));
+                    if (missing.ContainsItems)
+                        _state.MissingBlocksByCounter[item.MessageCounter] = missing;
                     if (item.DumpNativeData)
                         _nativeDumper.StartRequest(item.MessageCounter);
                     Log.Info("Waveform request added: counter ", item.MessageCounter, ", blocks ", blocks);
@@ -96,9 +99,9 @@ namespace Obtarel.Pmu.Concentrator.Waveforms.Consumers
         public void ConsumeItem(RawWaveformBlock item)
         {
             _nativeDumper.ConsumeItem(item);
+            var finished = false;
             try
             {
-                var finished = false;
                 using (var session = _repoFactory.OpenSession())
                 {
                     var repo = session.GetRepo<IWaveformRequestRepo>();
@@ -131,24 +134,25 @@ namespace Obtarel.Pmu.Concentrator.Waveforms.Consumers
                     repo.Update(request);
                     finished = request.Finished;
                 }
-
-                if (_state.MissingBlocksByCounter.TryGetValue(item.MessageCounter, out var missing))
-                {
-                    if (item.BlockDownloadFailed && item.LastValidBlockNumber.HasValue)
-                        missing.ClearPartial(new Range<uint>((uint)item.LastValidBlockNumber.Value + 1, uint.MaxValue));
-                    missing.ClearPartial(new Range<uint>(item.BlockNumber, item.BlockNumber));
-                }
-                if (finished || missing == null || !missing.ContainsItems)
-                {
-                    _state.MissingBlocksByCounter.Remove(item.MessageCounter);
-                    _nativeDumper.FinishRequest(item.MessageCounter);
-                    Log.Info("Waveform download finished: counter ", item.MessageCounter);
-                }
             }
             catch (Exception ex)
             {
                 Log.Error("Error while storing a waveform block: ", ex);
                 Exception(this, ex);
+            }
+
+            // a block that could not be stored is not asked for again either
+            if (_state.MissingBlocksByCounter.TryGetValue(item.MessageCounter, out var missing))
+            {
+                if (item.BlockDownloadFailed && item.LastValidBlockNumber.HasValue)
+                    missing.ClearPartial(new Range<uint>((uint)item.LastValidBlockNumber.Value + 1, uint.MaxValue));
+                missing.ClearPartial(new Range<uint>(item.BlockNumber, item.BlockNumber));
+            }
+            if (finished || missing == null || !missing.ContainsItems)
+            {
+                _state.MissingBlocksByCounter.Remove(item.MessageCounter);
+                _nativeDumper.FinishRequest(item.MessageCounter);
+                Log.Info("Waveform download finished: counter ", item.MessageCounter);
             }
 
             // the next range is asked for once the device has sent the last block asked for
