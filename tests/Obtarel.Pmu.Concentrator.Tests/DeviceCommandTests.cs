@@ -7,6 +7,7 @@ using Obtarel.Flash.Parsers;
 using Obtarel.Pmu.Concentrator.DevicePipeline;
 using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Entities;
+using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Pmu.Remoting;
 using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.Pmu.Remoting.UserCommands;
@@ -105,6 +106,43 @@ namespace Obtarel.Pmu.Concentrator.Tests
                 read.Config.Meas.UNominal = 240m;
                 run(DeviceCfgCommandType.Write, read.Config);
                 Assert.Equal(240m, run(DeviceCfgCommandType.Read, null).Config.Meas.UNominal);
+            }
+            finally
+            {
+                client.Dispose();
+                device.Kill();
+            }
+        }
+
+        [Fact]
+        public void WaveformAskedForTwiceIsAnsweredFromTheStoreAndALaterOneStillGoesOut()
+        {
+            const int pmuId = 102;
+            var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            var first = (uint) (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1577836800 + 2); // a second the PMU measures and holds
+            var device = _fixture.StartDevice(pmuId, "fw=1400", line => { if (line.Contains("WAVINF")) asked.Enqueue(line); });
+            var client = new MessageClient("127.0.0.1", 49032);
+            Action<uint> request = counter => client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new WaveformRangeRequestUserCommand
+                { MessageCounter = counter, FromBlock = 0, ToBlock = 3, RequestedChannels = WaveformRangeRequestUserCommand.AllChannels }));
+            Func<uint, int> times = counter => asked.Count(line => line.Contains("WAVINF " + counter + ":"));
+            Func<uint, bool> stored = counter =>
+            {
+                using (var session = _fixture.Service.Pdc.RepoFactory.OpenSession())
+                    return session.GetRepo<IWaveformRequestRepo>().FindRequest(pmuId, counter)?.Finished == true;
+            };
+            try
+            {
+                client.Start();
+                Assert.True(ServiceFixture.WaitFor(() => client.IsConnected && IsOnline(pmuId)
+                    && _fixture.Service.Pdc.GetPipeline(pmuId).GetDataStore().PmuContext.Capabilities.SupportsWaveforms
+                    && DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1577836800 > first + 2), "no link or no waveforms");
+
+                request(first);
+                Assert.True(ServiceFixture.WaitFor(() => stored(first)), "the waveform was not stored");
+                request(first);
+                request(first + 1);
+                Assert.True(ServiceFixture.WaitFor(() => times(first + 1) == 1), "the later waveform did not go out");
+                Assert.Equal(1, times(first));
             }
             finally
             {
