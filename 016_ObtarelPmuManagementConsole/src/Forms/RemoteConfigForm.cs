@@ -206,6 +206,7 @@ namespace Obtarel.Pmu.ManagementConsole.Forms
             _state = State.Reading;
             // Clearing the flag here keeps errors from an earlier operation out of this one.
             _errorsReceived = false;
+            _timeSinceProgressChanged.Reset();
             UpdateGui();
             SendCommand("ReadReq", DeviceCfgCommandType.ReadReq);
         }
@@ -215,6 +216,7 @@ namespace Obtarel.Pmu.ManagementConsole.Forms
             Log.Info("Sending config WRITE request..");
             _state = State.Writing;
             _errorsReceived = false;
+            _timeSinceProgressChanged.Reset();
             UpdateGui();
             // The current contents of the settings tabs become the payload.
             SendCommand("WriteReq", DeviceCfgCommandType.WriteReq, remoteCfg.ReadFromGui());
