@@ -4,7 +4,9 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Obtarel.Pmu.Concentrator.Tests;
+using Obtarel.Pmu.Concentrator.DevicePipeline;
 using Obtarel.Pmu.ManagementConsole.Commands;
+using Obtarel.Pmu.ManagementConsole.Controls;
 using Obtarel.Pmu.Remoting;
 using Obtarel.Pmu.Remoting.DTOs;
 using Obtarel.Pmu.Remoting.UserCommands;
@@ -46,6 +48,61 @@ namespace Obtarel.Pmu.ManagementConsole.Tests
             finally
             {
                 device.Kill();
+            }
+        }
+
+        [Fact]
+        public void RemoteConfigurationReadChangedAndWrittenIsReadBackChanged()
+        {
+            const int pmuId = 123;
+            var device = _fixture.StartDevice(pmuId, "fw=1400");
+            var answers = new ConcurrentQueue<DeviceConfigTxRxUserCommand>();
+            using (var client = new MessageClient("127.0.0.1", 49032))
+            using (var form = new Form())
+            {
+                var tabs = new RemoteConfigTabs { NoWindowOnError = true };
+                form.Controls.Add(tabs);
+                form.Show();
+                client.Dispatcher.AddConsumer(DelegateConsumer.From<UserCommandDTO>(a =>
+                {
+                    if (a.PmuId == pmuId && a.Command is DeviceConfigTxRxUserCommand answer)
+                        answers.Enqueue(answer);
+                }));
+                client.Start();
+                // as the console's remote configuration form: the command, then status requests until it is done
+                DeviceConfig Run(DeviceCfgCommandType type, DeviceConfig config)
+                {
+                    client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new DeviceConfigTxRxUserCommand("test", pmuId, type) { Config = config }));
+                    DeviceConfigTxRxUserCommand done = null;
+                    Assert.True(ServiceFixture.WaitFor(() =>
+                    {
+                        client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new DeviceConfigTxRxUserCommand("test", pmuId, DeviceCfgCommandType.StatusReq)));
+                        Thread.Sleep(300);
+                        done = answers.LastOrDefault(x => x.Type == DeviceCfgCommandType.StatusReq && x.Progress == 100);
+                        return done != null;
+                    }), "no answer to " + type);
+                    Assert.False(done.IsError, done.Status);
+                    while (answers.TryDequeue(out _)) { }
+                    return done.Config;
+                }
+                try
+                {
+                    Assert.True(ServiceFixture.WaitFor(() => client.IsConnected && _fixture.Service.Pdc.GetPipeline(pmuId)?.GetDataStore().PmuContext
+                        .Capabilities.SupportsRemoteConfig == true), "no link or no remote configuration");
+
+                    tabs.WriteToGui(Run(DeviceCfgCommandType.ReadReq, null));
+                    ((NumericUpDown) tabs.Controls.Find("tbUnominal", true).Single()).Value = 240;
+                    tabs.Controls.Find("tbDeviceIP", true).Single().Text = "192.168.1.101";
+                    Run(DeviceCfgCommandType.WriteReq, tabs.ReadFromGui());
+
+                    var readBack = Run(DeviceCfgCommandType.ReadReq, null);
+                    Assert.Equal(240m, readBack.Meas.UNominal);
+                    Assert.Equal("192.168.1.101", readBack.Ethernet.Ip.ToString());
+                }
+                finally
+                {
+                    device.Kill();
+                }
             }
         }
 
