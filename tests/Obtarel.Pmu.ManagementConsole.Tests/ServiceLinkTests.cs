@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Obtarel.Pmu.Concentrator.Tests;
 using Obtarel.Pmu.Concentrator.DevicePipeline;
+using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.ManagementConsole.Commands;
 using Obtarel.Pmu.ManagementConsole.Controls;
 using Obtarel.Pmu.Remoting;
@@ -72,23 +73,24 @@ namespace Obtarel.Pmu.ManagementConsole.Tests
                 // as the console's remote configuration form: the command, then status requests until it is done
                 DeviceConfig Run(DeviceCfgCommandType type, DeviceConfig config)
                 {
-                    client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new DeviceConfigTxRxUserCommand("test", pmuId, type) { Config = config }));
+                    var reason = "test/" + type + "/" + System.DateTime.UtcNow.Ticks; // tells the status answers of this command from earlier ones
+                    client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new DeviceConfigTxRxUserCommand(reason, pmuId, type) { Config = config }));
                     DeviceConfigTxRxUserCommand done = null;
                     Assert.True(ServiceFixture.WaitFor(() =>
                     {
-                        client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new DeviceConfigTxRxUserCommand("test", pmuId, DeviceCfgCommandType.StatusReq)));
+                        client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new DeviceConfigTxRxUserCommand(reason, pmuId, DeviceCfgCommandType.StatusReq)));
                         Thread.Sleep(300);
-                        done = answers.LastOrDefault(x => x.Type == DeviceCfgCommandType.StatusReq && x.Progress == 100);
+                        done = answers.LastOrDefault(x => x.Reason == reason && x.Type == DeviceCfgCommandType.StatusReq && x.Progress == 100);
                         return done != null;
                     }), "no answer to " + type);
                     Assert.False(done.IsError, done.Status);
-                    while (answers.TryDequeue(out _)) { }
                     return done.Config;
                 }
                 try
                 {
-                    Assert.True(ServiceFixture.WaitFor(() => client.IsConnected && _fixture.Service.Pdc.GetPipeline(pmuId)?.GetDataStore().PmuContext
-                        .Capabilities.SupportsRemoteConfig == true), "no link or no remote configuration");
+                    Assert.True(ServiceFixture.WaitFor(() => client.IsConnected
+                        && _fixture.Service.Pdc.GetPipeline(pmuId)?.GetDataStore().PmuContext is IPmuContext context
+                        && context.IsFunctionalityKnown() && context.Capabilities.SupportsRemoteConfig), "no link or no remote configuration");
 
                     tabs.WriteToGui(Run(DeviceCfgCommandType.ReadReq, null));
                     ((NumericUpDown) tabs.Controls.Find("tbUnominal", true).Single()).Value = 240;
