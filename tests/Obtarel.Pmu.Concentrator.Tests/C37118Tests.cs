@@ -129,7 +129,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
                 var data = new FrameSerializer<DataFrame>(new DataFrameSerializer()).Deserialize(ReadFrame(stream).AsIndexable(), cfg.Value);
                 Assert.True(data.IsSuccess, "data frame not parsed: " + data.Type);
                 // The stand-in's first voltage and current at that time (stubs/PmuDevice Measure)
-                var t = data.Value.Timestamp.UnixSecondOfCentury - 1577836800 + data.Value.Timestamp.FractionOfSecond;
+                var t = data.Value.Timestamp.UnixSecondOfCentury - ServiceFixture.EpochUnixTime + data.Value.Timestamp.FractionOfSecond;
                 var phasors = data.Value.DataCells.Single().Phasors;
                 Assert.Equal(230 + 3 * Math.Sin(2 * Math.PI * t / 60), phasors[0].Abs, 0.05);
                 Assert.Equal(100 + 20 * Math.Sin(2 * Math.PI * t / 300), phasors[cfg.Value.ConfigurationCells[0].PhasorChannels.Count / 2].Abs, 0.05);

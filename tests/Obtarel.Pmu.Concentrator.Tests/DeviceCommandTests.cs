@@ -119,7 +119,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
         {
             const int pmuId = 102;
             var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
-            var first = (uint) (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1577836800 + 2); // a second the PMU measures and holds
+            var first = (uint) (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ServiceFixture.EpochUnixTime + 2); // a second the PMU measures and holds
             var device = _fixture.StartDevice(pmuId, "fw=1400", line => { if (line.Contains("WAVINF")) asked.Enqueue(line); });
             var client = new MessageClient("127.0.0.1", 49032);
             Action<uint> request = counter => client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new WaveformRangeRequestUserCommand
@@ -135,7 +135,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
                 client.Start();
                 Assert.True(ServiceFixture.WaitFor(() => client.IsConnected && IsOnline(pmuId)
                     && _fixture.Service.Pdc.GetPipeline(pmuId).GetDataStore().PmuContext.Capabilities.SupportsWaveforms
-                    && DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1577836800 > first + 2), "no link or no waveforms");
+                    && DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ServiceFixture.EpochUnixTime > first + 2), "no link or no waveforms");
 
                 request(first);
                 Assert.True(ServiceFixture.WaitFor(() => stored(first)), "the waveform was not stored");

@@ -37,6 +37,8 @@ namespace Obtarel.Pmu.Concentrator.Tests
             Service.Start();
         }
 
+        public const uint EpochUnixTime = 1577836800; // the stand-in's message counter 0
+
         public string Folder { get; }
         public ConcentratorService Service { get; }
         public int DevicePort => Settings.Current.CommMonitor.DevicePort;

@@ -19,7 +19,6 @@ namespace Obtarel.Pmu.Concentrator.Tests
     [Collection("Service")]
     public class SupervisionTests
     {
-        private const uint EpochUnixTime = 1577836800; // the stand-in's message counter 0
         private readonly ServiceFixture _fixture;
         private readonly MySqlConnectionStringBuilder _server;
 
@@ -155,7 +154,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
                 {
                     var stored = $"SELECT COUNT(*) FROM `{partition}`.MeasurementPacket WHERE MessageCounter BETWEEN @p0 AND @p1";
                     // what this run of the stand-in measured: it holds nothing older
-                    var since = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - EpochUnixTime;
+                    var since = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ServiceFixture.EpochUnixTime;
                     Assert.True(ServiceFixture.WaitFor(() => Query(conn, stored, since, uint.MaxValue) >= 15), "the device's packets were not stored");
                     var first = Query(conn, $"SELECT MAX(MessageCounter) - 10 FROM `{partition}`.MeasurementPacket");
                     var last = first + 4;
@@ -205,7 +204,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
                 LittleEndian.AppendBytes((ushort)0x0702, data);
                 LittleEndian.AppendBytes(counter, data);
                 LittleEndian.AppendBytes(0u, data);
-                LittleEndian.AppendBytes(counter + EpochUnixTime, data);
+                LittleEndian.AppendBytes(counter + ServiceFixture.EpochUnixTime, data);
                 LittleEndian.AppendBytes((ushort)4, data);
                 data.AddRange(new byte[] { 1, 0, 0, 0, 1, 0, 0, 0, 0x10, 0x00, 0x00, 0x30, 0x02, 0x00, 0x00, 0x00 });
                 for (var f = 0; f < 2; f++)
@@ -235,9 +234,9 @@ namespace Obtarel.Pmu.Concentrator.Tests
                 device.Kill();
 
                 // eight seconds from half an hour ago, on the card only
-                var first = (uint)(DateTimeOffset.UtcNow.AddMinutes(-30).ToUnixTimeSeconds() - EpochUnixTime);
+                var first = (uint)(DateTimeOffset.UtcNow.AddMinutes(-30).ToUnixTimeSeconds() - ServiceFixture.EpochUnixTime);
                 var last = first + 7;
-                var time = DateTimeOffset.FromUnixTimeSeconds(first + EpochUnixTime).UtcDateTime;
+                var time = DateTimeOffset.FromUnixTimeSeconds(first + ServiceFixture.EpochUnixTime).UtcDateTime;
                 var partition = Partition(pmuId, time);
                 var path = CreateCardImage(pmuId, first, last);
                 long request = 0;
