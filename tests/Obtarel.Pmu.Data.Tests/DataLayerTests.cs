@@ -134,6 +134,18 @@ namespace Obtarel.Pmu.Data.Tests
         }
 
         [Fact]
+        public void LostCountersWithNoTimeAreNoAnchorOfAnEarlierMissingRange()
+        {
+            // Counters 110 to 112, lost: the PMU no longer held them, so they carry no time.
+            Save(Enumerable.Range(110, 3).Select(c => new MeasurementPacket(906, new Entities.Timestamp(c, 0, 0, GpsStatus.Fault),
+                PacketStatus.Invalid, new PhasorMeasurement[0])).Concat(ThreePackets(906, 5)).ToArray());
+
+            using (var s = _factory.OpenSession())
+                Assert.Equal(new[] { new Range<uint>(40, 50) },
+                    s.GetRepo<IFrameInfoRepo>().GetMissingRanges(906, 5, T0 - 60 * Second, T0 - 50 * Second, () => false));
+        }
+
+        [Fact]
         public void DevicesGroupsAndSetupsAreFoundByTimestamp()
         {
             var t1 = new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -132,7 +132,7 @@ namespace Obtarel.Pmu.Data.Repositories
 						(from f in session.Query<FrameInfo>()
 						 orderby f.ReportedTicks descending
 						 where
-							 f.ReportedTicks < startTime &&
+							 f.ReportedTicks < startTime && f.ReportedTicks > 0 &&
 							 f.GpsStatus != GpsStatus.Default &&
 							 f.GpsStatus != GpsStatus.ForcedNoGps &&
 							 f.GpsStatus != GpsStatus.GpsPllOutOfSync
