@@ -55,6 +55,7 @@ namespace Obtarel.Pmu.ConfigTool
             Size = new Size(1000, 800);
             _tabs.AdminMode = Settings.AdminMode;
             _tabs.UseOldScreenPanel = true;
+            _tabs.UpdateControlVisibility();
             _tabs.PmuKeyClicked += (name, keyCode) =>
             {
                 Send(new KeyPressCommand(new KeyInfo(keyCode, _lastScreen?.ScreenCode ?? 0)));
@@ -193,6 +194,11 @@ namespace Obtarel.Pmu.ConfigTool
                         break;
                     }
                     _answeredCodes.Add(tokens.Code);
+                    // Mobile, Alvedex and the serial number are written in admin mode only, as the console keeps them behind its "allow" box.
+                    _tabs.EnableDigitals = _config.Digitals != null;
+                    _tabs.EnableGPRSSettings = Settings.AdminMode && _config.Mobile != null;
+                    _tabs.EnableAlvedexSettings = Settings.AdminMode && _config.Alvedex != null;
+                    _tabs.UpdateControlVisibility();
                     _tabs.WriteToGui(_config);
                     ShowAnswer("Configuration code " + tokens.Code + " read");
                     break;

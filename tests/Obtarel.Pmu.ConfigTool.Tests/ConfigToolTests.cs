@@ -104,17 +104,21 @@ namespace Obtarel.Pmu.ConfigTool.Tests
             {
                 var tools = form.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>();
                 var deviceIp = (TextBox)form.Controls.Find("tbDeviceIP", true).Single();
+                var do1 = (ComboBox)form.Controls.Find("cbDig1", true).Single();
                 tools.Single(i => i.Text == "Read configuration").PerformClick();
-                Assert.True(WaitFor(() => Count(answers, "Configuration code 3 read") == 1 && deviceIp.Text.Length > 0), answers.Text);
+                Assert.True(WaitFor(() => Count(answers, "Configuration code 3 read") == 1 && Count(answers, "Configuration code 6 read") == 1 && deviceIp.Text.Length > 0), answers.Text);
                 Assert.NotEqual("10.1.2.3", deviceIp.Text);
+                Assert.Equal(0, do1.SelectedIndex);
 
                 deviceIp.Text = "10.1.2.3";
+                do1.SelectedIndex = 1;
                 tools.Single(i => i.Text == "Write configuration").PerformClick();
-                Assert.True(WaitFor(() => Count(answers, "Configuration code 3 read") == 2), answers.Text);
+                Assert.True(WaitFor(() => Count(answers, "Configuration code 3 read") == 2 && Count(answers, "Configuration code 6 read") == 2), answers.Text);
 
                 deviceIp.Text = "";
+                do1.SelectedIndex = 0;
                 tools.Single(i => i.Text == "Read configuration").PerformClick();
-                Assert.True(WaitFor(() => deviceIp.Text == "10.1.2.3"), answers.Text);
+                Assert.True(WaitFor(() => deviceIp.Text == "10.1.2.3" && do1.SelectedIndex == 1), answers.Text);
             });
         }
     }
