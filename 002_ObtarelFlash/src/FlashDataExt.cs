@@ -48,7 +48,7 @@ namespace Obtarel.Flash
             var regions = new List<FlashRegion>(@this.Regions);
             regions.Sort(FlashData.RegionComparer);
 
-            var resultFlashData = new FlashData();
+            var resultFlashData = new FlashData(@this.Version);
 
             // calculate offset from the first region start address
             uint offset = targetStartAddress - regions[0].StartAddress;
@@ -95,7 +95,7 @@ namespace Obtarel.Flash
                 Sort(FlashData.RegionComparer);
 
                 uint fpStartAddress = this[0].StartAddress;
-                var fp = new byte[this[Count-1].EndAddress - fpStartAddress + 1];
+                var fp = new byte[this.Max(r => r.EndAddress) - fpStartAddress + 1];
                 foreach (IFlashRegion region in this)
                 {
                     Array.Copy(region.Data, 0, fp, region.StartAddress - fpStartAddress, region.Data.Length);
