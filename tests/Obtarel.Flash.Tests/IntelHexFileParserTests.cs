@@ -34,6 +34,16 @@ namespace Obtarel.Flash.Tests
         }
 
         [Fact]
+        public void Parse_RecordOfMoreThan127Bytes_KeepsAllItsData()
+        {
+            var bytes = Enumerable.Range(0, 0x80).Select(i => (byte)i).ToArray();
+            var sum = 0x80 + bytes.Sum(b => b);
+            var data = Parse(":80000000" + string.Concat(bytes.Select(b => b.ToString("X2"))) + ((byte)-sum).ToString("X2"), ":00000001FF");
+
+            Assert.Equal(bytes, data.Regions.Single().Data);
+        }
+
+        [Fact]
         public void Parse_MalformedLine_IsReported()
         {
             Assert.Throws<FormatException>(() => Parse(":0400000001020304F2", ":04001000010G0304F2"));

@@ -49,13 +49,13 @@ namespace Obtarel.Flash.Parsers
             {
                 return FlashRegion.Empty;
             }
-            byte dataLength;
+            int dataLength;
             uint address;
             byte recordType;
             byte[] data;
 
             var ba = FastHexParser.StringToByteArray(line, 1, 2);
-            dataLength = (byte)(ba[0] * 2);
+            dataLength = ba[0] * 2;
 
             ba = FastHexParser.StringToByteArray(line, 3, 4);
             address = (uint)ba[0] << 8;
