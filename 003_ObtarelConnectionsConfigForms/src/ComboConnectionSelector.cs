@@ -115,7 +115,7 @@ namespace Obtarel.Connections.ConfigForms
 
         public bool Enabled
         {
-            get => _cbConnType.Parent.Enabled;
+            get => _cbConnType.Enabled;
             set
             {
                 _cbConnType.Enabled = value;
