@@ -74,7 +74,7 @@ namespace Obtarel.Connections.ConfigForms
 
         public bool Enabled
         {
-            get => _cbConnType.Parent.Enabled;
+            get => _cbConnType.Enabled;
             set
             {
                 _cbConnType.Enabled = value;
@@ -88,11 +88,11 @@ namespace Obtarel.Connections.ConfigForms
         {
             var portType = SelectedPort;
 
-            // Decided from the port list as it stands before ConnectionTypeChanged lets the helper
+            ConnectionTypeChanged?.Invoke(sender, e);
+
+            // Decided from the port list as it stands after ConnectionTypeChanged lets the helper
             // reload ports for the new type.
             _cbPortName.Visible = ArePortParamsValid;
-
-            ConnectionTypeChanged?.Invoke(sender, e);
         }
         #endregion
     }
