@@ -25,7 +25,9 @@ namespace Obtarel.Connections.ConfigForms
 
         public ComboConnectionSelector(IContainer container, ComboBox connType, ComboBox portName, ComboBox baudRates, Label baudRatesLbl, TextBox tcpPortNumber)
         {
-            _container = container;
+            // A form's Container is null at run time: then one disposed with the controls holds the timer.
+            _container = container ?? new Container();
+            if (container == null) connType.Disposed += (s, e) => _container.Dispose();
             _cbConnType = connType;
             _cbPortName = portName;
             _cbBaudRates = baudRates;

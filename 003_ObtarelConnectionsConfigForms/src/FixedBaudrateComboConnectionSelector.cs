@@ -20,7 +20,9 @@ namespace Obtarel.Connections.ConfigForms
 
         public FixedBaudrateComboConnectionSelector(IContainer container, ComboBox connType, ComboBox portName)
         {
-            _container = container;
+            // A form's Container is null at run time: then one disposed with the controls holds the timer.
+            _container = container ?? new Container();
+            if (container == null) connType.Disposed += (s, e) => _container.Dispose();
             _cbConnType = connType;
             _cbPortName = portName;  
 

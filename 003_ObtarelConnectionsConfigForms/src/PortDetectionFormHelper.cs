@@ -71,6 +71,7 @@ namespace Obtarel.Connections.ConfigForms
             _portQueryTimer.Interval = 1000;
             _portQueryTimer.Tick += _portQueryTimer_Tick;
             _portQueryTimer.Start();
+            _view.ParentContainer?.Add(_portQueryTimer);
         }
 
         /// <summary>
