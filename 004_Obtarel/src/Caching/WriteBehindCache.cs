@@ -348,11 +348,13 @@ public class WriteBehindCache<K, V> : IDisposable, IEnumerableStore<K, V>
             {
                 rwlock.UpgradeToWriteLock(ref isLockTaken);
                 citem.Value = updatefn(citem.Value);
+                citem.Invalidate();
             }
             else if (_rCache.TryGetValue(key, out citem))
             {
                 rwlock.UpgradeToWriteLock(ref isLockTaken);
                 citem.Value = updatefn(citem.Value);
+                citem.Invalidate();
                 _rCache.Remove(key);
                 _wCache[key] = citem;
             }
@@ -373,7 +375,10 @@ public class WriteBehindCache<K, V> : IDisposable, IEnumerableStore<K, V>
 
     public void FlushRequest(bool forceFlush = false)
     {
-        _forceFlush = forceFlush;
+        if (forceFlush)
+        {
+            _forceFlush = true;
+        }
         _timeOfLastFlushReq = NowRaw;
         _flushSignal.Set();
     }
@@ -433,7 +438,18 @@ public class WriteBehindCache<K, V> : IDisposable, IEnumerableStore<K, V>
                         }
                         if (_savequeue.Count > 0)
                         {
-                            _persister.Save(_savequeue);
+                            try
+                            {
+                                _persister.Save(_savequeue);
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Error("Save failed during flush, items kept dirty", ex);
+                                foreach (var item in chunk)
+                                {
+                                    item.Value.IsDirty = true;
+                                }
+                            }
                         }
                     }
                     if (_wCache.Count > _settings.WriteCacheCapacity)
@@ -456,7 +472,7 @@ public class WriteBehindCache<K, V> : IDisposable, IEnumerableStore<K, V>
                                 var citem = _tempItemsList[idx].Value;
                                 var rwlock = GetLock(citem.Value.Id);
                                 rwlock.EnterUpgradeableLock();
-                                if (citem.LastTimeRead == _tempItemsList[idx].Key)
+                                if (citem.LastTimeRead == _tempItemsList[idx].Key && !citem.IsDirty)
                                 {
                                     _wCache.Remove(citem.Value.Id);
                                     _rCache[citem.Value.Id] = citem;
