@@ -135,7 +135,7 @@ namespace Obtarel.Collections
                 {
                     if ( indexer[i] < 32 || indexer[i] > 126 )
                     {
-                        sb.AppendFormat( "[0x{0:X2}]", ( byte ) indexer[i] );
+                        sb.AppendFormat( "[0x{0:X2}]", ( int ) indexer[i] );
                     }
                     else
                         sb.Append( indexer[i] );
