@@ -37,7 +37,7 @@ namespace Obtarel.Collections
 
             // The cache is grown when it cannot hold the read-ahead window. For example, cacheSize
             // 1 with readAhead 2 becomes 3, which is room for the current block plus two more.
-            if (_maxItemsInCache < _readAhead)
+            if (_maxItemsInCache <= _readAhead)
                 _maxItemsInCache = _readAhead + 1;
 
             if (_readAhead > 0)
