@@ -409,8 +409,15 @@ namespace Obtarel.Core
         void FileSystemWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             // Called on a FileSystemWatcher thread. It reloads from the default file name whatever
-            // path changed, rewriting it with defaults if it cannot be read.
-            Load(true);
+            // path changed, keeping the current settings if it cannot be read.
+            try
+            {
+                Load(false);
+            }
+            catch (Exception ex)
+            {
+                Log.Warn("Unable to reload settings after file change", ex);
+            }
         }
 
     }
