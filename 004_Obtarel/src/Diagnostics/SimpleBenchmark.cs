@@ -38,14 +38,9 @@ namespace Obtarel.Diagnostics {
         /// </summary>
         private BenchmarkResults SaveResult(string name, TimeSpan elapsed)
         {
-            var existing = _results.GetOrDefault(name);
-            if (existing != null)
-            {
-                elapsed += existing.ExecutionTime;
-            }
-            var newResult = new BenchmarkResults(name, elapsed);
-            _results[name] = newResult;
-            return newResult;
+            return _results.AddOrUpdate(name,
+                new BenchmarkResults(name, elapsed),
+                (key, existing) => new BenchmarkResults(name, elapsed + existing.ExecutionTime));
         }
 
         public void Execute(string name, Action action)
