@@ -72,9 +72,10 @@ namespace Obtarel.Diagnostics
                 _currentValue = newValue;
 
                 var timeDelta = (newTimestamp - _initialTime.Value); // delta in ticks
+                if (timeDelta == 0) return;
                 var valueDelta = newValue - _initialValue.Value;
                 // Average change per tick since the first sample. A timestamp equal to the first
-                // one makes timeDelta zero, so this double division gives infinity or NaN.
+                // one returns above, so timeDelta is never zero here.
                 var rateOfChange = valueDelta / timeDelta;
 
                 _currentRateOfChange = _rateFilter.Process(rateOfChange, newTimestamp);
