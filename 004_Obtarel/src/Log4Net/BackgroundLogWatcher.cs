@@ -14,6 +14,7 @@ using log4net;
 using log4net.Appender;
 using log4net.Config;
 using log4net.Core;
+using log4net.Repository.Hierarchy;
 using Obtarel.Threading;
 
 namespace Obtarel.Log4Net {
@@ -105,6 +106,12 @@ namespace Obtarel.Log4Net {
                         _logWatchThread = null;
                     }
                 } catch {
+                }
+
+                // Detaches the appender from the root logger so it no longer gathers events.
+                if (_logAppender != null) {
+                    var hierarchy = LogManager.GetRepository(typeof(BackgroundLogWatcher).Assembly) as Hierarchy;
+                    hierarchy?.Root.RemoveAppender(_logAppender);
                 }
             }
         }
