@@ -23,10 +23,13 @@ namespace Obtarel
             var key = new Tuple<Type, string>(type, property);
 
             IPropertyAccessor accessor;
-            if (!_dictionary.TryGetValue(key, out accessor))
+            lock (_dictionary)
             {
-                accessor = new PropertyAccessor(type, property);
-                _dictionary[key] = accessor;
+                if (!_dictionary.TryGetValue(key, out accessor))
+                {
+                    accessor = new PropertyAccessor(type, property);
+                    _dictionary[key] = accessor;
+                }
             }
             return accessor;
         }
