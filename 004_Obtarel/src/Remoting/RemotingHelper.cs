@@ -52,7 +52,7 @@ namespace Obtarel.Remoting
 					{
 						// Any exception while checking the activation registration is reported as
 						// not active rather than thrown.
-						return Configured && RemotingConfiguration.IsRemotelyActivatedClientType(typeof(T)) != null;
+						return Configured && RemotingConfiguration.IsWellKnownClientType(typeof(T)) != null;
 					}
 					catch
 					{
