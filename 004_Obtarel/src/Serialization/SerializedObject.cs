@@ -38,7 +38,7 @@ namespace Obtarel.Serialization
       {
         lock (_lock)
         {
-          _instance = null;
+          _instance = value;
         }
       }
     }
