@@ -198,7 +198,7 @@ namespace Obtarel.Threading
                 // Discards pending inputs so nothing queued starts after the stop request.
                 GetLastInput();
 
-                if (_state == WorkerState.TaskChosen)
+                if (_state == WorkerState.Working)
                 {
                     Log.Debug("Aborting thread");
                     _workerThread.Abort();
@@ -316,9 +316,9 @@ namespace Obtarel.Threading
             Log.Debug("Enqueueing new work input");
 
             // Reads the field once for a stable comparison; an input equal to the one already
-            // chosen is ignored, even if its run has ended.
+            // chosen is ignored while no other input is queued, even if its run has ended.
             var current = _currentData;
-            if (current != null && current.Equals(input))
+            if (current != null && current.Equals(input) && _inputQueue.IsEmpty)
             {
                 Log.Debug("This data is already being processed");
                 return;
