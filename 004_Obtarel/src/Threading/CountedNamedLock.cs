@@ -27,7 +27,7 @@ namespace Obtarel.Threading
 				countedLock = _locks.GetOrAdd(key, (i) => new CountedLock(i));
 				// The count is raised before the dictionary check so a releasing thread that sees
 				// zero cannot remove an entry this thread is about to use.
-				countedLock.Increment();
+				bool live = countedLock.Increment() > 0;
 
 				// check/wait to ensure lock is same as in _locks (so we are sure lock is same as in dictionary)
 				// eg number of locks is maximized by compilator, process is interrupted and thread is waiting to run (so nobody has control) and countedLock is still in '_locks'
@@ -38,7 +38,7 @@ namespace Obtarel.Threading
 
 				// also.
 				// http://stackoverflow.com/questions/21411185/why-is-interlocked-increment-in-c-sharp-faster-than-eg-i
-				if (countedLock == _locks.GetOrDefault(key))
+				if (live && countedLock == _locks.GetOrDefault(key))
 				{
 					break;
 				}
@@ -64,10 +64,10 @@ namespace Obtarel.Threading
 			Monitor.Exit(countedLock);
 
 			// if no thread waits for that lock, remove it
-			if (countedLock.Decrement() <= 0)
+			if (countedLock.Decrement() <= 0 && countedLock.TryRetire())
 			{
-				// Removes by key only, so an entry added later by another thread under the same
-				// key could be removed here; Acquire's recheck makes that thread retry.
+				// Removes by key only; the entry is retired first, so no thread can take it
+				// any more and no later entry exists under the same key yet.
 				_locks.TryRemove(countedLock.Key, out countedLock);
 			}
 		}
@@ -91,6 +91,11 @@ namespace Obtarel.Threading
 			public int Decrement()
 			{
 				return Interlocked.Decrement(ref _count);
+			}
+
+			public bool TryRetire()
+			{
+				return Interlocked.CompareExchange(ref _count, int.MinValue, 0) == 0;
 			}
 		}
 
