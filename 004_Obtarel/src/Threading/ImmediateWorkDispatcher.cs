@@ -46,9 +46,15 @@ namespace Obtarel.Threading
 
 		private void Producer_ItemProduced(object sender, ProducedItemEventArgs<T> e)
 		{
-			if (_running)
+			bool run;
+			lock (_lock)
 			{
-				_consuming = true;
+				run = _running;
+				if (run)
+					_consuming = true;
+			}
+			if (run)
+			{
 				// Recorded so Stop called from inside the consumer does not wait on itself.
 				_workerThreadId = Thread.CurrentThread.ManagedThreadId;
 				try
@@ -75,7 +81,10 @@ namespace Obtarel.Threading
 
 		public void Stop()
 		{
-			_running = false;
+			lock (_lock)
+			{
+				_running = false;
+			}
 
 			// From another thread, waits up to 3 seconds for a consumer call in progress to
 			// finish.
@@ -126,9 +135,15 @@ namespace Obtarel.Threading
 
 		private void Producer_ItemProduced(object sender, ProducedItemEventArgs<T> e)
 		{
-			if (_running)
+			bool run;
+			lock (_lock)
 			{
-				_consuming = true;
+				run = _running;
+				if (run)
+					_consuming = true;
+			}
+			if (run)
+			{
 				_workerThreadId = Thread.CurrentThread.ManagedThreadId;
 				try
 				{
@@ -155,7 +170,10 @@ namespace Obtarel.Threading
 
 		public void Stop()
 		{
-			_running = false;
+			lock (_lock)
+			{
+				_running = false;
+			}
 
 			if (_workerThreadId != Thread.CurrentThread.ManagedThreadId)
 			{
