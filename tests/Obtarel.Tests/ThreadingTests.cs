@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using Obtarel.Threading;
 using Obtarel.Timers;
@@ -83,6 +85,24 @@ namespace Obtarel.Tests
       using (timedLock.Acquire(100))
       {
       }
+    }
+
+    [Fact]
+    public void QueueWorkDispatcher_ConsumesAgainAfterStopAndStart()
+    {
+      var producer = new SimpleProducer<int>();
+      var consumed = new BlockingCollection<int>();
+      var dispatcher = new QueueWorkDispatcher<int>(producer, DelegateConsumer.From<IList<int>>(items => { foreach (var i in items) consumed.Add(i); }));
+      dispatcher.Start();
+      producer.Produce(1);
+      Assert.True(consumed.TryTake(out _, 5000));
+      dispatcher.Stop();
+
+      dispatcher.Start();
+      producer.Produce(2);
+      Assert.True(consumed.TryTake(out var item, 5000), "nothing consumed after the restart");
+      Assert.Equal(2, item);
+      dispatcher.Stop();
     }
   }
 }

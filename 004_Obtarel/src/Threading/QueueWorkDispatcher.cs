@@ -240,6 +240,7 @@ namespace Obtarel.Threading
 					_itemProducedEvent.Set();
 
 					_workerThread = null;
+					_running = false;
 					return;
 				}
 
@@ -275,6 +276,7 @@ namespace Obtarel.Threading
 
 				_workerThread = null;
 				_ending = false;
+				_running = false;
 			}
 		}
 		#endregion
