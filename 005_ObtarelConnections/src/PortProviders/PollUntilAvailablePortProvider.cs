@@ -144,7 +144,16 @@ namespace Obtarel.Connections.PortProviders
 						// again afterwards because Open may still leave it closed.
 						if (!newPort.IsOpen)
 						{
-							newPort.Open();
+							try
+							{
+								newPort.Open();
+							}
+							catch
+							{
+								newPort.PortClosed -= portNotifier_PortClosed;
+								ReleasePort(newPort, port);
+								throw;
+							}
 						}
 						if (newPort.IsOpen)
 						{
@@ -157,6 +166,7 @@ namespace Obtarel.Connections.PortProviders
 							// restarted directly, without the flag checks RestartPollTimer makes.
 							Log4NetExt.Info(Log, ToString(), ": ERROR! Port was immediately closed");
 							newPort.PortClosed -= portNotifier_PortClosed;
+							ReleasePort(newPort, port);
 							_availablePorts.Clear();
 							_pollTimer.Start();
 						}
@@ -179,6 +189,15 @@ namespace Obtarel.Connections.PortProviders
 			{
 				_checking = false;
 			}
+		}
+
+		private static void ReleasePort(INotifyPort notifier, IPort port)
+		{
+			try { notifier.Close(); } catch (Exception e) { Log.Error(e); }
+			var disposableNotifier = notifier as IDisposable;
+			if (disposableNotifier != null) disposableNotifier.Dispose();
+			var disposablePort = port as IDisposable;
+			if (disposablePort != null && !ReferenceEquals(disposablePort, disposableNotifier)) disposablePort.Dispose();
 		}
 
 		private void portNotifier_PortClosed(IPort sender, EventArgs args)
