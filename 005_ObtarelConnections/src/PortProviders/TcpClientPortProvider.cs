@@ -44,6 +44,11 @@ namespace Obtarel.Connections.PortProviders
             catch (Exception ex)
             {
                 Log.Error(ex);
+                if (port != null)
+                {
+                    port.Dispose();
+                    port = null;
+                }
             }
             return port;
         }
@@ -165,8 +170,11 @@ namespace Obtarel.Connections.PortProviders
                         (o =>
                             {
                                 System.Threading.Thread.Sleep(100);
-                                if (_started) 
-                                    CreatePort();
+                                lock (_startLock)
+                                {
+                                    if (_started) 
+                                        CreatePort();
+                                }
                             });
                 }
             }
