@@ -142,6 +142,8 @@ namespace Obtarel.Connections.Ports
                 _portProvider.Start();
                 _watchdogTimer?.Start();
             }
+
+            OnStarted();
         }
 
         public void Stop()
@@ -171,6 +173,8 @@ namespace Obtarel.Connections.Ports
                 _portProxy.Close();
                 _watchdogTimer?.Stop();
             }
+
+            OnStopped();
         }
 
         public event Action<AutoPortProxy> Started;
