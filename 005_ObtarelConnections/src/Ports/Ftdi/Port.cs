@@ -269,9 +269,9 @@ namespace Obtarel.Connections.Ports.Ftdi
         {
             // The masks, timing and modes are device specific; the 1 ms gap separates the two pin
             // states the device sees.
-            NativeMethods.FT_SetBitMode(_ftdiPort.DeviceID, 0xF2, 0);
+            NativeMethods.FT_SetBitMode(_ftdiPort.DeviceID, 0xF2, 0x20);
             Thread.Sleep(1);
-            NativeMethods.FT_SetBitMode(_ftdiPort.DeviceID, 0xF8, 0);
+            NativeMethods.FT_SetBitMode(_ftdiPort.DeviceID, 0xF8, 0x20);
         }
 
         /// <summary>
