@@ -107,7 +107,7 @@ namespace Obtarel.Connections.Ports
             _actualPort = port;
             // The requested value passes through LimitTo(1, 100) before it becomes the timer
             // period, so the period stays between 1 and 100.
-            _pollTimer = new Timer("PortNotifier-pollTimer", pollFrequency.LimitTo(1, 100), ConcurrencyMode.Multithreaded);
+            _pollTimer = new Timer("PortNotifier-pollTimer", pollFrequency.LimitTo(1, 100), ConcurrencyMode.SkipIfBusy | ConcurrencyMode.NoWarningForSkippedEvents);
             AttachHandlers();
 
             // A port that is already open when wrapped starts polling at once; otherwise polling
