@@ -46,6 +46,9 @@ namespace Obtarel.Connections.Ports
             }
             set
             {
+                // Setting the current parent again changes nothing, so it is not subscribed twice.
+                if (value == _impl)
+                    return;
                 // Subscribing first means the proxy is already listening to the new port before
                 // the old one is released.
                 Attach(value);
@@ -178,7 +181,8 @@ namespace Obtarel.Connections.Ports
             get
             {
                 // Returns null instead of throwing once the parent is gone.
-                return _impl == null ? null : _impl.Config;
+                var actual = _impl;
+                return actual == null ? null : actual.Config;
             }
         }
 
