@@ -124,6 +124,7 @@ namespace Obtarel.Connections.Ports.TcpClient
 					catch (Exception ex)
 					{
 						Log.Info("Unable to connect", ex);
+						socket.Close();
 						throw;
 					}
 				}
@@ -341,14 +342,11 @@ namespace Obtarel.Connections.Ports.TcpClient
 				}
 				else // Disconnected
 				{
-					// A zero-byte read on a socket still reported as connected does not close the
-					// port; the receive is simply re-armed.
-					if (!soc.Connected)
-					{
-						Log.Info("Received empty packet on {0}, it is not connected anymore".FormatWith(soc));
-						Close();
-						return;
-					}
+					// A zero-byte read means the peer closed the connection, so the port is closed
+					// even while the socket is still reported as connected.
+					Log.Info("Received empty packet on {0}, it is not connected anymore".FormatWith(soc));
+					Close();
+					return;
 				}
 				
 				_statusPoller.Reset();
@@ -380,7 +378,7 @@ namespace Obtarel.Connections.Ports.TcpClient
 			{
 				var handler = this._newDataReceived;
 				if (handler != null)
-					Log.Error(_socket.ToString(), " registered to NewDataReceived twice");
+					Log.Error(ToString(), " registered to NewDataReceived twice");
 				// A second, different handler is accepted but logged; the same delegate is
 				// refused, so no handler gets a chunk twice.
 				if (handler != null && handler.GetInvocationList().Contains(value))

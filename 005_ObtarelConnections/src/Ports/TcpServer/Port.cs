@@ -3,7 +3,7 @@
  * and a SocketStatusPoller. Each completed receive appends its bytes to _queue and raises
  * NewDataReceived, whose handler gets everything queued and leaves the queue empty; with no
  * handler the bytes wait for ReadData. Every send and received packet resets the poller's idle
- * time. Receive or send errors, a zero-byte read on a disconnected socket, or the poller's
+ * time. Receive or send errors, a zero-byte read, or the poller's
  * SocketClosed all lead to Close, which runs once and raises PortClosed.
  */
 using System;
@@ -184,14 +184,11 @@ namespace Obtarel.Connections.Ports.TcpServer
                 }
                 else
                 {
-                    // A zero-byte read closes the port only when ISocketInfo reports it
-                    // disconnected; otherwise the loop just continues.
-                    if (!soc.Connected)
-                    {
-                        Log.Info("Received empty packet on " + _portName + ", it is not connected anymore");
-                        Close();
-                        return;
-                    }
+                    // A zero-byte read means the peer closed the connection, so the port is closed
+                    // even while ISocketInfo still reports it connected.
+                    Log.Info("Received empty packet on " + _portName + ", it is not connected anymore");
+                    Close();
+                    return;
                 }
 
                 _statusPoller.Reset();
