@@ -48,6 +48,8 @@ namespace Obtarel.Connections.Ports.TcpServer
         private volatile bool _closed;
 
         private volatile bool _closeRequest;
+
+        private readonly object _closeLock = new object();
         /// <summary>
         /// Gets Config.
         /// </summary>
@@ -239,9 +241,12 @@ namespace Obtarel.Connections.Ports.TcpServer
         {
             // Later calls return here, including the nested call that arrives through the poller's
             // SocketClosed while the poller itself is closing the port.
-            if (_closed || _closeRequest)
-                return;
-            _closeRequest = true;
+            lock (_closeLock)
+            {
+                if (_closed || _closeRequest)
+                    return;
+                _closeRequest = true;
+            }
 
             Log.Info("Closing " + _portName);
             try
