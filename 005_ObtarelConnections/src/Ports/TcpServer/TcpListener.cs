@@ -76,7 +76,14 @@ namespace Obtarel.Connections.Ports.TcpServer
 				var manager = sender as TcpListener;
 				// Runs under the registry lock, so a concurrent GetInstance for this port gets
 				// either the old listener before removal or a new one after.
-				_managers.Remove(manager.PortNumber);
+				foreach (var pair in _managers)
+				{
+					if (pair.Value == manager)
+					{
+						_managers.Remove(pair.Key);
+						break;
+					}
+				}
 				Detach(manager);
 			}
 		}
@@ -408,7 +415,7 @@ namespace Obtarel.Connections.Ports.TcpServer
 		bool _disposed;
 		private void Dispose(bool disposing)
 		{
-			if (disposing || !_disposed)
+			if (!_disposed)
 			{
 				// Closing here and then raising Disposed removes this listener from the per-port
 				// registry, so a later GetInstance creates a new one.

@@ -69,7 +69,15 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
             lock (_managersLock)
             {
                 var listener = sender as UdpBroadcastListener;
-                _managers.Remove(listener.PortNumber);
+                // The entry is found by listener, as its port may have changed since it was added.
+                foreach (var pair in _managers)
+                {
+                    if (pair.Value == listener)
+                    {
+                        _managers.Remove(pair.Key);
+                        break;
+                    }
+                }
                 Detach(listener);
             }
         }
@@ -330,7 +338,7 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
 
         private void Dispose(bool disposing)
         {
-            if (disposing || !_disposed)
+            if (!_disposed)
             {
                 Close();
 
