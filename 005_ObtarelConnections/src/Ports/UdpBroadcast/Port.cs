@@ -48,6 +48,7 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
       private void _udpManager_Stopped(UdpBroadcastListener obj)
       {
          _isOpen = false;
+         OnPortClosed(EventArgs.Empty);
       }
 
       private void _udpManager_Started(UdpBroadcastListener obj)
@@ -117,8 +118,14 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
                   EnableBroadcast = _targetAddress.Equals(IPAddress.Broadcast)
                };
                var endpoint = new IPEndPoint(_targetAddress, _udpManager.PortNumber);
-               udpClient.Send(data, data.Length, endpoint);
-               udpClient.Close();
+               try
+               {
+                  udpClient.Send(data, data.Length, endpoint);
+               }
+               finally
+               {
+                  udpClient.Close();
+               }
             } catch(Exception e)
             {
                Log.Error("Error while broadcasting! Data was not sent", e);
