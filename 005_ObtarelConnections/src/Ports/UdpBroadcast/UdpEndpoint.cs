@@ -53,9 +53,8 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
          /// <summary> Equality check for UDP endpoints </summary>
         public override bool Equals(object obj)
         {
-            // A boxed value of another type throws InvalidCastException here, and null throws
-            // NullReferenceException, instead of returning false.
-            return Equals((UdpEndpoint) obj);
+            // Null or a boxed value of another type returns false.
+            return obj is UdpEndpoint && Equals((UdpEndpoint) obj);
         }
              
         /// <summary> Hash code </summary>
