@@ -16,6 +16,8 @@ namespace Obtarel.Connections.Ports.UdpServer
     {
         private readonly UdpServerListener _udpServer;
         private volatile bool _isOpen;
+        private int _openCount;
+        private readonly object _openLock = new object();
 
         private static readonly object _managersLock = new object();
 
@@ -80,22 +82,37 @@ namespace Obtarel.Connections.Ports.UdpServer
         {
             // When the server is disposed the listener closes, unregistering and stopping
             // delivery.
-            Close();
+            lock (_openLock)
+            {
+                _openCount = Math.Min(_openCount, 1);
+                Close();
+            }
         }
         
         public void Open()
         {
-            // Set before registering so the first packet delivered is not dropped.
-            _isOpen = true;
-            // Each Open registers again, so calling Open twice without Close adds the handlers
-            // twice.
-            Attach();
+            lock (_openLock)
+            {
+                if (_openCount++ != 0)
+                    return;
+                // Set before registering so the first packet delivered is not dropped.
+                _isOpen = true;
+                // Only the first Open registers; later Opens share the same registration.
+                Attach();
+            }
         }
 
         public void Close()
         {
-            _isOpen = false;
-            Detach();
+            lock (_openLock)
+            {
+                if (_openCount == 0)
+                    return;
+                if (--_openCount != 0)
+                    return;
+                _isOpen = false;
+                Detach();
+            }
         }
 
         public bool Connected
