@@ -306,7 +306,7 @@ namespace Obtarel.Connections.Ports.UdpServer
 
         private void Dispose(bool disposing)
         {
-            if (disposing || !_disposed)
+            if (!_disposed)
             {
                 Close();
 
@@ -464,10 +464,10 @@ namespace Obtarel.Connections.Ports.UdpServer
                     Log.Debug("Waiting for next UDP packet at ", _networkAdapterIp, ":", _parent.PortNumber);
                     bool willRaiseEvent = _udpServer.Client.ReceiveFromAsync(receiveArgs);
                     // False means the receive finished synchronously and no Completed event will
-                    // fire, so the completion is handled inline on this thread.
+                    // fire, so the completion is handled on a thread pool thread.
                     if (!willRaiseEvent)
                     {
-                        Item_Completed(_udpServer.Client, receiveArgs);
+                        System.Threading.ThreadPool.QueueUserWorkItem(_ => Item_Completed(_udpServer.Client, receiveArgs));
                     }
                 }
             }
@@ -495,12 +495,17 @@ namespace Obtarel.Connections.Ports.UdpServer
                 try
                 {
                     Log.Debug("Received UDP packet at port", _parent.PortNumber);
-                    // After a socket error no new receive is posted, so this socket's loop ends
-                    // here. This is also the path taken when Close disposes the socket.
+                    // After a connection reset the next receive is posted; any other socket error
+                    // closes this socket. This is also the path taken when Close disposes the socket.
                     if (e.SocketError != SocketError.Success)
                     {
-                        Log.Error("Socket error: ", e.SocketError);
+                        var socketError = e.SocketError;
+                        Log.Error("Socket error: ", socketError);
                         ReturnReceiveArgs(e);
+                        if (socketError == SocketError.ConnectionReset)
+                            ReceiveNext();
+                        else
+                            Close();
                         return;
                     }
 
