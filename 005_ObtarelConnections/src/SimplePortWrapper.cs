@@ -258,6 +258,7 @@ namespace Obtarel.Connections
                 }
                 return default(T);
             }
+            _receiveBuffer.Skip(size);
             return result;
         }
 
