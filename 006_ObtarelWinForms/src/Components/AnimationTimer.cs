@@ -75,6 +75,7 @@ namespace Obtarel.WinForms.Components
             if (!_timer.Enabled)
             {
                 _elapsedAtReset = _stopwatch.ElapsedMilliseconds;
+                _previousElapsed = 0;
             }
             _timer.Start();
         }
@@ -92,6 +93,7 @@ namespace Obtarel.WinForms.Components
                 if (!_timer.Enabled)
                 {
                     _elapsedAtReset = _stopwatch.ElapsedMilliseconds;
+                    _previousElapsed = 0;
                 }
                 _timer.Enabled = value;
             }
@@ -126,7 +128,7 @@ namespace Obtarel.WinForms.Components
             // the sequence wraps.
             int frame = (int)Math.Round(elapsedMs / deltaFrame) % _frameCount;
 
-            // The first tick after construction has no earlier time and reports 0 ms.
+            // The first tick after a start has no earlier time and reports 0 ms.
             if (_previousElapsed > 0)
             {
                 actualElapsedMs = elapsedMs - _previousElapsed;
