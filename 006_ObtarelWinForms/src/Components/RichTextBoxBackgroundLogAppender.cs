@@ -129,13 +129,13 @@ namespace Obtarel.WinForms.Components
 					// The cut is made at the first line break after the midpoint so the kept text
 					// starts on a whole line. For example, at 1,048,600 characters the search
 					// starts at 524,300, and everything up to and including that break goes. The
-					// +2 below skips the two characters of the Windows line break.
-					var i = txt.IndexOf(Environment.NewLine, _tbLog.TextLength / 2, StringComparison.InvariantCulture);
+					// +1 below skips the single newline character the box stores as a line break.
+					var i = txt.IndexOf('\n', _tbLog.TextLength / 2);
 
 					if (i < 0)
 						i = _tbLog.TextLength / 2;
 
-					_tbLog.Text = txt.Substring(i + 2);
+					_tbLog.Text = txt.Substring(i + 1);
 				}
 
 				// remember the start selection point to restore it if user is not in autoscroll mode
@@ -188,12 +188,12 @@ namespace Obtarel.WinForms.Components
 				{
 					var txt = _tbLog.Text;
 
-					var i = txt.IndexOf(Environment.NewLine, _tbLog.TextLength / 2, StringComparison.InvariantCulture);
+					var i = txt.IndexOf('\n', _tbLog.TextLength / 2);
 
 					if (i < 0)
 						i = _tbLog.TextLength / 2;
 
-					_tbLog.Text = txt.Substring(i + 2);
+					_tbLog.Text = txt.Substring(i + 1);
 				}
 
 				// remember the start selection point to restore it if user is not in autoscroll mode

@@ -92,12 +92,12 @@ namespace Obtarel.Weld.Configurator.Forms
 				if (_tbLog.TextLength > LogBufferSize)
 				{
 					var current = _tbLog.Text;
-					int index = current.IndexOf(Environment.NewLine, _tbLog.TextLength / 2, StringComparison.InvariantCulture);
+					int index = current.IndexOf('\n', _tbLog.TextLength / 2);
 					if (index < 0)
 					{
 						index = _tbLog.TextLength / 2;
 					}
-					_tbLog.Text = current.Substring(index + 2);
+					_tbLog.Text = current.Substring(index + 1);
 				}
 
 				int selectionStart = _tbLog.SelectionStart;

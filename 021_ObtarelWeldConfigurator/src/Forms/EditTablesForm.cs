@@ -118,12 +118,12 @@ namespace Obtarel.Weld.Configurator.Forms
 				if (_tbLog.TextLength > LogBufferSize)
 				{
 					var text = _tbLog.Text;
-					var index = text.IndexOf(Environment.NewLine, _tbLog.TextLength / 2, StringComparison.InvariantCulture);
+					var index = text.IndexOf('\n', _tbLog.TextLength / 2);
 					if (index < 0)
 					{
 						index = _tbLog.TextLength / 2;
 					}
-					_tbLog.Text = text.Substring(index + 2);
+					_tbLog.Text = text.Substring(index + 1);
 				}
 
 				var currentCaret = _tbLog.SelectionStart;

@@ -77,10 +77,10 @@ namespace Obtarel.Weld.Configurator.Forms
                 if (_tbLog.TextLength > LogBufferSize)
                 {
                     var oldText = _tbLog.Text;
-                    var index = oldText.IndexOf(Environment.NewLine, _tbLog.TextLength/2, StringComparison.InvariantCulture);
+                    var index = oldText.IndexOf('\n', _tbLog.TextLength/2);
                     if (index < 0)
                         index = _tbLog.TextLength/2;
-                    _tbLog.Text = oldText.Substring(index + 2);
+                    _tbLog.Text = oldText.Substring(index + 1);
                 }
                 var oldSel = _tbLog.SelectionStart;
                 _tbLog.SelectionStart = _tbLog.TextLength;
