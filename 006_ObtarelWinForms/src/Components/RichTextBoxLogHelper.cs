@@ -121,7 +121,7 @@ namespace Obtarel.WinForms.Components
 				var res = _formatterFn(e, message);
 				if (res.HasValue)
 				{
-					Log(message, res.Value.First, res.Value.Second);
+					Log(e.TimeStamp, message, res.Value.First, res.Value.Second);
 					return;
 				}
 			}
@@ -129,11 +129,11 @@ namespace Obtarel.WinForms.Components
 			// Only Debug itself is grey. Warn and every higher level use the error colours, and
 			// any other level, including ones below Debug, is written as info.
 			if (e.Level == Level.Debug)
-				LogDebug(message);
+				LogDebug(e.TimeStamp, message);
 			else if (e.Level >= Level.Warn)
-				LogError(message);
+				LogError(e.TimeStamp, message);
 			else
-				LogInfo(message);
+				LogInfo(e.TimeStamp, message);
 		}
 	}
 }
