@@ -29,8 +29,8 @@ namespace Obtarel.WinForms.Components
 		}
 
 		/// <summary>
-		/// Returns before the form exists. Until the thread has built it, SetStatus and Close see a
-		/// null form and do nothing.
+		/// Returns before the form exists. Until the thread has built it, SetStatus sees a
+		/// null form and does nothing, and Close waits for it.
 		/// </summary>
 		public static void Show(Func<Form> splashCreator, Action<Form, String> updateStatus)
 		{
@@ -47,8 +47,10 @@ namespace Obtarel.WinForms.Components
 
 		public static void Close()
 		{
-			if (_splashThread == null || _splashForm == null)
+			var thread = _splashThread;
+			if (thread == null)
 				return;
+			SpinWait.SpinUntil(() => !thread.IsAlive || (_splashForm != null && _splashForm.IsHandleCreated));
 
 			try
 			{
@@ -91,8 +93,12 @@ namespace Obtarel.WinForms.Components
 			_asyncClosingInProgress = true;
 
 			// Close runs on a pool thread so the caller does not wait for the splash thread; the
-			// flag makes later CloseAsync calls return at once.
-			ThreadPool.QueueUserWorkItem(s => Close());
+			// flag makes later CloseAsync calls return at once until that close has finished.
+			ThreadPool.QueueUserWorkItem(s =>
+			{
+				Close();
+				_asyncClosingInProgress = false;
+			});
 		}
 
 		public static void CloseAsync(Action callback)
@@ -105,6 +111,7 @@ namespace Obtarel.WinForms.Components
 			ThreadPool.QueueUserWorkItem(s =>
 			{
 				Close();
+				_asyncClosingInProgress = false;
 				callback();
 			});
 		}
