@@ -156,6 +156,25 @@ namespace Obtarel.WinForms.Controls
 
             base.OnMouseLeave(e);
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (components != null)
+                    components.Dispose();
+
+                lock (imageLock)
+                {
+                    if (_frame != null)
+                    {
+                        _frame.Dispose();
+                        _frame = null;
+                    }
+                }
+            }
+            base.Dispose(disposing);
+        }
         #endregion
 
         #region
