@@ -72,6 +72,8 @@ namespace Obtarel.WinForms.Controls
 				_repaintTimer.Dispose();
 			}
 			catch { }
+			if (disposing && _mapView != null)
+				DetachHandlers();
 			base.Dispose(disposing);
 		}
 
@@ -158,6 +160,7 @@ namespace Obtarel.WinForms.Controls
 			try
 			{
 				uint viewportSize = (uint)GetViewportSize();
+				if (viewportSize == 0) return;
 				// A quarter of the visible blocks, added as headroom past the newest counter.
 				uint pageSize = viewportSize / 4;
 
@@ -255,6 +258,8 @@ namespace Obtarel.WinForms.Controls
 
 			var y = e.Y/_blockRect.Height;
 			var x = (e.X - _clientRect.Left)/_blockRect.Width;
+			if (x >= _clientRect.Width/_blockRect.Width)
+				return -1;
 
 			return (uint) (y*(_clientRect.Width/_blockRect.Width) + x + DisplayedMapRange.Start);
 		}
@@ -269,12 +274,18 @@ namespace Obtarel.WinForms.Controls
 		{
 			var idx = GetCounterAtMousePosition(e.Location);
 			if (idx < 0)
+			{
+				base.OnMouseMove(e);
 				return;
+			}
 			uint ui = (uint) idx;
 			// _previousHoveredIdx starts at 0, so the first move onto counter 0 counts as
 			// unchanged and sets no text.
 			if (ui == _previousHoveredIdx)
+			{
+				base.OnMouseMove(e);
 				return;
+			}
 			_previousHoveredIdx = ui;
 			this._text = "";
 
@@ -316,19 +327,19 @@ namespace Obtarel.WinForms.Controls
 		}
 		protected override void OnPaint(PaintEventArgs e)
 		{
+			this._clientRect = ClientRectangle;
+			// The bottom 20 pixels are kept for the description text drawn at the end.
+			this._clientRect.Height -= 20;
+
 			if (_rangeDirty)
 			{
-				// Runs before _clientRect is refreshed below, so the window is sized to the
-				// previous paint's layout.
+				// Runs after _clientRect is refreshed above, so the window is sized to this
+				// paint's layout.
 				UpdateDisplayedRange();
 				_rangeDirty = false;
 			}
 			var range = DisplayedMapRange;
 			uint numberOfCounters = range.End - range.Start + 1;
-
-			this._clientRect = ClientRectangle;
-			// The bottom 20 pixels are kept for the description text drawn at the end.
-			this._clientRect.Height -= 20;
 
 			Graphics g = e.Graphics;
 
@@ -353,9 +364,9 @@ namespace Obtarel.WinForms.Controls
 				foreach (var item in _mapView.GetRangesImage())
 				{
 					// Ranges starting at uint.MaxValue or lying outside the window are skipped.
-					// Counters before the window start give a negative offset and are not drawn.
+					// Only the counters inside the window are visited and drawn.
 					if ((item.Range.Start != uint.MaxValue) && item.Range.Start <= range.End && item.Range.End >= range.Start)
-						for (uint i = item.Range.Start; i <= item.Range.End; i++)
+						for (uint i = Math.Max(item.Range.Start, range.Start); i <= Math.Min(item.Range.End, range.End); i++)
 						{
 							long lidx = (long)i - range.Start;
 
