@@ -109,10 +109,10 @@ namespace Obtarel.WinForms.Controls
                 // field meanwhile.
                 var precomputedFrame = _currentFrame;
                 // Mirrors the frame so the highlight runs right to left: with 7 frames, frame 2
-                // maps to block 5. Only the exact TransferringLeft value is mirrored, not
+                // maps to block 4. Only the exact TransferringLeft value is mirrored, not
                 // combinations with other flags.
                 if (Status == LinkStatus.TransferringLeft)
-                    precomputedFrame = GetFrameCount() - precomputedFrame;
+                    precomputedFrame = GetFrameCount() - 1 - precomputedFrame;
 
                 var i = 0;
                 for (var x = 0; x < Width; x += ((2 * frameWidth)))
