@@ -75,7 +75,7 @@ namespace Obtarel.WinForms.Controls
             {
                 if(_maximum == value)
                     return;
-                if(_value < _minimum)
+                if(value < _minimum)
                     throw new ArgumentOutOfRangeException("Maximum must be larger than minimum ({0})".FormatWith(_minimum));
                 _maximum = value;
             }
@@ -91,7 +91,7 @@ namespace Obtarel.WinForms.Controls
                 // nor a repaint.
                 if(Math.Abs(_value- value) < 0.001m)
                     return;
-                if(_value > _maximum || _value < _minimum)
+                if(value > _maximum || value < _minimum)
                     throw new ArgumentOutOfRangeException("Value must be between the minimum ({0}) and maximum value ({1})".FormatWith(_minimum, _maximum));
                 _value = value;
                 Invalidate();
@@ -109,7 +109,7 @@ namespace Obtarel.WinForms.Controls
             // The bar width is measured from zero against Maximum and truncated: a width of 200
             // with Value 25 and Maximum 100 gives 50 pixels. Minimum does not enter the
             // calculation.
-            var barSize = (int) (rect.Width*(_value/_maximum));
+            var barSize = _maximum == 0 ? 0 : (int) (rect.Width*(_value/_maximum));
             //draw progress
             using (var brush = new SolidBrush(BarColor))
                 e.Graphics.FillRectangle(brush, new Rectangle(rect.Left, rect.Top, barSize, rect.Height));
@@ -125,11 +125,11 @@ namespace Obtarel.WinForms.Controls
             // regardless of ForeColor.
             if (!Text.IsNullOrEmpty())
             {
-                var sf = new StringFormat
+                using (var sf = new StringFormat
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center
-                };
+                })
                 using (Brush b = new SolidBrush(SystemColors.ControlText))
                     e.Graphics.DrawString(Text ?? "", Font, b, rand, sf);
             }
