@@ -35,9 +35,10 @@ namespace Obtarel.FirmwareUpload
                 try
                 {
                     ArgumentsParser parser = new ArgumentsParser(args);
-                    // If "mode" is missing or the parsing throws, programmerMode stays Quiet, and
-                    // fileName stays null even when "file" was given.
-                    programmerMode = parser["mode"].ToEnum<ProgrammerMode>(true);
+                    // If "mode" is missing or cannot be parsed, programmerMode stays Quiet, and
+                    // "file" is still read.
+                    try { programmerMode = parser["mode"].ToEnum<ProgrammerMode>(true); }
+                    catch { }
                     fileName = parser["file"];
                 }
                 catch { }

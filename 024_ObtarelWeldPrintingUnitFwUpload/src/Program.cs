@@ -31,7 +31,8 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload
                 try
                 {
                     var args2 = new ArgumentsParser(args);
-                    mode = (args2["mode"]).ToEnum<ProgrammerMode>(true);
+                    try { mode = (args2["mode"]).ToEnum<ProgrammerMode>(true); }
+                    catch { }
                     filename = args2["file"];
                 }
                 catch { }
