@@ -201,7 +201,7 @@ namespace Obtarel.FirmwareUpload
         {
             _running = running;
             stopButton.Enabled = running;
-            startButton.Enabled = !running;
+            startButton.Enabled = !running && _portDetection.ReadyToConnect;
             // The port helper runs only when idle and the step is active; an idle but hidden step
             // keeps it off.
             _portDetection.Enabled = !running && _isThisStepActive;
