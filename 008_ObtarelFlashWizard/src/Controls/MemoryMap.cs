@@ -137,6 +137,22 @@ namespace Obtarel.Flash.Wizard.Controls
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                lock (_bitmapLock)
+                {
+                    if (_bitmap != null)
+                    {
+                        _bitmap.Dispose();
+                        _bitmap = null;
+                    }
+                    if (_blockBitmap != null)
+                    {
+                        _blockBitmap.Dispose();
+                        _blockBitmap = null;
+                    }
+                }
+            }
             base.Dispose(disposing);
         }
 
@@ -172,6 +188,11 @@ namespace Obtarel.Flash.Wizard.Controls
                 try
                 {
                     _bitmap = new Bitmap(Width, Height);
+                    if (_blockBitmap != null)
+                    {
+                        _blockBitmap.Dispose();
+                        _blockBitmap = null;
+                    }
                     _blockBitmap = new Bitmap(_mapConfiguration.DotWidth, _mapConfiguration.DotHeight);
                     using (Graphics gfx = Graphics.FromImage(_blockBitmap))
                     {
@@ -234,16 +255,23 @@ namespace Obtarel.Flash.Wizard.Controls
             lock (_bitmapLock)
             {
                 _message = null;
-                using (Graphics gfx = Graphics.FromImage(_bitmap))
+                try
                 {
-                    for (int i = 0; i < blocks.Length; i++)
+                    using (Graphics gfx = Graphics.FromImage(_bitmap))
                     {
-                        if (!blocks[i]) continue;
+                        for (int i = 0; i < blocks.Length; i++)
+                        {
+                            if (!blocks[i]) continue;
 
-                        int x = i % _mapConfiguration.XDots;
-                        int y = i / _mapConfiguration.XDots;
-                        gfx.FillRectangle(Brushes.LightGray, 1 + x * _mapConfiguration.SingleDotWidth, 1 + y * _mapConfiguration.SingleDotHeight, _mapConfiguration.DotWidth, _mapConfiguration.DotHeight);
+                            int x = i % _mapConfiguration.XDots;
+                            int y = i / _mapConfiguration.XDots;
+                            gfx.FillRectangle(Brushes.LightGray, 1 + x * _mapConfiguration.SingleDotWidth, 1 + y * _mapConfiguration.SingleDotHeight, _mapConfiguration.DotWidth, _mapConfiguration.DotHeight);
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex);
                 }
             }
             Invalidate();
