@@ -157,9 +157,9 @@ namespace Obtarel.Pmu.Analysis {
 			_max = double.MinValue;
 			_sum = 0;
 			_count = 0;
-			// Flags is reset to HasData, so every collected bucket carries that flag even without
-			// samples.
-			Flags = AggregateCacheFlags.HasData;
+			// Flags is cleared, so a collected bucket carries HasData only when a finite sample
+			// arrived in it.
+			Flags = default(AggregateCacheFlags);
 			Gps = AggregateGpsQuality.Valid;
 		}
 
