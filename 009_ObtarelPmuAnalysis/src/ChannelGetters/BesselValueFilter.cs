@@ -64,9 +64,9 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
             {
                 if (_initialOutput == null)
                 {
-                    // The output history is seeded with the average of the scaled inputs. Unfilled
+                    // The output history is seeded with the average of the inputs. Unfilled
                     // slots count as 0 in that average.
-                    double val = _xv.Average();
+                    double val = _xv.Average() * GAIN;
                     if (val.IsNaNOrInfinite())
                         val = 0.0;
                     _yv[0] = val;
