@@ -139,7 +139,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 
             // Values are reported only when |alpha| exceeds the learned peak by 20%. For example,
             // with a peak of 0.05 the threshold is 0.06.
-            if (Math.Abs(angle) < 1.2*_maxAlpha)
+            if (Math.Abs(angle) <= 1.2*_maxAlpha)
                 return double.NaN;
 
             // The result is power change over angular acceleration. It is never computed near zero
