@@ -276,6 +276,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 						// gap is too long, just clear the queues and wait for more reports
 						_queue.Clear();
 						_queueNormalized.Clear();
+						_queueWindow = 0;
 						_firstTimestampToReport = null;
 					}
 				}
