@@ -212,7 +212,7 @@ namespace Obtarel.Pmu.Analysis.Distance
         {
             DataItem computedItem = null;
 
-            if (phasor.IsTimestampValid)
+            if (phasor.IsTimestampValid && !(_line.LeftPmuDisabled && phasor.PmuId == _line.LeftPmuId))
             {
                 if (_state.CurrentPair == null || _state.CurrentPair.Timestamp != phasor.Timestamp)
                 {
@@ -222,8 +222,8 @@ namespace Obtarel.Pmu.Analysis.Distance
                     _state.CurrentPair = new DataItem(phasor.Timestamp);
                 }
 
-                // Any PMU other than Pmus[0] is treated as the right side. A disabled left PMU
-                // also lands on the right, where it overwrites Right.
+                // Any PMU other than Pmus[0] is treated as the right side. Samples from a disabled
+                // left PMU are dropped above.
                 if (phasor.PmuId == _state.Pmus[0] && !_line.LeftPmuDisabled)
                     _state.CurrentPair.Left = new DetailedQuantitites(phasor);
 
