@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Obtarel.Pmu.Analysis;
 using Obtarel.Pmu.Analysis.Analyzers;
+using Obtarel.Pmu.Analysis.Distance;
 using Obtarel.Pmu.Analysis.Preprocessing;
 using Obtarel.Pmu.Analysis.Prony;
 using Obtarel.Pmu.Entities;
@@ -105,6 +106,33 @@ namespace Obtarel.Pmu.Analysis.Tests
             }, statuses.Select(s => s.CurrentStatus).ToArray());
             Assert.Equal(50.4, statuses[5].PeakResult.Value, 6);
             Assert.Equal(new DateTime(Start + Second, DateTimeKind.Utc), statuses[5].UtcTimeStarted);
+        }
+
+        [Fact]
+        public void DistanceProtection_NamesBothPhasesOfPhaseToPhaseFault()
+        {
+            var line = new C37powerLine
+            {
+                NominalVoltage = new FixedDecimal3(110000d), NominalCurrent = new FixedDecimal3(1000d),
+                Rd = 1, Xd = 10, Ro = 3, Xo = 30, StarterStageCurrentLow = 0.1,
+            };
+            var zone = new DistanceZone { ZoneId = 1, Factor = 1, RFPP = 0.2, RFPE = 0.2, ArgNegResDeg = 115, ArgDirDeg = 15 };
+            var calc = new DistanceProtectionCalculator(new DistanceProtectionSettings(line, new List<DistanceZone> { zone }), null);
+            // L1 shorted to L2: equal voltages on both, opposite currents, none in L3
+            var now = new TestMeasurement
+            {
+                Timestamp = Start,
+                Vectors = new[]
+                {
+                    Polar(QuantityType.Voltage, 1, 30000, 150), Polar(QuantityType.Voltage, 2, 30000, 150), Polar(QuantityType.Voltage, 3, 63500, 0),
+                    Polar(QuantityType.Current, 1, 1000, 180), Polar(QuantityType.Current, 2, 1000, 0), Polar(QuantityType.Current, 3, 0, 0),
+                }
+            };
+
+            var fault = calc.GetFaultTypeUsingQuadrilateral(new FaultSnapshot(now, null));
+
+            Assert.Equal(DistanceFaultType.PhaseToPhase, fault.Type);
+            Assert.Equal(new byte[] { 1, 2 }, new[] { fault.Phase1, fault.Phase2.Value }.OrderBy(p => p));
         }
 
         [Theory]

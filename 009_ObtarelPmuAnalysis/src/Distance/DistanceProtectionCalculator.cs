@@ -114,10 +114,10 @@ namespace Obtarel.Pmu.Analysis.Distance {
         Vector uLp = faultData.Now.Voltage[otherPhase];
         Vector iLp = faultData.Now.Current[otherPhase];
         Vector? iLpPre = faultData.Prefault?.Current?[otherPhase];
-        // For phase loops this holds the pre-fault loop current (Phase1 minus Phase2 before the
-        // fault), not a change since then.
+        // For phase loops this holds the change of the loop current (Phase1 minus Phase2) since
+        // the pre-fault sample.
         Vector? dut = iLpre.HasValue && iLpPre.HasValue
-          ? iLpre - iLpPre
+          ? (iL - iLp) - (iLpre.Value - iLpPre.Value)
           : (Vector?)null;
         return new FaultQuantities(faultData, uL - uLp, iL - iLp, dut, io);
       }
@@ -258,7 +258,7 @@ namespace Obtarel.Pmu.Analysis.Distance {
           triggers[l] = true;
           triggers[k] = true;
           anyPhasePairActive = true;
-          faultPhase = l;
+          faultPhase = Math.Max(l, k);
           if (Log.IsDebugEnabled) {
             Log.Debug(string.Format("GetFaultTypeUsingQuadrilateral L{0}-L{1} uiphi/internal event ACTIVE", l, k));
           }
