@@ -157,6 +157,10 @@ namespace Obtarel.Pmu.Analysis {
 				}
 			}
 
+			if (min > max) {
+				min = double.NaN;
+			}
+
 			return GenerateBins(min, max, numberOfBins);
 		}
 
