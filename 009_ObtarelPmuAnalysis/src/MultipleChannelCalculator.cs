@@ -388,9 +388,9 @@ namespace Obtarel.Pmu.Analysis
 			if (ctx.isPronyAnalysis)
 			{
 				// Despite its name this is a window length in ticks. Example: window 100 samples
-				// at 50 fps gives 2 s, i.e. 20,000,000 ticks; both operands are integers, so a
-				// window shorter than one second truncates to zero.
-				var fps = options.PronyOptions.WindowSize / options.PronyOptions.Fps * TimeSpan.TicksPerSecond;
+				// at 50 fps gives 2 s, i.e. 20,000,000 ticks; multiplying before dividing keeps
+				// windows shorter than one second.
+				var fps = options.PronyOptions.WindowSize * TimeSpan.TicksPerSecond / options.PronyOptions.Fps;
 				ctx.timestampCorrection = 0;
 				if (options.PronyOptions.EstimationType.IsRecursive())
 				{
@@ -562,7 +562,7 @@ namespace Obtarel.Pmu.Analysis
 
 			}
 
-			ctx.refPmuState = refChannelsRequired ? ctx.statesByPmu[ctx.refPmuId] : null;
+			ctx.refPmuState = refChannelsRequired ? ctx.statesByPmu.GetOrCreate(ctx.refPmuId) : null;
 			ctx.allStates = ctx.statesByPmu.Values.ToArray();
 			ctx.lastValidRefFrame = null;
 			for (int i = 0; i < ctx.results.Values.Length; i++)
@@ -582,7 +582,7 @@ namespace Obtarel.Pmu.Analysis
 			{
 				PmuId = valueDef.PmuId
 			});
-			var iN = GetOrCreateVectGetter(vectGetterCache, new ValueDefinition(QuantityType.Current, AnalysisVectorType.Negative, AnalysisProperty.Phasor, 0)
+			var iN = GetOrCreateVectGetter(vectGetterCache, new ValueDefinition(QuantityType.Current, AnalysisVectorType.Zero, AnalysisProperty.Phasor, 0)
 			{
 				PmuId = valueDef.PmuId,
 				PerUnitVoltage = false,
@@ -706,7 +706,7 @@ namespace Obtarel.Pmu.Analysis
 			// channels are appended back, after the component channels.
 			channelsToProcess.RemoveAll(d => d.PmuId == 10000 || d.PmuId == 10001);
 			
-			foreach (var dif in powerChannels.Distinct(d => d.Quantity))
+			foreach (var dif in powerChannels)
 			{
 				if (check10000)
 				{ 
@@ -947,6 +947,7 @@ namespace Obtarel.Pmu.Analysis
 		/// </summary>
 		private IEnumerable<IPmuMeasurement> PrefetchAndYield(IEnumerable<IPmuMeasurement> measurements)
 		{
+			_measurementQueue.Clear();
 			long firstTimestamp = -1;
 			foreach (var currentMeasurement in measurements)
 			{

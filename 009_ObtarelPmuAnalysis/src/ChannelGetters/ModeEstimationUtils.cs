@@ -199,9 +199,8 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 
 			if (_firstTimestampToReport == null)
 			{
-				// Integer arithmetic truncates before scaling: 5 * 400 / 50 gives 40 s, but 5 * 10
-				// / 30 gives 1 s instead of 1.67 s.
-				_firstTimestampToReport = timestamp + 5 * _windowSize / _fps * TimeSpan.TicksPerSecond;
+				// Five windows; scaling before dividing keeps the fraction: 5 * 10 / 30 gives 1.67 s.
+				_firstTimestampToReport = timestamp + 5 * _windowSize * TimeSpan.TicksPerSecond / _fps;
 			}
 
 			if (_lastProcessedTimestamp != null)
