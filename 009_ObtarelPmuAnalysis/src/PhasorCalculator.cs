@@ -187,10 +187,10 @@ namespace Obtarel.Pmu.Analysis
         public double GetAngleDeltaError(double actual, double expected)
         {
             // Calculate delta in degrees
-            var delta = Math.Abs(actual - expected);
+            var delta = actual - expected;
 
             // Normalize delta - move to range (-180..180)
-            return NormalizeAngle(delta);
+            return Math.Abs(NormalizeAngle(delta));
         }
 
         public double GetFrequency(VectorValue current, VectorValue previous, DateTime currentTimestamp, DateTime previousTimestamp, double gridFrequency)
@@ -234,8 +234,8 @@ namespace Obtarel.Pmu.Analysis
             var fftWinFact = Math.Sqrt(2) / windowSize;
 
             // Padding with NaN keeps result k aligned with input k; windowSize/2 leading plus
-            // windowSize/2 - 1 trailing entries make up the windowSize - 1 samples that no full
-            // window covers.
+            // windowSize - 1 - windowSize/2 trailing entries make up the windowSize - 1 samples
+            // that no full window covers.
             if (resultIndicesMustMatchInput)
                 for (var i = 0; i < windowSize / 2; i++)
                     yield return new Complex(double.NaN, double.NaN);
@@ -257,7 +257,7 @@ namespace Obtarel.Pmu.Analysis
             }
 
             if (resultIndicesMustMatchInput)
-                for (var i = 0; i < windowSize / 2 - 1; i++)
+                for (var i = 0; i < windowSize - 1 - windowSize / 2; i++)
                     yield return new Complex(double.NaN, double.NaN);
         }
     }
