@@ -128,7 +128,7 @@ namespace Obtarel.Pmu.Analysis.Prony
             var maxIndex = (int)(settings.MaxFreq * FFTLEN / fps);
             // Undoes the Hann window's coherent gain (about N/2) and the one-sided split, leaving
             // an RMS-like amplitude; peaks below 1% of that scale are ignored as noise.
-            var ratio = 1.0 / Math.Sqrt(2) / input.Length;
+            var ratio = 4.0 / Math.Sqrt(2) / input.Length;
             var minMagnitude = 0.01 * ratio;
             var modes = new List<FFTMode>();
             // Starts at 1 to skip the DC bin and stops short of maxIndex so both neighbours stay
