@@ -291,7 +291,7 @@ namespace Obtarel.Pmu.Analysis.Prony
 				Log.Debug($"Remaining modes TrackModes: _inactiveTrackers.Count == {_inactiveTrackers.Count}, _remainingModes.Count = {_remainingModes.Count}");
 
 				// those new modes were previously lost, try to find them in the inactive trackers list
-				TrackModes( _inactiveTrackers, _remainingModes.Select( m => m.Mode ), true, "_inactiveTrackers" );
+				TrackModes( _inactiveTrackers, _remainingModes.Select( m => m.Mode ).ToList(), true, "_inactiveTrackers" );
 
 				Log.Debug($"Found {_searchModes.Count} modes in inactive tracker");
 
@@ -464,7 +464,7 @@ namespace Obtarel.Pmu.Analysis.Prony
 		{
 			// clean the inactiveTrackers
 			var listCount = _inactiveTrackers.Count;
-			if ( listCount < 5 )
+			if ( listCount < 5 && listCount < _maxTrackers - 1 )
 			{
 				return;
 			}
@@ -503,7 +503,7 @@ namespace Obtarel.Pmu.Analysis.Prony
 
 			// Trims the list to below maxTrackers minus 1 by dropping from the end, which holds
 			// the highest ActiveSteps.
-			while ( _inactiveTrackers.Count >= _maxTrackers - 1 )
+			while ( _inactiveTrackers.Count > 0 && _inactiveTrackers.Count >= _maxTrackers - 1 )
 			{
 				var last = _inactiveTrackers.RemoveLast();
 				_freeSlots.Enqueue( last.Id );
