@@ -71,9 +71,9 @@ namespace Obtarel.Pmu.Analysis.Prony {
 
             using (var s = repoFactory.OpenSession()) {
                 var repo = s.GetRepo<IModeDetectionRuleRepo>();
-                // Rules are read from the repository, so only rules flagged ShouldRunOnline get a
-                // state slot. Slot i in _states always pairs with _rules[i].
-                _rules = repo.Query().Where(r => r.ShouldRunOnline).ToArray();
+                // Unless rules are given, they are read from the repository, and only rules flagged
+                // ShouldRunOnline get a state slot. Slot i in _states always pairs with _rules[i].
+                _rules = rules ?? repo.Query().Where(r => r.ShouldRunOnline).ToArray();
             }
 
             _states = new RuleModeStates[_rules.Length];
@@ -105,7 +105,7 @@ namespace Obtarel.Pmu.Analysis.Prony {
         private void ConfigureRuleState(IRepoFactory repoFactory, int i, ModeDetectionRule rule, DateTime startTime) {
             EstimationSettings TrendSettingGetter(ValueDefinition vd) {
                 return repoFactory.WithinSession<IEstimationSettingsRepo, EstimationSettings>(
-                                      r => r.FindById(rule.Id));
+                                      r => r.FindById(rule.SettingsId));
             }
 
             var trend = _pronyTrendGraphProvider?.Invoke() ?? new PronyTrendGraph(
@@ -350,9 +350,8 @@ namespace Obtarel.Pmu.Analysis.Prony {
                                 }
 
                                 DumpIfLongEnough(finished: true, pmu, modeIdx, state.QuantityCode, modeState, state.Rule, _pronyOptions);
+                                modeState.Reset();
                             }
-
-                            modeState.Reset();
                         }
                     }
                 }
