@@ -187,9 +187,9 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                             return PhasorCalculator.NormalizeAngle((diff + Math.PI) * (180.0 / Math.PI));
                         }
 
-                        // Real and imaginary parts are taken without the 180° turn applied to the
+                        // Real and imaginary parts are taken with the same 180° turn applied to the
                         // angle output.
-                        var phasor = VectorValue.CreateFromMagAngle(QuantityType.ImpedanceValue, 0, u.Value.Amplitude / i.Value.Amplitude, u.Value.Angle - i.Value.Angle);
+                        var phasor = VectorValue.CreateFromMagAngle(QuantityType.ImpedanceValue, 0, u.Value.Amplitude / i.Value.Amplitude, u.Value.Angle - i.Value.Angle + (float)Math.PI);
 
                         if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Real)
                             return phasor.Real;
@@ -230,7 +230,8 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                         measurementSetup = measurementSetup ?? _measSetupProvider(_definition.PmuId, measurement.Timestamp);
                         // A Delta setup uses the two-wattmeter form built from phase slots 1–3.
                         // Any other connection sums the three per-phase products. If the provider
-                        // returns null, this line throws.
+                        // returns null, NaN is returned.
+                        if (measurementSetup == null) return double.NaN;
                         if (measurementSetup.ConnectionType == ConnectionType.Delta) //SimpleMethod
                         {
                             var P1 = GetPhaseActivePower(uvec[1], ivec[1]);
@@ -322,7 +323,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
             if (v.PhaseNumber == 0)
             {
                 setup = setup ?? _measSetupProvider(_definition.PmuId, measurement.Timestamp);
-                if (setup.ConnectionType == ConnectionType.Delta)
+                if (setup?.ConnectionType == ConnectionType.Delta)
                     return null;
             }
 
@@ -350,7 +351,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                 if (v.PhaseNumber == 0)
                 {
                     setup = setup ?? _measSetupProvider(_definition.PmuId, measurement.Timestamp);
-                    if (setup.ConnectionType == ConnectionType.Delta)
+                    if (setup?.ConnectionType == ConnectionType.Delta)
                         return null;
                 }
 
