@@ -17,7 +17,7 @@ namespace Obtarel.Pmu.Analysis.Trends
         {
             // LeftId fills the upper 16 bits and RightId the lower 16. For example, LeftId 3 and
             // RightId 5 give Id 3 * 65536 + 5 = 196613.
-            get { return (LeftId << 16) + RightId; }
+            get { return ((long)LeftId << 16) + RightId; }
             set
             {
                 // Each half is masked to 16 bits, so any bits of value above bit 31 are dropped.
