@@ -12,7 +12,7 @@ namespace Obtarel.Pmu.Analysis.Trends
         /// Unix epoch expressed as a TimeSpan of ticks from 0001-01-01, so that subtracting it
         /// gives time since 1970.
         /// </summary>
-        private static TimeSpan _unixMinTime = new TimeSpan(DateTime.Parse("1/1/1970").Ticks);
+        private static TimeSpan _unixMinTime = new TimeSpan(new DateTime(1970, 1, 1).Ticks);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static double GetJavascriptTimestamp(DateTime input)
