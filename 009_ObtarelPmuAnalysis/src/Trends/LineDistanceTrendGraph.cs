@@ -60,7 +60,7 @@ namespace Obtarel.Pmu.Analysis.Trends
 				}
 			}
 			// The rebuilt request sets pu to 0 and fullfps to 1, and keeps only the devices, time
-			// window, gps and power lines from the caller.
+			// window, gps, impedance window bounds and power lines from the caller.
 			var newreqPars = new RequestParams
 			{
 				devices = reqParams.devices,
@@ -68,6 +68,10 @@ namespace Obtarel.Pmu.Analysis.Trends
 				startTime = reqParams.startTime,
 				endTime = reqParams.endTime,
 				gps = reqParams.gps,
+				zxf = reqParams.zxf,
+				zxt = reqParams.zxt,
+				zyf = reqParams.zyf,
+				zyt = reqParams.zyt,
 				pu = 0,
 				fullfps = 1
 			};
