@@ -117,9 +117,9 @@ namespace Obtarel.Pmu.Analysis.Trends
                 ["ipossymang_vadd"] = "φ(Isym+<sub>B</sub> + Isym+<sub>A</sub>)", // Positive sequence current angle
                 ["inegsymang_vadd"] = "φ(Isym-<sub>B</sub> + Isym-<sub>A</sub>)", // Negative sequence current angle
                 ["izerosymang_vadd"] = "φ(Isym0<sub>B</sub> + Isym0<sub>A</sub>)", // Zero sequence current angle
-                ["i1ang_vadd"] = "φ(I1<sub>B</sub> + I1<sub>B</sub>)", // Positive sequence current angle
-                ["i2ang_vadd"] = "φ(I2<sub>B</sub> + I2<sub>B</sub>)", // Negative sequence current angle
-                ["i3ang_vadd"] = "φ(I3<sub>B</sub> + I3<sub>B</sub>)", // Zero sequence current angle
+                ["i1ang_vadd"] = "φ(I1<sub>B</sub> + I1<sub>A</sub>)", // Positive sequence current angle
+                ["i2ang_vadd"] = "φ(I2<sub>B</sub> + I2<sub>A</sub>)", // Negative sequence current angle
+                ["i3ang_vadd"] = "φ(I3<sub>B</sub> + I3<sub>A</sub>)", // Zero sequence current angle
 
                 ["ipossymmag_sadd"] = "|Isym+<sub>B</sub>| + |Isym+<sub>A</sub>|", // Positive sequence current magnitude
                 ["inegsymmag_sadd"] = "|Isym-<sub>B</sub>| + |Isym-<sub>A</sub>|", // Negative sequence current magnitude
@@ -145,9 +145,9 @@ namespace Obtarel.Pmu.Analysis.Trends
                 ["upossymang_vsub"] = "φ(Usym+<sub>B</sub> - Usym+<sub>A</sub>)", // Positive sequence current angle
                 ["unegsymang_vsub"] = "φ(Usym-<sub>B</sub> - Usym-<sub>A</sub>)", // Negative sequence current angle
                 ["uzerosymang_vsub"] = "φ(Usym0<sub>B</sub> - Usym0<sub>A</sub>)", // Zero sequence current angle
-                ["u1ang_vsub"] = "φ(U1<sub>B</sub> - U1<sub>B</sub>)", // Positive sequence current angle
-                ["u2ang_vsub"] = "φ(U2<sub>B</sub> - U2<sub>B</sub>)", // Negative sequence current angle
-                ["u3ang_vsub"] = "φ(U3<sub>B</sub> - U3<sub>B</sub>)" // Zero sequence current angle
+                ["u1ang_vsub"] = "φ(U1<sub>B</sub> - U1<sub>A</sub>)", // Positive sequence current angle
+                ["u2ang_vsub"] = "φ(U2<sub>B</sub> - U2<sub>A</sub>)", // Negative sequence current angle
+                ["u3ang_vsub"] = "φ(U3<sub>B</sub> - U3<sub>A</sub>)" // Zero sequence current angle
             };
             return dict;
         }
