@@ -44,8 +44,9 @@ namespace Obtarel.Pmu.Analysis.Trends
                 case QuantityType.Vph: return 500;
                 case QuantityType.F: return 600;
                 // Unlisted quantities are offset by 10000 to keep them apart from the fixed ids
-                // 100 to 600, as long as their enum values stay small.
-                default: return (int)qType + 10000;
+                // 100 to 600, as long as their enum values stay small; the step of 10 keeps the
+                // property id (1 to 6) from reaching the next quantity.
+                default: return (int)qType * 10 + 10000;
             }
         }
 
