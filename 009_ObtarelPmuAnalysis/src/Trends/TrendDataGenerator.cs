@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using Obtarel.Collections;
@@ -340,6 +342,9 @@ namespace Obtarel.Pmu.Analysis.Trends
             // consumer catches up.
             using (var blockingCollection = new BlockingCollection<List<SimplePmuMeasurement>>(3))
             {
+                var cts = new CancellationTokenSource();
+                var token = cts.Token;
+                Exception error = null;
                 // The producer runs on a separate task so database reads overlap with downstream
                 // processing of earlier chunks.
                 Task.Run(() =>
@@ -360,11 +365,12 @@ namespace Obtarel.Pmu.Analysis.Trends
                             using (var session = _repoFactory.OpenSession())
                                 measurements = session.GetRepo<IMeasurementPacketRepo>().GetSortedMeasurementsForValueDefinitionsOnly(orderedPmus, range, DefinitionsToLoadFromDb, _settings.ReturnFullFps, options, _settings.TargetExportFps).ToList();
 
-                            blockingCollection.Add(measurements);
+                            blockingCollection.Add(measurements, token);
                         }
                     }
                     catch (Exception e)
                     {
+                        error = e;
                         Log.Error(e);
                     }
                     finally
@@ -382,14 +388,25 @@ namespace Obtarel.Pmu.Analysis.Trends
                     }
                 });
 
-                // If the caller stops enumerating early, the using block disposes the collection
-                // while the producer may still be adding.
-                foreach (var listMeas in blockingCollection.GetConsumingEnumerable())
+                // If the caller stops enumerating early, the producer is cancelled before the using
+                // block disposes the collection. A producer error is rethrown once all read data
+                // has been returned.
+                try
                 {
-                    var count = listMeas.Count;
-                    for (var i = 0; i < count; i++)
-                        yield return listMeas[i];
+                    foreach (var listMeas in blockingCollection.GetConsumingEnumerable())
+                    {
+                        var count = listMeas.Count;
+                        for (var i = 0; i < count; i++)
+                            yield return listMeas[i];
+                    }
                 }
+                finally
+                {
+                    cts.Cancel();
+                }
+
+                if (error != null)
+                    ExceptionDispatchInfo.Capture(error).Throw();
             }
         }
 
