@@ -536,6 +536,7 @@ namespace Obtarel.Pmu.Analysis.Trends
         {
             var pmuId = groupedByPmu.Key;
             var aggregates = reqParams.RequestedDefinitions.Select(def => groupedByPmu.FirstOrDefault(ch => GraphGroupingComparer.Equals(ch.ValueDefinition, def)))
+                .Where(ch => ch != null)
                 .Select(ch => ConvertToAvgMeasurements(pmuId, ch)).ToList();
             if (aggregates.Count != 2)
             {
