@@ -163,7 +163,7 @@ namespace Obtarel.Pmu.C37_118.Messages
 		}
 		private static void AppendDigital(StringBuilder sb, DigitalChannelInfo d)
 		{
-			sb.Append("       - (active:0x{0:X2}, default:0x{1}, names:{2})\r\n".FormatWith(
+			sb.Append("       - (active:0x{0:X2}, default:0x{1:X2}, names:{2})\r\n".FormatWith(
 				d.UsedChannelBits,
 				d.DefaultBitState,
 				d.ChannelNames.Select(x => x.TrimEnd(' ')).StringJoin(',')
