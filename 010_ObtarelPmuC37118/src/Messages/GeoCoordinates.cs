@@ -36,9 +36,9 @@ namespace Obtarel.Pmu.C37_118.Messages
 		public override int GetHashCode()
 		{
 			int h = 37;
-			if ( Latitude.HasValue ) h = ( h * 13 + ( int  )( Latitude.Value * 1000 ) );
+			if ( Latitude.HasValue ) h = ( h * 13 + 1 );
 			h *= 17;
-			if ( Longitude.HasValue ) h = ( h * 97 + ( int ) ( Longitude.Value * 1000 ) );
+			if ( Longitude.HasValue ) h = ( h * 97 + 1 );
 			return h;
 		}
 
