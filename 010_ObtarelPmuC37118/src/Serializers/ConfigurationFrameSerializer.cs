@@ -132,7 +132,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
                             }
                             else
                             {
-                                return true;
+                                continue;
                             }
                         }
                         else
