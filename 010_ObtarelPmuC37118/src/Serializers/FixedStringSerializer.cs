@@ -41,7 +41,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 					break;
 				}
 
-				if ( e >= 0x20 && e <= 0x7d )
+				if ( e >= 0x20 && e <= 0x7e )
 				{
 					sb.Append( ( char ) e );
 				}
