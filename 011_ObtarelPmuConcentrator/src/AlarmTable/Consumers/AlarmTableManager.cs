@@ -129,10 +129,8 @@ namespace Obtarel.Pmu.Concentrator.AlarmTable.Consumers
                 return;
             }
 
-            Log.Debug("Sending alarm ack");
-            // The ack goes out before saving. If the save fails, the event request is still
-            // dispatched and the device will not resend the entry.
-            _cmdDispatcher.SendRequest(new PmuAlarmTableCommand(PmuAlarmCommandType.Acknowledge, (ushort)item.EventId));
+            // The ack goes out only after saving. If the save fails, the entry stays unacknowledged
+            // and is requested again.
             try
             {
                 Log.Debug("Saving to alarm entry repo");
@@ -141,15 +139,21 @@ namespace Obtarel.Pmu.Concentrator.AlarmTable.Consumers
             catch (Exception ex)
             {
                 Log.Error(ex);
+                return;
             }
-            // Sent whether or not the save succeeded.
+            Log.Debug("Sending alarm ack");
+            _cmdDispatcher.SendRequest(new PmuAlarmTableCommand(PmuAlarmCommandType.Acknowledge, (ushort)item.EventId));
+            // The list is fetched again to learn the next unacknowledged entry.
+            _requestedCounter = null;
+            _mustRequestTable = true;
+            // Sent only once the save succeeded.
             _pdcReqDispatcher.ConsumeItem(new CreateNewDbEventRequest(item));
             
         }
 
         public void ConsumeItem(AlarmListInfo item)
         {
-            // Any list reply ends table polling until the hourly refresh.
+            // Any list reply ends table polling until the hourly refresh or the next acknowledged entry.
             _mustRequestTable = false;
             _timeSinceLastTableResponse.Reset();
             Log.Info("Received alarm list info: ", item);
