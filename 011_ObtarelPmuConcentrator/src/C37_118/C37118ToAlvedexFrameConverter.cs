@@ -91,6 +91,8 @@ namespace Obtarel.Pmu.Concentrator.C37_118
 
 			using (_queueLock.Acquire(Profile))
 			{
+				if (_stopping)
+					return;
 				if (item.DataCells.Count > 0)
 				{
 					_timeSinceLastFrame.Reset();
@@ -256,7 +258,7 @@ namespace Obtarel.Pmu.Concentrator.C37_118
 					var timeReceived = data.TimeReceived.ToDateTime();
 					var secondCell = data.DataCells[pmu];
 					var secondCellGeneralStatus = data.DataCells[pmu].GeneralStatus;
-					if (secondCell.SyncStatus != 0 || secondCell.GeneralStatus.IsFlagSet(DataFrameGeneralStatus.TriggerReasonDigitalAlarm)) // Bit 15 of STAT (value 32768d or 8000h) indicates time quality is invalid, e.g. the leap second direction, occurrence
+					if (secondCell.SyncStatus == 0 && !secondCell.GeneralStatus.IsFlagSet(DataFrameGeneralStatus.TriggerReasonDigitalAlarm)) // Bit 15 of STAT (value 32768d or 8000h) indicates time quality is invalid, e.g. the leap second direction, occurrence
 						// or time base accuracy is not known.
 						gpsStatus = GpsStatus.LockedReliable;
 
