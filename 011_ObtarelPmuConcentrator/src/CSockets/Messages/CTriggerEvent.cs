@@ -27,7 +27,7 @@ namespace Obtarel.Pmu.Concentrator.CSockets.Messages
 
         public override string ToString()
         {
-            return String.Format("Id:{0}, Type:{1}, TimeTriggered:{2}, StartValue:{3:0.2}, MaxValue:{4:0.2}, Other:{5:0.2}, TimeEnded:{6} ",
+            return String.Format("Id:{0}, Type:{1}, TimeTriggered:{2}, StartValue:{3:0.00}, MaxValue:{4:0.00}, Other:{5:0.00}, TimeEnded:{6} ",
                 Id, Type, TimeTriggered, StartValue, MaxValue, OtherValue, TimeEnded);
         }
     }
