@@ -177,7 +177,7 @@ namespace Obtarel.Pmu.Concentrator.CSockets
                 var cmdPort = GetUnusedLocalPort(config.AlvedexPmuId, super_master_used_ports);
                 var dataPort = cmdPort;
                 //Ne koristi se separatntna data konekcija onda kada su iste IP adrese i portovi i iste konekcije nad kojima se izvrsava komanda i dobavljaju podaci!
-                if (config.CfgPort != config.DataPort || config.CfgType != config.DataType)
+                if (config.CfgPort != config.DataPort || config.CfgType != config.DataType || config.CfgIpAddress != config.DataIpAddress)
                 {
                     dataPort = GetUnusedLocalPort(config.AlvedexPmuId, super_master_used_ports);
                 }
@@ -242,7 +242,7 @@ namespace Obtarel.Pmu.Concentrator.CSockets
                         PBPortCfg doublepdc = new PBPortCfg()
                         {
                             IpAddress = supervisorIpUint32,
-                            Port = GetDoublePdcLinkPort(config.StreamPmuId + 5000),
+                            Port = GetDoublePdcLinkPort(config.StreamPmuId) + 5000,
                             Type = GetPdcLinkType(config, config.CfgType)
                         };
                         streamData.PdcLink.Add(doublepdc);
@@ -319,14 +319,14 @@ namespace Obtarel.Pmu.Concentrator.CSockets
                 {
                     LeftPmu = new PBPmuTriggerSettings()
                     {
-                        PmuId = (uint)cfgLeft.AlvedexPmuId,
+                        PmuId = (uint)cfgLeft.StreamPmuId,
                         Def = new PBChannelDef() { ChannelType = PBChannelType.Phasor, Quantity = key.Quantity, Vector = key.Vector },
                         PhasorQuantity = key.PhasorQuantity,
                         ChannelIdx = (uint)GetPosSymIdx(cfgLeft, key.Quantity)
                     },
                     RightPmu = new PBPmuTriggerSettings()
                     {
-                        PmuId = (uint)cfgRight.AlvedexPmuId,
+                        PmuId = (uint)cfgRight.StreamPmuId,
                         Def = new PBChannelDef() { ChannelType = PBChannelType.Phasor, Quantity = key.Quantity, Vector = key.Vector },
                         PhasorQuantity = key.PhasorQuantity,
                         ChannelIdx = (uint)GetPosSymIdx(cfgRight, key.Quantity)
@@ -507,10 +507,8 @@ namespace Obtarel.Pmu.Concentrator.CSockets
         {
             switch (type)
             {
-                case NativeAnalysisRuleType.FlickerAbs:
-                case NativeAnalysisRuleType.FlickerPt:
-                case NativeAnalysisRuleType.PtAbs:
-                case NativeAnalysisRuleType.PtPhAngle:
+                case NativeAnalysisRuleType.VoltagePhAngle:
+                case NativeAnalysisRuleType.CurrentPhAngle:
                     return PBPhasorQuantity.PHASE;
                 default:
                     return PBPhasorQuantity.ABS;
