@@ -38,6 +38,11 @@ namespace Obtarel.Pmu.Concentrator.CSockets.Parsers
             var len = Endian.ToUInt16(source, i);
             i += 2;
 
+            if (len < Length)
+            {
+                return new ParserResult<SheddingEvent>(ParserResultType.ParserError, $"len == {len}, but the minimum is {Length}");
+            }
+
             // The whole frame, including the CRC, must be buffered before the checksum can be
             // checked.
             if (source.Length < len)
