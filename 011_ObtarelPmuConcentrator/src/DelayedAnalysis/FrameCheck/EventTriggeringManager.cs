@@ -200,9 +200,8 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                                    HideInTrendView = ShouldHideEventInTrendView(result.Rule)
                                };
 
-                // The new event is registered before the merge check. This means that even when
-                // the merge update fails and the method returns early, a later finish still finds
-                // an entry for the rule.
+                // The new event is registered before the merge check, so a later finish finds an
+                // entry for the rule.
                 _activeEvents[result.Rule] = newEvent;
 
                 Event existingMergedEvent = null;
@@ -228,9 +227,8 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                     {
                         Log.Error("Failed while updating existing (matching) event for rule {0}, utc time {1}".FormatWith(
                                     newEvent.AnalysisRule.Id, newEvent.TimeStarted), ex);
-                        // A failed merge is only logged. Nothing is saved, and the unsaved new
-                        // event stays active with a null Id.
-                        return;
+                        // A failed merge is logged, and the new event is then saved on its own
+                        // below.
                     }
                 }
 
@@ -600,8 +598,8 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                 if (evt.Type == CEventType.Ended)
                 {
                     // The duration is set only on an Ended report. For a first report that is not
-                    // Ended, the duration stays null, which would fail the (long) cast in the
-                    // finish text if it is reported as updated.
+                    // Ended, the duration stays null, and the finish text then shows a zero
+                    // duration if it is reported as updated.
                     newEvent.Duration = (evt.TimeEnded - evt.TimeTriggered).Value.Ticks;
                 }
 
@@ -650,7 +648,7 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
             WriteBasicEventInfo(line, e, sb);
             sb.AppendLine();
             sb.Append("Event duration: ");
-            sb.AppendLine(TimeSpan.FromTicks((long)e.Duration).ToDurationString());
+            sb.AppendLine(TimeSpan.FromTicks((long)(e.Duration ?? 0)).ToDurationString());
             IssueFound(IssueType.IssueResolved, sb.ToString());
         }
 
