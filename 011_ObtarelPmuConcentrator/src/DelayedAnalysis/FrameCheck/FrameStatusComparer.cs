@@ -129,7 +129,7 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                 sb.AppendLine("     PREVIOUS GPS: 0x{0:X2} {1}".FormatWith((int)previousStatus.GpsStatus, previousStatus.GpsStatus.ToString()));
                 eventNames.Add("Gps changed to 0x{0:X2}".FormatWith((int)currentStatus.GpsStatus));
             }
-            if (currentStatus.IsSourceFlash != previousStatus.IsSourceFlash)
+            if (currentStatus.IsSourceFlash != previousStatus.IsSourceFlash || currentStatus.IsSourceSdCard != previousStatus.IsSourceSdCard)
             {
                 hasChangeEvent = true;
                 sb.AppendLine("  Frame source changed in counter {0}".FormatWith(currentStatus.Counter));
