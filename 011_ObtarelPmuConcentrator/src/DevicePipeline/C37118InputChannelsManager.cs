@@ -494,7 +494,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
             var args = new C37118SendCommandArgs { Command = command };
             OnBeforeSendCommandFrame(args);
 
-            (_configStream.CommandDispatcher).SendRequest(args.Command);
+            _commandDispatcher.SendRequest(args.Command);
 
             OnAfterSendCommandFrame(args);
         }
