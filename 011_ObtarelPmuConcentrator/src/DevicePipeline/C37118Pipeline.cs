@@ -17,6 +17,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
         private readonly IConsumer<DataFrame> _c37118toAlvedexConverter;
         private readonly C37118ContextManager _contextManager;
         private volatile bool _stopping;
+        private readonly object _stopLock = new object();
 
         public C37118Pipeline(
             C37118InputChannelsManager inputChanMgr,
@@ -71,11 +72,14 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
         public override void Stop()
         {
             // Stop can be reached both from the disconnect handler and from outside; the volatile
-            // flag makes the second call return early.
-            if (_stopping)
-                return;
+            // flag, checked and set under a lock, makes the second call return early.
+            lock (_stopLock)
+            {
+                if (_stopping)
+                    return;
 
-            _stopping = true;
+                _stopping = true;
+            }
 
             // The port is closed only if it is connected, and consumers are detached either way.
             if (_inputChanMgr.IsConnected)
