@@ -405,7 +405,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
 			// OR-ing in 0x40 means the key byte is never zero, so the XOR below always alters
 			// every data byte.
 			byte le = (byte)(StaticRandom.Next() | 0x40);
-			Log.Info("Sending extended frame data:\r\n", cmd.Data.AsIndexable().DumpToFormattedHexString(16));
+			Log.InfoFormat("Sending extended frame data:\r\n{0}", cmd.Data.AsIndexable().DumpToFormattedHexString(16));
 			// The payload is two header bytes (a fixed marker, then the key) followed by the data
 			// XORed with the key. Empty data still yields a 2-byte frame.
 			byte[] payload = new byte[cmd.Data.Length + 2];
