@@ -138,22 +138,22 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
                         removedProviders.Add(kvp.Value);
                 }
 
-                // While not running, or when autostopOld is false, removed providers are neither
-                // detached nor stopped, so their events can still arrive and will be logged as
-                // having no settings.
-                if (autostopOld && _running)
+                // When autostopOld is false, removed providers are neither detached nor stopped,
+                // so their events can still arrive and will be logged as having no settings.
+                if (autostopOld)
                 {
                     foreach (var removedProvider in removedProviders)
                     {
                         Detach(removedProvider);
-                        removedProvider.Stop();
+                        if (_running) removedProvider.Stop();
+                        removedProvider.Dispose();
                     }
                 }
 
                 var newProviders = new List<KeyValuePair<PmuConnSettings, IPortProvider>>();
                 foreach (var setting in settings)
                 {
-                    if (!copy.ContainsKey(setting))
+                    if (!copy.ContainsKey(setting) && !newProviders.Any(p => p.Key.Equals(setting)))
                     {
                         // we don't already have a provider for this type of settings
                         try
