@@ -195,6 +195,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
                     _watchdogTimer.Start();
                 }
             }
+            OnStarted();
         }
 
         public void Stop()
@@ -220,6 +221,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
                 _portProxy.Close();
                 _watchdogTimer.Stop();
             }
+            OnStopped();
         }
 
         public event Action<PmuStream> Started;
