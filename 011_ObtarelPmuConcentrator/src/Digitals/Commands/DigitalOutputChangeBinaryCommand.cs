@@ -47,9 +47,9 @@ namespace Obtarel.Pmu.Concentrator.Digitals.Commands
         {
             var switchBytes = GetSwitchBytes(_switches);
 
-            // For four switches there is one switch byte, so the total length is 2 + 2 + 2 = 6
+            // For four switches there is one switch byte, so the total length is 2 + 2 + 2 + 2 = 8
             // bytes.
-            var totalLen = 2 + 2*switchBytes.Length + 2;
+            var totalLen = 2 + 2 + 2*switchBytes.Length + 2;
             var bytes = new List<byte>(totalLen);
             bytes.Add((byte) 'D');         // Cookie
             bytes.Add((byte) 'O');
