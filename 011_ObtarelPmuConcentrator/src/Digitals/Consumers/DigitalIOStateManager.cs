@@ -138,8 +138,7 @@ namespace Obtarel.Pmu.Concentrator.Digitals.Consumers
                 var digi = _lastPacketState[0];
                 var inputs = DigitalIOState.NibbleToStates((byte) (digi.Flags & 0x0F));
                 var outputs = DigitalIOState.NibbleToStates((byte) ((digi.Flags >> 4) & 0x0F));
-                // The change counter stays 0 here, so this state confirms only a pending request
-                // whose counter is 0.
+                // The change counter stays 0 here, and this state confirms no pending request.
                 _lastDigitalState = new DigitalIOState()
                 {
                     Inputs = inputs, Outputs = outputs
@@ -195,7 +194,8 @@ namespace Obtarel.Pmu.Concentrator.Digitals.Consumers
             DoutReqInfo request;
             // The device echoes the counter from DOUT, and only a matching pending request is
             // confirmed and reported back to the user.
-            if (_unconfirmedRequests.TryGetValue(item.ChangeCounter, out request))
+            if (!ReferenceEquals(item, _lastDigitalState)
+                && _unconfirmedRequests.TryGetValue(item.ChangeCounter, out request))
             {
                 Log.Info("Digital IO command acknowledged: ", item.ChangeCounter);
                 _unconfirmedRequests.TryRemove(item.ChangeCounter);
