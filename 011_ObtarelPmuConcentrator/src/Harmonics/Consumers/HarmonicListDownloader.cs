@@ -227,6 +227,8 @@ namespace Obtarel.Pmu.Concentrator.Harmonics.Consumers {
 			if (item.InvalidData == false && item.Harmonics.Count > 0) {
 				Save(item);
 			}
+
+			SendNextRequestIfAvailable();
 		}
 
 		/// <summary>
