@@ -9,6 +9,10 @@ namespace Obtarel.Pmu.Entities
     {
         public int PmuId { get; set; }
         public FixedDecimal3 NominalVoltage { get; set; }
+        /// <summary>
+        /// Set when the parser multiplied the device's value by sqrt(3); the send command divides it back.
+        /// </summary>
+        public bool NominalVoltageTimesSqrt3 { get; set; }
         public byte ConfigCounter { get; set; }
         public ConnectionType ConnectionType { get; set; }
         public List<LocalTrigger> Triggers { get; } = new List<LocalTrigger>();

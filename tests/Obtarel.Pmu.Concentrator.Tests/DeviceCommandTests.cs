@@ -2,9 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Obtarel.Collections;
+using Obtarel.Extensions;
 using Obtarel.Flash;
 using Obtarel.Flash.Parsers;
+using Obtarel.Parsing;
 using Obtarel.Pmu.Concentrator.DevicePipeline;
+using Obtarel.Pmu.Concentrator.LocalTriggering.Commands;
+using Obtarel.Pmu.Concentrator.LocalTriggering.Parsers;
 using Obtarel.Pmu.Concentrator.PmuState;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
@@ -65,6 +70,18 @@ namespace Obtarel.Pmu.Concentrator.Tests
                 client.Dispose();
                 device.Kill();
             }
+        }
+
+        [Fact]
+        public void LocalTriggerTableReadFromThePmuGoesBackWithItsVoltage()
+        {
+            // EVCONF, counter 1, 63.5 V in tenths, eight empty limit pairs, CRC: exactly the parser's Length
+            var text = ("EVCONF01027B" + string.Concat(Enumerable.Repeat("00000000", 8))).AppendCrcCCITT();
+            var parsed = new LocalTriggerTableParser().Parse(text.ToAsciiArray().AsIndexable());
+
+            Assert.Equal(ParserResultType.Success, parsed.Type);
+            Assert.Equal(8, parsed.Value.Triggers.Count);
+            Assert.StartsWith("EVCONF01027B", new SendLocalTriggerTableCommand(parsed.Value).CommandText);
         }
 
         [Fact]

@@ -22,8 +22,8 @@ namespace Obtarel.Pmu.Concentrator.LocalTriggering.Commands
             var builder = new StringBuilder();
 
             var o = _triggerSetup.NominalVoltage;
-            // Volts to tenths; kilo values set bit 15, mirroring the parser.
-            var voltage = (int)Math.Round(o.ToDoubleNoUnit() * 10);
+            // Volts to tenths, undoing the parser's sqrt(3); kilo values set bit 15, mirroring the parser.
+            var voltage = (int)Math.Round(o.ToDoubleNoUnit() / (_triggerSetup.NominalVoltageTimesSqrt3 ? Math.Sqrt(3) : 1.0) * 10);
             
             if (o.Unit == Units.Kilo)
             {

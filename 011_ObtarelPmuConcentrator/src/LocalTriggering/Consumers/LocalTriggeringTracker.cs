@@ -106,6 +106,7 @@ namespace Obtarel.Pmu.Concentrator.LocalTriggering.Consumers
                     var newTrigger = new LocalTriggerSetup();
                     newTrigger.PmuId = item.PmuId;
                     newTrigger.NominalVoltage = item.NominalVoltage;
+                    newTrigger.NominalVoltageTimesSqrt3 = item.NominalVoltageTimesSqrt3;
                     // The counter wraps from 255 to 0 so it stays within a byte.
                     newTrigger.ConfigCounter = item.ConfigCounter == 255 ? (byte) 0 : (byte) (item.ConfigCounter + 1);
                     // The stored triggers are sent, so the database copy overrides the device's

@@ -98,6 +98,7 @@ namespace Obtarel.Pmu.Concentrator.LocalTriggering.Parsers
             if (prefix.Factor * voltageValue < 1000)
             {
                 voltageValue *= Math.Sqrt(3);
+                triggerTable.NominalVoltageTimesSqrt3 = true;
                 // The digit count of the rounded value sets the rounding step, leaving only the
                 // two leading digits.
                 Int32 exp = voltageValue.ToString("0").Length;
