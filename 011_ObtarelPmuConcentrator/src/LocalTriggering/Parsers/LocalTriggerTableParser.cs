@@ -114,8 +114,8 @@ namespace Obtarel.Pmu.Concentrator.LocalTriggering.Parsers
             triggerTable.NominalVoltage = new FixedDecimal3(voltageValue, prefix);
 
             // Eight pairs fit the Length, but the type list has ten entries, so the loop reads
-            // past the 64 hex digits the Length covers.
-            for (int i = 0; i < _triggerTypes.Length; i++)
+            // only the first eight pairs, within the 64 hex digits the Length covers.
+            for (int i = 0; i < 8 && i < _triggerTypes.Length; i++)
             {
                 var highLimit = (short)source.ToHexUInt16(offset); offset += 4;
                 var lowLimit = (short)source.ToHexUInt16(offset); offset += 4;

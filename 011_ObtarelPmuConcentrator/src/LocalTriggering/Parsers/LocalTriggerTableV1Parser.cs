@@ -71,8 +71,8 @@ namespace Obtarel.Pmu.Concentrator.LocalTriggering.Parsers
             triggerTable.ConnectionType = GetConnectionType(flags);
 
             // Triggers are read in the shared serialization order, so a field's position fixes its
-            // type.
-            for (int i = 0; i < _triggerTypes.Length; i++)
+            // type; only the eight pairs that the Length covers are read.
+            for (int i = 0; i < 8 && i < _triggerTypes.Length; i++)
             {
                 // Limits arrive as 4 hex digits and are reinterpreted as signed 16-bit, so 0xFFFF
                 // becomes -1.
