@@ -575,6 +575,8 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking.Consumers
 						Log.Debug("This range is older than threshold, limiting request to 1fps");
 						requestedSpeed = Fps.OnePerSecond;
 					}
+					else if (requestedSpeed.Value > _oldItemsSpeed.Value)
+						requestedSpeed = _oldItemsSpeed;
 				}
 				else
 				{
