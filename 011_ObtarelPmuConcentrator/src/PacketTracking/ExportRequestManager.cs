@@ -279,7 +279,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
                                 // DownloadStatus is set before AnalyzerTask is cleared, so a sync
                                 // that runs in between sees one or the other and never starts a
                                 // duplicate.
-                                expInfo.DownloadStatus = CreateMissingFrameListForDeviceRequest(expInfo);
+                                expInfo.DownloadStatus = CreateMissingRangesIfNotCanceled(expInfo);
                                 expInfo.AnalyzerTask = null;
                             });
                             expInfo.AnalyzerTask = analyzerTask;
