@@ -86,8 +86,8 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
                 // (e.g., DeviceComplete would be "greater" than the value of Complete since its value is Complete | Device),
                 // we have to explicitly check it and use the appropriate flags.
                 var res = RequestStatus.Ok;
-                if (diskStatus == ExportDownloadStatusType.Finished) res |= RequestStatus.DeviceComplete;
-                if (devStatus == ExportDownloadStatusType.Finished) res |= RequestStatus.DiskFileComplete;
+                if (diskStatus == ExportDownloadStatusType.Finished) res |= RequestStatus.DiskFileComplete;
+                if (devStatus == ExportDownloadStatusType.Finished) res |= RequestStatus.DeviceComplete;
                 return res;
             } 
         }
