@@ -49,7 +49,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
 				{
 					// There is a gap before this range. A slow range is joined to the gap, so one
 					// request covers both; a fast range requests only the gap.
-					if (range.Range.Start > lastEnd + 1)
+					if (range.Range.Start > lastEnd)
 					{
 						if (range.Status.Speed.Value < numFps)
 						{
