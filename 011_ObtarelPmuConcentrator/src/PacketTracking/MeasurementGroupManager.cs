@@ -141,7 +141,9 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
 				_userCommandDispatcher.Execute(new DisconnectUserCommand());
 
 				// Re-arms the old-packet check for the next connection; the counter and connect
-				// timer are not reset here.
+				// timer are reset as well.
+				_numberOfOldItems = 0;
+				_timeOfDeviceConnect.Reset();
 				_doNotCheckAnymore = false;
 			}
 			catch (Exception ex)
