@@ -232,7 +232,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking {
         }
         // cutOff is the counter just before the oldest packet held in device memory, and
         // everything from 0 to cutOff is cleared. A start of 0 gives -1, so nothing is cleared.
-        long cutOff = _memoryStatus.GetDeviceMemoryRange().Start - 1;
+        long cutOff = (long)_memoryStatus.GetDeviceMemoryRange().Start - 1;
         if (cutOff > 0 && first.Range.Start < (uint)cutOff) {
           // The warning is logged at most once per 60 seconds; the clearing itself always happens.
           if (_timeOfLastLogWarn.SecondsElapsed64 > 60) {
