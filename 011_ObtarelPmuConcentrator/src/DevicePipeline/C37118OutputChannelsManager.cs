@@ -922,6 +922,8 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
       private IRawFrame GetFrame(IRawPacket wPacket, int frameIdx)
       {
          int numFrames = wPacket.DataFrames.Length;
+         if(numFrames == 0)
+            return null;
          if(numFrames == _dataRate) // no up/downsampling required
          {
             return wPacket.DataFrames[frameIdx];

@@ -155,7 +155,10 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
                             // Only the first data frame is rendered; this branch is reached only
                             // when the packet map has an entry and its speed is below the grid
                             // frequency.
-                            sb.Append(item.DataFrames[0].RenderMeasurements());
+                            if (item.DataFrames.Length > 0)
+                            {
+                                sb.Append(item.DataFrames[0].RenderMeasurements());
+                            }
                             Log.Warn(sb.ToString());
 
                             // The range covers this single counter, asking for at least

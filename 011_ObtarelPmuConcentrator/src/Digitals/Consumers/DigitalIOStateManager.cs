@@ -121,7 +121,7 @@ namespace Obtarel.Pmu.Concentrator.Digitals.Consumers
                 return;
             }
 
-            if (!item.IsRealTime() || !item.IsValid())
+            if (!item.IsRealTime() || !item.IsValid() || item.DataFrames.Length == 0)
             {
                 return;
             }
