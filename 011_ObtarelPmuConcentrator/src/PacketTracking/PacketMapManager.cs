@@ -87,10 +87,9 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking {
     private void FlagIfDuplicate(IRawPacket info) {
       var counter = (uint)info.Timestamp.MessageCounter;
       var prevInfo = _packetInfoMap.PacketMap.GetStatus(counter);
-      // A counter is treated as repeated only when the earlier entry carries one of these flags;
-      // in every other case the packet is stored without a mark.
-      if (prevInfo == null || (prevInfo.Status.Status & (PacketStatus.HasCfgChangedFlag | PacketStatus.HasCfgChangedPendingFlag |
-                                                         PacketStatus.UnsynchronizedFlag | PacketStatus.PmuErrorFlag)) == 0) {
+      // A counter is treated as repeated only when the earlier entry carries packet data; entries
+      // that exist only because of a request are stored over without a mark.
+      if (prevInfo == null || prevInfo.Status.Status == PacketStatus.None) {
         return;
       }
       // A packet with more frames than the stored one overrides it; otherwise it is a duplicate.
