@@ -353,7 +353,13 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
 
         public bool ContainsMissingItems
         {
-            get { return _activeRequests.Any(r => !r.IsRequestCompleted); }
+            get
+            {
+                lock (_requestLock)
+                {
+                    return _activeRequests.Any(r => !r.IsRequestCompleted);
+                }
+            }
         }
 
         public void ConsumeItem(IRawPacket item)
