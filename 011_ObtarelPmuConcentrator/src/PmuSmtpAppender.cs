@@ -118,6 +118,7 @@ namespace Obtarel.Pmu.Concentrator
                     {
                         stringBuilder.Append("TRAP, ");
                     }
+                    int exceptionsPos = stringBuilder.Length;
                     if(exceptionCount > 0)
                     {
                         stringBuilder.Append(exceptionCount);
@@ -210,6 +211,9 @@ namespace Obtarel.Pmu.Concentrator
                         }
                     }
 
+
+                    if (exceptionCount > 0)
+                        stringBuilder.Insert(exceptionsPos, exceptionCount + " EXCEPTIONS, ");
 
                     if (exceptionCount > 0 && _previousExceptionCount == 0)
                     {
