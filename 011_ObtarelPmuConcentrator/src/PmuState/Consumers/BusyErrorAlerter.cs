@@ -89,14 +89,13 @@ namespace Obtarel.Pmu.Concentrator.PmuState.Consumers
             var sb = new StringBuilder("BUSY MESSAGE: ");
 
             // Whether counters changed
-            var changed = new bool[status.Counters.Length];
+            var changed = new bool[Math.Max(status.Counters.Length, _previous.Counters.Length)];
 
             // Actually need this only if there is a previous message
             if (_previous.Counters.Length > 0)
             {
-                // The loop indexes the new counters by the previous count, so the new report needs
-                // at least as many counters as the previous one.
-                for (var i = 0; i < _previous.Counters.Length; i++)
+                // The loop compares only the counters present in both the new and the previous report.
+                for (var i = 0; i < Math.Min(_previous.Counters.Length, status.Counters.Length); i++)
                     changed[i] = _previous.Counters[i].Count != status.Counters[i].Count;
             }
 
