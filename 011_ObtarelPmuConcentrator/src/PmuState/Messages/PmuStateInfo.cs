@@ -60,7 +60,8 @@ namespace Obtarel.Pmu.Concentrator.PmuState.Messages
                     sb.Append("}");
                 }
 
-                // The opening bracket appended above is never closed in the output.
+                // The opening bracket appended above is closed here.
+                sb.Append("]");
                 return sb.ToString();
             }
         }
