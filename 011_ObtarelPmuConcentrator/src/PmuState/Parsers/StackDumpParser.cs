@@ -42,7 +42,7 @@ namespace Obtarel.Pmu.Concentrator.PmuState.Parsers
 			if (endIndex > 0)
 				endIndex += 6; // size of ":STACK";
 			else
-				endIndex = source.Length - 1;
+				endIndex = source.Length;
 
 			Log.Error("Received StackDump from PMU device ", _ctx.PmuId.ToString());
 			return new ParserResult<StackDump>(
