@@ -125,14 +125,19 @@ namespace Obtarel.Pmu.Concentrator.PmuState
                         // The lookup runs after the lock is released and gets a clone, so the
                         // callback must re-read the current location. Only a location with a
                         // nonzero Id is updated, which is a row already in the database.
-                        ReverseGeocoder.UpdateAddressAsync(_ctx.GpsLocation.Clone(), addr =>
+                        var requested = _ctx.GpsLocation.Clone();
+                        ReverseGeocoder.UpdateAddressAsync(requested, addr =>
                         {
-                            var gps = _ctx.GpsLocation;
-                            if (!addr.IsNullOrEmpty() && addr != gps.Address && gps.Id != 0)
+                            lock (_updateLock)
                             {
-                                Log.Debug("Updated address is ", addr ?? "null");
-                                gps.Address = addr;
-                                _repoFactory.WithinSession<IGpsLocationRepo>(r => r.Update(gps));
+                                var gps = _ctx.GpsLocation;
+                                if (!addr.IsNullOrEmpty() && addr != gps.Address && gps.Id != 0
+                                    && gps.IsAlmostEqualTo(requested))
+                                {
+                                    Log.Debug("Updated address is ", addr ?? "null");
+                                    gps.Address = addr;
+                                    _repoFactory.WithinSession<IGpsLocationRepo>(r => r.Update(gps));
+                                }
                             }
                         });
                     }
