@@ -364,8 +364,8 @@ namespace Obtarel.Pmu.Concentrator.Remote.Consumers
                     return null;
                 }
 
-                // The copy loop assumes 8 blocks of 1200 bytes each.
-                var numBlocks = 8;
+                // The block size follows from the number of slots held for this screen.
+                var numBlocks = blockArray.Length;
                 var blockSize = 9600 / numBlocks;
                 var buffer = new byte[9600];
 
