@@ -49,7 +49,7 @@ namespace Obtarel.Pmu.Concentrator.Remote.Parsers
                 return ParserResult<IRawScreenInfo>.NotEnoughData;
             }
 
-            var dataForCrc = remainingLength - crCodeLength;
+            var dataForCrc = jumboLength - crCodeLength;
             // The CRC covers only the header before the CRC field, not the data that follows it.
             var actualCrc = CrcCCITT.Calculate(source, 0, dataForCrc);
             var expectedCrc = source.ToHexUInt16(dataForCrc);
@@ -58,7 +58,7 @@ namespace Obtarel.Pmu.Concentrator.Remote.Parsers
                 return new ParserResult<IRawScreenInfo>(ParserResultType.Error,
                     "CRC mismatch (Expected 0x{0:x4}, got 0x{1:x4})".FormatWith(actualCrc, expectedCrc));
             }
-            Log.Info("Parsed valid SCR1 data block: ", source.Take(jumboLength - crCodeLength).ToAsciiSanitizedString());
+            Log.Info("Parsed valid SCR1 data block: " + source.Take(jumboLength - crCodeLength).ToAsciiSanitizedString());
 
             if (format == ScreenDataFormat.CurrentScreenNumberOnly)
             {
@@ -70,7 +70,7 @@ namespace Obtarel.Pmu.Concentrator.Remote.Parsers
             // Counter and block number exist only in replies that carry data.
             var requestId = source.ToHexByte(8);
             var blockNo = source.ToHexByte(10);
-            var buffer = source.ToArray(jumboLength - crCodeLength, dataLength);
+            var buffer = source.ToArray(jumboLength, dataLength);
 
             return ParserResult.Success(
                 new RawScreenInfo(screenNumber, format, buffer, true, requestId, blockNo),
