@@ -49,8 +49,8 @@ namespace Obtarel.Pmu.Concentrator.Remote
 
       int l1 = 40;
 
-      // Loops stop at i = 1, so row 0 is never copied and its output stays zero.
-      for (int i = (240 - 1); i > 0; i--)
+      // Loops run down to i = 0, so every row including row 0 is copied.
+      for (int i = (240 - 1); i >= 0; i--)
       {
         int o1 = i * l1;
         // reverse the bytes of each 4 byte group and invert them
@@ -84,7 +84,7 @@ namespace Obtarel.Pmu.Concentrator.Remote
       int k = 0;
       int l1 = 40;
 
-      for (int i = (240 - 1); i > 0; i--)
+      for (int i = (240 - 1); i >= 0; i--)
       {
         // reverse the bytes of each 4 byte group and invert them
         for (int j = 0; j < l1; j = j + 4)

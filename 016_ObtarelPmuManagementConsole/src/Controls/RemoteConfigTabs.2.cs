@@ -506,7 +506,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
 			const int HEIGHT = 240;
 			const int bytesPerScan = WIDTH;
 
-			for (var r = HEIGHT - 1; r > 0; r--)
+			for (var r = HEIGHT - 1; r >= 0; r--)
 			{
 
 				var to = r * bytesPerScan;
