@@ -64,7 +64,7 @@ namespace Obtarel.Pmu.Concentrator.RemoteConfig.Parsers
             // the old Alvedex settings in place.
             cfg.Alvedex = config;
 
-            return ParserResult.Success(config, 0);
+            return ParserResult.Success(config, 5);
         }
     }
 }
