@@ -53,6 +53,8 @@ namespace Obtarel.Pmu.Concentrator.RemoteConfig.Parsers
             int k = 1;
             C37118Config config = new C37118Config();
 
+            try
+            {
             for (int i = 0; i < numLinksShort; i++)
             {
                 // type
@@ -94,6 +96,11 @@ namespace Obtarel.Pmu.Concentrator.RemoteConfig.Parsers
                 };
 
                 config.Links.Add(link);
+            }
+            }
+            catch (Exception exc)
+            {
+                return new ParserResult<C37118Config>(exc);
             }
 
             cfg.C37118 = config;
