@@ -60,6 +60,8 @@ namespace Obtarel.Pmu.Concentrator.RemoteConfig.Parsers
 
             var tokenIndex = 1;
             var result = new C37118Config();
+            try
+            {
             for (var i = 0; i < linkCount; i++)
             {
                 byte typeValue = 0;
@@ -68,8 +70,8 @@ namespace Obtarel.Pmu.Concentrator.RemoteConfig.Parsers
                     return new ParserResult<C37118Config>(ParserResultType.FormattingError, "invalid C37118 link type");
                 var type = (C37118ConnType)typeValue;
                 tokenIndex++;
-                // Convert.ToUInt16 throws on bad hex or an overflow; unlike the Ethernet parser,
-                // this method has no catch.
+                // Convert.ToUInt16 throws on bad hex or an overflow; the catch below reports it
+                // as a formatting error.
                 var pmuId = Convert.ToUInt16(tokens[tokenIndex], 16);
                 tokenIndex++;
                 // An unparsable address becomes IPAddress.None instead of failing the message.
@@ -90,6 +92,11 @@ namespace Obtarel.Pmu.Concentrator.RemoteConfig.Parsers
                     FrameRate = frameRate,
                     UdpDestIp = ip
                 });
+            }
+            }
+            catch (Exception)
+            {
+                return new ParserResult<C37118Config>(ParserResultType.FormattingError, "invalid C37118 link settings");
             }
 
             cfg.C37118 = result;
