@@ -86,7 +86,7 @@ namespace Obtarel.Pmu.Concentrator.RemoteConfig.Parsers
                 };
 
                 cfg.Ethernet = newEthernetConfig;
-                return ParserResult.Success(newEthernetConfig, 5);
+                return ParserResult.Success(newEthernetConfig, 6);
             }
             catch(Exception ex)
             {
