@@ -492,8 +492,8 @@ namespace Obtarel.Pmu.Concentrator
             {
                 get
                 {
-                    // Throws NullReferenceException while IpAddress is unset.
-                    return IpAddress.ToString();
+                    // Returns null while IpAddress is unset.
+                    return IpAddress?.ToString();
                 }
                 set
                 {
@@ -511,9 +511,8 @@ namespace Obtarel.Pmu.Concentrator
                 if (ReferenceEquals(this, other))
                     return true;
 
-                // IpAddress must be non-null here; two connections with null addresses cannot be
-                // compared.
-                return PortType == other.PortType && IpAddress.Equals(other.IpAddress) && IpPort == other.IpPort;
+                // IpAddress may be null; two null addresses compare as equal.
+                return PortType == other.PortType && object.Equals(IpAddress, other.IpAddress) && IpPort == other.IpPort;
             }
 
             public override bool Equals(object obj)
@@ -530,7 +529,7 @@ namespace Obtarel.Pmu.Concentrator
                     int result = (int)2166136261;
                     result = (result * 16777619) + PortType.GetHashCode();
                     result = (result * 16777619) + IpPort.GetHashCode();
-                    result = (result * 16777619) + IpAddress.GetHashCode();
+                    result = (result * 16777619) + (IpAddress?.GetHashCode() ?? 0);
                     return result;
                 }
             }
