@@ -152,8 +152,10 @@ namespace Obtarel.Pmu.Concentrator
 
                     var msg = client.SendSmsMessage(fromNumber, phone, text);
 
-                    // The provider's status text is only logged. Any returned status counts as
-                    // success; only a thrown exception leads to false.
+                    // The provider's status text is only logged. A returned error object or a
+                    // thrown exception leads to false.
+                    if (msg.RestException != null)
+                        throw new Exception(msg.RestException.Message);
                     res = msg.Status;
                 }
                 else
@@ -261,6 +263,8 @@ namespace Obtarel.Pmu.Concentrator
                         continue;
                     }
 
+                    try
+                    {
                     SmsData data = null;
                     try
                     {
@@ -269,7 +273,8 @@ namespace Obtarel.Pmu.Concentrator
                     catch (Exception ex)
                     {
                         Log.Warn("Error while loading saved SMS message: ", ex);
-                        // An unreadable file is left on disk and skipped.
+                        // An unreadable file is kept on disk under another extension and skipped.
+                        File.Move(file, file + ".bad");
                         continue;
                     }
 
@@ -285,6 +290,11 @@ namespace Obtarel.Pmu.Concentrator
                     else
                     {
                         return;
+                    }
+                    }
+                    finally
+                    {
+                        mutex.ReleaseMutex();
                     }
                 }
             }

@@ -2,7 +2,7 @@
  * Stand-in for Twilio's old REST client (TwilioRestClient.SendSmsMessage): it sends nothing. Each
  * message it is given is recorded as one line (UTC time, account, from, to, body) in the file that
  * the environment variable OBTAREL_SMS_LOG names, else in twilio-sms.log in the temp folder, and
- * is answered with the status "queued".
+ * is answered with the status "queued" and no RestException (the provider's error object).
  */
 using System;
 using System.IO;
@@ -38,5 +38,11 @@ namespace Twilio
         public string To { get; set; }
         public string Body { get; set; }
         public string Status { get; set; }
+        public RestException RestException { get; set; }
+    }
+
+    public class RestException
+    {
+        public string Message { get; set; }
     }
 }
