@@ -41,8 +41,8 @@ namespace Obtarel.Pmu.Concentrator.Streaming.Query
             this._networkState = networkState;
 
             var min = SettingsHelper<Settings>.Current.Misc.MinutesBetweenLowResPacketChecks;
-            // The interval is min × 30,000 ms, so a setting of 2 fires every 60 s.
-            _timer = new Timer("LowResPacketTracker", min * 30 * 1000.0, ConcurrencyMode.Synchronized);
+            // The interval is min × 60,000 ms, so a setting of 2 fires every 120 s.
+            _timer = new Timer("LowResPacketTracker", min * 60 * 1000.0, ConcurrencyMode.Synchronized);
             _timer.Elapsed += _timer_Elapsed;
             // The timer is always created, so Dispose is valid either way, but checks run only
             // when enabled.
@@ -166,9 +166,11 @@ namespace Obtarel.Pmu.Concentrator.Streaming.Query
         {
             get
             {
-                // Always reports the default priority, regardless of the Low priority given to the
-                // inner tracker.
-                return default(RequestPriority);
+                // Reports the priority given to the inner tracker.
+                lock (_lock)
+                {
+                    return _missingRangesTracker.Priority;
+                }
             }
         }
 
