@@ -25,7 +25,7 @@ namespace Obtarel.Pmu.Concentrator
 
         public void RunAllTests()
         {
-            Log4NetExt.Info(Log, "Daily diagnostics started on {0:HH:mm:ss}", (TimeProvider.UtcNow).ToLocalTime().ToString());
+            Log4NetExt.Info(Log, "Daily diagnostics started on {0:HH:mm:ss}", (TimeProvider.UtcNow).ToLocalTime());
 
             try
             {
