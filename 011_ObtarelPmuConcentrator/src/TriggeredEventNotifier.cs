@@ -130,7 +130,7 @@ namespace Obtarel.Pmu.Concentrator
                             if (!user.NotificationPhone.IsNullOrEmpty())
                             {
                                 var msg =
-                                    $" Diff.event powerline {powerline} . Url: { shortUrl.Replace("http://", "").Replace("http://", "") }";
+                                    $" Diff.event powerline {powerline} . Url: { shortUrl.Replace("http://", "").Replace("https://", "") }";
                                 AlarmNotifier.SendSMS(
                                     AlarmType.Event,
                                     e.TimeStarted.ToDateTimeUtc(),
@@ -154,11 +154,11 @@ namespace Obtarel.Pmu.Concentrator
                 catch (Exception ex)
                 {
                     Log.Error(ex);
+                    return;
                 }
 
-                // Events are flagged even when sending threw partway, because the catch above only
-                // logs. A failed pass is therefore not retried, and contacts after the failing one
-                // get nothing for these events.
+                // Events are flagged only when sending completed; a pass that threw returns above
+                // without flagging, so the events are picked up again on the next poll.
                 foreach (var e in allEvents)
                 {
                     e.NotificationSent = true;
@@ -262,7 +262,7 @@ namespace Obtarel.Pmu.Concentrator
                                 {
                                     var msg = $" Quantities: " +
                                               commonUserDefinitions.Distinct().StringJoin(",")
-                                              + ". Url: " + $"{ shortUrl1.Replace("http://", "").Replace("http://", "") }";
+                                              + ". Url: " + $"{ shortUrl1.Replace("http://", "").Replace("https://", "") }";
                                     AlarmNotifier.SendSMS(
                                         AlarmType.Event,
                                         n.Group.FirstTimeStarted.ToDateTimeUtc(),
@@ -286,11 +286,12 @@ namespace Obtarel.Pmu.Concentrator
                     catch(Exception ex)
                     {
                         Log.Error(ex);
+                        return;
                     }
 
-                    // As with diff events, groups are flagged even if the inner send loop failed.
-                    // Only an exception thrown before this point, such as during lookup or while
-                    // filtering not-ready groups, leaves them unflagged for the next poll.
+                    // As with diff events, groups are flagged only if the send loop completed.
+                    // Any exception thrown before this point, including in the send loop, leaves
+                    // them unflagged for the next poll.
                     foreach (var g in allGroups)
                     {
                         g.NotificationSent = true;
