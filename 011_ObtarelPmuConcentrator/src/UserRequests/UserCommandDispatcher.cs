@@ -203,7 +203,7 @@ namespace Obtarel.Pmu.Concentrator.UserRequests
 				// don't jump from producer thread to consumer thread - the caller has no assurance its item will be processed right away									
 				using (_parent._lock.Acquire())
 				{
-					foreach (var listener in _parent._listeners)
+					foreach (var listener in _parent._listeners.ToList())
 					{
 						if (TypeMatches(listener.First, typeof(T)))
 						{
