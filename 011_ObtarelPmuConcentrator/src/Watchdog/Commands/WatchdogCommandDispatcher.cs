@@ -339,6 +339,11 @@ namespace Obtarel.Pmu.Concentrator.Watchdog.Commands
 					Log.Info(command.ToString(), " will be sent immediatelly (no queueing)");
 					// Sent on the caller's thread while the queue lock is held.
 					SendCommandSafe(cmdInfo);
+					if (command is DisconnectRequestCommand)
+					{
+						_disconnectRequestQueued = false;
+						_disconnectRequestSentTime.Reset();
+					}
 				}
 				else
 				{
@@ -347,6 +352,8 @@ namespace Obtarel.Pmu.Concentrator.Watchdog.Commands
 						&& !command.Options.Contains(CommandOptions.CanSendBeforeFunctionalityKnown))
 					{
 						Log.Warn(command.ToString(), " was queued but will be NOT be sent (HELLO/FUNC not yet received)");
+						if (command is DisconnectRequestCommand)
+							_disconnectRequestQueued = false;
 						return;
 					}
 
@@ -354,6 +361,8 @@ namespace Obtarel.Pmu.Concentrator.Watchdog.Commands
 						&& !command.Options.Contains(CommandOptions.CanSendDuringFlashUpload))
 					{
 						Log.Warn(command.ToString(), " was queued but will be NOT be sent (not allowed during flash upload)");
+						if (command is DisconnectRequestCommand)
+							_disconnectRequestQueued = false;
 						return;
 					}
 
