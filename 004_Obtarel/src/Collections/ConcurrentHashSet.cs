@@ -12,5 +12,7 @@ namespace Obtarel.Collections
     public bool Add(T item) => _items.TryAdd(item, 0);
 
     public bool Contains(T item) => _items.ContainsKey(item);
+
+    public bool Remove(T item) => _items.TryRemove(item, out _);
   }
 }

@@ -38,9 +38,9 @@ namespace Obtarel.Pmu.Concentrator.Waveforms
                 return;
 
             // Blocks for counters that were never started are dropped without being stored.
-            if (_countersToDumpAsNative.Contains(item.MessageCounter))
+            lock(_blocksLock)
             {
-                lock(_blocksLock)
+                if (_countersToDumpAsNative.Contains(item.MessageCounter))
                     _blocksToDump.Add(item);
             }
         }
@@ -59,6 +59,7 @@ namespace Obtarel.Pmu.Concentrator.Waveforms
                 var blocksWithoutMatchingMsgId = new List<RawWaveformBlock>();
                 lock (_blocksLock)
                 {
+                    _countersToDumpAsNative.Remove(messageCounter);
                     foreach (var block in _blocksToDump)
                     {
                         if (block.MessageCounter == messageCounter)
