@@ -21,8 +21,7 @@ namespace Obtarel.Pmu.Data.BulkInsert
         private readonly int _size;
         private readonly object[] _values;
         /// <summary>
-        /// Starts at 0 and is incremented before the first row is built, so Read begins at index 1
-        /// and item 0 is never sent.
+        /// Starts at -1 and is incremented before each row is built, so Read begins at index 0.
         /// </summary>
         private volatile int _currentIdx;
 
@@ -67,7 +66,7 @@ namespace Obtarel.Pmu.Data.BulkInsert
         {
             _packets = packets;
             _size = packets.Count;
-            _currentIdx = 0;
+            _currentIdx = -1;
             _values = new object[NumberOfColumns];
         }
 
