@@ -493,9 +493,10 @@ namespace Obtarel.Pmu.Data.Caching
             res.QuantityCode = this.QuantityCode;
             res.BlockAddress = this.BlockAddress;
             res.Flags = this.Flags;
+            res.TimeQuality = this.TimeQuality;
             // The bytes are copied into the new block's own buffer, so later writes to either
             // block do not affect the other.
-            Array.Copy(this.CachedData, res.CachedData, this.CachedData.Length);
+            res.CachedData = (byte[])this.CachedData.Clone();
             return res;
         }
 
