@@ -10,8 +10,7 @@ namespace Obtarel.Pmu.Data.Compensation
 {
     /// <summary>
     /// Reads a comma-separated coefficient file into clamps, keyed by PMU number and phase. The
-    /// maps are instance fields, so a parser reused for a second file keeps and returns the clamps
-    /// of the first.
+    /// maps are instance fields and are cleared at the start of each parse.
     /// </summary>
     public class CoeffFileParser
     {
@@ -21,21 +20,23 @@ namespace Obtarel.Pmu.Data.Compensation
             var temperatureByPmu = new Dictionary<int, double>();
             var range10PercByPmu = new Dictionary<int, bool>();
             var clampTypeByPmu = new Dictionary<int, ClampType>();
+            clampByPmuAndPhase.Clear();
+            pmuAndPhaseByClampName.Clear();
 
             // The first line is a header and is skipped. An empty reader gives an empty list.
             if (reader.ReadLine() == null) return new List<Clamp>();
 
             while ((line = reader.ReadLine()) != null)
             {
-                // Empty fields are dropped by the split, so a blank column shifts every later
-                // index to the left.
-                var split = line.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries)
+                // Empty fields are kept by the split, so every column stays at its index.
+                var split = line.Split(new[] { "," }, StringSplitOptions.None)
                                 .Select(s => s.TrimStart(new[] { '\"' }).TrimEnd(new[] { '\"' }))
                                 .ToArray();
                 // The format has highly inadequate columns, with the first being quoted.
                 // In one case the second column will be "temp". When this is detected, treat as
                 // special case
-                if (split.Length < 3) continue;
+                // Rows with fewer than three filled fields (blank or padded rows) are skipped.
+                if (split.Count(s => s.Length != 0) < 3) continue;
 
                 // "PMU#3" becomes 3. Any other prefix makes Convert.ToInt32 throw FormatException.
                 var pmu = (Convert.ToInt32(split[0].Replace("PMU#", "")));
@@ -115,7 +116,7 @@ namespace Obtarel.Pmu.Data.Compensation
             }
 
             // The names are sorted as strings, so "10" comes before "9".
-            return clampByPmuAndPhase.Values.OrderBy(c => c.Name);
+            return clampByPmuAndPhase.Values.OrderBy(c => c.Name).ToList();
         }
 
         private readonly Dictionary<Tuple<int, int>, Clamp> clampByPmuAndPhase = new Dictionary<Tuple<int, int>, Clamp>();
