@@ -172,16 +172,17 @@ namespace Obtarel.Pmu.Data
             {
                 var versionRepo = s.GetRepo<ITableVersionRepo>();
 
-                // Each common table gets a version entry. A failure for one table is swallowed so
-                // the remaining tables and the constructor still complete.
+                // Each common table gets a version entry. A failure for one table is logged and
+                // skipped so the remaining tables and the constructor still complete.
                 foreach (var t in Init.GetCommonTableTypes())
                 {
                     try
                     {
                         versionRepo.EnsureEntryExists(t.Name);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Log.Error(ex);
                     }
                 }
             }
@@ -195,11 +196,21 @@ namespace Obtarel.Pmu.Data
             try
             {
                 // Invoking the self-managed factories returns the shared instances, so Stop
-                // reaches each cached repo that implements IStoppable. The first exception aborts
-                // the rest of the loop and is only logged.
+                // reaches each cached repo that implements IStoppable. An exception from one repo
+                // is logged and the remaining repos are still stopped.
                 _selfManagedRepos.Select(r => r.Value.Invoke() as IStoppable)
                     .Where(r => r != null)
-                    .ForEach(s => s.Stop());
+                    .ForEach(s =>
+                    {
+                        try
+                        {
+                            s.Stop();
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error(ex);
+                        }
+                    });
             }
             catch (Exception ex)
             {
