@@ -39,6 +39,10 @@ namespace Obtarel.Pmu.Data
                         if (_disposed)
                             return null;
 
+                        result = _commonSession;
+                        if (result != null)
+                            return result;
+
                         using (new DebugStopwatch(LogDetailed, "Creating new common session"))
                         {
                             result = _commonSession = new NhRepositorySession(_sm.OpenCommonSession());
@@ -141,6 +145,13 @@ namespace Obtarel.Pmu.Data
                         // The session is stored only after its Disposed handler is attached, so
                         // every cached session can remove itself.
                         _sessions[key] = cachedSession;
+
+                        // Dispose may have emptied the dictionary before this session was stored.
+                        if (_disposed)
+                        {
+                            cachedSession.Dispose();
+                            return null;
+                        }
                     }
                     else
                     {
