@@ -90,7 +90,7 @@ namespace Obtarel.Pmu.Data {
                                                                bool stateless = false) {
             var key = PartitionManager.KeyManager.GetKey(pmuId, ticks, createIfNeeded, stateless);
             var partition = PartitionManager.GetPartition(key);
-            if ( !_defaultPartitionPredicate(partition) ) return null;
+            if ( partition == null || !_defaultPartitionPredicate(partition) ) return null;
             return partition;
         }
 
@@ -225,7 +225,8 @@ namespace Obtarel.Pmu.Data {
             var lastPartition = _partitionManager.GetLastPartition(pmuId);
             if ( lastPartition == null )
                 return null;
-            IRepositorySession session = GetCachedSession(lastPartition.ChangeKey(lastPartition.Key.Stateless(stateless)));
+            var lastKeyed = lastPartition.ChangeKey(lastPartition.Key.Stateless(stateless));
+            IRepositorySession session = partitionPredicate(lastKeyed) ? GetCachedSession(lastKeyed) : null;
             // GetCachedSession can return null for a rejected partition, and the probe's catch
             // then reports it as empty.
             if ( !ContainsAtLeastOnePacket<T>(session) ) {
@@ -240,8 +241,7 @@ namespace Obtarel.Pmu.Data {
             for ( int i = partitions.Length - 1; i >= 0; i-- ) {
                 var partition = partitions[i];
                 partition = partition.ChangeKey(partition.Key.Stateless(stateless));
-                // The fast path above was filtered only by the default predicate, while this loop
-                // also applies the caller's predicate.
+                // The fast path above and this loop both apply the caller's predicate.
                 if ( !partitionPredicate(partition) ) continue;
                 session = GetCachedSession(partition);
                 if ( session != null ) {
