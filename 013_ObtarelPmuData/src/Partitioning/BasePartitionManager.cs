@@ -291,6 +291,11 @@ namespace Obtarel.Pmu.Data.Partitioning
                                 catch (Exception e)
                                 {
                                     Log.Error(e);
+                                    if (hasCreatedDatabase)
+                                    {
+                                        Log.Info("Unable to create ", dbname, ", dropping database.");
+                                        DropDatabase(key, conn);
+                                    }
                                     throw;
                                 }
                             }
