@@ -111,7 +111,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 return null;
 
             var session = _partitionHelper.GetCachedSession(last);
-            return session?.Query<Aggregate>().LastOrDefault();
+            return session?.Query<Aggregate>().OrderByDescending(a => a.Timestamp).FirstOrDefault();
         }
 
         public void Save(Aggregate item)
