@@ -54,9 +54,9 @@ namespace Obtarel.Pmu.Data.Repositories
         /// </summary>
         public AnalysisRule FindRule(NativeAnalysisRuleType nativeRuleType, ValueDefinition valueDef)
         {
-            // Searches all parent rules, not the filtered set, so a hidden rule can be returned
+            // Searches the filtered set, so a hidden rule is never returned
             // here.
-            return this.GetAllParentEntities().Where
+            return GetFilteredEntitiesInternal().Where
                     (r => r.LeftValue == valueDef &&
                         r.NativeAnalysisRuleType == nativeRuleType)
                     .FirstOrDefault();
@@ -68,7 +68,7 @@ namespace Obtarel.Pmu.Data.Repositories
         /// </summary>
         public AnalysisRule FindRule(NativeAnalysisRuleType nativeRuleType, ValueDefinition valueDefL, ValueDefinition valueDefR)
         {
-            return this.GetAllParentEntities().Where
+            return GetFilteredEntitiesInternal().Where
                     (r => r.LeftValue == valueDefL &&
                         r.RightValue == valueDefR &&
                         r.NativeAnalysisRuleType == nativeRuleType)
