@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Linq;
 using Dapper.Contrib.Extensions;
 using Obtarel.Pmu.Entities;
@@ -95,8 +96,8 @@ namespace Obtarel.Pmu.Data.Repositories
         }
 
         /// <summary>
-        /// Tries an insert first and falls back to an update only when a ConstraintException is
-        /// thrown; any other exception propagates.
+        /// Tries an insert first and falls back to an update when the provider throws a DbException;
+        /// if that update matches no row, the original exception propagates.
         /// </summary>
         public void SaveOrUpdate(T item)
         {
@@ -104,9 +105,10 @@ namespace Obtarel.Pmu.Data.Repositories
             {
                 Connection.Insert(item);
             }
-            catch (ConstraintException)
+            catch (DbException)
             {
-                Connection.Update(item);
+                if (!Connection.Update(item))
+                    throw;
             }
         }
 
