@@ -68,8 +68,8 @@ namespace Obtarel.Pmu.Data.Repositories
 		/// <summary>
 		/// Replaces any existing config for this device with cfg inside one transaction, so readers
 		/// never see both the old and the new row committed. Up to three attempts are made; a
-		/// failure is only logged, and after the third failure the method returns without any
-		/// error.
+		/// failure is logged, and after the third failure the last exception is rethrown to the
+		/// caller.
 		/// </summary>
 		public void SetByAlvedexPmuId(int pmuId, C37linkConfig cfg)
 		{
@@ -99,6 +99,9 @@ namespace Obtarel.Pmu.Data.Repositories
 				catch (Exception e)
 				{
 					Log.Error(e);
+
+					if (tryCount == 0)
+						throw;
 				}
 			}
 		}
