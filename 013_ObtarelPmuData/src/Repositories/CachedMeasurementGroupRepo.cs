@@ -267,8 +267,8 @@ namespace Obtarel.Pmu.Data.Repositories
 
 		public IQueryable<MeasurementGroup> Query()
 		{
-			// Sees only devices that are currently cached, and fails when an entry holds no list.
-			return _groupsByPmuId.Values.SelectMany(g => g.Groups).AsQueryable();
+			// Sees only devices that are currently cached; an entry that holds no list adds nothing.
+			return _groupsByPmuId.Values.SelectMany(g => g.Groups ?? Enumerable.Empty<MeasurementGroup>()).AsQueryable();
 		}
 
 		public ResultPage<MeasurementGroup> GetPage(int start, int count)
