@@ -68,11 +68,12 @@ namespace Obtarel.Pmu.Data.Repositories
 
                     //update cache
                     if (dbid2 != null) _cache[key] = id = dbid2.Value;
+                    else return null;
                 }
             }
 
-            // When neither the cache nor the database has the key, nothing is cached and id still
-            // holds 0, which is what is returned.
+            // When neither the cache nor the database has the key, nothing is cached and null is
+            // returned above.
             return id;
         }
 
@@ -185,25 +186,25 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public void Save(EstimationSettings item)
         {
-            // The entry is written with item.Id as it stands before the repository call; the other
-            // write methods below follow the same order.
-            _cache[item] = item.Id;
+            // The entry is written with item.Id as it stands after the repository call has assigned
+            // it.
             _repoHelper.Save(item);
+            _cache[item] = item.Id;
         }
 
         public void SaveOrUpdate(EstimationSettings item)
         {
-            _cache[item] = item.Id;
             _repoHelper.SaveOrUpdate(item);
+            _cache[item] = item.Id;
         }
 
         public void SaveMultiple(IEnumerable<EstimationSettings> items)
         {
+            _repoHelper.SaveMultiple(items);
             foreach (var mode in items)
             { 
                 _cache[mode] = mode.Id; 
             }
-            _repoHelper.SaveMultiple(items);
         }
 
         public void Update(EstimationSettings item)
