@@ -69,11 +69,12 @@ namespace Obtarel.Pmu.Data.Repositories
 
         private PmuDevice GetOrCreatePmuDeviceByNetworkIdNow(int pmuId)
         {
-            // Records the id first so GetExistingNetworkIds sees its bag count differ from the
-            // sorted list and reloads.
-            UpdateListOfPmus(pmuId);
-            return _repoHelper.GetWithinSession
+            // Records the id once the device exists so GetExistingNetworkIds sees its bag count
+            // differ from the sorted list and reloads.
+            var device = _repoHelper.GetWithinSession
                 (r => r.GetOrCreatePmuDeviceByNetworkId(pmuId));
+            UpdateListOfPmus(pmuId);
+            return device;
         }
 
         public PmuDevice Find(object id)
@@ -141,6 +142,7 @@ namespace Obtarel.Pmu.Data.Repositories
         public void Delete(PmuDevice item)
         {
             _repoHelper.Delete(item);
+            UpdateListOfPmus(item.NetworkID);
             OnDataChanged(item.NetworkID);
         }
 
@@ -201,12 +203,15 @@ namespace Obtarel.Pmu.Data.Repositories
 
         private void UpdateListOfPmus(int pmuId)
         {
-            if (_networkIdsCache == null)
-                GetExistingNetworkIds();
+            lock (_networkIdsCacheInitLock)
+            {
+                if (_networkIdsCache == null)
+                    GetExistingNetworkIds();
 
-            // Adding an id already present still raises the bag count, which forces a reload even
-            // without a new device.
-            _networkIdsCache.Add(pmuId);
+                // Adding an id already present still raises the bag count, which forces a reload even
+                // without a new device.
+                _networkIdsCache.Add(pmuId);
+            }
         }
 
         public void OnDeviceCacheInvalidated(int pmuId)
