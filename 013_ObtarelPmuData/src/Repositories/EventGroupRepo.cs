@@ -86,10 +86,10 @@ namespace Obtarel.Pmu.Data.Repositories
                 totalCount = Convert.ToInt32(cmd.ExecuteScalar());
             }
 
-            int startRow = start;
-            // End is exclusive: start 0 and count 20 select ranks 0 to 19 under the RowNum <
-            // @endRow test.
-            int endRow = start + count;
+            int startRow = start + 1;
+            // End is exclusive: start 0 and count 20 select ranks 1 to 20 under the RowNum <
+            // @endRow test, since dense ranks begin at 1.
+            int endRow = start + count + 1;
             var groupIds = new List<long>();
 
             using (MySqlCommand cmd = sconn.CreateCommand())
@@ -323,12 +323,13 @@ namespace Obtarel.Pmu.Data.Repositories
 
                 bool changed = false;
                 // The group end is taken before the start can move, so a changed start keeps the
-                // same end only if the event end is later.
+                // same end unless the event end is later.
                 long? groupTimeEnd = grp.Duration == null ? null : grp.FirstTimeStarted + grp.Duration;
 
                 if (grp.FirstTimeStarted > evt.TimeStarted)
                 {
                     grp.FirstTimeStarted = evt.TimeStarted.Value;
+                    grp.Duration = groupTimeEnd - grp.FirstTimeStarted;
                     changed = true;
                 }
 
