@@ -69,7 +69,9 @@ namespace Obtarel.Pmu.Data.Repositories
                 // Start moves first; Duration below is measured from the possibly moved start.
                 if (matchingItem.StartTimestamp < evt.StartTimestamp)
                 {
+                    var originalEnd = evt.EndTimestamp;
                     evt.StartTimestamp = matchingItem.StartTimestamp;
+                    evt.Duration = originalEnd - evt.StartTimestamp;
                     toDelete.Add(matchingItem);
                 }
 
@@ -78,6 +80,11 @@ namespace Obtarel.Pmu.Data.Repositories
                     // Duration, not EndTimestamp, is set, so EndTimestamp is derived from start
                     // plus duration. Example: start 100, match ends 900, duration becomes 800.
                     evt.Duration = matchingItem.EndTimestamp - evt.StartTimestamp;
+                    toDelete.Add(matchingItem);
+                }
+
+                if (matchingItem.Id != evt.Id)
+                {
                     toDelete.Add(matchingItem);
                 }
             }
