@@ -182,10 +182,10 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public List<ResultPage<T>> GetAllPages(int pageSize, string sortProperty, bool descending = false)
         {
-            // Queries the session for all T directly and counts them once, then sorts by
+            // Takes the filtered entities and counts them once, then sorts by
             // sortProperty. SplitIntoChunks is then applied with pageSize, and each chunk is
             // turned into a list-backed page carrying the same total.
-            var all = Session.Query<T>();
+            var all = GetFilteredEntities();
             var totalCount = all.Count();
             all = all.OrderBy(sortProperty, descending);
 
