@@ -141,8 +141,13 @@ namespace Obtarel.Pmu.Data.Tests
                 PacketStatus.Invalid, new PhasorMeasurement[0])).Concat(ThreePackets(906, 5)).ToArray());
 
             using (var s = _factory.OpenSession())
+            {
                 Assert.Equal(new[] { new Range<uint>(40, 50) },
                     s.GetRepo<IFrameInfoRepo>().GetMissingRanges(906, 5, T0 - 60 * Second, T0 - 50 * Second, () => false));
+                // A window reaching back before counter 1 starts at counter 1.
+                Assert.Equal(new[] { new Range<uint>(1, 50) },
+                    s.GetRepo<IFrameInfoRepo>().GetMissingRanges(906, 5, T0 - 200 * Second, T0 - 50 * Second, () => false));
+            }
         }
 
         [Fact]

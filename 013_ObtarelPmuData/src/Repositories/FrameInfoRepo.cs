@@ -248,11 +248,12 @@ namespace Obtarel.Pmu.Data.Repositories
 								"Db does not contain any valid frames BEFORE the requested range, extrapolating backwards");
 							var extrStart = frameAfterRequested.TimeToCounter(startTime);
 							var extrEnd = frameAfterRequested.TimeToCounter(endTime);
-							// Backward extrapolation can run below the first counter; the start is
-							// raised to 1 and the end kept at or above the start.
-							if (extrStart < 0)
+							// Backward extrapolation can run below the first counter, where the unsigned
+							// counter wraps past the next known one; the start is then raised to 1 and the
+							// end kept at or above the start.
+							if ((extrStart < 1) || (extrStart > frameAfterRequested.MessageCounter))
 								extrStart = 1;
-							if (extrEnd < extrStart)
+							if ((extrEnd < extrStart) || (extrEnd > frameAfterRequested.MessageCounter))
 								extrEnd = extrStart;
 							// A range ending at counter 1 or below gives nothing worth requesting,
 							// so null is returned.
@@ -313,7 +314,7 @@ namespace Obtarel.Pmu.Data.Repositories
 						// When a frame exists after the window, the extrapolated end must stay
 						// below its counter; otherwise fall back to the per-second timestamp
 						// estimate.
-						if (canExtrapolateIntoFuture || (missingE < frameAfterRequested.MessageCounter))
+						if ((frameAfterRequested == null) || (missingE < frameAfterRequested.MessageCounter))
 						{
 							var range = new Range<uint>((uint)(maxFrameInfo.MessageCounter + 1), missingE);
 							log.Info("Added at the end: ", range.ToString(), " (extrapolated from max valid frame COUNTER forward)");
