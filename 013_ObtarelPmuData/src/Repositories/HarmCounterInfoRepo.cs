@@ -392,7 +392,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 // Adds the stretch before the first stored counter. Example: startCounter 100 and
                 // minDbFrame 105 give [100,104]. The stretch is merged at the front to keep the
                 // list ascending.
-                if (minDbFrame - 1 > startCounter)
+                if (minDbFrame > startCounter)
                 {
                     var rangeFrontEnding = new Range<uint>(startCounter, (uint)(minDbFrame - 1));
                     Log4NetExt.Info(Log, "Added at the beginning: ", rangeFrontEnding.ToString());
