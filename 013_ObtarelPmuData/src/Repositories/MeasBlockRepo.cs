@@ -65,11 +65,10 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public void Delete(MeasBlock item)
         {
-            foreach (var result in _repoHelper.GetExistingPartitions()
-                .Select(key => _repoHelper.GetCachedSession(key)))
-            {
-                    result.NhSession.Connection.ExecuteScalar<long>("DELETE FROM MeasBlock");
-            }
+            // MeasBlock has no NHibernate mapping; like the reads, the delete is plain SQL, here on
+            // the one partition the block's device and time select, for the fields Equals compares.
+            FindSessionForPacket(item)?.NhSession.Connection.Execute(
+                "DELETE FROM MeasBlock WHERE Timestamp = @Timestamp AND QuantityCode = @QuantityCode AND Flags = @Flags", item);
         }
 
         public MeasBlock Find(object id)
