@@ -81,10 +81,10 @@ namespace Obtarel.Pmu.Data.Repositories
 
                             MeasurementPacket temp = null;
 
-                            // Only live packets are merged with stored ones. Every other packet is
-                            // added to the insert list, even when a stored packet has the same
-                            // ReportedTicks.
-                            if (m.IsLive())
+                            // Only packets that are not real-time are merged with stored ones.
+                            // Real-time packets are added to the insert list, as they are
+                            // assumed to be new.
+                            if (!m.Status.IsRealTime())
                             {
                                 if ((temp = oldPackets.FirstOrDefault(f => f.ReportedTicks == m.ReportedTicks)) != null)
                                 {
