@@ -104,7 +104,7 @@ namespace Obtarel.Pmu.Data.Repositories
                                                                                                  { Ticks = p.ReportedTicks, Counter = p.Resolution }));
             var last = FindLastOrDefault(pmuId, requestedRange, true, q => q, q => q.Select(p => new
                                                                                                 { Ticks = p.ReportedTicks, Counter = p.Resolution }));
-            log.Info("Requested: -> Range: ", FormatTime(start) ," - to - " + FormatTime(end));
+            log.Info("Requested: -> Range: " + FormatTime(start) + " - to - " + FormatTime(end));
             // With no stored frame in the range there is nothing to compare against, so the whole
             // requested range is reported missing.
             if (first == null || last == null)
@@ -119,25 +119,25 @@ namespace Obtarel.Pmu.Data.Repositories
             var maxCounter = last.Counter;
             log.Info("Currently in DB: -> Range: " + string.Format("[{0},C:{1}]", FormatTime(minTime), minCounter) + " - to - " + string.Format("[{0},C:{1})]", FormatTime(maxTime), maxCounter));
 
-            // The lower bound is exclusive, so a low-rate packet exactly at minTime is never
-            // picked up as the start of a low span.
+            // The lower bound is inclusive, so a low-rate packet exactly at minTime can start a
+            // low span.
             long? start_low = FindFirstOrDefault(pmuId, requestedRange, true,
-                x => x.Where(p => p.ReportedTicks > minTime && p.ReportedTicks <= maxTime && p.Resolution < requestedFps),
+                x => x.Where(p => p.ReportedTicks >= minTime && p.ReportedTicks <= maxTime && p.Resolution < requestedFps),
                 x => x.Select(p => (long?)p.ReportedTicks));
             long? end_low;
 
             end_low = FindLastOrDefault(pmuId, requestedRange, true,
-                x => x.Where(p => p.ReportedTicks > minTime && p.ReportedTicks <= maxTime && p.Resolution < requestedFps),
+                x => x.Where(p => p.ReportedTicks >= minTime && p.ReportedTicks <= maxTime && p.Resolution < requestedFps),
                 x => x.Select(p => (long?)p.ReportedTicks));
-            // A null result becomes 0, and 0 for both ends skips the loop, so an empty list is
-            // returned even when the head or tail of the request is uncovered.
+            // A null result becomes 0, and no low-rate packet skips the loop; the uncovered head
+            // and tail of the request are still added after it.
             long startCounter_low = (start_low ?? 0);
             long endCounter_low = (end_low ?? 0);
             log.Info(string.Format("before loop: startCounter_low = {0}, endCounter_low = {1}", startCounter_low, endCounter_low));
             // Each pass emits one low-rate span from startCounter_low up to one second before the
             // next packet at or above requestedFps, then jumps to the next low-rate packet after
             // it. The loop ends once startCounter_low passes endCounter_low.
-            while (startCounter_low < endCounter_low)
+            while (start_low.HasValue && startCounter_low <= endCounter_low)
             {
                 long? intermediate___start_high = FindFirstOrDefault(pmuId, requestedRange, true,
                     x => x.Where(p => p.ReportedTicks > startCounter_low && p.ReportedTicks <= endCounter_low && p.Resolution >= requestedFps),
@@ -174,31 +174,28 @@ namespace Obtarel.Pmu.Data.Repositories
                     startCounter_low = endCounter_low + 10000000;
                     log.Info(string.Format("  4. startCounter_low = {0}, intermediate_high = {1}, endCounter_low = {2}", startCounter_low, intermediate_high, endCounter_low));
                 }
-                if (missingRanges.Count > 0)
-                {
-                    log.Info("Adding ranges not present in DB");
-                    //Expand missing ranges to accommodate ranges not present in DB
-                    if (minTime > start - 10000000)
-                    {
-                        // The head span ends one second before the first stored frame. For
-                        // example, start at 0 s and minTime at 5 s give [0 s, 4 s].
-                        var extraRange = new Range<long>(start, minTime - 10000000);
-                        log.Info("Added at the beginning: ");
-                        log.Info(extraRange.ToString());
-                        missingRanges.Merge(extraRange);
-                    }
+            }
 
-                    if (maxTime + 10000000 < end)
-                    {
-                        // The tail span starts one second after the last stored frame.
-                        var extraRange = new Range<long>(maxTime + (long)10000000, end);
-                        log.Info("Added at the end: ");
-                        log.Info(extraRange.ToString());
-                        missingRanges.Merge(extraRange);
-                    }
-                }
+            log.Info(string.Format("after loop: startCounter_low = {0}, endCounter_low = {1}", startCounter_low, endCounter_low));
+            log.Info("Adding ranges not present in DB");
+            //Expand missing ranges to accommodate ranges not present in DB
+            if (minTime - 10000000 >= start)
+            {
+                // The head span ends one second before the first stored frame. For
+                // example, start at 0 s and minTime at 5 s give [0 s, 4 s].
+                var extraRange = new Range<long>(start, minTime - 10000000);
+                log.Info("Added at the beginning: ");
+                log.Info(extraRange.ToString());
+                missingRanges.Merge(extraRange);
+            }
 
-                log.Info(string.Format("after loop: startCounter_low = {0}, endCounter_low = {1}", startCounter_low, endCounter_low));
+            if (maxTime + 10000000 < end)
+            {
+                // The tail span starts one second after the last stored frame.
+                var extraRange = new Range<long>(maxTime + (long)10000000, end);
+                log.Info("Added at the end: ");
+                log.Info(extraRange.ToString());
+                missingRanges.Merge(extraRange);
             }
             return missingRanges;
         }
@@ -412,9 +409,10 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public MeasurementPacket FirstOrDefault(int pmuId)
         {
-            // Partitions are taken in the helper's enumeration order. The first non-null earliest
-            // packet is returned, which assumes that order is chronological.
+            // Partitions are sorted oldest DateTag first. The first non-null earliest packet is
+            // returned.
             return _measPartitionHelper.GetExistingPartitions(pmuId)
+                .OrderBy(k => k.Key.DateTag)
                 .Select(key => _measPartitionHelper.GetCachedSession(key))
                 .Select(session => session.Query<MeasurementPacket>().OrderBy(p => p.ReportedTicks).FirstOrDefault())
                 .FirstOrDefault(p => p != null);
