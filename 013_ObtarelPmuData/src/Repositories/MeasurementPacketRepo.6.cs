@@ -144,11 +144,8 @@ namespace Obtarel.Pmu.Data.Repositories
 
                 // Check if this packet has good GPS
                 if (((int)p.Status & 0x7E0F3F08) != 0) continue;
-                // A packet flagged with a GPS error is skipped unless it also carries
-                // GPSSentBadTimeQuality. In that case it still counts as usable in this first
-                // pass.
-                if ((p.GpsStatus & (GpsStatus.HasGPSError | GpsStatus.GPSNotPresentOrError)) != 0 &&
-                    !p.GpsStatus.IsFlagSet(GpsStatus.GPSSentBadTimeQuality))
+                // A packet flagged with a GPS error is skipped in this first pass.
+                if ((p.GpsStatus & (GpsStatus.HasGPSError | GpsStatus.GPSNotPresentOrError)) != 0)
                     continue;
 
                 result = p;
