@@ -149,12 +149,12 @@ namespace Obtarel.Pmu.Data.Repositories
         }
 
         /// <summary>
-        /// Walks every existing partition and yields results lazily, so sessions are resolved while
+        /// Walks every existing partition of the device and yields results lazily, so sessions are resolved while
         /// the caller enumerates; PmuId is stamped from the argument on each block.
         /// </summary>
         public IEnumerable<ModeCacheBlock> FindAll(int pmuId)
         {
-            foreach(PartitionInfo<PmuTimePartitionKey> entry in _partitionHelper.GetExistingPartitions())
+            foreach(PartitionInfo<PmuTimePartitionKey> entry in _partitionHelper.GetExistingPartitions().Where(p => p.Key.PmuId == pmuId))
             {
                 var session = _partitionHelper.GetCachedSession(entry);
 
@@ -171,9 +171,9 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public ModeCacheBlock FirstOrDefault(int pmuId)
         {
-            // Takes the first partition in the order the helper returns them, and the PmuId comes
-            // from that partition's key rather than from the argument.
-            PartitionInfo<PmuTimePartitionKey> entry = _partitionHelper.GetExistingPartitions().FirstOrDefault();
+            // Takes the device's first partition in the order the helper returns them, and the PmuId comes
+            // from that partition's key.
+            PartitionInfo<PmuTimePartitionKey> entry = _partitionHelper.GetExistingPartitions().FirstOrDefault(p => p.Key.PmuId == pmuId);
 
             if(entry == null)
                 return null;
@@ -193,9 +193,9 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public ModeCacheBlock LastOrDefault(int pmuId)
         {
-            // Mirrors FirstOrDefault using the last partition; the row order within that partition
+            // Mirrors FirstOrDefault using the device's last partition; the row order within that partition
             // is whatever the query provider yields.
-            PartitionInfo<PmuTimePartitionKey> entry = _partitionHelper.GetExistingPartitions().LastOrDefault();
+            PartitionInfo<PmuTimePartitionKey> entry = _partitionHelper.GetExistingPartitions().LastOrDefault(p => p.Key.PmuId == pmuId);
 
             if(entry == null)
                 return null;
