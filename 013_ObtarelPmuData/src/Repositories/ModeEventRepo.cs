@@ -29,8 +29,8 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public IEnumerable<ModeEvent> FindByTimeRange(Range<Int64> range)
         {
-            long startTicks = range.Start;
-            return Session.Query<ModeEvent>().Where(e => e.StartTimestamp >= startTicks).OrderBy(e => e.StartTimestamp);
+            long startTicks = range.Start, endTicks = range.End;
+            return Session.Query<ModeEvent>().Where(e => e.StartTimestamp >= startTicks && e.StartTimestamp <= endTicks).OrderBy(e => e.StartTimestamp);
         }
 
         public IModeEventRepo GetRepoForPmus(IList<Int32> devices)
@@ -66,12 +66,16 @@ namespace Obtarel.Pmu.Data.Repositories
                 new HashSet<ModeEvent>(ProjectionEqualityComparer<ModeEvent>.Create(e => e.Id));
             foreach (ModeEvent t in matches)
             {
-                // Matches come sorted by start, so the earliest start wins. Start moves without
-                // changing Duration here, so the end is recomputed below only if a later end is
-                // found.
+                // Matches come sorted by start, so the earliest start wins. When start moves,
+                // Duration grows so the end is kept, and the end is recomputed below if a later
+                // end is found. A stored match other than evt itself is absorbed.
+                if (t.Id != evt.Id)
+                    toDelete.Add(t);
                 if (t.StartTimestamp < evt.StartTimestamp)
                 {
+                    Int64 keptEnd = evt.EndTimestamp;
                     evt.StartTimestamp = t.StartTimestamp;
+                    evt.Duration = keptEnd - evt.StartTimestamp;
                     toDelete.Add(t);
                 }
                 if (t.EndTimestamp > evt.EndTimestamp)
