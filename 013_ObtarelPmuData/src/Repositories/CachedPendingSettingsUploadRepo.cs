@@ -113,14 +113,14 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public void SetPendingSettingsForPmu(int pmuId, PendingPmuSettingUpload settings)
         {
-            // The new value is cached before the database write, but OnDataChanged then removes
-            // it, so the next read reloads from the database.
+            // The new value is cached once the database write has not thrown, and OnDataChanged
+            // then removes it, so the next read reloads from the database.
+            _repoHelper.DoWithinSession(r => r.SetPendingSettingsForPmu(pmuId, settings));
             var cache = new SettingsCache(settings);
             _requestsByPmuId[pmuId] = new Collections.Cache<int, SettingsCache>.CacheItem
                 (TimeSpan.FromMinutes(5),
                 Cache.NeverExpires,
                 cache);
-            _repoHelper.DoWithinSession(r => r.SetPendingSettingsForPmu(pmuId, settings));
             OnDataChanged(pmuId);
         }
 

@@ -35,7 +35,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 throw new ArgumentOutOfRangeException($"Pmu ID {pmuId} does not match settings id {settings.PmuId}");
             }
             // Makes up to three attempts. Each failure is logged and then retried, and after the
-            // third failure the method returns without any error reaching the caller.
+            // third failure the error is rethrown to the caller.
             int repcount = 3;
             while (repcount-- > 0)
             {
@@ -58,6 +58,10 @@ namespace Obtarel.Pmu.Data.Repositories
                 catch (Exception ex)
                 {
                     Log.Error(ex);
+                    if (repcount == 0)
+                    {
+                        throw;
+                    }
                 }
             }
         }
