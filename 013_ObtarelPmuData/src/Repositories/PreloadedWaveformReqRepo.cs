@@ -20,6 +20,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
         private Tuple<string, bool, bool> _previousRequest;
         private List<WaveformRequestShortInfo> _sortedEntities;
+        private readonly object _cacheLock = new object();
         public PreloadedWaveformReqRepo(NhSessionWrapper sessionWrapper, IWaveformRequestRepo parent)
             : base(sessionWrapper, parent)
         {
@@ -87,6 +88,9 @@ namespace Obtarel.Pmu.Data.Repositories
         public ResultPage<WaveformRequestShortInfo> GetInfoPageSorted(int start, int count, string property, bool finishedOnly = false, bool descending = false)
         {
             var request = Tuple.Create(property, finishedOnly, descending);
+            List<WaveformRequestShortInfo> sorted;
+            lock (_cacheLock)
+            {
             // The cache is shared with GetAllPages, so alternating sort keys between the two calls
             // forces a rebuild each time.
             if(!request.Equals(_previousRequest) || _sortedEntities == null)
@@ -107,6 +111,8 @@ namespace Obtarel.Pmu.Data.Repositories
 
                 _previousRequest = request;                
             }
+            sorted = _sortedEntities;
+            }
 
             // This check follows the rebuild, so a zero-count call still refreshes the cache for
             // its key.
@@ -115,10 +121,10 @@ namespace Obtarel.Pmu.Data.Repositories
                 return ResultPage<WaveformRequestShortInfo>.Empty;
             }
 
-            var result = _sortedEntities.AsEnumerable();
+            var result = sorted.AsEnumerable();
             // Total is the size of the whole filtered list, not of the page, so callers can
             // compute the page count.
-            var total = _sortedEntities.Count;
+            var total = sorted.Count;
             if (start > 0)
             {
                 result = result.Skip(start);
@@ -137,6 +143,9 @@ namespace Obtarel.Pmu.Data.Repositories
         public List<ResultPage<WaveformRequestShortInfo>> GetAllPages(int pageSize, string sortProperty, bool finishedOnly = false, bool descending = false)
         {
             var request = Tuple.Create(sortProperty, finishedOnly, descending);
+            List<WaveformRequestShortInfo> sorted;
+            lock (_cacheLock)
+            {
             if (!request.Equals(_previousRequest) || _sortedEntities == null)
             {
                 var entities = GetFilteredEntities();
@@ -155,10 +164,12 @@ namespace Obtarel.Pmu.Data.Repositories
 
                 _previousRequest = request;
             }
+            sorted = _sortedEntities;
+            }
 
-            var totalCount = _sortedEntities.Count;
+            var totalCount = sorted.Count;
 
-            return _sortedEntities.SplitIntoChunks(pageSize).Select(chunk => new ResultPage<WaveformRequestShortInfo>(chunk.ToList(), totalCount)).ToList();
+            return sorted.SplitIntoChunks(pageSize).Select(chunk => new ResultPage<WaveformRequestShortInfo>(chunk.ToList(), totalCount)).ToList();
         }
     }
 }
