@@ -130,6 +130,7 @@ namespace Obtarel.Pmu.Data.Tests
                 Assert.Empty(repo.GetPhasors(new[] { 903 }, never, 50, FrameExportOptions.None));
                 Assert.Null(repo.GetExistingRange(903, never));
                 Assert.Equal(new[] { never }, repo.GetMissingRanges(903, 50, never.Start, never.End));
+                Assert.Empty(s.GetRepo<ISampleRepo>().GetSamplesForRange(903, UnixTimeTag.DateTimeUTCToUnixTimeNoMs(never.Start), null, null));
             }
         }
 

@@ -325,6 +325,7 @@ namespace Obtarel.Pmu.Data.Repositories
                         || (sample.UnixTimestamp == startTimeUnix && sample.OffsetNs >= startOffset)
                         || (sample.UnixTimestamp == endSecondUnix && sample.OffsetNs <= lastSecondOffset))
                     {
+                        sample.DeviceId = pmuId;
                         yield return sample;
                     }
                 }
@@ -336,6 +337,10 @@ namespace Obtarel.Pmu.Data.Repositories
             // The last flag differs from the other lookups here, so the partition is looked up
             // differently for single-second reads.
             var session = this._partitionHelper.GetCachedSession(this._partitionHelper.GetPartition(pmuId, startSecond.Ticks, false, true));
+            if (session == null)
+            {
+                return Enumerable.Empty<Sample>();
+            }
 
             var qr = session.Query<Sample>().Where(s => s.UnixTimestamp == startTimeUnix);
             if (startOffset > 0)
@@ -353,7 +358,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
             qr = qr.OrderBy(s => s.OffsetNs);
 
-            return qr;
+            return qr.AsEnumerable().Select(s => s.SetDeviceId(pmuId));
         }
 
         /// <summary>
