@@ -38,13 +38,13 @@ namespace Obtarel.Pmu.DiskData
 			_filename = filename;
 			_pmuId = pmuId;
 			int blockSize = 512 * blocksPerFrame;
-			uint lastFrame = (uint)(new FileInfo(filename).Length / blockSize) - 1;
+			uint lastFrame = (uint)Math.Max(new FileInfo(filename).Length / blockSize - 1, 0);
 			_sdHeader = new SdFileHeader
 			{
 				FwBuild = (uint)fwBuild,
 				PmuID = pmuId,
 				FirstSavedFrameCounter = 1,
-				LastSavedFrameCounter = lastFrame - 1,
+				LastSavedFrameCounter = lastFrame > 0 ? lastFrame - 1 : 0,
 				TotalCapacityInFrames = lastFrame,
 				BlocksPerFrame = blocksPerFrame
 			};
@@ -97,7 +97,7 @@ namespace Obtarel.Pmu.DiskData
 			Obtarel.Pmu.Messages.IRawPacket lastPacket = null;
 			ParserResultType lastResultType = ParserResultType.NotAParserResult;
 			PacketStatus lastPacketStatus = 0;
-			SdBlockStatus? lastBlockStatus = SdBlockStatus.ParsedSuccessfully;
+			SdBlockStatus? lastBlockStatus = null;
 
 			while (current <= last)
 			{
