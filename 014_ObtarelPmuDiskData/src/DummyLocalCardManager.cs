@@ -34,8 +34,8 @@ namespace Obtarel.Pmu.DiskData
 
             public int PmuId
             {
-                // Always reports 0, whatever id it was created with.
-                get { return 0; }
+                // Reports the id it was created with.
+                get { return _pmuId; }
             }
 
             public bool ContainsData
