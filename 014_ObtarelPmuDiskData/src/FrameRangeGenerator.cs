@@ -48,7 +48,7 @@ namespace Obtarel.Pmu.DiskData
             var parser = new SdFileParser(_source, (ushort)_fwBuild, _capacity, _blocksPerFrame);
             // Each pass yields one range and resumes just past its end, so ranges never overlap;
             // it stops at the first stretch with no reliable frame.
-            for (var i = _firstCounter; i < _lastCounter; )
+            for (var i = _firstCounter; i <= _lastCounter; )
             {
                 var timestamp = Sequential_find_first_valid(parser, i);
                 if(timestamp == null) yield break;
@@ -112,7 +112,7 @@ namespace Obtarel.Pmu.DiskData
         private Timestamp Sequential_find_first_valid(SdFileParser parser, uint start)
         {
             // Linear scan, because unreliable or misplaced frames give no order to search on.
-            for (; start < _lastCounter; start++)
+            for (; start <= _lastCounter; start++)
             {
                 var result = parser.GetFrameTimestamp(start);
                 // A frame whose stored counter differs from its slot is treated as stale or

@@ -53,9 +53,10 @@ namespace Obtarel.Pmu.DiskData.Tests
         private static DateTime Time(uint counter) => Epoch.AddSeconds(UnixTime(counter));
 
         /// <summary>
-        /// A card image: the header block in slot 0, the frame of counter c in slot c % capacity + 1.
+        /// A card image: the header block in slot 0, the frame of counter c in slot c % capacity + 1,
+        /// but for the missing counters, whose slots stay empty.
         /// </summary>
-        private static string CreateImage()
+        private static string CreateImage(params uint[] missing)
         {
             var image = new byte[(Capacity + 1) * SlotSize];
             var header = new List<byte>(new byte[456]);
@@ -69,7 +70,8 @@ namespace Obtarel.Pmu.DiskData.Tests
             LittleEndian.AppendBytes(CrcCCITT.Calculate(header.ToArray(), 0, header.Count), header);
             header.CopyTo(image);
             for (var counter = FirstCounter; counter <= LastCounter; counter++)
-                CreatePacket(counter).CopyTo(image, (counter % Capacity + 1) * SlotSize);
+                if (!missing.Contains(counter))
+                    CreatePacket(counter).CopyTo(image, (counter % Capacity + 1) * SlotSize);
             var path = Path.Combine(Path.GetTempPath(), "sdcard-" + Guid.NewGuid() + ".bin");
             File.WriteAllBytes(path, image);
             return path;
@@ -114,6 +116,24 @@ namespace Obtarel.Pmu.DiskData.Tests
                 Settings.Current.LocalCards.RemoveAll(c => c.PmuID == PmuId);
                 Settings.Save();
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void AFrameAloneAtTheLastCounterAfterAGapIsARangeOfItsOwn()
+        {
+            foreach (var missing in new[] { new uint[] { 104, 105, 106 }, new uint[] { 100, 101, 102, 103, 104, 105, 106 } })
+            {
+                var path = CreateImage(missing);
+                try
+                {
+                    using (var file = new SdFile(path))
+                        Assert.Contains((LastCounter, LastCounter), file.CardInfo.Ranges.Select(r => (r.Counter.Start, r.Counter.End)));
+                }
+                finally
+                {
+                    File.Delete(path);
+                }
             }
         }
     }
