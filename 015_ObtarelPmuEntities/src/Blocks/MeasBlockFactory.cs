@@ -68,7 +68,7 @@ namespace Obtarel.Pmu.Entities.Blocks
                 {
                     //full set!
 
-                    var store = new MeasBlock(blockTime, qty.Id, fps, fps * blockLenSeconds, DbType.Single, false);
+                    var store = new MeasBlock(blockTime, qty.Id, fps, fps * blockLenSeconds, DbType.UInt32, false);
                     store.Flags = MeasBlockFlags.None;
                     serializer.Write(qty, store, _u32Data);
 
