@@ -63,10 +63,12 @@ namespace Obtarel.Pmu.Entities.Blocks
             {
                 //useless compression
                 block.BinaryData = bytes;
+                block.Flags = MeasBlockFlags.None;
                 return;
             }
 
             block.BinaryData = compressed;
+            block.Flags = MeasBlockFlags.Compressed;
         }
 
         /// <summary>
