@@ -29,7 +29,7 @@ namespace Obtarel.Pmu.Entities.Blocks
         public static Quantity U2Pha = new Quantity(13, "U2_PHA");
         public static Quantity U3Mag = new Quantity(14, "U3_MAG");
         public static Quantity U3Pha = new Quantity(15, "U3_PHA");
-        public static Quantity U4Mag = new Quantity(16, "U4_PHA");
+        public static Quantity U4Mag = new Quantity(16, "U4_MAG");
         public static Quantity U4Pha = new Quantity(17, "U4_PHA");
 
         public static Quantity I1Mag = new Quantity(20, "I1_MAG");
@@ -38,7 +38,7 @@ namespace Obtarel.Pmu.Entities.Blocks
         public static Quantity I2Pha = new Quantity(23, "I2_PHA");
         public static Quantity I3Mag = new Quantity(24, "I3_MAG");
         public static Quantity I3Pha = new Quantity(25, "I3_PHA");
-        public static Quantity I4Mag = new Quantity(26, "I4_PHA");
+        public static Quantity I4Mag = new Quantity(26, "I4_MAG");
         public static Quantity I4Pha = new Quantity(27, "I4_PHA");
 
         public static Quantity Freq = new Quantity(30, "F_MEAS");
@@ -90,7 +90,9 @@ namespace Obtarel.Pmu.Entities.Blocks
         /// </summary>
         private static IEnumerable<Quantity> EnumerateKnownQuantities()
         {
-            return typeof(Quantity).GetFields(BindingFlags.Public | BindingFlags.Static).OfType<Quantity>();
+            return typeof(Quantity).GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Where(f => f.FieldType == typeof(Quantity))
+                .Select(f => (Quantity)f.GetValue(null));
         }
 
         private static IReadOnlyDictionary<string, Quantity> CreateQuantitiesByName()
@@ -108,9 +110,9 @@ namespace Obtarel.Pmu.Entities.Blocks
         {
             var dict = new Dictionary<long, Quantity>();
 
-            // Dictionary.Add throws on a repeated key, so every quantity Id must be unique.
+            // CpuTemp and BattVoltage share Id 4, so a repeated Id keeps the later quantity.
             foreach(var k in KnownQuantities)
-                dict.Add(k.Id, k);
+                dict[k.Id] = k;
 
             return dict;
         }
