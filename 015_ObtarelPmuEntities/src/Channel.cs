@@ -65,17 +65,16 @@ namespace Obtarel.Pmu.Entities
         }
 
         /// <summary>
-        /// The == and != operators compare only Quantity and Phase. Two values that differ only in
-        /// Property are == yet not Equals, so dictionaries and == can disagree.
+        /// The == and != operators compare Quantity, Phase and Property, in agreement with Equals.
         /// </summary>
         public static bool operator ==(ChannelInfo left, ChannelInfo right)
         {
-            return left.Quantity == right.Quantity && left.Phase == right.Phase;
+            return left.Equals(right);
         }
 
         public static bool operator !=(ChannelInfo left, ChannelInfo right)
         {
-            return left.Quantity != right.Quantity || left.Phase != right.Phase;
+            return !left.Equals(right);
         }
 
         public override string ToString()
