@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Obtarel.Pmu.Entities.Comparers
 {
     /// <summary>
-    /// Clamps with the same Id are equal without looking further. Otherwise they are compared by
+    /// The same clamp instance is equal without looking further. Otherwise clamps are compared by
     /// name, type, calibration and their coefficient and option sets.
     /// </summary>
     public class ClampEqualityComparer : IEqualityComparer<Clamp>, IEqualityComparer
@@ -25,8 +25,8 @@ namespace Obtarel.Pmu.Entities.Comparers
                 return false;
             }
 
-            // An Id match short-circuits; the hash does not use Id.
-            if (x.Id == y.Id)
+            // The same instance short-circuits; the hash does not use Id.
+            if (ReferenceEquals(x, y))
             {
                 return true;
             }
