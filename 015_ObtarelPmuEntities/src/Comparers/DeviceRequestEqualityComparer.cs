@@ -34,8 +34,9 @@ namespace Obtarel.Pmu.Entities.Comparers
 
         public int GetHashCode(DeviceRequest obj)
         {
-            return ((17*31) + obj.NetworkID.GetHashCode())
-                   *31 + obj.Status.GetHashCode();
+            // Equality can hold through either the Id or the network id and status,
+            // so every request must share one hash code.
+            return 17;
         }
 
         public bool Equals(object x, object y)
