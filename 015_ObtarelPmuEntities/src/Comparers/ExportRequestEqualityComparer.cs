@@ -43,9 +43,9 @@ namespace Obtarel.Pmu.Entities.Comparers
 
         public int GetHashCode(ExportRequest obj)
         {
-            // Uses only the start, end and fps, all of which Equals compares, so equal requests
-            // hash the same.
-            return (((17 * 31) + obj.StartTicks.GetHashCode()) * 31 + obj.EndTicks.GetHashCode()) * 31 + obj.Fps;
+            // Equals may hold by Id alone or by content alone, so no field is shared by both paths;
+            // a constant keeps equal requests hashing the same.
+            return 17;
         }
 
         public bool Equals(object x, object y)
