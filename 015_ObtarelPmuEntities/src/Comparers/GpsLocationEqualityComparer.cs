@@ -35,10 +35,9 @@ namespace Obtarel.Pmu.Entities.Comparers
 
         public int GetHashCode(GpsLocation obj)
         {
-            // A null Name throws here even though Equals accepts it.
-            return (((17*31) + obj.Name.GetHashCode())
-                   *31 + obj.Latitude.GetHashCode())
-                        *31 + obj.Longitude.GetHashCode();
+            // Equal locations may match only by Id or only by name and coordinates,
+            // so no single field can feed the hash without splitting equal items.
+            return 17;
         }
 
         public bool Equals(object x, object y)
