@@ -114,12 +114,12 @@ namespace Obtarel.Pmu.Entities.Comparers
         }
 
         /// <summary>
-        /// Only PmuId, Name, Description, DateCreated and Number feed the hash, so groups that
-        /// differ only in scale or rotation fall into the same bucket.
+        /// Groups equal by Id may differ in every other field, and groups equal by fields may differ
+        /// in Id, so no field can feed the hash and every group falls into the same bucket.
         /// </summary>
         public int GetHashCode(MeasurementGroup obj)
         {
-            return (((((((17 * 31) + obj.PmuId.GetHashCode()) * 31) + obj.Name.GetHashCode()) * 31) + obj.Description.GetHashCode()) * 31 + obj.DateCreated.GetHashCode()) * 31 + obj.Number.GetHashCode();
+            return 17;
         }
 
         /// <summary>
