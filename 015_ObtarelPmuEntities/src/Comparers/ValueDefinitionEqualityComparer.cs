@@ -49,10 +49,10 @@ namespace Obtarel.Pmu.Entities.Comparers
                 return false;
             }
 
-            // Quantity and ProcessingParamsJson are compared with instance Equals, so a null on x
+            // Quantity is compared with instance Equals, so a null on x
             // throws.
             if (!(x.Quantity.Equals(y.Quantity) && x.Property.Equals(y.Property) && x.Processing.Equals(y.Processing) &&
-                  x.VectorType.Equals(y.VectorType) && x.ProcessingParamsJson.Equals(y.ProcessingParamsJson) && x.PhaseNumber.Equals(y.PhaseNumber)))
+                  x.VectorType.Equals(y.VectorType) && string.Equals(x.ProcessingParamsJson, y.ProcessingParamsJson) && x.PhaseNumber.Equals(y.PhaseNumber)))
             {
                 return false;
             }
