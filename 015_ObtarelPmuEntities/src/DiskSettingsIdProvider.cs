@@ -34,6 +34,7 @@ namespace Obtarel.Pmu.Entities
         public DiskSettingsIdProvider()
         {
             _dict = Load() ?? new ConcurrentDictionary<EstimationSettings, long>();
+            _lastId = _dict.Values.DefaultIfEmpty(0L).Max();
             _bgSaver = new DelayedIdleWorker(SaveTask, 5000);
         }
 
@@ -89,7 +90,7 @@ namespace Obtarel.Pmu.Entities
                     if (!_dict.TryGetValue(settings, out rv))
                     {
                         _version++;
-                        // Ids start at 1, and _lastId is not restored from disk.
+                        // Ids start at 1, or after the highest id loaded from disk.
                         rv = ++_lastId;
                         _dict[settings] = rv;
                     }

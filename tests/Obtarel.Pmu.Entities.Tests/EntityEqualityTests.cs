@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.Comparers;
@@ -91,6 +92,28 @@ namespace Obtarel.Pmu.Entities.Tests
             Assert.Equal(GpsStatus.ReliableTimeSync, GpsStatus.Locked);
             Assert.Equal(AnalysisResultType.Invalid, AnalysisResultType.Error);
             Assert.Equal(ProcessingFlags.GpsError, ProcessingFlags.TimeMismatch);
+        }
+
+        [Fact]
+        public void SettingsIdsGoOnAfterTheSavedOnesWhenTheProviderStartsAgain()
+        {
+            var file = DiskModePersister.GetModeCachePath() + "_EstimationSettings.pbufdb";
+            File.Delete(file);
+            var first = new EstimationSettings { EstOrder = 10 };
+            try
+            {
+                using (var provider = new DiskSettingsIdProvider())
+                    first.Id = provider.GetOrCreateId(first);
+                using (var provider = new DiskSettingsIdProvider())
+                {
+                    Assert.Equal(first.Id, provider.GetId(first));
+                    Assert.NotEqual(first.Id, provider.GetOrCreateId(new EstimationSettings { EstOrder = 20 }));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }
