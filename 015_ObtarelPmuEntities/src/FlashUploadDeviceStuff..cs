@@ -181,7 +181,7 @@ namespace Obtarel.Pmu.Entities
 							// set; a parse failure drops to the catch and an unofficial 0.0.0
 							// result.
 							Version version = System.Version.Parse(text2.Substring("Version: v".Length).Trim());
-							ver = new FwVersion((ushort)version.Major, (ushort)version.Minor, (ushort)version.Build, flag);
+							ver = new FwVersion((ushort)version.Major, (ushort)version.Minor, (ushort)Math.Max(version.Build, 0), flag);
 						}
 						else if (text2.StartsWith("Branch: ", StringComparison.Ordinal))
 						{
@@ -234,7 +234,7 @@ namespace Obtarel.Pmu.Entities
 			try
 			{
 				Version version = new Version(fileName);
-				FwVersion ver = new FwVersion((ushort)version.Major, (ushort)version.Minor, (ushort)version.Build, isUnofficial: true);
+				FwVersion ver = new FwVersion((ushort)version.Major, (ushort)version.Minor, (ushort)Math.Max(version.Build, 0), isUnofficial: true);
 				return new ExtendedVersionInfo(device, file, file, ver);
 			}
 			catch

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Obtarel.Pmu.Entities;
@@ -113,6 +114,21 @@ namespace Obtarel.Pmu.Entities.Tests
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void TwoPartVersionInAHexFileNameHasProgramVersionZero()
+        {
+            var hex = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "_v1.4.hex");
+            File.WriteAllText(hex, ":00000001FF");
+            try
+            {
+                Assert.Equal(new FwVersion(1, 4, 0, true), new FwVersionParser(FlashUploadDeviceType.PmuR2, hex).GetVersion().Version);
+            }
+            finally
+            {
+                File.Delete(hex);
             }
         }
     }
