@@ -25,6 +25,7 @@ namespace Obtarel.Pmu.Entities
 			set
 			{
 				_counterRange = value;
+				_timeToCounterOffset = 0;
 			}
 		}
 
@@ -37,6 +38,7 @@ namespace Obtarel.Pmu.Entities
 			set
 			{
 				_timeRange = value;
+				_timeToCounterOffset = 0;
 			}
 		}
 
@@ -46,8 +48,7 @@ namespace Obtarel.Pmu.Entities
 			get
 			{
 				// Zero doubles as "not yet computed", so an offset that really is zero is
-				// recomputed on every read; the cached value ignores any later change to Time or
-				// Counter.
+				// recomputed on every read; setting Time or Counter clears the cached value.
 				if (_timeToCounterOffset == 0)
 				{
                     _timeToCounterOffset = FrameRange.GetTimeToCounterOffset(Time.Start.Ticks, Counter.Start);
