@@ -75,7 +75,8 @@ namespace Obtarel.Pmu.Entities
 
         public long? GetId(EstimationSettings settings)
         {
-            return _dict.GetOrDefault(settings);
+            long id;
+            return _dict.TryGetValue(settings, out id) ? id : (long?)null;
         }
 
         public long GetOrCreateId(EstimationSettings settings)

@@ -27,7 +27,8 @@ namespace Obtarel.Pmu.Entities
 
         public long? GetId(EstimationSettings settings)
         {
-            return _dict.GetOrDefault(settings);
+            long id;
+            return _dict.TryGetValue(settings, out id) ? id : (long?)null;
         }
 
         /// <summary>
