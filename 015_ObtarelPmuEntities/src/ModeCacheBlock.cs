@@ -109,7 +109,7 @@ namespace Obtarel.Pmu.Entities
         {
             // A 1024-byte payload is shown as "1024B", and a missing array as "null".
             string str_size = ModesData != null ? ModesData.Length + "B" : "null";
-            return string.Format("ModeCacheBlock S{0} T{1} Q{2} Data:{3}", BaseTimestamp, BaseTimestamp, QuantityCode, str_size);
+            return string.Format("ModeCacheBlock S{0} T{1} Q{2} Data:{3}", SettingsId, BaseTimestamp, QuantityCode, str_size);
         }
     }
 }
