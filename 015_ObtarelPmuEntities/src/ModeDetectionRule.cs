@@ -22,9 +22,9 @@ namespace Obtarel.Pmu.Entities
         {
             if (other == null) return false;
 
-            // Equal Ids count as a match even when every other field differs, so a stored rule
-            // equals its edited copy.
-            if (other.Id == this.Id) return true;
+            // Equal non-zero Ids count as a match even when every other field differs, so a stored
+            // rule equals its edited copy.
+            if (Id != 0 && other.Id == this.Id) return true;
 
             // With different Ids, every setting must match exactly; doubles compare with ==, so
             // values that differ only by rounding count as unequal.

@@ -31,9 +31,9 @@ namespace Obtarel.Pmu.Entities
         {
             if (other == null)
                 return false;
-            // A shared Id counts as a match on its own, even when device, quantity or mode number
-            // differ.
-            if (Id == other.Id)
+            // A shared non-zero Id counts as a match on its own, even when device, quantity or mode
+            // number differ.
+            if (Id != 0 && Id == other.Id)
                 return true;
 
             return PmuId == other.PmuId &&
@@ -62,13 +62,13 @@ namespace Obtarel.Pmu.Entities
             unchecked
             {
                 int hash = p1 * p2;
-                hash += RuleId.GetHashCode();
+                hash += Duration.GetHashCode();
                 hash *= p4;
                 // Integer division truncates to whole seconds, so start ticks 10,000,000 and
                 // 19,999,999 both contribute 1.
                 hash += (StartTimestamp / TimeSpan.TicksPerSecond).GetHashCode();
                 hash *= p3;
-                hash += ModeNo;
+                hash += StartTimestamp.GetHashCode();
 
                 return hash;
             }
