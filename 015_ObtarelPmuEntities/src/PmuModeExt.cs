@@ -26,7 +26,7 @@ namespace Obtarel.Pmu.Entities
         /// the base packet mode.
         /// </summary>
         public static PmuMode GetObtarelPacketMode(this PmuProperties @this)
-            => @this == PmuProperties.ObtarelRackPMU_R2 ? PmuMode.ObtarelPacket_R2 : PmuMode.ObtarelPacket;
+            => (@this & PmuProperties.ObtarelRackPMU_R2) == PmuProperties.ObtarelRackPMU_R2 ? PmuMode.ObtarelPacket_R2 : PmuMode.ObtarelPacket;
     }
 
     public static class PmuPropertiesExt
@@ -50,13 +50,12 @@ namespace Obtarel.Pmu.Entities
         public static PmuProperties ApplyC37118Type(this PmuProperties @this, PmuProperties target)
         {
             target &= PmuProperties.C37DeviceTypeMask;
-            target |= PmuProperties.Transmits_over_C37118;
-            // Because the transport flag was just ORed in, target is never None here, so this
-            // throw cannot occur.
+            // Target must carry a C37 device-type bit before the transport flag is added.
             if (target == Entities.PmuProperties.None)
             {
                 throw new InvalidOperationException("Must set C37.118 type, but target type is " + target);
             }
+            target |= PmuProperties.Transmits_over_C37118;
             // Isvar: 110101
             // Apply: 000101
             if ((target & PmuProperties.C37_OBTAREL_PMU) == PmuProperties.C37_OBTAREL_PMU)

@@ -131,5 +131,12 @@ namespace Obtarel.Pmu.Entities.Tests
                 File.Delete(hex);
             }
         }
+
+        [Fact]
+        public void R2DeviceGoesBackToTheR2PacketMode()
+        {
+            Assert.Equal(PmuMode.ObtarelPacket_R2, (PmuProperties.ObtarelPmu | PmuProperties.ObtarelR2).GetObtarelPacketMode());
+            Assert.Equal(PmuMode.ObtarelPacket, PmuProperties.ObtarelPmu.GetObtarelPacketMode());
+        }
     }
 }
