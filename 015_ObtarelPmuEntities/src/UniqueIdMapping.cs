@@ -83,7 +83,7 @@ namespace Obtarel.Pmu.Entities
             if (other == null)
                 return false;
 
-            if (Id == other.Id)
+            if (Id != 0 && Id == other.Id)
                 return true;
 
             return Value == other.Value;
