@@ -59,16 +59,17 @@ namespace Obtarel.Pmu.Entities
             if (url.IsNullOrDefault())
                 return false;
             MagicConstants.Hardkodirano("Dozvoljeni-URLjevi");
-            // A string that Uri cannot parse as an absolute address throws UriFormatException here
-            // instead of returning false, and the constructor lets that exception propagate.
-            var uri = new Uri(url);
+            // A string that Uri cannot parse as an absolute address is refused here.
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
+                return false;
             if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
             {
                 Log.Info(string.Format("'{0}' is not an http or https url", url));
                 return false;
             }
             var host = uri.Host;
-            var pos = host.IndexOf(":", 6); //100.100.100.100:50009   ili 100:5000
+            var pos = host.Length > 6 ? host.IndexOf(":", 6) : -1; //100.100.100.100:50009   ili 100:5000
             if (pos > 6)
                 host = host.Substring(0, pos);
             // Accepts hosts ending in .portal.example under either scheme, plus one fixed host
@@ -155,9 +156,9 @@ namespace Obtarel.Pmu.Entities
             if (other == null)
                 return false;
 
-            // A matching Id decides equality before the addresses are compared. Two mappings with
+            // A matching assigned (nonzero) Id decides equality before the addresses are compared. Two mappings with
             // different Ids still count as equal when their addresses match.
-            if (Id == other.Id)
+            if (Id != 0 && Id == other.Id)
                 return true;
 
             return Url == other.Url;
