@@ -431,7 +431,8 @@ namespace Obtarel.Pmu.Entities
             else if (name.EndsWith("ang")
                      || name.EndsWith("omega")
                      || name.EndsWith("alpha")
-                     || name.EndsWith("alphafilter"))
+                     || name.EndsWith("alphafilter")
+                     || name.EndsWith("zoff"))
             {
                 property = AnalysisProperty.Angle;
                 // The flag makes every voltage angle form relative; "_abs" still overrides this at

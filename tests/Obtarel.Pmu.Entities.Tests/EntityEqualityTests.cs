@@ -138,5 +138,15 @@ namespace Obtarel.Pmu.Entities.Tests
             Assert.Equal(PmuMode.ObtarelPacket_R2, (PmuProperties.ObtarelPmu | PmuProperties.ObtarelR2).GetObtarelPacketMode());
             Assert.Equal(PmuMode.ObtarelPacket, PmuProperties.ObtarelPmu.GetObtarelPacketMode());
         }
+
+        [Fact]
+        public void ZeroOffsetAngleChannelReadsBackAsAZeroOffsetAngle()
+        {
+            var name = ValueDefNameHelper.GetChannelNameFromDefinition(new ValueDefinition(QuantityType.Voltage, AnalysisVectorType.Phase, AnalysisProperty.Angle, 1) { Processing = AnalysisProcessing.ZeroOffset });
+            var read = ValueDefNameHelper.GetDefinitionsFromChannelName(name, false, false).Single();
+
+            Assert.Equal(AnalysisProperty.Angle, read.Property);
+            Assert.Equal(AnalysisProcessing.ZeroOffset, read.Processing);
+        }
     }
 }
