@@ -232,8 +232,8 @@ namespace Obtarel.Pmu.Entities
       if (Processing == AnalysisProcessing.Inertia) { sb.Append(ParentValue != null && ParentValue.Processing == AnalysisProcessing.Acceleration ? "h1" : "h2"); return; }
       if (Processing == AnalysisProcessing.InertiaAlternative) { sb.Append(ParentValue != null && ParentValue.Processing == AnalysisProcessing.Acceleration ? "h3" : "h4"); return; }
 
-      // This opens the processing prefix. The matching closing text for RateOfChange and the two
-      // acceleration kinds is appended at the end of the method.
+      // This opens the processing prefix. The matching closing text is appended at the end of the
+      // method.
       if (Processing == AnalysisProcessing.RateOfChange || Processing == AnalysisProcessing.ZeroOffset) { sb.Append("\\u0394("); }
       else if (Processing == AnalysisProcessing.Acceleration) { sb.Append("\\u0394\\u00B2("); }
       else if (Processing == AnalysisProcessing.AccelerationBessel) { sb.Append("LP \\u0394\\u00B2("); }
@@ -370,6 +370,10 @@ namespace Obtarel.Pmu.Entities
       else if (Processing == AnalysisProcessing.Acceleration || Processing == AnalysisProcessing.AccelerationBessel)
       {
         sb.Append(")/(\\u0394t)\\u00B2");
+      }
+      else if (Processing == AnalysisProcessing.ZeroOffset || Processing == AnalysisProcessing.DcBlock)
+      {
+        sb.Append(")");
       }
     }
 
