@@ -93,16 +93,14 @@ namespace Obtarel.Pmu.Entities
         
         public override bool Equals(Object obj)
         {
-            // Casting throws InvalidCastException when obj is not a VectorValue; it does not
-            // return false.
-            return obj != null && Equals((VectorValue) obj);
+            // Returns false when obj is null or not a VectorValue.
+            return obj is VectorValue && Equals((VectorValue) obj);
         }
 
         public override int GetHashCode()
         {
-            // base.GetHashCode on a struct uses the runtime's field-based value hash, which can
-            // depend on the lazy cache fields.
-            return (((base.GetHashCode()*97*101 + Real.GetHashCode())*101 + Imag.GetHashCode())*101 + (int) Quantity)*101 + PhaseNumber;
+            // Uses only the fields that Equals compares, so the lazy cache fields do not affect it.
+            return ((Real.GetHashCode()*101 + Imag.GetHashCode())*101 + (int) Quantity)*101 + PhaseNumber;
         }
 
         public static VectorValue Divide(VectorValue a, VectorValue b, QuantityType quantity, byte phase)

@@ -412,9 +412,8 @@ namespace Obtarel.Pmu.Concentrator.CSockets
 
             public override bool Equals(object obj)
             {
-                // Casting an object that is not a RuleInfo, or null, throws InvalidCastException
-                // instead of returning false.
-                return Equals((RuleInfo)obj);
+                // An object that is not a RuleInfo, or null, returns false.
+                return obj is RuleInfo && Equals((RuleInfo)obj);
             }
 
             public override int GetHashCode()
@@ -461,7 +460,7 @@ namespace Obtarel.Pmu.Concentrator.CSockets
 
             public override bool Equals(object obj)
             {
-                return Equals((RelRuleInfo)obj);
+                return obj is RelRuleInfo && Equals((RelRuleInfo)obj);
             }
 
             public override int GetHashCode()

@@ -123,7 +123,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public override bool Equals(object obj)
         {
-            return Equals((CachedBlockInfoAnyGps)obj);
+            return obj is CachedBlockInfoAnyGps && Equals((CachedBlockInfoAnyGps)obj);
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public override bool Equals(object obj)
         {
-            return Equals((CachedBlockKey)obj);
+            return obj is CachedBlockKey && Equals((CachedBlockKey)obj);
         }
 
         public override int GetHashCode()
