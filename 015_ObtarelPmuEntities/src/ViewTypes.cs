@@ -134,8 +134,12 @@ namespace Obtarel.Pmu.Entities
                 return false;
             }
 
-            // A non-ScalarValue argument causes an InvalidCastException here instead of returning
-            // false.
+            // A non-ScalarValue argument returns false.
+            if (obj.GetType() != this.GetType())
+            {
+                return false;
+            }
+
             return this.Equals((ScalarValue)obj);
         }
 
