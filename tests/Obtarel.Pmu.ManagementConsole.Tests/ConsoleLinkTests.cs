@@ -96,6 +96,8 @@ namespace Obtarel.Pmu.ManagementConsole.Tests
                 Assert.Equal(new[] { "OBTAREL PMU-RX" }, Uploads(State(4, PmuProperties.ObtarelRackPMU_R2, DeviceFunctions.ObtarelPmuRX)));
                 Assert.Equal(new[] { "PMU (handheld/R1/RP)" }, Uploads(State(5, PmuProperties.ObtarelPMU_Portable_or_RackV1)));
                 Assert.Equal(new[] { "PMU (handheld/R1/RP)", "STERLINK (handheld+OBTARELLink)" }, Uploads(State(6, PmuProperties.ObtarelPMUWithObtarelLink)));
+                // a PMU whose status has not come yet gets its admin menu, without uploads
+                Assert.DoesNotContain(provider.GetCommands(8).OfType<PmuCommandCollection>().Single().Children, c => c.Name != null && c.Name.StartsWith("Start "));
             }
         }
     }

@@ -179,6 +179,11 @@ namespace Obtarel.Pmu.ManagementConsole.Commands
                 yield break;
             }
 
+            if (pmuState == null)
+            {
+                yield break;
+            }
+
             {// PMU (handheld/R1/RP)
                 var hexInfo = _pmuHexFileProvider();
                 var type = "PMU (handheld/R1/RP)";
