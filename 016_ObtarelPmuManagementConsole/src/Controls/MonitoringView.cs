@@ -72,7 +72,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
             // The volatile field is read once, so the check and the request use the same id even
             // if the UI thread changes it in between.
             var id = _currentBlockMapId;
-            if (id <= 0) return;
+            if (_stopped || id <= 0) return;
             ItemProduced?.Invoke(this, new ProducedItemEventArgs<BlockMapRequestDTO>(new BlockMapRequestDTO(id)));
         }
 
@@ -319,8 +319,8 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
 
         public void Stop()
         {
-            // Only the flag is set. The timer keeps firing, but the consumers and the delayed
-            // tooltip enable check this flag.
+            // Only the flag is set. The timer keeps firing, but its handler, the consumers and the
+            // delayed tooltip enable check this flag.
             _stopped = true;
         }
 
@@ -332,14 +332,22 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
         public void Dispose()
         {
             Dispose(true);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
-        /// Both Dispose() and the finalizer end here, and the flag is not used, so either path only
-        /// disposes the tooltip interaction.
+        /// Both Dispose() and the finalizer end here; only Dispose() also disposes the timer and
+        /// detaches the tab handlers, and either path disposes the tooltip interaction.
         /// </summary>
         private void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                _blockMapRefreshTimer.Dispose();
+                _tabsContainer.SelectedIndexChanged -= TabsContainer_SelectedIndexChanged;
+                var parentTabs = _tabsContainer.Parent == null ? null : _tabsContainer.Parent.Parent as TabControl;
+                if (parentTabs != null) parentTabs.SelectedIndexChanged -= ParentTabsContainer_SelectedIndexChanged;
+            }
             _interaction.Dispose();
         }
 
