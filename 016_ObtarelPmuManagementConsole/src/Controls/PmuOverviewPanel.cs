@@ -347,7 +347,9 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
 
             _connQualityProgress.Value = (int)status.ConnectionQuality.LimitTo(0, 100);
             
-            _connQualityProgress.Text = "Q:{0:0.0}%, M:{1}".FormatWith(status.ConnectionQuality, status.DroppedFramesLast30min);
+            _connQualityProgress.Text = status.IsConnected() ? "Q:{0:0.0}%, M:{1}".FormatWith(status.ConnectionQuality, status.DroppedFramesLast30min) : "Disconnected";
+            // Setting Text alone does not repaint the bar.
+            _connQualityProgress.Invalidate();
             _connQualityProgress.BarColor = _connQualityProgress.Value > 80 ? Color.Green : Color.LightSalmon;
 
             var batteryStatus = status.BatteryStatus;
