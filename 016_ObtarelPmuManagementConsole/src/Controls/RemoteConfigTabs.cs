@@ -101,7 +101,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
             if (idx == 3)
                 return "UN [V]";
             if (idx == 7)
-                return "IN [V]";
+                return "IN [A]";
             return idx < 4 ? String.Format("U{0} [V]", idx + 1) : String.Format("I{0} [A]", idx - 3);
         }
 
