@@ -54,7 +54,7 @@ namespace Obtarel.Pmu.Messages
                 string s = "ERROR: {0} (0x{1:X4})".FormatWith(DownloadError, (int)DownloadError);
                 if (LastValidBlockNumber.HasValue)
                 {
-                    s += ": last valid block is " + LastValidBlockNumber.Value + ")";
+                    s += ": last valid block is " + LastValidBlockNumber.Value;
                 }
                 return s;
             }
