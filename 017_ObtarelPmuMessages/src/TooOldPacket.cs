@@ -57,8 +57,8 @@ namespace Obtarel.Pmu.Messages
             _pmuId = pmuId;
             // The packet counter is stored in the timestamp in place of a time.
             _stamp = new Timestamp(packetCounter, 0, 0, GpsStatus.Good);
-            // Assigned to the field directly, so unlike the setter this does not add Invalid.
-            _status = status;
+            // Assigned to the field directly, adding Invalid as the setter does.
+            _status = status | PacketStatus.Invalid;
         }
     }
 }

@@ -27,7 +27,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
             Assert.Equal(ParserResultType.Success, result.Type);
             var packets = result.Value.ToList();
             Assert.Equal(new ulong[] { 0x10, 0x11, 0x12 }, packets.Select(p => (ulong)p.Timestamp.MessageCounter));
-            Assert.All(packets, p => Assert.Equal(PacketStatus.TooOld | PacketStatus.SchmittWaveError | PacketStatus.CurrentOutOfRange, p.Status));
+            Assert.All(packets, p => Assert.Equal(PacketStatus.TooOld | PacketStatus.Invalid | PacketStatus.SchmittWaveError | PacketStatus.CurrentOutOfRange, p.Status));
             Assert.All(packets, p => Assert.Equal(9, p.PmuId));
         }
     }
