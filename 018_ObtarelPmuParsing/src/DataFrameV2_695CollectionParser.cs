@@ -25,6 +25,7 @@ namespace Obtarel.Pmu.Parsing
 
         public DataFrameV2_695CollectionParser()
         {
+            _headerParserInstance = new ObtarelPacketHeaderV2_695Parser();
         }
 
         public override IParser<IObtarelPacketHeader> GetHeaderParser()
