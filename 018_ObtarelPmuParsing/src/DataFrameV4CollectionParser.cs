@@ -56,11 +56,10 @@ namespace Obtarel.Pmu.Parsing
             if (Options.PacketIsAlways60FramesLong)
                 numberOfFrames = 60;
 
-            // For example, 8 phasors give 6 + 32 = 38 bytes, plus 4 because there are more than
-            // four phasors, so 42 bytes per frame.
+            // For example, 8 phasors give 6 + 32 = 38 bytes, plus 4 for the scaling word, so 42
+            // bytes per frame.
             var phasorSize = 6 + header.NumberOfPhasors * 4; //last part id+(i*2bytes),status,tripstate
-            if (header.NumberOfPhasors > 4)
-                phasorSize += 4;
+            phasorSize += 4; //scaling word
             return 2 //cookie
                    + dataOffset //header
                    + 16 //the closing tag

@@ -21,11 +21,12 @@ namespace Obtarel.Pmu.Parsing.Tests
 
         /// <summary>
         /// A version 2 data packet of two frames with four voltage phasors (V1, V2, V3, Vn), 50 Hz,
-        /// voltage scaling 1 * 10^0 / 100, little-endian, CRC-CCITT at the end.
+        /// voltage scaling 1 * 10^0 / 100, little-endian, CRC-CCITT at the end. A D2 packet (cookie
+        /// CC 03) adds a digital word and a scaling word to each frame.
         /// </summary>
-        private static byte[] CreatePacket(ushort headerFlags = 0, ushort frameFlags = 0)
+        private static byte[] CreatePacket(ushort headerFlags = 0, ushort frameFlags = 0, byte cookie = 0x01)
         {
-            var data = new List<byte> { 0xCC, 0x01 };
+            var data = new List<byte> { 0xCC, cookie };
             LittleEndian.AppendBytes(PmuId, data);
             LittleEndian.AppendBytes((ushort)(headerFlags | 0x0700 | Phasors.Length), data);
             LittleEndian.AppendBytes(Counter, data);
@@ -40,6 +41,8 @@ namespace Obtarel.Pmu.Parsing.Tests
                 foreach (var value in Phasors[f])
                     LittleEndian.AppendBytes(value, data);
                 LittleEndian.AppendBytes(FreqDeviations[f], data);
+                if (cookie == 0x03)
+                    data.AddRange(new byte[6]);
             }
             var bytes = data.ToArray();
             LittleEndian.AppendBytes(CrcCCITT.Calculate(bytes, 0, bytes.Length), data);
@@ -99,6 +102,17 @@ namespace Obtarel.Pmu.Parsing.Tests
                 Assert.Equal(frame.Vectors.OrderBy(v => v.PhaseNumber), stored.GetVectors(QuantityType.Voltage));
                 Assert.Equal((float)frame.Scalars.Single().Value, stored.Freq);
             }
+        }
+
+        [Fact]
+        public void D2PacketOfFourPhasorsParses()
+        {
+            var bytes = CreatePacket(cookie: 0x03);
+
+            var result = new DataFrameV4CollectionParser().Parse(bytes.AsIndexable());
+
+            Assert.Equal(ParserResultType.Success, result.Type);
+            Assert.Equal(bytes.Length, result.NextOffset);
         }
 
         [Fact]
