@@ -9,7 +9,7 @@ namespace Obtarel.Pmu.Remoting.CSockets
     {
         public override string ToString()
         {
-            return String.Format("(WAM->CORE Link:{0}; CORE->PMU link:{1})", this.PdcLink, this.PmuLink);
+            return String.Format("(WAM->CORE Link:{0}; CORE->PMU link:{1})", String.Join(", ", this.PdcLink), this.PmuLink);
         }
 
         public PBStreamSettings() { }
