@@ -66,7 +66,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
 
                 client.Dispatcher.Dispatch(new SendTestSmsDTO("0911234567", "console test"));
 
-                Assert.True(ServiceFixture.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("+3850911234567\tconsole test")), "no SMS sent");
+                Assert.True(ServiceFixture.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("+385911234567\tconsole test")), "no SMS sent");
             }
             finally
             {

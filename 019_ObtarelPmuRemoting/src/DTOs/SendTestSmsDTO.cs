@@ -25,8 +25,8 @@ namespace Obtarel.Pmu.Remoting.DTOs
 
         /// <summary>
         /// Null inputs become the text "null". Traces: "3851" becomes "+3851", "003851" drops its
-        /// two leading zeros to give "+3851", and "0912" becomes "+3850912". Any other number is
-        /// kept as given.
+        /// two leading zeros to give "+3851", and "0912" drops its leading zero to give "+385912". Any
+        /// other number is kept as given.
         /// </summary>
         public SendTestSmsDTO(string phone, string message)
         {
@@ -43,7 +43,7 @@ namespace Obtarel.Pmu.Remoting.DTOs
             }
             else if (this.Phone.StartsWith("09"))
             {
-                this.Phone = "+385" + this.Phone;
+                this.Phone = "+385" + this.Phone.Substring(1);
             }
 
         }
