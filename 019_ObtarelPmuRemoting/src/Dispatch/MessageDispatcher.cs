@@ -91,6 +91,9 @@ namespace Obtarel.Pmu.Remoting.Dispatch
 
             Log.Info("  - Stopping WebDispatcher");
             _webDispatcher.Stop();
+
+            Log.Info("  - Stopping PortDispatcher");
+            _server.Stop();
             Log.Info("Stopping MessageDispatcher done");
         }
     }
