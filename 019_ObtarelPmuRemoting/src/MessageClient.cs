@@ -243,7 +243,10 @@ namespace Obtarel.Pmu.Remoting
                 _watchdogTimer.Dispose();
             }
 
+            var port = _currentPort;
             RemoveCurrentPort();
+            if (port != null && port.IsOpen)
+                port.Close();
 
             _connected = false;
             GC.SuppressFinalize(this);
