@@ -29,9 +29,12 @@ namespace Obtarel.Pmu.Remoting
                     return;
 
                 var contracts = new[] { typeof(IInterProcMessage), typeof(IUserCommand) };
+                var includes = contracts.ToDictionary( contract => contract, RegisterDerivedClasses );
+
+                // A message may carry another contract's type, so test once all of them are registered
                 foreach( var contract in contracts )
                 {
-                    RegisterDerivedClasses( contract );
+                    TestDerivedClasses( contract, includes[contract] );
                 }
 
                 // Also test serialization on the settings class
@@ -49,7 +52,7 @@ namespace Obtarel.Pmu.Remoting
             }
         }
 
-        private static void RegisterDerivedClasses( Type msgInterface )
+        private static Dictionary<int, Type> RegisterDerivedClasses( Type msgInterface )
         {
             var mt = RuntimeTypeModel.Default.Add( msgInterface, true );
             var nextAutoKey = 1000;
@@ -97,11 +100,15 @@ namespace Obtarel.Pmu.Remoting
 
                 Log.Info( "{0} -> ProtoInclude({1}, {2})".FormatWith( msgInterface.Name, x.Key, x.Value.Name ) );
             }
+            return include;
+        }
 
+        private static void TestDerivedClasses( Type msgInterface, Dictionary<int, Type> include )
+        {
             try
             {
                 // Instantiate all classed and try serialization on these implementations
-                if( msgInterface is IInterProcMessage )
+                if( msgInterface == typeof(IInterProcMessage) )
                 {
                     foreach( var x in include )
                     {
@@ -110,7 +117,7 @@ namespace Obtarel.Pmu.Remoting
                     }
 
                 }
-                else if( msgInterface is IUserCommand )
+                else if( msgInterface == typeof(IUserCommand) )
                 {
                     foreach( var x in include )
                     {
