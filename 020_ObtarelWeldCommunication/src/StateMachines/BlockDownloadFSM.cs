@@ -164,7 +164,7 @@ namespace Obtarel.Weld.Communication.StateMachines
 
             } while (retryCount-- > 0);
 
-            if (_shouldCancel || (response.Type != ResultWrapperType.Value && response.Type != ResultWrapperType.Timeout))
+            if (_shouldCancel || _maxBlockReceived == null || (response.Type != ResultWrapperType.Value && response.Type != ResultWrapperType.Timeout))
             {
                 return ProcedureResult.FromResultWrapper(response.Type, _receivedBlocks.ToArray().AsIndexable());
             }
@@ -195,6 +195,7 @@ namespace Obtarel.Weld.Communication.StateMachines
             // the device DOES still returns blocks after 80, 160, etc. so we won't be able to detect if we're finished.
             foreach (int blockNo in GetSkippedBlocks())
             {
+                int skippedRetryCount = RETRY_COUNT;
                 do
                 {
                     stateChangeListener(new StateInfo("Repeating request for block {0}".FormatWith(blockNo), GetProgress()));
@@ -211,9 +212,9 @@ namespace Obtarel.Weld.Communication.StateMachines
                     {
                         UpdateProgress(stateChangeListener);
                     }
-                } while (ShouldRetry(response));
+                } while (ShouldRetry(response) && skippedRetryCount-- > 0);
 
-                if (_shouldCancel || (response.Type != ResultWrapperType.Value && response.Type != ResultWrapperType.Timeout))
+                if (_shouldCancel || response.Type != ResultWrapperType.Value)
                 {
                     return ProcedureResult.FromResultWrapper(response.Type, _receivedBlocks.ToArray().AsIndexable());
                 }
