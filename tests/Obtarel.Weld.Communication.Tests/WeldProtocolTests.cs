@@ -178,5 +178,41 @@ namespace Obtarel.Weld.Communication.Tests
                 port.ClearBuffers();
             }
         }
+
+        [Fact]
+        public void WriteTable_ARowTheDeviceRefusesOnce_IsSentAgainAndWritten()
+        {
+            var sent = new List<string>();
+            var port = MockPort.Instance;
+            EventHandler<DataEventArgs> device = (s, e) =>
+            {
+                var request = Encoding.ASCII.GetString(e.Buffer, 8, 8); // WRTBttrr
+                lock (sent) sent.Add(request);
+                // the first answer for row 1 is an error, the next ones are OK
+                var refused = request == "WRTB0201" && sent.Count(r => r == request) == 1;
+                port.EnqueueRxData(Frame(request + (refused ? "E0" : "OK")));
+            };
+            port.TxDataReceived += device;
+            port.Open();
+            try
+            {
+                var table = new Table(2, new[] { new[] { "W-01", "John" }, new[] { "W-02", "Ann" } }
+                    .Select(r => r.AsIndexable()).ToArray().AsIndexable());
+                using (var notifyPort = PortNotifier.CreateNotifierFor(port, 10))
+                using (var sender = new WriteTableSender(table, notifyPort))
+                {
+                    var task = sender.GetResultAsync(state => { });
+                    Assert.True(task.Wait(TimeSpan.FromSeconds(30)));
+                    Assert.Equal(PRType.Success, task.Result.Type);
+                    Assert.Equal(new[] { "WRTB0200", "WRTB0201", "WRTB0201" }, sent);
+                }
+            }
+            finally
+            {
+                port.TxDataReceived -= device;
+                port.Close();
+                port.ClearBuffers();
+            }
+        }
     }
 }

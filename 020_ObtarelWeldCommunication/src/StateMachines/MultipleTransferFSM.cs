@@ -46,6 +46,7 @@ namespace Obtarel.Weld.Communication.StateMachines
                     if (!ShouldRetry(command, response))
                         break;
 
+                    _futureResponse.ResetValue();
                 } while (retryCount-- > 0);
 
                 if (response.Type == ResultWrapperType.ConsumerCanceled)
@@ -73,7 +74,7 @@ namespace Obtarel.Weld.Communication.StateMachines
 
         private bool ShouldRetry(Tcommand sentCommand, ResultWrapper<Tresponse> receivedResponse)
         {
-            return !CommandSentSuccessfully(sentCommand, receivedResponse);
+            return receivedResponse.Type != ResultWrapperType.ConsumerCanceled && !CommandSentSuccessfully(sentCommand, receivedResponse);
         }
 
         private bool CommandSentSuccessfully(Tcommand sentCommand, ResultWrapper<Tresponse> receivedResponse)
