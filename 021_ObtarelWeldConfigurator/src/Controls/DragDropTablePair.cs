@@ -78,6 +78,8 @@ namespace Obtarel.Weld.Configurator.Controls
             }
 
             _bindingList = bindingList;
+            // A new source starts with nothing selected.
+            _selectedItems.Clear();
 
             // The two predicates are complements, so each source item matches exactly one of the
             // two grids.
@@ -87,8 +89,6 @@ namespace Obtarel.Weld.Configurator.Controls
             _selectedView = new FilteredBindingList<T>(bindingList, IsSelectedItem);
             _selectedItemsDataGrid.DataSource = _selectedView;
 
-            // A new source starts with nothing selected.
-            _selectedItems.Clear();
             OnSelectedItemsChanged();
 
             if (_bindingList != null)
