@@ -89,6 +89,24 @@ namespace Obtarel.Weld.Configurator.Tests
         }
 
         [Fact]
+        public void CheckingEveryFinishedRecordChecksTheSelectAllBox()
+        {
+            var records = new List<RecordListInfo>
+            {
+                new RecordListInfo { ID = 1, TorchNumber = 1 },
+                new RecordListInfo { ID = 2, TorchNumber = 2, RecordFlags = RecordFlags.Unfinished }
+            };
+            using (var form = new DownloadForm())
+            {
+                var grid = (DataGridView)form.Controls.Find("recListDataGrid", true)[0];
+                grid.DataSource = new BindingSource { DataSource = new SortableBindingList<RecordListInfo>(records) };
+                grid.Rows[0].Cells[0].Value = true;
+
+                Assert.True(grid.Controls.OfType<CheckBox>().Single().Checked);
+            }
+        }
+
+        [Fact]
         public void PeriodicCleanupDeletesOnlyBinaryFilesOlderThanTwoWeeks()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

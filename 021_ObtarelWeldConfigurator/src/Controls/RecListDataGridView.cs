@@ -182,7 +182,14 @@ namespace Obtarel.Weld.Configurator.Controls
         /// <param name="e"></param>
         protected override void OnDataSourceChanged(EventArgs e)
         {
-            _totalCheckBoxes = RowCount;
+            _totalCheckBoxes = 0;
+            foreach (DataGridViewRow row in Rows)
+            {
+                if (!IsRecordRowUnfinished(row))
+                {
+                    _totalCheckBoxes++;
+                }
+            }
             _totalCheckedCheckBoxes = 0;
             _headerCheckBox.Checked = false;
             base.OnDataSourceChanged(e); 
@@ -288,7 +295,10 @@ namespace Obtarel.Weld.Configurator.Controls
 
                 foreach (DataGridViewRow row in SelectedRows)
                 {
-                    row.Cells[0].Value = p;
+                    if (!IsRecordRowUnfinished(row))
+                    {
+                        row.Cells[0].Value = p;
+                    }
                 }
 
                 OnCurrentCellDirtyStateChanged(EventArgs.Empty);
@@ -443,13 +453,13 @@ namespace Obtarel.Weld.Configurator.Controls
         {
             if (rowCheckBox != null)
             {
-                if ((bool)rowCheckBox.Value == true && _totalCheckedCheckBoxes < _totalCheckBoxes)
+                _totalCheckedCheckBoxes = 0;
+                foreach (DataGridViewRow row in Rows)
                 {
-                    _totalCheckedCheckBoxes++;
-                }
-                else if (_totalCheckedCheckBoxes > 0)
-                {
-                    _totalCheckedCheckBoxes--;
+                    if (!IsRecordRowUnfinished(row) && Equals(row.Cells[0].Value, true))
+                    {
+                        _totalCheckedCheckBoxes++;
+                    }
                 }
 
                 if (_totalCheckedCheckBoxes < _totalCheckBoxes)
