@@ -102,12 +102,14 @@ namespace Obtarel.Weld.Configurator.Controls {
                 return;
             }
 
-            // Button enabled state, label text and colour, and the device picture all follow
-            // _isReady; for example, ready gives an enabled button and the ready text in dark
-            // green.
+            // Button enabled state and the device picture follow _isReady, and so do the label
+            // text and colour while no transfer is active; for example, ready gives an enabled
+            // button and the ready text in dark green.
             _btnStartSimple.Enabled = _isReady;
-            _lblSimpleStatusInfo.Text = _isReady ? ReadyToStartText : NotReadyToStartText;
-            _lblSimpleStatusInfo.ForeColor = _isReady ? System.Drawing.Color.DarkGreen : System.Drawing.Color.DarkRed;
+            if (!_transferActive) {
+                _lblSimpleStatusInfo.Text = _isReady ? ReadyToStartText : NotReadyToStartText;
+                _lblSimpleStatusInfo.ForeColor = _isReady ? System.Drawing.Color.DarkGreen : System.Drawing.Color.DarkRed;
+            }
             _progressView.Ready = _isReady;
         }
 
