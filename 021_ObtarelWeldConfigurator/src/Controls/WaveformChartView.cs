@@ -108,7 +108,7 @@ namespace Obtarel.Weld.Configurator.Controls
             {
                 // Lays out all panes at once after the loop has filled them. The Graphics object
                 // is disposed as soon as the layout is done.
-                zedGraph.MasterPane.SetLayout(g, PaneLayout.ExplicitCol21);
+                zedGraph.MasterPane.SetLayout(g, PaneLayout.SingleColumn);
             }
             zedGraph.Invalidate();
         }
