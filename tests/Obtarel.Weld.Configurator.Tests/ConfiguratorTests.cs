@@ -107,6 +107,34 @@ namespace Obtarel.Weld.Configurator.Tests
         }
 
         [Fact]
+        public void ClosingTheTablesWindowAsksBeforeDroppingTheChosenItems()
+        {
+            using (var form = new EditTablesForm())
+            {
+                form.Show();
+                var tabs = (TabControl)form.Controls.Find("_transferTablesTabContainer", true)[0];
+                for (var i = 0; i < 500 && tabs.TabCount == 0; i++)
+                {
+                    Application.DoEvents();
+                }
+                var transferAll = (Button)form.Controls.Find("_btnTransferAll", true)[0];
+                ((TabControl)transferAll.Parent.Parent).SelectedTab = (TabPage)transferAll.Parent;
+                transferAll.PerformClick();
+
+                // Answers each question with Cancel, as closing the message box does.
+                var questions = 0;
+                var answer = new Timer { Interval = 300 };
+                answer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => { questions++; f.Close(); });
+                answer.Start();
+                form.Close();
+                answer.Dispose();
+
+                Assert.Equal(1, questions);
+                Assert.True(form.Visible);
+            }
+        }
+
+        [Fact]
         public void PeriodicCleanupDeletesOnlyBinaryFilesOlderThanTwoWeeks()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

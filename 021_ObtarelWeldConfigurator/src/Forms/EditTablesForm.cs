@@ -42,6 +42,7 @@ namespace Obtarel.Weld.Configurator.Forms
 		private string _currentFilename;
 		private string[] _startupArgs = new string[0];
 		private volatile bool _initFinished;
+		private bool _saveConfirmed;
 		private const int LogBufferSize = 1048576; // 1024 * 1024 = 1 mB
 
 		public EditTablesForm(string[] programArgs)
@@ -271,6 +272,11 @@ namespace Obtarel.Weld.Configurator.Forms
 				e.Cancel = true;
 				return;
 			}
+			if (!_saveConfirmed && DataModified && UserCanceledSave)
+			{
+				e.Cancel = true;
+				return;
+			}
 			var localTables = GetCurrentTables();
 			var originalTables = FixedStorage.Instance.LoadTables();
 			var changed = false;
@@ -407,7 +413,9 @@ namespace Obtarel.Weld.Configurator.Forms
 			{
 				return;
 			}
+			_saveConfirmed = true;
 			Close();
+			_saveConfirmed = false;
 		}
 
 		private void BtnStart_Click(object sender, EventArgs e)
