@@ -381,6 +381,7 @@ namespace Obtarel.Weld.Configurator.Forms
         {
             if (disposing)
             {
+                _backgroundLogWatcher.Dispose();
                 _controller.Dispose();
                 if (components != null)
                 {
