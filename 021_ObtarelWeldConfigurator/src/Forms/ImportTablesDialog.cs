@@ -47,7 +47,7 @@ namespace Obtarel.Weld.Configurator.Forms
             // arguments 0, 1 and 2.
             infoLabel.Text = infoLabel.Text.FormatWith(newRows.Count, table.Name, sample);
 
-            btnImport.Focus();
+            ActiveControl = btnImport;
         }
 
         public bool DoNotAskAgain { get; set; }
