@@ -76,6 +76,7 @@ namespace Obtarel.Weld.Configurator.Forms
 			{
 				MainTabContainer.SelectedIndex = 0; // Mono keeps a removed selected tab's index
 				TabPages.Remove(tab);
+				tab.Dispose();
 			}
 		}
 
