@@ -161,6 +161,16 @@ namespace Obtarel.Weld.Configurator.Forms
             Close();
         }
         
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            if (_loadingThread != null && _loadingThread.IsAlive)
+            {
+                _loadingThread.Abort();
+            }
+
+            base.OnFormClosed(e);
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
