@@ -178,7 +178,7 @@ namespace Obtarel.Weld.Configurator.Model
                 var toNodeValue = _accessor.Get(y) as string;
 
                 var result = string.Compare(fromNodeValue, toNodeValue, StringComparison.Ordinal);
-                if (_order == SortOrder.Ascending)
+                if (_order == SortOrder.Descending)
                     result = -result;
 
                 return result;
