@@ -8,7 +8,7 @@ namespace Obtarel.Weld.Configurator.Model
     {
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
         {
-            return typeof (int) == sourceType;
+            return typeof (string) == sourceType;
         }
 
         public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
