@@ -63,12 +63,22 @@ namespace Obtarel.Weld.Configurator.Launcher
         #region private methods
         private static void ShowThread()
         {
-            _splashForm = _splashCtor();
-            _splashForm.StartPosition = FormStartPosition.CenterScreen;
-            _splashForm.TopMost = true;
-            AttachLoadedHandler(_splashForm);
+            Form f = _splashCtor();
+            f.StartPosition = FormStartPosition.CenterScreen;
+            f.TopMost = true;
+            AttachLoadedHandler(f);
+            IntPtr handle = f.Handle;
+            lock (_accessLock)
+            {
+                if (_splashThread != Thread.CurrentThread)
+                {
+                    f.Dispose();
+                    return;
+                }
+                _splashForm = f;
+            }
 
-            Application.Run(_splashForm);
+            Application.Run(f);
         }
 
         private static void AttachLoadedHandler(Form f)
@@ -123,21 +133,27 @@ namespace Obtarel.Weld.Configurator.Launcher
 
         public static void Close()
         {
-            if (_splashThread == null)
-                return;
-            if (_splashForm == null)
-                return;
-            try
+            lock (_accessLock)
             {
-                DetachLoadedHandler(_splashForm);
-                _splashForm.Invoke(new MethodInvoker(_splashForm.Close));
-            }
-            catch (Exception)
-            {
+                if (_splashThread == null)
+                    return;
+                if (_splashForm == null)
+                {
+                    _splashThread = null;
+                    return;
+                }
+                try
+                {
+                    DetachLoadedHandler(_splashForm);
+                    _splashForm.Invoke(new MethodInvoker(_splashForm.Close));
+                }
+                catch (Exception)
+                {
 
+                }
+                _splashThread = null;
+                _splashForm = null;
             }
-            _splashThread = null;
-            _splashForm = null;
         }
 
         public static void SetStatus(string value)
