@@ -13,7 +13,7 @@ namespace Obtarel.Weld.Entities
       activeFlags.ThrowIfNull("activeFlags");
       if (activeFlags.Length != 4)
       {
-        throw new ArgumentOutOfRangeException("Input array must have length = 4");
+        throw new ArgumentOutOfRangeException("activeFlags", "Input array must have length = 4");
       }
       _isActive = activeFlags.ToArray();
     }
