@@ -58,9 +58,8 @@ namespace Obtarel.Weld.Entities
                 return false;
             }
 
-			// Addresses match when both are equal, or whenever the other unit has none, even if
-			// this one does.
-			if( !( ( LocalIPAddress != null && LocalIPAddress.Equals( other.LocalIPAddress ) ) || other.LocalIPAddress == null ) )
+			// Addresses match when both are equal, or when both units have none.
+			if( !object.Equals( LocalIPAddress, other.LocalIPAddress ) )
 				return false;
 
 			if( HwBuild != other.HwBuild )
@@ -73,7 +72,7 @@ namespace Obtarel.Weld.Entities
 
 		public override bool Equals( object obj )
 		{
-			return base.Equals( obj as IPrinterUnitInfo );
+			return Equals( obj as IPrinterUnitInfo );
 		}
 
 		public override int GetHashCode()
