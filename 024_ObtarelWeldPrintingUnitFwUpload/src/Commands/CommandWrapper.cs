@@ -24,7 +24,7 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload.Commands
 
 		public override string Data
 		{
-			get { return "PU{0:00000000}{1}".FormatWith (_serialNo, GetActualMessage ()); }
+			get { return "PU{0}{1}".FormatWith (_serialNo.PadLeft (8, '0'), GetActualMessage ()); }
 		}
 		
 		protected abstract string GetActualMessage ();

@@ -29,7 +29,7 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload.Commands
 
 			res.AddRange("SWFU".ToAsciiArray());
 			res.AddRange("{0:X4}".FormatWith(length).ToAsciiArray());
-		    res.AddRange("PU{0:00000000}".FormatWith(_serialNo).ToAsciiArray());
+		    res.AddRange("PU{0}".FormatWith(_serialNo.PadLeft(8, '0')).ToAsciiArray());
 			res.AddRange("PAGEI{0:X4}{1:X4}".FormatWith(_page.PageNo, _page.PageSize).ToAsciiArray());
 			res.AddRange(_page.Data);
 			res.AddRange("XX".ToAsciiArray());
