@@ -218,8 +218,6 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload
 						else
 						{
 							Log.Info("Page ", realPageNo, " not sent (received echo for page ", resultPacket.PageNo, ")");
-							_map.DrawRegionAsProcessed(region);
-							list.Remove(region);
 						}
 					}
 				}

@@ -76,6 +76,32 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload.Tests
         }
 
         [Fact]
+        public async Task LoaderResendsAPageThatIsAnsweredWithTheEchoOfAnotherPage()
+        {
+            var image = Enumerable.Range(0, 1000).Select(i => (byte)(i * 5 + 1)).ToArray();
+            var hexFile = WriteHexAtInternalRange(image);
+            using (var unit = new Unit("12345678", IPAddress.Loopback, 18499))
+            {
+                var target = new PrinterUnitInfo { SerialNumber = "12345678" };
+                var outcome = new TaskCompletionSource<string>();
+                using (var loader = new FlashLoader(PortNotifier.CreateNotifierFor(new LateEchoPort(unit), 1),
+                           Connections.SimplePortWrapper.DummyCommListener.Instance, DummyMapView.Instance,
+                           new BasicFlashSettings(() => hexFile, () => target)))
+                {
+                    loader.Success += (s, e) => outcome.TrySetResult("success");
+                    loader.Error += (s, e) => outcome.TrySetResult(e.Message);
+                    loader.LoaderStart();
+
+                    Assert.Same(outcome.Task, await Task.WhenAny(outcome.Task, Task.Delay(30000)));
+                    Assert.Equal("success", outcome.Task.Result);
+                }
+
+                Assert.Equal(image, unit.Flash.Take(image.Length));
+            }
+            File.Delete(hexFile);
+        }
+
+        [Fact]
         public void WrapperCheckingRejectsAFrameWithABadCrcAndUnwrapsAGoodOne()
         {
             using (var unit = new Unit("12345678", IPAddress.Loopback, 18399))
@@ -111,6 +137,34 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload.Tests
             Assert.False(progError.Value.Success);
             Assert.Equal(1, progError.Value.ErrorCode);
             Assert.Equal(ParserResultType.UnsupportedData, new FinalizeResponseParser().Parse(Bytes("PROGXX")).Type);
+        }
+
+        /// <summary>
+        /// Carries each frame straight to the unit and its answer back; the second page is lost
+        /// once, and the unit's late echo of the page before it comes in its place.
+        /// </summary>
+        private class LateEchoPort : IPort
+        {
+            private readonly Unit _unit;
+            private readonly System.Collections.Concurrent.ConcurrentQueue<byte[]> _replies = new System.Collections.Concurrent.ConcurrentQueue<byte[]>();
+            private byte[] _lastReply;
+            private int _pages;
+
+            public LateEchoPort(Unit unit) { _unit = unit; }
+            public PortType PortType => PortType.Mock;
+            public IPortConfiguration Config => null;
+            public bool IsOpen { get; private set; }
+            public void Open() => IsOpen = true;
+            public void Close() => IsOpen = false;
+            public void ClearBuffers() { }
+            public byte[] ReadData() => _replies.TryDequeue(out var reply) ? reply : new byte[0];
+
+            public void WriteData(byte[] data)
+            {
+                var isPage = Encoding.ASCII.GetString(data, 18, 4) == "PAGE";
+                _lastReply = isPage && ++_pages == 2 ? _lastReply : _unit.Answer(data);
+                _replies.Enqueue(_lastReply);
+            }
         }
 
         private static IIndexable<byte> Bytes(string text) => Encoding.ASCII.GetBytes(text).AsIndexable();
