@@ -191,6 +191,7 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload
         public void Dispose()
         {
             _future.Dispose();
+            _sendWaitEvent.Dispose();
         }
 
         #endregion
