@@ -105,6 +105,8 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload
                         MessageBox.Show(Resource.FlashHexFileNotFoundMsg,
                         Resource.FlashHexFileNotFoundTitle, MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Retry)
                        {}
+            if (!_loaderSettings.LoadCoreBoot && (string.IsNullOrEmpty(FileName) || !File.Exists(FileName)))
+                return;
             SetGuiState(true);
             startButton.Enabled = false;
             stopButton.Enabled = true;
@@ -113,6 +115,9 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload
             SettingsHelper<Settings>.Current.PortType = portType;
             SettingsHelper<Settings>.Current.PortName = portName.ToString();
             DetachHandlers(_flashLoader);
+            if (_flashLoader != null)
+                _flashLoader.Dispose();
+            _flashLoader = null;
             try
             {
                 Log.Info("Opening {0} port {1}".FormatWith(portType, portName));
@@ -124,7 +129,7 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload
             }
             catch (Exception ex)
             {
-                flashLoader_Error(this, new ErrorEventArgs(Resource.CannotStartLoader + ": " + ex.Message, ex.ToString()));
+                OnError(new ErrorEventArgs(Resource.CannotStartLoader + ": " + ex.Message, ex.ToString()));
                 ErrorMessageForm.Show(Resource.CannotStartLoader, ex.Message, ex.ToString());
                 SetGuiState(false);
                 return;
