@@ -51,6 +51,11 @@ namespace Obtarel.Pmu.Concentrator
             /// </summary>
             public int DevicePort { get; set; }
 
+            /// <summary>
+            /// The TCP port the management console connects to (its PdcMessagingPort).
+            /// </summary>
+            public int ConsolePort { get; set; }
+
             public int NumberOfPacketsToLoadFromDbOnStartupPerPmu { get; set; }
             public int NumberOfHarmCountersToLoadFromDbOnStartupPerPmu { get; set; }
             public int NumberOfMissingRangesToCheckOnStartup { get; set; }
@@ -94,6 +99,7 @@ namespace Obtarel.Pmu.Concentrator
             {
                 WatchdogTimeout = 180;
                 DevicePort = 49031;
+                ConsolePort = 49032;
 
                 NumberOfPacketsToLoadFromDbOnStartupPerPmu = 16 *1024;
                 NumberOfHarmCountersToLoadFromDbOnStartupPerPmu = 4000;

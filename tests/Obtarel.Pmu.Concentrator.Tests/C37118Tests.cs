@@ -136,7 +136,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
 
                 // The console's status of the output: connected, with its cell
                 var statuses = new ConcurrentQueue<C37118OutputStatusesDTO>();
-                using (var console = new MessageClient("127.0.0.1", 49032))
+                using (var console = new MessageClient("127.0.0.1", _fixture.ConsolePort))
                 {
                     console.Dispatcher.AddConsumer(DelegateConsumer.From<C37118OutputStatusesDTO>(statuses.Enqueue));
                     console.Start();

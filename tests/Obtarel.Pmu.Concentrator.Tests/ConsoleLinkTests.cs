@@ -32,7 +32,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
 
             var answers = new ConcurrentQueue<UserCommandDTO>();
             var states = new ConcurrentQueue<RealTimeState>();
-            var client = new MessageClient("127.0.0.1", 49032);
+            var client = new MessageClient("127.0.0.1", _fixture.ConsolePort);
             client.Dispatcher
                 .AddConsumer(DelegateConsumer.From<UserCommandDTO>(answers.Enqueue))
                 .AddConsumer(DelegateConsumer.From<RealTimeState>(states.Enqueue));

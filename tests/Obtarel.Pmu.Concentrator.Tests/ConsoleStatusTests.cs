@@ -27,7 +27,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
             var states = new ConcurrentQueue<RealTimeState>();
             var lights = new ConcurrentQueue<RealTimeStateLight>();
             var maps = new ConcurrentQueue<BlockMapResponseDTO>();
-            var client = new MessageClient("127.0.0.1", 49032);
+            var client = new MessageClient("127.0.0.1", _fixture.ConsolePort);
             client.Dispatcher
                 .AddConsumer(DelegateConsumer.From<RealTimeState>(states.Enqueue))
                 .AddConsumer(DelegateConsumer.From<RealTimeStateLight>(lights.Enqueue))
@@ -58,7 +58,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
         {
             var log = Path.Combine(_fixture.Folder, "sms.log");
             Environment.SetEnvironmentVariable("OBTAREL_SMS_LOG", log);
-            var client = new MessageClient("127.0.0.1", 49032);
+            var client = new MessageClient("127.0.0.1", _fixture.ConsolePort);
             try
             {
                 client.Start();

@@ -45,7 +45,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
             WriteHex(hex, 0xC04000, image);
             var written = false;
             var device = _fixture.StartDevice(pmuId, "out=" + received, line => written |= line.Contains("Firmware written"));
-            var client = new MessageClient("127.0.0.1", 49032);
+            var client = new MessageClient("127.0.0.1", _fixture.ConsolePort);
             try
             {
                 client.Start();
@@ -90,7 +90,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
             const int pmuId = 101;
             var device = _fixture.StartDevice(pmuId, "fw=1400");
             var answers = new System.Collections.Concurrent.ConcurrentQueue<DeviceConfigTxRxUserCommand>();
-            var client = new MessageClient("127.0.0.1", 49032);
+            var client = new MessageClient("127.0.0.1", _fixture.ConsolePort);
             client.Dispatcher.AddConsumer(DelegateConsumer.From<UserCommandDTO>(a =>
             {
                 if (a.PmuId == pmuId && a.Command is DeviceConfigTxRxUserCommand answer)
@@ -138,7 +138,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
             var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
             var first = (uint) (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ServiceFixture.EpochUnixTime + 2); // a second the PMU measures and holds
             var device = _fixture.StartDevice(pmuId, "fw=1400", line => { if (line.Contains("WAVINF")) asked.Enqueue(line); });
-            var client = new MessageClient("127.0.0.1", 49032);
+            var client = new MessageClient("127.0.0.1", _fixture.ConsolePort);
             Action<uint> request = counter => client.Dispatcher.Dispatch(new UserCommandDTO(pmuId, new WaveformRangeRequestUserCommand
                 { MessageCounter = counter, FromBlock = 0, ToBlock = 3, RequestedChannels = WaveformRangeRequestUserCommand.AllChannels }));
             Func<uint, int> times = counter => asked.Count(line => line.Contains("WAVINF " + counter + ":"));

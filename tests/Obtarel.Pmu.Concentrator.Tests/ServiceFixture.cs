@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
-// The service holds the console's port, the static settings and a data layer shared by the process:
+// The service holds the static settings and a data layer shared by the process:
 // one service runs for all tests, one test at a time
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -32,6 +32,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
             Obtarel.Pmu.Data.Settings.Load(Path.Combine(Folder, "data.config"));
             Settings.Load(Path.Combine(Folder, "concentrator.config"));
             Settings.Current.CommMonitor.DevicePort = FreePort();
+            Settings.Current.CommMonitor.ConsolePort = FreePort();
             Settings.Current.Misc.MinutesToDelayPairComparison = 0.25; // the event analysis trails the stored data by 15 s
             Service = new ConcentratorService();
             Service.Start();
@@ -42,6 +43,7 @@ namespace Obtarel.Pmu.Concentrator.Tests
         public string Folder { get; }
         public ConcentratorService Service { get; }
         public int DevicePort => Settings.Current.CommMonitor.DevicePort;
+        public int ConsolePort => Settings.Current.CommMonitor.ConsolePort;
 
         public static int FreePort()
         {

@@ -17,7 +17,7 @@ using Xunit;
 namespace Obtarel.Pmu.ManagementConsole.Tests
 {
     /// <summary>
-    /// The console against the concentrator service (its Pdc on the console port 49032) with a stand-in PMU.
+    /// The console against the concentrator service (its Pdc on the console port) with a stand-in PMU.
     /// </summary>
     [Collection("Service")]
     public class ServiceLinkTests
@@ -34,6 +34,7 @@ namespace Obtarel.Pmu.ManagementConsole.Tests
         {
             var device = _fixture.StartDevice(122);
             Settings.Load(Path.Combine(_fixture.Folder, "console.xml"));
+            Settings.Current.PdcMessagingPort = _fixture.ConsolePort;
             try
             {
                 using (var form = new MainForm())
@@ -58,7 +59,7 @@ namespace Obtarel.Pmu.ManagementConsole.Tests
             const int pmuId = 123;
             var device = _fixture.StartDevice(pmuId, "fw=1400");
             var answers = new ConcurrentQueue<DeviceConfigTxRxUserCommand>();
-            using (var client = new MessageClient("127.0.0.1", 49032))
+            using (var client = new MessageClient("127.0.0.1", _fixture.ConsolePort))
             using (var form = new Form())
             {
                 var tabs = new RemoteConfigTabs { NoWindowOnError = true };
@@ -118,7 +119,7 @@ namespace Obtarel.Pmu.ManagementConsole.Tests
                     Interlocked.Increment(ref hellosAnswered);
             });
             var answers = new ConcurrentQueue<UserCommandDTO>();
-            using (var client = new MessageClient("127.0.0.1", 49032))
+            using (var client = new MessageClient("127.0.0.1", _fixture.ConsolePort))
             {
                 var provider = new PmuCommandsProvider(client, () => null, () => null, () => null, () => null, () => null, () => null, () => false);
                 client.Dispatcher.AddConsumer<RealTimeState>(provider).AddConsumer(DelegateConsumer.From<UserCommandDTO>(answers.Enqueue));

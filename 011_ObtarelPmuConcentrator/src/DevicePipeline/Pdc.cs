@@ -88,7 +88,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
             }
 
             // The console's link: its user commands go to their PMU, the answers and the live status go back
-            _messageServer = new MessageServer("PDC", 49032);
+            _messageServer = new MessageServer("PDC", Settings.Current.CommMonitor.ConsolePort);
             _messageServer.Dispatcher.AddConsumer(DelegateConsumer.From<UserCommandDTO>(dto =>
             {
                 var response = AcceptUserCommand(dto);
