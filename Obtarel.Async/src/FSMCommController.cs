@@ -109,7 +109,7 @@ namespace Obtarel.Async
 
         private void Producer_ItemProduced(object sender, ProducedItemEventArgs<IPortCommand> e)
         {
-            _cmdDispatcher.SendRequest((IPortCommand) e.Item);
+            _cmdDispatcher.SendRequest(e.Item);
         }
 
         public void AddMessageConsumer<T>(IConsumer<T> consumer) 

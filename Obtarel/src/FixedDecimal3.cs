@@ -131,7 +131,7 @@ namespace Obtarel {
             var sign = (fixed3dpInteger & 0x80000000) == 0x80000000 ? SignFlag : 0;
             // need to exclude the sign from value # 0x80000000 is the msb of the int 32 number
             var lowerBits = (UInt32)(fixed3dpInteger & IntToRawValueUnsignedMask); // keep just lower 28 bits
-            return lowerBits | (uint)sign | prefix;
+            return lowerBits | sign | prefix;
         }
 
         private static void ValidateUnitRange(UnitPrefixInfo info)

@@ -41,7 +41,7 @@ namespace Obtarel
 			this._name = name;
 			this._symbol = symbol;
 			this._decimalFactor = factor;
-			this._factor = ( double )( double )factor;
+			this._factor = ( double )factor;
 			this._multiplier = 1.0 / this._factor;
 		}
 

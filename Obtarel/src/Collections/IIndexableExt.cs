@@ -625,7 +625,7 @@ namespace Obtarel.Collections
 
                 // Same four-byte big-end-first accumulation as the 16-bit version, but invalid
                 // digits are not logged here.
-                res = ( uint ) ( res * 0x100u + 0x10u * hi + lo );
+                res = res * 0x100u + 0x10u * hi + lo;
             }
             return res;
         }
@@ -709,7 +709,7 @@ namespace Obtarel.Collections
                 else
                     lo -= offset_0;
 
-                res = ( uint ) ( res * 0x100u + 0x10u * hi + lo );
+                res = res * 0x100u + 0x10u * hi + lo;
             }
             return res;
         }

@@ -50,7 +50,7 @@ namespace Obtarel.Conversion
         {
             // No widening is needed here because every shift stays below 32 and the result fits
             // the int the bytes promote to. Bytes 0xFF 0xFF 0xFF 0xFF read as -1.
-            return (Int32)((arr[offset + 0] << 0) | (arr[offset + 1] << 8) | (arr[offset + 2] << 16) | (arr[offset + 3] << 24));
+            return (arr[offset + 0] << 0) | (arr[offset + 1] << 8) | (arr[offset + 2] << 16) | (arr[offset + 3] << 24);
         }
 
         /// <exclude />
@@ -132,7 +132,7 @@ namespace Obtarel.Conversion
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static Int32 ToInt32(IIndexable<Byte> arr, int offset)
         {
-            return (Int32)((arr[offset + 0] << 0) | (arr[offset + 1] << 8) | (arr[offset + 2] << 16) | (arr[offset + 3] << 24));
+            return (arr[offset + 0] << 0) | (arr[offset + 1] << 8) | (arr[offset + 2] << 16) | (arr[offset + 3] << 24);
         }
 
         /// <exclude />
