@@ -272,8 +272,7 @@ namespace Obtarel {
                 {
                     value |= RawToIntValueUnsignedMask;
                 }
-                var retVal = (Int32)value;
-                return retVal;
+                return (Int32)value;
             }
         }
 

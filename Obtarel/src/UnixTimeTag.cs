@@ -21,23 +21,20 @@ namespace Obtarel
 			uint ms = 0 )
 		{
 			var unixDateTag = new UnixTimeTag( seconds: unixTime, ms: ms );
-			var result = unixDateTag.ToDateTime( DateTimeKind.Utc );
-			return result;
+			return unixDateTag.ToDateTime( DateTimeKind.Utc );
 		}
 
 		public static uint DateTimeUTCToUnixTimeNoMs( DateTime datetime )
 		{
 			var unixTimeTag = new UnixTimeTag( datetime );
 			// The uint cast keeps no fractional seconds.
-			var result = ( uint )unixTimeTag.Value;
-			return result;
+			return ( uint )unixTimeTag.Value;
 		}
 
 		public static uint DateTimeUTCToUnixTimeNoMs( long ticks )
 		{
 			var unixTimeTag = new UnixTimeTag( ticks.ToDateTimeUtc() );
-			var result = ( uint )unixTimeTag.Value;
-			return result;
+			return ( uint )unixTimeTag.Value;
 		}
 
 		public UnixTimeTag( DateTime dateTime )

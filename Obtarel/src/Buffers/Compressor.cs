@@ -50,8 +50,7 @@ namespace Obtarel.Buffers
             if (wordShuffleWidth != null) data = WordShuffleEncoder(data, wordShuffleWidth.Value);
             // The int.MaxValue passed here is the length argument; the wrapped output records the
             // original size so Unwrap can restore it.
-            byte[] compressedBytes = LZ4Codec.Wrap(data, 0, int.MaxValue);
-            return compressedBytes;
+            return LZ4Codec.Wrap(data, 0, int.MaxValue);
         }
 
         public static byte[] UncompressBinaryLZ4(byte[] data, int? wordShuffleWidth = null)

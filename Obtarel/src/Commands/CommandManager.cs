@@ -403,15 +403,13 @@ namespace Obtarel.Commands
         {
             // Trim removes whitespace left at either end of the formatted text, for example when
             // the inserted name is empty.
-            string t = Resources.UndoMenuText.FormatWith(txt).Trim();
-            return t;
+            return Resources.UndoMenuText.FormatWith(txt).Trim();
         }
 
         private string GetLocalizedRedoText(string txt)
         {
             // Uses the same formatting as the undo text, with the redo menu resource.
-            string t = Resources.RedoMenuText.FormatWith(txt).Trim();
-            return t;
+            return Resources.RedoMenuText.FormatWith(txt).Trim();
         }
     }
 }

@@ -49,8 +49,7 @@ namespace Obtarel.Threading
 	{
 		public static ProducerWrapper<T> Create<T>(IProducer<T> parent, Func<T, T> processFn)
 		{
-			var pw = new ProducerWrapper<T>(parent, processFn);
-			return pw;
+			return new ProducerWrapper<T>(parent, processFn);
 		}
 	}
 }
