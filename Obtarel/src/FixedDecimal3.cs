@@ -207,9 +207,9 @@ namespace Obtarel {
             }
 
             // Checked before scaling so that the Int32 cast below cannot overflow.
-            if (value < -268_435.455m || value > 268_435.455m)
+            if (value < MinValueDecimal || value > MaxValueDecimal)
             {
-                throw new ArgumentOutOfRangeException(ObjectExt.FormatWith("Value must be between {0:0.000} and {1:0.000}", new object[] { -268_435.455m, 268_435.455m }));
+                throw new ArgumentOutOfRangeException(ObjectExt.FormatWith("Value must be between {0:0.000} and {1:0.000}", new object[] { MinValueDecimal, MaxValueDecimal }));
             }
             // Math.Round on decimal rounds half to even: 1.2345 gives 1234 and 1.2355 gives 1236.
             var fixed3dpInteger = (Int32)Math.Round(value * 1000m);
