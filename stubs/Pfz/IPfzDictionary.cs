@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Pfz library (not served): the dictionary interfaces that 004's
+ * Stand-in for the Pfz library (not served): the dictionary interfaces that Obtarel's
  * IThreadSafeDictionary fragments derive from.
  */
 using System;
