@@ -248,8 +248,8 @@ namespace Obtarel
         {
             for (; ; ) // loop blocks
             {
-                var num = right - left + 1;
-                if (num <= _insertionSortThreshhold) // Just so we know where our limit is
+                var count = right - left + 1;
+                if (count <= _insertionSortThreshhold) // Just so we know where our limit is
                 {
                     // Ranges this small are left to the final insertion sort
                     return;
@@ -257,94 +257,94 @@ namespace Obtarel
                 if (--depthLimit == 0) // Minus each time we recurse. If we've reached our limit...
                 {
                     // ...just coalesce into a single REAL SORT (heapsort avoids worst case)
-                    InnerHeapsort(left, num);
+                    InnerHeapsort(left, count);
                     return;
                 }
                 // Five sample positions: left, mid minus a quarter, mid, mid plus a quarter, and
-                // right. With left 0 and right 99, num is 100 and the samples are 0, 24, 49, 74
+                // right. With left 0 and right 99, count is 100 and the samples are 0, 24, 49, 74
                 // and 99.
-                var num2 = num >> 2;
-                var num3 = left + right >> 1;
-                var num4 = num3 - num2;
-                var num5 = num3 + num2;
+                var quarter = count >> 2;
+                var middle = left + right >> 1;
+                var sampleBelow = middle - quarter;
+                var sampleAbove = middle + quarter;
                 // These seven compare-and-swap steps leave the median of the five samples at left,
-                // where it serves as the pivot. For example, values 5,1,4,2,3 at positions num4,
-                // num3, num5, right, left end with 3 at left.
-                if (_compare(num4, num3) > 0) _swap(num4, num3); // 1 Compare, maybe swap
-                if (_compare(num5, right) > 0) _swap(num5, right);
-                if (_compare(num4, num5) > 0) _swap(num4, num5);
-                if (_compare(num3, right) > 0) _swap(num3, right);
-                if (_compare(num3, left) > 0) _swap(num3, left);
-                if (_compare(left, num5) > 0) _swap(left, num5);
-                if (_compare(num3, left) > 0) _swap(num3, left);
-                // Three-way partition against the pivot at left. num6 is the next slot for items
+                // where it serves as the pivot. For example, values 5,1,4,2,3 at positions sampleBelow,
+                // middle, sampleAbove, right, left end with 3 at left.
+                if (_compare(sampleBelow, middle) > 0) _swap(sampleBelow, middle); // 1 Compare, maybe swap
+                if (_compare(sampleAbove, right) > 0) _swap(sampleAbove, right);
+                if (_compare(sampleBelow, sampleAbove) > 0) _swap(sampleBelow, sampleAbove);
+                if (_compare(middle, right) > 0) _swap(middle, right);
+                if (_compare(middle, left) > 0) _swap(middle, left);
+                if (_compare(left, sampleAbove) > 0) _swap(left, sampleAbove);
+                if (_compare(middle, left) > 0) _swap(middle, left);
+                // Three-way partition against the pivot at left. leftEqualEnd is the next slot for items
                 // equal to the pivot on the left; it starts at left + 1 because the pivot itself
-                // counts. num8 is the matching slot on the right, and num7 and num9 are the scans
+                // counts. rightEqualStart is the matching slot on the right, and lowScan and highScan are the scans
                 // moving inward.
-                var num6 = left + 1;
-                var num7 = num6;
-                var num8 = right;
-                var num9 = num8;
+                var leftEqualEnd = left + 1;
+                var lowScan = leftEqualEnd;
+                var rightEqualStart = right;
+                var highScan = rightEqualStart;
                 for (; ; )
                 {
-                    while (num7 <= num9)
+                    while (lowScan <= highScan)
                     {
-                        var cmp = _compare(num7, left);
+                        var cmp = _compare(lowScan, left);
                         if (cmp > 0)
                             break;
                         // Equal items are parked at the outer edges so they can later be moved
                         // into the middle and excluded from both recursive ranges.
                         if (cmp == 0)
-                            _swap(num6++, num7);
-                        ++num7;
+                            _swap(leftEqualEnd++, lowScan);
+                        ++lowScan;
                     }
-                    while (num9 >= num7)
+                    while (highScan >= lowScan)
                     {
-                        var cmp = _compare(num9, left);
+                        var cmp = _compare(highScan, left);
                         if (cmp < 0)
                             break;
                         if (cmp == 0)
-                            _swap(num8--, num9);
-                        --num9;
+                            _swap(rightEqualStart--, highScan);
+                        --highScan;
                     }
-                    if (num7 > num9)
+                    if (lowScan > highScan)
                         break;
-                    // num7 holds an item greater than the pivot and num9 one that is less, so
+                    // lowScan holds an item greater than the pivot and highScan one that is less, so
                     // swapping them puts both on their proper side.
-                    _swap(num7++, num9--);
+                    _swap(lowScan++, highScan--);
                 }
-                // num6 passes right only when every item compared equal to the pivot; the whole
+                // leftEqualEnd passes right only when every item compared equal to the pivot; the whole
                 // range is then sorted.
-                if (num6 <= right)
+                if (leftEqualEnd <= right)
                 {
-                    // num10 counts the items less than the pivot and num11 the left equal block,
+                    // lessCount counts the items less than the pivot and leftEqualCount the left equal block,
                     // which is at least one because it includes the pivot. Swapping the shorter of
-                    // the two lengths moves the equal block to sit just below num7.
-                    var num10 = num7 - num6;
-                    var num11 = num6 - left;
-                    var num12 = (num11 < num10 ? num11 : num10);
-                    var num13 = left;
+                    // the two lengths moves the equal block to sit just below lowScan.
+                    var lessCount = lowScan - leftEqualEnd;
+                    var leftEqualCount = leftEqualEnd - left;
+                    var swapCount = (leftEqualCount < lessCount ? leftEqualCount : lessCount);
+                    var swapIndex = left;
                     do
                     {
-                        _swap(num13++, --num7);
-                        --num12;
-                    } while (num12 > 0);
-                    InnerSortSmallPartition(depthLimit, left, left + num10 - 1);
-                    // num15 counts the items greater than the pivot and num16 the right equal
+                        _swap(swapIndex++, --lowScan);
+                        --swapCount;
+                    } while (swapCount > 0);
+                    InnerSortSmallPartition(depthLimit, left, left + lessCount - 1);
+                    // greaterCount counts the items greater than the pivot and rightEqualCount the right equal
                     // block. The swaps move the greater items to the end of the range, with the
                     // equal items just before them.
-                    var num15 = num8 - num9;
-                    var num16 = right - num8;
-                    num12 = (num16 < num15 ? num16 : num15);
-                    num13 = right;
-                    while (num12 > 0)
+                    var greaterCount = rightEqualStart - highScan;
+                    var rightEqualCount = right - rightEqualStart;
+                    swapCount = (rightEqualCount < greaterCount ? rightEqualCount : greaterCount);
+                    swapIndex = right;
+                    while (swapCount > 0)
                     {
-                        _swap(num13--, ++num9);
-                        --num12;
+                        _swap(swapIndex--, ++highScan);
+                        --swapCount;
                     }
                     // Continues with only the greater items; the equal items between the two sides
                     // are already in their final place.
-                    left = right - num15 + 1;
+                    left = right - greaterCount + 1;
                     continue;
                 }
                 return;
@@ -359,109 +359,109 @@ namespace Obtarel
             // See InnerSortSmallPartition.
             for (; ; ) // loop blocks!
             {
-                var num = right - left + 1;
+                var count = right - left + 1;
                 if (--depthLimit == 0)
                 {
-                    InnerHeapsort(left, num);
+                    InnerHeapsort(left, count);
                     return;
                 }
                 // Nine samples spaced an eighth apart. With left 0 and right 99999 they are 0,
                 // 12499, 24999, 37499, 49999, 62499, 74999, 87499 and 99999.
-                var num2 = num >> 3;
-                var num3 = left + right >> 1;
-                var num4 = num3 - num2;
-                var num5 = num4 - num2;
-                var num6 = num3 + num2;
-                var num7 = num6 + num2;
-                var num8 = num5 - num2;
-                var num9 = num7 + num2;
+                var eighth = count >> 3;
+                var middle = left + right >> 1;
+                var sampleBelow1 = middle - eighth;
+                var sampleBelow2 = sampleBelow1 - eighth;
+                var sampleAbove1 = middle + eighth;
+                var sampleAbove2 = sampleAbove1 + eighth;
+                var sampleBelow3 = sampleBelow2 - eighth;
+                var sampleAbove3 = sampleAbove2 + eighth;
                 // These nineteen compare-and-swap steps pick the pivot from the nine samples and
                 // leave it at left; the partition below then proceeds exactly as in the small
                 // version.
-                if (_compare(num8, num5) > 0) _swap(num8, num5);
-                if (_compare(left, num6) > 0) _swap(left, num6);
-                if (_compare(num9, right) > 0) _swap(num9, right);
-                if (_compare(num3, num8) > 0) _swap(num3, num8);
-                if (_compare(num4, left) > 0) _swap(num4, left);
-                if (_compare(num7, num9) > 0) _swap(num7, num9);
-                if (_compare(num8, num5) > 0) _swap(num8, num5);
-                if (_compare(left, num6) > 0) _swap(left, num6);
-                if (_compare(num9, right) > 0) _swap(num9, right);
-                if (_compare(num3, num4) > 0) _swap(num3, num4);
-                if (_compare(num6, right) > 0) _swap(num6, right);
-                if (_compare(left, num9) > 0) _swap(left, num9);
-                if (_compare(num4, num7) > 0) _swap(num4, num7);
-                if (_compare(num8, left) > 0) _swap(num8, left);
-                if (_compare(num5, num6) > 0) _swap(num5, num6);
-                if (_compare(left, num9) > 0) _swap(left, num9);
-                if (_compare(left, num5) > 0) _swap(left, num5);
-                if (_compare(num7, left) > 0) _swap(num7, left);
-                if (_compare(left, num5) > 0) _swap(left, num5);
-                var num10 = left + 1;
-                var num11 = num10;
-                var num12 = right;
-                var num13 = num12;
+                if (_compare(sampleBelow3, sampleBelow2) > 0) _swap(sampleBelow3, sampleBelow2);
+                if (_compare(left, sampleAbove1) > 0) _swap(left, sampleAbove1);
+                if (_compare(sampleAbove3, right) > 0) _swap(sampleAbove3, right);
+                if (_compare(middle, sampleBelow3) > 0) _swap(middle, sampleBelow3);
+                if (_compare(sampleBelow1, left) > 0) _swap(sampleBelow1, left);
+                if (_compare(sampleAbove2, sampleAbove3) > 0) _swap(sampleAbove2, sampleAbove3);
+                if (_compare(sampleBelow3, sampleBelow2) > 0) _swap(sampleBelow3, sampleBelow2);
+                if (_compare(left, sampleAbove1) > 0) _swap(left, sampleAbove1);
+                if (_compare(sampleAbove3, right) > 0) _swap(sampleAbove3, right);
+                if (_compare(middle, sampleBelow1) > 0) _swap(middle, sampleBelow1);
+                if (_compare(sampleAbove1, right) > 0) _swap(sampleAbove1, right);
+                if (_compare(left, sampleAbove3) > 0) _swap(left, sampleAbove3);
+                if (_compare(sampleBelow1, sampleAbove2) > 0) _swap(sampleBelow1, sampleAbove2);
+                if (_compare(sampleBelow3, left) > 0) _swap(sampleBelow3, left);
+                if (_compare(sampleBelow2, sampleAbove1) > 0) _swap(sampleBelow2, sampleAbove1);
+                if (_compare(left, sampleAbove3) > 0) _swap(left, sampleAbove3);
+                if (_compare(left, sampleBelow2) > 0) _swap(left, sampleBelow2);
+                if (_compare(sampleAbove2, left) > 0) _swap(sampleAbove2, left);
+                if (_compare(left, sampleBelow2) > 0) _swap(left, sampleBelow2);
+                var leftEqualEnd = left + 1;
+                var lowScan = leftEqualEnd;
+                var rightEqualStart = right;
+                var highScan = rightEqualStart;
                 for (; ; )
                 {
-                    while (num11 <= num13)
+                    while (lowScan <= highScan)
                     {
-                        var cmp = _compare(num11, left);
+                        var cmp = _compare(lowScan, left);
                         if (cmp > 0)
                             break;
                         if (cmp == 0)
-                            _swap(num10++, num11);
-                        ++num11;
+                            _swap(leftEqualEnd++, lowScan);
+                        ++lowScan;
                     }
-                    while (num13 >= num11)
+                    while (highScan >= lowScan)
                     {
-                        var cmp = _compare(num13, left);
+                        var cmp = _compare(highScan, left);
                         if (cmp < 0)
                             break;
                         if (cmp == 0)
-                            _swap(num12--, num13);
-                        --num13;
+                            _swap(rightEqualStart--, highScan);
+                        --highScan;
                     }
-                    if (num11 > num13)
+                    if (lowScan > highScan)
                         break;
-                    _swap(num11++, num13--);
+                    _swap(lowScan++, highScan--);
                 }
-                if (num10 <= right)
+                if (leftEqualEnd <= right)
                 {
-                    var num14 = num11 - num10;
-                    var num15 = num10 - left;
-                    var num16 = (num15 < num14 ? num15 : num14);
-                    var num17 = left;
+                    var lessCount = lowScan - leftEqualEnd;
+                    var leftEqualCount = leftEqualEnd - left;
+                    var swapCount = (leftEqualCount < lessCount ? leftEqualCount : lessCount);
+                    var swapIndex = left;
                     do
                     {
-                        _swap(num17++, --num11);
-                        --num16;
-                    } while (num16 > 0);
+                        _swap(swapIndex++, --lowScan);
+                        --swapCount;
+                    } while (swapCount > 0);
                     // The lesser side is sorted recursively, by whichever routine suits its size.
-                    if (num14 < _medianOfFiveThreshhold)
+                    if (lessCount < _medianOfFiveThreshhold)
                     {
-                        InnerSortSmallPartition(depthLimit, left, left + num14 - 1);
+                        InnerSortSmallPartition(depthLimit, left, left + lessCount - 1);
                     }
                     else
                     {
-                        InnerSortLargePartition(depthLimit, left, left + num14 - 1);
+                        InnerSortLargePartition(depthLimit, left, left + lessCount - 1);
                     }
-                    var num19 = num12 - num13;
-                    var num20 = right - num12;
-                    num16 = (num20 < num19 ? num20 : num19);
-                    num17 = right;
-                    while (num16 > 0)
+                    var greaterCount = rightEqualStart - highScan;
+                    var rightEqualCount = right - rightEqualStart;
+                    swapCount = (rightEqualCount < greaterCount ? rightEqualCount : greaterCount);
+                    swapIndex = right;
+                    while (swapCount > 0)
                     {
-                        _swap(num17--, ++num13);
-                        --num16;
+                        _swap(swapIndex--, ++highScan);
+                        --swapCount;
                     }
                     // A greater side below the threshold is finished by the small routine;
                     // otherwise the loop goes on with the large routine.
-                    if (num19 < _medianOfFiveThreshhold)
+                    if (greaterCount < _medianOfFiveThreshhold)
                     {
-                        InnerSortSmallPartition(depthLimit, right - num19 + 1, right);
+                        InnerSortSmallPartition(depthLimit, right - greaterCount + 1, right);
                         return;
                     }
-                    left = right - num19 + 1;
+                    left = right - greaterCount + 1;
                 }
                 else
                 {
