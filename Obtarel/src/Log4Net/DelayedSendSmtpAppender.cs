@@ -39,7 +39,7 @@ namespace Obtarel.Log4Net
       base.Append(loggingEvent);
       bool isError = loggingEvent.Level >= Level.Error || ShouldTreatMessageAsError(loggingEvent.RenderedMessage);
       if (isError && Interlocked.Exchange(ref _sendPending, 1) == 0)
-        _sendTimer.Change(TimeSpan.FromSeconds(SendDelaySeconds), TimeSpan.FromMilliseconds(-1));
+        _sendTimer.Change(TimeSpan.FromSeconds(SendDelaySeconds), Timeout.InfiniteTimeSpan);
     }
 
     protected override void SendBuffer(LoggingEvent[] events)

@@ -32,7 +32,7 @@ namespace Obtarel.Timers
     private WatchdogTimer(int watchdogTimeInMs)
     {
       _watchdogTimeMs = watchdogTimeInMs;
-      _checkTimer = new System.Threading.Timer(CheckTimer_Elapsed, null, -1, -1);
+      _checkTimer = new System.Threading.Timer(CheckTimer_Elapsed, null, Timeout.Infinite, Timeout.Infinite);
       
       Log.Info("Watchdog timer: created with ", watchdogTimeInMs, " ms timeout");
     }
@@ -51,7 +51,7 @@ namespace Obtarel.Timers
 
     public void Reset()
     {
-      _checkTimer.Change(WatchdogTimeMs, -1);
+      _checkTimer.Change(WatchdogTimeMs, Timeout.Infinite);
       Log.Debug("Timer reset to ", WatchdogTimeMs, " ms");
     }
 
@@ -66,7 +66,7 @@ namespace Obtarel.Timers
       try
       {
         Log.Debug("Stopping");
-        _checkTimer.Change(-1, -1);
+        _checkTimer.Change(Timeout.Infinite, Timeout.Infinite);
       }
       catch (Exception ex)
       {
