@@ -69,7 +69,7 @@ namespace Obtarel.WinForms.Controls
         /// True for any value of 2 or more, covering either transfer direction, alone or combined
         /// with Connected.
         /// </summary>
-        private bool ShouldAnimate => (int)_status >= ((int)LinkStatus.TransferringLeft);
+        private bool ShouldAnimate => _status >= LinkStatus.TransferringLeft;
 
         public LinkStatus Status
         {
@@ -95,8 +95,8 @@ namespace Obtarel.WinForms.Controls
             const int frameWidth = 8;
             var rect = ClientRectangle;
 
-            var color = !Enabled ? SystemColors.GrayText : (int) Status == (int) LinkStatus.Disconnected ? Color.DarkRed : Color.DarkGreen;
-            var brushDark = !Enabled ? SystemBrushes.GrayText : (int) Status == (int)LinkStatus.Disconnected ? Brushes.DarkRed : Brushes.DarkGreen;
+            var color = !Enabled ? SystemColors.GrayText : Status == LinkStatus.Disconnected ? Color.DarkRed : Color.DarkGreen;
+            var brushDark = !Enabled ? SystemBrushes.GrayText : Status == LinkStatus.Disconnected ? Brushes.DarkRed : Brushes.DarkGreen;
             var brushLight = Brushes.MediumSeaGreen;
             var brushLightest = Brushes.LightGreen;
 
@@ -133,7 +133,7 @@ namespace Obtarel.WinForms.Controls
                 }
             }
 
-            if ((int)Status == (int)LinkStatus.Disconnected)
+            if (Status == LinkStatus.Disconnected)
             {
                 var bmp = Resource.Delete_48;
                 e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;

@@ -30,8 +30,8 @@ namespace Obtarel.Connections.Ports.UdpClientPort
          var ioc = (uint)SIO_UDP_CONNRESET;
          // Clearing then setting the IN and VENDOR bits leaves the code as written, plus the low
          // value 12, passed to IOControl as a signed int.
-         ioc &= ~((uint)IOC_VENDOR | (uint)IOC_IN);
-         ioc |= (uint)IOC_IN | (uint)IOC_VENDOR | 12;
+         ioc &= ~((uint)IOC_VENDOR | IOC_IN);
+         ioc |= IOC_IN | (uint)IOC_VENDOR | 12;
 
          // A single false byte disables the reset reporting; it must run before Bind so the bound
          // socket never surfaces those resets. The control code exists on Windows only.
@@ -74,8 +74,8 @@ namespace Obtarel.Connections.Ports.UdpClientPort
          var IOC_IN            = 0x80000000;
          var IOC_VENDOR        = 0x18000000;
          var ioc               = (uint)SIO_UDP_CONNRESET;
-         ioc &= ~((uint)IOC_VENDOR | (uint)IOC_IN);
-         ioc |= (uint)IOC_IN | (uint)IOC_VENDOR | 12;
+         ioc &= ~((uint)IOC_VENDOR | IOC_IN);
+         ioc |= IOC_IN | (uint)IOC_VENDOR | 12;
 
          if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             udp.Client.IOControl
