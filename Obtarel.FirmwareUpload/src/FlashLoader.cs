@@ -272,12 +272,12 @@ namespace Obtarel.FirmwareUpload
                 const int pageSize = 256;
                 // Only data inside the internal range is written here; if nothing falls in it, the
                 // internal phase is skipped.
-                var flsdata = fdata.FilterByAddress(_settings.InternalRange.Start, _settings.InternalRange.End);
-                if (flsdata.Regions.Count > 0)
+                var internalData = fdata.FilterByAddress(_settings.InternalRange.Start, _settings.InternalRange.End);
+                if (internalData.Regions.Count > 0)
                 {
-                    _map.SetMapBounds(_settings.InternalRange.Start, flsdata.Regions[flsdata.Regions.Count - 1].EndAddress, pageSize);
-                    _map.DrawRegionsAsDirty(flsdata.Regions.ToArray());
-                    foreach (var region in flsdata.Regions)
+                    _map.SetMapBounds(_settings.InternalRange.Start, internalData.Regions[internalData.Regions.Count - 1].EndAddress, pageSize);
+                    _map.DrawRegionsAsDirty(internalData.Regions.ToArray());
+                    foreach (var region in internalData.Regions)
                     {
                         // The page index is counted from the range start: a region 512 bytes past
                         // the start is page 2. It is sent as a ushort.
@@ -302,12 +302,12 @@ namespace Obtarel.FirmwareUpload
                 }
                 // Repeats the internal phase for the external range, with a lowercase 'p' as the
                 // write command.
-                var flsdataX = fdata.FilterByAddress(_settings.ExternalRange.Start, _settings.ExternalRange.End);
-                if (flsdataX.Regions.Count > 0)
+                var externalData = fdata.FilterByAddress(_settings.ExternalRange.Start, _settings.ExternalRange.End);
+                if (externalData.Regions.Count > 0)
                 {
-                    _map.SetMapBounds(_settings.ExternalRange.Start, flsdataX.Regions[flsdataX.Regions.Count - 1].EndAddress, pageSize);
-                    _map.DrawRegionsAsDirty(flsdataX.Regions.ToArray());
-                    foreach (var region in flsdataX.Regions)
+                    _map.SetMapBounds(_settings.ExternalRange.Start, externalData.Regions[externalData.Regions.Count - 1].EndAddress, pageSize);
+                    _map.DrawRegionsAsDirty(externalData.Regions.ToArray());
+                    foreach (var region in externalData.Regions)
                     {
                         // The external ranges shown span at most 6291456 bytes, which is 24576
                         // pages and fits in the ushort sent.

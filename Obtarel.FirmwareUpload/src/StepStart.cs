@@ -288,7 +288,7 @@ namespace Obtarel.FirmwareUpload
             {
                 Log.Info("Opening {0} port {1} at {2} baud".FormatWith(portType, portName, baudRate));
 
-                IPort ipo = null;
+                IPort rawPort = null;
                 switch (portType)
                 {
                     case PortType.Serial:
@@ -297,7 +297,7 @@ namespace Obtarel.FirmwareUpload
                             PortName = portName,
                             BaudRate = Convert.ToInt32(baudRate)
                         };
-                        ipo = new Obtarel.Connections.Ports.Serial.Port(sconfig);
+                        rawPort = new Obtarel.Connections.Ports.Serial.Port(sconfig);
                         break;
                     case PortType.Ftdi:
                         var fconfig = new Obtarel.Connections.Ports.Ftdi.Configuration
@@ -309,7 +309,7 @@ namespace Obtarel.FirmwareUpload
                             ReadTimeout = SettingsHelper<Settings>.Current.FtdiReadTimeout,
                             WriteTimeout = SettingsHelper<Settings>.Current.FtdiWriteTimeout
                         };
-                        ipo = new Obtarel.Connections.Ports.Ftdi.Port(fconfig);
+                        rawPort = new Obtarel.Connections.Ports.Ftdi.Port(fconfig);
                         break;
                     default:
                         // Any other type, such as ICL_1Ch, lands in the catch below and is
@@ -317,7 +317,7 @@ namespace Obtarel.FirmwareUpload
                         throw new NotImplementedException("Unsupported port type: " + portType);
                 }
 
-                var port = PortNotifier.CreateNotifierFor(ipo, 1);
+                var port = PortNotifier.CreateNotifierFor(rawPort, 1);
                 // A null notifier is turned into an exception so it follows the same error path.
                 if (port == null)
                     throw new Exception(Properties.Resources.CannotStartLoader + ": Could not initialize port '" + portName.Coalesce() + "'");

@@ -28,11 +28,11 @@ public class ReflectionStateMenuItemManager : StateMenuItemManager
 
 	private void EnableOrDisableItems()
 	{
-		bool flag = (bool)PropertyAccessorCache.GetValue(base.OptionsInstance, _propertyEnabledName);
+		bool enabled = (bool)PropertyAccessorCache.GetValue(base.OptionsInstance, _propertyEnabledName);
 		ToolStripItem[] toolStripItems = base.ToolStripItems.ToArray();
 		for (int i = 0; i < toolStripItems.Length; i++)
 		{
-			toolStripItems[i].Enabled = flag;
+			toolStripItems[i].Enabled = enabled;
 		}
 	}
 

@@ -105,7 +105,7 @@ namespace Obtarel.WinForms.Components
 
 		protected virtual void UpdateMenuState()
 		{
-			var ios = IsStateOn;
+			var isStateOn = IsStateOn;
 
 			// Items other than ToolStripMenuItem and ToolStripButton are left unchanged.
 			foreach (var toolStripItem in ToolStripItems)
@@ -113,14 +113,14 @@ namespace Obtarel.WinForms.Components
 				var menuItem = toolStripItem as ToolStripMenuItem;
 				if (menuItem != null)
 				{
-					menuItem.Checked = ios;
+					menuItem.Checked = isStateOn;
 				}
 				else
 				{
 					var button = toolStripItem as ToolStripButton;
 					if (button != null)
 					{
-						button.Checked = ios;
+						button.Checked = isStateOn;
 					}
 				}
 			}

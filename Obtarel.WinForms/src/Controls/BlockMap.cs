@@ -278,31 +278,31 @@ namespace Obtarel.WinForms.Controls
 				base.OnMouseMove(e);
 				return;
 			}
-			uint ui = (uint) idx;
+			uint hoveredIdx = (uint) idx;
 			// _previousHoveredIdx starts at 0, so the first move onto counter 0 counts as
 			// unchanged and sets no text.
-			if (ui == _previousHoveredIdx)
+			if (hoveredIdx == _previousHoveredIdx)
 			{
 				base.OnMouseMove(e);
 				return;
 			}
-			_previousHoveredIdx = ui;
+			_previousHoveredIdx = hoveredIdx;
 			this._text = "";
 
 			// The last matching range is tried first, so moving within one range skips scanning
 			// GetRangesImage.
-			if (_previousRange != null && _previousRange.Range.Start <= ui && _previousRange.Range.End >= ui)
+			if (_previousRange != null && _previousRange.Range.Start <= hoveredIdx && _previousRange.Range.End >= hoveredIdx)
 			{
-				this._text = GetDescription(_previousRange, ui);
+				this._text = GetDescription(_previousRange, hoveredIdx);
 			}
 			else
 			{
 				_previousRange = null;
 				foreach (var item in MapView.GetRangesImage())
 				{
-					if (item.Range.Start <= ui && item.Range.End >= ui)
+					if (item.Range.Start <= hoveredIdx && item.Range.End >= hoveredIdx)
 					{
-						this._text = GetDescription(item, ui);
+						this._text = GetDescription(item, hoveredIdx);
 						_previousRange = item;
 						break;
 					}
@@ -311,7 +311,7 @@ namespace Obtarel.WinForms.Controls
 				{
 					// With no covering range the renderer still describes the block, receiving the
 					// Coalesce result for null.
-					this._text = GetDescription(null, ui);
+					this._text = GetDescription(null, hoveredIdx);
 				}
 			}
 
@@ -382,15 +382,15 @@ namespace Obtarel.WinForms.Controls
 						}
 				}
 
-				var bb = _previousHoveredIdx;
+				var hoveredOffset = _previousHoveredIdx;
 
 				// A hovered index of 0 is never framed.
 				if (_previousHoveredIdx > 0 && range.Contains(_previousHoveredIdx))
 				{
-					bb -= range.Start;
-					var y = (int) ((long) bb/blocksPerRow);
+					hoveredOffset -= range.Start;
+					var y = (int) ((long) hoveredOffset/blocksPerRow);
 					var iposY = (y * _blockRect.Height);
-					var x = (int) ((long) bb%blocksPerRow);
+					var x = (int) ((long) hoveredOffset%blocksPerRow);
 					var iposX = (x * _blockRect.Width);
 
 					// Draws a black 2-px frame one pixel outside the block, then a salmon 2-px

@@ -102,7 +102,7 @@ namespace Obtarel.WinForms.Controls
         {
             var rect = DisplayRectangle;
             // draw background
-            var rand = new RectangleF(rect.Left, rect.Top, rect.Width, rect.Height);
+            var rectF = new RectangleF(rect.Left, rect.Top, rect.Width, rect.Height);
             using (var brush = new SolidBrush(BackColor))
                 e.Graphics.FillRectangle(brush, rect);
 
@@ -116,11 +116,11 @@ namespace Obtarel.WinForms.Controls
 
             // Outlines the filled bar with a one-pixel dark line, one pixel shorter than the
             // control so the bottom edge stays inside it.
-            e.Graphics.DrawRectangle(SystemPens.ControlDark, rand.X,rand.Y,barSize,rand.Height - 1);
+            e.Graphics.DrawRectangle(SystemPens.ControlDark, rectF.X,rectF.Y,barSize,rectF.Height - 1);
 
             // The border is drawn after the bar so it stays visible over the bar's edges.
             using (var pen = new Pen(BorderColor, 1))
-                e.Graphics.DrawRectangle(pen, rand.X, rand.Y, rand.Width-1, rand.Height-1);
+                e.Graphics.DrawRectangle(pen, rectF.X, rectF.Y, rectF.Width-1, rectF.Height-1);
             // Text is centred both ways over the whole client rectangle in the system text colour,
             // regardless of ForeColor.
             if (!Text.IsNullOrEmpty())
@@ -131,7 +131,7 @@ namespace Obtarel.WinForms.Controls
                     LineAlignment = StringAlignment.Center
                 })
                 using (Brush b = new SolidBrush(SystemColors.ControlText))
-                    e.Graphics.DrawString(Text ?? "", Font, b, rand, sf);
+                    e.Graphics.DrawString(Text ?? "", Font, b, rectF, sf);
             }
 
         }
