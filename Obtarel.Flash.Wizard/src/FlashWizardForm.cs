@@ -55,16 +55,16 @@ namespace Obtarel.Flash.Wizard
             }
         }
 
-        private void AttachHandlers(IWizardStep _currentStep)
+        private void AttachHandlers(IWizardStep step)
         {
-            _currentStep.ButtonsChanged += _currentStep_ButtonsChanged;
-            _currentStep.StepChanged += _currentStep_StepChanged;
+            step.ButtonsChanged += _currentStep_ButtonsChanged;
+            step.StepChanged += _currentStep_StepChanged;
         }
 
-        private void DetachHandlers(IWizardStep _currentStep)
+        private void DetachHandlers(IWizardStep step)
         {
-            _currentStep.ButtonsChanged -= _currentStep_ButtonsChanged;
-            _currentStep.StepChanged -= _currentStep_StepChanged;
+            step.ButtonsChanged -= _currentStep_ButtonsChanged;
+            step.StepChanged -= _currentStep_StepChanged;
         }
 
         private void _currentStep_StepChanged(object sender, WizardStepEventArgs e)
