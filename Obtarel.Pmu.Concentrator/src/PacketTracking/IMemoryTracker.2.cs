@@ -1,7 +1,0 @@
-namespace Obtarel.Pmu.Concentrator.PacketTracking
-{
-    public interface IMemoryTracker
-    {
-        void Reset();
-    }
-}
