@@ -1014,26 +1014,26 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
             {
                 // Modem envelopes are limited to 512 bytes for greetings and 8192 bytes for
                 // frames.
-                PmuProperties lol = PmuProperties.ObtarelLinkPmu | PmuProperties.Miomir;
+                PmuProperties modemPmuProperties = PmuProperties.ObtarelLinkPmu | PmuProperties.Miomir;
 
                 tempParser.AddParser(new BinaryParserWrapper<IPmuStateInfo>(
                     new HelloObtarelLinkMessageParser(),
                     HelloObtarelLinkMessageParser.ObtarelLinkWrapperCookie, 512, null));
 
                 tempParser.AddParser(new BinaryParserWrapper<IPmuStateInfo>(
-                    new HelloMessageWithSerialAndCrcParser(lol),
+                    new HelloMessageWithSerialAndCrcParser(modemPmuProperties),
                     HelloObtarelLinkMessageParser.ObtarelLinkWrapperCookie, 512, null));
 
                 tempParser.AddParser(new BinaryParserWrapper<IRawPacket>(
-                    new DataFrameV4CollectionParser(new ParserHeaderOptions { DeviceTypeOverride = lol }),
+                    new DataFrameV4CollectionParser(new ParserHeaderOptions { DeviceTypeOverride = modemPmuProperties }),
                     HelloObtarelLinkMessageParser.ObtarelLinkWrapperCookie, 8192, null));
 
                 tempParser.AddParser(new BinaryParserWrapper<IRawPacket>(new DataFrameV3CollectionParser(
-                    new ParserHeaderOptions { DeviceTypeOverride = lol }),
+                    new ParserHeaderOptions { DeviceTypeOverride = modemPmuProperties }),
                     HelloObtarelLinkMessageParser.ObtarelLinkWrapperCookie, 8192, null));
 
                 tempParser.AddParser(new BinaryParserWrapper<IRawPacket>(new DataFrameV2_695CollectionParser(
-                        new ParserHeaderOptions { DeviceTypeOverride = lol }),
+                        new ParserHeaderOptions { DeviceTypeOverride = modemPmuProperties }),
                     HelloObtarelLinkMessageParser.ObtarelLinkWrapperCookie, 8192, null));
             }
 

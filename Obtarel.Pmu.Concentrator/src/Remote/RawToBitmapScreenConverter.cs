@@ -30,11 +30,11 @@ namespace Obtarel.Pmu.Concentrator.Remote
 
           // GetBuffer returns the backing array, which can be longer than the stream, so the copy
           // lands in the header-plus-pixels image just saved.
-          var bugger = ms.GetBuffer(); // get internal byte array
-          Array.Copy(converted, 0, bugger, 0x3E, rawScreen.Data.Length); // copy data to the byte array
+          var buffer = ms.GetBuffer(); // get internal byte array
+          Array.Copy(converted, 0, buffer, 0x3E, rawScreen.Data.Length); // copy data to the byte array
 
           // Left undisposed because a GDI+ Bitmap needs its source stream for its whole lifetime.
-          var mss = new MemoryStream(bugger); // create memory stream from created bitmap 
+          var mss = new MemoryStream(buffer); // create memory stream from created bitmap 
           bmp = new Bitmap(mss); // create from memory stream
         }
       }
