@@ -664,8 +664,7 @@ namespace Obtarel.Pmu.Concentrator
                 }
             }
 
-            var returnMe = new CurrentSpeedState(new Fps(fps));
-            return returnMe;
+            return new CurrentSpeedState(new Fps(fps));
         }
 
         SdCardStatus CreateSdCardStatus(int id)

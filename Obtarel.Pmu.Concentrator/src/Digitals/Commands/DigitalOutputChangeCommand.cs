@@ -19,8 +19,7 @@ namespace Obtarel.Pmu.Concentrator.Digitals.Commands
         private static char[] InitSwitchStates()
         {
             // Indexed by (int)SwitchState, in the same order as the binary flags.
-            var chars =  new []{ 'X', '0', '1'};
-            return chars;
+            return new []{ 'X', '0', '1'};
         }
 
         public static readonly SwitchState[] NoChange = new SwitchState[4];

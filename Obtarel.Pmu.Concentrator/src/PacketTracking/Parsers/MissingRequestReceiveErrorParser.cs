@@ -44,8 +44,7 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking.Parsers
 
     public override IParserResult<MissingRequestReceiveError> ParseActualData(IIndexable<byte> source)
     {
-      var result = new ParserResult<MissingRequestReceiveError>(ParserResultType.Success, new MissingRequestReceiveError(), Length);
-      return result;
+      return new ParserResult<MissingRequestReceiveError>(ParserResultType.Success, new MissingRequestReceiveError(), Length);
     }
   }
 }
