@@ -5,7 +5,7 @@
  * firmware goes as Intel HEX; rate is the live frames a second until the service asks for another; drop=N leaves every Nth
  * live packet out of the stream, for the service to ask for again; silent-after=N goes quiet after
  * N live packets on the first link, until the service's receive watchdog drops the link.
- * Or, as the device end of the config tool's (012) direct link, waiting for the tool on a TCP port:
+ * Or, as the device end of the config tool's direct link, waiting for the tool on a TCP port:
  *   mono PmuDevice.exe listen=<port> [pmu-id=1]
  */
 using System;
