@@ -689,7 +689,7 @@ namespace Obtarel.Pmu.Concentrator
         SdMemoryStatus GetSdMemoryStatus(int id)
         {
             // To avoid duplicating job for calculating this, just construct the Sd Memory Status via the packet info map's properties
-            var store = (IDataStoreInternal)CreateForPmuInternal(id); // shouldn't go very deep before it pulls from its own cached copy or database, if not in file-save
+            var store = CreateForPmuInternal(id); // shouldn't go very deep before it pulls from its own cached copy or database, if not in file-save
             var packetMap = store.PacketMap;
             var container = packetMap.PacketMapView;                
             var total = container.TotalMapRange;

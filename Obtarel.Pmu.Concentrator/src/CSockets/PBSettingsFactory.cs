@@ -436,7 +436,7 @@ namespace Obtarel.Pmu.Concentrator.CSockets
         {
             return new RuleInfo()
             {
-                PmuId = (int)r.LeftValue.PmuId,
+                PmuId = r.LeftValue.PmuId,
                 Quantity = GetPbQuantityFromNativeType(r.NativeAnalysisRuleType),
                 PhasorQuantity = GetPbPhasorQuantityFromNativeType(r.NativeAnalysisRuleType),
                 Vector = GetPbVectorFromVect((r.LeftValue as SimpleValueDefinition).VectorType)
@@ -482,8 +482,8 @@ namespace Obtarel.Pmu.Concentrator.CSockets
         {
             return new RelRuleInfo()
             {
-                LeftPmuId = (int)r.LeftValue.PmuId,
-                RightPmuId = (int)r.RightValue.PmuId,
+                LeftPmuId = r.LeftValue.PmuId,
+                RightPmuId = r.RightValue.PmuId,
                 Quantity = GetPbQuantityFromNativeType(r.NativeAnalysisRuleType),
                 PhasorQuantity = GetPbPhasorQuantityFromNativeType(r.NativeAnalysisRuleType),
                 Vector = PBVector.Positive

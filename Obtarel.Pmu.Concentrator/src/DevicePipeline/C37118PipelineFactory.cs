@@ -171,7 +171,7 @@ namespace Obtarel.Pmu.Concentrator.DevicePipeline
 		{
 			var pmuLog = new PmuLog(c.PmuId, Log);
 			pmuLog.Info("Creating input channel mgr started");
-			IDataStoreInternal pmuContextInternal = (IDataStoreInternal)_pmuDataStore.CreateForPmuInternal(c.PmuId);
+			IDataStoreInternal pmuContextInternal = _pmuDataStore.CreateForPmuInternal(c.PmuId);
 			C37118State c37118State = pmuContextInternal.GetOrCreateInstance<C37118State>();
 			C37118InputChannelsManager cim = new C37118InputChannelsManager(pmuContextInternal.GetOrCreateInstance<IPmuContextInternal>(), _settings.C37118, c,
 				CreateSerializationOptions(c), c37118State);

@@ -194,7 +194,7 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                                    TimeStarted = result.UtcTimeStarted.Ticks,
                                    TriggerSource = _source,
                                    PmuId = result.Rule.LeftValue.PmuId,
-                                   Quantity = ((SimpleValueDefinition)result.Rule.LeftValue).Quantity,
+                                   Quantity = result.Rule.LeftValue.Quantity,
                                    StartValue = result.CurrentResult.Value,
                                    Hide = hideEvent,
                                    HideInTrendView = ShouldHideEventInTrendView(result.Rule)
@@ -249,8 +249,8 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
         private bool ShouldHideEventInTrendView(AnalysisRule rule)
         {
             // ROCOF and Def events are kept out of the trend view but are still listed.
-            return ((SimpleValueDefinition)rule.LeftValue).Quantity == QuantityType.Rocof ||
-                ((SimpleValueDefinition)rule.LeftValue).Quantity == QuantityType.Def;
+            return rule.LeftValue.Quantity == QuantityType.Rocof ||
+                rule.LeftValue.Quantity == QuantityType.Def;
         }
 
         private void CreateOrUpdateEventGroup(IRepoSession session, Event evt)
@@ -445,7 +445,7 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                             Log.Error(String.Format("Invalid CSockets Id ({0}), unable to find matching rule", evt.Id));
                             return;
                         }
-                        quantity = ((SimpleValueDefinition)rule.LeftValue).Quantity;
+                        quantity = rule.LeftValue.Quantity;
                     }
 
                     var absError = Math.Abs((double)evt.MaxValue - rule.ExpectedValue);
@@ -637,8 +637,8 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
             // An event is hidden only when its first sample was flagged OutOfOrder and the rule
             // watches frequency, the source property or the status property.
             return (result.FirstResult.Flags & ProcessingFlags.OutOfOrder) == ProcessingFlags.OutOfOrder &&
-                (((SimpleValueDefinition)result.Rule.LeftValue).Quantity == QuantityType.Frequency
-                || ((SimpleValueDefinition)result.Rule.LeftValue).Property == AnalysisProperty.Source || ((SimpleValueDefinition)result.Rule.LeftValue).Property == AnalysisProperty.Status);
+                (result.Rule.LeftValue.Quantity == QuantityType.Frequency
+                || result.Rule.LeftValue.Property == AnalysisProperty.Source || result.Rule.LeftValue.Property == AnalysisProperty.Status);
         }
 
         private void LogTurnedValid(C37powerLine line, DiffEvent e)
@@ -648,7 +648,7 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
             WriteBasicEventInfo(line, e, sb);
             sb.AppendLine();
             sb.Append("Event duration: ");
-            sb.AppendLine(TimeSpan.FromTicks((long)(e.Duration ?? 0)).ToDurationString());
+            sb.AppendLine(TimeSpan.FromTicks(e.Duration ?? 0).ToDurationString());
             IssueFound(IssueType.IssueResolved, sb.ToString());
         }
 

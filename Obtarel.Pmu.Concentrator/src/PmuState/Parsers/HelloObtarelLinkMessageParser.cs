@@ -55,7 +55,7 @@ namespace Obtarel.Pmu.Concentrator.PmuState.Parsers
             // Bit 15 of the firmware word marks an unofficial build and is removed from the
             // version number. For example, 0x8012 becomes unofficial version 0x0012.
             bool isUnofficial = fwVer.AreBitsSet(0x8000);
-            fwVer = (ushort)fwVer.ClearBits(0x8000);
+            fwVer = fwVer.ClearBits(0x8000);
 
             FwVersion fw = null;
 

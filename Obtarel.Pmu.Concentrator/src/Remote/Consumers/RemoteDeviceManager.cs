@@ -93,7 +93,7 @@ namespace Obtarel.Pmu.Concentrator.Remote.Consumers
 
             Log.Info("Sending key: ", keyName);
             var keyCode = _keyboard.GetKeyByName(keyName);
-            var ksInfo = new KeyInfo { KeyCode = keyCode, ScreenCode = (ushort)_screenState.CurrentScreenNo };
+            var ksInfo = new KeyInfo { KeyCode = keyCode, ScreenCode = _screenState.CurrentScreenNo };
             _commandDispatcher.SendRequest(new KeyPressCommand(ksInfo));
             // A key press may change the screen, so the screen code is fetched again right after
             // it; the 2 second guard in RequestScreenCode still applies.
