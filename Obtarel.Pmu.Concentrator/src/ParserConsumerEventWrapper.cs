@@ -117,14 +117,14 @@ namespace Obtarel.Pmu.Concentrator
             OnFailedParsing(result, obj);
         }
 
-        void _impl_SingleParserResult(IIndexable<byte> arg1, IParserConsumer arg2, IParserResult arg3)
+        void _impl_SingleParserResult(IIndexable<byte> buffer, IParserConsumer parser, IParserResult result)
         {
-            OnSingleParserResult(arg1, arg2, arg3);
+            OnSingleParserResult(buffer, parser, result);
         }
 
-        void _impl_SuccessfullyParsed(IIndexable<byte> arg1, IParserConsumer arg2, IParserResult arg3)
+        void _impl_SuccessfullyParsed(IIndexable<byte> buffer, IParserConsumer parser, IParserResult result)
         {
-            OnSuccessfullyParsed(arg1, arg2, arg3);
+            OnSuccessfullyParsed(buffer, parser, result);
         }
 
         void _impl_SuccessfullyConsumed(ParsedItem item)
