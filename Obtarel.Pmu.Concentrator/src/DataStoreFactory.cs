@@ -747,7 +747,7 @@ namespace Obtarel.Pmu.Concentrator
                             // reported at 1,000,000,000 seconds with counter 400 gives
                             // 999,999,600. The cached map is used only if its last range ends at
                             // the database's last counter with the same offset.
-                            var timestampOffset = lastFromDb.ReportedTicks / 10000000L - lastFromDb.MessageCounter;
+                            var timestampOffset = lastFromDb.ReportedTicks / TimeSpan.TicksPerSecond - lastFromDb.MessageCounter;
                             if (lastEntry == null)
                                 log.Warn("Database is not empty, but cached map contains no packets");
                             else if (lastEntry.EndCounter != lastFromDb.MessageCounter || lastEntry.TimeToCounterDelta != timestampOffset)

@@ -436,7 +436,7 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                         // threshold crossing. Since restoring runs only once, this matters only
                         // when an external event arrives before any analysis.
                         LoadDatabaseEvents(new Range<long>(evt.FirstTimeOverThreshold.Ticks,
-                            evt.FirstTimeOverThreshold.Ticks + 10000000), session);
+                            evt.FirstTimeOverThreshold.Ticks + TimeSpan.TicksPerSecond), session);
 
                         var repo = session.GetRepo<IAnalysisRuleRepo>();
                         rule = repo.Find(evt.Id);
@@ -500,7 +500,7 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                 // counts as a repeat. The stored record is kept, and only its start moves earlier.
                 // A repeat is reported as finished.
                 var found =
-                    repo.FindByTimeRange(Range.Create(evt.TimeStarted, evt.TimeStarted + 10000000))
+                    repo.FindByTimeRange(Range.Create(evt.TimeStarted, evt.TimeStarted + TimeSpan.TicksPerSecond))
                         .Where(d => d.PmuId == evt.PmuId).ToList();
 
                 var isNew = true;
@@ -565,7 +565,7 @@ namespace Obtarel.Pmu.Concentrator.DelayedAnalysis.FrameCheck
                 var repo = session.GetRepo<IDiffEventRepo>();
                 var repoDiff = repo.GetRepoForDevices(new[] { line.LeftPmuId, line.RightPmuId });
                 var found =
-                    repoDiff.FindByTimeRange(Range.Create(evt.TimeTriggered.Ticks, evt.TimeTriggered.Ticks + 10000000))
+                    repoDiff.FindByTimeRange(Range.Create(evt.TimeTriggered.Ticks, evt.TimeTriggered.Ticks + TimeSpan.TicksPerSecond))
                         .Where(d=>d.LeftPmuId==line.LeftPmuId && d.RightPmuId==line.RightPmuId).ToList();
 
                 var isNew = true;
