@@ -57,7 +57,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 
 		public static int GetDataLengthOnly( int totalLength )
 		{
-			return totalLength - FrameSerializer.HeaderLength - 2;
+			return totalLength - FrameSerializer.HeaderLength - FrameSerializer.CrcLength;
 		}
 	}
 
@@ -110,7 +110,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 			_bodySerializer.SerializeFrameBody( output , instance , ctx );
 			
 			// Update frame size
-			var size = ( ushort ) ( output.Count + 2 );
+			var size = ( ushort ) ( output.Count + FrameSerializer.CrcLength );
 			if ( output.Count > 0xFFFF )
 			{
 				throw new InvalidOperationException( "Frame {0} too large ({1} bytes)".FormatWith( instance.VersionedFrameType , output.Count ) );
@@ -128,7 +128,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 	    public ParserResultLite< T > Deserialize( IIndexable< byte > data , ConfigurationFrame config )
 		{
 			// Buffer too short?
-			if ( data.Length < 16 ) // MinDataLength
+			if ( data.Length < FrameSerializer.MinDataLength )
 			{
 				return ParserResultLite< T >.NotEnoughData;
 			}
@@ -174,7 +174,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 			}
 
 			// Frame checksum/crc
-			var length = size - 2;
+			var length = size - FrameSerializer.CrcLength;
 			var crc = CrcCCITT.Calculate( data , 0 , length );
 			var expected = BigEndian.ToUInt16( data , length );
 
@@ -186,7 +186,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 			var timestamp = TimestampSerializer.Deserialize( data.Offset( 6 ) , config.Timebase );
 			var ctx = new FrameSerializerContext( config , ft , BigEndian.ToUInt16( data , 4 ) , timestamp );
             var dataLength = FrameSerializer.GetDataLengthOnly(size);
-			var body = data.Offset( 14 , dataLength );
+			var body = data.Offset( FrameSerializer.HeaderLength , dataLength );
 
 			var result = _bodySerializer.DeserializeFrameBody( body , ctx );
 
