@@ -212,19 +212,19 @@ namespace Obtarel.Pmu.C37_118.Serializers
         {
             int idx = 0;
 
-            cfgCell.Coordinates.Latitude = ParseFromFloatOfInfinity(input, idx);
+            cfgCell.Coordinates.Latitude = ParseFromFloatOrInfinity(input, idx);
             idx += 4;
 
-            cfgCell.Coordinates.Longitude = ParseFromFloatOfInfinity(input, idx);
+            cfgCell.Coordinates.Longitude = ParseFromFloatOrInfinity(input, idx);
             idx += 4;
 
-            cfgCell.Coordinates.Elevation = ParseFromFloatOfInfinity(input, idx);
+            cfgCell.Coordinates.Elevation = ParseFromFloatOrInfinity(input, idx);
             idx += 4;
 
             return ParserResultLite.Success(cfgCell, idx);
         }
 
-        private decimal? ParseFromFloatOfInfinity(IIndexable<byte> input, int idx)
+        private decimal? ParseFromFloatOrInfinity(IIndexable<byte> input, int idx)
         {
             float value = BigEndian.ToSingle(input, idx);
 

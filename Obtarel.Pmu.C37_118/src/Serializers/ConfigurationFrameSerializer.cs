@@ -332,13 +332,13 @@ namespace Obtarel.Pmu.C37_118.Serializers
         {
             foreach (var ch in cfgCell.AnalogChannels)
             {
-                var fisdword = BigEndian.ToUInt32(data, idx);
+                var analogUnit = BigEndian.ToUInt32(data, idx);
                 idx += 4;
-                uint maskedType = fisdword & AnalogTypeMappingsFlagsMask;
+                uint maskedType = analogUnit & AnalogTypeMappingsFlagsMask;
                 decimal scaling = decimal.One;
                 if (cfgCell.AnalogsDataFormat != ValueDataFormat.Float32)
                 {
-                    scaling = ((Int24)(fisdword & AnalogTypeMappingsScalingMask));
+                    scaling = ((Int24)(analogUnit & AnalogTypeMappingsScalingMask));
                 }
                 ch.Type = FlagsMapper.MapSingleExact(maskedType, AnalogTypeMappings);
                 ch.ScalingFactor = scaling;
@@ -520,7 +520,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
         {
             foreach (var phasor in cfgCell.PhasorChannels)
             {
-                int fisdword = (phasor.Quantity == PhasorQuantityType.Current) ? 0x01_00_00_00 : 0x00_00_00_00;
+                int quantityTypeBits = (phasor.Quantity == PhasorQuantityType.Current) ? 0x01_00_00_00 : 0x00_00_00_00;
                 decimal scalingFic = decimal.One;
                 if (cfgCell.PhasorDataFormat != ValueDataFormat.Float32)
                 {
@@ -528,7 +528,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
                     scalingFic *= 100_000;
                 }
                 UInt24 scalingTrunc = (UInt24)Math.Round(scalingFic);
-                BigEndian.AppendBytes((uint)(fisdword | scalingTrunc), data);
+                BigEndian.AppendBytes((uint)(quantityTypeBits | scalingTrunc), data);
             }
         }
 
@@ -536,13 +536,13 @@ namespace Obtarel.Pmu.C37_118.Serializers
         {
             foreach (var an in cfgCell.AnalogChannels)
             {
-                long fisdword = FlagsMapper.MapSingleExact(an.Type, AnalogTypeMappings) & AnalogTypeMappingsFlagsMask;
+                long analogTypeBits = FlagsMapper.MapSingleExact(an.Type, AnalogTypeMappings) & AnalogTypeMappingsFlagsMask;
                 uint scalingTrunc = 1 & AnalogTypeMappingsScalingMask;
                 if (cfgCell.AnalogsDataFormat != ValueDataFormat.Float32)
                 {
                     scalingTrunc = ((uint)(Int24)Math.Round(an.ScalingFactor)) & AnalogTypeMappingsScalingMask;
                 }
-                BigEndian.AppendBytes((uint)(fisdword | scalingTrunc), data);
+                BigEndian.AppendBytes((uint)(analogTypeBits | scalingTrunc), data);
             }
         }
 

@@ -72,15 +72,15 @@ namespace Obtarel.Pmu.C37_118.Serializers
 		}
 		static LeapSecondInfo ParseLeapSecondInfo(byte timequalityRaw)
 		{
-			bool fraction_occurred = timequalityRaw.AreBitsSet((Bits)0x20);
-			bool fraction_pending = timequalityRaw.AreBitsSet((Bits)0x10);
-			var fraction_direction = LeapSecondDirection.None;
-			if (fraction_occurred || fraction_pending)
+			bool leapOccurred = timequalityRaw.AreBitsSet((Bits)0x20);
+			bool leapPending = timequalityRaw.AreBitsSet((Bits)0x10);
+			var leapDirection = LeapSecondDirection.None;
+			if (leapOccurred || leapPending)
 			{
 				var direction_bit = timequalityRaw.AreBitsSet((Bits)0x040);
-				fraction_direction = direction_bit ? LeapSecondDirection.Delete : LeapSecondDirection.Add;
+				leapDirection = direction_bit ? LeapSecondDirection.Delete : LeapSecondDirection.Add;
 			}
-			var leap = new LeapSecondInfo(fraction_direction,fraction_pending,fraction_occurred);
+			var leap = new LeapSecondInfo(leapDirection,leapPending,leapOccurred);
 			return leap;
 		}
 
@@ -119,25 +119,25 @@ namespace Obtarel.Pmu.C37_118.Serializers
 				// set leap second flags - upper 4 bits of the flags byte
 				if (timestamp.LeapSecondInfo.Direction!=LeapSecondDirection.None)
 				{
-					int leapsecdir = 0;
+					int leapSecondFlags = 0;
 						
 					//leap second direction flags
 					if (timestamp.LeapSecondInfo.Direction == LeapSecondDirection.Delete)
 					{
-						leapsecdir = leapsecdir.SetBits((Bits)0x40);
+						leapSecondFlags = leapSecondFlags.SetBits((Bits)0x40);
 					}
 
 					if (timestamp.LeapSecondInfo.Occurred)
 					{
-						leapsecdir = leapsecdir.SetBits((Bits)0x20);
+						leapSecondFlags = leapSecondFlags.SetBits((Bits)0x20);
 					}
 
 					if (timestamp.LeapSecondInfo.Pending)
 					{
-						leapsecdir = leapsecdir.SetBits((Bits)0x10);
+						leapSecondFlags = leapSecondFlags.SetBits((Bits)0x10);
 					}
 
-					secondFractionRaw = (secondFractionRaw | ((leapsecdir & 0xF0) << 24));
+					secondFractionRaw = (secondFractionRaw | ((leapSecondFlags & 0xF0) << 24));
 				}
 
 		}
