@@ -149,7 +149,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
             byte encodedLength = data[0];
             byte[] encodedValue = data.Offset(1, encodedLength).ToArray();
 
-            return ParserResultLite.Success(Encoding.UTF8.GetString(encodedValue, 0, encodedLength), (int)encodedLength + 1);
+            return ParserResultLite.Success(Encoding.UTF8.GetString(encodedValue, 0, encodedLength), encodedLength + 1);
         }
 
         protected override void ParsePhasorScalings(IIndexable<byte> data, ConfigurationFrameCell cfgCell, ref int idx)

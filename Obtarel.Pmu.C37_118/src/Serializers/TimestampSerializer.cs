@@ -27,8 +27,6 @@ namespace Obtarel.Pmu.C37_118.Serializers
 			// The raw fraction
 			var secondFractionRaw = ( fracSecAndTimeQualityRaw & 0x00FFFFFF );
 
-			var timestamp = unixSecondOfCentury;
-
 			double fraction = 1E9 / timebase;
 			uint adjusted;
 
@@ -44,7 +42,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 			var leaps = ParseLeapSecondInfo( flagsByte );
 			var quality = ParseTimeQualityInfo(flagsByte);
 			
-			return new Timestamp(timestamp , adjusted , leaps , quality);
+			return new Timestamp(unixSecondOfCentury , adjusted , leaps , quality);
 		}
 
 		static uint RoundNsToNearesMs( double nanoseconds )
@@ -54,7 +52,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 
 		static TimeQualityInfo ParseTimeQualityInfo(byte timequalityRaw)
 		{
-			var qualityBits = ( int ) ( ( uint ) ( timequalityRaw & 0x0F ) );//0000 1111
+			var qualityBits = timequalityRaw & 0x0F;//0000 1111
 
 			var currentclockstatus = TimestampQuality.NormalOperationClockLocked;
 			if ( qualityBits > 11 )
@@ -63,12 +61,10 @@ namespace Obtarel.Pmu.C37_118.Serializers
 			}
 			else
 			{
-				currentclockstatus = (TimestampQuality)( int )qualityBits;
+				currentclockstatus = (TimestampQuality)qualityBits;
 			}
 
-			var quality = new TimeQualityInfo( currentclockstatus );
-
-			return quality;
+			return new TimeQualityInfo( currentclockstatus );
 		}
 		static LeapSecondInfo ParseLeapSecondInfo(byte timequalityRaw)
 		{
@@ -80,8 +76,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 				var direction_bit = timequalityRaw.AreBitsSet((Bits)0x040);
 				leapDirection = direction_bit ? LeapSecondDirection.Delete : LeapSecondDirection.Add;
 			}
-			var leap = new LeapSecondInfo(leapDirection,leapPending,leapOccurred);
-			return leap;
+			return new LeapSecondInfo(leapDirection,leapPending,leapOccurred);
 		}
 
 		public static Timestamp Deserialize( IIndexable< byte > data , uint timebase , bool roundToNearestMs = true )
