@@ -26,7 +26,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 
 			while ( def != null )
 			{
-				if ( ( (SimpleValueDefinition) def ).Property == AnalysisProperty.Frequency && ( (SimpleValueDefinition) def ).Quantity != QuantityType.MeasuredFrequency )
+				if ( def.Property == AnalysisProperty.Frequency && def.Quantity != QuantityType.MeasuredFrequency )
 				{
 					// Skip extra filtering of frequency calculated from nominal fq + angle diff
 					times++;

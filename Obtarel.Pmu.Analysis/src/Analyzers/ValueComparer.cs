@@ -42,7 +42,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 				case AnalysisProcessing.NoProcessing:
 					// Angle differences are normalized before filtering so wrap-around does not
 					// show as a jump of a full turn.
-					if ( ( (SimpleValueDefinition) rule.LeftValue ).Property == AnalysisProperty.Angle )
+					if ( rule.LeftValue.Property == AnalysisProperty.Angle )
 					{
 						_comparer = ( l, r ) =>
 						            {
@@ -58,7 +58,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 					break;
 
 				case AnalysisProcessing.LowPassFiltered:
-					if ( ( (SimpleValueDefinition) rule.LeftValue ).Property == AnalysisProperty.Angle )
+					if ( rule.LeftValue.Property == AnalysisProperty.Angle )
 					{
 						_comparer = ( l, r ) =>
 						            {
@@ -84,7 +84,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 					break;
 
 				case AnalysisProcessing.HighPassFiltered:
-					if ( ( (SimpleValueDefinition) rule.LeftValue ).Property == AnalysisProperty.Angle )
+					if ( rule.LeftValue.Property == AnalysisProperty.Angle )
 					{
 						_comparer = ( l, r ) =>
 						            {

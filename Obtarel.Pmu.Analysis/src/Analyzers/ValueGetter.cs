@@ -16,7 +16,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 			if ( def.ParentValue != null )
 				return new ChainValueGetter( CreateFor( def.ParentValue ), def );
 
-			switch ( ( (SimpleValueDefinition) def ).Quantity )
+			switch ( def.Quantity )
 			{
 				case QuantityType.Voltage:
 				case QuantityType.Current:
@@ -42,7 +42,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 					return new GpsStatusValidGetter( def );
 
 				default:
-					throw new System.NotImplementedException( "def.Quantity: " + ( (SimpleValueDefinition) def ).Quantity );
+					throw new System.NotImplementedException( "def.Quantity: " + def.Quantity );
 			}
 		}
 	}

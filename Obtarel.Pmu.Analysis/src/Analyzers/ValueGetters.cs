@@ -41,7 +41,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 				case AnalysisProcessing.DerivativeHarmonics:
 					// Angle-based rates use the wrapping derivator, whether the angle is this
 					// definition or its parent.
-					if ( ( (SimpleValueDefinition) def ).Property == AnalysisProperty.Angle || ( def.ParentValue != null && ( (SimpleValueDefinition) def.ParentValue ).Property == AnalysisProperty.Angle ) )
+					if ( def.Property == AnalysisProperty.Angle || ( def.ParentValue != null && def.ParentValue.Property == AnalysisProperty.Angle ) )
 					{
 						var derivator = new AngleDerivator();
 

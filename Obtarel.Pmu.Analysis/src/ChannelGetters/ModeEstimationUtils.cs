@@ -110,7 +110,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 
 			if (_estSettings.UseUnfilteredSignal)
 			{
-				if (((SimpleValueDefinition)valDef).Quantity == QuantityType.Voltage)
+				if (valDef.Quantity == QuantityType.Voltage)
 				{
 					var nominal = valDef.PerUnitVoltage ? 1 : _estSettings.NominalValue;
 					var halfNominal = nominal / 2.0;
@@ -118,7 +118,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 					// half nominal are treated as an outage and become zero.
 					_preprocessor = s => s > halfNominal ? s - nominal : 0;
 				}
-				else if (((SimpleValueDefinition)valDef).Quantity == QuantityType.Current)
+				else if (valDef.Quantity == QuantityType.Current)
 				{
 					var nominal = _estSettings.NominalValue;
 					var halfNominal = nominal / 2.0;
@@ -131,7 +131,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 			}
 			else
 			{
-				if (((SimpleValueDefinition)valDef).Quantity == QuantityType.Voltage)
+				if (valDef.Quantity == QuantityType.Voltage)
 				{
 					var stepDetectionThreshold = 0.15;
 					if (!valDef.PerUnitVoltage)
@@ -142,7 +142,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 					// voltages, so a 400 kV nominal blocks jumps above 60 kV.
 					_preprocessor = new DcAndStepBlocker(0.99, 0.9, stepDetectionThreshold, 1.04).Process;
 				}
-				else if (((SimpleValueDefinition)valDef).Quantity == QuantityType.Current)
+				else if (valDef.Quantity == QuantityType.Current)
 				{
 					var stepDetectionThreshold = 0.15;
 					_preprocessor = new DcAndStepBlocker(0.99, 0.9, stepDetectionThreshold, 1.04).Process;

@@ -43,7 +43,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
 			var dif = v1 - v2;
 
 			// Every property other than Angle reports the magnitude of the difference.
-			if (((SimpleValueDefinition)_valdef).Property == AnalysisProperty.Angle)
+			if (_valdef.Property == AnalysisProperty.Angle)
 				return dif.AngleDegrees;
 
 			return dif.Abs;

@@ -31,7 +31,7 @@ namespace Obtarel.Pmu.Analysis.Prony
             var measurementNominalVoltage = setup?.NominalVoltage.ToDoubleMultiplied() ?? 100000;
             var measurementNominalCurrent = setup?.NominalCurrent.ToDoubleMultiplied() ?? 0;
 
-            switch (((SimpleValueDefinition)valdef).Quantity)
+            switch (valdef.Quantity)
             {
                 case QuantityType.Voltage:
                     if (valdef.PerUnitVoltage)

@@ -487,7 +487,7 @@ namespace Obtarel.Pmu.Analysis.Prony {
                         // mode.
                         var ampChdef = meas.ChannelDefinitions[i * 3 + OscillationDetector.FRQ_IDX_OFFS];
                         if (ampChdef.Processing != AnalysisProcessing.ModeFrequency
-                            || ((SimpleValueDefinition) ampChdef).PhaseNumber != i) {
+                            || ampChdef.PhaseNumber != i) {
                             DumpChDefs(meas.ChannelDefinitions);
                             throw new InvalidOperationException($"Unexpected chdef at idx {i}: " +
                                                                 $"{ampChdef.Processing}");
@@ -495,7 +495,7 @@ namespace Obtarel.Pmu.Analysis.Prony {
 
                         var freqChdef = meas.ChannelDefinitions[i * 3 + OscillationDetector.MAG_IDX_OFFS];
                         if (freqChdef.Processing != AnalysisProcessing.ModeAmplitude
-                            || ((SimpleValueDefinition) freqChdef).PhaseNumber != i) {
+                            || freqChdef.PhaseNumber != i) {
                             DumpChDefs(meas.ChannelDefinitions);
                             throw new InvalidOperationException($"Unexpected chdef at idx {i}: " +
                                                                 $"{freqChdef.Processing}");
@@ -503,7 +503,7 @@ namespace Obtarel.Pmu.Analysis.Prony {
 
                         var sigChdef = meas.ChannelDefinitions[i * 3 + OscillationDetector.SIG_IDX_OFFS];
                         if (sigChdef.Processing != AnalysisProcessing.ModeSigma
-                            || ((SimpleValueDefinition) sigChdef).PhaseNumber != i) {
+                            || sigChdef.PhaseNumber != i) {
                             DumpChDefs(meas.ChannelDefinitions);
                             throw new InvalidOperationException($"Unexpected chdef at idx {i}: " +
                                                                 $"{sigChdef.Processing}");

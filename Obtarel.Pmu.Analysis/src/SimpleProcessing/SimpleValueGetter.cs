@@ -64,7 +64,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
         {
             // The cast assumes the definition is a SimpleValueDefinition; any other
             // ValueDefinition throws InvalidCastException here.
-            var qType = ((SimpleValueDefinition)_definition).Quantity;
+            var qType = _definition.Quantity;
             // Group and setup are looked up lazily through the helpers' ref parameters, so each
             // provider is called at most once per GetValue.
             MeasurementGroup measurementGroup = null;
@@ -79,7 +79,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
 
                         if (!mValue.HasValue) return double.NaN;
 
-                        if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Magnitude)
+                        if (_definition.Property == AnalysisProperty.Magnitude)
                         {
                             if (qType == QuantityType.Voltage && _definition.PerUnitVoltage)
                             {
@@ -100,7 +100,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                             }
                         }
 
-                        if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Angle)
+                        if (_definition.Property == AnalysisProperty.Angle)
                         {
                             double ret = double.NaN;
                             // Default magnitude gate below which the angle is left as NaN, because
@@ -110,7 +110,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                             // reference voltage, e.g. 11.5 V for 230 V. Negative and zero sequence
                             // stay near zero in a healthy grid, so they keep the tiny default
                             // gate.
-                            if (((SimpleValueDefinition)_definition).Quantity == QuantityType.Voltage && ((SimpleValueDefinition)_definition).VectorType != AnalysisVectorType.Neg2 && ((SimpleValueDefinition)_definition).VectorType != AnalysisVectorType.Zero0)
+                            if (_definition.Quantity == QuantityType.Voltage && _definition.VectorType != AnalysisVectorType.Neg2 && _definition.VectorType != AnalysisVectorType.Zero0)
                             {
                                 var refvolt = _measSetupProvider(_definition.PmuId, measurement.Timestamp);
                                 if (refvolt != null)
@@ -144,9 +144,9 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                             return ret;
                         }
 
-                        if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Real)
+                        if (_definition.Property == AnalysisProperty.Real)
                             return mValue.Value.Real;
-                        if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Imaginary)
+                        if (_definition.Property == AnalysisProperty.Imaginary)
                             return mValue.Value.Imag;
 
                         return double.NaN;
@@ -158,10 +158,10 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
 
                         // A phase impedance uses one phase's U and I. Any other vector type uses
                         // the matching sequence component of both.
-                        if (((SimpleValueDefinition)_definition).VectorType == AnalysisVectorType.Phase)
+                        if (_definition.VectorType == AnalysisVectorType.Phase)
                         {
-                            u = GetPhaseVector(measurement, ref measurementGroup, ref measurementSetup, QuantityType.Voltage, ((SimpleValueDefinition)_definition).PhaseNumber);
-                            i = GetPhaseVector(measurement, ref measurementGroup, ref measurementSetup, QuantityType.Current, ((SimpleValueDefinition)_definition).PhaseNumber);
+                            u = GetPhaseVector(measurement, ref measurementGroup, ref measurementSetup, QuantityType.Voltage, _definition.PhaseNumber);
+                            i = GetPhaseVector(measurement, ref measurementGroup, ref measurementSetup, QuantityType.Current, _definition.PhaseNumber);
                         }
                         else
                         {
@@ -177,10 +177,10 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                         // reported.
                         if (i.Value.Amplitude < 5f) return double.NaN;
 
-                        if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Magnitude)
+                        if (_definition.Property == AnalysisProperty.Magnitude)
                             return u.Value.Amplitude / i.Value.Amplitude;
 
-                        if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Angle)
+                        if (_definition.Property == AnalysisProperty.Angle)
                         {
                             var diff = (double)u.Value.Angle - i.Value.Angle;
                             MagicConstants.Hardkodirano("Impedancija - strujni kanal izvrnut");
@@ -191,9 +191,9 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                         // angle output.
                         var phasor = VectorValue.CreateFromMagAngle(QuantityType.ImpedanceValue, 0, u.Value.Amplitude / i.Value.Amplitude, u.Value.Angle - i.Value.Angle + (float)Math.PI);
 
-                        if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Real)
+                        if (_definition.Property == AnalysisProperty.Real)
                             return phasor.Real;
-                        if (((SimpleValueDefinition)_definition).Property == AnalysisProperty.Imaginary)
+                        if (_definition.Property == AnalysisProperty.Imaginary)
                             return phasor.Imag;
 
                         return double.NaN;
@@ -206,18 +206,18 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                         float angle;
                         double reactiveMultiplier;
 
-                        if (((SimpleValueDefinition)_definition).VectorType == AnalysisVectorType.Phase)
+                        if (_definition.VectorType == AnalysisVectorType.Phase)
                         {
-                            u = GetPhaseVector(measurement, ref measurementGroup, ref measurementSetup, QuantityType.Voltage, ((SimpleValueDefinition)_definition).PhaseNumber);
+                            u = GetPhaseVector(measurement, ref measurementGroup, ref measurementSetup, QuantityType.Voltage, _definition.PhaseNumber);
                             if (!u.HasValue) return double.NaN;
 
-                            i = GetPhaseVector(measurement, ref measurementGroup, ref measurementSetup, QuantityType.Current, ((SimpleValueDefinition)_definition).PhaseNumber);
+                            i = GetPhaseVector(measurement, ref measurementGroup, ref measurementSetup, QuantityType.Current, _definition.PhaseNumber);
                             if (!i.HasValue) return double.NaN;
 
                             angle = u.Value.Angle - i.Value.Angle;
                             // Per-phase P = U·I·cos φ and Q = U·I·sin φ, where φ = angle(U) −
                             // angle(I).
-                            reactiveMultiplier = ((SimpleValueDefinition)_definition).Quantity == QuantityType.ActivePower ? Math.Cos(angle) : Math.Sin(angle);
+                            reactiveMultiplier = _definition.Quantity == QuantityType.ActivePower ? Math.Cos(angle) : Math.Sin(angle);
                             return u.Value.Amplitude * i.Value.Amplitude * reactiveMultiplier;
                         }
 
@@ -239,7 +239,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                             // second wattmeter term together with P1.
                             var P2 = -GetPhaseActivePower(uvec[2], ivec[3]);
 
-                            if (((SimpleValueDefinition)_definition).Quantity == QuantityType.ActivePower)
+                            if (_definition.Quantity == QuantityType.ActivePower)
                                 return P1 + P2;
 
                             var P3 = -GetPhaseActivePower(uvec[3], ivec[1]);
@@ -256,7 +256,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
                                 VectorValue au = uvec[n], ai = ivec[n];
                                 var phase = au.Angle - ai.Angle;
 
-                                reactiveMultiplier = ((SimpleValueDefinition)_definition).Quantity == QuantityType.ActivePower ? Math.Cos(phase) : Math.Sin(phase);
+                                reactiveMultiplier = _definition.Quantity == QuantityType.ActivePower ? Math.Cos(phase) : Math.Sin(phase);
                                 var phaseP = au.Amplitude * ai.Amplitude * reactiveMultiplier;
 
                                 R += phaseP;
@@ -332,9 +332,9 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
 
         private VectorValue? GetVectorForDefinition(IMeasurement measurement, ref MeasurementGroup group, ref MeasurementSetup setup, QuantityType? quantity = null, AnalysisVectorType? vectType = null, int? phaseNo = null)
         {
-            var qType = quantity ?? ((SimpleValueDefinition)_definition).Quantity;
-            var vtype = vectType ?? ((SimpleValueDefinition)_definition).VectorType;
-            int phase = phaseNo ?? ((SimpleValueDefinition)_definition).PhaseNumber;
+            var qType = quantity ?? _definition.Quantity;
+            var vtype = vectType ?? _definition.VectorType;
+            int phase = phaseNo ?? _definition.PhaseNumber;
 
             if (vtype == AnalysisVectorType.Phase)
             {
@@ -363,7 +363,7 @@ namespace Obtarel.Pmu.Analysis.SimpleProcessing
 
             // This switches on the definition's VectorType, not vtype, so a vectType argument only
             // matters for the Phase branch above.
-            switch (((SimpleValueDefinition)_definition).VectorType)
+            switch (_definition.VectorType)
             {
                 case AnalysisVectorType.Pos1:
                     // Positive sequence is (V1 + a·V2 + a²·V3)/3. For a balanced set this equals

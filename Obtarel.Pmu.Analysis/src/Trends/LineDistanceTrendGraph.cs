@@ -109,13 +109,13 @@ namespace Obtarel.Pmu.Analysis.Trends
 				.Select(def => groupedByPmu.FirstOrDefault(ch => GraphGroupingComparer.Equals(ch.ValueDefinition, def)))
 				.Select(ch => Tuple.Create(pmuId, ch.ValueDefinition, ch.Values.ToArray()))
 				.ToList()
-				.GroupBy(c => Tuple.Create(((SimpleValueDefinition)c.Item2).Quantity, ((SimpleValueDefinition)c.Item2).PhaseNumber));
+				.GroupBy(c => Tuple.Create(c.Item2.Quantity, c.Item2.PhaseNumber));
 
 			List<XyData> xyDataList = new List<XyData>();
 
 			foreach (var qttyGrp in qttyGrps)
 			{
-				var @by = qttyGrp.OrderBy(g => ((SimpleValueDefinition)g.Item2).Quantity).ToArray();
+				var @by = qttyGrp.OrderBy(g => g.Item2.Quantity).ToArray();
 
 				// Each quantity and phase group must hold exactly two channels. A missing or extra
 				// part throws here instead of producing a half-built curve.
@@ -139,12 +139,12 @@ namespace Obtarel.Pmu.Analysis.Trends
 				.Select(def => groupedByPmu.FirstOrDefault(ch => GraphGroupingComparer.Equals(ch.ValueDefinition, def)))
 				.Select(ch => ConvertToAvgMeasurements(pmuId, ch))
 				.ToList()
-				.GroupBy(c => Tuple.Create(((SimpleValueDefinition)c.Item2).Quantity, ((SimpleValueDefinition)c.Item2).PhaseNumber));
+				.GroupBy(c => Tuple.Create(c.Item2.Quantity, c.Item2.PhaseNumber));
 			List<XyData> xyDataList = new List<XyData>();
 
 			foreach (var qttyGrp in qttyGrps)
 			{
-				var @by = qttyGrp.OrderBy(g => ((SimpleValueDefinition)g.Item2).Quantity).ToArray();
+				var @by = qttyGrp.OrderBy(g => g.Item2.Quantity).ToArray();
 
 				if (@by.Length != 2)
 					throw new InvalidOperationException("Expected a pair of chans at this point");

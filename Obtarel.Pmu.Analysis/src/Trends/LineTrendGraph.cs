@@ -350,7 +350,7 @@ namespace Obtarel.Pmu.Analysis.Trends
         private static bool IsDefRelative(ValueDefinition valdef) => valdef.ParentValue != null;
 
         private static bool IsVoltageAngle(ValueDefinition valdef) =>
-            ((SimpleValueDefinition)valdef).Quantity == QuantityType.Voltage && ((SimpleValueDefinition)valdef).Property == AnalysisProperty.Angle;
+            valdef.Quantity == QuantityType.Voltage && valdef.Property == AnalysisProperty.Angle;
 
         private static bool IsDefAbsolute(ValueDefinition valdef) => !IsDefRelative(valdef);
 

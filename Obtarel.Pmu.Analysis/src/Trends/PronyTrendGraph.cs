@@ -149,9 +149,9 @@ namespace Obtarel.Pmu.Analysis.Trends
                 }
 
                 return
-                    ((SimpleValueDefinition)x).Quantity == ((SimpleValueDefinition)y).Quantity &&
-                    ((SimpleValueDefinition)x).Property == ((SimpleValueDefinition)y).Property &&
-                    ((SimpleValueDefinition)x).VectorType == ((SimpleValueDefinition)y).VectorType
+                    x.Quantity == y.Quantity &&
+                    x.Property == y.Property &&
+                    x.VectorType == y.VectorType
                     && x.Processing == y.Processing
                     && Equals(x.ParentValue, y.ParentValue);
             }
@@ -165,9 +165,9 @@ namespace Obtarel.Pmu.Analysis.Trends
                 unchecked
                 {
                     int hash = 5001539;
-                    hash = hash * 17 ^ ((SimpleValueDefinition)obj).Quantity.GetHashCode();
+                    hash = hash * 17 ^ obj.Quantity.GetHashCode();
                     hash = hash * 17 ^ obj.Processing.GetHashCode();
-                    hash = hash * 17 ^ ((SimpleValueDefinition)obj).Property.GetHashCode();
+                    hash = hash * 17 ^ obj.Property.GetHashCode();
                     return hash;
                 }
             }
@@ -194,7 +194,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                         // instead of being ignored.
                         double mag = channel.Values.Select(t => t.Value.CoalesceNaN()).DefaultIfEmpty().Sum() / reqParams.timeRange.Duration(TimeSpan.TicksPerSecond / reqParams.targetfps);
                         modeidphases.GetOrCreate(channel.ValueDefinition.ParentValue, () => new List<ModeIdMagTuple>())
-                            .Add(ModeIdMagTuple.Create(((SimpleValueDefinition)channel.ValueDefinition).PhaseNumber, mag));
+                            .Add(ModeIdMagTuple.Create(channel.ValueDefinition.PhaseNumber, mag));
                     }
                     else
                     {
@@ -203,7 +203,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                             // NaN samples are skipped. A channel with no valid sample gets NaN,
                             // which later puts its mode in group 2.
                             double avgfreq = channel.Values.Select(t => t.Value).Where(v => !v.IsNaN()).DefaultIfEmpty(double.NaN).Average();
-                            modefreqsperidphase[Tuple.Create(channel.ValueDefinition.ParentValue, ((SimpleValueDefinition)channel.ValueDefinition).PhaseNumber)] = avgfreq;
+                            modefreqsperidphase[Tuple.Create(channel.ValueDefinition.ParentValue, channel.ValueDefinition.PhaseNumber)] = avgfreq;
                         }
                     }
                 }
@@ -253,13 +253,13 @@ namespace Obtarel.Pmu.Analysis.Trends
             {
                 if (AnalysisQuantityExt.IsProny(channel.ValueDefinition.Processing))
                 {
-                    var key = Tuple.Create(channel.ValueDefinition.ParentValue, ((SimpleValueDefinition)channel.ValueDefinition).PhaseNumber);
+                    var key = Tuple.Create(channel.ValueDefinition.ParentValue, channel.ValueDefinition.PhaseNumber);
 
                     // The real mode id must be stored in mode_id before PhaseNumber is overwritten
                     // with the group below. Reversing these lines would lose the id.
                     channel.ValueDefinition.CustomProps["mode_medianfreq"] = modefreqsperidphase[key];
-                    channel.ValueDefinition.CustomProps["mode_id"] = ((SimpleValueDefinition)channel.ValueDefinition).PhaseNumber;
-                    ((SimpleValueDefinition)channel.ValueDefinition).PhaseNumber = modeIds_selectedPhases[key];
+                    channel.ValueDefinition.CustomProps["mode_id"] = channel.ValueDefinition.PhaseNumber;
+                    channel.ValueDefinition.PhaseNumber = modeIds_selectedPhases[key];
                     usedvaldefs.Add(channel.ValueDefinition);
                 }
             }
@@ -308,13 +308,13 @@ namespace Obtarel.Pmu.Analysis.Trends
         {
             if (!AnalysisQuantityExt.IsProny(valueDefinition.Processing))
             {
-                return GetQuantityOrder(((SimpleValueDefinition)valueDefinition).Quantity);
+                return GetQuantityOrder(valueDefinition.Quantity);
             }
             // Mode channels sort under their parent quantity, then by mode group, then by mode
             // quantity. For example, a Frequency parent, group 1 and ModeAmplitude give 2000 + 20
             // + 1 = 2021.
-            return GetQuantityOrder(((SimpleValueDefinition) valueDefinition.ParentValue).Quantity) +
-                   (((SimpleValueDefinition) valueDefinition).PhaseNumber + 1)*10 + GetPronyModeOrder(valueDefinition.Processing);
+            return GetQuantityOrder(valueDefinition.ParentValue.Quantity) +
+                   (valueDefinition.PhaseNumber + 1)*10 + GetPronyModeOrder(valueDefinition.Processing);
         }
 
         private int GetPronyModeOrder(AnalysisProcessing processing)
@@ -365,7 +365,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                         // the range. Each aggregate's average stands for its interval.
                         double mag = aggregateChannel.Values.Select(t => ((ScalarAggregateValues)t).Avg.CoalesceNaN()).DefaultIfEmpty().Sum() / reqParams.timeRange.Duration(TimeSpan.TicksPerSecond);
                         modeidphases.GetOrCreate(aggregateChannel.ValueDefinition.ParentValue, () => new List<ModeIdMagTuple>())
-                            .Add(ModeIdMagTuple.Create(((SimpleValueDefinition)aggregateChannel.ValueDefinition).PhaseNumber, mag));
+                            .Add(ModeIdMagTuple.Create(aggregateChannel.ValueDefinition.PhaseNumber, mag));
                     }
                     else
                     {
@@ -374,7 +374,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                             // The aggregate path uses the median of the interval averages, not the
                             // mean used for raw data. NaN averages are skipped.
                             double avgfreq = aggregateChannel.Values.Select(t => ((ScalarAggregateValues)t).Avg).Where(v => !v.IsNaN()).DefaultIfEmpty(double.NaN).Median();
-                            modefreqsperidphase[Tuple.Create(aggregateChannel.ValueDefinition.ParentValue, ((SimpleValueDefinition)aggregateChannel.ValueDefinition).PhaseNumber)] = avgfreq;
+                            modefreqsperidphase[Tuple.Create(aggregateChannel.ValueDefinition.ParentValue, aggregateChannel.ValueDefinition.PhaseNumber)] = avgfreq;
                         }
                     }
                 }
@@ -412,11 +412,11 @@ namespace Obtarel.Pmu.Analysis.Trends
             {
                 if (AnalysisQuantityExt.IsProny(aggregateChannel.ValueDefinition.Processing))
                 {
-                    var key = Tuple.Create(aggregateChannel.ValueDefinition.ParentValue, ((SimpleValueDefinition)aggregateChannel.ValueDefinition).PhaseNumber);
+                    var key = Tuple.Create(aggregateChannel.ValueDefinition.ParentValue, aggregateChannel.ValueDefinition.PhaseNumber);
 
                     aggregateChannel.ValueDefinition.CustomProps["mode_medianfreq"] = modefreqsperidphase[key];
-                    aggregateChannel.ValueDefinition.CustomProps["mode_id"] = ((SimpleValueDefinition)aggregateChannel.ValueDefinition).PhaseNumber;
-                    ((SimpleValueDefinition)aggregateChannel.ValueDefinition).PhaseNumber = modeIds_selectedPhases[key];
+                    aggregateChannel.ValueDefinition.CustomProps["mode_id"] = aggregateChannel.ValueDefinition.PhaseNumber;
+                    aggregateChannel.ValueDefinition.PhaseNumber = modeIds_selectedPhases[key];
                     usedvaldefs.Add(aggregateChannel.ValueDefinition);
                 }
             }
@@ -486,7 +486,7 @@ namespace Obtarel.Pmu.Analysis.Trends
             var realRes = YieldPronyDefs(reqparams, true).ToList();
             if (_options.AlwaysIncludePhaseAndAmp)
             {
-                foreach (var grouppedData in realRes.Where(d => d.Processing.IsProny()).ToMutableLookup(d => Tuple.Create(d.ParentValue, ((SimpleValueDefinition)d).PhaseNumber)))
+                foreach (var grouppedData in realRes.Where(d => d.Processing.IsProny()).ToMutableLookup(d => Tuple.Create(d.ParentValue, d.PhaseNumber)))
                 {
                     if (!grouppedData.Value.Any(vd => vd.Processing == AnalysisProcessing.ModeAmplitude))
                     {

@@ -608,18 +608,18 @@ namespace Obtarel.Pmu.Analysis.Trends
                                 }
 
                                 chan.YAxis.Decimals = formatter.Decimals;
-                                if (((SimpleValueDefinition) def).Property == AnalysisProperty.Angle)
+                                if (def.Property == AnalysisProperty.Angle)
                                 {
                                     string refStr;
                                     if (reqParams.RefVector == AnalysisVectorType.NotSpecified)
                                     {
-                                        if (((SimpleValueDefinition) def).VectorType == AnalysisVectorType.Positive)
+                                        if (def.VectorType == AnalysisVectorType.Positive)
                                         {
                                             refStr = "U+";
                                         }
                                         else
                                         {
-                                            refStr = "U" + ((SimpleValueDefinition) def).PhaseNumber;
+                                            refStr = "U" + def.PhaseNumber;
                                         }
                                     }
                                     else
@@ -634,8 +634,8 @@ namespace Obtarel.Pmu.Analysis.Trends
                                         }
                                     }
 
-                                    if (((SimpleValueDefinition) def).Quantity == QuantityType.RelativeTime
-                                    || ((SimpleValueDefinition) def).Quantity == QuantityType.Voltage 
+                                    if (def.Quantity == QuantityType.RelativeTime
+                                    || def.Quantity == QuantityType.Voltage 
                                     && def.Processing != AnalysisProcessing.PowerActive 
                                     && def.Processing != AnalysisProcessing.PowerReactive 
                                     && !def.Processing.IsInertia()
@@ -680,8 +680,8 @@ namespace Obtarel.Pmu.Analysis.Trends
         protected bool IsSameModePronyQuantity(ValueDefinition a, ValueDefinition b)
         {
             return a.Processing.IsProny() && b.Processing.IsProny()
-                && ((SimpleValueDefinition) a.ParentValue).Quantity == ((SimpleValueDefinition) b.ParentValue).Quantity
-                && ((SimpleValueDefinition) a).PhaseNumber == ((SimpleValueDefinition) b).PhaseNumber;
+                && a.ParentValue.Quantity == b.ParentValue.Quantity
+                && a.PhaseNumber == b.PhaseNumber;
         }
 
         /**
