@@ -160,7 +160,7 @@ namespace Obtarel.Pmu.Analysis
                 // Example: an end of 14:37 gives a slice start of 14:00 and a limit of 14:59,
                 // which is the hour start plus 60 minutes minus one minute.
                 var partialRangeStart = timeRange.Start.FloorToInterval(36000000000L);
-                var partialRangeEnd = timeRange.End.FloorToInterval(36000000000L) + 3600 * 10000000L - 600000000L;
+                var partialRangeEnd = timeRange.End.FloorToInterval(TimeSpan.TicksPerHour) + TimeSpan.TicksPerHour - TimeSpan.TicksPerMinute;
                 // Five-minute boundary at least five minutes before now. At 14:23, now minus 5
                 // minutes is 14:18, floored to 14:15. If this is not past the hour start, the
                 // whole hour is skipped for this pass.
@@ -269,7 +269,7 @@ namespace Obtarel.Pmu.Analysis
                             parms.returnMinMaxAvg = true;
                             // One-minute aggregate windows below hourly intervals and one-hour
                             // windows for the hourly pass, both in ticks.
-                            parms.aggregateWindowSize = interval < 3600 ? 600000000L : 36000000000L;
+                            parms.aggregateWindowSize = interval < 3600 ? TimeSpan.TicksPerMinute : TimeSpan.TicksPerHour;
                             _log.Debug(" - building hops diff cache for pmus ", CommaSeparatedIntListSerializer.WithDashes.Serialize(parms.devices, ","));
                             // The returned graphs are not kept here; the stop flag check is passed
                             // along with the request.
@@ -419,7 +419,7 @@ namespace Obtarel.Pmu.Analysis
                         else
                         {
                             ip.returnMinMaxAvg = true;
-                            ip.aggregateWindowSize = interval < 3600 ? 600000000L : 36000000000L;
+                            ip.aggregateWindowSize = interval < 3600 ? TimeSpan.TicksPerMinute : TimeSpan.TicksPerHour;
                             _log.Debug(" - building hops inercija cache for pmus ", CommaSeparatedIntListSerializer.WithDashes.Serialize(ip.devices, ","), ", ref pmu ", cp.SecondaryPmu);
                             ig.GetGraphs(ip, () => _disposeRequest);
                         }
@@ -450,7 +450,7 @@ namespace Obtarel.Pmu.Analysis
                         else
                         {
                             parms.returnMinMaxAvg = true;
-                            parms.aggregateWindowSize = interval < 3600 ? 600000000L : 36000000000L;
+                            parms.aggregateWindowSize = interval < 3600 ? TimeSpan.TicksPerMinute : TimeSpan.TicksPerHour;
                             _log.Debug(" - building hops diff cache for pmus ", CommaSeparatedIntListSerializer.WithDashes.Serialize(parms.devices, ","));
                             tg.GetGraphs(parms, () => _disposeRequest);
                         }

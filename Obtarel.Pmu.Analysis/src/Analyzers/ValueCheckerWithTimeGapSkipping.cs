@@ -27,7 +27,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 		: base( rule )
 		{
 			// Seconds to 100 ns ticks: 1 s becomes 10,000,000 ticks.
-			_timeGapThreshold = (long) ( maxTimeGapInSeconds * 10000000 );
+			_timeGapThreshold = (long) ( maxTimeGapInSeconds * TimeSpan.TicksPerSecond );
 			_itemsToSkip = itemsToSkip;
 		}
 

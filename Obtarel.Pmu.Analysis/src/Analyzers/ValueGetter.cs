@@ -94,7 +94,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 
 			// Ticks to seconds: 200,000 ticks is 0.02 s, so a change of 1 degree over it gives 50
 			// degrees per second.
-			var deltaT = ( _currentTimestamp - _previousTimestamp ) / 10000000.0;
+			var deltaT = ( _currentTimestamp - _previousTimestamp ) / (double) TimeSpan.TicksPerSecond;
 
 			// Normalizing the step keeps a wrap such as 179 to -179 degrees as a small change
 			// instead of about 358.
@@ -144,7 +144,7 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 				return double.NaN;
 
 			// Same tick to second conversion as the angle version; the result is units per second.
-			var deltaT = ( _currentTimestamp - _previousTimestamp ) / 10000000.0;
+			var deltaT = ( _currentTimestamp - _previousTimestamp ) / (double) TimeSpan.TicksPerSecond;
 
 			return ( _currentValue - _previousValue ) / deltaT;
 		}

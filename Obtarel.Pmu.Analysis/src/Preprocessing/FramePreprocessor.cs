@@ -75,7 +75,7 @@ namespace Obtarel.Pmu.Analysis.Preprocessing
 			// from zero.
 			double secondsElapsed = 60 * 60 * 24;
 			if (_previousTime != 0)
-				secondsElapsed = (measurement.Timestamp - _previousTime) / 10000000.0;
+				secondsElapsed = (measurement.Timestamp - _previousTime) / (double) TimeSpan.TicksPerSecond;
 
 			// Used only when the provider returns null. Voltage vectors are divided by this value,
 			// so a 230 V phasor becomes 1.0.

@@ -30,7 +30,7 @@ namespace Obtarel.Pmu.Analysis.Preprocessing
 			double elapsedSeconds = 0;
 			if (timestamp > _previousTime && _previousTime != 0)
 			{
-				elapsed = (timestamp - _previousTime) / 10000000.0;
+				elapsed = (timestamp - _previousTime) / (double) TimeSpan.TicksPerSecond;
 				elapsedSeconds = elapsed;
 			}
 			_previousTime = timestamp;

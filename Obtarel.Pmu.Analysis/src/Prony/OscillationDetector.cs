@@ -90,7 +90,7 @@ namespace Obtarel.Pmu.Analysis.Prony {
             };
             // With the defaults, 1 overlap frame * 10,000,000 ticks / 10 fps gives 1,000,000 ticks
             // (0.1 s). This is the lower bound for both the gap and the minimum-duration limits.
-            _minGapForFps = _pronyOptions.OverlapFrames.Value * 10_000_000L / _pronyOptions.Fps;
+            _minGapForFps = _pronyOptions.OverlapFrames.Value * TimeSpan.TicksPerSecond / _pronyOptions.Fps;
             // Number of mode slots per rule, each with three channels. With order 40 this is (40 /
             // 2 + 2) * 3 = 66. It must match the mode count the calculator returns, or
             // OneTimeSanityCheck throws.
@@ -451,7 +451,7 @@ namespace Obtarel.Pmu.Analysis.Prony {
                 NumModes = numModes;
 
                 // One step in ticks. At 10 fps with 1 overlap frame this is 1,000,000 ticks.
-                var step = 10_000_000L / opts.Fps;
+                var step = TimeSpan.TicksPerSecond / opts.Fps;
                 MinTicksBetweenSamples = step * (opts.OverlapFrames ?? 1);
 
                 States = Enumerable.Range(0, numModes).Select(i => new EventState(i)).ToArray();
@@ -544,7 +544,7 @@ namespace Obtarel.Pmu.Analysis.Prony {
                 if (finished) {
                     if (Log.IsDebugEnabled) {
                         Log.Debug($" PMU#{pmu}: mode M{mode + 1} f={state.Freq.Value:0.0} TOO SHORT " +
-                                  $"(< {minDuration/ 10_000_000.0:0.0}s)");
+                                  $"(< {minDuration/ TimeSpan.TicksPerSecond:0.0}s)");
                     }
 
                     state.Reset();
@@ -591,7 +591,7 @@ namespace Obtarel.Pmu.Analysis.Prony {
 
             // The start is moved back by one overlap step to cover the estimation window. With the
             // defaults that is 0.1 s before the first active sample.
-            var estimationStartTime = startTime - (long)(overlapSafetyFactor * (opts.OverlapFrames ?? 1) * 10_000_000 / opts.Fps);
+            var estimationStartTime = startTime - (long)(overlapSafetyFactor * (opts.OverlapFrames ?? 1) * TimeSpan.TicksPerSecond / opts.Fps);
 
             if (evt == null) {
                 evt = state.CurrentEvent = new ModeEvent();
@@ -674,18 +674,18 @@ namespace Obtarel.Pmu.Analysis.Prony {
         /// </summary>
         private double GetMaxAllowedGapWithinEvent(double freq, double cycles) {
             if (freq.IsNaN()) {
-                return 3600 * 10_000_000.0;
+                return TimeSpan.TicksPerHour;
             }
 
-            return ((long) (cycles / freq * 10_000_000)).NotLessThan(_minGapForFps);
+            return ((long) (cycles / freq * TimeSpan.TicksPerSecond)).NotLessThan(_minGapForFps);
         }
 
         private double GetMinValidEventDuration(double freq, ModeDetectionRule rule) {
             if (freq.IsNaN()) {
-                return 3600 * 10_000_000.0;
+                return TimeSpan.TicksPerHour;
             }
 
-            return ((long) (Math.Max(rule.DurationThresholdCycles / freq, rule.DurationThresholdSeconds) * 10_000_000)).NotLessThan(_minGapForFps);
+            return ((long) (Math.Max(rule.DurationThresholdCycles / freq, rule.DurationThresholdSeconds) * TimeSpan.TicksPerSecond)).NotLessThan(_minGapForFps);
         }
 
         private static double TicksElapsed(long now, long before) {

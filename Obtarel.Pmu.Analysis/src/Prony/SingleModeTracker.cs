@@ -99,7 +99,7 @@ namespace Obtarel.Pmu.Analysis.Prony
         {
             // Timestamps are in 100 ns ticks, so this is seconds since the last match, clamped to
             // 0..30.
-            var cyclesSLA = ((timestamp - _lastActiveTime) / 10_000_000.0).LimitTo(0, 30);
+            var cyclesSLA = ((timestamp - _lastActiveTime) / (double) TimeSpan.TicksPerSecond).LimitTo(0, 30);
 
             if (Log.IsDebugEnabled)
                 Log.Debug($"T{_id} F{_freqFilt.Value:0.0} GetModeDistance({timestamp.AsDTString()}, freq {freq:0.0}, mag {mag:0.0}, sigma {sigma:0.0}, relaxed {relaxed})");

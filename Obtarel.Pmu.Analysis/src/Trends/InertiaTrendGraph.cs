@@ -216,7 +216,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                 // next period starts more than one step later. Example: steps of 15,000,000 and a
                 // gap of 40,000,000 add a NaN at last + 7,500,000, so the plotted line breaks
                 // instead of bridging the two periods.
-                if (dif > 10000000 && right.Values[0].Timestamp > (values.Last().Timestamp + dif))
+                if (dif > TimeSpan.TicksPerSecond && right.Values[0].Timestamp > (values.Last().Timestamp + dif))
                 {
                     values.Add(new WeightedTimestampedAggregateValues(values.Last().Timestamp + dif / 2, 
                         AggregateCacheFlags.IsNaN, values.Last().Gps, Double.NaN, Double.NaN, Double.NaN));
@@ -550,7 +550,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                 var dif = values.Last().Timestamp - values[values.Count - 2].Timestamp;
                 // Same gap rule as the aggregate merge. Steps of 10,000,000 ticks or less never
                 // get a NaN separator, and neither does a left series with fewer than two points.
-                if (dif > 10000000)
+                if (dif > TimeSpan.TicksPerSecond)
                 {
                     if (right.Values[0].Timestamp > values.Last().Timestamp  + dif)
                     {
