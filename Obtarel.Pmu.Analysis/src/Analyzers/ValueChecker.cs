@@ -61,15 +61,15 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 		{
 			// Positive when the value is below the expected value; for example expected 50 and
 			// value 49.8 gives 0.2.
-			var expected = _rule.ExpectedValue - value;
+			var diff = _rule.ExpectedValue - value;
 
 			switch ( _rule.Direction )
 			{
 				case ThresholdDirection.Both:
-					expected = Math.Abs( expected );
+					diff = Math.Abs( diff );
 					break;
 				case ThresholdDirection.Negative: // diff is ExpectedValue - value, so * -1 to invert it
-					expected = -expected;
+					diff = -diff;
 					break;
 			}
 
@@ -81,13 +81,13 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 			}
 
 			// diff = frame - reference
-			var type = expected > _rule.ErrorThreshold ? AnalysisResultType.Error : AnalysisResultType.Valid;
+			var type = diff > _rule.ErrorThreshold ? AnalysisResultType.Error : AnalysisResultType.Valid;
 
 			return new AnalysisResult
 			       {
 				       Type = type,
 				       Value = value,
-				       AbsError = expected,
+				       AbsError = diff,
 				       TimeExaminedUTC = timestamp.ToDateTimeUtc(),
 				       PreviousTimeExaminedUTC = prevTime,
 				       Flags = flags

@@ -2994,7 +2994,7 @@ namespace Obtarel.Pmu.Analysis.Prony
                 var element = l[i];
                 zkVander[i * count] = Complex.One;
                 zkVander[(i * count) + 1] = element;
-                int doad = (i * count) + 2;
+                int vanderIndex = (i * count) + 2;
                 Complex value = element;
 
                 for (int j = 2; j < count; j++)
@@ -3007,14 +3007,14 @@ namespace Obtarel.Pmu.Analysis.Prony
                     {
                         double realclip = Math.Sign(value.Real) * Math.Min(Math.Abs(value.Real), 1e300);
                         double imagclip = Math.Sign(value.Imaginary) * Math.Min(Math.Abs(value.Imaginary), 1e300);
-                        zkVander[doad] = new Complex(realclip, imagclip);
+                        zkVander[vanderIndex] = new Complex(realclip, imagclip);
                     }
                     else
                     {
-                        zkVander[doad] = value;
+                        zkVander[vanderIndex] = value;
                     }
 
-                    doad++;
+                    vanderIndex++;
                 }
             }
             var leftM = CreateMatrix.Dense(count, countTarget, zkVander);

@@ -198,9 +198,9 @@ namespace Obtarel.Pmu.Analysis.Trends
 
             // Non-database quantities need frequency; any of them with a non-Pn vector pulls in
             // phases 0..3, otherwise only each one's own phase.
-            var cca = definitionsToRead.Where(ch => !ch.Quantity.IsDatabaseQuantity()).ToList();
+            var nonDatabaseDefs = definitionsToRead.Where(ch => !ch.Quantity.IsDatabaseQuantity()).ToList();
 
-            if (cca.Any(p => p.VectorType != AnalysisVectorType.Pn))
+            if (nonDatabaseDefs.Any(p => p.VectorType != AnalysisVectorType.Pn))
             {
                 for (int i = 0; i <= 3; i++)
                 {
@@ -210,7 +210,7 @@ namespace Obtarel.Pmu.Analysis.Trends
             }
             else
             {
-                foreach (var x in cca)
+                foreach (var x in nonDatabaseDefs)
                 {
                     var v = x.PhaseNumber;
                     defsToRead.Add(new SimpleValueDefinition(QuantityType.Voltage, AnalysisVectorType.Pn, AnalysisProperty.Frequency, v));

@@ -945,7 +945,7 @@ namespace Obtarel.Pmu.Analysis.Trends
         {
             // group will be like pmu=0, valDef=P1(A, Classical, noparent), agg=[0..I]
             //  select: avg/min/max over this group
-            var chenv = new List<System.Tuple<ValueDefinition, string, TimestampedValue[]>>();
+            var avgMinMaxChannels = new List<System.Tuple<ValueDefinition, string, TimestampedValue[]>>();
             string[] aggrTypes = { "avg", "min", "max" };
 
             Func<ScalarAggregateValues, double> avgFn = s => s.Avg;
@@ -966,9 +966,9 @@ namespace Obtarel.Pmu.Analysis.Trends
                     var avgValue = fn(item);
                     aggregated[dataIdx] = new TimestampedValue(timestamp, avgValue);
                 }
-                chenv.Add(new System.Tuple<ValueDefinition, string, TimestampedValue[]>(aggregates.ValueDefinition, aggrTypes[i], aggregated));
+                avgMinMaxChannels.Add(new System.Tuple<ValueDefinition, string, TimestampedValue[]>(aggregates.ValueDefinition, aggrTypes[i], aggregated));
             }
-            return chenv;
+            return avgMinMaxChannels;
         }
 
         public virtual IEnumerable<MultipleChannelCalculator.MultipleChannelMeasurements> GetActualValues(RequestParams reqParams)

@@ -85,16 +85,16 @@ namespace Obtarel.Pmu.Analysis.Distance.OneSideMethods
         {
             // With no pre-fault current change available, it falls back to the zero-sequence
             // reference.
-            var daoEx = q.DeltaI;
-            if (daoEx == null)
+            var deltaI = q.DeltaI;
+            if (deltaI == null)
                 return ModifiedTakagi.GetDistance(q, sett);
 
-            var daob = daoEx.Value.Conjugated();
+            var deltaIConj = deltaI.Value.Conjugated();
             var ua1 = q.U;
-            var numerator = ua1 * daob;
+            var numerator = ua1 * deltaIConj;
             var Ieg = q.I;
 
-            var denominator = sett.Zd * Ieg * daob;
+            var denominator = sett.Zd * Ieg * deltaIConj;
 
             var result = numerator.Imag / denominator.Imag;
 
