@@ -641,8 +641,7 @@ namespace Obtarel.Pmu.Analysis
 				}
 			}
 
-			var g = new PronyGetter(modeEstimator, refGetter, voltageVdf, valueDef, reqChannelIndex);
-			return g;
+			return new PronyGetter(modeEstimator, refGetter, voltageVdf, valueDef, reqChannelIndex);
 		}
 
 		private ValueDefinition GetParentVoltageDef(ValueDefinition valueDef)

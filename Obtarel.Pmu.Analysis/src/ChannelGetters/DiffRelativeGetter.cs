@@ -31,8 +31,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
             // The relative value is built first and then differentiated over the primary
             // measurement's timestamp.
             double inputValue = _parent.GetValue(measurement, relMeasurement);
-            double resValue = _derivator.GetDiff(inputValue, measurement.Timestamp);
-            return resValue;
+            return _derivator.GetDiff(inputValue, measurement.Timestamp);
         }
 
         public override string ToString()

@@ -28,9 +28,7 @@ namespace Obtarel.Pmu.Analysis.ChannelGetters
         {
             double inputValue = _parent.GetValue(measurement, refMeasurement);
             // This gets the same per-stream unwrap state as the absolute normalizer.
-            double resValue = _angleNormalizer.Process(inputValue);
-
-            return resValue;
+            return _angleNormalizer.Process(inputValue);
         }
 
         public override string ToString()

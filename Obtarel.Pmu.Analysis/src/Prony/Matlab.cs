@@ -1530,9 +1530,7 @@ namespace Obtarel.Pmu.Analysis.Prony
                     ans[ans_count++] = input[j];
                 }
             }
-            var returnVal = CreateMatrix.Dense(m1, m2, ans);
-
-            return returnVal;
+            return CreateMatrix.Dense(m1, m2, ans);
         }
 
         /// <summary>
@@ -1560,8 +1558,7 @@ namespace Obtarel.Pmu.Analysis.Prony
                 }
             }
 
-            var returnVal = CreateMatrix.Dense(m1, m2, ans);
-            return returnVal;
+            return CreateMatrix.Dense(m1, m2, ans);
         }
 
         /// <summary>

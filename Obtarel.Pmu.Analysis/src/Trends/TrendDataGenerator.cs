@@ -633,9 +633,7 @@ namespace Obtarel.Pmu.Analysis.Trends
                 var vecIval = vecI.Value;
                 var dA = vecUval.Angle - vecIval.Angle;
                 var thi = _definition.Quantity == QuantityType.Power ? Math.Cos(dA) : Math.Sin(dA);
-                var to = 3F * (vecUval.Amplitude * vecIval.Amplitude) * thi;
-
-                return to;
+                return 3F * (vecUval.Amplitude * vecIval.Amplitude) * thi;
             }
 
             private VectorValue? GetVector(IMeasurement measurement, QuantityType qType, int phaseNo)

@@ -64,17 +64,13 @@ namespace Obtarel.Pmu.Analysis.Distance.OneSideMethods
                 // compensated separately.
                 var Z1regMianownik = 1 / ((Z1eg.Real * Z2eg.Real) + (Z1eg.Imag * Z2eg.Imag));
 
-                var result = ((ua.Imag * Z1eg.Real) - (ua.Real * Z1eg.Imag)) * Z1regMianownik / line.Xd;
-
-                return result;
+                return ((ua.Imag * Z1eg.Real) - (ua.Real * Z1eg.Imag)) * Z1regMianownik / line.Xd;
             }
             else
             {
                 var ua = q.U;
                 var zab = q.I;
-                var result = ((ua.Imag * zab.Real) - (ua.Real * zab.Imag)) / ((zab.Real * zab.Real) + (zab.Imag * zab.Imag)) / line.Xd;
-
-                return result;
+                return ((ua.Imag * zab.Real) - (ua.Real * zab.Imag)) / ((zab.Real * zab.Real) + (zab.Imag * zab.Imag)) / line.Xd;
             }
         }
     }
@@ -96,9 +92,7 @@ namespace Obtarel.Pmu.Analysis.Distance.OneSideMethods
 
             var denominator = sett.Zd * Ieg * deltaIConj;
 
-            var result = numerator.Imag / denominator.Imag;
-
-            return result;
+            return numerator.Imag / denominator.Imag;
         }
     }
 }

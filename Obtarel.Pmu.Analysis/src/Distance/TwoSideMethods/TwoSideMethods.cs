@@ -171,9 +171,8 @@ namespace Obtarel.Pmu.Analysis.Distance.TwoSideMethods
             
             double A = zig.Abs * zig.Abs - zih.Abs * zih.Abs;
             double k = -2;
-            var tmp1 = ug;
             var tmp2 = z * ig;
-            Vector m1 = tmp1 * tmp2.Conjugated();
+            Vector m1 = ug * tmp2.Conjugated();
             Vector n1 = uh - z * ih;
             tmp2 = z * ih;
             tmp2 = m1 + n1 * tmp2.Conjugated();
