@@ -1,55 +1,76 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Collections;
 
 namespace Obtarel.Pmu.Data.Repositories
 {
-    /// <summary>
-    /// Filters events by start time within a half-open range [Start, End).
-    /// </summary>
-    internal class RangeEventRepo : FilteredEventRepo
-    {
-        private readonly Range<Int64> _range;
+	internal class EventRepo : BaseRepo<Event>, IEventRepo
+	{
+		public EventRepo(NhSessionWrapper repo)
+			: base(repo)
+		{
+		}
+		/// <summary>
+		/// An event with no duration has not ended yet.
+		/// </summary>
+		public IEnumerable<Event> GetUnfinishedEvents()
+			=> Session.Query<Event>().Where(e => e.Duration == null);
 
-        public RangeEventRepo(NhSessionWrapper sessionWrapper, IEventRepo parent, Range<DateTime> range)
-            : base(sessionWrapper, parent)
-        {
-            _range = range.Project(d => d.Ticks);
-        }
-        protected override IQueryable<Event> GetFilteredEntities()
-        {
-            var q = GetAllParentEntities();
-            // Bounds at or before 2000-01-01, or at or after 2500-01-01, are treated as open and
-            // add no condition to the query.
-            if (_range.Start > new DateTime(2000, 1, 1).Ticks)
-            {
-                q = q.Where(e => e.TimeStarted >= _range.Start);
-            }
-            if (_range.End < new DateTime(2500, 1, 1).Ticks)
-            {
-                q = q.Where(e => e.TimeStarted < _range.End);
-            }
-            return q;
-        }
-    }
 
-    /// <summary>
-    /// Keeps events whose start time is at or after the given time, inclusive.
-    /// </summary>
-    internal class MinTimeEventRepo : FilteredEventRepo
-    {
-        private readonly Int64 _startTime;
+		public IEnumerable<Event> FindByEventIds(IEnumerable<long> ids)
+			=> Session.Query<Event>().Where(e => ids.Contains(e.Id.Value));
+		public IEventRepo GetRepoForDevices(IEnumerable<int> devices)
+			=> new PerDeviceEventRepo(SessionWrapper, this, devices);
+		public IEventRepo GetRepoForIds(IEnumerable<long> ids)
+			=> new PerIdEventRepo(SessionWrapper, this, ids);
+		public IEventRepo GetNonHiddenRepoForDevices(IEnumerable<int> devices)
+			=> new PerDeviceNonHiddenEventRepo(SessionWrapper, this, devices);
+		public IEventRepo GetRepoForRules(IEnumerable<long> ruleIds)
+			=> new FilterByRulesEventRepo(SessionWrapper, this, ruleIds);
+		public IEventRepo GetRepoForEventsOlderThan(DateTime timestamp)
+			=> new MinTimeEventRepo(SessionWrapper, this, timestamp);
+		public IEventRepo GetRepoForEventsInRange(Range<DateTime> range)
+			=> new RangeEventRepo(SessionWrapper, this, range);
+		public IEventRepo GetFilteredRepo(Expression<Func<Event, bool>> whereClause)
+			=> new FilterUsingLinqEventRepo(SessionWrapper, this, whereClause);
 
-        public MinTimeEventRepo(NhSessionWrapper sessionWrapper, IEventRepo parent, DateTime startTime)
-            : base(sessionWrapper, parent)
-        {
-            _startTime = startTime.Ticks;
-        }
-        protected override IQueryable<Event> GetFilteredEntities()
-        {
-            return GetAllParentEntities().Where(e => e.TimeStarted >= _startTime);
-        }
-    }
+
+		/// <summary>
+		/// Overlap test: an event counts if it starts in the range or has a duration reaching the
+		/// start; a null duration only matches by its start. Hidden and trend-hidden events are
+		/// excluded.
+		/// </summary>
+		public IEnumerable<Event> FindForTrendView(Range<long> range)
+		{
+			var startTicks = range.Start;
+			var endTicks = range.End;
+			return Session.Query<Event>()
+				.Where(e => !e.Hide && !e.HideInTrendView && (e.TimeStarted >= startTicks || e.Duration.HasValue && (e.TimeStarted + e.Duration) >= startTicks) && e.TimeStarted <= endTicks)
+				.OrderBy(e => e.TimeStarted);
+		}
+
+		/// <summary>
+		/// Same overlap rule as the trend view, but hidden events are included.
+		/// </summary>
+		public IEnumerable<Event> FindByTimeRange(Range<long> range)
+		{
+			var startTicks = range.Start;
+			var endTicks = range.End;
+			return Session.Query<Event>()
+				.Where(e => (e.TimeStarted >= startTicks || e.Duration.HasValue && (e.TimeStarted + e.Duration) >= startTicks) && e.TimeStarted <= endTicks)
+				.OrderBy(e => e.TimeStarted);
+		}
+		public IQueryable<Event> GetEventsInGroup(EventGroup group)
+			=> Session.Query<Event>().Where(e => e.EventGroup == group);
+
+		/// <summary>
+		/// An empty group list matches no events.
+		/// </summary>
+		public IQueryable<Event> GetEventsFromGroups(IList<EventGroup> groups)
+			=> Session.Query<Event>().Where(e => groups.Contains(e.EventGroup));
+	}
 }
