@@ -67,8 +67,7 @@ namespace Obtarel.Pmu.DiskData
 			try
 			{
 
-				var header = _sdFile.ReadFileHeader();
-				return header;
+				return _sdFile.ReadFileHeader();
 			}
 			catch (InvalidDataException)
 			{

@@ -42,8 +42,7 @@ namespace Obtarel.Pmu.Data.Repositories
             var links = _repoFactory.WithinSession<IC37linkConfigRepo, List<C37linkConfig>>(r => r.FindAll().ToList());
 
             //convert list to dictionary
-            var table = links.ToDictionary(c => c.AlvedexPmuId);
-            return table;
+            return links.ToDictionary(c => c.AlvedexPmuId);
         }
 
         /// <summary>

@@ -124,9 +124,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
 				// Only the head of the list is compared, so edits to older groups made elsewhere
 				// go unnoticed until the version check or an invalidation catches them.
-				var keep = cache.Groups.First().Id == lastGroup.Id;
-
-				return keep;
+				return cache.Groups.First().Id == lastGroup.Id;
 			}
 		}
 
@@ -216,9 +214,7 @@ namespace Obtarel.Pmu.Data.Repositories
 				}
 			}
 
-			var result = groups.FirstOrDefault();
-
-			return result;
+			return groups.FirstOrDefault();
 		}
 
 		public void Save(MeasurementGroup item)

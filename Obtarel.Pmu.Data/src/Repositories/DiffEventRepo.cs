@@ -16,15 +16,13 @@ namespace Obtarel.Pmu.Data.Repositories
 
         private IQueryable<DiffEvent> GetQuery()
         {
-            var query = this.Session.Query<DiffEvent>();
-            return query;
+            return this.Session.Query<DiffEvent>();
         }
 
         public IEnumerable<DiffEvent> GetUnfinishedEvents()
         {
             // A null Duration marks an event that is still running.
-            IQueryable<DiffEvent> evt = from e in this.GetQuery() where e.Duration == null select e;
-            return evt;
+            return from e in this.GetQuery() where e.Duration == null select e;
         }
 
         public IEnumerable<DiffEvent> FindByEventIds(IEnumerable<long> ids)

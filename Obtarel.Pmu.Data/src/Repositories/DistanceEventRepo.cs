@@ -16,8 +16,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
         private IQueryable<DistanceEvent> GetQuery()
         {
-            var query = this.Session.Query<DistanceEvent>();
-            return query;
+            return this.Session.Query<DistanceEvent>();
         }
 
         public IEnumerable<DistanceEvent> FindByEventIds(IEnumerable<long> ids)

@@ -62,8 +62,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 var idProp = type.GetProperty("Id");
 
                 var xPar = Expression.Parameter(type, "x");
-                var query = (Expression<Func<T, object>>)Expression.Lambda(Expression.Convert(Expression.Property(xPar, idProp), typeof(object)), xPar);
-                return query;
+                return (Expression<Func<T, object>>)Expression.Lambda(Expression.Convert(Expression.Property(xPar, idProp), typeof(object)), xPar);
             }
         }
 

@@ -33,16 +33,14 @@ namespace Obtarel.Pmu.Data.Repositories
             // Passes false for saving, unlike GetOrCreateSessionForPacket, so the lookup treats
             // the partition as a read target.
             var key = _repoHelper.GetPartition(item.PmuId, item.Timestamp, false, false);
-            var session = _repoHelper.GetCachedSession(key);
-            return session;
+            return _repoHelper.GetCachedSession(key);
         }
 
         private IRepositorySession GetOrCreateSessionForPacket(MeasBlock item)
         {
             // createIfNeeded: true selects the partition that writes for this device and timestamp go to.
             var key = _repoHelper.GetPartition(item.PmuId, item.Timestamp, createIfNeeded: true);
-            var session = _repoHelper.GetCachedSession(key);
-            return session;
+            return _repoHelper.GetCachedSession(key);
         }
 
 
