@@ -148,12 +148,12 @@ namespace Obtarel.Pmu.Data.Repositories
                 // one second here cancels the one-second subtraction below.
                 if (intermediate_high == 0)
                 {
-                    intermediate_high = endCounter_low + 10000000;
+                    intermediate_high = endCounter_low + TimeSpan.TicksPerSecond;
                 }
                 log.Info(string.Format("  2. startCounter_low = {0}, intermediate_high = {1}, endCounter_low = {2}", startCounter_low, intermediate_high, endCounter_low));
                 // The end is one second before the first good packet. For example, low at 100 s
                 // and good at 105 s give the span [100 s, 104 s] in ticks.
-                missingRanges.Add(new Range<long>(startCounter_low, intermediate_high - 10000000));
+                missingRanges.Add(new Range<long>(startCounter_low, intermediate_high - TimeSpan.TicksPerSecond));
                 log.Info("     range added: " + missingRanges.Last());
                 if (intermediate_high < endCounter_low)
                 {
@@ -166,12 +166,12 @@ namespace Obtarel.Pmu.Data.Repositories
                     // past endCounter_low to end the loop.
                     if (startCounter_low == 0)
                     {
-                        startCounter_low = endCounter_low + 10000000;
+                        startCounter_low = endCounter_low + TimeSpan.TicksPerSecond;
                     }
                 }
                 else
                 {
-                    startCounter_low = endCounter_low + 10000000;
+                    startCounter_low = endCounter_low + TimeSpan.TicksPerSecond;
                     log.Info(string.Format("  4. startCounter_low = {0}, intermediate_high = {1}, endCounter_low = {2}", startCounter_low, intermediate_high, endCounter_low));
                 }
             }
@@ -179,20 +179,20 @@ namespace Obtarel.Pmu.Data.Repositories
             log.Info(string.Format("after loop: startCounter_low = {0}, endCounter_low = {1}", startCounter_low, endCounter_low));
             log.Info("Adding ranges not present in DB");
             //Expand missing ranges to accommodate ranges not present in DB
-            if (minTime - 10000000 >= start)
+            if (minTime - TimeSpan.TicksPerSecond >= start)
             {
                 // The head span ends one second before the first stored frame. For
                 // example, start at 0 s and minTime at 5 s give [0 s, 4 s].
-                var extraRange = new Range<long>(start, minTime - 10000000);
+                var extraRange = new Range<long>(start, minTime - TimeSpan.TicksPerSecond);
                 log.Info("Added at the beginning: ");
                 log.Info(extraRange.ToString());
                 missingRanges.Merge(extraRange);
             }
 
-            if (maxTime + 10000000 < end)
+            if (maxTime + TimeSpan.TicksPerSecond < end)
             {
                 // The tail span starts one second after the last stored frame.
-                var extraRange = new Range<long>(maxTime + (long)10000000, end);
+                var extraRange = new Range<long>(maxTime + TimeSpan.TicksPerSecond, end);
                 log.Info("Added at the end: ");
                 log.Info(extraRange.ToString());
                 missingRanges.Merge(extraRange);
@@ -204,7 +204,7 @@ namespace Obtarel.Pmu.Data.Repositories
         {
             // Integer division truncates toward zero. For example, 25000000 ticks becomes
             // 20000000, which is 2 s.
-            return start / 10000000 * 10000000;
+            return start / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond;
         }
 
         private Range<long> FloorTicksToNearestSecond(Range<long> range)

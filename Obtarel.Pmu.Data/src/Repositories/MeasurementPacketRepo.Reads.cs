@@ -341,7 +341,7 @@ namespace Obtarel.Pmu.Data.Repositories
                     // -5 gives an interval of 50,000,000 ticks, keeping only packets whose
                     // distance from start is a whole multiple of 5 s. Packets are therefore
                     // aligned to start, not to the clock.
-                    var interval = -fps * 10000000L;
+                    var interval = -fps * TimeSpan.TicksPerSecond;
                     // The interval is formatted into the SQL text instead of being passed as a
                     // parameter; it is derived from an int, so only digits and a sign can appear.
                     cmdText += $" AND ((ReportedTicks - @start) % {interval}) = 0 ";
@@ -412,7 +412,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 // The phasor query excludes the stop bound (< @stop), so one second is added to
                 // keep the frames of the last requested second; without it a range ending on a
                 // whole second would drop that second's sub-second frames.
-                stop += 10000000L; // da se zadnji paket (koji stane sa manjim brojem) i dalje dohvati
+                stop += TimeSpan.TicksPerSecond; // da se zadnji paket (koji stane sa manjim brojem) i dalje dohvati
 
                 // sql fetching phasors
                 var cmdText =
@@ -510,14 +510,14 @@ namespace Obtarel.Pmu.Data.Repositories
             // the session lookup still gets the original range.
             if (fps == 50 || fps == 60)
             {
-                stop += 10000000L; // da se zadnji paket (koji stane sa manjim brojem) i dalje dohvati
+                stop += TimeSpan.TicksPerSecond; // da se zadnji paket (koji stane sa manjim brojem) i dalje dohvati
                 return GetSortedPhasorsThroughWhereClause(pmuIds, timeRange, true, query => query
                     .Where(p => (p.ParentPacket.GpsStatus == GpsStatus.Gps3d || p.ParentPacket.GpsStatus == GpsStatus.Gps3dDifferential) && p.ReportedTicks >= start && p.ReportedTicks < stop)
                     .OrderBy(p => p.ReportedTicks));
             }
             else if (fps > 1)
             {
-                stop += 10000000L; // da se zadnji paket (koji stane sa manjim brojem) i dalje dohvati
+                stop += TimeSpan.TicksPerSecond; // da se zadnji paket (koji stane sa manjim brojem) i dalje dohvati
                 var tickOffsets = GetTicksOffsets(fps).ToList();
                 return GetSortedPhasorsThroughWhereClause(pmuIds, timeRange, true, query => query
                     .Where(p => (p.ParentPacket.GpsStatus == GpsStatus.Gps3d || p.ParentPacket.GpsStatus == GpsStatus.Gps3dDifferential) && p.ReportedTicks >= start && p.ReportedTicks < stop && tickOffsets.Contains(p.TicksOffset))
@@ -532,7 +532,7 @@ namespace Obtarel.Pmu.Data.Repositories
             else
             {
                 // Same rule as the raw query: one packet every -fps seconds, counted from start.
-                var ticksStep = -fps * 10000000L;
+                var ticksStep = -fps * TimeSpan.TicksPerSecond;
                 return GetSorted1fpsPhasorsThroughWhereClause(pmuIds, timeRange, true, query => query
                     .Where(p => (p.GpsStatus == GpsStatus.Gps3d || p.GpsStatus == GpsStatus.Gps3dDifferential) && p.ReportedTicks >= start && p.ReportedTicks <= stop && ((p.ReportedTicks - start) % ticksStep) == 0)
                     .OrderBy(p => p.ReportedTicks));
@@ -549,7 +549,7 @@ namespace Obtarel.Pmu.Data.Repositories
             // 6666666. A stored TicksOffset must match these values exactly or the frame is
             // skipped; resolution 0 or less yields nothing.
             for (int frame = 0; frame < resolution; frame++)
-                yield return (int)(frame * 10000000L / resolution);
+                yield return (int)(frame * TimeSpan.TicksPerSecond / resolution);
         }
         #endregion
 
