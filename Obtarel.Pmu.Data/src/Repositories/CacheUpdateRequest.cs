@@ -133,9 +133,9 @@ namespace Obtarel.Pmu.Data.Repositories
         public override int GetHashCode()
         {
             unchecked {
-                int hash = (int)876525539;
-                hash = hash * (int)47564471 + QuantityCode.GetHashCode();
-                hash = hash * (int)47564471+BlockAddress;
+                int hash = 876525539;
+                hash = hash * 47564471 + QuantityCode.GetHashCode();
+                hash = hash * 47564471+BlockAddress;
                 return hash;
             }
         }
@@ -181,12 +181,12 @@ namespace Obtarel.Pmu.Data.Repositories
         {
             unchecked
             {
-                int hash = (int)876525539;
-                hash = hash * (int)47566511 + QuantityCode.GetHashCode();
-                hash = hash * (int)47566511 + BlockAddress;
+                int hash = 876525539;
+                hash = hash * 47566511 + QuantityCode.GetHashCode();
+                hash = hash * 47566511 + BlockAddress;
                 // A field added to Equals must join the hash as well, or equal keys could land in
                 // different buckets.
-                hash = hash * (int)47566511 + TimeQuality;
+                hash = hash * 47566511 + TimeQuality;
                 return hash;
             }
         }
