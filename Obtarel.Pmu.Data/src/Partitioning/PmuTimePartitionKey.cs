@@ -74,19 +74,19 @@ namespace Obtarel.Pmu.Data.Partitioning
 
             string baseName = null;
 
-            // The upper 16 bits of the id choose the naming form. For example, 0x00030007 gives w4
+            // The upper 16 bits of the id choose the naming form. For example, 0x00030007 gives highWord
             // = 3 and station 7, which produces the alternative prefix followed by "00007_00003".
             // An id below 65536 uses the plain prefix and a five-digit number.
-            int w4 = (pmuId >> 16) & 0xFFFF;
+            int highWord = (pmuId >> 16) & 0xFFFF;
 
-            if (w4 == 0)
+            if (highWord == 0)
             {
                 baseName = string.Format("{0}{1:00000}", keyMgr.DataBasePrefix, pmuId);
             }
             else
             {
                 int station = pmuId & 0xFFFF;
-                baseName = string.Format("{0}{1:00000}_{2:00000}", keyMgr.DataBaseAlternativePrefix, station, w4);
+                baseName = string.Format("{0}{1:00000}_{2:00000}", keyMgr.DataBaseAlternativePrefix, station, highWord);
             }
 
             switch (keyMgr.Interval)

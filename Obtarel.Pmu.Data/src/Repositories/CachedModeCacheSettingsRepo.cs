@@ -49,7 +49,7 @@ namespace Obtarel.Pmu.Data.Repositories
                 using (var wrapper = _repoFactory.OpenSession())
                 {
                     var session = wrapper.GetRepo<IEstimationSettingsRepo>();
-                    long? dbid2 = null;
+                    long? dbId = null;
                     using (_createLock.Acquire(60000))
                     {
 
@@ -57,17 +57,17 @@ namespace Obtarel.Pmu.Data.Repositories
                         // entry while this one waited.
                         if (!_cache.TryGetValue(key, out id))
                         {
-                            dbid2 = session.GetId(key);
+                            dbId = session.GetId(key);
                         }
                         else
                         {
-                            dbid2 = id;
+                            dbId = id;
                         }
 
                     }
 
                     //update cache
-                    if (dbid2 != null) _cache[key] = id = dbid2.Value;
+                    if (dbId != null) _cache[key] = id = dbId.Value;
                     else return null;
                 }
             }
