@@ -122,13 +122,13 @@ namespace Obtarel.Pmu.Data.Repositories
 						// The lower 16 bits are scaled by 1/16, e.g. 0x0028 (40) gives 2.5.
 						return new ScalarValue(_quantity, 0, (quantityVal & 0xFFFF) * 0.0625);
 					case QuantityType.StatWithLatency:
-						var tmpT2 = reader.GetInt64(_baseIndex);
+						var timeReceived = reader.GetInt64(_baseIndex);
 						// Column 0 must hold the packet time in ticks. Latency is the receive time
 						// minus the packet time in seconds, so 25,000,000 ticks gives 2.5. A null
 						// receive time is not checked here.
-						var tmpT1 = reader.GetInt64(0); //first always time
+						var packetTime = reader.GetInt64(0); //first always time
 
-						return new ScalarValue(_quantity, 0, (tmpT2 - tmpT1)/(float)TimeSpan.TicksPerSecond);
+						return new ScalarValue(_quantity, 0, (timeReceived - packetTime)/(float)TimeSpan.TicksPerSecond);
 					case QuantityType.Stat:
 						//extended flag with information about latencies
 						var extTmpAux = ExtendedPhasorInfo.FromExtendedFlags(reader.GetInt64(1));
@@ -144,10 +144,10 @@ namespace Obtarel.Pmu.Data.Repositories
 							return new ScalarValue(_quantity, 0, Double.NaN);
 						}
 
-						var tmp1 = reader.GetInt64(_baseIndex + 1);
-						var tmp0 = reader.GetInt64(0);
+						var statTimeReceived = reader.GetInt64(_baseIndex + 1);
+						var statPacketTime = reader.GetInt64(0);
 
-						return new ScalarValue(_quantity, 0, (tmp1 - tmp0)/(float)TimeSpan.TicksPerSecond);
+						return new ScalarValue(_quantity, 0, (statTimeReceived - statPacketTime)/(float)TimeSpan.TicksPerSecond);
 					case QuantityType.FreqQualDeprecatedForSearch:
 						// deprecated, for old DB using the last QA
 						var extTmp = ExtendedPhasorInfo.FromExtendedFlags(reader.GetInt64(1));
