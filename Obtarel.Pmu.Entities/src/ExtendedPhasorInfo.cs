@@ -38,19 +38,19 @@ namespace Obtarel.Pmu.Entities
 			long num = 0L;
 			if (info.PerFrameLatency)
 			{
-				num = num.SetBits(4611686018427387904L);
+				num = num.SetBits(LatencyEncodedFlag);
 			}
 			if (info.IsDataInvalid)
 			{
-				num = num.SetBits(2305843009213693952L);
+				num = num.SetBits(InvalidDataFlag);
 			}
 			if (info.IsGpsInvalid)
 			{
-				num = num.SetBits(1152921504606846976L);
+				num = num.SetBits(GpsInvalidFlag);
 			}
 			if (info.IsFreqInvalid)
 			{
-				num = num.SetBits(576460752303423488L);
+				num = num.SetBits(FreqInvalidFlag);
 			}
 			// The half's 16 bits are ORed into the low word even when PerFrameLatency is false;
 			// FromExtendedFlags reads them back only when bit 62 is set.
@@ -61,34 +61,34 @@ namespace Obtarel.Pmu.Entities
 		public static ExtendedPhasorInfo FromExtendedFlags(long flags)
 		{
 			bool isDataInvalid = IsDataInvalidFlagSet(flags);
-			bool gpsInvalid = flags.AreBitsSet(1152921504606846976L);
+			bool gpsInvalid = flags.AreBitsSet(GpsInvalidFlag);
 			float? perFrameLatency = default(float?);
-			if (flags.AreBitsSet(4611686018427387904L))
+			if (flags.AreBitsSet(LatencyEncodedFlag))
 			{
 				// Only the low 16 bits are read as a half, so latency keeps half precision, about
 				// three significant digits.
 				perFrameLatency = (float)Half.ToHalf((ushort)(flags & 0xFFFF));
 			}
-			bool freqInvalid = flags.AreBitsSet(576460752303423488L);
+			bool freqInvalid = flags.AreBitsSet(FreqInvalidFlag);
 			return new ExtendedPhasorInfo(isDataInvalid, gpsInvalid, perFrameLatency, freqInvalid);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static bool IsDataInvalidFlagSet(long flags)
 		{
-			return flags.AreBitsSet(2305843009213693952L);
+			return flags.AreBitsSet(InvalidDataFlag);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static bool IsGpsInvalidFlagSet(long flags)
 		{
-			return flags.AreBitsSet(1152921504606846976L);
+			return flags.AreBitsSet(GpsInvalidFlag);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static bool IsFreqInvalidFlagSet(long flags)
 		{
-			return flags.AreBitsSet(576460752303423488L);
+			return flags.AreBitsSet(FreqInvalidFlag);
 		}
 
 		/// <summary>
