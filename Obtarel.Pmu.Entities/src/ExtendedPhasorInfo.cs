@@ -35,27 +35,27 @@ namespace Obtarel.Pmu.Entities
 
 		public static long ToExtendedFlags(ExtendedPhasorInfo info)
 		{
-			long num = 0L;
+			long flags = 0L;
 			if (info.PerFrameLatency)
 			{
-				num = num.SetBits(LatencyEncodedFlag);
+				flags = flags.SetBits(LatencyEncodedFlag);
 			}
 			if (info.IsDataInvalid)
 			{
-				num = num.SetBits(InvalidDataFlag);
+				flags = flags.SetBits(InvalidDataFlag);
 			}
 			if (info.IsGpsInvalid)
 			{
-				num = num.SetBits(GpsInvalidFlag);
+				flags = flags.SetBits(GpsInvalidFlag);
 			}
 			if (info.IsFreqInvalid)
 			{
-				num = num.SetBits(FreqInvalidFlag);
+				flags = flags.SetBits(FreqInvalidFlag);
 			}
 			// The half's 16 bits are ORed into the low word even when PerFrameLatency is false;
 			// FromExtendedFlags reads them back only when bit 62 is set.
-			num |= new Half(info.FrameLatency).GetBits();
-			return num;
+			flags |= new Half(info.FrameLatency).GetBits();
+			return flags;
 		}
 
 		public static ExtendedPhasorInfo FromExtendedFlags(long flags)

@@ -92,12 +92,12 @@ namespace Obtarel.Pmu.Entities
 		{
 			// With an offset of 960, a time of 1005 s maps to counter 45; times before the anchor
 			// clamp to 0.
-			long num = time.Ticks / 10000000 - TimeToCounterOffset;
-			if (num < 0)
+			long counter = time.Ticks / 10000000 - TimeToCounterOffset;
+			if (counter < 0)
 			{
 				return 0u;
 			}
-			return (uint)num;
+			return (uint)counter;
 		}
 
 		public DateTime CounterToTime(uint counter)

@@ -124,9 +124,9 @@ namespace Obtarel.Pmu.Entities
 
 		public static string GetExtractedFilesPath(string zipFile)
 		{
-			string text = Path.GetDirectoryName(zipFile).EnsureEnd("\\") + "_extracted-hex\\";
-			PathHelper.EnsureFolderExistsForFolder(text);
-			return text;
+			string path = Path.GetDirectoryName(zipFile).EnsureEnd("\\") + "_extracted-hex\\";
+			PathHelper.EnsureFolderExistsForFolder(path);
+			return path;
 		}
 
 		public ExtendedVersionInfo GetVersion()
@@ -154,38 +154,38 @@ namespace Obtarel.Pmu.Entities
 		private ExtendedVersionInfo ParseVersionFromBuildInfo(string hexFilename)
 		{
 			string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(hexFilename);
-			string text = Path.GetDirectoryName(hexFilename).EnsureEnd('\\') + fileNameWithoutExtension + ".build.info";
-			if (!FileExists(text))
+			string buildInfoFile = Path.GetDirectoryName(hexFilename).EnsureEnd('\\') + fileNameWithoutExtension + ".build.info";
+			if (!FileExists(buildInfoFile))
 			{
 				return new ExtendedVersionInfo(Device, Filename);
 			}
 			try
 			{
-				using (StreamReader streamReader = new StreamReader(text))
+				using (StreamReader streamReader = new StreamReader(buildInfoFile))
 				{
-					string text2 = null;
+					string line = null;
 					FwVersion ver = null;
 					string branch = "trunk";
 					// Later "Version:" or "Branch:" lines overwrite earlier ones; the branch
 					// defaults to "trunk".
-					while ((text2 = streamReader.ReadLine()) != null)
+					while ((line = streamReader.ReadLine()) != null)
 					{
-						if (text2.StartsWith("Version: v", StringComparison.Ordinal))
+						if (line.StartsWith("Version: v", StringComparison.Ordinal))
 						{
-							bool flag = text2.Contains(".UNOFFICIAL");
-							if (flag)
+							bool isUnofficial = line.Contains(".UNOFFICIAL");
+							if (isUnofficial)
 							{
-								text2 = text2.Replace(".UNOFFICIAL", "");
+								line = line.Replace(".UNOFFICIAL", "");
 							}
 							// "Version: v1.2.3.UNOFFICIAL" becomes 1.2.3 with the unofficial flag
 							// set; a parse failure drops to the catch and an unofficial 0.0.0
 							// result.
-							Version version = System.Version.Parse(text2.Substring("Version: v".Length).Trim());
-							ver = new FwVersion((ushort)version.Major, (ushort)version.Minor, (ushort)Math.Max(version.Build, 0), flag);
+							Version version = System.Version.Parse(line.Substring("Version: v".Length).Trim());
+							ver = new FwVersion((ushort)version.Major, (ushort)version.Minor, (ushort)Math.Max(version.Build, 0), isUnofficial);
 						}
-						else if (text2.StartsWith("Branch: ", StringComparison.Ordinal))
+						else if (line.StartsWith("Branch: ", StringComparison.Ordinal))
 						{
-							branch = text2.Substring("Branch: ".Length).Trim();
+							branch = line.Substring("Branch: ".Length).Trim();
 						}
 					}
 					// The version is rebuilt only when the branch differs from the one FwVersion
@@ -216,17 +216,17 @@ namespace Obtarel.Pmu.Entities
 		private static ExtendedVersionInfo ParseHexVersion(FlashUploadDeviceType device, string file)
 		{
 			string fileName = Path.GetFileNameWithoutExtension(file);
-			int num = fileName.IndexOf("_v", StringComparison.Ordinal);
-			if (num == -1)
+			int versionStart = fileName.IndexOf("_v", StringComparison.Ordinal);
+			if (versionStart == -1)
 			{
 				return new ExtendedVersionInfo(device, file);
 			}
-			num += 2;
-			if (num >= fileName.Length)
+			versionStart += 2;
+			if (versionStart >= fileName.Length)
 			{
 				return new ExtendedVersionInfo(device, file);
 			}
-			fileName = fileName.Substring(num);
+			fileName = fileName.Substring(versionStart);
 			IEnumerable<string> source = from token in fileName.Split(new char[1] { '.' })
 				where token.IsAllNumbers()
 				select token;
