@@ -61,7 +61,7 @@ namespace Obtarel.Pmu.Entities
 		{
 			// This gives whole seconds minus the counter: a start at 1000 s with counter 40 gives
 			// an offset of 960.
-			return ticks / 10000000 - counter;
+			return ticks / TimeSpan.TicksPerSecond - counter;
 		}
 
 		public FrameRange()
@@ -92,7 +92,7 @@ namespace Obtarel.Pmu.Entities
 		{
 			// With an offset of 960, a time of 1005 s maps to counter 45; times before the anchor
 			// clamp to 0.
-			long counter = time.Ticks / 10000000 - TimeToCounterOffset;
+			long counter = time.Ticks / TimeSpan.TicksPerSecond - TimeToCounterOffset;
 			if (counter < 0)
 			{
 				return 0u;
@@ -104,7 +104,7 @@ namespace Obtarel.Pmu.Entities
 		{
 			// Times come out in whole seconds with the Kind left unspecified, so sub-second parts
 			// of the original times are lost.
-			return new DateTime((counter + TimeToCounterOffset) * 10000000);
+			return new DateTime((counter + TimeToCounterOffset) * TimeSpan.TicksPerSecond);
 		}
 
 		public Obtarel.Collections.Range<uint> TimeRangeToCounterRange(Obtarel.Collections.Range<DateTime> timeRange)

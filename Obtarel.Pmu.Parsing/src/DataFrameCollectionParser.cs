@@ -175,7 +175,7 @@ namespace Obtarel.Pmu.Parsing
                 {
                     PmuId = (int)packetHeader.DeviceId,
                     ConfigFrame = ConfigFrame.Empty,
-                    TicksOffset = (int)(f * 10000000L / packetHeader.NumberOfFrames),
+                    TicksOffset = (int)(f * TimeSpan.TicksPerSecond / packetHeader.NumberOfFrames),
                     GridFrequency = packetHeader.GridFrequency,
                     NativeFlags = (((int) batteryInfo) | (ushort)dflagsFromFrame),
                 };
