@@ -152,7 +152,7 @@ namespace Obtarel.Pmu.Entities
             // Field widths: quantity 5 bits, vector type 4, property 4, phase number 3, RefPmu 16,
             // processing 4 split into 3 low bits and 1 high bit. Bits beyond a field's width are
             // dropped silently, so RefPmu 65537 comes back as 1.
-            long q = ((int) Quantity) & (int) (0x1f);
+            long q = ((int) Quantity) & 0x1f;
             long v = ((int) VectorType) & 0xf;
             long p = ((int) Property) & 0xf;
             long fno = ((int) PhaseNo) & 0x7;

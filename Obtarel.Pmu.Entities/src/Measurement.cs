@@ -152,10 +152,8 @@ namespace Obtarel.Pmu.Entities
         /// </summary>
         void SetAppropriateVectorColumn(VectorValue vector)
         {
-            // Components are narrowed to float for storage, so values read back through GetVectors
-            // may differ from the ones passed in by float rounding.
-            float real = (float)vector.Real;
-            float imag = (float)vector.Imag;
+            float real = vector.Real;
+            float imag = vector.Imag;
             QuantityType qType = vector.Quantity;
 
             if (qType == QuantityType.Voltage)

@@ -177,7 +177,7 @@ namespace Obtarel.Pmu.Parsing
                     ConfigFrame = ConfigFrame.Empty,
                     TicksOffset = (int)(f * TimeSpan.TicksPerSecond / packetHeader.NumberOfFrames),
                     GridFrequency = packetHeader.GridFrequency,
-                    NativeFlags = (((int) batteryInfo) | (ushort)dflagsFromFrame),
+                    NativeFlags = (batteryInfo | (ushort)dflagsFromFrame),
                 };
 
                 // The shared setup object is changed in place for each phase, so PhaseNumber has

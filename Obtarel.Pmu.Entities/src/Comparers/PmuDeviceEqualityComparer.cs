@@ -34,7 +34,7 @@ namespace Obtarel.Pmu.Entities.Comparers
         public int GetHashCode(PmuDevice obj)
         {
             // Uses NetworkID plus only the upper 16 bits of DateCreated's hash, shifted down.
-            return ((17 * 31) + obj.NetworkID.GetHashCode()) * 31 + (int)(obj.DateCreated.GetHashCode() >> 16);
+            return ((17 * 31) + obj.NetworkID.GetHashCode()) * 31 + (obj.DateCreated.GetHashCode() >> 16);
         }
 
         public bool Equals(object x, object y)

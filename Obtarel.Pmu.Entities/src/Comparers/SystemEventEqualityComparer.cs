@@ -40,7 +40,7 @@ namespace Obtarel.Pmu.Entities.Comparers
             if(obj == null)
                 return 0;
 
-            return ((((7 * 31) + (int)obj.NetworkId) * 31 + (int)obj.Type) * 31 + (int)obj.Reason) * 31 + (int)obj.MessageCounter;
+            return ((((7 * 31) + obj.NetworkId) * 31 + (int)obj.Type) * 31 + (int)obj.Reason) * 31 + (int)obj.MessageCounter;
         }
 
         public bool Equals(object x, object y)

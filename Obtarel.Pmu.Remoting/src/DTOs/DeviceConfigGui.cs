@@ -216,7 +216,7 @@ namespace Obtarel.Pmu.Remoting.DTOs
 
         private static IIndexable<NameValuePair> InitFrameRates(int gridFreq)
         {
-            var fps = (IFpsManager) BaseFpsManager
+            var fps = BaseFpsManager
                 .GetByFrequency(gridFreq);
             var list = new List<NameValuePair>();
             foreach (var validFps in fps.ValidFPSList.OrderByDescending(_ => _))

@@ -242,8 +242,8 @@ namespace Obtarel.Pmu.Remoting.DTOs
 
         private void SetAppropriateVectorColumn(VectorValue vector)
         {
-            var real = (float) vector.Real;
-            var imag = (float) vector.Imag;
+            var real = vector.Real;
+            var imag = vector.Imag;
 
             var type = vector.Quantity;
             if (type == QuantityType.Voltage)
