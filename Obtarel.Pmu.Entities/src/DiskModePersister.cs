@@ -94,8 +94,7 @@ namespace Obtarel.Pmu.Entities
                 using (FileStream fileStream = File.OpenRead(filename))
                 {
                     Dictionary<long, ModeList> modesObj = Serializer.Deserialize<Dictionary<long, ModeList>>(fileStream);
-                    var cacheObj = new ModeCacheData(key, modesObj);
-                    return cacheObj;
+                    return new ModeCacheData(key, modesObj);
                 }
             }
             catch (Exception exc)
