@@ -42,7 +42,6 @@ namespace Obtarel.Pmu.Remoting.UserCommands
         {
                 // version has to be optional, because old assemblies (3.1.0 and Obtarel.Pmu Setup 3.1.0.1568) don't supply version for 
                 // A_502HC_254.hex and thus won't be able to download that hex file
-                // (issue for flashing PMUָs upgraded to firmware 3.1.0 on #6342 issue)
                 if (version != null)
                 {
                     Major = version.Major;
