@@ -60,7 +60,7 @@ namespace Obtarel.Pmu.Entities
 
 		private string _hexFilename;
 
-		private ExtendedVersionInfo _v;
+		private ExtendedVersionInfo _versionInfo;
 
 		public FlashUploadDeviceType Device => _device;
 
@@ -135,20 +135,20 @@ namespace Obtarel.Pmu.Entities
 			{
 				return null;
 			}
-			if (_v == null)
+			if (_versionInfo == null)
 			{
 				if (HexIsCompressed)
 				{
 					// For zipped packages the version comes from a .build.info file beside the
 					// extracted hex, not from the file name.
-					_v = ParseVersionFromBuildInfo(HexFilename);
+					_versionInfo = ParseVersionFromBuildInfo(HexFilename);
 				}
 				else
 				{
-					_v = ParseHexVersion(Device, HexFilename);
+					_versionInfo = ParseHexVersion(Device, HexFilename);
 				}
 			}
-			return _v;
+			return _versionInfo;
 		}
 
 		private ExtendedVersionInfo ParseVersionFromBuildInfo(string hexFilename)
