@@ -3,7 +3,7 @@
  * It lists one USB device, "Obtarel Weld PQ USB", and carries the bytes of that device to and
  * from a TCP port on 127.0.0.1 (FTD2XX_TCP_PORT, 4250 if unset), where stubs/WeldDevice answers.
  * A link the device side has closed gives FT_IO_ERROR, as an unplugged device does.
- * Only the FT_* calls that 005 Ports/Ftdi/Port.cs makes are here. Build:
+ * Only the FT_* calls that Obtarel.Connections/src/Ports/Ftdi/Port.cs makes are here. Build:
  *   gcc -shared -fPIC -o libftd2xx.so ftd2xx.c
  */
 #include <arpa/inet.h>
