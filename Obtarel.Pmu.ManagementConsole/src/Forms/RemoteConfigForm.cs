@@ -84,7 +84,7 @@ namespace Obtarel.Pmu.ManagementConsole.Forms
             remoteCfg.EnableRewiring = IsRewiringSupported(status);
             remoteCfg.EnablePreferredMobileTech = IsPreferredMobileTechSupported(status);
             remoteCfg.EnableDigitals = IsDigitalCfgSupported(status);
-            // Devices without the bit value 8 in PmuProperties get the old screen panel.
+            // Devices without the ObtarelRackPMU_R2 bit in PmuProperties get the old screen panel.
             remoteCfg.UseOldScreenPanel = !IsObtarelPmuR2Device(status);
 
             remoteCfg.ShowWelcomeTab = false;
@@ -98,12 +98,12 @@ namespace Obtarel.Pmu.ManagementConsole.Forms
 
         private bool IsObtarelPmuR2Device(StatusData s)
         {
-            return s != null && (((int) s.PmuProperties & 8) != 0);
+            return s != null && ((s.PmuProperties & PmuProperties.ObtarelRackPMU_R2) != 0);
         }
 
         private bool IsObtarelLinkDevice(StatusData s)
         {
-            return s != null && (((int)s.PmuProperties & 512) != 0);
+            return s != null && ((s.PmuProperties & PmuProperties.TransmitsOverObtarelLink) != 0);
         }
 
         /// <summary>
