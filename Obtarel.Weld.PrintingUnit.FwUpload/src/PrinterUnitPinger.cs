@@ -77,9 +77,9 @@ namespace Obtarel.Weld.PrintingUnit.FwUpload
                     var unit = new PrinterUnitInfo
                     {
                         SerialNumber = serial,
-                        FwBuildRaw = (int)result.Value.FWBuildRaw,
+                        FwBuildRaw = result.Value.FWBuildRaw,
                         BootloaderFW = result.Value.BootloaderFWBuild,
-                        LocalIPAddress = _adapterList != null && _adapterList.Length > result.Value.NetworkId ? _adapterList[(int)result.Value.NetworkId] : null
+                        LocalIPAddress = _adapterList != null && _adapterList.Length > result.Value.NetworkId ? _adapterList[result.Value.NetworkId] : null
                     };
                     
                     if (_units.TryAdd(i.SerialNo, unit))

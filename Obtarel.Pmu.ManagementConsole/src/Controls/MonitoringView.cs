@@ -263,7 +263,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
                     _views.GetOrAddSafe(_viewCreateLock, s.DeviceId, id =>
                     {
                         var contextMenuManager = new PmuContextMenuManager(id, _commandsProvider);
-                        var overview = new PmuOverviewPanel(id, s.DeviceName, (IUpdateTimer)_interaction, (ITooltipInteraction)_interaction, contextMenuManager);
+                        var overview = new PmuOverviewPanel(id, s.DeviceName, _interaction, _interaction, contextMenuManager);
                         var pmuView = new PmuView(s.DeviceId, _interaction, _tabsContainer, _pmuOverviewContainer, overview, contextMenuManager);
                         return pmuView;
                     }).Update(s);
