@@ -264,8 +264,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
                     {
                         var contextMenuManager = new PmuContextMenuManager(id, _commandsProvider);
                         var overview = new PmuOverviewPanel(id, s.DeviceName, _interaction, _interaction, contextMenuManager);
-                        var pmuView = new PmuView(s.DeviceId, _interaction, _tabsContainer, _pmuOverviewContainer, overview, contextMenuManager);
-                        return pmuView;
+                        return new PmuView(s.DeviceId, _interaction, _tabsContainer, _pmuOverviewContainer, overview, contextMenuManager);
                     }).Update(s);
                 }
             }

@@ -461,8 +461,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
 		static string GetScalarString(double v, string symbol, UnitPrefixInfo unitprefix)
         {
 			var vm = v * unitprefix.Multiplier;
-			var s = $"{vm:0.0} {unitprefix.Symbol}{symbol}";
-            return s;
+			return $"{vm:0.0} {unitprefix.Symbol}{symbol}";
         }
 
 		static void SetVectorText(Label lbl, VectorValue v, string symbol, UnitPrefixInfo unitprefix, double? dimThreshold = null)
@@ -481,8 +480,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
 		static string GetVectorString(VectorValue v, string symbol, UnitPrefixInfo unitprefix, double? dimThreshold = null)
         {
 			var vmag = v.Amplitude * unitprefix.Multiplier;
-			var s = $"{vmag:0.00} {unitprefix.Symbol}{symbol} <{v.AngleDegrees:0.00}°";
-			return s;
+			return $"{vmag:0.00} {unitprefix.Symbol}{symbol} <{v.AngleDegrees:0.00}°";
         }
 
 		public bool DimmedScreen 
