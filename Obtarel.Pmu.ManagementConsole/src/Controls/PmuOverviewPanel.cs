@@ -297,7 +297,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
             {
                 stateInfo = "Flash:" + status.UploadMode;
                 _flashInfoLbl.Visible = false;
-                _progressBar.Value = (int)status.UploadProgress;
+                _progressBar.Value = status.UploadProgress;
                 _progressBar.Style = _progressBar.Value < 0.1 ? ProgressBarStyle.Marquee : ProgressBarStyle.Continuous;
                 _progressBar.Visible = true;
                 SetForeColor(_progressBar, Color.DarkSlateGray);

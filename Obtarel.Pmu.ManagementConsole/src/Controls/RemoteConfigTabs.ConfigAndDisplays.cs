@@ -402,7 +402,7 @@ namespace Obtarel.Pmu.ManagementConsole.Controls
 				else
 					v *= currentPrefix.Multiplier;
 
-				var displayVector = new DisplayVector(v, _colorsByPhase[(int)dv.PhaseNumber]);
+				var displayVector = new DisplayVector(v, _colorsByPhase[dv.PhaseNumber]);
 				if (dv.Quantity == QuantityType.Voltage)
                 {
 					_voltage.Add(displayVector);

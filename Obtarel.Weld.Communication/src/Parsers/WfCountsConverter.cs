@@ -8,7 +8,7 @@ namespace Obtarel.Weld.Communication.Parsers
         private readonly decimal _factor;
         public WfCountsConverter(ushort gain, QuantityType quantity)
         {
-            decimal value = (decimal)gain;
+            decimal value = gain;
 
             if (quantity == QuantityType.Voltage) value /= 0x640000;  // Volts
             else value /= 0x50000;                                   // Amps
