@@ -26,7 +26,7 @@ namespace Obtarel.Pmu.Data.Archiving
                     UseMaster(cmd);
                     var files = GetDataFiles(cmd, dbName);
                     DetachDatabase(cmd, dbName);
-                    GrantAccess(targetDataPath);
+                    GrantAccess(cmd, targetDataPath);
                     foreach (var file in files)
                     {
                         var target = Path.Combine(targetDataPath, Path.GetFileName(file.PhysicalName));

@@ -168,11 +168,19 @@ namespace Obtarel.Pmu.Data.Archiving
             }
         }     
 
-        private void GrantAccess(string fullPath)
+        /// <summary>
+        /// Gives the database engine's own service account (NT SERVICE\MSSQLSERVER, or
+        /// NT SERVICE\MSSQL$name for a named instance) access to the folder, so it can open the
+        /// moved files; no other account gains access.
+        /// </summary>
+        private void GrantAccess(IDbCommand cmd, string fullPath)
         {
+            SetCommandText(cmd, "SELECT @@SERVICENAME");
+            var service = (string)cmd.ExecuteScalar();
+            var account = new System.Security.Principal.NTAccount("NT SERVICE", service == "MSSQLSERVER" ? service : "MSSQL$" + service);
             DirectoryInfo dInfo = new DirectoryInfo(fullPath);
             var dSecurity = dInfo.GetAccessControl();
-            dSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.InheritanceFlags.ObjectInherit | System.Security.AccessControl.InheritanceFlags.ContainerInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
+            dSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(account, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.InheritanceFlags.ObjectInherit | System.Security.AccessControl.InheritanceFlags.ContainerInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
             dInfo.SetAccessControl(dSecurity);
         }
 
