@@ -113,8 +113,9 @@ namespace Obtarel.Pmu.Entities
         }
 
         /// <summary>
-        /// Hashes PmuId and TimeStarted always, and Duration and the rule only when present; Id and
-        /// TriggerSource are left out. unchecked lets the arithmetic wrap.
+        /// Hashes PmuId alone: an event equal by Id may have a moved start, a longer duration or an
+        /// edited rule, so those are left out, as are Id and TriggerSource. unchecked lets the
+        /// arithmetic wrap.
         /// </summary>
         public override int GetHashCode()
         {
@@ -122,9 +123,6 @@ namespace Obtarel.Pmu.Entities
             {
                 int hash = 17;
                 hash = hash * 31 + PmuId.GetHashCode();
-                hash = hash * 31 + TimeStarted.GetHashCode();
-                if (Duration.HasValue) hash = hash * 31 + Duration.GetHashCode();
-                if (AnalysisRule != null) hash = hash * 31 + AnalysisRule.GetHashCode();
                 return hash;
             }
         }

@@ -48,21 +48,12 @@ namespace Obtarel.Pmu.Entities
         }
 
         /// <summary>
-        /// Hashes only SettingsId, PmuId and Quantity, all compared in Equals, so rules equal by
-        /// field keep one hash. Two rules equal only by Id may still hash differently.
+        /// Two rules equal by Id may differ in every field, so no field can go into the hash: all
+        /// rules share one hash and Equals tells them apart.
         /// </summary>
         public override int GetHashCode()
         {
-            // The multiply-and-add may overflow, so wraparound is allowed on purpose.
-            unchecked
-            {
-                int hash = 5001539;
-                hash = hash * 6151 + SettingsId.GetHashCode();
-                hash = hash * 6151 + PmuId;
-                hash = hash * 97157 + Quantity.GetHashCode();
-
-                return hash;
-            }
+            return 5001539;
         }
     }
 }

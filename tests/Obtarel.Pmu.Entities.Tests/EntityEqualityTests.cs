@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Obtarel.Pmu.Entities;
@@ -80,6 +81,38 @@ namespace Obtarel.Pmu.Entities.Tests
             newer.DeviceRewiring = new byte[] { 1, 2 };
             Assert.False(comparer.EqualsExceptDate(older, newer));
             Assert.True(MeasurementSetup.IsRewiringEqual(null, new byte[0]));
+        }
+
+        [Fact]
+        public void SetupsEqualWithinRoundingHashAlike()
+        {
+            var comparer = MeasurementSetupEqualityComparer.Instance;
+            var stored = new StoredSetup(1, 1000) { U1NativeFactor = 0.1 + 0.2, L1Clamp = new Clamp(ClampType.A1037, "L1", true) };
+            var read = new StoredSetup(2, 1000) { U1NativeFactor = 0.3, L1Clamp = new Clamp(ClampType.A1037, "L1", true) };
+
+            Assert.True(comparer.Equals(stored, read));
+            Assert.Equal(comparer.GetHashCode(stored), comparer.GetHashCode(read));
+        }
+
+        private class StoredEvent : Event
+        {
+            public StoredEvent(long id, long started, long duration)
+            {
+                Id = id;
+                PmuId = 7;
+                TimeStarted = started;
+                Duration = duration;
+            }
+        }
+
+        [Fact]
+        public void ChangedCopiesWithTheSameIdAreFoundInAHashSet()
+        {
+            var events = new HashSet<Event> { new StoredEvent(5, 1000, 250) };
+            var rules = new HashSet<ModeDetectionRule> { new ModeDetectionRule { Id = 5, PmuId = 7, Quantity = 1, SettingsId = 2 } };
+
+            Assert.True(events.Contains(new StoredEvent(5, 900, 400)));
+            Assert.True(rules.Contains(new ModeDetectionRule { Id = 5, PmuId = 8, Quantity = 3, SettingsId = 4 }));
         }
 
         [Fact]

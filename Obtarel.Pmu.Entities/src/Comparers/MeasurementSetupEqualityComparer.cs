@@ -109,18 +109,17 @@ namespace Obtarel.Pmu.Entities.Comparers
         }
 
         /// <summary>
-        /// Hashes only a subset of the fields Equals checks. L1Clamp uses its own GetHashCode, not
-        /// the clamp comparer's.
+        /// Hashes only a subset of the fields Equals checks exactly; the native factors, which
+        /// Equals compares within a tolerance, are left out. L1Clamp is hashed by the clamp
+        /// comparer, as Equals compares it.
         /// </summary>
         public int GetHashCode(MeasurementSetup obj)
         {
             int hash = 17;
 
             hash = hash * 31 + obj.PmuId;
-            if (obj.L1Clamp != null) hash = hash * 31 + obj.L1Clamp.GetHashCode();
+            if (obj.L1Clamp != null) hash = hash * 31 + ClampEqualityComparer.Instance.GetHashCode(obj.L1Clamp);
 
-            hash = (hash * 31) + obj.U1NativeFactor.GetHashCode();
-            hash = (hash * 31) + obj.I1NativeFactor.GetHashCode();
             hash = (hash * 31) + obj.NominalVoltage.GetHashCode();
 
             return hash;
