@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
+using System.Windows.Forms;
 using Obtarel.CommandLine;
+using Obtarel.Drawing;
 using Obtarel.Extensions;
 using Obtarel.MathExt.Filters;
 using Obtarel.Native;
@@ -85,6 +88,18 @@ namespace Obtarel.Tests
       Assert.Equal(5, 9.LimitTo(0, 5));
       var cache = new Dictionary<int, object>();
       Assert.Same(cache.GetOrAddSafe(cache, 1, () => new object()), cache.GetOrAddSafe(cache, 1, () => new object()));
+    }
+
+    [Fact]
+    public void KerningIsAddedBetweenCharactersOnly()
+    {
+      var renderer = new TextRendererExtended();
+      using (var font = new Font(FontFamily.GenericSansSerif, 10))
+      {
+        Assert.Equal(renderer.MeasureStringWithoutPadding("abc", font).Width + 4, renderer.MeasureStringWithKerning("abc", font, TextFormatFlags.Default, 2).Width);
+        Assert.Equal(0, renderer.MeasureStringWithKerning("", font, TextFormatFlags.Default, 2).Width);
+        Assert.Equal(Size.Empty, renderer.MeasureStringWithKerning(null, font, TextFormatFlags.Default, 2));
+      }
     }
   }
 }

@@ -373,8 +373,8 @@ namespace Obtarel.Drawing
             var result = MeasureStringWithoutPadding(text, font);
 
             // Adds kerning between characters only, not after the last one. "abc" measuring 20
-            // with kerning 2 gives 20 + 2 × 2 = 24.
-            if (result.Width > text.Length - 1)
+            // with kerning 2 gives 20 + 2 × 2 = 24. Null and empty text get no kerning.
+            if (!string.IsNullOrEmpty(text) && result.Width > text.Length - 1)
             {
                 result.Width += (text.Length - 1) * kerning;
             }
