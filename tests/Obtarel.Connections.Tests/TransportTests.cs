@@ -210,5 +210,17 @@ namespace Obtarel.Connections.Tests
                 ChannelServices.UnregisterChannel(channel);
             }
         }
+
+        [Fact]
+        public void ADisposedSocketArgsPoolIsReplacedByTheNextGetInstance()
+        {
+            var poolType = typeof(PortProviderFactory).Assembly.GetType("Obtarel.Connections.Ports.TcpServer.SAEAPool");
+            Func<object> getInstance = () => poolType.GetMethod("GetInstance").Invoke(null, new object[] { 777 });
+            var disposed = getInstance();
+            ((IDisposable)disposed).Dispose();
+            var pool = getInstance();
+            Assert.NotSame(disposed, pool);
+            Assert.IsType<SocketAsyncEventArgs>(poolType.GetMethod("Pop").Invoke(pool, null));
+        }
     }
 }

@@ -88,6 +88,13 @@ namespace Obtarel.Connections.Ports.TcpServer
             // to a bag being drained.
             _disposed = true;
 
+            // Leaves the shared cache, so the next GetInstance for this size builds a new pool.
+            foreach (var pair in _pools)
+            {
+                SAEAPool removed;
+                if (pair.Value == this) _pools.TryRemove(pair.Key, out removed);
+            }
+
             while (!_items.IsEmpty)
             {
                 SocketAsyncEventArgs item;
