@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using Obtarel.Connections.PortProviders;
 using Obtarel.Connections.Ports;
+using Obtarel.Connections.Ports.UdpBroadcast;
 using Xunit;
 
 namespace Obtarel.Connections.Tests
@@ -208,6 +209,26 @@ namespace Obtarel.Connections.Tests
             finally
             {
                 ChannelServices.UnregisterChannel(channel);
+            }
+        }
+
+        [Fact]
+        public void ABroadcastListenerIsFoundUnderItsNewPortNumber()
+        {
+            var oldPort = FreePort();
+            var newPort = FreePort();
+            var listener = UdpBroadcastListener.GetInstance(oldPort);
+            listener.PortNumber = newPort;
+            var atOldPort = UdpBroadcastListener.GetInstance(oldPort);
+            try
+            {
+                Assert.Same(listener, UdpBroadcastListener.GetInstance(newPort));
+                Assert.NotSame(listener, atOldPort);
+            }
+            finally
+            {
+                listener.Dispose();
+                atOldPort.Dispose();
             }
         }
 

@@ -69,7 +69,7 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
             lock (_managersLock)
             {
                 var listener = sender as UdpBroadcastListener;
-                // The entry is found by listener, as its port may have changed since it was added.
+                // The entry is found by listener, so only this listener's own entry is removed.
                 foreach (var pair in _managers)
                 {
                     if (pair.Value == listener)
@@ -143,11 +143,21 @@ namespace Obtarel.Connections.Ports.UdpBroadcast
                 return _port;
             }
             // Changing the port while connected rebuilds the socket on the new port. While closed,
-            // the new port only takes effect at the next Open.
+            // the new port only takes effect at the next Open. The registry entry moves to the new
+            // port.
             set
             {   //Ok to change port after Open() call.
                 if (_port != value)
                 {
+                    lock (_managersLock)
+                    {
+                        UdpBroadcastListener registered;
+                        if (_managers.TryGetValue(_port, out registered) && registered == this)
+                        {
+                            _managers.Remove(_port);
+                            _managers[value] = this;
+                        }
+                    }
                     _port = value;
                     if (this.Connected)
                     {
