@@ -23,13 +23,14 @@ namespace Obtarel.Pmu.Analysis.Analyzers
 		private ValueComparer( AnalysisRule rule )
 		{
 			_getter = ValueGetter.CreateFor( rule.LeftValue );
-			_refGetter = ValueGetter.CreateFor( rule.RightValue );
 
 			// Without a reference value no comparer function is built.
 			if ( rule.RightValue == null )
 			{
 				return;
 			}
+
+			_refGetter = ValueGetter.CreateFor( rule.RightValue );
 
 			var tau = rule.ProcessingParams.GetOrDefault( "tau", 5.0 );
 
