@@ -245,13 +245,13 @@ namespace Obtarel.Pmu.Analysis
                     foreach (var line in plist)
                     {
                         var range = partialRange;
-                        // Graph requests use an interval of at least 120 s; this assigns the
-                        // interval parameter itself.
-                        interval = Math.Max(interval, 120);
+                        // Graph requests use an interval of at least 120 s; the per-device pass
+                        // below keeps the interval it was given.
+                        var lineInterval = Math.Max(interval, 120);
                         // Stretches a range shorter than one interval to exactly one interval. The
                         // zero-width hourly range at 3600 becomes a full hour; a 300 s slice at
                         // 120 s is left as is.
-                        if (range.End - range.Start < interval * 10000000L) range = range.MoveEnd(range.Start + interval * 10000000L);
+                        if (range.End - range.Start < lineInterval * 10000000L) range = range.MoveEnd(range.Start + lineInterval * 10000000L);
                         // Times are passed to the graph as ISO-8601 UTC strings with milliseconds.
                         var parms = new TrendGraph.RequestParams
                         {
