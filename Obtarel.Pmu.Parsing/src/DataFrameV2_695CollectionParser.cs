@@ -46,9 +46,9 @@ namespace Obtarel.Pmu.Parsing
             // unlike in prevoius scheme, dataframecount is combined as dword, assume is split in word (lo) and word (number of waveform samples)
             var header = base.GetHeader(source, timeParserResult);
 
-            // Only the low 16 bits are kept. For example, 0x00020100 stores 0x0100 = 256 samples.
+            // The high 16 bits are kept. For example, 0x01000002 stores 0x0100 = 256 samples.
             var numberOfWaveformSamples = LittleEndian.ToUInt32(source, 8);
-            header.NumberOfWaveformSamples = (ushort) numberOfWaveformSamples;
+            header.NumberOfWaveformSamples = (ushort) (numberOfWaveformSamples >> 16);
             return header;
         }
     }

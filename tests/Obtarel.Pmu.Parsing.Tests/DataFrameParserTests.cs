@@ -24,13 +24,13 @@ namespace Obtarel.Pmu.Parsing.Tests
         /// voltage scaling 1 * 10^0 / 100, little-endian, CRC-CCITT at the end. A D2 packet (cookie
         /// CC 03) adds a digital word and a scaling word to each frame.
         /// </summary>
-        private static byte[] CreatePacket(ushort headerFlags = 0, ushort frameFlags = 0, byte cookie = 0x01)
+        private static byte[] CreatePacket(ushort headerFlags = 0, ushort frameFlags = 0, byte cookie = 0x01, uint quality = 0)
         {
             var data = new List<byte> { 0xCC, cookie };
             LittleEndian.AppendBytes(PmuId, data);
             LittleEndian.AppendBytes((ushort)(headerFlags | 0x0700 | Phasors.Length), data);
             LittleEndian.AppendBytes(Counter, data);
-            LittleEndian.AppendBytes(0u, data);
+            LittleEndian.AppendBytes(quality, data);
             LittleEndian.AppendBytes(UnixTime, data);
             LittleEndian.AppendBytes((ushort)4, data);
             data.AddRange(new byte[] { 1, 0, 0, 0, 1, 0, 0, 0 });
@@ -113,6 +113,21 @@ namespace Obtarel.Pmu.Parsing.Tests
 
             Assert.Equal(ParserResultType.Success, result.Type);
             Assert.Equal(bytes.Length, result.NextOffset);
+        }
+
+        /// <summary>
+        /// From firmware 695 the header's quality word holds the frame count in its low half and the
+        /// waveform sample count in its high half.
+        /// </summary>
+        [Fact]
+        public void WaveformSampleCountComesFromHighHalfOfQualityWord()
+        {
+            var bytes = CreatePacket(quality: (256u << 16) | 2);
+            var options = new ParserHeaderOptions { DeviceSupportsWaveforms = true };
+
+            var packet = DataFrameCollectionParserFactory.Create(() => 695, options).Parse(bytes.AsIndexable()).Value;
+
+            Assert.Equal(256, packet.Timestamp.NumberOfWaveformSamples);
         }
 
         [Fact]
