@@ -121,6 +121,34 @@ namespace Obtarel.Pmu.C37_118.Tests
             Assert.Equal(0x00A5, parsed.Digitals.Single().Value);
         }
 
+        /// <summary>
+        /// A missing (NaN) value goes into a 16-bit field as the absent marker 0x8000 and comes back
+        /// as NaN.
+        /// </summary>
+        [Theory]
+        [InlineData(CoordinateFormat.Rectangular)]
+        [InlineData(CoordinateFormat.Polar)]
+        public void MissingValuesInInt16FieldsParseBackAsNaN(CoordinateFormat coordinates)
+        {
+            var cfg = CreateConfig(FrameType.CfgFrame2_TransmittedData, ProtocolVersion.V1_2005);
+            var cfgCell = cfg.ConfigurationCells[0];
+            cfgCell.PhasorDataFormat = ValueDataFormat.Int16; cfgCell.PhasorCoordinatesFormat = coordinates;
+            cfgCell.AnalogsDataFormat = ValueDataFormat.Int16; cfgCell.FreqDataFormat = ValueDataFormat.Int16;
+            cfgCell.PhasorChannels[0].ScalingFactor = cfgCell.PhasorChannels[1].ScalingFactor = 0.01m;
+            var cell = new DataFrameCell { Freq = new Scalar("f", double.NaN), DFreq = new Scalar("df", double.NaN) };
+            cell.Phasors.Add(new Vector(double.NaN, double.NaN, "V1"));
+            cell.Phasors.Add(new Vector(double.NaN, double.NaN, "I1"));
+            cell.Analogs.Add(new AnalogValue("TEMPERATURE", double.NaN));
+            cell.Digitals.Add(new DigitalField(0, null));
+
+            var parsed = RoundTrip(new DataFrameSerializer(), new DataFrame(7, Time, new[] { cell }), cfg).DataCells.Single();
+
+            Assert.All(parsed.Phasors, p => Assert.True(double.IsNaN(p.Real) && double.IsNaN(p.Imag)));
+            Assert.True(double.IsNaN(parsed.Freq.Value));
+            Assert.True(double.IsNaN(parsed.DFreq.Value));
+            Assert.True(double.IsNaN(parsed.Analogs.Single().Value));
+        }
+
         [Fact]
         public void CommandFrameSerializesAndParsesBack()
         {

@@ -464,8 +464,8 @@ namespace Obtarel.Pmu.C37_118.Serializers
 
                         phasors.Add(new Vector
                         (
-                            (double) (real*scaling),
-                            (double) (imag*scaling),
+                            (ushort) real == AbsentU16Value ? double.NaN : (double) (real*scaling),
+                            (ushort) imag == AbsentU16Value ? double.NaN : (double) (imag*scaling),
                             cfgCell.PhasorChannels[i].Name
                         ));
                     }
@@ -482,7 +482,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
                         var angle = data.ToInt16(offset);
                         offset += 2;
 
-                        phasors.Add(Vector.CreateFromMagAngle((double) (abs*scaling), angle/1e4, cfgCell.PhasorChannels[i].Name));
+                        phasors.Add(Vector.CreateFromMagAngle((ushort) angle == AbsentU16Value ? double.NaN : (double) (abs*scaling), angle/1e4, cfgCell.PhasorChannels[i].Name));
                     }
                 }
             }
@@ -572,7 +572,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
             }
             else
             {
-                var dev = data.ToInt16(0)/1e3;
+                var dev = data.ToUInt16(0) == AbsentU16Value ? double.NaN : data.ToInt16(0)/1e3;
                 value = (cfgCell.NominalFrequency == GridFrequency.Hz50 ? 50.0 : 60.0) + dev;
 
                 offset += 2;
@@ -595,7 +595,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
             }
             else
             {
-                value = data.ToInt16(0)/1e2;
+                value = data.ToUInt16(0) == AbsentU16Value ? double.NaN : data.ToInt16(0)/1e2;
                 offset += 2;
             }
 
@@ -670,7 +670,7 @@ namespace Obtarel.Pmu.C37_118.Serializers
 
                     var scaling = cfgCell.AnalogChannels[i].ScalingFactor;
 
-                    analogs.Add(new AnalogValue(cfgCell.AnalogChannels[i].Name, (double) (value*scaling)));
+                    analogs.Add(new AnalogValue(cfgCell.AnalogChannels[i].Name, (ushort) value == AbsentU16Value ? double.NaN : (double) (value*scaling)));
                 }
             }
 
