@@ -11,6 +11,9 @@ using Obtarel.Pmu.Concentrator.DevicePipeline;
 using Obtarel.Pmu.Concentrator.LocalTriggering.Commands;
 using Obtarel.Pmu.Concentrator.LocalTriggering.Parsers;
 using Obtarel.Pmu.Concentrator.PmuState;
+using Obtarel.Pmu.Concentrator.RemoteConfig.Commands;
+using Obtarel.Pmu.Concentrator.RemoteConfig.Messages;
+using Obtarel.Pmu.Concentrator.RemoteConfig.Parsers;
 using Obtarel.Pmu.Entities;
 using Obtarel.Pmu.Entities.RepoInterfaces;
 using Obtarel.Pmu.Remoting;
@@ -87,6 +90,9 @@ namespace Obtarel.Pmu.Concentrator.Tests
         [Fact]
         public void ConfigurationIsReadAndWrittenBack()
         {
+            Assert.Equal(new DeviceConfigCommand(new DeviceConfigSerialNoTokenizer(), null).GetBytes(null),
+                new DeviceConfigSerializer().Serialize(DeviceConfigTokens.CreateRequestMessage(0xFF)).ToArray());
+
             const int pmuId = 101;
             var device = _fixture.StartDevice(pmuId, "fw=1400");
             var answers = new System.Collections.Concurrent.ConcurrentQueue<DeviceConfigTxRxUserCommand>();

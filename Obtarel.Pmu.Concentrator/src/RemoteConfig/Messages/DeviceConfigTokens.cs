@@ -35,7 +35,7 @@ namespace Obtarel.Pmu.Concentrator.RemoteConfig.Messages
         /// <summary>
         /// Shared request token list; every request message built here carries this one instance.
         /// </summary>
-        static readonly IIndexable<string> _req = new[] { "??" }.AsIndexable();
+        static readonly IIndexable<string> _req = new[] { "?" }.AsIndexable();
         /// <summary>
         /// Builds a message that asks the device for the settings of the given code instead of
         /// sending values.
