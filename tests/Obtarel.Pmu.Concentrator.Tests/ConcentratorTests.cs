@@ -1,5 +1,6 @@
 using System;
 using MySqlConnector;
+using Obtarel.Pmu.Concentrator.FlashUpload;
 using Xunit;
 
 namespace Obtarel.Pmu.Concentrator.Tests
@@ -54,6 +55,19 @@ namespace Obtarel.Pmu.Concentrator.Tests
                     device.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void FirmwareUploadProgressStaysAtZeroUntilAPageIsConfirmed()
+        {
+            var state = new UploadState();
+            var first = new FlashPageInfo(FlashMemoryLocation.Internal, 0, 16);
+            state.AddPage(first);
+            state.AddPage(new FlashPageInfo(FlashMemoryLocation.Internal, 16, 16));
+            Assert.Equal(0, state.Progress);
+
+            state.RemovePageFromOutputQueue(first);
+            Assert.Equal(0.5, state.Progress);
         }
     }
 }

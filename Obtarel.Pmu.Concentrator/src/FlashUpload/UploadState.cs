@@ -213,8 +213,8 @@ namespace Obtarel.Pmu.Concentrator.FlashUpload
 					// Each added page raises the total, so pages added mid-upload lower the
 					// progress.
 					_initialListLen++;
-					UpdateProgress ();
 					base.InsertItem (index, item);
+					UpdateProgress ();
 					_parent.Log.Debug ("Count after InsertItem is ", Count);
 				}
 			}
