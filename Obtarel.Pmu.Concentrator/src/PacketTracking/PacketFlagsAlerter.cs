@@ -77,10 +77,10 @@ namespace Obtarel.Pmu.Concentrator.PacketTracking
                             .GetMeasurementGroupForTimestamp(
                                 _pmuContext.PmuId, item.Timestamp.ReportedTicks);
 
-                        // Capabilities are rebuilt only when the stored group's functions or
-                        // properties differ from the current context; otherwise the live
-                        // capabilities are kept.
-                        if (dgroup.Fw.BuildRaw() != dgroup.Fw.BuildRaw() ||
+                        // Capabilities are rebuilt only when the stored group's firmware,
+                        // functions or properties differ from the current context; otherwise the
+                        // live capabilities are kept.
+                        if (dgroup.Fw.BuildRaw() != _pmuContext.FwVersion.BuildRaw() ||
                             dgroup.DeviceFunctions.ActiveFunctions != _pmuContext.Functions.ActiveFunctions ||
                             dgroup.PmuProperties != _pmuContext.Properties)
                         {
