@@ -140,8 +140,9 @@ namespace Obtarel.Pmu.Concentrator.FlashUpload.Consumers
 
       private void PrepareFlash()
       {
-         // Every early return leaves _flashData unchanged. Callers must therefore check FlashData
-         // for null, not just that this method returned.
+         // The early returns for missing upload info leave _flashData unchanged, and a file that
+         // cannot be parsed releases it. Callers must therefore check FlashData for null, not just
+         // that this method returned.
          IFlashData? parsedFlashData = null;
          var upInfo = _pmuContext.UploadState.FwUploadInfo;
 
@@ -168,6 +169,7 @@ namespace Obtarel.Pmu.Concentrator.FlashUpload.Consumers
          if (parsedFlashData == null)
          {
             Log.Error("Unable to parse ", upInfo);
+            ReleaseFlashData();
             Cancel();
 
             return;
