@@ -166,8 +166,9 @@ namespace Obtarel.Pmu.Concentrator.PmuState
 
 
         /// <summary>
-        /// The timer is one-shot, so it is re-armed here for the next day. The check under the lock
-        /// keeps it from calling Change after Dispose has disposed it.
+        /// The timer is one-shot, so it is re-armed here for the next day, also after a failed
+        /// summary. The check under the lock keeps it from calling Change after Dispose has
+        /// disposed it.
         /// </summary>
         private void LogSummaryInfo(string reason)
         {
@@ -177,16 +178,18 @@ namespace Obtarel.Pmu.Concentrator.PmuState
 
                 string info = GetSummaryInfo(reason);
                 Log.Info(info);
-                lock (_disposeLock)
-                {
-                    if (_disposed)
-                        return;
-                    _dailyTimer.Change(GetNextDueTime(), Timeout.Infinite);
-                }
             }
             catch (Exception ex)
             {
                 Log.Error(ex);
+            }
+            finally
+            {
+                lock (_disposeLock)
+                {
+                    if (!_disposed)
+                        _dailyTimer.Change(GetNextDueTime(), Timeout.Infinite);
+                }
             }
         }
 
