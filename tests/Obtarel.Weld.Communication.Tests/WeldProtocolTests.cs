@@ -6,10 +6,12 @@ using System.Text;
 using Obtarel.Async;
 using Obtarel.Checksums;
 using Obtarel.Collections;
+using Obtarel.Connections.PortProviders;
 using Obtarel.Connections.Ports;
 using Obtarel.Parsing;
 using Obtarel.Weld.Communication.Commands;
 using Obtarel.Weld.Communication.Parsers;
+using Obtarel.Weld.Communication.Procedures;
 using Obtarel.Weld.Entities;
 using Xunit;
 using MockPort = Obtarel.Connections.Ports.Mock.Port;
@@ -205,6 +207,40 @@ namespace Obtarel.Weld.Communication.Tests
                     Assert.True(task.Wait(TimeSpan.FromSeconds(30)));
                     Assert.Equal(PRType.Success, task.Result.Type);
                     Assert.Equal(new[] { "WRTB0200", "WRTB0201", "WRTB0201" }, sent);
+                }
+            }
+            finally
+            {
+                port.TxDataReceived -= device;
+                port.Close();
+                port.ClearBuffers();
+            }
+        }
+
+        [Fact]
+        public void WriteTable_TheDeviceRefusesToClearTheTables_IsAFailure()
+        {
+            var sent = new List<string>();
+            var port = MockPort.Instance;
+            EventHandler<DataEventArgs> device = (s, e) =>
+            {
+                var request = Encoding.ASCII.GetString(e.Buffer, 8, 4);
+                lock (sent) sent.Add(request);
+                // the clear-table request gets an error reply: E, then error code 01
+                port.EnqueueRxData(Frame(request == "INFO" ? "FW01901234" : request + "E0100"));
+            };
+            port.TxDataReceived += device;
+            try
+            {
+                var table = new Table(2, new[] { new[] { "W-01", "John" } }.Select(r => r.AsIndexable()).ToArray().AsIndexable());
+                using (var provider = PortProviderFactory.GetPortProvider(PortType.Mock, "weld"))
+                using (var procedure = new WriteTableProcedure(new ITable[] { table }, provider))
+                {
+                    var task = procedure.GetResultAsync(state => { });
+                    Assert.True(task.Wait(TimeSpan.FromSeconds(30)));
+                    Assert.Equal(PRType.GotResultButError, task.Result.Type);
+                    Assert.Equal(WTProcedureResult.CouldNotClearTable, task.Result.Value);
+                    Assert.DoesNotContain("WRTB", sent);
                 }
             }
             finally

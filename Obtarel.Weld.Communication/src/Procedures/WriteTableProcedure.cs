@@ -55,7 +55,7 @@ namespace Obtarel.Weld.Communication.Procedures
 				if (wResult.Type != PRType.OK || wResult.Value.Type != ParserResultType.OK)
 				{
 					return new ProcedureResult<WTProcedureResult>(
-						wResult.Type,
+						wResult.Type == PRType.OK ? PRType.GotResultButError : wResult.Type,
 						WTProcedureResult.CouldNotClearTable,
 						wResult.ErrorInfo
 							   .ChangeStateInfo(capturedState)
@@ -101,7 +101,7 @@ namespace Obtarel.Weld.Communication.Procedures
 					if (wtResult.Type != PRType.OK || wtResult.Value.Type != ParserResultType.OK)
 					{
 						return new ProcedureResult<WTProcedureResult>(
-							wtResult.Type,
+							wtResult.Type == PRType.OK ? PRType.GotResultButError : wtResult.Type,
 							WTProcedureResult.CouldNotWriteTable,
 							wtResult.ErrorInfo
 									.ChangeStateInfo(capturedState)
