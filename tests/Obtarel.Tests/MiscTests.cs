@@ -61,6 +61,13 @@ namespace Obtarel.Tests
     }
 
     [Fact]
+    public void RemoteInstanceOfUnregisteredTypeReportsWhy()
+    {
+      var ex = Assert.Throws<System.Runtime.Remoting.RemotingException>(() => Obtarel.Remoting.RemotingHelper.Server<IDisposable>.Instance);
+      Assert.Contains("IDisposable", ex.Message);
+    }
+
+    [Fact]
     public void UnixTimeTagConvertsBothWays()
     {
       Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 10, 250, DateTimeKind.Utc), UnixTimeTag.UnixTimeToDateTimeUTC(10, 250));

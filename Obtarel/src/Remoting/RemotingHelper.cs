@@ -34,8 +34,8 @@ namespace Obtarel.Remoting
 			{
 				get
 				{
-					// Double-checked lazy creation under _instLock. A failed CreateInstance leaves
-					// the default value, so a later call retries instead of caching the failure.
+					// Double-checked lazy creation under _instLock. A failed CreateInstance throws
+					// and leaves _instance unset, so a later call retries instead of caching the failure.
 					if (_instance == null)
 						lock (_instLock)
 							if (_instance == null)
@@ -69,9 +69,9 @@ namespace Obtarel.Remoting
 						LoadConfig();
 					return CreateObjectInstance<T>();
 				}
-				catch
+				catch (Exception ex)
 				{
-					return default(T);
+					throw new RemotingException("Could not create " + typeof(T).FullName + ": " + ex.Message, ex);
 				}
 			}
 		}
