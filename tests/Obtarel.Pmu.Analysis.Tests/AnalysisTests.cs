@@ -159,5 +159,16 @@ namespace Obtarel.Pmu.Analysis.Tests
             var expectedZeta = -sigma / Math.Sqrt(sigma * sigma + Math.Pow(2 * Math.PI * freq, 2)) * 100;
             Assert.Equal(expectedZeta, Math.Abs(mode.Zeta), 1);
         }
+
+        [Fact]
+        public void Poly_GivesCoefficientsOfProductOfRootFactors()
+        {
+            // (z - 1)(z - 2)(z - 3) = z^3 - 6z^2 + 11z - 6
+            var expected = new double[] { 1, -6, 11, -6 };
+
+            Assert.Equal(expected, Matlab.Poly(new double[] { 1, 2, 3 }));
+            Assert.Equal(expected, Matlab.Poly((IList<double>)new List<double> { 1, 2, 3 }));
+            Assert.Equal(expected, Matlab.Poly((IList<System.Numerics.Complex>)new List<System.Numerics.Complex> { 1, 2, 3 }).Select(c => c.Real));
+        }
     }
 }

@@ -1667,7 +1667,7 @@ namespace Obtarel.Pmu.Analysis.Prony
             poly[0] = 1;
             for (int i = 0; i < x.Count; i++)
             {
-                for (int j = 1; j <= i + 1; j++)
+                for (int j = i + 1; j >= 1; j--)
                 {
                     poly[j] -= x[i] * poly[j - 1];
                 }
@@ -1701,7 +1701,7 @@ namespace Obtarel.Pmu.Analysis.Prony
             poly[0] = 1;
             for (int i = 0; i < x.Length; i++)
             {
-                for (int j = 1; j <= i + 1; j++)
+                for (int j = i + 1; j >= 1; j--)
                 {
                     poly[j] -= x[i] * poly[j - 1];
                 }
@@ -1725,7 +1725,7 @@ namespace Obtarel.Pmu.Analysis.Prony
             poly[0] = 1;
             for (int i = 0; i < x.Count; i++)
             {
-                for (int j = 1; j <= i + 1; j++)
+                for (int j = i + 1; j >= 1; j--)
                 {
                     poly[j] -= x[i] * poly[j - 1];
                 }
