@@ -161,6 +161,25 @@ namespace Obtarel.Pmu.Analysis.Tests
         }
 
         [Fact]
+        public void ModeEstimation_KeepsTheModeWhenPronyDropsANegligibleTrailingPair()
+        {
+            // Sampled four times a second, a 1 Hz sine fitted with order 3 leaves a negligible
+            // last coefficient pair.
+            var input = Enumerable.Range(0, 20).Select(n => Math.Sin(Math.PI * n / 2)).ToArray();
+            var settings = new EstimationSettings
+            {
+                EstAlgorithm = EstimationAlgorithm.Prony, EstOrder = 3, EstWindow = input.Length,
+                MinFreq = 0.03, MaxFreq = 1.5, MinSigma = -0.7, MaxSigma = 5, MaxDampingPercent = 20,
+                MinAmplitude = 0.001, MaxAmplitude = 10, NominalValue = 1,
+            };
+
+            var mode = Assert.Single(new ModeEstimator(settings, 4).EstimateModes(input).Modes);
+
+            Assert.Equal(1, mode.Freq, 6);
+            Assert.Equal(1, mode.Magnitude, 6);
+        }
+
+        [Fact]
         public void Poly_GivesCoefficientsOfProductOfRootFactors()
         {
             // (z - 1)(z - 2)(z - 3) = z^3 - 6z^2 + 11z - 6

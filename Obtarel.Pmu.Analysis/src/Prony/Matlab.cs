@@ -54,10 +54,10 @@ namespace Obtarel.Pmu.Analysis.Prony
             }
             if (decreasingOrder < order)
             {
-                // Only the first decreasingOrder coefficients of each polynomial are kept for the
-                // residue expansion.
-                Array.Resize(ref tf.b, decreasingOrder);
-                Array.Resize(ref tf.a, decreasingOrder);
+                // The first decreasingOrder + 1 coefficients of each polynomial, up to the last
+                // pair not dropped, are kept for the residue expansion.
+                Array.Resize(ref tf.b, decreasingOrder + 1);
+                Array.Resize(ref tf.a, decreasingOrder + 1);
             }
 
             ResidueParams residues = ResidueZ(tf.b, tf.a);
