@@ -189,5 +189,13 @@ namespace Obtarel.Pmu.Analysis.Tests
             Assert.Equal(expected, Matlab.Poly((IList<double>)new List<double> { 1, 2, 3 }));
             Assert.Equal(expected, Matlab.Poly((IList<System.Numerics.Complex>)new List<System.Numerics.Complex> { 1, 2, 3 }).Select(c => c.Real));
         }
+
+        [Fact]
+        public void Hankel_BuildsMatrixFromFirstColumnAndLastRow()
+        {
+            var hankel = Matlab.Hankel(new double[] { 1, 2, 3 }, new double[] { 3, 4, 5 });
+
+            Assert.Equal(new double[,] { { 1, 2, 3 }, { 2, 3, 4 }, { 3, 4, 5 } }, hankel.ToArray());
+        }
     }
 }

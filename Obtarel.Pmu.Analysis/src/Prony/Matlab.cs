@@ -1482,11 +1482,11 @@ namespace Obtarel.Pmu.Analysis.Prony
             for (int j = 0; j < c.Length; j++)
             {
                 List<double> objList = new List<double>(m2);
-                for (int n = j; n < m2 - j; n++)
+                for (int n = j; n < Math.Min(m1, j + m2); n++)
                 {
                     objList.Add(c[n]);
                 }
-                for (int k = 0; k < j; k++)
+                for (int k = 1; k <= j + m2 - m1; k++)
                 {
                     objList.Add(r[k]);
                 }
