@@ -176,6 +176,15 @@ namespace Obtarel.Pmu.Data.Tests
         }
 
         [Fact]
+        public void CachedEstimationSettingsAreFoundByIdWhenOnlyTheDatabaseHasThem()
+        {
+            var settings = new EstimationSettings { EstOrder = 906, EstWindow = 60, NominalValue = 50.0 };
+            using (var s = _factory.OpenSession())
+                s.GetRepo<IEstimationSettingsRepo>().Save(settings);
+            Assert.Equal(settings, _factory.GetSelfManagedRepo<ICachedEstimationSettingsRepo>().FindById(settings.Id));
+        }
+
+        [Fact]
         public void EventsExportsAndDeviceRequestsAreSavedAndQueried()
         {
             var start = new DateTime(2024, 4, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;

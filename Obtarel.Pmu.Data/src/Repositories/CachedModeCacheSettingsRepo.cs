@@ -128,21 +128,17 @@ namespace Obtarel.Pmu.Data.Repositories
                                          
             EstimationSettings setts = foundReverse.Key;
 
-            //found in cache, but we need to force loading from db to force NHibernate to figure out it doesn't actually need to load a different
+            //even when found in cache we need to force loading from db to force NHibernate to figure out it doesn't actually need to load a different
             //(cached) object - otherwise we defeat the caching mechanism
-            if (setts is not null)
+            using (var wrapper = _repoFactory.OpenSession())
             {
-                using (var wrapper = _repoFactory.OpenSession())
-                {
-                    var session = wrapper.GetRepo<IEstimationSettingsRepo>();
-                    setts = session.FindById(id);
-                    if(setts is not null)
-                        _cache[setts] = setts.Id;
-                }
+                var session = wrapper.GetRepo<IEstimationSettingsRepo>();
+                setts = session.FindById(id);
+                if(setts is not null)
+                    _cache[setts] = setts.Id;
             }
 
-            // An id absent from the cache returns null without any database query; a cached id the
-            // database no longer has also returns null, and its old entry stays cached.
+            // An id the database does not have returns null; a cached entry for it stays cached.
             return setts;
         }
 
