@@ -181,5 +181,12 @@ namespace Obtarel.Pmu.Entities.Tests
             Assert.Equal(AnalysisProperty.Angle, read.Property);
             Assert.Equal(AnalysisProcessing.ZeroOffset, read.Processing);
         }
+
+        [Fact]
+        public void BlockQuantityIdNamesItsOwnQuantity()
+        {
+            Assert.Equal("CPU_TEMP", Blocks.Quantity.QuantitiesById[Blocks.Quantity.CpuTemp.Id].Name);
+            Assert.Equal("BATT_VOLT", Blocks.Quantity.QuantitiesById[Blocks.Quantity.BattVoltage.Id].Name);
+        }
     }
 }

@@ -15,7 +15,7 @@ namespace Obtarel.Pmu.Entities.Blocks
         public static Quantity FrameStatus = new Quantity(3, "FRAME_STATUS");
 
         public static Quantity CpuTemp = new Quantity(4, "CPU_TEMP");
-        public static Quantity BattVoltage = new Quantity(4, "BATT_VOLT");
+        public static Quantity BattVoltage = new Quantity(34, "BATT_VOLT");
         public static Quantity Latency = new Quantity(5, "LATENCY");
         public static Quantity GpsStatus = new Quantity(6, "GPS_STATUS");
 
@@ -110,9 +110,9 @@ namespace Obtarel.Pmu.Entities.Blocks
         {
             var dict = new Dictionary<long, Quantity>();
 
-            // CpuTemp and BattVoltage share Id 4, so a repeated Id keeps the later quantity.
+            // Dictionary.Add throws on a repeated key, so every quantity Id must be unique.
             foreach(var k in KnownQuantities)
-                dict[k.Id] = k;
+                dict.Add(k.Id, k);
 
             return dict;
         }
