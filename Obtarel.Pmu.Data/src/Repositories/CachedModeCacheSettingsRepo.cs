@@ -122,11 +122,7 @@ namespace Obtarel.Pmu.Data.Repositories
 
         public EstimationSettings FindById(long id)
         {
-            // The reverse lookup scans every cache entry, so it is linear in the number of cached
-            // settings.
-            var foundReverse = _cache.FirstOrDefault(kvp => kvp.Value == id);
-                                         
-            EstimationSettings setts = foundReverse.Key;
+            EstimationSettings setts;
 
             //even when found in cache we need to force loading from db to force NHibernate to figure out it doesn't actually need to load a different
             //(cached) object - otherwise we defeat the caching mechanism
